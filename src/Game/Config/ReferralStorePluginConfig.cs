@@ -1,0 +1,27 @@
+using Boomlagoon.JSON;
+
+using Princess.Game.Config;
+
+namespace Princess.Game.Config
+{
+	/// <summary>
+	/// Carries no settings: ToJson writes an empty object and FromJson reads nothing.
+	/// </summary>
+	public class ReferralStorePluginConfig : PluginConfig
+	{
+		public static string ConfigId
+		{
+			get { return "ReferralStore"; }
+		}
+		
+		public override JSONObject ToJson()
+		{
+			JSONObject json = new JSONObject();
+			return json;
+		}
+		
+		public override void FromJson(JSONObject json)
+		{
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using Boomlagoon.JSON;
+using Princess.Game.World.EntityModules;
+using Princess.Game.World.EntityStates;
+using Princess.Game.Data.Items;
+using Princess.Game.Utils;
+
+
+namespace Princess.Game.Module.Market
+{
+	public class MarketData : TaggedItemCollection<IMarketItem>
+	{
+		// MARKET
+		public MarketData ()
+		{
+		}
+		
+		public override string Tag 
+		{
+			get {return "@MARKET"; }
+		}
+	}
+
+}

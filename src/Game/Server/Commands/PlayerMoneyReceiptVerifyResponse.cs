@@ -1,0 +1,20 @@
+using Boomlagoon.JSON;
+
+using Princess.Utils;
+using Princess.Game.Server.Veltanor.TransferObjects.Response;
+
+namespace Princess.Game.Server.Commands
+{
+	/// <summary>
+	/// Receipt check response; it adds nothing to the base parsing.
+	/// </summary>
+	public class PlayerMoneyReceiptVerifyResponse : CommandResponse
+	{
+		#region Parsing JSON
+		public override void FromJson(JSONObject json)
+		{
+			base.FromJson(json);
+		}
+		#endregion
+	}
+}

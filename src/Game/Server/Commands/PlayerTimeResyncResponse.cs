@@ -1,0 +1,18 @@
+using Boomlagoon.JSON;
+using Princess.Game.Server.Veltanor.TransferObjects.Response;
+
+namespace Princess.Game.Server.Commands
+{
+	/// <summary>
+	/// Adds nothing to the base response parsing.
+	/// </summary>
+	public class PlayerTimeResyncResponse : CommandResponse
+	{
+		public PlayerTimeResyncResponse() {}
+		
+		public override void FromJson(JSONObject json)
+		{
+			base.FromJson(json);
+		}
+	}
+}

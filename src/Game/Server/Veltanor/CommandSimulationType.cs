@@ -1,0 +1,12 @@
+namespace Princess.Game.Server.Veltanor
+{
+	/// <summary>
+	/// None is zero, so an unset simulation type defaults to None.
+	/// </summary>
+	public enum CommandSimulationType
+	{
+		None,
+		Normal,
+		Deferred
+	}
+}

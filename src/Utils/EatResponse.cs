@@ -1,0 +1,11 @@
+namespace Princess.Utils
+{
+    /// <summary>
+    /// NotEaten is zero and so also the default value.
+    /// </summary>
+    public enum EatResponse 
+    {
+        NotEaten,
+        Eaten
+    }
+}

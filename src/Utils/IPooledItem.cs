@@ -1,0 +1,10 @@
+namespace Princess.Utils
+{
+    /// <summary>
+    /// Reset is called before an item is reused from the pool.
+    /// </summary>
+    public interface IPooledItem
+    {
+        void Reset();
+    }
+}

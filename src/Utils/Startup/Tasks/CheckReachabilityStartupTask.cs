@@ -1,0 +1,95 @@
+using Princess.Utils.Diagnostics;
+using Princess.Game.Server.Utils;
+using Princess.Game.Asset;
+using UnityEngine;
+using Princess.Game.Config;
+using ExcaliburUnity.Dot2Dot;
+using Princess.Utils.Json;
+using Princess.Game.Player;
+using Princess.Game.Data.Items;
+using Princess.Game.Data;
+using Princess.Game.Utils;
+using Princess.Game.Events;
+using Princess.Plugin;
+using Boomlagoon.JSON;
+using Princess.Plugin.HockeyApp;
+using Princess.Plugin.Kochava;
+using Princess.Plugin.ElvofenAnalytics;
+using Princess.Plugin.Swrve;
+using Princess.Plugin.IAP;
+using Princess.Game.UX.Screens;
+using Princess.Game;
+using Princess.Game.Cameras;
+using Princess.Utils.Startup.Tasks;
+using Princess.Game.UserInput;
+using Princess.Utils.Startup;
+using Princess.Game.Data.Util;
+using Princess.Game.UX;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Utils.ANDIHelper;
+using Princess.Utils;
+using Princess.Utils.Diagnostics.WatchDog;
+using Princess.Utils.Localization;
+using Princess.Game.Player.Items;
+using Princess.Plugin.Social;
+using Princess.Plugin.GameServices;
+using Princess.Plugin.ReferralStore;
+using Princess.Plugin.ComScore;
+using Princess.Game.Abtest;
+using Princess.Game.Data.PatchPipeline;
+using Princess.Plugin.LocalNotification;
+using Princess.Plugin.MoPub;
+using Princess.Utils.Unity;
+using Princess.Utils.Diagnostics.Matrix;
+using System.Diagnostics;
+using Debug = UnityEngine.Debug;
+using Princess.Game.Server.Utils.GcsHelper;
+using Princess.Utils.Raf;
+using Princess.Game.Error;
+using Princess.Game.UX.Notifications;
+using Princess.Game.Notifications;
+using Serializer = ProtoBuf.Serializer;
+using Princess.Game.Server.Veltanor.TransferObjects.Response;
+using Princess.Game.Server.Veltanor.TransferObjects.Reward;
+using FastEditor;
+using ProtoBuf;
+using Princess.Utils.Device;
+using Princess.Utils.Analytics;
+using Princess.Game.BILogging;
+using Princess.Utils.Diagnostics.Perforce;
+using FastEditor.Core;
+using Princess.Game.Inventory;
+using Princess.Game.Player.Stats;
+
+namespace Princess.Utils.Startup.Tasks
+{
+    /// <summary>
+    /// Fails the task when Unity reports the device has no network. Otherwise it completes at once,
+    /// without contacting any server.
+    /// </summary>
+    public class CheckReachabilityStartupTask : StartupTask
+    {
+        protected override string ErrorMessageUid { get { return "su_str_error_no_internet_message"; } }
+
+        public override void Start()
+        {
+            Description = "Starting check for device reachability.";
+
+            // Only NotReachable is handled. Carrier and local-area reachability both fall through
+            // to Complete().
+            switch (Application.internetReachability)
+            {
+                case NetworkReachability.NotReachable:
+                    {
+                        // This failure is reported and then Complete() is still called, because
+                        // the break only leaves the switch; what happens after a failed task
+                        // depends on StartupTask.
+                        FailedNetwork(99999u, "Device failed basic internet reachability test.", 99999u);
+                        break;
+                    }
+            }
+
+            Complete();
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using Princess.Utils.Diagnostics;
+using Princess.Game.Server.Utils;
+using Princess.Game.Asset;
+using UnityEngine;
+using Princess.Game.Config;
+using ExcaliburUnity.Dot2Dot;
+using Princess.Utils.Json;
+using Princess.Game.Player;
+using Princess.Game.Data.Items;
+using Princess.Game.Data;
+using Princess.Game.Utils;
+using Princess.Game.Events;
+using Princess.Plugin;
+using Boomlagoon.JSON;
+using Princess.Plugin.HockeyApp;
+using Princess.Plugin.Kochava;
+using Princess.Plugin.ElvofenAnalytics;
+using Princess.Plugin.Swrve;
+using Princess.Plugin.IAP;
+using Princess.Game.UX.Screens;
+using Princess.Game;
+using Princess.Game.Cameras;
+using Princess.Utils.Startup.Tasks;
+using Princess.Game.UserInput;
+using Princess.Utils.Startup;
+using Princess.Game.Data.Util;
+using Princess.Game.UX;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Utils.ANDIHelper;
+using Princess.Utils;
+using Princess.Utils.Diagnostics.WatchDog;
+using Princess.Utils.Localization;
+using Princess.Game.Player.Items;
+using Princess.Plugin.Social;
+using Princess.Plugin.GameServices;
+using Princess.Plugin.ReferralStore;
+using Princess.Plugin.ComScore;
+using Princess.Game.Abtest;
+using Princess.Game.Data.PatchPipeline;
+using Princess.Plugin.LocalNotification;
+using Princess.Plugin.MoPub;
+using Princess.Utils.Unity;
+using Princess.Utils.Diagnostics.Matrix;
+using System.Diagnostics;
+using Debug = UnityEngine.Debug;
+using Princess.Game.Server.Utils.GcsHelper;
+using Princess.Utils.Raf;
+using Princess.Game.Error;
+using Princess.Game.UX.Notifications;
+using Princess.Game.Notifications;
+using Serializer = ProtoBuf.Serializer;
+
+namespace Princess.Utils.Startup.Tasks
+{
+    /// <summary>
+    /// Downloads the asset manifest. A non-empty error string is treated as a network failure that
+    /// can be retried.
+    /// </summary>
+    public class FetchFMSManifestStartupTask : StartupTask
+    {
+        protected override int NumberOfRetries
+        {
+            // This is the retry limit the StartupTask base uses for network failures in this task.
+            get { return 3; }
+        }
+
+        protected override string ErrorMessageUid { get { return "su_str_error_bundle_error"; } }
+
+        /// <summary>
+        /// This key is used for BI retry reporting. It matches the string passed to
+        /// NetworkConnectionSucceeded below.
+        /// </summary>
+        protected override string BiRetryType { get { return "manifest_loading"; } }
+
+        public override void Start()
+        {
+            Description = "Fetching Manifest";
+
+            Service.Get<AssetManager>().FetchManifest((string error) =>
+            {
+                if (!string.IsNullOrEmpty(error))
+                {
+                    FailedNetwork(9901u, "Failed to fetch manifest! Error: {0}", error);
+                    return;
+                }
+
+                NetworkConnectionRetryHandler nc = Service.Get<NetworkConnectionRetryHandler>();
+				if (nc != null)
+				{
+					// Tells the retry handler that the manifest_loading connection succeeded,
+					// using the same key as BiRetryType.
+					nc.NetworkConnectionSucceeded("manifest_loading");
+				}
+
+                Complete();
+            });
+        }
+    }
+}

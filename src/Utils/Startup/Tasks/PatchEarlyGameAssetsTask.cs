@@ -1,0 +1,97 @@
+using Princess.Utils.Diagnostics;
+using Princess.Game.Server.Utils;
+using Princess.Game.Asset;
+using UnityEngine;
+using Princess.Game.Config;
+using ExcaliburUnity.Dot2Dot;
+using Princess.Utils.Json;
+using Princess.Game.Player;
+using Princess.Game.Data.Items;
+using Princess.Game.Data;
+using Princess.Game.Utils;
+using Princess.Game.Events;
+using Princess.Plugin;
+using Boomlagoon.JSON;
+using Princess.Plugin.HockeyApp;
+using Princess.Plugin.Kochava;
+using Princess.Plugin.ElvofenAnalytics;
+using Princess.Plugin.Swrve;
+using Princess.Plugin.IAP;
+using Princess.Game.UX.Screens;
+using Princess.Game;
+using Princess.Game.Cameras;
+using Princess.Utils.Startup.Tasks;
+using Princess.Game.UserInput;
+using Princess.Utils.Startup;
+using Princess.Game.Data.Util;
+using Princess.Game.UX;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Utils.ANDIHelper;
+using Princess.Utils;
+using Princess.Utils.Diagnostics.WatchDog;
+using Princess.Utils.Localization;
+using Princess.Game.Player.Items;
+using Princess.Plugin.Social;
+using Princess.Plugin.GameServices;
+using Princess.Plugin.ReferralStore;
+using Princess.Plugin.ComScore;
+using Princess.Game.Abtest;
+using Princess.Game.Data.PatchPipeline;
+using Princess.Plugin.LocalNotification;
+using Princess.Plugin.MoPub;
+using Princess.Utils.Unity;
+using Princess.Utils.Diagnostics.Matrix;
+using System.Diagnostics;
+using Debug = UnityEngine.Debug;
+using Princess.Game.Server.Utils.GcsHelper;
+using Princess.Utils.Raf;
+using Princess.Game.Error;
+using Princess.Game.UX.Notifications;
+using Princess.Game.Notifications;
+using Serializer = ProtoBuf.Serializer;
+
+namespace Princess.Utils.Startup.Tasks{
+	/// <summary>
+	/// Loads the "data" bundle and completes once StepsComplete reaches TotalSteps.
+	/// </summary>
+	public class PatchEarlyGameAssetsTask : StartupTask
+	{	
+		public override int TotalSteps
+		{
+			get { return 1; } // Content group patch count must match up below
+		}
+
+		public override void Start()
+		{
+			Description	= "Patching Startup Bundle";
+			AssetManager assetManager = Service.Get<AssetManager>();
+			// If AssetManager is missing, nothing is loaded and the task never calls Complete().
+			if (assetManager != null)
+			{
+				assetManager.LoadBundle("data", OnBundleLoaded);
+			} 
+		}
+				
+		private void OnBundleLoaded(string error)
+		{
+			if (!string.IsNullOrEmpty(error)) 
+			{
+				FailedNetwork(9905u, "Failed to patch all bundles! Error: {0}", error);
+				return;
+			}
+
+			++StepsComplete;
+			if (StepsComplete >= TotalSteps)
+			{
+				OnAllBundlesComplete();
+			}
+		}
+
+		private void OnAllBundlesComplete()
+		{
+			// Frees assets that nothing references anymore once the data bundle has loaded.
+			Resources.UnloadUnusedAssets();
+			Complete();
+		}
+	}
+}
