@@ -505,6 +505,15 @@ public class Utilities
         return buildingFolder + item.BuildingSound;
     }
 
+    /// <summary>
+    /// Values of the character animator's "state" integer.
+    /// </summary>
+    public enum CharAnimState
+    {
+        Idle = 0,
+        Walk = 1
+    }
+
     static public int GetCharacterAnimatorState(Animator animator)
     {
         if (animator == null || animator.isInitialized == false)

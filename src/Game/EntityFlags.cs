@@ -29,6 +29,7 @@ namespace Princess.Game {
         RemoveFromStorageOnPlace = 16,
         PlaceFromIAPStore = 32,
         CanStore = 64,
+        Moved = 128,
         Default = 0,
     }
 }

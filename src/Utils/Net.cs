@@ -424,7 +424,7 @@ namespace Princess.Utils.Json
 	}
 }
 
-namespace Princess.Game.Utils
+namespace Princess.Utils
 {
 	/// <summary>
 	/// Hex MD5 used to compare file contents. 16 hash bytes give 32 lowercase hex characters. A

@@ -119,7 +119,7 @@ namespace Princess.Utils {
 			}
 		}
 
-		public RequestDispatcher (Func<float> getTimeFunc, int maxActiveRequests, int maxStartAttempts, float firstDelaySeconds)
+		public RequestDispatcher (Func<float> getTimeFunc, int maxActiveRequests = 1, int maxStartAttempts = 1, float firstDelaySeconds = 0f)
 		{
 			if (maxActiveRequests < 1) throw new ArgumentException("maxActiveRequests must be greater than zero");
 			if (maxStartAttempts < 1) throw new ArgumentException("maxStartAttempts must ge greater than zero");

@@ -77,7 +77,7 @@ namespace Princess.Game.BILogging
 		/// <summary>
 		/// etms is in milliseconds and is logged as seconds: 1253 becomes 1.253.
 		/// </summary>
-		public virtual void SendTimingAction(string c, string l, int etms, string pn, int r)
+		public virtual void SendTimingAction(string c, string l, int etms, string pn, int r = 1)
 		{
 			float ets = (float)etms / 1000f;
 			Log.Info("BI: timing, player_id:{0}, c:{1}, l:{2}, ets:{3}, pn:{4}, r:{5}", PlayerId(), c, l, ets, pn, r);
@@ -107,7 +107,7 @@ namespace Princess.Game.BILogging
 		/// With negateAmounts set, an amount of 50 is reported as -50. An empty reward list sends
 		/// nothing.
 		/// </summary>
-		public void SendInAppCurrencyActionMultiple(IEnumerable<string> rewardList, string itemUid, int itemCount, string context, string type, string subtype, bool negateAmounts)
+		public void SendInAppCurrencyActionMultiple(IEnumerable<string> rewardList, string itemUid, int itemCount, string context, string type, string subtype = "consumable", bool negateAmounts = false)
 		{
 			foreach(string reward in rewardList)
 			{
@@ -545,7 +545,7 @@ namespace Princess.Game.BILogging
 		}
 
 		// not game action
-		public virtual void SendNavigationAction(string buttonPressed, string fromLocation, string toLocation)
+		public virtual void SendNavigationAction(string buttonPressed, string fromLocation, string toLocation = "")
 		{
 			Log.Info("BI: navigation_action, button_pressed:{0}, from_location:{1}, to_location:{2}", buttonPressed, fromLocation, toLocation);
 		}

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using BI.Data;
-using BI.Service;
 
 using Princess.Utils.Diagnostics;
 using Princess.Game.Data.Items;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Boomlagoon.JSON;
 using Princess.Game.Plugins.Facebook;
-using Princess.Game.Utils;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
 using Princess.Utils.Json;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Princess.Game.Data.Items;
 using Princess.Game.Player;
 using Princess.Game.UX.Screens;
-using Princess.Game.Utilities;
 using Princess.Game.World;
 using Princess.Utils;
 using Service = Princess.Utils.Service;

@@ -34,7 +34,9 @@ namespace Princess.Game.Data
 		public enum ScalarOperation
 		{
 			Add,	// "2*soft" or "soft"
-			Assign	// "1=health"
+			Assign,	// "1=health"
+			ADD = Add,
+			SET = Assign
 		}
 
 		public GameData ()

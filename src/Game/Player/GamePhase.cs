@@ -10,6 +10,7 @@ namespace Princess.Game.Player
         ACT1,
         ACT2,
         ACT3,
-        ACT4
+        ACT4,
+        Any
     }
 }

@@ -321,7 +321,7 @@ namespace Princess.Game.Player
 			AddModule<QuestModule>();
 			AddModule<CharacterModule>();
 			AddModule<TaskModule>();
-			AddModule<TutorialModule.TutorialModule>();
+			AddModule<Module.TutorialModule.TutorialModule>();
 			AddModule<DailyQuestModule>();
 			AddModule<WorldEventModule>();
 			AddModule<SaleModule>();
@@ -472,7 +472,7 @@ namespace Princess.Game.Player
 		                       bool noHitShouldEnd = true, EntityEditFlags flags = EntityEditFlags.EditInPlace)
 		{
 			if (EditTarget == null) return false;
-		    TutorialModule.TutorialModule tut = this.GetModule<TutorialModule.TutorialModule>();
+		    Module.TutorialModule.TutorialModule tut = this.GetModule<Module.TutorialModule.TutorialModule>();
             // A tutorial segment that disallows advanced editing blocks switching or ending the
             // edit by tapping.
             if (tut != null && tut.ActiveSegment != null && !tut.ActiveSegment.AllowAdvancedEditMode)
@@ -572,7 +572,7 @@ namespace Princess.Game.Player
 			}
 
 			//Do not load big asset bundles while gameplay
-			if (Service.Get<GameStateMachine>().CurrentState is HomeState && am.LoadState == AssetManager.ASSET_LOAD_STATE.IDLE)
+			if (Service.Get<GameStateMachine>().CurrentState is HomeState && am.LoadState == Princess.Game.Asset.Loader.AssetLoadState.NOT_LOADED)
 			{
 				Mode = PlayerMode.Loading;
 				Service.Get<GameStateMachine>().SetState(new InGameLoadingState(OnInGameLoadingComplete));
@@ -765,7 +765,7 @@ namespace Princess.Game.Player
 			//load modules
 			if (PlayerData.IsTutorialComplete)
 			{
-				RemoveModule<TutorialModule.TutorialModule>();
+				RemoveModule<Module.TutorialModule.TutorialModule>();
 			}
 			JSONObject jsonData = Service.Get<SaveDataManager>().SaveData;
 			LoadModulesFromPersistence(jsonData);
@@ -887,6 +887,22 @@ namespace Princess.Game.Player
 				ary.Add(locJson);
 			}
 			json["locations"] = ary;
+		}
+
+		/// <summary>
+		/// Restores each saved location under its name; base data is added later by
+		/// LoadFromBaseData, which refills the same Location.
+		/// </summary>
+		void IPersistable.Load(JSONObject json)
+		{
+			JSONArray ary = (JSONArray)json["locations"];
+			for (int i = 0; ary != null && i < ary.Length; i++)
+			{
+				JSONObject locJson = (JSONObject)ary[i];
+				Location loc = GetLocation((string)locJson["key"]) ?? new Location();
+				(loc as IPersistable).Load(locJson);
+				locations[loc.Name] = loc;
+			}
 		}
 
 		void IPersistable.Init()

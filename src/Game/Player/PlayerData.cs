@@ -22,6 +22,14 @@ namespace Princess.Game.Player
         public delegate void OnScalarChangedHandler(string scalar, int oldValue, int newValue);
         public event OnScalarChangedHandler OnScalarChanged;
 
+        /// <summary>
+        /// Values of the "player_notification_state" scalar.
+        /// </summary>
+        public enum NotificationPermissionState
+        {
+            NONE = 0, RETURNING_PLAYER = 1, NOT_SHOWN = 2, ACCEPTED = 3, DECLINED = 4
+        }
+
         
         /// <summary>
         /// Per-scalar events, so a listener subscribes to one uid instead of filtering every

@@ -16,5 +16,6 @@ namespace Princess.Game.UX
         SETTINGS    = 5,
         LOADING     = 6,
         ERROR       = 7,
+        WORLD       = GAME,
     }
 }

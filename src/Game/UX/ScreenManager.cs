@@ -711,7 +711,7 @@ namespace Princess.Game.UX
 			return (show == false || uid.FastEndsWith("_xp"));
 		}
 
-		public void CreateMultipleDoobers(Vector3 pos, string name, List<string> rewards, Vector3 worldOffset)
+		public void CreateMultipleDoobers(Vector3 pos, string name, List<string> rewards, Vector3 worldOffset = default(Vector3))
 		{
 			if (rewards.Count > 0)
 			{
@@ -735,7 +735,7 @@ namespace Princess.Game.UX
 				}
 			}
 		}
-		public void CreateMultipleDoobers(SceneObject transform, List<string> rewards, Vector3 worldOffset)
+		public void CreateMultipleDoobers(SceneObject transform, List<string> rewards, Vector3 worldOffset = default(Vector3))
 		{
 			if (rewards.Count > 0)
 			{
@@ -842,7 +842,7 @@ namespace Princess.Game.UX
 		/// Only one speed-up screen of either kind may be open; a second request is ignored and
 		/// onModalResult is never called.
 		/// </summary>
-		public void ShowSpeedUpScreen(Entity owner, Entity initialSelection, OnScreenModalResult onModalResult)
+		public void ShowSpeedUpScreen(Entity owner, Entity initialSelection = null, OnScreenModalResult onModalResult = null)
 		{
 			SpeedUpScreen speedUpScreen = GetScreen<SpeedUpScreen>();
 			if (speedUpScreen != null)

@@ -56,7 +56,7 @@ namespace Princess.Game.UserInput
             // The game quits only if the player confirms in ConfirmExitScreen.
             Action exitAction = () =>
             {
-                Princess.Game.Meta.Utilities.QuitGame();
+                Utilities.QuitGame();
             };
 
             Service.Get<ScreenManager>().ShowConfirmation<ConfirmExitScreen>(exitAction, null);

@@ -565,7 +565,7 @@ namespace Princess.Game.World
                 SceneObject.SetSoundEvent(ambSoundEventName);
             }
 
-            SceneObject.SetPrefab(assetName);
+            SceneObject.SetPrefab(assetName, false);
 
             ServerInstanceId = serverInstanceId;
 
@@ -872,6 +872,34 @@ namespace Princess.Game.World
                     boxCollider.size = (originalSize * multiplySizeByFirst) + new Vector3(addToSizeSecond, addToSizeSecond, addToSizeSecond);
                 }
             }
+        }
+
+        /// <summary>
+        /// Screen-space centre and size of the box around the corners of the entity's renderer
+        /// bounds (zero when nothing is rendered or there is no camera).
+        /// </summary>
+        public void GetBoundsScreenCoordinates(out Vector2 position, out Vector2 size)
+        {
+            xMax = yMax = float.MinValue;
+            xMin = yMin = float.MaxValue;
+            if (UnityObject != null && UnityObject.Root != null)
+            {
+                foreach (Renderer renderer in UnityObject.Root.GetComponentsInChildren<Renderer>())
+                {
+                    Vector3 min = renderer.bounds.min, max = renderer.bounds.max;
+                    for (int corner = 0; corner < 8; corner++)
+                    {
+                        BoundsToScreenCoordinateConversionHelper(new Vector3((corner & 1) == 0 ? min.x : max.x, (corner & 2) == 0 ? min.y : max.y, (corner & 4) == 0 ? min.z : max.z));
+                    }
+                }
+            }
+            if (xMax < xMin || yMax < yMin)
+            {
+                position = size = Vector2.zero;
+                return;
+            }
+            position = new Vector2((xMin + xMax) * 0.5f, (yMin + yMax) * 0.5f);
+            size = new Vector2(xMax - xMin, yMax - yMin);
         }
 
         private void BoundsToScreenCoordinateConversionHelper(Vector3 worldPoint)
@@ -2163,7 +2191,7 @@ namespace Princess.Game.World
 
         #endregion
         
-        public void SwapPrefab(string assetName, bool swapNow, System.Action cb = null)
+        public void SwapPrefab(string assetName, bool swapNow = true, System.Action cb = null)
         {
             // Reloads the prefab even when swapNow is false, and cb is never invoked.
             SceneObject.SetPrefab(assetName, true);

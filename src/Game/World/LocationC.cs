@@ -60,7 +60,7 @@ namespace Princess.Game.World
 		private PathFind pathFinder;
 
 		// culling for object visibility
-		private VisibilityManager visibility;
+		private Visibility.VisibilityManager visibility;
 		public int ResourceImpact { get { return visibility != null ? (int)visibility.TotalResourceImpact : 0; } }
 		public bool ForceVisibleOnCreate { get; set; }
 
@@ -195,6 +195,76 @@ namespace Princess.Game.World
 
 		#endregion
 
+		#region IJsonSerializable Methods
+
+		/// <summary>
+		/// Reads the location's base data: "key" (name), "chunks", "entities" and "nextId" (used
+		/// only where no saved player data was loaded through IPersistable.Load), "camera"
+		/// {target, distance, fov}, "dailyChallenge" (entity JSON), "skirt" (prefab name) and
+		/// "slipstream" (entities created when none with their uid exists yet).
+		/// </summary>
+		void IJsonSerializable.FromJson(JSONObject json)
+		{
+			if (json.ContainsKey(PERSIST_KEY_KEY))
+			{
+				Name = (string)json[PERSIST_KEY_KEY];
+			}
+
+			if (jsonChunkArray == null && jsonEntityArray == null && json.ContainsKey(PERSIST_KEY_NEXTID))
+			{
+				nextServerEntityId = (long)json[PERSIST_KEY_NEXTID];
+			}
+			if (jsonChunkArray == null)
+			{
+				jsonChunkArray = (JSONArray)json[PERSIST_KEY_CHUNKS];
+			}
+			if (jsonEntityArray == null)
+			{
+				jsonEntityArray = (JSONArray)json[PERSIST_KEY_ENTITIES];
+			}
+
+			cameraData = (JSONObject)json["camera"];
+			dailyChallengeData = (JSONObject)json["dailyChallenge"];
+			GroundSkirtPrefab = json.ContainsKey("skirt") ? (string)json["skirt"] : string.Empty;
+
+			jsonSlipstreamList.Clear();
+			JSONArray slipstream = (JSONArray)json["slipstream"];
+			if (slipstream != null)
+			{
+				foreach (JSONValue value in slipstream)
+				{
+					jsonSlipstreamList.Add((JSONObject)value);
+				}
+			}
+
+			HasBaseData = true;
+		}
+
+		/// <summary>
+		/// Writes what FromJson reads, from the data currently held.
+		/// </summary>
+		JSONObject IJsonSerializable.ToJson()
+		{
+			JSONObject json = new JSONObject();
+			json[PERSIST_KEY_KEY] = Name;
+			json[PERSIST_KEY_CHUNKS] = jsonChunkArray;
+			json[PERSIST_KEY_ENTITIES] = jsonEntityArray;
+			json[PERSIST_KEY_NEXTID] = (double)nextServerEntityId;
+			json["camera"] = cameraData;
+			json["dailyChallenge"] = dailyChallengeData;
+			json["skirt"] = GroundSkirtPrefab;
+
+			JSONArray slipstream = new JSONArray();
+			foreach (JSONObject entity in jsonSlipstreamList)
+			{
+				slipstream.Add(entity);
+			}
+			json["slipstream"] = slipstream;
+			return json;
+		}
+
+		#endregion
+
 		#region IDebugGUI methods
 
 		// IDebugGUI methods
@@ -234,7 +304,7 @@ namespace Princess.Game.World
 		// convenience accessor for the entity root to add it to other objects
 		public	GameObject EntitiesGroup { get { return entitiesGob; } }
 		public GameObject	ChunksGroup { get { return chunksGob; } }
-		public VisibilityManager Visibility { get { return visibility; } }
+		public Visibility.VisibilityManager Visibility { get { return visibility; } }
 
 		public void OccupiedTileCount(out int occupiedCount, out int unoccupiedCount)
 		{
@@ -292,7 +362,7 @@ namespace Princess.Game.World
 
 			terrainVisuals = null;
 			HasBaseData = false;
-			visibility = new VisibilityManager();
+			visibility = new Visibility.VisibilityManager();
 		}
 
 		void gameEvents_FrameUpdate (float deltaTime)
@@ -910,7 +980,7 @@ namespace Princess.Game.World
 			CreateEntity(0, dataUid, tile, 0, null, completeCallback, CreateEntityFlags.BuildingTrans | CreateEntityFlags.ForceVisible | CreateEntityFlags.FromMarket);
 		}
 
-		public void CreateEntity(long serverInstanceId, string dataUid, Vector2 tile, float rotationY, System.Action<Entity> completeCallback, CreateEntityFlags flags)
+		public void CreateEntity(long serverInstanceId, string dataUid, Vector2 tile, float rotationY, System.Action<Entity> completeCallback, CreateEntityFlags flags = CreateEntityFlags.None)
 		{
 			// This public overload always adds Init, Pathing and BuildingTrans to the caller's
 			// flags.

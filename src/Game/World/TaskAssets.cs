@@ -529,7 +529,7 @@ namespace Princess.Game.World
                         {
                             animationModule.LoadTaskAnimations(taskAnimationItem.CharacterAnimations[i], (EntityCharacterAnimationModule module) => { OnTaskAssetLoaded(); });
                         }
-                        animationModule.LoadAnimationOutroOutfit(taskAnimationItem.CharacterAnimations[i]);
+                        animationModule.LoadAnimationOutroOutfit(taskAnimationItem.CharacterAnimations[i], false);
                     }
                     else
                     {
@@ -924,7 +924,7 @@ namespace Princess.Game.World
                 return;
             }
 
-            Utilities.SetAnimationState(anim, state, forcePlayNowClipName, taskToSyncAgainst);
+            Utilities.SetAnimationState(anim, state, forcePlayNowClipName, taskToSyncAgainst, 1f);
         }
 
         void UpdateMobileVisuals()

@@ -38,7 +38,7 @@ namespace Princess.Game.World
         /// </summary>
         public void CreateOverlays(Dictionary<string, Material> overlayMaterials, bool createMesh = false)
         {
-            var list = Service.Get<GameData>().GetItemsByType<ContentGroupItem>();
+            var list = Service.Get<Data.GameData>().GetItemsByType<ContentGroupItem>();
             
             foreach (var group in list)
             {

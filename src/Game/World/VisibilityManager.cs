@@ -13,12 +13,15 @@ namespace Princess.Game.World
      **/
     public class VisibilityManager : IDebugGUI
     {
+        string IDebugGUI.DisplayName { get { return "Visibility"; } }
+
         /// <summary>
         /// Per-object cache kept by value in the list, so every change must be written back with
         /// visibilityData[id] = data or it is lost.
         /// </summary>
         private struct VisiblityData : IDebugGUI
         {
+            string IDebugGUI.DisplayName { get { return "Visibility Data"; } }
             public Vector3 Center;
             public Vector3 Extents;
             public Vector3 InfoAttach;
@@ -103,7 +106,7 @@ namespace Princess.Game.World
                 InfoAttach = entity.InfoAttach,
                 InstanceId = entity.Owner.InstanceId,
 
-                Cull = entity.VisibilityCulling,
+                Cull = entity.VisibilityCullingEnabled,
                 Object = entity
             };
 
@@ -154,7 +157,7 @@ namespace Princess.Game.World
             data.Extents = entity.Extents;
             data.Visible = entity.Visible;
             data.InfoAttach = entity.InfoAttach;
-            data.Cull = entity.VisibilityCulling;
+            data.Cull = entity.VisibilityCullingEnabled;
 
             visibilityData[entity.VisibilityId] = data;
         }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Princess.Utils;
-using Princess.Game.Utils;
 using Princess.Game.Config;
 using Princess.Game.Events;
 using Princess.Game.Flow.GameState;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Princess.Utils;
-using Princess.Utils.RequestDispatcher;
+using static Princess.Utils.RequestDispatcher;
 
 namespace Princess.Plugin.IAP
 {

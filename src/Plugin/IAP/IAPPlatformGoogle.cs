@@ -7,8 +7,6 @@ using Princess.Game.Data.Items;
 using Princess.Game.Player;
 using Princess.Game.Data;
 using Princess.Game.Events;
-using Princess.Game.GUI;
-using Princess.Game.GUI.Screens;
 using Princess.Game.Server;
 using Princess.Game.Server.Veltanor;
 using Boomlagoon.JSON;

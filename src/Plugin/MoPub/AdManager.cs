@@ -632,7 +632,7 @@ namespace Princess.Plugin.MoPub
                     // normal culling.
                     entity.VisibilityCulling = true;
                     entity.Visible = true;
-                    entity.StartTransitionIn(allowRepeat : true);
+                    entity.StartTransitionIn(force : true);
                     // Clears any earlier indicator first; only one clear action is stored, so with
                     // several entities only the last indicator's clear action is kept.
                     ClearInGameObjectIndicator();

@@ -38,7 +38,7 @@ namespace Princess.Game.Controllers.GameStates
             screenCreators.Add(() => new SettingsScreen());
             screenCreators.Add(() => new HUD());
             // Empty title and message, so only loading and closing are tested.
-            screenCreators.Add(() => new ErrorScreen(string.Empty, string.Empty));
+            screenCreators.Add(() => new ErrorScreen(string.Empty, string.Empty, false, 0));
         }
 
         private IEnumerator RunShowScreens()

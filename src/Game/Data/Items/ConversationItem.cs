@@ -38,9 +38,9 @@ namespace Princess.Game.Data.Items
             transitions = json.TryGetArrayOfStrings("transitions");
         }
 
-        public IEnumerable<ConversationCharacterItem> Characters
+        public ConversationCharacterItem[] Characters
         {
-            get { return characters; }
+            get { return characters.ToArray(); }
         }
 
         public override void Init()

@@ -4,6 +4,7 @@ using Princess.Game.Events;
 using Princess.Game.Player;
 
 using Princess.Utils;
+using Princess.Utils.Diagnostics;
 using Princess.Utils.MetaData;
 
 namespace Princess.Game.Data.Items

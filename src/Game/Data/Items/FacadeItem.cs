@@ -5,6 +5,7 @@ using Princess.Game.UX.Screens;
 using Princess.Game.World;
 using Princess.Game.World.Module;
 using Princess.Utils;
+using Diagnostics = Princess.Utils.Diagnostics;
 using Princess.Utils.MetaData;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -335,7 +336,7 @@ namespace Princess.Game.Data.Items
                 BI bi = Service.Get<BI>();
                 if (bi != null)
                 {
-                    bi.SendInAppCurrencyActionMultiple(ScaledCost, Item.Uid, 1, Item.ContentGroup, "facade_crafting");
+                    bi.SendInAppCurrencyActionMultiple(ScaledCost, Item.Uid, 1, Item.ContentGroup, "facade_crafting", "consumable", true);
                 }
 
                 return true;

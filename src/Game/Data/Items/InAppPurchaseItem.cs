@@ -1,6 +1,7 @@
 using Princess.Game.Player;
 using Princess.Game.Player.Module;
 using Princess.Utils;
+using Diagnostics = Princess.Utils.Diagnostics;
 using Princess.Utils.MetaData;
 using System;
 using System.Collections.Generic;

@@ -34,7 +34,7 @@ namespace Princess.Game.Data.Items
         public void GiveRewards()
         {
             // Rewards are given as listed, without multiplier resolution.
-            Service.Get<GameData>().GiveRewards(this.Rewards, resolveMultipliers: false);
+            Service.Get<GameData>().GiveRewards(this.Rewards);
         }
     }
 }

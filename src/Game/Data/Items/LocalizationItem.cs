@@ -1,3 +1,4 @@
+using Princess.Utils;
 using Princess.Utils.MetaData;
 
 namespace Princess.Game.Data.Items

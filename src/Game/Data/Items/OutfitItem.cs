@@ -5,7 +5,6 @@ namespace Princess.Game.Data.Items
     using Princess.Game.Events;
     using Princess.Game.World;
     using Princess.Utils;
-    using Princess.Utils.Debug;
     using Princess.Utils.Diagnostics;
     using Princess.Utils.MetaData;
 
@@ -119,6 +118,12 @@ namespace Princess.Game.Data.Items
             {
                 return this.IsDefaultOutfit;
             }
+        }
+
+        public enum OutfitStatus
+        {
+            Locked = 0,
+            MaxUnlocked = 2
         }
 
         //// Contains details on a single 'instance' of a facade/outfit

@@ -40,7 +40,8 @@ namespace Princess.Game.Data.Items
             InProgress,
             Completed,
             Collected,
-            Expired
+            Expired,
+            Archived
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace Princess.Game.Data.Items
                     // Only the first reward's item uid is used; amount and operation are
                     // discarded.
                     GameData.ParseReward(item.rewards[0], out unused, out rewardItemUid, out unusedOperation);
-                    GameItem rewardItem = Service.Get<GameData>().GetItem(rewardItemUid);
+                    GameItem rewardItem = Service.Get<GameData>().GetItem(rewardItemUid) as GameItem;
                     if (rewardItem == null) 
                     {
                         return string.Empty;

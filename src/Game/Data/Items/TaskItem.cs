@@ -41,6 +41,7 @@ namespace Princess.Game.Data.Items
 		/// </summary>
 		public enum TaskState
 		{
+			Uninitialized = -1,
 			Unavailable = 0,
 
 			// Server side states
@@ -48,13 +49,18 @@ namespace Princess.Game.Data.Items
 			Begin = 2,
 			MoveToPlace = 3,
 			MovementComplete = 4,
+			Churning = 5,
 			Running = 6,
 			Complete = 7,
+			CompleteWaiting = Complete,
 			Reward = 8,
 			DelayOut = 9,
 			DelayOutComplete = 10,
 			Collect = 11,
-			Close = 12
+			Close = 12,
+			Offering = 13,
+			Awarding = 14,
+			Ready = 15
 		}
 
 		/*
@@ -103,7 +109,7 @@ namespace Princess.Game.Data.Items
 		/// Every field is optional in the row. The Try getters supply the defaults, and
 		/// zoomOverride defaults to -1 so that HasZoomOverride is false.
 		/// </summary>
-		public TaskItem(MetaData.Row row, MetaData.Catalog catalog)
+		public TaskItem(Utils.MetaData.Row row, Utils.MetaData.Catalog catalog)
 			: base(row, catalog)
 		{
 			characters = row.TryGetArrayOfStrings("characters");

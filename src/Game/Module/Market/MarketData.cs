@@ -2,7 +2,6 @@ using Boomlagoon.JSON;
 using Princess.Game.World.EntityModules;
 using Princess.Game.World.EntityStates;
 using Princess.Game.Data.Items;
-using Princess.Game.Utils;
 
 
 namespace Princess.Game.Module.Market

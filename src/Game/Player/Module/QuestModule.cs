@@ -81,6 +81,37 @@ namespace Princess.Game.Player.Module
 
 		/// <summary>
 		/// Interface Persistable
+		/// Load: rebuilds each saved quest (the ones past Available) from its "key" and steps;
+		/// quests no longer in game data, or already present, are skipped.
+		/// </summary>
+		/// <param name="json">JSON.</param>
+		void IPersistable.Load(JSONObject json)
+		{
+			JSONArray questList = (JSONArray)json[PersistenceName];
+			GameData gameData = Service.Get<GameData>();
+			if (questList == null || gameData == null)
+			{
+				return;
+			}
+
+			for (int i = 0; i < questList.Length; ++i)
+			{
+				JSONObject questObject = (JSONObject)questList[i];
+				QuestItem quest;
+				if (!gameData.TryGetItem((string)questObject["key"], out quest) || quest == null || quests.ContainsKey(quest.Uid))
+				{
+					continue;
+				}
+
+				QuestItem.Instance instance = new QuestItem.Instance(quest);
+				((IPersistable)instance).Load(questObject);
+				quests.Add(quest.Uid, instance);
+				instance.OnLoad();
+			}
+		}
+
+		/// <summary>
+		/// Interface Persistable
 		/// Init
 		/// </summary>
 		void IPersistable.Init()
@@ -154,7 +185,7 @@ namespace Princess.Game.Player.Module
 			QuestItem.Instance instance = new QuestItem.Instance(quest, state);
 			quests.Add(quest.Uid, instance);
 			// Always forced to Available after being added, whatever state was read.
-			instance.SetState(QuestItem.QuestState.Available);
+			instance.SetState(QuestItem.QuestState.Available, null);
 		}
 
 		/// <summary>

@@ -8,6 +8,7 @@ using Princess.Game.UX;
 using Princess.Game.Data.Items;
 using Princess.Game.BILogging;
 using Princess.Utils;
+using Diagnostics = Princess.Utils.Diagnostics;
 
 namespace Princess.Game.Player.Module
 {

@@ -36,6 +36,19 @@ namespace Princess.Game.Player.Module
         }
 
         /// <summary>
+        /// Restarts every task saved under "tasks" through RestartTask, so unknown, locked or
+        /// duplicate uids are skipped.
+        /// </summary>
+        void IPersistable.Load(JSONObject json)
+        {
+            var jsonArray = (JSONArray)json[PersistenceName];
+            for (int i = 0; jsonArray != null && i < jsonArray.Length; i++)
+            {
+                RestartTask((JSONObject)jsonArray[i]);
+            }
+        }
+
+        /// <summary>
         /// Nothing to set up here. Tasks come back one by one through RestartTask rather than being
         /// read in bulk.
         /// </summary>

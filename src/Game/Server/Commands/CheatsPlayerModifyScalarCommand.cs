@@ -2,6 +2,7 @@ using System;
 using Princess.Utils;
 using Princess.Game.Player;
 using Princess.Utils.Diagnostics;
+using Princess.Game.Server.Veltanor;
 using Princess.Game.Server.Veltanor.TransferObjects.Response;
 using Princess.Game.Server.Veltanor.TransferObjects.Request;
 

@@ -42,7 +42,7 @@ namespace Princess.Game.Server.Commands
 					SaveDataManager saveDataManager = Service.Get<SaveDataManager>();
 					if (saveDataManager != null)
 					{
-						saveDataManager.MarkSaveDataAsDirty(saveDataMovedToServer:false);
+						saveDataManager.MarkSaveDataAsDirty(aUploadToServer:false);
 					}
 				}
 			});

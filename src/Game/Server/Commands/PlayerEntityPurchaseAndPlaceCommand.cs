@@ -53,8 +53,8 @@ namespace Princess.Game.Server.Commands
 
 			// The server id for the new entity is taken here so the simulated answer carries the
 			// same key shape the server would return.
-			Response.Entity.Key = Service.Get<World.Location>().GetServerEntityIdForNewEntity();
-			Response.Entity.Uid = entityItem.Uid;
+			CmdResponse.Entity.Key = Service.Get<World.Location>().GetServerEntityIdForNewEntity();
+			CmdResponse.Entity.Uid = entityItem.Uid;
 
 			// The character reward is granted only once per player; a player who already has that
 			// character gets nothing extra.

@@ -6,6 +6,7 @@ using Princess.Game.Server.Veltanor.TransferObjects.Response;
 using Princess.Game.Server.Veltanor.TransferObjects.Request;
 using Princess.Game.Data.Items;
 using Princess.Game.World;
+using Princess.Utils;
 
 namespace Princess.Game.Server.Commands
 {

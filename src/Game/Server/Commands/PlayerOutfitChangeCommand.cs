@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Messaging;
 using Princess.Game.Player;
 using Princess.Game.Data.Items;
 using Princess.Utils.Diagnostics;

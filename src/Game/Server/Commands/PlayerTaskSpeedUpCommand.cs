@@ -5,6 +5,7 @@ using Princess.Game.Data.Items;
 using Boomlagoon.JSON;
 using Princess.Game.Player.Module;
 using Princess.Game.Server.Veltanor.TransferObjects.Request;
+using Princess.Utils;
 
 namespace Princess.Game.Server.Commands
 {

@@ -4,7 +4,7 @@ using Boomlagoon.JSON;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
 using Princess.Utils.Dispatcher;
-using Princess.Utils.RequestDispatcher;
+using static Princess.Utils.RequestDispatcher;
 
 namespace Princess.Game.Server.Google
 {

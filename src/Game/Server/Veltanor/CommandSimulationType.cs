@@ -7,6 +7,7 @@ namespace Princess.Game.Server.Veltanor
 	{
 		None,
 		Normal,
-		Deferred
+		Deferred,
+		No = None
 	}
 }

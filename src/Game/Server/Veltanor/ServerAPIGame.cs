@@ -285,7 +285,7 @@ namespace Princess.Game.Server.Veltanor
 			HandleMessages(response.Messages);
 			
 			// Invoke the completion callback.
-			OnCompleteAction action = command.OnComplete();
+			OnCompleteAction action = command.OnComplete(response.Status == ServerStatusCode.SUCCESS);
 			if(action == OnCompleteAction.Desync)
 			{
 				// The command failed to process correctly. At this point desync the game.

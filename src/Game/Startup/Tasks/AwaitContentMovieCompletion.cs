@@ -2,7 +2,7 @@ using Princess.Game.Asset;
 using Princess.Game.Events;
 using Princess.Game.UX;
 using Princess.Game.UX.Screens;
-using Princess.Utils.RequestDispatcher;
+using static Princess.Utils.RequestDispatcher;
 using Princess.Utils.Startup;
 using Princess.Utils.Diagnostics;
 

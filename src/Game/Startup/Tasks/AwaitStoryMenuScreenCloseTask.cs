@@ -1,7 +1,7 @@
 using Princess.Game.UX;
 using Princess.Game.UX.Screens;
 using Princess.Utils;
-using Princess.Utils.RequestDispatcher;
+using static Princess.Utils.RequestDispatcher;
 using Princess.Utils.Startup;
 
 namespace Princess.Game.Startup.Tasks

@@ -8,7 +8,6 @@ using Princess.Utils.Json;
 using Princess.Game.Player;
 using Princess.Game.Data.Items;
 using Princess.Game.Data;
-using Princess.Game.Utils;
 using Princess.Game.Events;
 using Princess.Plugin;
 using Boomlagoon.JSON;
@@ -26,7 +25,7 @@ using Princess.Utils.Startup;
 using Princess.Game.Data.Util;
 using Princess.Game.UX;
 using Princess.Game.Server.Commands;
-using Princess.Game.Server.Utils.ANDIHelper;
+using static Princess.Game.Server.Utils.ANDIHelper;
 using Princess.Utils;
 using Princess.Game.Server.Veltanor.TransferObjects.Request;
 using Princess.Utils.Diagnostics.WatchDog;
@@ -80,7 +79,7 @@ namespace Princess.Game.Startup.Tasks
             }
 
             string introMovie = Service.Get<GameData>().GetItem<ConstantItem>("INTRO_MOVIE").Value;
-            MoviePlayerScreen moviePlayerScreen = new MoviePlayerScreen(introMovie);
+            MoviePlayerScreen moviePlayerScreen = new MoviePlayerScreen(introMovie, null);
             moviePlayerScreen.OnModalResult += IntroMovieFinished;
             moviePlayerScreen.Load();
         }

@@ -11,7 +11,6 @@ using Princess.Game.Gesture;
 using Princess.Game.IO;
 using Princess.Game.Player;
 using Princess.Game.Player.Module;
-using Princess.Game.Resources;
 using Princess.Game.Sound;
 using Princess.Game.World;
 using Princess.Game.World.Module;

@@ -4,6 +4,7 @@ using Princess.Game.BILogging;
 using Princess.Game.Events;
 using Princess.Plugin.MoPub;
 using Princess.Utils;
+using Princess.Utils.Diagnostics;
 
 namespace Princess.Game.UX.Screens
 {

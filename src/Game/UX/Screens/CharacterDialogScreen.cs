@@ -6,7 +6,6 @@ namespace Princess.Game.UX.Screens
     using Princess.Game.Events;
     using Princess.Utils;
     using Princess.Utils.Diagnostics;
-    using System;
     using System.Collections.Generic;
     using UnityEngine;
     using UnityEngine.UI;

@@ -22,7 +22,7 @@ namespace Princess.Game.UX.Screens
 			}
 		}
 
-		public ClickAndHoldScreen() : base("UI/Prefab/Particle/ui_click_and_hold", null, true)
+		public ClickAndHoldScreen() : base("UI/Prefab/Particle/ui_click_and_hold", (Transform)null, true)
 		{
 		}
 

@@ -213,7 +213,7 @@ namespace Princess.Game.UX.Screens
 
         // --------------------------------------------------------------------
 
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             base.Close(modalResult);
         }

@@ -81,7 +81,7 @@ namespace Princess.Game.UX.Screens {
             this.amount = amount;
         }
 
-        public DooberScreen( Vector3 position, string name, string icon, string dooberUid, float direction, bool specialAnim, int amount ) : base( PREFAB_PATH, null, false ) {
+        public DooberScreen( Vector3 position, string name, string icon, string dooberUid, float direction, bool specialAnim, int amount ) : base( PREFAB_PATH, (Transform)null, false ) {
             this.targetName = name;
             this.targetPosition = position;
             this.icon = icon;

@@ -257,7 +257,7 @@ namespace Princess.Game.UX.Screens
 			Service.Get<GamePlayer>().EndEditMode(false);
 		}
 
-		public override void Close(object modalResult)
+		public override void Close(object modalResult = null)
 		{
 			// Removes the collision listener so it stops touching this screen's buttons after
 			// close.

@@ -5,7 +5,7 @@ using Princess.Game.BILogging;
 using Princess.Game.Config;
 using Princess.Game.Data;
 using Princess.Game.Events;
-using Princess.Game.Server.Utils.ANDIHelper;
+using static Princess.Game.Server.Utils.ANDIHelper;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
 
@@ -186,7 +186,7 @@ namespace Princess.Game.UX.Screens
 
 			string playerString = string.Empty;
 			ANDIAppData andiAppData = new ANDIAppData();
-			bool PlayerDataSet = ANDIHelper.GetAppData(andiAppData);
+			bool PlayerDataSet = Server.Utils.ANDIHelper.GetAppData(andiAppData);
 			if (!PlayerDataSet)
 			{
 				playerString = string.Empty;

@@ -95,8 +95,8 @@ namespace Princess.Game.UX.Screens
 			// The grid's change callback is left empty because this window only lists sources.
 			resourceGeneratorGrid = new ResourceGeneratorGrid("event_resource_", this, delegate(string newResourceUid, string oldResourceUid, string callType) {
 			});
-			resourceGeneratorGrid.Enable(global::Princess.Game.Player.Module.WorldEventModule.GlobalActiveEventCurrency.Uid);
-			resourceGeneratorGrid.UpdateButtons();
+			resourceGeneratorGrid.Enable(global::Princess.Game.Player.Module.WorldEventModule.GlobalActiveEventCurrency.Uid, null);
+			resourceGeneratorGrid.UpdateButtons(true);
 		}
 
 		public override void Close(object modalResult)

@@ -169,7 +169,7 @@ namespace Princess.Game.UX.Screens
 		/// is expected.
 		/// </summary>
 		public HUD()
-			: base("UI/Prefab/Hud/ui_hud", isSingleton: true)
+			: base("UI/Prefab/Hud/ui_hud")
 		{
 			IsHiddenWithAnimation = false;
 		}

@@ -120,7 +120,7 @@ namespace Princess.Game.UX.Screens
         }
 
         public IndicatorScreen()
-            : base(PREFAB_PATH, null, false)
+            : base(PREFAB_PATH, (SceneObject)null, false)
         {
             this.Initialize();
         }
@@ -182,7 +182,7 @@ namespace Princess.Game.UX.Screens
                 // previous target.
                 if (this.owner == null)
                 {
-                    this.SetTarget(null);
+                    this.SetTarget((SceneObject)null);
                     return;
                 }
 

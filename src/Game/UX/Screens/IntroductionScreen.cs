@@ -127,7 +127,7 @@ namespace Princess.Game.UX.Screens
             Visible = false;
         }
 
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             // Because && binds tighter than ||, this fully closes on a result of true or whenever
             // the dialog was built with text. Otherwise it only hides and stays reusable. Any

@@ -219,7 +219,7 @@ namespace Princess.Game.UX.Screens
             WillPlayCloseButtonClick = true;
         }
 
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             // The flag ensures reward doobers are spawned once, even if Close is called again.
             // Each call still reaches base.Close.

@@ -98,7 +98,7 @@ namespace Princess.Game.UX.Screens {
                 AddOnClickActionToButton(INJECT_ERROR_BUTTON, () => dispatcher.InjectErrorsToActiveRequests("Loading Screen Injected Error"));
             }
             
-            AddOnClickActionToButton(RESTART_PATCH_BUTTON, Tasks.PatchAssetsStartupTask.DebugForceRestart);
+            AddOnClickActionToButton(RESTART_PATCH_BUTTON, Utils.Startup.Tasks.PatchAssetsStartupTask.DebugForceRestart);
             AddOnClickActionToButton(TOGGLE_PATCH_COMPLETION_DELAY_BUTTON, ToggleBundleCompletionDelay);
         }
 
@@ -221,7 +221,7 @@ namespace Princess.Game.UX.Screens {
             return quoteResult;
         }
 
-        public override void Close(object modalResult) {
+        public override void Close(object modalResult = null) {
             // Uses the same condition that started the event, so Stop only runs for an event that
             // was created.
             if (ShowQuotes()) {
@@ -251,7 +251,7 @@ namespace Princess.Game.UX.Screens {
                     if (assetManager != null && secondaryLoadingSlider != null) {
                         // The secondary bar is shown only while bundles download and is hidden in
                         // every other load state.
-                        if (assetManager.LoadState == AssetManager.AssetLoadState.Downloading) {
+                        if (assetManager.LoadState == Princess.Game.Asset.Loader.AssetLoadState.NOT_LOADED) {
                             secondaryLoadingSlider.gameObject.SetActive(true);
                             secondaryLoadingSlider.value = assetManager.CurrentBundleProgress;
                         } else {

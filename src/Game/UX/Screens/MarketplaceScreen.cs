@@ -1486,7 +1486,7 @@ namespace Princess.Game.UX.Screens
                         // unit.
                         string generationRate = Utilities.FormatTimeLargestMeasurementOnly((int)item.Sequence.Steps[0].ActionTime);
 
-                        for (int i = 0; i < item.Sequence.Steps[0].Rewards.Length; i++)
+                        for (int i = 0; i < item.Sequence.Steps[0].Rewards.Count; i++)
                         {
                             string uid;
                             int quantity;

@@ -181,7 +181,7 @@ namespace Princess.Game.UX.Screens
         /// <summary>
         /// Stop runs before the base close, so the callback fires while the screen still exists.
         /// </summary>
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             Stop();
             base.Close(modalResult);

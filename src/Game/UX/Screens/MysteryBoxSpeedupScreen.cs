@@ -523,7 +523,7 @@ namespace Princess.Game.UX.Screens
         /// <summary>
         /// Detaches the listeners so the timer stops updating a closed screen.
         /// </summary>
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             if (buyButton != null)
             {

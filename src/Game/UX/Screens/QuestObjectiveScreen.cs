@@ -288,7 +288,7 @@ namespace Princess.Game.UX.Screens
             SetQuestObjectiveCharacter();
 
             ShowWaitingOnServerIndicator();
-            SelectedQuest.Viewed();
+            SelectedQuest.Viewed(null);
 
             // Checked a second time because Viewed runs between the two checks. If the screen is
             // no longer loaded or the selection was cleared, the method returns here and the
@@ -561,7 +561,7 @@ namespace Princess.Game.UX.Screens
             base.TransitionIn();
         }
 
-        public override void Close(object modalResult)
+        public override void Close(object modalResult = null)
         {
             // Zero marks that no handler is registered. Resetting it keeps a second Close from
             // removing the handler again.

@@ -182,11 +182,11 @@ namespace Princess.Game.UX.Screens
 
             if (LoadAsResource)
             {
-                LoadResource(assetName, OnScreenLoadSuccess);
+                LoadResource(assetName, OnScreenLoadSuccess, null, null);
             }
             else
             {
-                base.Load(assetName, OnScreenLoadSuccess);
+                base.Load(assetName, OnScreenLoadSuccess, null, null);
             }
         }
 
@@ -326,7 +326,7 @@ namespace Princess.Game.UX.Screens
             VisibleEvent += FireVisibleEvent;
         }
 
-		public virtual void Close(object modalResult)
+		public virtual void Close(object modalResult = null)
 		{
             // Close runs once per screen; later calls return at once, before any modal result is
             // stored.

@@ -134,7 +134,7 @@ namespace Princess.Game.UX.Screens
             }
         }
 
-        public static StoryMenuScreen Show(bool closeButtonVisible, long chunkUnlockedId)
+        public static StoryMenuScreen Show(bool closeButtonVisible, long chunkUnlockedId = 0)
         {
             StoryMenuScreen screen = new StoryMenuScreen(closeButtonVisible);
             screen.chunkUnlockedId = chunkUnlockedId;
@@ -309,7 +309,7 @@ namespace Princess.Game.UX.Screens
             }
 
             // Ensure that asset manager is ready for bundling
-            if(assetManager.LoadState == LoadState.INIT)
+            if(assetManager.LoadState == Princess.Game.Asset.Loader.AssetLoadState.NOT_LOADED)
             {
                 GameEvents gameEvents = Service.Get<GameEvents>();
                 if(gameEvents == null)

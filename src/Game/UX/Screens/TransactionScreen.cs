@@ -1,6 +1,7 @@
 using Princess.Game.BILogging;
 using Princess.Game.Data;
 using Princess.Game.Data.Items;
+using Princess.Game.Events;
 using Princess.Game.Player;
 using Princess.Game.Player.Module;
 using Princess.Plugin;
@@ -14,7 +15,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-using LogLevel = Princess.Utils.Diagnostics.Log.Level;
+using LogLevel = Princess.Utils.Diagnostics.LogLevel;
 
 namespace Princess.Game.UX.Screens
 {
@@ -79,7 +80,7 @@ namespace Princess.Game.UX.Screens
 				// callbacks will not fire again.
 				OnIapInitialized();
 			}
-			else if (iAPController.initState == IAPController.IAPControllerInitState.UNINITIALIZED)
+			else if (iAPController.initState == InitializationState.UNINITIALIZED)
 			{
 				// Init starts only from UNINITIALIZED; an init already under way is left alone and
 				// reports through the callbacks registered above.

@@ -11,7 +11,7 @@ using Princess.Utils.Diagnostics;
 using UnityEngine;
 using UnityEngine.UI;
 
-using LogLevel = Princess.Utils.Diagnostics.Log.Level;
+using LogLevel = Princess.Utils.Diagnostics.LogLevel;
 
 namespace Princess.Game.UX.Screens
 {

@@ -4,7 +4,7 @@ using Princess.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 
-using LogLevel = Princess.Utils.Diagnostics.Log.Level;
+using LogLevel = Princess.Utils.Diagnostics.LogLevel;
 
 namespace Princess.Game.UX.Screens
 {

@@ -213,7 +213,7 @@ namespace Princess.Game.UX.Screens
             Image imageObject;
             if (TryGetElement(imageObjectName, out imageObject) && imageObject != null)
             {
-                LoadIcon(imageObject, imagePath, allowFallback: true);
+                LoadIcon(imageObject, imagePath);
             }
         }
 
@@ -257,7 +257,7 @@ namespace Princess.Game.UX.Screens
             // The flag is set only once both animation elements are found, so a missing element
             // lets a later completed phase try again.
             hasRewardedAPhase = true;
-            LoadIcon(rewardAnimationIcon, phaseItem.FeaturedRewardIconPath, allowFallback: true);
+            LoadIcon(rewardAnimationIcon, phaseItem.FeaturedRewardIconPath);
             phaseRewardContainer.SetActive(true);
             phaseItem.RewardPhase();
             // Stored so Close can fly the reward out of the animation container; an empty or null

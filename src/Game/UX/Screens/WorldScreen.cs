@@ -159,7 +159,7 @@ namespace Princess.Game.UX.Screens
 			base.OnScreenLoaded();
 		}
 
-		public override void Close(object modalResult)
+		public override void Close(object modalResult = null)
 		{
 			// Clearing the target unregisters the screen so the updater no longer holds or moves a
 			// closed screen.

@@ -63,7 +63,7 @@ namespace Princess.Game.World.EntityStates
 		/// when the owner has a sequence and the state differs, unless force is set. The old
 		/// state's EndState runs before the callback and the new state's BeginState.
 		/// </summary>
-		public void ProgressState( EntityState newStateValue, bool payToAdvance, bool force = false )
+		public void ProgressState( EntityState newStateValue, bool payToAdvance = false, bool force = false )
 		{
 			if ( currentState == null )
 			{
@@ -254,7 +254,7 @@ namespace Princess.Game.World.EntityStates
     				// screen is skipped and the tap falls through to PerformStep.
     				foreach(TaskItem.Instance item in fsm.Owner.Owner.ActiveTasks.Values)
     				{
-    					if (item.State >= ReceivableTaskState.NPE)
+    					if (item.State >= TaskItem.TaskState.Complete)
     					{
     						return false;
     					}

@@ -12,6 +12,7 @@ namespace Princess.Game.World.Module
         Tasking,
         IdleDelay,
         TaskingMobile,
-        CelebratingLevelUp
+        CelebratingLevelUp,
+        Open
     }
 }

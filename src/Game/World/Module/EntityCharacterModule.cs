@@ -26,6 +26,17 @@ namespace Princess.Game.World.Module
 
 	public class EntityCharacterModule : Module<Princess.Game.World.Entity>, IDebugGUI, IPersistable
 	{
+		/// <summary>
+		/// Values of the character animator's "state" integer (see Utilities.CharAnimState).
+		/// </summary>
+		public enum AnimationState
+		{
+			IDLE = 0,
+			MOVE = 1,
+			TASK = 100,
+			NODDING = 103
+		}
+
 		private const int	   CELEBRATION_ANIM_PLAY_COUNT 	= 3;
 		private const float   MAX_LEVEL_TIME_DIFFERENCE 	= 5.0f;
 
@@ -954,7 +965,7 @@ namespace Princess.Game.World.Module
 			for(uint i = 0; i<5 && !foundTile; i++)
 			{
 				// grab a new wander tile, and move towards it		// NOTE: the wander tile might be the current tile
-				if(!pathing.PickNextWanderTile(out wanderTile) || !pathing.MoveToTile(wanderTile, ItemInstance.Item.MoveSpeed))
+				if(!pathing.PickNextWanderTile(out wanderTile) || !pathing.MoveToTile(wanderTile, ItemInstance.Item.MoveSpeed, 1f))
 				{
 					foundTile = false;
 				}

@@ -46,6 +46,8 @@ namespace Princess.Game.World.Module
 			VideoAdReady,
 			EventCollect,
 			SpawnableCollect,
+			Collect = BuildingCollect,
+			Lock = Locked,
 		};
 			
 		PriorityQueue<IndicatorState, IndicatorData> indicatorQueue = new PriorityQueue<IndicatorState, IndicatorData>();	

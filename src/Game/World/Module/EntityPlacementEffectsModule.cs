@@ -1,5 +1,6 @@
 using UnityEngine;
 using Princess.Utils;
+using Diagnostics = Princess.Utils.Diagnostics;
 using Princess.Game;
 using Princess.Game.Asset;
 using Princess.Game.Data;

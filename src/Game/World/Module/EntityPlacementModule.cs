@@ -759,7 +759,7 @@ namespace Princess.Game.World.Module
             // Adjust position to where the footprint now is
             Vector3 buildFootprintPos = Service.Get<GamePlayer>().FootprintObject.Position;
             Owner.Position = buildFootprintPos;
-            Owner.HideVisualFootprint();
+            Owner.HideVisualFootprint(false);
 
             int[] tile = GetDropTile();
 
@@ -802,7 +802,7 @@ namespace Princess.Game.World.Module
                             // full cost list goes to the currency event below.
                             Princess.Game.Data.GameData.ParseReward(item.Cost[0], out amount, out resourceId, out operation);
                             Service.Get<Princess.Game.BILogging.BI>().SendSelectPurchaseAction(Owner.UID, Owner.UID, resourceId, amount);
-                            Service.Get<Princess.Game.BILogging.BI>().SendInAppCurrencyActionMultiple(item.Cost, Owner.UID, 1, Owner.Item.GetEventOrContentGroup, "entity_purchase", "consumable");
+                            Service.Get<Princess.Game.BILogging.BI>().SendInAppCurrencyActionMultiple(item.Cost, Owner.UID, 1, Owner.Item.GetEventOrContentGroup, "entity_purchase", "consumable", true);
                         }
                         else
                         {

@@ -97,7 +97,7 @@ namespace Princess.Game.World.Module
 
             if (Owner.ActiveTasks.Count > 0 && Owner.CharacterActiveTask.State == TaskItem.TaskState.Complete)
             {
-                Owner.CharacterActiveTask.Item.StartExteriorMomentZoom();
+                Owner.CharacterActiveTask.Item.StartExteriorMomentZoom(Owner);
             }
         }
 

@@ -268,5 +268,53 @@ namespace Princess.Game.Player.Module.TutorialModule
 			return result;
 		}
 
+		/// <summary>
+		/// Reads what ToJson writes ("uid", "tutorialSegments" built by their "type" through the
+		/// tutorial module's segment factories, "rewards", "segmentSkipIndex") and the group's
+		/// "endConditions" (see TutorialCondition.CreateFromJson). Unknown segments and conditions
+		/// are left out.
+		/// </summary>
+		public virtual void FromJson(JSONObject json)
+		{
+			uid = (string)json["uid"];
+
+			tutorialSegments.Clear();
+			TutorialModule module = TutorialModule;
+			JSONArray segmentsJson = (JSONArray)json["tutorialSegments"];
+			for (int i = 0; segmentsJson != null && i < segmentsJson.Length; ++i)
+			{
+				JSONObject segmentJson = (JSONObject)segmentsJson[i];
+				System.Func<TutorialSegment> create;
+				if (module == null || !module.creators.TryGetValue(segmentJson.GetEnum<TutorialType>("type"), out create))
+				{
+					Princess.Utils.Diagnostics.Log.Error("unknown tutorial segment in group {0}: {1}", uid, segmentJson.ToString());
+					continue;
+				}
+				TutorialSegment segment = create();
+				segment.FromJson(segmentJson);
+				tutorialSegments.Add(segment);
+			}
+
+			endConditions.Clear();
+			JSONArray conditionsJson = (JSONArray)json["endConditions"];
+			for (int i = 0; conditionsJson != null && i < conditionsJson.Length; ++i)
+			{
+				TutorialCondition condition = TutorialCondition.CreateFromJson((JSONObject)conditionsJson[i]);
+				if (condition != null)
+				{
+					endConditions.Add(condition);
+				}
+			}
+
+			Rewards = null;
+			if (json.ContainsKey("rewards"))
+			{
+				Rewards = new List<string>();
+				JsonUtils.JsonToStringList((JSONArray)json["rewards"], Rewards);
+			}
+
+			segmentSkipIndex = json.ContainsKey("segmentSkipIndex") ? (int)json["segmentSkipIndex"] : 0;
+		}
+
 	}
 }

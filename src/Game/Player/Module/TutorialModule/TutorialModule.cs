@@ -501,7 +501,7 @@ namespace Princess.Game.Player.Module.TutorialModule
                     return true;
                 }
                 //Added a check to disable tapping Entity while entity is building during tutorial
-                if (entity.HasStateMachine && entity.StateMachine.CurrentState == EntityStates.EntityState.Uninitialized)
+                if (entity.HasStateMachine && entity.StateMachine.CurrentState == World.EntityStates.EntityState.Uninitialized)
                 {
                     return true;
                 }
@@ -924,6 +924,35 @@ namespace Princess.Game.Player.Module.TutorialModule
         JSONObject IJsonSerializable.ToJson()
         {
             throw new System.NotSupportedException();
+        }
+
+        /// <summary>
+        /// Reads the tutorial data file: "version", "endMinRewards" and "endSetRewards" (reward
+        /// strings), and "tutorialGroups" (each read by TutorialGroup.FromJson, numbered in order).
+        /// </summary>
+        void IJsonSerializable.FromJson(JSONObject json)
+        {
+            VersionNumber = json.ContainsKey("version") ? (int)json["version"] : 0;
+
+            EndMinRewards = new List<string>();
+            EndSetRewards = new List<string>();
+            if (json.ContainsKey("endMinRewards"))
+            {
+                JsonUtils.JsonToStringList((JSONArray)json["endMinRewards"], EndMinRewards);
+            }
+            if (json.ContainsKey("endSetRewards"))
+            {
+                JsonUtils.JsonToStringList((JSONArray)json["endSetRewards"], EndSetRewards);
+            }
+
+            tutorialGroups.Clear();
+            JSONArray groupsJson = (JSONArray)json["tutorialGroups"];
+            for (int i = 0; groupsJson != null && i < groupsJson.Length; ++i)
+            {
+                TutorialGroup group = new TutorialGroup(i);
+                group.FromJson((JSONObject)groupsJson[i]);
+                tutorialGroups.Add(group);
+            }
         }
 
         #endregion // Persist

@@ -34,7 +34,7 @@ namespace Princess.Game.UX.Elements.Container
         protected List<IContainerItem> visibleItems = new List<IContainerItem>();
 
         List<IContainerItem> IItemContainer.Items { get { return this.items; } }
-        List<IContainerItem> IItemContainer.ActiveItems { get { return this.visibleItems; } }
+        public List<IContainerItem> ActiveItems { get { return this.visibleItems; } }
         int IItemContainer.ActiveItemCount { get { return this.visibleItems != null ? this.visibleItems.Count : 0; } }
         int IItemContainer.ItemCount { get { return this.items != null ? this.items.Count : 0; } }
         RectTransform IItemContainer.Rect { get { return this.GetComponent<RectTransform>(); } }

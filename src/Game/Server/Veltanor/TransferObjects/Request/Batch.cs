@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using UnityEngine;
-using Utils;
+using Princess.Utils;
 using Boomlagoon.JSON;
 
 namespace Princess.Game.Server.Veltanor.TransferObjects.Request

@@ -130,10 +130,10 @@ namespace Princess.Game.Server.Veltanor.TransferObjects.Response
         }
 
         /// <summary>
-        /// Skips entries with no key, a non-positive amount or a non-Add operation; with isReward
+        /// Skips entries with no key, a non-positive amount or a non-Add operation; with isAddition
         /// false the amounts are subtracted as costs.
         /// </summary>
-        public void ApplyRewardScalars(IEnumerable<string> rewards, bool isReward = true)
+        public void ApplyRewardScalars(IEnumerable<string> rewards, bool isAddition = true)
         {
             foreach (var reward in rewards)
             {
@@ -149,7 +149,7 @@ namespace Princess.Game.Server.Veltanor.TransferObjects.Response
                     continue;
                 }
 
-                if (isReward)
+                if (isAddition)
                 {
                     ModifyScalar(rewardKey, rewardValue);
                 }

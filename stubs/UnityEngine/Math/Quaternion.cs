@@ -1,0 +1,466 @@
+// Stand-in for the Unity engine's Quaternion: real rotation maths with Unity's Z-X-Y Euler convention (degrees).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+	/// <summary>
+	/// A rotation stored as a unit quaternion (x, y, z, w). Euler angles are in degrees and applied
+	/// around Z first, then X, then Y (rotation = Ry * Rx * Rz), as in Unity.
+	/// </summary>
+	[Serializable]
+	public struct Quaternion : IEquatable<Quaternion>, IFormattable
+	{
+		/// <summary>Tolerance used by == and Angle.</summary>
+		public const float kEpsilon = 1E-06f;
+
+		public float x;
+		public float y;
+		public float z;
+		public float w;
+
+		public Quaternion(float x, float y, float z, float w)
+		{
+			this.x = x;
+			this.y = y;
+			this.z = z;
+			this.w = w;
+		}
+
+		public float this[int index]
+		{
+			get
+			{
+				switch (index)
+				{
+					case 0: return x;
+					case 1: return y;
+					case 2: return z;
+					case 3: return w;
+					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+				}
+			}
+			set
+			{
+				switch (index)
+				{
+					case 0: x = value; break;
+					case 1: y = value; break;
+					case 2: z = value; break;
+					case 3: w = value; break;
+					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+				}
+			}
+		}
+
+		public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
+
+		public void Set(float newX, float newY, float newZ, float newW)
+		{
+			x = newX;
+			y = newY;
+			z = newZ;
+			w = newW;
+		}
+
+		/// <summary>The rotation as Euler angles in degrees, each in [0, 360).</summary>
+		public Vector3 eulerAngles
+		{
+			get { return ToEulerDegrees(this); }
+			set { this = Euler(value); }
+		}
+
+		public Quaternion normalized { get { return Normalize(this); } }
+
+		public void Normalize()
+		{
+			this = Normalize(this);
+		}
+
+		public static Quaternion Normalize(Quaternion q)
+		{
+			float mag = (float)Math.Sqrt(Dot(q, q));
+			if (mag < Mathf.Epsilon)
+			{
+				return identity;
+			}
+			return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
+		}
+
+		public static float Dot(Quaternion a, Quaternion b)
+		{
+			return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+		}
+
+		public static Quaternion Euler(float x, float y, float z)
+		{
+			return FromEulerRadians(x * Mathf.Deg2Rad, y * Mathf.Deg2Rad, z * Mathf.Deg2Rad);
+		}
+
+		public static Quaternion Euler(Vector3 euler)
+		{
+			return Euler(euler.x, euler.y, euler.z);
+		}
+
+		public void SetEulerAngles(float x, float y, float z)
+		{
+			this = Euler(x, y, z);
+		}
+
+		/// <summary>Rotation of angle degrees around axis.</summary>
+		public static Quaternion AngleAxis(float angle, Vector3 axis)
+		{
+			Vector3 n = axis.normalized;
+			if (n.sqrMagnitude == 0f)
+			{
+				return identity;
+			}
+			double half = angle * Mathf.Deg2Rad * 0.5;
+			float s = (float)Math.Sin(half);
+			return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
+		}
+
+		public void ToAngleAxis(out float angle, out Vector3 axis)
+		{
+			Quaternion q = Normalize(this);
+			if (q.w < 0f)
+			{
+				q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
+			}
+			float w = Math.Min(1f, q.w);
+			angle = 2f * (float)Math.Acos(w) * Mathf.Rad2Deg;
+			float s = (float)Math.Sqrt(Math.Max(0f, 1f - w * w));
+			if (s < 1E-4f)
+			{
+				axis = Vector3.right;
+			}
+			else
+			{
+				axis = new Vector3(q.x / s, q.y / s, q.z / s);
+			}
+		}
+
+		public static Quaternion LookRotation(Vector3 forward)
+		{
+			return LookRotation(forward, Vector3.up);
+		}
+
+		/// <summary>Rotation whose local +Z looks along forward and whose +Y is as close to upwards as possible.</summary>
+		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+		{
+			Vector3 f = forward.normalized;
+			if (f.sqrMagnitude == 0f)
+			{
+				return identity;
+			}
+			Vector3 r = Vector3.Cross(upwards, f);
+			if (r.sqrMagnitude < 1E-12f)
+			{
+				// Up is parallel to forward: pick any perpendicular right vector.
+				r = Vector3.Cross(Math.Abs(f.y) < 0.9f ? Vector3.up : Vector3.forward, f);
+				if (r.sqrMagnitude < 1E-12f)
+				{
+					r = Vector3.Cross(Vector3.right, f);
+				}
+			}
+			r = r.normalized;
+			Vector3 u = Vector3.Cross(f, r);
+			return FromBasis(r, u, f);
+		}
+
+		public void SetLookRotation(Vector3 view)
+		{
+			this = LookRotation(view);
+		}
+
+		public void SetLookRotation(Vector3 view, Vector3 up)
+		{
+			this = LookRotation(view, up);
+		}
+
+		/// <summary>Rotation that turns fromDirection onto toDirection.</summary>
+		public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+		{
+			Vector3 a = fromDirection.normalized;
+			Vector3 b = toDirection.normalized;
+			if (a.sqrMagnitude == 0f || b.sqrMagnitude == 0f)
+			{
+				return identity;
+			}
+			float d = Vector3.Dot(a, b);
+			if (d >= 1f - kEpsilon)
+			{
+				return identity;
+			}
+			if (d <= -1f + kEpsilon)
+			{
+				Vector3 axis = Vector3.Cross(Vector3.right, a);
+				if (axis.sqrMagnitude < 1E-6f)
+				{
+					axis = Vector3.Cross(Vector3.up, a);
+				}
+				return AngleAxis(180f, axis.normalized);
+			}
+			Vector3 c = Vector3.Cross(a, b);
+			return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
+		}
+
+		public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection)
+		{
+			this = FromToRotation(fromDirection, toDirection);
+		}
+
+		public static Quaternion Inverse(Quaternion rotation)
+		{
+			float n = Dot(rotation, rotation);
+			if (n < Mathf.Epsilon)
+			{
+				return rotation;
+			}
+			return new Quaternion(-rotation.x / n, -rotation.y / n, -rotation.z / n, rotation.w / n);
+		}
+
+		/// <summary>Angle in degrees between two rotations.</summary>
+		public static float Angle(Quaternion a, Quaternion b)
+		{
+			float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+			return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+		}
+
+		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+		{
+			return SlerpUnclamped(a, b, Mathf.Clamp01(t));
+		}
+
+		public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+		{
+			float cos = Dot(a, b);
+			if (cos < 0f)
+			{
+				cos = -cos;
+				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+			}
+			float wa;
+			float wb;
+			if (cos > 0.9995f)
+			{
+				wa = 1f - t;
+				wb = t;
+			}
+			else
+			{
+				double theta = Math.Acos(Math.Min(cos, 1f));
+				double sin = Math.Sin(theta);
+				wa = (float)(Math.Sin((1.0 - t) * theta) / sin);
+				wb = (float)(Math.Sin(t * theta) / sin);
+			}
+			return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
+		}
+
+		public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+		{
+			return LerpUnclamped(a, b, Mathf.Clamp01(t));
+		}
+
+		public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+		{
+			if (Dot(a, b) < 0f)
+			{
+				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+			}
+			float s = 1f - t;
+			return Normalize(new Quaternion(a.x * s + b.x * t, a.y * s + b.y * t, a.z * s + b.z * t, a.w * s + b.w * t));
+		}
+
+		public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+		{
+			float angle = Angle(from, to);
+			if (angle == 0f)
+			{
+				return to;
+			}
+			return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
+		}
+
+		public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
+		{
+			return new Quaternion(
+				lhs.w * rhs.x + lhs.x * rhs.w + lhs.y * rhs.z - lhs.z * rhs.y,
+				lhs.w * rhs.y + lhs.y * rhs.w + lhs.z * rhs.x - lhs.x * rhs.z,
+				lhs.w * rhs.z + lhs.z * rhs.w + lhs.x * rhs.y - lhs.y * rhs.x,
+				lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
+		}
+
+		/// <summary>Rotates a point/direction by the rotation.</summary>
+		public static Vector3 operator *(Quaternion rotation, Vector3 point)
+		{
+			float x2 = rotation.x * 2f;
+			float y2 = rotation.y * 2f;
+			float z2 = rotation.z * 2f;
+			float xx = rotation.x * x2;
+			float yy = rotation.y * y2;
+			float zz = rotation.z * z2;
+			float xy = rotation.x * y2;
+			float xz = rotation.x * z2;
+			float yz = rotation.y * z2;
+			float wx = rotation.w * x2;
+			float wy = rotation.w * y2;
+			float wz = rotation.w * z2;
+			return new Vector3(
+				(1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
+				(xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
+				(xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
+		}
+
+		private static bool IsEqualUsingDot(float dot)
+		{
+			return dot > 1f - kEpsilon;
+		}
+
+		/// <summary>Approximate equality as in Unity: the two rotations are (almost) the same.</summary>
+		public static bool operator ==(Quaternion lhs, Quaternion rhs)
+		{
+			return IsEqualUsingDot(Dot(lhs, rhs));
+		}
+
+		public static bool operator !=(Quaternion lhs, Quaternion rhs)
+		{
+			return !(lhs == rhs);
+		}
+
+		private static Quaternion FromEulerRadians(float ex, float ey, float ez)
+		{
+			double hx = ex * 0.5;
+			double hy = ey * 0.5;
+			double hz = ez * 0.5;
+			Quaternion qx = new Quaternion((float)Math.Sin(hx), 0f, 0f, (float)Math.Cos(hx));
+			Quaternion qy = new Quaternion(0f, (float)Math.Sin(hy), 0f, (float)Math.Cos(hy));
+			Quaternion qz = new Quaternion(0f, 0f, (float)Math.Sin(hz), (float)Math.Cos(hz));
+			return qy * qx * qz;
+		}
+
+		/// <summary>Quaternion from an orthonormal basis given as the images of the x, y and z axes.</summary>
+		internal static Quaternion FromBasis(Vector3 right, Vector3 up, Vector3 forward)
+		{
+			float m00 = right.x, m01 = up.x, m02 = forward.x;
+			float m10 = right.y, m11 = up.y, m12 = forward.y;
+			float m20 = right.z, m21 = up.z, m22 = forward.z;
+			return FromRotationMatrix(m00, m01, m02, m10, m11, m12, m20, m21, m22);
+		}
+
+		internal static Quaternion FromRotationMatrix(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
+		{
+			float trace = m00 + m11 + m22;
+			Quaternion q;
+			if (trace > 0f)
+			{
+				float s = (float)Math.Sqrt(trace + 1f) * 2f;
+				q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+			}
+			else if (m00 > m11 && m00 > m22)
+			{
+				float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
+				q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+			}
+			else if (m11 > m22)
+			{
+				float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
+				q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+			}
+			else
+			{
+				float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
+				q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+			}
+			return Normalize(q);
+		}
+
+		private static Vector3 ToEulerDegrees(Quaternion q)
+		{
+			q = Normalize(q);
+			// Rotation matrix elements needed for R = Ry * Rx * Rz.
+			float xx = q.x * q.x, yy = q.y * q.y, zz = q.z * q.z;
+			float xy = q.x * q.y, xz = q.x * q.z, yz = q.y * q.z;
+			float wx = q.w * q.x, wy = q.w * q.y, wz = q.w * q.z;
+			float m00 = 1f - 2f * (yy + zz);
+			float m02 = 2f * (xz + wy);
+			float m10 = 2f * (xy + wz);
+			float m11 = 1f - 2f * (xx + zz);
+			float m12 = 2f * (yz - wx);
+			float m20 = 2f * (xz - wy);
+			float m22 = 1f - 2f * (xx + yy);
+
+			float sx = Mathf.Clamp(-m12, -1f, 1f);
+			float ex;
+			float ey;
+			float ez;
+			if (Math.Abs(sx) < 0.99999f)
+			{
+				ex = (float)Math.Asin(sx);
+				ey = (float)Math.Atan2(m02, m22);
+				ez = (float)Math.Atan2(m10, m11);
+			}
+			else
+			{
+				// Gimbal lock: X is +-90, put the whole remaining turn on Y.
+				ex = sx > 0f ? (float)(Math.PI / 2) : (float)(-Math.PI / 2);
+				ey = (float)Math.Atan2(-m20, m00);
+				ez = 0f;
+			}
+			return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
+		}
+
+		private static float WrapDegrees(float angle)
+		{
+			angle %= 360f;
+			if (angle < 0f)
+			{
+				angle += 360f;
+			}
+			if (angle >= 360f)
+			{
+				angle -= 360f;
+			}
+			// Turns -0 into +0.
+			return angle + 0f;
+		}
+
+		public bool Equals(Quaternion other)
+		{
+			return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
+		}
+
+		public override bool Equals(object other)
+		{
+			return other is Quaternion q && Equals(q);
+		}
+
+		public override int GetHashCode()
+		{
+			return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+		}
+
+		public override string ToString()
+		{
+			return ToString("F1", CultureInfo.InvariantCulture);
+		}
+
+		public string ToString(string format)
+		{
+			return ToString(format, CultureInfo.InvariantCulture);
+		}
+
+		public string ToString(string format, IFormatProvider formatProvider)
+		{
+			if (string.IsNullOrEmpty(format))
+			{
+				format = "F1";
+			}
+			if (formatProvider == null)
+			{
+				formatProvider = CultureInfo.InvariantCulture;
+			}
+			return "(" + FloatFormat.Format(x, format, formatProvider) + ", " + FloatFormat.Format(y, format, formatProvider) + ", " + FloatFormat.Format(z, format, formatProvider) + ", " + FloatFormat.Format(w, format, formatProvider) + ")";
+		}
+	}
+}
