@@ -16,6 +16,7 @@ namespace UnityEngine
 	public class WWW : CustomYieldInstruction, IDisposable
 	{
 		static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = true });
+		static int pendingCount;
 
 		readonly string requestUrl;
 		readonly CancellationTokenSource cancel = new CancellationTokenSource();
@@ -112,7 +113,39 @@ namespace UnityEngine
 			}
 			Dictionary<string, string> requestHeaders = headers == null ? null : new Dictionary<string, string>(headers);
 			CancellationToken token = cancel.Token;
-			Task.Run(() => Send(url, postData, requestHeaders, token));
+			Interlocked.Increment(ref pendingCount);
+			Task.Run(async () =>
+			{
+				try
+				{
+					await Send(url, postData, requestHeaders, token).ConfigureAwait(false);
+				}
+				finally
+				{
+					Interlocked.Decrement(ref pendingCount);
+				}
+			});
+		}
+
+		/// <summary>Network requests started and not yet finished (stand-in helper for the frame loop).</summary>
+		internal static int PendingCount
+		{
+			get { return Volatile.Read(ref pendingCount); }
+		}
+
+		/// <summary>Blocks (real time, at most maxMilliseconds) until no network request is running; true when none is (stand-in helper).</summary>
+		internal static bool WaitForPending(int maxMilliseconds)
+		{
+			System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+			while (PendingCount > 0)
+			{
+				if (watch.ElapsedMilliseconds >= maxMilliseconds)
+				{
+					return false;
+				}
+				Thread.Sleep(1);
+			}
+			return true;
 		}
 
 		async Task Send(string url, byte[] postData, Dictionary<string, string> headers, CancellationToken token)

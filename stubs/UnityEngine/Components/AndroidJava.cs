@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Java bridge (AndroidJavaObject, AndroidJavaClass): no Android device is here, so every call answers as a device that lacks the feature (nothing done, default value or null).
+// Stand-in for the Unity engine's Java bridge (AndroidJavaObject, AndroidJavaClass): no Android device is here, so every call answers as a device that lacks the feature (nothing done, default value or null), except static calls on a Java class that has a stand-in in the SDK stand-ins (AndroidJavaObject.StandInType).
 using System;
 
 namespace UnityEngine
@@ -33,15 +33,35 @@ namespace UnityEngine
 			return default(T);
 		}
 
-		/// <summary>Calls a static method (nothing happens).</summary>
+		/// <summary>Calls a static method: nothing happens, unless the class has a device stand-in (see StandInType).</summary>
 		public void CallStatic(string methodName, params object[] args)
 		{
+			CallStandIn(methodName, args);
 		}
 
-		/// <summary>Calls a static method returning a value: default(T) here.</summary>
+		/// <summary>Calls a static method returning a value: default(T), unless the class has a device stand-in.</summary>
 		public T CallStatic<T>(string methodName, params object[] args)
 		{
-			return default(T);
+			object result = CallStandIn(methodName, args);
+			return result is T ? (T)result : default(T);
+		}
+
+		/// <summary>
+		/// The device's copy of a Java class, when there is one: a type of the same full name in the
+		/// SDK stand-ins assembly ("Libraries"), whose public static methods answer the static calls.
+		/// Classes without one answer as a device that lacks them.
+		/// </summary>
+		public static Type StandInType(string className)
+		{
+			return string.IsNullOrEmpty(className) ? null : Type.GetType(className + ", Libraries", false);
+		}
+
+		object CallStandIn(string methodName, object[] args)
+		{
+			Type standIn = StandInType(className);
+			int count = args == null ? 0 : args.Length;
+			System.Reflection.MethodInfo method = standIn == null ? null : Array.Find(standIn.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static), m => m.Name == methodName && m.GetParameters().Length == count);
+			return method == null ? null : method.Invoke(null, args);
 		}
 
 		/// <summary>Reads a field: default(T) here.</summary>

@@ -45,6 +45,19 @@ namespace UnityEngine
 		/// <summary>Raised by Reset so other stand-in parts (caches, loaders) can clear their state.</summary>
 		public static event Action Resetting;
 
+		/// <summary>
+		/// Before each frame, the frame loop waits (real time, at most this many milliseconds) for the web requests
+		/// (WWW over http) started earlier to finish, so a request completes by the next frame as on a fast network and
+		/// runs do not depend on the machine's speed. 0 turns the wait off. Default 5000.
+		/// </summary>
+		public static int RequestWaitMilliseconds { get; set; } = 5000;
+
+		/// <summary>Network requests (WWW over http) started and not finished yet.</summary>
+		public static int PendingRequests
+		{
+			get { return WWW.PendingCount; }
+		}
+
 		/// <summary>Raised at the end of each frame, after deferred destroys (stand-in parts that finish work per frame may hook it).</summary>
 		public static event Action FrameEnded;
 
@@ -116,6 +129,10 @@ namespace UnityEngine
 			if (inFrame)
 			{
 				throw new InvalidOperationException("EngineHost.Frame called from inside a frame");
+			}
+			if (RequestWaitMilliseconds > 0)
+			{
+				WWW.WaitForPending(RequestWaitMilliseconds);
 			}
 			inFrame = true;
 			try
@@ -315,10 +332,12 @@ namespace UnityEngine
 
 			public void Dispose()
 			{
+				// CreatingAssets = false inside a scope sets the depth to 0; the end of the scope must not take it below 0,
+				// or the next scope would not make assets.
 				if (!disposed)
 				{
 					disposed = true;
-					assetScopeDepth--;
+					assetScopeDepth = Math.Max(0, assetScopeDepth - 1);
 				}
 			}
 		}

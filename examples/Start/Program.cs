@@ -1,0 +1,238 @@
+// The start program: opens the game's scene on the engine stand-in and runs it, printing the log and taking the player's typed input.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Boomlagoon.JSON;
+using Princess.Game.Config;
+using Princess.Utils.Json;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Princess.Start
+{
+	/// <summary>
+	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh]</c>, then typed lines:
+	/// <c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>. A line that cannot be carried out yet
+	/// (its button is not shown yet) waits until it can, so answers may be typed or piped ahead.
+	/// <c>--write-config JSON [OUT]</c> encrypts a plain config file into Assets/Resources/config.bytes (or OUT) with the
+	/// game's own JsonUtils.SaveToFileSystemEncrypted and key GameConfig.Salt().
+	/// </summary>
+	public static class Program
+	{
+		/// <summary>Entry point.</summary>
+		public static int Main(string[] args)
+		{
+			string coreName = null;
+			string dataDir = null;
+			bool fast = false;
+			bool fresh = false;
+			for (int i = 0; i < args.Length; i++)
+			{
+				switch (args[i])
+				{
+					case "--write-config":
+						if (i + 1 >= args.Length)
+						{
+							return Usage();
+						}
+						return WriteConfig(args[i + 1], i + 2 < args.Length ? args[i + 2] : null);
+					case "--fast":
+						fast = true;
+						break;
+					case "--fresh":
+						fresh = true;
+						break;
+					case "--data":
+						if (++i >= args.Length)
+						{
+							return Usage();
+						}
+						dataDir = args[i];
+						break;
+					default:
+						if (args[i].StartsWith("-") || coreName != null)
+						{
+							return Usage();
+						}
+						coreName = args[i];
+						break;
+				}
+			}
+			Type coreType = StartScene.FindCoreType(coreName);
+			if (coreType == null)
+			{
+				Console.Error.WriteLine("No Core class named " + coreName);
+				return 2;
+			}
+
+			dataDir = Path.GetFullPath(dataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Princess", "Start"));
+			if (fresh && Directory.Exists(dataDir))
+			{
+				Directory.Delete(dataDir, true);
+			}
+			EngineHost.PersistentDataPath = dataDir;
+
+			using (StartHost host = new StartHost())
+			{
+				Say("assets " + host.AssetsPath + ", player data " + dataDir);
+				if (!host.EnsureCdn())
+				{
+					Say("no readable config in " + Path.Combine(host.AssetsPath, "Resources") + ": no CDN replacement started");
+				}
+				else
+				{
+					Say("CDN replacement at " + host.CdnRoot + (host.Server != null ? " (started)" : " (already running)"));
+				}
+				return Run(host, coreType, fast);
+			}
+		}
+
+		static int Run(StartHost host, Type coreType, bool fast)
+		{
+			ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
+			Thread reader = new Thread(() =>
+			{
+				string line;
+				while ((line = Console.In.ReadLine()) != null)
+				{
+					typed.Enqueue(line);
+				}
+			});
+			reader.IsBackground = true;
+			reader.Start();
+
+			Say("opening the scene with " + coreType.Name);
+			host.Start(coreType);
+			string state = null;
+			string choices = null;
+			string waitingLine = null;
+			Stopwatch clock = Stopwatch.StartNew();
+			long frame = 0;
+			while (true)
+			{
+				string line;
+				while (typed.TryPeek(out line))
+				{
+					StartHost.CommandResult result = host.Execute(line);
+					if (result == StartHost.CommandResult.NotYet)
+					{
+						if (waitingLine != line)
+						{
+							waitingLine = line;
+							Say("waiting to do: " + line.Trim());
+						}
+						break;
+					}
+					typed.TryDequeue(out line);
+					waitingLine = null;
+					if (result == StartHost.CommandResult.Invalid)
+					{
+						Say("not a command: " + line.Trim() + " (click NAME | type NAME TEXT | wait NAME | quit)");
+					}
+					else if (result == StartHost.CommandResult.Quit)
+					{
+						Say("quit at " + StartHost.CurrentStateName);
+						return 0;
+					}
+					else if (line.Trim().Length > 0)
+					{
+						Say("did: " + line.Trim());
+					}
+				}
+
+				host.Frame();
+				frame++;
+				if (EngineHost.QuitRequested)
+				{
+					Say("the game quit (Application.Quit) in " + StartHost.CurrentStateName);
+					return 1;
+				}
+				string now = StartHost.CurrentStateName;
+				if (now != state)
+				{
+					state = now;
+					Say("state " + state);
+				}
+				string nowChoices = Choices();
+				if (nowChoices != choices)
+				{
+					choices = nowChoices;
+					if (choices.Length > 0)
+					{
+						Say("you can: " + choices);
+					}
+				}
+				if (!fast)
+				{
+					long due = (long)(frame * StartHost.FrameTime * 1000);
+					long wait = due - clock.ElapsedMilliseconds;
+					if (wait > 0)
+					{
+						Thread.Sleep((int)wait);
+					}
+				}
+			}
+		}
+
+		/// <summary>The active buttons and input fields, as the commands that use them.</summary>
+		static string Choices()
+		{
+			List<string> list = new List<string>();
+			foreach (GameObject go in EngineHost.SceneObjectsSnapshot())
+			{
+				if (!go.activeInHierarchy)
+				{
+					continue;
+				}
+				Button button = go.GetComponent<Button>();
+				if (button != null && button.enabled && button.IsInteractable() && !list.Contains("click " + go.name))
+				{
+					list.Add("click " + go.name);
+				}
+				InputField field = go.GetComponent<InputField>();
+				if (field != null && field.enabled && field.IsInteractable() && !list.Contains("type " + go.name + " TEXT"))
+				{
+					list.Add("type " + go.name + " TEXT");
+				}
+			}
+			return string.Join(" | ", list);
+		}
+
+		/// <summary>Encrypts a plain config JSON file the way the game reads it; returns the exit code.</summary>
+		public static int WriteConfig(string jsonFile, string outFile)
+		{
+			string assets = StartHost.FindRepoAssets();
+			string target = Path.GetFullPath(outFile ?? Path.Combine(assets, "Resources", "config.bytes"));
+			JSONObject json = JSONObject.Parse(File.ReadAllText(jsonFile));
+			if (json == null)
+			{
+				Console.Error.WriteLine(jsonFile + " is not a JSON object");
+				return 1;
+			}
+			GameConfig config = new GameConfig();
+			config.FromJson(json);
+			// SaveToFileSystemEncrypted makes the file's folder relative to the working folder, so it is given a relative path.
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			string relative = Path.GetRelativePath(Directory.GetCurrentDirectory(), target);
+			string plain = JsonUtils.SaveToFileSystemEncrypted(relative, config, GameConfig.Salt());
+			Say("wrote " + target + " from " + jsonFile + ":");
+			Console.WriteLine(plain);
+			return 0;
+		}
+
+		static int Usage()
+		{
+			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh]");
+			Console.Error.WriteLine("       Princess.Start --write-config CONFIG.json [OUT]");
+			return 2;
+		}
+
+		static void Say(string text)
+		{
+			Console.WriteLine("[start] " + text);
+		}
+	}
+}

@@ -1,0 +1,223 @@
+// The host's part of a run (what Unity's player does around the game): content paths, the CDN replacement, the frame loop and the player's typed input.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Boomlagoon.JSON;
+using Princess.Game.Config;
+using Princess.Game.Controllers.GameStates;
+using Princess.Persistence;
+using Princess.Server;
+using Princess.Utils;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Princess.Start
+{
+	/// <summary>
+	/// Runs the game on the engine stand-in: sets EngineHost.AssetsPath, starts the CDN replacement at the config's
+	/// cdnRoot unless something already serves it, builds the scene (StartScene) and runs frames; Execute takes the
+	/// player's typed lines (<c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>).
+	/// </summary>
+	public sealed class StartHost : IDisposable
+	{
+		/// <summary>Simulated length of a frame.</summary>
+		public const float FrameTime = 1f / 30f;
+
+		/// <summary>What Execute did with a line.</summary>
+		public enum CommandResult
+		{
+			/// <summary>Carried out.</summary>
+			Done,
+			/// <summary>Not possible yet (e.g. no active button of that name): try again after a frame.</summary>
+			NotYet,
+			/// <summary>Not a command.</summary>
+			Invalid,
+			/// <summary>quit: the run has ended.</summary>
+			Quit
+		}
+
+		/// <summary>The Assets folder used (Resources/, Cdn/, Data/).</summary>
+		public string AssetsPath { get; private set; }
+
+		/// <summary>The cdnRoot of the config, or null when the config cannot be read.</summary>
+		public string CdnRoot { get; private set; }
+
+		/// <summary>The CDN replacement started by this host (null when another one already served the root).</summary>
+		public CdnServer Server { get; private set; }
+
+		/// <summary>The object holding Core.</summary>
+		public GameObject CoreObject { get; private set; }
+
+		/// <summary>Sets the content folder (the repo's Assets folder by default).</summary>
+		public StartHost(string assetsPath = null)
+		{
+			AssetsPath = Path.GetFullPath(assetsPath ?? FindRepoAssets());
+			EngineHost.AssetsPath = AssetsPath;
+		}
+
+		/// <summary>The repo's Assets folder: the nearest Assets/ holding Resources/ above the working folder or the program.</summary>
+		public static string FindRepoAssets()
+		{
+			foreach (string start in new string[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+			{
+				for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+				{
+					string candidate = Path.Combine(dir.FullName, "Assets");
+					if (Directory.Exists(Path.Combine(candidate, "Resources")) && Directory.Exists(Path.Combine(candidate, "Cdn")))
+					{
+						return candidate;
+					}
+				}
+			}
+			return Path.Combine(Directory.GetCurrentDirectory(), "Assets");
+		}
+
+		/// <summary>
+		/// The plain config JSON: Resources/config decrypted as the game reads it (AesCipher, key GameConfig.Salt()); null when
+		/// missing or not decryptable.
+		/// </summary>
+		public static JSONObject ReadConfig(string assetsPath)
+		{
+			string dir = Path.Combine(assetsPath, "Resources");
+			if (!Directory.Exists(dir))
+			{
+				return null;
+			}
+			foreach (string file in Directory.GetFiles(dir, "config*"))
+			{
+				string name = Path.GetFileName(file);
+				if (name != "config" && !name.StartsWith("config.", StringComparison.Ordinal))
+				{
+					continue;
+				}
+				string plain = AesCipher.Decrypt(File.ReadAllText(file), GameConfig.Salt());
+				if (!string.IsNullOrEmpty(plain))
+				{
+					return JSONObject.Parse(plain);
+				}
+			}
+			return null;
+		}
+
+		/// <summary>Starts the CDN replacement at the config's cdnRoot unless something already answers there; false when there is no config.</summary>
+		public bool EnsureCdn()
+		{
+			JSONObject config = ReadConfig(AssetsPath);
+			JSONValue root = config == null ? null : config.GetValue("cdnRoot");
+			if (root == null || root.Type != JSONValueType.String || string.IsNullOrEmpty(root.Str))
+			{
+				return false;
+			}
+			CdnRoot = root.Str;
+			if (Server == null && !CdnServer.IsServing(CdnRoot))
+			{
+				Server = CdnServer.Start(AssetsPath, CdnRoot);
+			}
+			return true;
+		}
+
+		/// <summary>Builds the scene with Core or the named Core subclass (Core.Awake runs here and starts loading).</summary>
+		public void Start(Type coreType)
+		{
+			CoreObject = StartScene.Build(coreType);
+		}
+
+		/// <summary>Runs one frame.</summary>
+		public void Frame()
+		{
+			EngineHost.Frame(FrameTime);
+		}
+
+		/// <summary>Runs frames until done() or maxFrames; returns done().</summary>
+		public bool RunUntil(Func<bool> done, int maxFrames)
+		{
+			return EngineHost.RunUntil(done, maxFrames, FrameTime);
+		}
+
+		/// <summary>Name of the game state machine's current state (e.g. "HomeState"), or null.</summary>
+		public static string CurrentStateName
+		{
+			get
+			{
+				GameStateMachine machine = Service.Get<GameStateMachine>();
+				return machine == null || machine.CurrentState == null ? null : machine.CurrentState.GetType().Name;
+			}
+		}
+
+		/// <summary>
+		/// Carries out one typed line: <c>click NAME</c> presses the active, interactable button of that name (the newest
+		/// one when several); <c>type NAME TEXT</c> enters TEXT into the active input field of that name; <c>wait NAME</c>
+		/// is done once the game state is NAME or an active object is named NAME; <c>quit</c> sends the quit messages.
+		/// </summary>
+		public CommandResult Execute(string line)
+		{
+			string text = (line ?? string.Empty).Trim();
+			if (text.Length == 0 || text.StartsWith("#"))
+			{
+				return CommandResult.Done;
+			}
+			string[] parts = text.Split(new char[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			string verb = parts[0].ToLowerInvariant();
+			if (verb == "quit" || verb == "exit")
+			{
+				EngineHost.Quit();
+				return CommandResult.Quit;
+			}
+			if (parts.Length < 2)
+			{
+				return CommandResult.Invalid;
+			}
+			switch (verb)
+			{
+				case "click":
+				{
+					Button button = FindActive<Button>(parts[1], b => b.IsInteractable());
+					return button != null && button.Click() ? CommandResult.Done : CommandResult.NotYet;
+				}
+				case "type":
+				{
+					InputField field = FindActive<InputField>(parts[1], f => f.IsInteractable() && !f.readOnly);
+					return field != null && field.EnterText(parts.Length > 2 ? parts[2] : string.Empty) ? CommandResult.Done : CommandResult.NotYet;
+				}
+				case "wait":
+				{
+					bool reached = CurrentStateName == parts[1] || FindActive<Transform>(parts[1], t => true) != null;
+					return reached ? CommandResult.Done : CommandResult.NotYet;
+				}
+				default:
+					return CommandResult.Invalid;
+			}
+		}
+
+		/// <summary>The newest active, enabled component T on an object named name that passes the check, or null.</summary>
+		public static T FindActive<T>(string name, Func<T, bool> check) where T : Component
+		{
+			GameObject[] objects = EngineHost.SceneObjectsSnapshot();
+			for (int i = objects.Length - 1; i >= 0; i--)
+			{
+				GameObject go = objects[i];
+				if (go.name != name || !go.activeInHierarchy)
+				{
+					continue;
+				}
+				T component = go.GetComponent<T>();
+				Behaviour behaviour = component as Behaviour;
+				if (component != null && (behaviour == null || behaviour.enabled) && check(component))
+				{
+					return component;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>Stops the CDN replacement this host started.</summary>
+		public void Dispose()
+		{
+			if (Server != null)
+			{
+				Server.Dispose();
+				Server = null;
+			}
+		}
+	}
+}

@@ -1,0 +1,78 @@
+// The game's scene as code: the objects Unity creates when it opens the scene (the UXSystem root and the object with Core).
+using System;
+using System.Reflection;
+using Princess.Game.UserInput;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Princess.Start
+{
+	/// <summary>
+	/// Builds the scene's objects: the <c>UXSystem</c> root that UXCamera and ScreenManager look up by name
+	/// (Canvas + RectTransform, child <c>UICamera</c> with a Camera, <c>EventSystem</c> with the game's input
+	/// module, and <c>Layers/{Game,HUD,Window,TutorialShroud,Tutorial,Settings,Loading,Error}</c> each with a
+	/// UXLayer), then the object holding <c>Core</c> (or the Core subclass asked for), whose Awake starts the game.
+	/// </summary>
+	public static class StartScene
+	{
+		/// <summary>The layer children of UXSystem/Layers, in depth order.</summary>
+		public static readonly string[] LayerNames = { "Game", "HUD", "Window", "TutorialShroud", "Tutorial", "Settings", "Loading", "Error" };
+
+		/// <summary>Finds the Core type by name ("Core", "IntegrationCore", a full name …); null when unknown or not a Core.</summary>
+		public static Type FindCoreType(string name)
+		{
+			if (string.IsNullOrEmpty(name))
+			{
+				return typeof(Core);
+			}
+			foreach (Type t in typeof(Core).Assembly.GetTypes())
+			{
+				if ((t.Name == name || t.FullName == name) && typeof(Core).IsAssignableFrom(t) && !t.IsAbstract)
+				{
+					return t;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>Creates the scene's objects; returns the object holding the Core component (already awake).</summary>
+		public static GameObject Build(Type coreType)
+		{
+			BuildUXSystem();
+			GameObject core = new GameObject("Core");
+			core.AddComponent(coreType ?? typeof(Core));
+			return core;
+		}
+
+		/// <summary>Creates the UXSystem root and its children.</summary>
+		public static GameObject BuildUXSystem()
+		{
+			GameObject root = new GameObject("UXSystem");
+			root.AddComponent<RectTransform>();
+			root.AddComponent<Canvas>();
+			root.AddComponent<GraphicRaycaster>();
+
+			GameObject uiCamera = new GameObject("UICamera");
+			uiCamera.transform.SetParent(root.transform, false);
+			uiCamera.AddComponent<Camera>();
+
+			GameObject eventSystem = new GameObject("EventSystem");
+			eventSystem.transform.SetParent(root.transform, false);
+			eventSystem.AddComponent<EventSystem>();
+			eventSystem.AddComponent<GameInputModule>();
+
+			GameObject layers = new GameObject("Layers");
+			layers.transform.SetParent(root.transform, false);
+			layers.AddComponent<RectTransform>();
+			for (int i = 0; i < LayerNames.Length; i++)
+			{
+				GameObject layer = new GameObject(LayerNames[i]);
+				layer.transform.SetParent(layers.transform, false);
+				layer.AddComponent<RectTransform>();
+				layer.AddComponent<UXLayer>();
+			}
+			return root;
+		}
+	}
+}
