@@ -14,7 +14,7 @@ using UnityEngine.UI;
 namespace Princess.Start
 {
 	/// <summary>
-	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh]</c>, then typed lines:
+	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR]</c>, then typed lines:
 	/// <c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>. A line that cannot be carried out yet
 	/// (its button is not shown yet) waits until it can, so answers may be typed or piped ahead.
 	/// <c>--write-config JSON [OUT]</c> encrypts a plain config file into Assets/Resources/config.bytes (or OUT) with the
@@ -27,6 +27,7 @@ namespace Princess.Start
 		{
 			string coreName = null;
 			string dataDir = null;
+			string assetsDir = null;
 			bool fast = false;
 			bool fresh = false;
 			for (int i = 0; i < args.Length; i++)
@@ -44,6 +45,13 @@ namespace Princess.Start
 						break;
 					case "--fresh":
 						fresh = true;
+						break;
+					case "--assets":
+						if (++i >= args.Length)
+						{
+							return Usage();
+						}
+						assetsDir = args[i];
 						break;
 					case "--data":
 						if (++i >= args.Length)
@@ -75,7 +83,7 @@ namespace Princess.Start
 			}
 			EngineHost.PersistentDataPath = dataDir;
 
-			using (StartHost host = new StartHost())
+			using (StartHost host = new StartHost(assetsDir))
 			{
 				Say("assets " + host.AssetsPath + ", player data " + dataDir);
 				if (!host.EnsureCdn())
@@ -104,6 +112,8 @@ namespace Princess.Start
 			reader.IsBackground = true;
 			reader.Start();
 
+			// Task names are printed before the log lines the task writes (the controller dequeues a task before starting it).
+			UnityEngine.Debug.Writer = new TaskLogWriter(host, Console.Out);
 			Say("opening the scene with " + coreType.Name);
 			host.Start(coreType);
 			string state = null;
@@ -145,6 +155,7 @@ namespace Princess.Start
 
 				host.Frame();
 				frame++;
+				SayTasks(host);
 				if (EngineHost.QuitRequested)
 				{
 					Say("the game quit (Application.Quit) in " + StartHost.CurrentStateName);
@@ -225,7 +236,7 @@ namespace Princess.Start
 
 		static int Usage()
 		{
-			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh]");
+			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR]");
 			Console.Error.WriteLine("       Princess.Start --write-config CONFIG.json [OUT]");
 			return 2;
 		}
@@ -233,6 +244,43 @@ namespace Princess.Start
 		static void Say(string text)
 		{
 			Console.WriteLine("[start] " + text);
+		}
+
+		static void SayTasks(StartHost host)
+		{
+			foreach (string task in host.PollStartedTasks())
+			{
+				Say("task " + task);
+			}
+		}
+
+		/// <summary>Writes the engine's log lines, first printing the startup tasks that began since the last line.</summary>
+		sealed class TaskLogWriter : TextWriter
+		{
+			readonly StartHost host;
+			readonly TextWriter inner;
+
+			public TaskLogWriter(StartHost host, TextWriter inner)
+			{
+				this.host = host;
+				this.inner = inner;
+			}
+
+			public override System.Text.Encoding Encoding
+			{
+				get { return inner.Encoding; }
+			}
+
+			public override void Write(char value)
+			{
+				inner.Write(value);
+			}
+
+			public override void WriteLine(string value)
+			{
+				SayTasks(host);
+				inner.WriteLine(value);
+			}
 		}
 	}
 }

@@ -2,12 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Boomlagoon.JSON;
 using Princess.Game.Config;
 using Princess.Game.Controllers.GameStates;
 using Princess.Persistence;
 using Princess.Server;
 using Princess.Utils;
+using Princess.Utils.Startup;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -163,6 +165,11 @@ namespace Princess.Start
 				EngineHost.Quit();
 				return CommandResult.Quit;
 			}
+			CommandResult world = WorldInput.Execute(verb, text);
+			if (world != CommandResult.Invalid)
+			{
+				return world;
+			}
 			if (parts.Length < 2)
 			{
 				return CommandResult.Invalid;
@@ -209,6 +216,84 @@ namespace Princess.Start
 			}
 			return null;
 		}
+
+		#region Startup task watch
+
+		object watchedController;
+		int watchedStarted;
+		readonly List<string> startedTasks = new List<string>();
+
+		/// <summary>The startup tasks started so far, in order, across the states' task controllers ("State: Task" entries).</summary>
+		public IList<string> StartedTasks
+		{
+			get { return startedTasks; }
+		}
+
+		/// <summary>
+		/// Observes the current state's startup task controller (its private queue, read by reflection: the game does not log
+		/// task names) and returns the names of the tasks that left the queue since the last call. Call once a frame: the
+		/// controller starts at most one task per poll.
+		/// </summary>
+		public List<string> PollStartedTasks()
+		{
+			List<string> result = new List<string>();
+			GameStateMachine machine = Service.Get<GameStateMachine>();
+			object state = machine == null ? null : machine.CurrentState;
+			object controller = state == null ? null : FindField(state, typeof(StartupTaskController));
+			if (controller == null)
+			{
+				return result;
+			}
+			if (!ReferenceEquals(controller, watchedController))
+			{
+				watchedController = controller;
+				watchedStarted = 0;
+			}
+			LinkedList<StartupTask> queue = FindField(controller, typeof(LinkedList<StartupTask>)) as LinkedList<StartupTask>;
+			if (queue == null)
+			{
+				return result;
+			}
+			List<StartupTask> all = queueSnapshots.ContainsKey(controller) ? queueSnapshots[controller] : null;
+			if (all == null)
+			{
+				all = new List<StartupTask>(queue);
+				StartupTask current = FindField(controller, typeof(StartupTask)) as StartupTask;
+				if (current != null)
+				{
+					all.Insert(0, current);
+				}
+				queueSnapshots[controller] = all;
+			}
+			int started = all.Count - queue.Count;
+			for (int i = watchedStarted; i < started && i < all.Count; i++)
+			{
+				string name = state.GetType().Name + ": " + all[i].GetType().Name;
+				startedTasks.Add(name);
+				result.Add(name);
+			}
+			watchedStarted = Math.Max(watchedStarted, started);
+			return result;
+		}
+
+		readonly Dictionary<object, List<StartupTask>> queueSnapshots = new Dictionary<object, List<StartupTask>>();
+
+		static object FindField(object target, Type fieldType)
+		{
+			for (Type t = target.GetType(); t != null; t = t.BaseType)
+			{
+				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+				{
+					if (fieldType.IsAssignableFrom(f.FieldType))
+					{
+						return f.GetValue(target);
+					}
+				}
+			}
+			return null;
+		}
+
+		#endregion
 
 		/// <summary>Stops the CDN replacement this host started.</summary>
 		public void Dispose()

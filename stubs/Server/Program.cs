@@ -45,6 +45,7 @@ namespace Princess.Server
 				Console.Error.WriteLine("No cdnRoot in " + Path.Combine(assets, "Config", "config.json") + "; pass --root URL");
 				return 2;
 			}
+			using (GameServer game = GameServer.StartFromConfig(Path.Combine(assets, "Config", "config.json"), GameServer.DefaultDataDir, Console.WriteLine))
 			using (CdnServer server = CdnServer.Start(assets, root))
 			{
 				server.RequestLogged = (path, status) => Console.WriteLine(status + " " + path);

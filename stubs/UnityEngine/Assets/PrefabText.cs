@@ -12,6 +12,9 @@
 //     `\}` escapes), numbers, true/false, enum names, vectors/colours/rects as numbers separated by spaces
 //     (`1 2 3`), arrays/lists as comma-separated values, and art references (a Sprite etc.) as a blank
 //     placeholder with that name.
+//   * `@path` as the value of a GameObject or component member refers to an object of the same prefab: the path
+//     is relative to the root (`@.` is the root itself, `@grid/item_template` a descendant), and a component
+//     member gets that object's component of the member's type. Instantiate points such references at the copies.
 //   * The object gets a RectTransform when the line names RectTransform, when it has a UI component
 //     (UnityEngine.UI, UIBehaviour, Canvas, CanvasGroup, CanvasRenderer or subclasses), or when its
 //     parent has one; otherwise a Transform.
@@ -57,6 +60,7 @@ namespace UnityEngine
 		{
 			GameObject root = null;
 			List<KeyValuePair<int, GameObject>> stack = new List<KeyValuePair<int, GameObject>>();
+			List<PendingReference> references = new List<PendingReference>();
 			bool wasCreating = EngineHost.CreatingAssets;
 			EngineHost.CreatingAssets = true;
 			try
@@ -86,7 +90,7 @@ namespace UnityEngine
 						throw new FormatException("line " + (n + 1) + ": a second root object");
 					}
 					GameObject parent = stack.Count > 0 ? stack[stack.Count - 1].Value : null;
-					GameObject go = CreateObject(line, parent, n + 1);
+					GameObject go = CreateObject(line, parent, n + 1, references);
 					if (root == null)
 					{
 						root = go;
@@ -106,10 +110,77 @@ namespace UnityEngine
 			{
 				root.name = AssetFactory.AssetName(sourceName);
 			}
+			foreach (PendingReference r in references)
+			{
+				string path = r.Value.Substring(1).Trim();
+				Transform found = path.Length == 0 || path == "." ? root.transform : root.transform.Find(path);
+				if (found == null)
+				{
+					throw new FormatException("line " + r.Line + ": no object " + r.Value + " in the prefab");
+				}
+				SetReference(r.Target, r.Member, found.gameObject, r.Line);
+			}
 			return root;
 		}
 
-		static GameObject CreateObject(string line, GameObject parent, int lineNumber)
+		sealed class PendingReference
+		{
+			internal object Target;
+			internal string Member;
+			internal string Value;
+			internal int Line;
+		}
+
+		static void SetReference(object target, string memberName, GameObject referenced, int lineNumber)
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			for (Type t = target.GetType(); t != null && t != typeof(object); t = t.BaseType)
+			{
+				foreach (MemberInfo m in t.GetMembers(flags | BindingFlags.DeclaredOnly))
+				{
+					if (m.Name != memberName)
+					{
+						continue;
+					}
+					PropertyInfo p = m as PropertyInfo;
+					FieldInfo f = m as FieldInfo;
+					Type memberType = p != null && p.CanWrite && p.GetIndexParameters().Length == 0 ? p.PropertyType : f != null && !f.IsInitOnly ? f.FieldType : null;
+					if (memberType == null)
+					{
+						continue;
+					}
+					object value;
+					if (memberType == typeof(GameObject) || memberType == typeof(Object))
+					{
+						value = referenced;
+					}
+					else if (typeof(Component).IsAssignableFrom(memberType))
+					{
+						value = typeof(Transform).IsAssignableFrom(memberType) ? referenced.transform : referenced.GetComponent(memberType);
+						if (value == null)
+						{
+							throw new FormatException("line " + lineNumber + ": " + referenced.name + " has no " + memberType.Name);
+						}
+					}
+					else
+					{
+						throw new FormatException("line " + lineNumber + ": " + memberName + " is not a GameObject or component member");
+					}
+					if (p != null)
+					{
+						p.SetValue(target, value);
+					}
+					else
+					{
+						f.SetValue(target, value);
+					}
+					return;
+				}
+			}
+			Debug.LogWarning("Prefab line " + lineNumber + ": " + target.GetType().Name + " has no settable member " + memberName);
+		}
+
+		static GameObject CreateObject(string line, GameObject parent, int lineNumber, List<PendingReference> references)
 		{
 			bool inactive = line.StartsWith("-");
 			if (inactive)
@@ -175,6 +246,11 @@ namespace UnityEngine
 				}
 				foreach (KeyValuePair<string, string> field in entry.Value.Fields)
 				{
+					if (field.Value.StartsWith("@"))
+					{
+						references.Add(new PendingReference { Target = target, Member = field.Key, Value = field.Value, Line = lineNumber });
+						continue;
+					}
 					SetMember(target, field.Key, field.Value, lineNumber);
 				}
 			}

@@ -16,6 +16,12 @@ namespace UnityEngine
 	{
 		static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
+		static Resources()
+		{
+			// Loaded assets belong to one run: EngineHost.Reset (between tests, possibly with another AssetsPath) forgets them.
+			EngineHost.Resetting += () => loaded.Clear();
+		}
+
 		/// <summary>Loads the asset at a path (a prefab first, else a text asset, else an art file as a placeholder), or null.</summary>
 		public static Object Load(string path)
 		{

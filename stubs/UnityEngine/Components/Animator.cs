@@ -42,6 +42,13 @@ namespace UnityEngine
 		/// <summary>The controller whose clips are played.</summary>
 		public RuntimeAnimatorController runtimeAnimatorController;
 
+		/// <summary>
+		/// Stand-in animation events, one "trigger seconds method" entry each: when the state named trigger is played, or a
+		/// parameter is set so that "name=value" (or a trigger's name) equals trigger, method is sent to this object's scripts
+		/// that many seconds of game time later, as a clip's animation event would be.
+		/// </summary>
+		public string[] animationEvents = new string[0];
+
 		/// <summary>Whether warnings are logged (plain state).</summary>
 		public bool logWarnings = true;
 
@@ -219,6 +226,35 @@ namespace UnityEngine
 			EnsureLayers();
 			int index = layer < 0 || layer >= layers.Length ? 0 : layer;
 			SetState(layers[index], index, stateName, float.IsNegativeInfinity(normalizedTime) || float.IsNaN(normalizedTime) ? 0f : normalizedTime);
+			RaiseEvents(stateName);
+		}
+
+		void RaiseEvents(string trigger)
+		{
+			foreach (string entry in animationEvents ?? new string[0])
+			{
+				string[] parts = (entry ?? string.Empty).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length != 3 || parts[0] != trigger)
+				{
+					continue;
+				}
+				MonoBehaviour host = gameObject.GetComponent<MonoBehaviour>();
+				if (host == null || !host.isActiveAndEnabled)
+				{
+					gameObject.SendMessage(parts[2], SendMessageOptions.DontRequireReceiver);
+					continue;
+				}
+				host.StartCoroutine(SendLater(float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture), parts[2]));
+			}
+		}
+
+		System.Collections.IEnumerator SendLater(float seconds, string method)
+		{
+			yield return new WaitForSeconds(seconds);
+			if (this != null)
+			{
+				gameObject.SendMessage(method, SendMessageOptions.DontRequireReceiver);
+			}
 		}
 
 		/// <summary>Plays a state given by its hash on the first layer.</summary>
@@ -324,6 +360,7 @@ namespace UnityEngine
 		public void SetTrigger(string name)
 		{
 			triggers[name] = true;
+			RaiseEvents(name);
 		}
 
 		/// <summary>Sets a trigger parameter given by hash.</summary>
@@ -355,6 +392,7 @@ namespace UnityEngine
 		public void SetBool(string name, bool value)
 		{
 			bools[name] = value;
+			RaiseEvents(name + "=" + (value ? "true" : "false"));
 		}
 
 		/// <summary>Sets a bool parameter given by hash.</summary>
@@ -380,6 +418,7 @@ namespace UnityEngine
 		public void SetInteger(string name, int value)
 		{
 			ints[name] = value;
+			RaiseEvents(name + "=" + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>Sets an int parameter given by hash.</summary>

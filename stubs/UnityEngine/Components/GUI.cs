@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent) and Gizmos: nothing is drawn and no control is ever clicked; each call returns the value passed in.
+// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent) and Gizmos: nothing is drawn; window bodies run; a control is pressed or typed into only by the host (GUI.Press/GUI.Type), otherwise each call returns the value passed in; GUI.Drawn records the texts drawn.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -260,11 +261,85 @@ namespace UnityEngine
 	}
 
 	/// <summary>
-	/// Immediate-mode GUI with fixed rectangles. Nothing is drawn: buttons are never pressed and every control returns the value passed in.
+	/// Immediate-mode GUI with fixed rectangles. Nothing is drawn: texts are recorded in Drawn, window bodies run, and a control changes only when the host presses or types into it.
 	/// </summary>
 	public static class GUI
 	{
 		static GUISkin skinValue;
+		static readonly List<string> drawn = new List<string>();
+		static int drawnFrame = -1;
+		static string pressed;
+		static string typed;
+
+		static GUI()
+		{
+			EngineHost.Resetting += () =>
+			{
+				drawn.Clear();
+				pressed = null;
+				typed = null;
+			};
+		}
+
+		/// <summary>Host side (not a Unity API): the texts of the labels, boxes, buttons, toggles, grid entries and window titles drawn in the latest frame that drew any.</summary>
+		public static IList<string> Drawn
+		{
+			get { return drawn; }
+		}
+
+		/// <summary>Host side (not a Unity API): the next button, toggle or grid entry drawn with this text is pressed once (a button returns true, a toggle flips, a grid or toolbar selects it).</summary>
+		public static void Press(string text)
+		{
+			pressed = text;
+		}
+
+		/// <summary>Host side (not a Unity API): the next text field drawn returns this text, once.</summary>
+		public static void Type(string text)
+		{
+			typed = text;
+		}
+
+		internal static void Record(string text)
+		{
+			if (Time.frameCount != drawnFrame)
+			{
+				drawn.Clear();
+				drawnFrame = Time.frameCount;
+			}
+			drawn.Add(text ?? string.Empty);
+		}
+
+		internal static bool TakePress(string text)
+		{
+			Record(text);
+			if (pressed == null || pressed != text)
+			{
+				return false;
+			}
+			pressed = null;
+			return true;
+		}
+
+		internal static string TakeTyped(string text)
+		{
+			string result = typed ?? text;
+			typed = null;
+			Record(result);
+			return result;
+		}
+
+		internal static int TakeSelection(int selected, string[] texts)
+		{
+			int result = selected;
+			for (int i = 0; texts != null && i < texts.Length; i++)
+			{
+				if (TakePress(texts[i]))
+				{
+					result = i;
+				}
+			}
+			return result;
+		}
 
 		/// <summary>Body of a window.</summary>
 		public delegate void WindowFunction(int id);
@@ -308,45 +383,49 @@ namespace UnityEngine
 		/// <summary>Draws a label (nothing here).</summary>
 		public static void Label(Rect position, string text)
 		{
+			Record(text);
 		}
 
 		/// <summary>Draws a label with a style (nothing here).</summary>
 		public static void Label(Rect position, string text, GUIStyle style)
 		{
+			Record(text);
 		}
 
 		/// <summary>Draws a box (nothing here).</summary>
 		public static void Box(Rect position, string text)
 		{
+			Record(text);
 		}
 
 		/// <summary>Draws a box with a style (nothing here).</summary>
 		public static void Box(Rect position, string text, GUIStyle style)
 		{
+			Record(text);
 		}
 
-		/// <summary>A button; never pressed here.</summary>
+		/// <summary>A button; pressed only by the host (Press).</summary>
 		public static bool Button(Rect position, string text)
 		{
-			return false;
+			return TakePress(text);
 		}
 
-		/// <summary>A button with a style; never pressed here.</summary>
+		/// <summary>A button with a style; pressed only by the host (Press).</summary>
 		public static bool Button(Rect position, string text, GUIStyle style)
 		{
-			return false;
+			return TakePress(text);
 		}
 
-		/// <summary>A toggle; returns the value passed in.</summary>
+		/// <summary>A toggle; returns the value passed in, flipped when the host pressed it (GUI.Press).</summary>
 		public static bool Toggle(Rect position, bool value, string text)
 		{
-			return value;
+			return TakePress(text) ? !value : value;
 		}
 
-		/// <summary>A text field; returns the text passed in.</summary>
+		/// <summary>A text field; returns the text passed in, or what the host typed (GUI.Type).</summary>
 		public static string TextField(Rect position, string text)
 		{
-			return text;
+			return TakeTyped(text);
 		}
 
 		/// <summary>Draws a texture (nothing here).</summary>
@@ -354,9 +433,14 @@ namespace UnityEngine
 		{
 		}
 
-		/// <summary>A window; its body is not run and the rectangle is returned unchanged.</summary>
+		/// <summary>A window: runs its body and returns the rectangle unchanged.</summary>
 		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
 		{
+			Record(text);
+			if (func != null)
+			{
+				func(id);
+			}
 			return clientRect;
 		}
 
@@ -392,18 +476,20 @@ namespace UnityEngine
 	}
 
 	/// <summary>
-	/// Immediate-mode GUI with automatic layout. Nothing is drawn: buttons are never pressed and every control returns the value passed in.
+	/// Immediate-mode GUI with automatic layout. Nothing is drawn: texts are recorded in GUI.Drawn, window bodies run, and a control changes only when the host presses or types into it (GUI.Press, GUI.Type).
 	/// </summary>
 	public static class GUILayout
 	{
-		/// <summary>Draws a label (nothing here).</summary>
+		/// <summary>Draws a label (recorded in GUI.Drawn).</summary>
 		public static void Label(string text, params GUILayoutOption[] options)
 		{
+			GUI.Record(text);
 		}
 
-		/// <summary>Draws a label with a style (nothing here).</summary>
+		/// <summary>Draws a label with a style (recorded in GUI.Drawn).</summary>
 		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
 		{
+			GUI.Record(text);
 		}
 
 		/// <summary>Draws a label with an image (nothing here).</summary>
@@ -411,45 +497,46 @@ namespace UnityEngine
 		{
 		}
 
-		/// <summary>Draws a box (nothing here).</summary>
+		/// <summary>Draws a box (recorded in GUI.Drawn).</summary>
 		public static void Box(string text, params GUILayoutOption[] options)
 		{
+			GUI.Record(text);
 		}
 
-		/// <summary>A button; never pressed here.</summary>
+		/// <summary>A button; pressed only by the host (GUI.Press).</summary>
 		public static bool Button(string text, params GUILayoutOption[] options)
 		{
-			return false;
+			return GUI.TakePress(text);
 		}
 
-		/// <summary>A button with a style; never pressed here.</summary>
+		/// <summary>A button with a style; pressed only by the host (GUI.Press).</summary>
 		public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
 		{
-			return false;
+			return GUI.TakePress(text);
 		}
 
-		/// <summary>A repeating button; never pressed here.</summary>
+		/// <summary>A repeating button; pressed only by the host (GUI.Press).</summary>
 		public static bool RepeatButton(string text, params GUILayoutOption[] options)
 		{
-			return false;
+			return GUI.TakePress(text);
 		}
 
-		/// <summary>A toggle; returns the value passed in.</summary>
+		/// <summary>A toggle; returns the value passed in, flipped when the host pressed it (GUI.Press).</summary>
 		public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
 		{
-			return value;
+			return GUI.TakePress(text) ? !value : value;
 		}
 
-		/// <summary>A text field; returns the text passed in.</summary>
+		/// <summary>A text field; returns the text passed in, or what the host typed (GUI.Type).</summary>
 		public static string TextField(string text, params GUILayoutOption[] options)
 		{
-			return text;
+			return GUI.TakeTyped(text);
 		}
 
-		/// <summary>A text field with a length limit; returns the text passed in.</summary>
+		/// <summary>A text field with a length limit; returns the text passed in, or what the host typed (GUI.Type).</summary>
 		public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
 		{
-			return text;
+			return GUI.TakeTyped(text);
 		}
 
 		/// <summary>A text area; returns the text passed in.</summary>
@@ -464,16 +551,16 @@ namespace UnityEngine
 			return value;
 		}
 
-		/// <summary>A row of buttons; returns the selection passed in.</summary>
+		/// <summary>A row of buttons; returns the selection passed in, or the entry the host pressed (GUI.Press).</summary>
 		public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
 		{
-			return selected;
+			return GUI.TakeSelection(selected, texts);
 		}
 
-		/// <summary>A grid of buttons; returns the selection passed in.</summary>
+		/// <summary>A grid of buttons; returns the selection passed in, or the entry the host pressed (GUI.Press).</summary>
 		public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options)
 		{
-			return selected;
+			return GUI.TakeSelection(selected, texts);
 		}
 
 		/// <summary>Fixed space (nothing here).</summary>
@@ -548,10 +635,10 @@ namespace UnityEngine
 		{
 		}
 
-		/// <summary>A window; its body is not run and the rectangle is returned unchanged.</summary>
+		/// <summary>A window: runs its body and returns the rectangle unchanged.</summary>
 		public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
 		{
-			return screenRect;
+			return GUI.Window(id, screenRect, func, text);
 		}
 
 		/// <summary>Fixed width.</summary>

@@ -575,6 +575,19 @@ namespace UnityEngine
 					}
 				}
 			}
+			// As in Unity, every OnDestroy of the tree runs while all its objects and components are still there;
+			// only then is everything marked destroyed.
+			foreach (GameObject g in tree)
+			{
+				foreach (Component c in g.components.ToArray())
+				{
+					MonoBehaviour mb = c as MonoBehaviour;
+					if (mb != null)
+					{
+						ReleaseBehaviour(mb);
+					}
+				}
+			}
 			foreach (GameObject g in tree)
 			{
 				foreach (Component c in g.components.ToArray())
@@ -609,16 +622,25 @@ namespace UnityEngine
 			MonoBehaviour mb = c as MonoBehaviour;
 			if (mb != null)
 			{
-				Deactivate(mb);
-				StopCoroutinesOf(mb);
-				mb.invokes.Clear();
-				if (mb.awoken)
-				{
-					Send(mb, "OnDestroy");
-				}
-				behaviours.Remove(mb);
+				ReleaseBehaviour(mb);
 			}
 			c.MarkDestroyed();
+		}
+
+		/// <summary>Disables a behaviour, stops its coroutines and invokes and sends OnDestroy, once.</summary>
+		static void ReleaseBehaviour(MonoBehaviour mb)
+		{
+			if (mb.destroyed)
+			{
+				return;
+			}
+			Deactivate(mb);
+			StopCoroutinesOf(mb);
+			mb.invokes.Clear();
+			if (behaviours.Remove(mb) && mb.awoken)
+			{
+				Send(mb, "OnDestroy");
+			}
 		}
 
 		#endregion

@@ -15,6 +15,7 @@ namespace Princess.Game.Controllers.GameStates
             SetLegalTransition<ApplicationLoadState, HomeState>();
             SetLegalTransition(typeof(ApplicationLoadState), typeof(GameReadyState));
             SetLegalTransition(typeof(GameReadyState), typeof(HomeState));
+            SetLegalTransition(typeof(GameReadyState), typeof(TestState));
             SetLegalTransition(typeof(HomeState), typeof(TravelState));
             SetLegalTransition(typeof(TravelState), typeof(HomeState));
             SetLegalTransition(typeof(HomeState), typeof(InGameLoadingState));

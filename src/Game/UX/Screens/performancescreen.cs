@@ -79,7 +79,7 @@ namespace Princess.Game.UX.Screens
         private void AddPerformanceItem(string metric, string itemName, MetricType metricType = MetricType.Value, float max = float.MaxValue)
         {
             Text text = GetElement<Text>(itemName);
-            if (text == null)
+            if (text == null || !Service.IsSet<Performance>())
             {
                 return;
             }
@@ -96,7 +96,7 @@ namespace Princess.Game.UX.Screens
         {
             // Frame time is flagged once its average goes above the target frame time; FPS is
             // shown but never flagged.
-            AddPerformanceItem("FrameTime", FRAMETIME_TEXT, MetricType.Average, Service.Get<Performance>().TargetFrameTime);
+            AddPerformanceItem("FrameTime", FRAMETIME_TEXT, MetricType.Average, Service.Get<Performance>()?.TargetFrameTime ?? 0f);
             AddPerformanceItem("FramesPerSecond", FPS_TEXT, MetricType.Average, float.MaxValue);
 
             AddPerformanceItem("TotalMemoryUsed", PROCUSEDMEM_TEXT, MetricType.Value, 512.0f);

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Boomlagoon.JSON;
+using Princess.Game.BILogging;
+using Princess.Game.Events;
+using Princess.Game.Player;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Utils;
+using Princess.Game.Server.Veltanor;
+using Princess.Server;
+using Princess.Utils;
+using UnityEngine;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// The client's own ServerAPIGame and Dispatcher against the game-server stand-in, started in-process on a free
+	/// loopback port.
+	/// </summary>
+	public class GameServerTests : IDisposable
+	{
+		readonly string folder = Path.Combine(Path.GetTempPath(), "princess-gameserver-" + Guid.NewGuid().ToString("N"));
+		GameServer server;
+
+		public GameServerTests()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			EngineHost.PersistentDataPath = Path.Combine(folder, "client");
+			LogCapture.Start();
+			server = GameServer.Start("http://127.0.0.1:" + GameServer.FreePort(), "http://127.0.0.1:1/cdn", Path.Combine(folder, "server"));
+		}
+
+		public void Dispose()
+		{
+			server.Dispose();
+			Service.ResetAll();
+			EngineHost.Reset();
+			EngineHost.PersistentDataPath = null;
+			Directory.Delete(folder, true);
+		}
+
+		/// <summary>A fresh client session (the services login needs and a ServerAPIGame naming the server).</summary>
+		ServerAPIGame NewClient()
+		{
+			Service.ResetAll();
+			Service.Set(new GameEvents());
+			Service.Set(new BI());
+			Service.Set(new SaveDataManager());
+			ServerAPIGame api = new ServerAPIGame(server.Url);
+			Service.Set<IServerAPI>(api);
+			return api;
+		}
+
+		/// <summary>Starts the login and runs frames until it reports; returns the status.</summary>
+		static uint LogIn(ServerAPIGame api)
+		{
+			uint? status = null;
+			api.FinishedAuthentication += s => status = s;
+			api.StartLoginProcess();
+			Assert.True(EngineHost.RunUntil(() => status.HasValue, 300), "no login result");
+			return status.Value;
+		}
+
+		[Fact]
+		public void FirstRunRegistersThenLaterRunsLogInWithTheStoredIdAndSecret()
+		{
+			ServerAPIGame first = NewClient();
+			Assert.Equal(0u, LogIn(first));
+			Assert.Equal(ServerAPIState.ONLINE, first.State);
+			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login" }, server.Actions);
+			string playerId = first.PlayerId;
+			Assert.NotNull(server.Players.Find(playerId));
+			Assert.Equal(playerId, first.LoginResult.PlayerID);
+			Assert.True((bool)first.LoginResult.ResultJSON["isNewPlayer"]);
+			Assert.NotEqual(0ul, first.LastLoginTime);
+
+			// The next run reads the id and secret from PlayerPrefs and proves it holds the secret; the server was
+			// restarted meanwhile and read its players back from its data folder.
+			server.Dispose();
+			server = GameServer.Start(server.Url, server.CdnRoot, Path.Combine(folder, "server"));
+			ServerAPIGame second = NewClient();
+			Assert.Equal(0u, LogIn(second));
+			Assert.Equal(new[] { "auth.getAuthToken", "player.login" }, server.Actions);
+			Assert.Equal(playerId, second.PlayerId);
+			Assert.Equal(server.Players.Find(playerId).AuthKey, second.AuthToken);
+
+			// A stored secret that does not match is refused (800); the client then registers that id again, which the
+			// server refuses too (the id is taken with another secret).
+			ANDIHelper.ANDIAppData data = new ANDIHelper.ANDIAppData();
+			ANDIHelper.GetAppData(data);
+			data.Secret = "not the secret";
+			ANDIHelper.SetAppData(data);
+			server.Dispose();
+			server = GameServer.Start(server.Url, server.CdnRoot, Path.Combine(folder, "server"));
+			ServerAPIGame third = NewClient();
+			uint status = LogIn(third);
+			Assert.Equal(new[] { "auth.getAuthToken", "auth.preauth.registerPlayerAndGetAuthToken" }, server.Actions.GetRange(0, 2));
+			Assert.Equal(800u, status);
+		}
+
+		[Fact]
+		public void BatchOfCommandsComesBackWithDeltasAndTheUploadedBlobReturnsAtTheNextLogin()
+		{
+			ServerAPIGame api = NewClient();
+			Assert.Equal(0u, LogIn(api));
+			int batches = server.BatchCount;
+
+			long soft = 0;
+			api.Enqueue(new CheatsPlayerModifyScalarCommand(25, "soft", api.PlayerId, r => soft = r.Messages.Delta.GetScalar("soft")));
+			JSONObject blob = new JSONObject();
+			blob["age"] = "9";
+			uint? blobStatus = null;
+			api.Enqueue(new PlayerUpdateAsyncBlobCommand(api.PlayerId, blob, false, r => blobStatus = r.Status));
+			api.Sync();
+			Assert.True(EngineHost.RunUntil(() => blobStatus.HasValue, 300), "no reply to the batch");
+
+			Assert.Equal(25, soft);
+			Assert.Equal(batches + 1, server.BatchCount);
+			Assert.Equal(0u, blobStatus.Value);
+			Assert.Equal(25, server.Players.Find(api.PlayerId).Scalars["soft"]);
+
+			ServerAPIGame next = NewClient();
+			Assert.Equal(0u, LogIn(next));
+			Assert.Equal("9", (string)next.LoginResult.ResultJSON["age"]);
+			Assert.False((bool)next.LoginResult.ResultJSON["isNewPlayer"]);
+		}
+
+		[Fact]
+		public void AClientOlderThanTheServerAllowsGetsStatus1009AndStaysLoggedOut()
+		{
+			server.MinClientVersion = "1.9.4";
+			ServerAPIGame api = NewClient();
+			Assert.Equal(ServerStatusCode.CLIENT_VERSION_TOO_OLD, LogIn(api));
+			Assert.Equal(ServerAPIState.AUTHENTICATING, api.State);
+			Assert.Null(api.LoginResult);
+		}
+	}
+}

@@ -1,0 +1,469 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Boomlagoon.JSON;
+using Cytera.ELVOFENAnalytics;
+using Cytera.MobileConnector.Ads;
+using Princess.Game.BILogging;
+using Princess.Game.Config;
+using Princess.Game.Data;
+using Princess.Game.Events;
+using Princess.Game.Notifications;
+using Princess.Game.Player;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Commands.Player;
+using Princess.Game.Server.Veltanor;
+using Princess.Game.Server.Veltanor.TransferObjects.Request;
+using Princess.Game.Server.Veltanor.TransferObjects.Response;
+using Princess.Plugin;
+using Princess.Plugin.ComScore;
+using Princess.Plugin.ElvofenAnalytics;
+using Princess.Plugin.GameServices;
+using Princess.Plugin.HockeyApp;
+using Princess.Plugin.IAP;
+using Princess.Plugin.Kochava;
+using Princess.Plugin.LocalNotification;
+using Princess.Plugin.MemoryMonitor;
+using Princess.Plugin.MoPub;
+using Princess.Plugin.ReferralStore;
+using Princess.Plugin.Social;
+using Princess.Plugin.Swrve;
+using Princess.Utils;
+using Princess.Utils.Diagnostics;
+using Princess.Utils.Startup;
+using Princess.Utils.Startup.Tasks;
+using UnityEngine;
+using Xunit;
+using GameServicesWrapper = com.cytera.princess.plugin.GameServicesWrapper;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// Each plugin through its own code: the start's Bootstrap and StartPlugins tasks with a config
+	/// naming the plugins, then the plugin's job on its SDK stand-in.
+	/// </summary>
+	public class PluginTests : IDisposable
+	{
+		/// <summary>
+		/// The host's part of the scene's Core object: frame, pause and quit events (the game's own
+		/// Core would run the whole load, which these tests leave out).
+		/// </summary>
+		class HostCore : MonoBehaviour, ICore
+		{
+			public event OnCoreFrameUpdateHandler FrameUpdate;
+			public event OnApplicationPauseHandler AppPause;
+			public event OnApplicationQuit AppQuit;
+			public event OnGUIHandler GUIUpdate { add { } remove { } }
+			public float RealTimeSinceStartup { get { return Time.realtimeSinceStartup; } }
+			public float DeltaTime { get { return Time.deltaTime; } }
+			public GameObject CoreGameObject { get { return gameObject; } }
+			public RequestDispatcher NetDispatcher { get { return null; } }
+			public bool DebugQuickStart { get { return false; } }
+			public bool DebugOnlyLoadUnlockedBundles { get { return false; } }
+			public bool DebugSendDuplicatePlayerRegistration { get; set; }
+			public bool RecordSession { get { return false; } }
+			public bool ShouldMuteMusic { get { return false; } }
+			public List<string> PatchStackOverride { get { return null; } }
+
+			public void Update() { Update(Time.deltaTime); }
+			public void Update(float dt) { FrameUpdate?.Invoke(dt); }
+			void OnApplicationPause(bool paused) { AppPause?.Invoke(paused); }
+			void OnApplicationQuit() { AppQuit?.Invoke(); }
+		}
+
+		/// <summary>
+		/// The game server's side of the commands a plugin sends: kept until the test answers.
+		/// </summary>
+		class RecordingServer : IServerAPI
+		{
+			public readonly List<ICommand> Sent = new List<ICommand>();
+			public event AuthenticationFinishedHandler FinishedAuthentication { add { } remove { } }
+			public event DeltaProcessedEvent OnDeltaProcessedEvent { add { } remove { } }
+			public Dispatcher Dispatcher { get { return null; } }
+			public string PlayerId { get { return "player-1"; } }
+			public string ServerURLMessage { get { return string.Empty; } }
+			public string Version { get { return "test"; } }
+			public LoginResponse LoginResult { get { return null; } }
+			public ulong ServerTime { get; set; }
+			public ServerAPIState State { get; set; }
+			public string AuthToken { get; set; }
+			public ulong LastLoginTime { get; set; }
+			public int KeepAliveWaitTime { get; set; }
+			public string DisplayName { get { return "Server"; } }
+			public void DrawGUI() { }
+			public void StartLoginProcess() { }
+			public void StartSession() { }
+			public void Sync(ICommand command) { Sent.Add(command); }
+			public void Async(ICommand command) { Sent.Add(command); }
+			public void Enqueue(ICommand command) { Sent.Add(command); }
+			public bool HandleDesync(DesyncType type, uint statusCode, string details = "", Action retryAction = null) { return false; }
+			public void HandleMessages(Messages messages) { }
+			public void HandlePendingMessages() { }
+			public bool MatchProtocolVersion(uint protocolVersion) { return true; }
+			public void OnDesync(string message, uint status, ProtocolResult result, Action retryAction = null) { }
+			public void ProcessDelta(Delta delta) { }
+			public void ServerError(string msg, uint status) { }
+
+			public T Answer<T>(uint status) where T : class, ICommand
+			{
+				T command = Sent.OfType<T>().Single();
+				command.Response.Status = status;
+				command.OnComplete(status == 0);
+				return command;
+			}
+		}
+
+		const string PluginSections = @"{
+			""HockeyApp"": { ""appid"": ""hockey-app"", ""secret"": ""s"", ""updateManager"": false, ""autoUpload"": true, ""reportLogError"": true },
+			""Kochava"": { ""appid"": ""kochava-app"", ""incognitoMode"": false, ""requestAttribution"": true, ""appCurrentcy"": ""USD"" },
+			""ELVOFENAnalytics"": { ""key"": ""elvofen-key"", ""secret"": ""elvofen-secret"" },
+			""Swrve"": { ""appId"": ""4242"", ""appKey"": ""swrve-key"", ""gcmSender"": ""gcm-sender"" },
+			""IAP"": { ""base64EncodedPublicKey"": ""store-key"", ""iapEnabled"": true },
+			""Facebook"": {},
+			""GameServices"": { ""clientId"": ""client-1"" },
+			""LocalNotification"": {},
+			""MoPub"": { ""AppId"": ""mopub-app"", ""TapJoyAppId"": ""tj-id"", ""TapJoySecret"": ""tj-secret"",
+				""IapStorePhone"": ""unit-iap-phone"", ""IapStoreTablet"": ""unit-iap-tablet"",
+				""InGameObjectPhone"": ""unit-world-phone"", ""InGameObjectTablet"": ""unit-world-tablet"" },
+			""ReferralStore"": {},
+			""ComScore"": { ""appName"": ""princess"", ""customerC2"": ""c2"", ""publisherSecret"": ""secret"" },
+			""UrbanAirship"": { ""devAppId"": """", ""devSecret"": """", ""prodAppId"": """", ""prodSecret"": """", ""gcmSender"": """", ""inProduction"": false }
+		}";
+
+		readonly LogCapture log;
+		readonly HostCore core;
+
+		public PluginTests()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			GoogleIAB.ResetTestStore();
+			global::Kochava.ResetForTests();
+			ELVOFENAnalytics.ResetForTests();
+			log = LogCapture.Start();
+			core = new GameObject("Core").AddComponent<HostCore>();
+			Service.Set<ICore>(core);
+			Service.Set(new GameEvents()).Initialize();
+			Service.Set(new BI());
+		}
+
+		public void Dispose()
+		{
+			Service.Get<IAPController>()?.Shutdown();
+			Service.Get<PluginManager>()?.Stop();
+			GoogleIAB.ResetTestStore();
+			Service.ResetAll();
+			EngineHost.Reset();
+		}
+
+		/// <summary>
+		/// The start's plugin part: the services Bootstrap sets that the plugins use and its
+		/// RegisterPlugins, then as tasks the config (what GameConfigStartupTask reads) and
+		/// StartPlugins. The rest of Bootstrap (UI camera, screens) is left out here.
+		/// </summary>
+		static void StartWith(params string[] pluginNames)
+		{
+			Service.Set(new PluginManager());
+			Service.Set(new GameConfig());
+			Service.Set(new LocalNotificationManager());
+			BootstrapStartupTask.RegisterPlugins();
+			RunStart(pluginNames);
+		}
+
+		/// <summary>
+		/// Runs the config and StartPlugins tasks, after bootstrap when given.
+		/// </summary>
+		static void RunStart(string[] pluginNames, StartupTask bootstrap = null)
+		{
+			JSONObject sections = JSONObject.Parse(PluginSections);
+			JSONObject plugins = new JSONObject();
+			foreach (string name in pluginNames)
+			{
+				plugins[name] = sections[name];
+			}
+			JSONObject config = JSONObject.Parse(@"{ ""cdnRoot"": """", ""environment"": ""dev"", ""codename"": ""princess"", ""bundleId"": ""com.example.princess"",
+				""gaeClientId"": """", ""developmentBuild"": true, ""serverUrl"": """", ""useANDI"": false, ""useConfigContentUrls"": false,
+				""writeLoggerToLocalFile"": false, ""enableLanguageSelection"": false, ""manifestUrl"": """", ""mappingFile"": """", ""useAkamai"": false }");
+			config["plugins"] = plugins;
+
+			bool done = false;
+			StartupTaskController startup = new StartupTaskController(null, () => done = true, true);
+			if (bootstrap != null)
+			{
+				startup.AddTask(bootstrap);
+			}
+			startup.AddTask(new ConfigTask(config));
+			startup.AddTask(new StartPluginsStartupTask());
+			bool started = EngineHost.RunUntil(() => done, 100);
+			Assert.True(started, string.Join("\n", EngineHost.Exceptions.Select(e => e.ToString()).Take(2)));
+		}
+
+		class ConfigTask : StartupTask
+		{
+			readonly JSONObject json;
+			public ConfigTask(JSONObject json) { this.json = json; }
+			public override void Start()
+			{
+				Service.Get<GameConfig>().FromJson(json);
+				Complete();
+			}
+		}
+
+		static GameData LoadCatalog()
+		{
+			DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
+			while (!File.Exists(Path.Combine(dir.FullName, "tests", "Princess.Tests", "Data", "plugins_catalog.json")))
+			{
+				dir = dir.Parent;
+			}
+			GameData gameData = Service.Set(new GameData());
+			gameData.Load(File.ReadAllText(Path.Combine(dir.FullName, "tests", "Princess.Tests", "Data", "plugins_catalog.json")));
+			gameData.ProcessCatalog();
+			gameData.Init();
+			return gameData;
+		}
+
+		[Fact]
+		public void StartRegistersEachPluginAndStartsThoseTheConfigNames()
+		{
+			// The scene's UXSystem root (canvas and UI camera) that Bootstrap's UXCamera looks up.
+			GameObject ux = new GameObject("UXSystem");
+			ux.AddComponent<RectTransform>();
+			ux.AddComponent<Canvas>();
+			new GameObject("UICamera").AddComponent<Camera>().transform.SetParent(ux.transform, false);
+			RunStart(new[] { "HockeyApp", "Kochava", "ELVOFENAnalytics", "Swrve", "IAP", "Facebook", "GameServices", "LocalNotification", "MoPub", "ReferralStore", "ComScore", "UrbanAirship" }, new BootstrapStartupTask());
+			PluginManager plugins = Service.Get<PluginManager>();
+
+			Assert.NotNull(plugins.GetPlugin<HockeyAppPlugin>());
+			Assert.NotNull(plugins.GetPlugin<KochavaPlugin>());
+			Assert.NotNull(plugins.GetPlugin<ELVOFENAnalyticsPlugin>());
+			Assert.NotNull(plugins.GetPlugin<SwrvePlugin>());
+			Assert.NotNull(plugins.GetPlugin<IAPPlugin>());
+			Assert.NotNull(plugins.GetPlugin<FacebookPlugin>());
+			Assert.NotNull(plugins.GetPlugin<GameServicesPlugin>());
+			Assert.NotNull(plugins.GetPlugin<LocalNotificationPlugin>());
+			Assert.NotNull(plugins.GetPlugin<MoPubPlugin>());
+			Assert.NotNull(plugins.GetPlugin<ReferralStorePlugin>());
+			Assert.NotNull(plugins.GetPlugin<ComScorePlugin>());
+			// The code registers no UrbanAirship plugin, so its section is refused.
+			Assert.Contains("Unable to find class creator for config plugin: UrbanAirship", log.Messages(LogLevel.Error));
+
+			Assert.Equal("kochava-app", global::Kochava.StartedInstance.kochavaAppId);
+			Assert.Contains(global::Kochava.FiredEvents, e => e.Name == "dayPlayed");
+			Assert.True(ELVOFENAnalytics.SharedAnalytics.IsInitialized);
+			Assert.Equal(4242, Service.Get<SwrveWrapper>().SDK.AppId);
+			Assert.Equal("tj-id", MCAdsBinding.TapjoyId);
+			Assert.NotNull(Service.Get<AdManager>());
+			Assert.Same(core.gameObject, GameObject.Find("MobileConnector Plugin").transform.parent.gameObject);
+			Assert.NotNull(GameObject.Find("Game Services Manager").GetComponent<GameServicesListenerGooglePlay>());
+			Assert.IsType<MemoryMonitorAndroidManager>(Service.Get<MemoryMonitorManager>());
+
+			// Facebook sign-in is not in this build: the button's controller stays logged out.
+			Service.Get<FacebookController>().Login();
+			Assert.False(Service.Get<FacebookController>().IsLoggedIn);
+
+			// Quitting stops every plugin.
+			EngineHost.Quit();
+			Assert.Null(plugins.GetPlugin<HockeyAppPlugin>());
+			Assert.Null(Service.Get<GooglePlayController>());
+		}
+
+		[Fact]
+		public void CrashesGoToDiskAndBIAndAnalyticsFollowPauses()
+		{
+			StartWith("HockeyApp", "ELVOFENAnalytics", "ComScore");
+
+			Debug.LogException(new InvalidOperationException("castle fell"));
+			Debug.LogWarning("only a warning");
+
+			string[] files = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "hockeyapplogs"), "*.log");
+			string crashLog = File.ReadAllText(Assert.Single(files));
+			Assert.Contains("Package: com.example.princess", crashLog);
+			Assert.Contains("InvalidOperationException: castle fell", crashLog);
+			Assert.Contains(log.Messages(LogLevel.Info), m => m.StartsWith("BI: hockey_app_crash") && m.Contains("castle fell"));
+
+			EngineHost.Pause(true);
+			EngineHost.Pause(false);
+			Assert.Equal(new[] { "app_start", "app_background", "app_foreground" }, ELVOFENAnalytics.SharedAnalytics.Events.Select(e => e.Name));
+			Assert.Contains("ComScore: onExitForeground", log.Messages(LogLevel.Info));
+			Assert.Contains("ComScore: onEnterForeground", log.Messages(LogLevel.Info));
+		}
+
+		/// <summary>
+		/// GAME_START makes the IAP controller, whose Google platform lists the google_play rows
+		/// with the billing stand-in.
+		/// </summary>
+		static IAPController StartStore()
+		{
+			LoadCatalog();
+			Service.Set(new PlayerData());
+			StartWith("IAP");
+			Service.Get<GameEvents>().FireEvent(GameEventType.GAME_START);
+			IAPController iap = Service.Get<IAPController>();
+			Assert.IsType<IAPPlatformGoogle>(iap.iapPlatform);
+			Assert.True(EngineHost.RunUntil(() => iap.IsInitializationComplete, 100));
+			return iap;
+		}
+
+		[Fact]
+		public void APurchaseAnswersUnpaidAndGrantsNothing()
+		{
+			IAPController iap = StartStore();
+			Assert.Equal("$0.99", iap.GetProductPrice("test.hard_small"));
+			Assert.Equal("$1.99", iap.GetProductPrice("test.hard_big"));
+			Assert.Equal(string.Empty, iap.GetProductPrice("test.hard_other_store"));
+			var failures = new List<string>();
+			iap.RegisterPurchaseFailedCallback((product, error) => failures.Add(error));
+			RecordingServer server = new RecordingServer();
+			Service.Set<IServerAPI>(server);
+
+			iap.Purchase("test.hard_small");
+			Assert.True(iap.IsPurchaseInProgress);
+			EngineHost.RunFrames(3);
+
+			Assert.Equal(new[] { GoogleIAB.UnpaidMessage }, failures);
+			Assert.False(iap.IsPurchaseInProgress);
+			Assert.Empty(server.Sent);
+			Assert.Empty(GoogleIAB.GetOwnedProductIds());
+			Assert.Equal(0, Service.Get<PlayerData>().GetScalar("is_payer"));
+
+			// A product of another store's rows is refused before the store is asked.
+			iap.Purchase("test.hard_other_store");
+			Assert.Equal("Requested product ID 'test.hard_other_store' is not a valid product id", failures[1]);
+		}
+
+		[Fact]
+		public void APaidTestPurchaseIsVerifiedByTheServerThenConsumed()
+		{
+			IAPController iap = StartStore();
+			// The player whose id the receipt goes with (made after GAME_START, which it would answer).
+			Service.Set(new GamePlayer()).PlayerId = "player-1";
+			RecordingServer server = new RecordingServer();
+			Service.Set<IServerAPI>(server);
+			var completed = new List<string>();
+			iap.RegisterPurchaseCompleteCallback(completed.Add);
+			GoogleIAB.TestPurchasesPay = true;
+
+			iap.Purchase("test.hard_big");
+			EngineHost.RunFrames(3);
+			Assert.Equal(new[] { "test.hard_big" }, GoogleIAB.GetOwnedProductIds());
+			Assert.True(iap.IsServerVerifyInProgress);
+			PlayerMoneyReceiptVerifyCommand verify = (PlayerMoneyReceiptVerifyCommand)Assert.Single(server.Sent);
+			Assert.Equal("player-1", verify.Request.PlayerId);
+
+			server.Answer<PlayerMoneyReceiptVerifyCommand>(0);
+			EngineHost.RunFrames(3);
+
+			Assert.Equal(new[] { "test.hard_big" }, completed);
+			Assert.Empty(GoogleIAB.GetOwnedProductIds());
+			Assert.False(iap.IsServerVerifyInProgress);
+			Assert.Equal(1, Service.Get<PlayerData>().GetScalar("is_payer"));
+			Assert.Contains(log.Messages(LogLevel.Info), m => m.StartsWith("BI: payment_action") && m.Contains("itemId:hard"));
+		}
+
+		[Theory]
+		[InlineData(SimulatedInitializationError.BILLING_NOT_SUPPORTED, IAPPlatform.SIMULATED_BILLING_NOT_SUPPORTED_MESSAGE)]
+		[InlineData(SimulatedInitializationError.GET_PRODUCTS_EMPTY, IAPPlatform.NO_PRODUCTS_RECIEVED_MESSAGE)]
+		[InlineData(SimulatedInitializationError.GET_PRODUCTS_FAILED, IAPPlatform.SIMULATED_GET_PRODUCTS_FAILED_MESSAGE)]
+		public void TheCheatMenusSimulatedStoreErrorsFailTheStoreStart(SimulatedInitializationError error, string message)
+		{
+			IAPController iap = StartStore();
+			var failures = new List<string>();
+			iap.RegisterInitCompleteCallback((ok, text) => { if (!ok) failures.Add(text); });
+			iap.RegisterProductsReceivedCallback((ok, text) => { if (!ok) failures.Add(text); });
+
+			// What the cheat menu's "IAP mode" button does (dev environment).
+			iap.simulatedInitializationError = error;
+			iap.Shutdown();
+			iap.Init(string.Empty);
+			EngineHost.RunFrames(200);
+
+			Assert.Equal(new[] { message }, failures);
+			Assert.False(iap.IsInitializationComplete);
+		}
+
+		[Fact]
+		public void AWatchedRewardedVideoRewardsItsUnitAndIsCounted()
+		{
+			LoadCatalog();
+			PlayerData player = Service.Set(new PlayerData());
+			StartWith("MoPub");
+			AdManager ads = Service.Get<AdManager>();
+			string unit = ads.CreateAdUnitName("IapStore");
+
+			ads.SetVideoAdEligibility(12, 5, false, "en");
+			Assert.False(ads.EligibleForVideoAds);
+			ads.SetVideoAdEligibility(20, 5, false, "en");
+			Assert.True(ads.EligibleForVideoAds);
+			Service.Get<GameEvents>().FireEvent(GameEventType.LOCATION_LOADED);
+			Assert.Equal(3, player.GetScalar("video_ad_limit"));
+			Assert.True(EngineHost.RunUntil(() => ads.IsVideoAdReady(unit), 10));
+
+			var rewarded = new List<string>();
+			ads.AddVideoAdRewardCompletedCallback(rewarded.Add);
+			ads.PlayVideoAd(unit);
+			Assert.True(EngineHost.RunUntil(() => rewarded.Count > 0, 100));
+			Assert.Equal(new[] { ads.GetAdUnitIdWithAdUnitName(unit) }, rewarded);
+			Assert.False(ads.IsVideoAdReady(unit));
+			ads.DecrementVideoAdLimit();
+			Assert.Equal(2, player.GetScalar("video_ad_limit"));
+
+			player.SetScalar("video_ad_limit", 0);
+			ads.ShowVideoAdScreen("IapStore");
+			Assert.Contains("No more video ads allowed today", log.Messages(LogLevel.Warning));
+		}
+
+		[Fact]
+		public void NotificationsAreScheduledFromTheDataRowsOnlyForAPlayerWhoAllowedThem()
+		{
+			LoadCatalog();
+			PlayerData player = Service.Set(new PlayerData());
+			player.SetScalar("player_notification_state", 3);
+			StartWith("Swrve", "LocalNotification");
+			LocalNotificationManager notifications = Service.Get<LocalNotificationManager>();
+			Service.Get<GameEvents>().FireEvent(GameEventType.LOADING_GAME_DATA_READY);
+
+			// The device lacks the Java side, so scheduling reaches no device; the schedule itself:
+			List<LocalNotificationManager.TestMessageOut> scheduled = notifications.TestNotificationRefresh();
+			Assert.Equal(new[] { "Come back soon", "The castle misses you" }, scheduled.Select(m => m.message));
+			Assert.Equal(new[] { 60, 3600 }, scheduled.Select(m => m.seconds));
+
+			player.SetScalar("player_notification_state", 4);
+			Assert.Empty(notifications.TestNotificationRefresh());
+
+			SwrveWrapper swrve = Service.Get<SwrveWrapper>();
+			Assert.False(swrve.PushNotificationsEnabled);
+			Service.Get<PluginManager>().GetPlugin<SwrvePlugin>().EnablePushNotifications(true);
+			Assert.True(swrve.PushNotificationsEnabled);
+		}
+
+		[Fact]
+		public void SignInAssociatesTheLocalPlayerAndARefusalSignsOut()
+		{
+			Service.Set(new GamePlayer()).PlayerId = "player-1";
+			RecordingServer server = new RecordingServer();
+			Service.Set<IServerAPI>(server);
+			StartWith("GameServices");
+			GooglePlayController googlePlay = Service.Get<GooglePlayController>();
+
+			// The controller joins the device's game services once a location is loaded.
+			Service.Get<GameEvents>().FireEvent(GameEventType.LOCATION_LOADED);
+			googlePlay.Login();
+			EngineHost.RunFrames(2);
+
+			Assert.True(googlePlay.IsLoggedIn);
+			Assert.Equal(1, PlayerPrefs.GetInt("google_play_is_logged_in"));
+			PlayerSocialNetworkAssociateCommand associate = (PlayerSocialNetworkAssociateCommand)Assert.Single(server.Sent);
+			Assert.Equal("googlePlay", associate.Request.NetworkKey);
+			Assert.Equal("player-1", associate.Request.PlayerId);
+			Assert.Equal("audience:server:client_id:client-1", GameServicesWrapper.ServerClientId);
+			Assert.Contains(GameServicesWrapper.LocalPlayerId, associate.Request.AuthToken);
+
+			server.Answer<PlayerSocialNetworkAssociateCommand>(500);
+			Assert.False(googlePlay.IsLoggedIn);
+			Assert.False(GameServicesWrapper.SignedIn);
+			Assert.Equal(0, PlayerPrefs.GetInt("google_play_is_logged_in"));
+		}
+	}
+}
