@@ -7,6 +7,9 @@ using System.IO;
 using System.Threading;
 using Boomlagoon.JSON;
 using Princess.Game.Config;
+using Princess.Plugin;
+using Princess.Utils;
+using Princess.Utils.Startup.Tasks;
 using Princess.Utils.Json;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,11 +17,15 @@ using UnityEngine.UI;
 namespace Princess.Start
 {
 	/// <summary>
-	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR]</c>, then typed lines:
+	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR] [--config JSON]
+	/// [--no-game-server] [--min-client-version V]</c>, then typed lines:
 	/// <c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>. A line that cannot be carried out yet
 	/// (its button is not shown yet) waits until it can, so answers may be typed or piped ahead.
 	/// <c>--write-config JSON [OUT]</c> encrypts a plain config file into Assets/Resources/config.bytes (or OUT) with the
 	/// game's own JsonUtils.SaveToFileSystemEncrypted and key GameConfig.Salt().
+	/// <c>--config JSON</c> runs with the shipped config plus the keys of that plain file (e.g. Assets/Config/server.json names a
+	/// serverUrl); when the config names a serverUrl the game-server stand-in is started there (players in DIR/GameServer), unless
+	/// <c>--no-game-server</c>; <c>--min-client-version V</c> makes it answer 1009 to the game (client 1.9.3) when V is newer.
 	/// </summary>
 	public static class Program
 	{
@@ -30,6 +37,9 @@ namespace Princess.Start
 			string assetsDir = null;
 			bool fast = false;
 			bool fresh = false;
+			string configFile = null;
+			bool gameServer = true;
+			string minClientVersion = null;
 			for (int i = 0; i < args.Length; i++)
 			{
 				switch (args[i])
@@ -52,6 +62,23 @@ namespace Princess.Start
 							return Usage();
 						}
 						assetsDir = args[i];
+						break;
+					case "--config":
+						if (++i >= args.Length)
+						{
+							return Usage();
+						}
+						configFile = args[i];
+						break;
+					case "--no-game-server":
+						gameServer = false;
+						break;
+					case "--min-client-version":
+						if (++i >= args.Length)
+						{
+							return Usage();
+						}
+						minClientVersion = args[i];
 						break;
 					case "--data":
 						if (++i >= args.Length)
@@ -83,7 +110,7 @@ namespace Princess.Start
 			}
 			EngineHost.PersistentDataPath = dataDir;
 
-			using (StartHost host = new StartHost(assetsDir))
+			using (StartHost host = configFile == null ? new StartHost(assetsDir) : StartHost.WithConfig(configFile, assetsDir))
 			{
 				Say("assets " + host.AssetsPath + ", player data " + dataDir);
 				if (!host.EnsureCdn())
@@ -93,6 +120,15 @@ namespace Princess.Start
 				else
 				{
 					Say("CDN replacement at " + host.CdnRoot + (host.Server != null ? " (started)" : " (already running)"));
+				}
+				if (gameServer && host.EnsureGameServer(Path.Combine(dataDir, "GameServer")))
+				{
+					Say("game-server stand-in at " + host.ServerUrl + (host.GameServer != null ? " (started, players in " + Path.Combine(dataDir, "GameServer") + ")" : " (already running)"));
+					if (host.GameServer != null)
+					{
+						host.GameServer.MinClientVersion = minClientVersion;
+						host.GameServer.Logged = line => Say("game server: " + line);
+					}
 				}
 				return Run(host, coreType, fast);
 			}
@@ -223,7 +259,10 @@ namespace Princess.Start
 				Console.Error.WriteLine(jsonFile + " is not a JSON object");
 				return 1;
 			}
-			GameConfig config = new GameConfig();
+			// The plugin sections are read by the config creators the game's start registers (BootstrapStartupTask.RegisterPlugins).
+			Service.Set(new PluginManager());
+			GameConfig config = Service.Set(new GameConfig());
+			BootstrapStartupTask.RegisterPlugins();
 			config.FromJson(json);
 			// SaveToFileSystemEncrypted makes the file's folder relative to the working folder, so it is given a relative path.
 			Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -236,7 +275,7 @@ namespace Princess.Start
 
 		static int Usage()
 		{
-			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR]");
+			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR] [--config JSON] [--no-game-server] [--min-client-version V]");
 			Console.Error.WriteLine("       Princess.Start --write-config CONFIG.json [OUT]");
 			return 2;
 		}

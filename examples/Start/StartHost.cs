@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using Boomlagoon.JSON;
 using Princess.Game.Config;
@@ -46,6 +47,15 @@ namespace Princess.Start
 
 		/// <summary>The CDN replacement started by this host (null when another one already served the root).</summary>
 		public CdnServer Server { get; private set; }
+
+		/// <summary>The game-server stand-in started by this host (null when the config names no serverUrl, or another one serves it).</summary>
+		public GameServer GameServer { get; private set; }
+
+		/// <summary>The serverUrl of the config, or null when it names none.</summary>
+		public string ServerUrl { get; private set; }
+
+		/// <summary>The temporary content copy made by WithConfig, removed on Dispose.</summary>
+		string contentCopy;
 
 		/// <summary>The object holding Core.</summary>
 		public GameObject CoreObject { get; private set; }
@@ -118,9 +128,83 @@ namespace Princess.Start
 			return true;
 		}
 
+		/// <summary>
+		/// A host whose content is a copy of assetsPath (the repo's Assets by default) in a temporary folder, whose config resource
+		/// is the shipped config with the keys of the plain JSON file configFile set (e.g. <c>Assets/Config/server.json</c>: its
+		/// serverUrl), written the game's way as --write-config does. The copy is removed on Dispose.
+		/// </summary>
+		public static StartHost WithConfig(string configFile, string assetsPath = null)
+		{
+			string source = Path.GetFullPath(assetsPath ?? FindRepoAssets());
+			JSONObject config = ReadConfig(source) ?? new JSONObject();
+			foreach (KeyValuePair<string, JSONValue> pair in JSONObject.Parse(File.ReadAllText(configFile)))
+			{
+				config[pair.Key] = pair.Value;
+			}
+			string copy = Path.Combine(Path.GetTempPath(), "princess-start-" + Guid.NewGuid().ToString("N"));
+			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(copy, Path.GetRelativePath(source, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+			string plain = Path.Combine(copy, "Config", "config.json");
+			Directory.CreateDirectory(Path.GetDirectoryName(plain));
+			File.WriteAllText(plain, config.ToString());
+			if (Program.WriteConfig(plain, Path.Combine(copy, "Resources", "config.bytes")) != 0)
+			{
+				throw new InvalidDataException("Cannot write the config made from " + configFile);
+			}
+			StartHost host = new StartHost(copy);
+			host.contentCopy = copy;
+			return host;
+		}
+
+		/// <summary>
+		/// Starts the game-server stand-in at the config's serverUrl (players kept in playersDir, in memory when null) unless
+		/// something already listens there; false when the config names no serverUrl.
+		/// </summary>
+		public bool EnsureGameServer(string playersDir)
+		{
+			JSONObject config = ReadConfig(AssetsPath);
+			JSONValue url = config == null ? null : config.GetValue("serverUrl");
+			if (url == null || url.Type != JSONValueType.String || string.IsNullOrEmpty(url.Str))
+			{
+				return false;
+			}
+			ServerUrl = url.Str;
+			if (GameServer == null)
+			{
+				try
+				{
+					GameServer = GameServer.StartFromConfigText(config.ToString(), playersDir);
+				}
+				catch (HttpListenerException)
+				{
+					// The port is taken: another stand-in (e.g. dotnet run --project stubs/Server) serves it.
+				}
+			}
+			return true;
+		}
+
 		/// <summary>Builds the scene with Core or the named Core subclass (Core.Awake runs here and starts loading).</summary>
 		public void Start(Type coreType)
 		{
+			// The build's scenes: Utilities.ReloadGame loads scene 0 (this scene again), QuitGame loads "QuitGame" (ApplicationQuit).
+			EngineHost.SceneNames.Clear();
+			EngineHost.SceneNames.Add("Main");
+			EngineHost.SceneNames.Add("QuitGame");
+			EngineHost.SceneLoader = name =>
+			{
+				if (name == "QuitGame")
+				{
+					new GameObject("ApplicationQuit").AddComponent<ApplicationQuit>();
+				}
+				else
+				{
+					CoreObject = StartScene.Build(coreType);
+				}
+			};
 			CoreObject = StartScene.Build(coreType);
 		}
 
@@ -295,13 +379,22 @@ namespace Princess.Start
 
 		#endregion
 
-		/// <summary>Stops the CDN replacement this host started.</summary>
+		/// <summary>Stops the CDN replacement and the game-server stand-in this host started; removes WithConfig's content copy.</summary>
 		public void Dispose()
 		{
+			if (GameServer != null)
+			{
+				GameServer.Dispose();
+				GameServer = null;
+			}
 			if (Server != null)
 			{
 				Server.Dispose();
 				Server = null;
+			}
+			if (contentCopy != null && Directory.Exists(contentCopy))
+			{
+				Directory.Delete(contentCopy, true);
 			}
 		}
 	}

@@ -12,7 +12,7 @@ namespace Princess.Start
 	/// Builds the scene's objects: the <c>UXSystem</c> root that UXCamera and ScreenManager look up by name
 	/// (Canvas + RectTransform, child <c>UICamera</c> with a Camera, <c>EventSystem</c> with the game's input
 	/// module, and <c>Layers/{Game,HUD,Window,TutorialShroud,Tutorial,Settings,Loading,Error}</c> each with a
-	/// UXLayer), then the object holding <c>Core</c> (or the Core subclass asked for), whose Awake starts the game.
+	/// UXLayer), then the object holding <c>Core</c> (or the Core subclass asked for), whose Awake starts the game, and the tester menu <c>ServerOverrideMenu</c>.
 	/// </summary>
 	public static class StartScene
 	{
@@ -42,6 +42,7 @@ namespace Princess.Start
 			BuildUXSystem();
 			GameObject core = new GameObject("Core");
 			core.AddComponent(coreType ?? typeof(Core));
+			core.AddComponent<ServerOverrideMenu>();
 			return core;
 		}
 
@@ -60,7 +61,10 @@ namespace Princess.Start
 			GameObject eventSystem = new GameObject("EventSystem");
 			eventSystem.transform.SetParent(root.transform, false);
 			eventSystem.AddComponent<EventSystem>();
-			eventSystem.AddComponent<GameInputModule>();
+			GameInputModule input = eventSystem.AddComponent<GameInputModule>();
+			// The scene's serialized layers: UI objects (layers 0 and 5) claim a pointer first; the world's event collider is on layer 9.
+			typeof(GameInputModule).GetField("uiEventLayer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(input, (LayerMask)33);
+			typeof(GameInputModule).GetField("gameEventLayer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(input, (LayerMask)512);
 
 			GameObject layers = new GameObject("Layers");
 			layers.transform.SetParent(root.transform, false);

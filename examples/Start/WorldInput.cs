@@ -15,8 +15,8 @@ namespace Princess.Start
 	/// <summary>
 	/// Typed world input (StartHost.Execute passes the lines it does not know): <c>tap X Y</c>, <c>drag X1 Y1 X2 Y2</c>,
 	/// <c>hold X Y SECONDS</c>, <c>zoom F</c> (a pinch whose finger spread changes by F pixels, F &gt; 0 closer), <c>back</c>,
-	/// <c>pause SECONDS</c> (the device sleeps that long) and <c>look</c> (prints the camera and the entities' screen
-	/// positions). Screen positions are pixels from the bottom left. A gesture is a touch per frame, set in Input before
+	/// <c>pause SECONDS</c> (the device sleeps that long), <c>native MESSAGE</c> (a native plugin message to Core, e.g.
+	/// <c>muteMusic:true</c>) and <c>look</c> (prints the camera and the entities' screen positions). Screen positions are pixels from the bottom left. A gesture is a touch per frame, set in Input before
 	/// each frame; while one runs, the next gesture line is NotYet.
 	/// </summary>
 	public static class WorldInput
@@ -38,6 +38,17 @@ namespace Princess.Start
 		public static StartHost.CommandResult Execute(string verb, string text)
 		{
 			string[] words = (text ?? string.Empty).Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+			if (verb == "native")
+			{
+				// A message from the native side, as the platform plugin sends it to the Core object (e.g. muteMusic:true).
+				GameObject core = GameObject.Find("Core");
+				if (words.Length != 2 || core == null)
+				{
+					return words.Length != 2 ? StartHost.CommandResult.Invalid : StartHost.CommandResult.NotYet;
+				}
+				core.SendMessage("NativeEvent", words[1]);
+				return StartHost.CommandResult.Done;
+			}
 			float[] n = new float[words.Length - 1];
 			for (int i = 1; i < words.Length; i++)
 			{
@@ -154,29 +165,40 @@ namespace Princess.Start
 		}
 
 		/// <summary>
-		/// Two fingers 300 px apart across the screen centre; finger 0 moves so the spread changes by pixels while finger 1
-		/// stays. A pinch starts once a finger is 0.1 inch from where it pressed, so a small one goes out that far first.
+		/// Pinches with finger 1 still near the right edge and finger 0 moving along the screen's middle row, so the spread
+		/// changes by pixels (in pinches of at most 900 px). Only finger 0 moves: the module reports a zoom for every
+		/// finger that has started to move, each measuring the change of the whole spread. A finger starts to move 0.1 inch
+		/// from where it pressed, so a small pinch goes that far out first and comes back.
 		/// </summary>
 		static List<Action> Pinch(float pixels)
 		{
-			Vector2 centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
-			Vector2 a = centre - new Vector2(150f, 0f);
-			Vector2 b = centre + new Vector2(150f, 0f);
+			List<Action> frames = new List<Action>();
+			float y = Screen.height / 2f;
+			Vector2 still = new Vector2(Screen.width - 100f, y);
 			float start = 0.1f * Utilities.ScreenDpi + 8f;
-			List<Action> frames = new List<Action> { Touches(new Touch(0, a, TouchPhase.Began), new Touch(1, b, TouchPhase.Began)) };
-			List<float> spreads = new List<float>();
-			if (Math.Abs(pixels) <= start)
+			float left = pixels;
+			do
 			{
-				spreads.Add(pixels >= 0f ? start : -start);
+				float part = Math.Max(-900f, Math.Min(900f, left));
+				left -= part;
+				// Zooming in starts close to finger 1 and moves away; zooming out starts far from it and moves closer.
+				Vector2 a = part >= 0f ? still - new Vector2(100f, 0f) : new Vector2(100f, y);
+				frames.Add(Touches(new Touch(0, a, TouchPhase.Began), new Touch(1, still, TouchPhase.Began)));
+				List<float> spreads = new List<float>();
+				if (Math.Abs(part) <= start)
+				{
+					spreads.Add(part >= 0f ? start : -start);
+				}
+				spreads.Add(part);
+				Vector2 moved = a;
+				foreach (float spread in spreads)
+				{
+					moved = a - new Vector2(spread, 0f);
+					frames.Add(Touches(new Touch(0, moved, TouchPhase.Moved), new Touch(1, still, TouchPhase.Stationary)));
+				}
+				frames.Add(Touches(new Touch(0, moved, TouchPhase.Ended), new Touch(1, still, TouchPhase.Ended)));
 			}
-			spreads.Add(pixels);
-			Vector2 moved = a;
-			foreach (float spread in spreads)
-			{
-				moved = a - new Vector2(spread, 0f);
-				frames.Add(Touches(new Touch(0, moved, TouchPhase.Moved), new Touch(1, b, TouchPhase.Stationary)));
-			}
-			frames.Add(Touches(new Touch(0, moved, TouchPhase.Ended), new Touch(1, b, TouchPhase.Ended)));
+			while (left != 0f);
 			return frames;
 		}
 

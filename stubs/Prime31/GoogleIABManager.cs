@@ -25,8 +25,24 @@ public class GoogleIABManager : AbstractManager
 
 	static GoogleIABManager()
 	{
-		// Answers belong to the engine run that asked for them.
+		// Answers and listeners belong to the engine run that asked for them.
 		EngineHost.Resetting += ClearPending;
+		EngineHost.Resetting += ClearListeners;
+	}
+
+	/// <summary>
+	/// Drops the listeners of an earlier engine run (a fresh engine is a fresh app).
+	/// </summary>
+	static void ClearListeners()
+	{
+		billingSupportedEvent = null;
+		billingNotSupportedEvent = null;
+		queryInventorySucceededEvent = null;
+		queryInventoryFailedEvent = null;
+		purchaseSucceededEvent = null;
+		purchaseFailedEvent = null;
+		consumePurchaseSucceededEvent = null;
+		consumePurchaseFailedEvent = null;
 	}
 
 	/// <summary>

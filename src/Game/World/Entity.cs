@@ -1489,6 +1489,7 @@ namespace Princess.Game.World
             // Modules are detached before the scene object goes, so they are cut off while its
             // objects still exist.
             DetachAllModules();
+            transitionInIndicatorBlockRemovalCallback = null;   // the indicator module is detached: a pending transition-in must not call it
             if (SceneObject != null)
             {
                 SceneObject.Destroy();

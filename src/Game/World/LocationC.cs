@@ -837,6 +837,10 @@ namespace Princess.Game.World
 		/// <returns>Loader Routine</returns>
 		public IEnumerator Unload()
 		{
+			// Keep the placed chunks and entities for the next load of this location (ReleaseJsonData dropped the loaded lists).
+			JSONObject placed = new JSONObject();
+			((IPersistable)this).Save(placed);
+			((IPersistable)this).Load(placed);
 			UnloadSkirt();
 
 			// give one frame to terminate scripts

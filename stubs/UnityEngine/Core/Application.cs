@@ -144,6 +144,9 @@ namespace UnityEngine
 
 		internal static void ResetApplication()
 		{
+			// A fresh engine has no log listeners (a plugin of an earlier run would write into this run's folders).
+			logMessageReceived = null;
+			logMessageReceivedThreaded = null;
 			lock (OpenedUrls)
 			{
 				OpenedUrls.Clear();

@@ -377,37 +377,44 @@ namespace UnityEngine
 
 		private static Vector3 ToEulerDegrees(Quaternion q)
 		{
-			q = Normalize(q);
-			// Rotation matrix elements needed for R = Ry * Rx * Rz.
-			float xx = q.x * q.x, yy = q.y * q.y, zz = q.z * q.z;
-			float xy = q.x * q.y, xz = q.x * q.z, yz = q.y * q.z;
-			float wx = q.w * q.x, wy = q.w * q.y, wz = q.w * q.z;
-			float m00 = 1f - 2f * (yy + zz);
-			float m02 = 2f * (xz + wy);
-			float m10 = 2f * (xy + wz);
-			float m11 = 1f - 2f * (xx + zz);
-			float m12 = 2f * (yz - wx);
-			float m20 = 2f * (xz - wy);
-			float m22 = 1f - 2f * (xx + yy);
-
-			float sx = Mathf.Clamp(-m12, -1f, 1f);
-			float ex;
-			float ey;
-			float ez;
-			if (Math.Abs(sx) < 0.99999f)
+			// Worked in double, so whole angles come back whole (Euler(0, 90, 0) gives y = 90).
+			double mag = Math.Sqrt((double)q.x * q.x + (double)q.y * q.y + (double)q.z * q.z + (double)q.w * q.w);
+			if (mag < Mathf.Epsilon)
 			{
-				ex = (float)Math.Asin(sx);
-				ey = (float)Math.Atan2(m02, m22);
-				ez = (float)Math.Atan2(m10, m11);
+				return Vector3.zero;
+			}
+			double x = q.x / mag, y = q.y / mag, z = q.z / mag, w = q.w / mag;
+			// Rotation matrix elements needed for R = Ry * Rx * Rz.
+			double xx = x * x, yy = y * y, zz = z * z;
+			double xy = x * y, xz = x * z, yz = y * z;
+			double wx = w * x, wy = w * y, wz = w * z;
+			double m00 = 1.0 - 2.0 * (yy + zz);
+			double m02 = 2.0 * (xz + wy);
+			double m10 = 2.0 * (xy + wz);
+			double m11 = 1.0 - 2.0 * (xx + zz);
+			double m12 = 2.0 * (yz - wx);
+			double m20 = 2.0 * (xz - wy);
+			double m22 = 1.0 - 2.0 * (xx + yy);
+
+			double sx = Math.Max(-1.0, Math.Min(1.0, -m12));
+			double ex;
+			double ey;
+			double ez;
+			if (Math.Abs(sx) < 0.99999)
+			{
+				ex = Math.Asin(sx);
+				ey = Math.Atan2(m02, m22);
+				ez = Math.Atan2(m10, m11);
 			}
 			else
 			{
 				// Gimbal lock: X is +-90, put the whole remaining turn on Y.
-				ex = sx > 0f ? (float)(Math.PI / 2) : (float)(-Math.PI / 2);
-				ey = (float)Math.Atan2(-m20, m00);
-				ez = 0f;
+				ex = sx > 0.0 ? Math.PI / 2 : -Math.PI / 2;
+				ey = Math.Atan2(-m20, m00);
+				ez = 0.0;
 			}
-			return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
+			const double RadToDeg = 180.0 / Math.PI;
+			return new Vector3(WrapDegrees((float)(ex * RadToDeg)), WrapDegrees((float)(ey * RadToDeg)), WrapDegrees((float)(ez * RadToDeg)));
 		}
 
 		private static float WrapDegrees(float angle)

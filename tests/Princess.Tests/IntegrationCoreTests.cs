@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Princess.Game.Controllers.GameStates;
+using Princess.Game.Data.Items;
+using Princess.Game.Events;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
+using Princess.Game.World;
+using Princess.Start;
+using Princess.Utils;
+using Princess.Utils.Diagnostics;
+using UnityEngine;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// The five integration cores, each run from the scene's start as examples/Start runs it (StartHost, the CDN
+	/// replacement over Assets/, the player's answers typed as their screens come up) into its test state, which reports
+	/// through Princess.Utils.Test.Integration.Assert: a failed check is an error "Assert.&lt;check&gt; failed: …".
+	/// </summary>
+	public class IntegrationCoreTests : IDisposable
+	{
+		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
+
+		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-integration-tests-" + Guid.NewGuid().ToString("N"));
+		readonly List<string> tempDirs = new List<string>();
+		readonly LogCapture log;
+		StartHost host;
+		int answered;
+
+		public IntegrationCoreTests()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			UnityEngine.Debug.Quiet = true;
+			EngineHost.PersistentDataPath = dataDir;
+			log = LogCapture.Start();
+		}
+
+		public void Dispose()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			Log.Reset();
+			UnityEngine.Debug.Quiet = false;
+			if (host != null)
+			{
+				host.Dispose();
+			}
+			tempDirs.Add(dataDir);
+			foreach (string dir in tempDirs)
+			{
+				try
+				{
+					Directory.Delete(dir, true);
+				}
+				catch (IOException)
+				{
+				}
+			}
+		}
+
+		/// <summary>Builds the scene with the core and runs frames, typing the answers as their screens come up, until done() or maxFrames.</summary>
+		bool Run(Type core, string assetsPath, Func<bool> done, int maxFrames)
+		{
+			host = new StartHost(assetsPath);
+			host.EnsureCdn();
+			host.Start(core);
+			int next = 0;
+			for (int frame = 0; frame < maxFrames; frame++)
+			{
+				if (done())
+				{
+					return true;
+				}
+				while (next < Answers.Length && host.Execute(Answers[next]) == StartHost.CommandResult.Done)
+				{
+					next++;
+					answered = next;
+				}
+				host.Frame();
+				host.PollStartedTasks();
+			}
+			return done();
+		}
+
+		static bool TestsDone()
+		{
+			TestState test = Service.Get<GameStateMachine>() == null ? null : Service.Get<GameStateMachine>().CurrentState as TestState;
+			return test != null && test.TestsDone;
+		}
+
+		List<string> FailedChecks()
+		{
+			return log.Messages(LogLevel.Error).Where(m => m.StartsWith("Assert.")).ToList();
+		}
+
+		/// <summary>A copy of the repo's Assets whose config names a free loopback port, changed by edit.</summary>
+		string CopyOfAssets(Action<string> edit)
+		{
+			string source = StartHost.FindRepoAssets();
+			string copy = Path.Combine(Path.GetTempPath(), "princess-assets-" + Guid.NewGuid().ToString("N"));
+			tempDirs.Add(copy);
+			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(copy, Path.GetRelativePath(source, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(copy, "Config", "config.json")));
+			config["cdnRoot"] = "http://127.0.0.1:" + port + "/cdn";
+			File.WriteAllText(Path.Combine(copy, "Config", "config.json"), config.ToJsonString());
+			Assert.Equal(0, Program.WriteConfig(Path.Combine(copy, "Config", "config.json"), Path.Combine(copy, "Resources", "config.bytes")));
+			edit(copy);
+			return copy;
+		}
+
+		[Theory]
+		[InlineData(typeof(UIIntegrationTest), "UITestState")]
+		[InlineData(typeof(EntityIntegrationTest), "EntityTestState")]
+		[InlineData(typeof(LocationIntegrationTest), "LocationTestState")]
+		public void TestCoreRunsItsTestStateToTheEndWithNoFailedCheckOnTheShippedContent(Type core, string testState)
+		{
+			Assert.True(Run(core, null, TestsDone, 6000), "tests not done; state " + StartHost.CurrentStateName + "; errors: " + string.Join(" | ", log.Messages(LogLevel.Error)));
+
+			Assert.Equal(testState, StartHost.CurrentStateName);
+			Assert.Empty(FailedChecks());
+			Assert.Empty(EngineHost.Exceptions);
+			// Entity and location tests load loc_bnb again while it is current: its chunks and entities come back.
+			Assert.DoesNotContain(log.Messages(LogLevel.Error), m => m.StartsWith("LoadChunks") || m.StartsWith("LoadEntities"));
+		}
+
+		[Fact]
+		public void TravelCorePlacesEntitiesAtHomeTravelsAwayAndBackAndFindsThemOnTheirTiles()
+		{
+			Assert.True(Run(typeof(TravelIntegrationTest), null, TestsDone, 6000), "tests not done; state " + StartHost.CurrentStateName + "; errors: " + string.Join(" | ", log.Messages(LogLevel.Error)));
+
+			Assert.Equal("TravelTestState", StartHost.CurrentStateName);
+			Assert.Empty(FailedChecks());
+			Assert.Empty(EngineHost.Exceptions);
+			// The test state stays current: the machine refuses TravelState after it, three times (home, away, home).
+			Assert.Equal(3, log.Messages(LogLevel.Error).Count(m => m == "Failed to change GameState from TravelTestState to TravelState"));
+			Location home = Service.Get<GameWorld>().CurrentLocation;
+			Assert.Equal("loc_travel_test", home.Name);
+			Entity woodpile = home.GetEntity(home.GetEntities("ent_bnb_woodpile").Single());
+			Assert.Equal(new Vector2(9, 9), woodpile.Tile);
+			Assert.Equal(90f, woodpile.RotationY);
+		}
+
+		[Fact]
+		public void IntegrationCoreQuickStartsIntoIntegrationHomeStateWithTheAssetViewer()
+		{
+			Assert.True(Run(typeof(IntegrationCore), null, () => StartHost.CurrentStateName == "IntegrationHomeState", 3000), "state " + StartHost.CurrentStateName);
+			EngineHost.RunFrames(5);
+
+			// Quick start: no sunset, COPPA or story screen to answer; the content group is unlocked and the player is at level 14.
+			Assert.Equal(0, answered);
+			Assert.True(Service.Get<Princess.Game.Player.PlayerData>().GetScalar("cg_bnb") >= 1);
+			Assert.Equal(14, Service.Get<Princess.Game.Player.PlayerData>().GetScalar("level"));
+			Assert.NotNull(StartHost.FindActive<UnityEngine.UI.Button>("select_asset_button", b => true));
+			Assert.Empty(FailedChecks());
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void TravelEntityThatDoesNotComeBackToItsTileIsReportedAsAFailedCheck()
+		{
+			string assets = CopyOfAssets(dir => File.Copy(
+				Path.Combine(AppContext.BaseDirectory, "Data", "Integration", "travel_test_entities_off_tile.json"),
+				Path.Combine(dir, "Resources", "travel_test_entities.json"), true));
+
+			Assert.True(Run(typeof(TravelIntegrationTest), assets, TestsDone, 6000), "tests not done; state " + StartHost.CurrentStateName + "; errors: " + string.Join(" | ", log.Messages(LogLevel.Error)));
+
+			List<string> failed = FailedChecks();
+			Assert.Single(failed);
+			Assert.Equal("Assert.True failed: Entity [ent_bnb_fountain] tile: (4.0, 4.0) is not (4.5, 4.0)", failed[0]);
+		}
+
+		[Fact]
+		public void OnlyTheIntegrationMachineEntersIntegrationHomeWhileEveryMachineEntersTestStatesAndKeepsThemOnTravel()
+		{
+			GameStateMachine machine = new GameStateMachine();
+			GameReadyState ready = new GameReadyState();
+			foreach (TestState test in new TestState[] { new UITestState(), new EntityTestState(), new LocationTestState(), new TravelTestState() })
+			{
+				Assert.True(machine.IsLegalTransition(ready, test), test.GetType().Name);
+				Assert.False(machine.IsLegalTransition(test, new TravelState()), test.GetType().Name);
+			}
+			Assert.False(machine.IsLegalTransition(ready, new IntegrationHomeState()));
+			Assert.True(new IntegrationStateMachine().IsLegalTransition(ready, new IntegrationHomeState()));
+		}
+
+		[Fact]
+		public void FailedCheckLogsAnErrorNamingTheCheckAndReturnsFalseAndADestroyedObjectCountsAsNull()
+		{
+			GameObject destroyed = new GameObject("gone");
+			UnityEngine.Object.DestroyImmediate(destroyed);
+
+			Assert.True(Princess.Utils.Test.Integration.Assert.True(true, "never logged"));
+			Assert.True(Princess.Utils.Test.Integration.Assert.NotNull(new GameObject("here"), "never logged"));
+			Assert.False(Princess.Utils.Test.Integration.Assert.False(true, "Entity {0} marked as {1}", "ent_a", "@STATIC"));
+			Assert.False(Princess.Utils.Test.Integration.Assert.NotNull(destroyed, "Unable to create entity {0}", "ent_b"));
+			Assert.False(Princess.Utils.Test.Integration.Assert.NotNull(null, "CurrentLocation is null"));
+
+			Assert.Equal(new[] { "Assert.False failed: Entity ent_a marked as @STATIC", "Assert.NotNull failed: Unable to create entity ent_b", "Assert.NotNull failed: CurrentLocation is null" }, FailedChecks());
+		}
+	}
+}

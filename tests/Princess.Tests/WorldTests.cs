@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Princess.Game.Cameras;
+using Princess.Game.Controllers.GameStates;
+using Princess.Game.Data;
+using Princess.Game.Data.Items;
+using Princess.Game.Events;
+using Princess.Game.Player;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
+using Princess.Game.World;
+using Princess.Game.World.Module;
+using Princess.Start;
+using Princess.Utils;
+using Princess.Utils.Diagnostics;
+using UnityEngine;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// Playing in the location on the running game (StartHost, typed lines): taps and drags through the EventSystem's input
+	/// module to the world, a character walking to its task, travel away and back, and the reload after a long sleep.
+	/// </summary>
+	public class WorldTests : IDisposable
+	{
+		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
+
+		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-world-tests-" + Guid.NewGuid().ToString("N"));
+		readonly LogCapture log;
+		StartHost host;
+
+		public WorldTests()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			WorldInput.Reset();
+			UnityEngine.Debug.Quiet = true;
+			EngineHost.PersistentDataPath = dataDir;
+			log = LogCapture.Start();
+		}
+
+		public void Dispose()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			WorldInput.Reset();
+			Log.Reset();
+			UnityEngine.Debug.Quiet = false;
+			if (host != null)
+			{
+				host.Dispose();
+			}
+			try
+			{
+				Directory.Delete(dataDir, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+
+		/// <summary>Answers the start's screens until HomeState (the first time the host and scene are built).</summary>
+		void Home()
+		{
+			if (host == null)
+			{
+				host = new StartHost();
+				host.EnsureCdn();
+				host.Start(typeof(Core));
+			}
+			// A reloaded game may skip screens it already asked, so each frame tries every answer not given yet.
+			List<string> answers = Answers.ToList();
+			for (int frame = 0; frame < 3000 && StartHost.CurrentStateName != "HomeState"; frame++)
+			{
+				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
+				host.Frame();
+			}
+			Assert.Equal("HomeState", StartHost.CurrentStateName);
+			Frames(10);
+		}
+
+		void Frames(int n)
+		{
+			for (int i = 0; i < n; i++)
+			{
+				host.Frame();
+			}
+		}
+
+		/// <summary>Types a line and runs frames until it is carried out and its gesture has ended.</summary>
+		void Type(string line)
+		{
+			StartHost.CommandResult result = host.Execute(line);
+			for (int i = 0; i < 300 && result == StartHost.CommandResult.NotYet; i++)
+			{
+				host.Frame();
+				result = host.Execute(line);
+			}
+			Assert.Equal(StartHost.CommandResult.Done, result);
+			for (int i = 0; i < 600 && WorldInput.Busy; i++)
+			{
+				host.Frame();
+			}
+		}
+
+		static Vector2 ScreenPointOf(Entity entity)
+		{
+			return Service.Get<LocationCamera>().MainCamera.WorldToScreenPoint(entity.EntityCenterWorld);
+		}
+
+		static bool Travelled(string location)
+		{
+			return !Service.Get<GameWorld>().IsLoading && StartHost.CurrentStateName == "HomeState" && Service.Get<Location>().Name == location;
+		}
+
+		[Fact]
+		public void DragPansTheCameraWithInertiaAndATapPicksTheEntityUnderTheFingerOpeningItsSpeedUpScreen()
+		{
+			Home();
+			LocationCamera camera = Service.Get<LocationCamera>();
+			Vector3 aim = camera.AimTarget;
+
+			Type("drag 640 360 440 360");
+			Vector3 released = camera.AimTarget;
+			Frames(30);
+
+			// Dragging the ground left moves the aim the other way along the screen's right axis; the view keeps gliding after release.
+			Vector3 right = camera.MainCamera.transform.right;
+			Assert.True(Vector3.Dot(released - aim, right) > 10f, "drag moved the aim " + (released - aim));
+			Assert.True(Vector3.Dot(camera.AimTarget - released, right) > 1f, "no glide after release");
+			Vector3 glided = camera.AimTarget;
+			Frames(60);
+			Assert.True((camera.AimTarget - glided).magnitude < (glided - released).magnitude, "the glide does not slow down");
+
+			List<string> tapped = new List<string>();
+			Service.Get<GameEvents>().AddEventHandler(GameEventType.TAP_ON_ENTITY, args => tapped.Add((string)args[0]));
+			Location location = Service.Get<Location>();
+			Entity cottage = location.GetFirstEntity("ent_bnb_cottage");
+			Vector2 point = ScreenPointOf(cottage);
+			Type("tap " + (int)point.x + " " + (int)point.y);
+			host.RunUntil(() => Service.Get<ScreenManager>().GetScreen<SpeedUpScreen>() != null, 60);
+
+			Assert.Equal(new[] { "ent_bnb_cottage" }, tapped);
+			Assert.NotNull(Service.Get<ScreenManager>().GetScreen<SpeedUpScreen>());
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void CharacterStartingATaskWalksAPathToItsDestination()
+		{
+			Home();
+			Location location = Service.Get<Location>();
+			Entity rose = location.GetFirstEntity("char_bnb_rose");
+			Entity cottage = location.GetFirstEntity("ent_bnb_cottage");
+			EntityCharacterModule character = rose.GetModule<EntityCharacterModule>();
+			// Rose starts locked; her unlock is the one the unlock screen pays for.
+			character.ItemInstance.UnlockCharacter(character.ItemInstance.ActiveCharacterUnlockItem);
+			Assert.True(host.RunUntil(() => rose.Unlocked && !character.IsBusy, 120));
+
+			rose.GetModule<EntityTaskModule>().OpenTaskFromHUD();
+			CharacterTaskScreen screen = null;
+			Assert.True(host.RunUntil(() => (screen = Service.Get<ScreenManager>().GetScreen<CharacterTaskScreen>()) != null && screen.IsLoaded, 120));
+			// What dropping the task on the character does.
+			screen.StartTask(Service.Get<GameData>().GetItem<TaskItem>("task_bnb_rose_bake"), "char_bnb_rose");
+
+			EntityPathingModule pathing = rose.GetModule<EntityPathingModule>();
+			List<Vector2> tiles = new List<Vector2> { rose.Tile };
+			bool walked = false;
+			for (int i = 0; i < 300 && !(walked && !pathing.IsPathing); i++)
+			{
+				host.Frame();
+				walked |= pathing.IsPathing;
+				if (tiles.Last() != rose.Tile)
+				{
+					tiles.Add(rose.Tile);
+				}
+			}
+
+			Assert.True(walked);
+			Assert.Equal(new Vector2(12, 3), tiles.First());
+			Assert.True(tiles.Count >= 3, "tiles " + string.Join(" ", tiles));
+			// She ends at the cottage's character spot, inside its 4x4 footprint at (6,6).
+			Vector2 end = tiles.Last();
+			Assert.True(end.x >= cottage.Tile.x && end.x < cottage.Tile.x + 4 && end.y >= cottage.Tile.y && end.y < cottage.Tile.y + 4, "ended at " + end);
+		}
+
+		[Fact]
+		public void TravelToAnotherLocationAndBackRestoresThePlacedEntities()
+		{
+			Home();
+			GamePlayer player = Service.Get<GamePlayer>();
+			Func<List<string>> placed = () => Service.Get<Location>().GetEntities<EntityItem>()
+				.Select(pair => pair.Value.UID + " " + pair.Value.Tile + " " + pair.Value.RotationY).OrderBy(s => s).ToList();
+			List<string> before = placed();
+			// The cottage was placed by the story pick, not by the location's file.
+			Assert.Contains(before, s => s.StartsWith("ent_bnb_cottage (6.0, 6.0)"));
+
+			player.Travel("loc_travel_test", new HomeState());
+			Assert.True(host.RunUntil(() => Travelled("loc_travel_test"), 600));
+			Assert.DoesNotContain(placed(), s => s.StartsWith("ent_bnb_cottage"));
+
+			player.Travel("loc_bnb", new HomeState());
+			Assert.True(host.RunUntil(() => Travelled("loc_bnb"), 600));
+			Assert.Equal(before, placed());
+			Assert.DoesNotContain(log.Messages(LogLevel.Error), m => m.Contains("LoadChunks") || m.Contains("LoadEntities"));
+		}
+
+		[Fact]
+		public void SleepLongerThanMaxSleepTimeReloadsTheGameAndShorterDoesNot()
+		{
+			Home();
+			int maxSleep = Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue;
+			Core first = UnityEngine.Object.FindObjectOfType<Core>();
+
+			Type("pause " + (maxSleep - 60));
+			Frames(5);
+			Assert.Same(first, UnityEngine.Object.FindObjectOfType<Core>());
+			Assert.Equal("HomeState", StartHost.CurrentStateName);
+
+			Type("pause " + (maxSleep + 1));
+			Frames(5);
+			Core second = UnityEngine.Object.FindObjectOfType<Core>();
+			Assert.NotNull(second);
+			Assert.NotSame(first, second);
+			// The reloaded scene starts the game again from the first startup task.
+			Home();
+		}
+	}
+}
