@@ -176,7 +176,7 @@ namespace Princess.Start
 					waitingLine = null;
 					if (result == StartHost.CommandResult.Invalid)
 					{
-						Say("not a command: " + line.Trim() + " (click NAME | type NAME TEXT | wait NAME | quit)");
+						Say("not a command: " + line.Trim() + " (click NAME | type NAME TEXT | wait NAME | tap X Y | drag X1 Y1 X2 Y2 | hold X Y S | zoom F | back | pause S | native MSG | look | quit)");
 					}
 					else if (result == StartHost.CommandResult.Quit)
 					{

@@ -1,6 +1,7 @@
 // The host's part of a run (what Unity's player does around the game): content paths, the CDN replacement, the frame loop and the player's typed input.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -56,6 +57,9 @@ namespace Princess.Start
 
 		/// <summary>The temporary content copy made by WithConfig, removed on Dispose.</summary>
 		string contentCopy;
+
+		/// <summary>The game time a <c>wait SECONDS</c> line waits for (-1 when none runs).</summary>
+		float waitUntil = -1f;
 
 		/// <summary>The object holding Core.</summary>
 		public GameObject CoreObject { get; private set; }
@@ -233,7 +237,8 @@ namespace Princess.Start
 		/// <summary>
 		/// Carries out one typed line: <c>click NAME</c> presses the active, interactable button of that name (the newest
 		/// one when several); <c>type NAME TEXT</c> enters TEXT into the active input field of that name; <c>wait NAME</c>
-		/// is done once the game state is NAME or an active object is named NAME; <c>quit</c> sends the quit messages.
+		/// is done once the game state is NAME or an active object is named NAME (<c>wait SECONDS</c>: once that much game time
+		/// has passed); <c>quit</c> sends the quit messages.
 		/// </summary>
 		public CommandResult Execute(string line)
 		{
@@ -272,6 +277,17 @@ namespace Princess.Start
 				}
 				case "wait":
 				{
+					float seconds;
+					if (float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+					{
+						waitUntil = waitUntil < 0f ? Time.time + seconds : waitUntil;
+						if (Time.time < waitUntil)
+						{
+							return CommandResult.NotYet;
+						}
+						waitUntil = -1f;
+						return CommandResult.Done;
+					}
 					bool reached = CurrentStateName == parts[1] || FindActive<Transform>(parts[1], t => true) != null;
 					return reached ? CommandResult.Done : CommandResult.NotYet;
 				}
@@ -382,6 +398,7 @@ namespace Princess.Start
 		/// <summary>Stops the CDN replacement and the game-server stand-in this host started; removes WithConfig's content copy.</summary>
 		public void Dispose()
 		{
+			EngineHost.SceneLoader = null;
 			if (GameServer != null)
 			{
 				GameServer.Dispose();

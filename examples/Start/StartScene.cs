@@ -2,6 +2,7 @@
 using System;
 using System.Reflection;
 using Princess.Game.UserInput;
+using Princess.Utils;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -50,13 +51,19 @@ namespace Princess.Start
 		public static GameObject BuildUXSystem()
 		{
 			GameObject root = new GameObject("UXSystem");
-			root.AddComponent<RectTransform>();
+			// The overlay canvas covers the screen (its world units are pixels); the UI camera sees it pixel for pixel.
+			RectTransform canvasRect = root.AddComponent<RectTransform>();
+			canvasRect.sizeDelta = new Vector2(Screen.width, Screen.height);
+			canvasRect.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 			root.AddComponent<Canvas>();
 			root.AddComponent<GraphicRaycaster>();
 
 			GameObject uiCamera = new GameObject("UICamera");
 			uiCamera.transform.SetParent(root.transform, false);
-			uiCamera.AddComponent<Camera>();
+			uiCamera.transform.localPosition = new Vector3(0f, 0f, -100f);
+			Camera camera = uiCamera.AddComponent<Camera>();
+			camera.orthographic = true;
+			camera.orthographicSize = Screen.height / 2f;
 
 			GameObject eventSystem = new GameObject("EventSystem");
 			eventSystem.transform.SetParent(root.transform, false);
@@ -68,12 +75,12 @@ namespace Princess.Start
 
 			GameObject layers = new GameObject("Layers");
 			layers.transform.SetParent(root.transform, false);
-			layers.AddComponent<RectTransform>();
+			UXUtils.StretchFull(layers.AddComponent<RectTransform>());
 			for (int i = 0; i < LayerNames.Length; i++)
 			{
 				GameObject layer = new GameObject(LayerNames[i]);
 				layer.transform.SetParent(layers.transform, false);
-				layer.AddComponent<RectTransform>();
+				UXUtils.StretchFull(layer.AddComponent<RectTransform>());
 				layer.AddComponent<UXLayer>();
 			}
 			return root;

@@ -16,8 +16,9 @@ namespace Princess.Start
 	/// Typed world input (StartHost.Execute passes the lines it does not know): <c>tap X Y</c>, <c>drag X1 Y1 X2 Y2</c>,
 	/// <c>hold X Y SECONDS</c>, <c>zoom F</c> (a pinch whose finger spread changes by F pixels, F &gt; 0 closer), <c>back</c>,
 	/// <c>pause SECONDS</c> (the device sleeps that long), <c>native MESSAGE</c> (a native plugin message to Core, e.g.
-	/// <c>muteMusic:true</c>) and <c>look</c> (prints the camera and the entities' screen positions). Screen positions are pixels from the bottom left. A gesture is a touch per frame, set in Input before
-	/// each frame; while one runs, the next gesture line is NotYet.
+	/// <c>muteMusic:true</c>) and <c>look</c> (prints the camera and the entities' screen positions). Screen positions are
+	/// pixels from the bottom left. A gesture is a touch per frame, set in Input before each frame; while one runs, the next
+	/// gesture line is NotYet.
 	/// </summary>
 	public static class WorldInput
 	{
@@ -49,7 +50,7 @@ namespace Princess.Start
 				core.SendMessage("NativeEvent", words[1]);
 				return StartHost.CommandResult.Done;
 			}
-			float[] n = new float[words.Length - 1];
+			float[] n = new float[Math.Max(0, words.Length - 1)];
 			for (int i = 1; i < words.Length; i++)
 			{
 				if (!float.TryParse(words[i], NumberStyles.Float, CultureInfo.InvariantCulture, out n[i - 1]))

@@ -40,7 +40,7 @@ namespace Cytera.MobileConnector.Ads
 		}
 
 		/// <summary>
-		/// Drops every scheduled event (used when a test resets the SDK).
+		/// Drops every scheduled event and the listeners of the earlier engine run (used when a test resets the SDK).
 		/// </summary>
 		internal static void ClearScheduled()
 		{
@@ -48,6 +48,11 @@ namespace Cytera.MobileConnector.Ads
 			{
 				pending.Clear();
 			}
+			rewardedVideoAdDidLoadAdEvent = null;
+			rewardedVideoAdDidFailToLoadEvent = null;
+			rewardedVideoAdDidFailToPlayEvent = null;
+			rewardedVideoAdShouldRewardEvent = null;
+			rewardedVideoAdDidDisappearEvent = null;
 		}
 
 		private void Update()

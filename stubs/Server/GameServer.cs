@@ -31,7 +31,8 @@ namespace Princess.Server
 	/// player's data; keepAlive, client log, error and getSyncContent just succeed;</item>
 	/// <item>any other action: 900 (command not run).</item>
 	/// </list>
-	/// With MinClientVersion set, a batch from an older client gets 1009 (client too old) for every command.
+	/// With MinClientVersion set, a batch from an older client gets 1009 (client too old) for every command but the auth ones
+	/// (so the client, signed in, hears it at player.login).
 	/// </summary>
 	public sealed class GameServer : IDisposable
 	{
@@ -90,7 +91,7 @@ namespace Princess.Server
 		/// <summary>The environment name answered in the content config.</summary>
 		public string Environment { get; set; }
 
-		/// <summary>When set (e.g. "1.9.4"), batches from an older clientVersion get status 1009.</summary>
+		/// <summary>When set (e.g. "1.9.4"), commands (but auth.*) from an older clientVersion get status 1009.</summary>
 		public string MinClientVersion { get; set; }
 		#endregion
 
@@ -313,7 +314,7 @@ namespace Princess.Server
 				string action = Text(command, "action") ?? string.Empty;
 				JsonObject args = command["args"] as JsonObject ?? new JsonObject();
 				JsonObject answer = new JsonObject { ["requestId"] = command["requestId"].DeepClone(), ["status"] = Success, ["result"] = null };
-				if (tooOld)
+				if (tooOld && !action.StartsWith("auth.", StringComparison.Ordinal))
 				{
 					Fail(answer, ClientVersionTooOld, "client version " + clientVersion + " is older than " + MinClientVersion);
 				}

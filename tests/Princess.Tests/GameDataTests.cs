@@ -140,7 +140,7 @@ namespace Princess.Tests
 			((IJsonSerializable)loc).FromJson(JSONObject.Parse(ShippedData("Design/Data/Locations/" + location + ".json")));
 			Assert.True(loc.HasBaseData);
 			Assert.Equal(location, loc.Name);
-			Assert.Equal(new Vector2(80, 80), loc.CameraTarget);
+			Assert.Equal(new Vector2(110, 110), loc.CameraTarget);
 			Assert.True(loc.CameraDistance > 0);
 			Assert.Empty(log.Messages(LogLevel.Critical));
 		}

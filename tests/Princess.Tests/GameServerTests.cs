@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Boomlagoon.JSON;
 using Princess.Game.BILogging;
 using Princess.Game.Events;
@@ -8,7 +9,10 @@ using Princess.Game.Player;
 using Princess.Game.Server.Commands;
 using Princess.Game.Server.Utils;
 using Princess.Game.Server.Veltanor;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
 using Princess.Server;
+using Princess.Start;
 using Princess.Utils;
 using UnityEngine;
 using Xunit;
@@ -23,6 +27,7 @@ namespace Princess.Tests
 	{
 		readonly string folder = Path.Combine(Path.GetTempPath(), "princess-gameserver-" + Guid.NewGuid().ToString("N"));
 		GameServer server;
+		StartHost host;
 
 		public GameServerTests()
 		{
@@ -35,6 +40,10 @@ namespace Princess.Tests
 
 		public void Dispose()
 		{
+			if (host != null)
+			{
+				host.Dispose();
+			}
 			server.Dispose();
 			Service.ResetAll();
 			EngineHost.Reset();
@@ -62,6 +71,92 @@ namespace Princess.Tests
 			api.StartLoginProcess();
 			Assert.True(EngineHost.RunUntil(() => status.HasValue, 300), "no login result");
 			return status.Value;
+		}
+
+		/// <summary>
+		/// A start as examples/Start runs it with <c>--config</c>: the shipped config with a serverUrl (and a cdnRoot) on free
+		/// loopback ports, the host's game-server stand-in keeping its players in the test folder. Types the answers that come
+		/// up, in order, until done() or maxFrames.
+		/// </summary>
+		bool Start(string configFile, Func<bool> done, int maxFrames, Action<GameServer> setUp = null, params string[] answers)
+		{
+			if (host != null)
+			{
+				host.Dispose();
+				EngineHost.Reset();
+				Service.ResetAll();
+			}
+			host = StartHost.WithConfig(configFile);
+			Assert.True(host.EnsureCdn());
+			Assert.True(host.EnsureGameServer(Path.Combine(folder, "server")));
+			Assert.NotNull(host.GameServer);
+			if (setUp != null)
+			{
+				setUp(host.GameServer);
+			}
+			host.Start(typeof(Core));
+			int next = 0;
+			for (int frame = 0; frame < maxFrames && !done(); frame++)
+			{
+				while (next < answers.Length && host.Execute(answers[next]) == StartHost.CommandResult.Done)
+				{
+					next++;
+				}
+				host.Frame();
+				host.PollStartedTasks();
+			}
+			return done();
+		}
+
+		string ServerConfig()
+		{
+			string file = Path.Combine(folder, "server.json");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(file, "{\"serverUrl\": \"http://127.0.0.1:" + GameServer.FreePort() + "\", \"cdnRoot\": \"http://127.0.0.1:" + GameServer.FreePort() + "/cdn\"}");
+			return file;
+		}
+
+		[Fact]
+		public void StartAgainstTheServerRegistersReachesHomeUploadsThePlayersSaveAndLogsInWithTheStoredIdNextTime()
+		{
+			string config = ServerConfig();
+			GameServer first = null;
+			Assert.True(Start(config, () => StartHost.CurrentStateName == "HomeState", 3000, s => first = s,
+				"click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button"), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+			Assert.IsType<ServerAPIGame>(Service.Get<IServerAPI>());
+			string playerId = ((ServerAPIGame)Service.Get<IServerAPI>()).PlayerId;
+			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login", "player.content.get" }, first.Actions.Take(3));
+
+			// The first save after login goes up as a batch: the age the player typed at the age gate reaches the server.
+			Assert.True(host.RunUntil(() => first.Actions.Contains("player.update.async.blob"), 300), "no save uploaded");
+			Assert.Equal("30", (string)first.Players.Find(playerId).Blob["age"]);
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+
+			// The next start (the server restarted from its players file) proves the stored secret and gets the stored save.
+			GameServer second = null;
+			Assert.True(Start(config, () => StartHost.CurrentStateName == "HomeState", 3000, s => second = s,
+				"click acknowledge_button", "click story_unlock_button"), "second start: HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+			Assert.Equal(new[] { "auth.getAuthToken", "player.login", "player.content.get" }, second.Actions.Take(3));
+			ServerAPIGame api = (ServerAPIGame)Service.Get<IServerAPI>();
+			Assert.Equal(playerId, api.PlayerId);
+			Assert.False((bool)api.LoginResult.ResultJSON["isNewPlayer"]);
+			Assert.Equal("30", (string)api.LoginResult.ResultJSON["age"]);
+			Assert.Equal(1, second.Players.Count);
+		}
+
+		[Fact]
+		public void StartAgainstAServerThatRefusesTheClientVersionEndsOnTheForceUpdateScreen()
+		{
+			GameServer refusing = null;
+			Func<bool> updateShown = () => Service.Get<ScreenManager>() != null && Service.Get<ScreenManager>().GetScreen<ForceUpdateScreen>() != null
+				&& Service.Get<ScreenManager>().GetScreen<ForceUpdateScreen>().IsLoaded;
+			Assert.True(Start(ServerConfig(), updateShown, 600, s => { refusing = s; s.MinClientVersion = "1.9.4"; }), "no ForceUpdateScreen; last task " + host.StartedTasks.LastOrDefault());
+			EngineHost.RunFrames(30);
+
+			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login" }, refusing.Actions);
+			Assert.NotNull(StartHost.FindActive<UnityEngine.UI.Button>("update_button", b => b.IsInteractable()));
+			Assert.Equal("ApplicationLoadState: ServerLoginTask", host.StartedTasks.Last());
+			Assert.Equal("ApplicationLoadState", StartHost.CurrentStateName);
 		}
 
 		[Fact]

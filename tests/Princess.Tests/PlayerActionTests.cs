@@ -5,6 +5,7 @@ using System.Linq;
 using Princess.Game.Data;
 using Princess.Game.Data.Items;
 using Princess.Game.Player;
+using Princess.Game.Player.Module;
 using Princess.Game.World;
 using Princess.Game.World.EntityStates;
 using Princess.Start;
@@ -134,6 +135,12 @@ namespace Princess.Tests
 			return found != null && found.Click();
 		}
 
+		/// <summary>Carries out the typed line (waiting frames until it can be done) and fails the test when it never can.</summary>
+		void Click(string line)
+		{
+			Assert.True(Do(line) == StartHost.CommandResult.Done, "could not: " + line + " (screens: " + Screens() + ")");
+		}
+
 		StartHost.CommandResult Do(string line)
 		{
 			for (int i = 0; i < 300; i++)
@@ -172,20 +179,16 @@ namespace Princess.Tests
 			Tap(cottage);
 			EngineHost.RunFrames(5);
 			Assert.Equal(EntityState.Action, cottage.StateMachine.CurrentState);
-			output.WriteLine(Screens());
 
-			Assert.Equal(StartHost.CommandResult.Done, Do("click task_entity_buy_button"));
+			Click("click task_entity_buy_button");
 			EngineHost.RunFrames(5);
-			output.WriteLine(Screens());
 			// Paying to finish collects at once (payToAdvance): the step's rewards come with the speed-up.
 			Assert.Equal(24, Player.GetScalar("hard"));
 			Assert.Equal(315, Player.GetScalar("soft"));
 			Assert.Equal(2, Player.GetScalar("xp"));
-			output.WriteLine("state after speedup " + cottage.StateMachine.CurrentState);
 			Do("click close_button");
 			host.RunUntil(() => StartHost.FindActive<Transform>("ui_entity_status", t => true) == null, 100);
 			host.RunUntil(() => cottage.StateMachine.CurrentState == EntityState.Ready, 100);
-			output.WriteLine(Screens() + " " + cottage.StateMachine.CurrentState);
 
 			// Started again, the step runs its 30 s and is collected by a tap.
 			Tap(cottage);
@@ -201,32 +204,199 @@ namespace Princess.Tests
 			EngineHost.RunFrames(90);
 			Assert.Equal("330", Hud("soft_currency_text"));
 			Assert.Equal("24", Hud("hard_currency_text"));
-			foreach (string m in log.Messages(LogLevel.Error).Concat(log.Messages(LogLevel.Warning)))
+		}
+
+		[Fact]
+		public void MarketEntityIsBoughtAndPlacedThenMovedAndStored()
+		{
+			StartToHome();
+			EntityItem woodpileItem = Service.Get<GameData>().GetItem<EntityItem>("ent_bnb_woodpile");
+			GameData.ParseReward(((IMarketItem)woodpileItem).Cost[0], out int cost, out string currency, out GameData.ScalarOperation op);
+			Assert.Equal("soft", currency);
+
+			// Buy: the marketplace cell's button starts placement; the new entity is dragged off the cottage and confirmed.
+			Click("click market_button");
+			EngineHost.RunFrames(30);
+			Assert.True(ClickIn("grid_item_template_market_item_ent_bnb_woodpile", "market_item_button"));
+			EngineHost.RunFrames(30);
+			Entity woodpile = Service.Get<GamePlayer>().EditTarget;
+			Assert.Equal("ent_bnb_woodpile", woodpile.UID);
+			Assert.Equal(0, woodpile.ServerInstanceId);
+			Drag(woodpile, new Vector2(12, 10));
+			Click("click confirm_button");
+			EngineHost.RunFrames(30);
+			Assert.Equal(300 - cost, Player.GetScalar("soft"));
+			Assert.Equal(10, Player.GetScalar("xp"));
+			Assert.True(woodpile.ServerInstanceId > 1000);
+			Assert.Equal(new Vector2(12, 10), woodpile.Tile);
+			Assert.Equal(GamePlayer.PlayerMode.Playing, Service.Get<GamePlayer>().Mode);
+			EngineHost.RunFrames(60);
+			Assert.Equal((300 - cost).ToString(), Hud("soft_currency_text"));
+
+			// Move: a long press puts the fountain in edit mode, a drag and confirm place it on its new tile.
+			Entity fountain = Find("ent_bnb_fountain");
+			Hold(fountain, 2f);
+			EngineHost.RunFrames(10);
+			Assert.Same(fountain, Service.Get<GamePlayer>().EditTarget);
+			Drag(fountain, new Vector2(3, 8));
+			Click("click confirm_button");
+			EngineHost.RunFrames(30);
+			Assert.Equal(new Vector2(3, 8), fountain.Tile);
+			Assert.Equal(300 - cost, Player.GetScalar("soft"));
+
+			// Store: edit mode again, then the bar's storage button takes it out of the world into storage.
+			Hold(fountain, 2f);
+			EngineHost.RunFrames(10);
+			Click("click storage_button");
+			EngineHost.RunFrames(30);
+			Assert.Equal(1, Player.GetScalar("storage_count"));
+			Assert.Equal(1, Player.GetScalar("ent_bnb_fountain"));
+			Assert.DoesNotContain(Service.Get<Location>().GetEntities<EntityItem>(), kv => kv.Value.UID == "ent_bnb_fountain");
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void LockedChunkRefusesUntilTheLevelIsReachedThenUnlocksThroughItsSequence()
+		{
+			StartToHome();
+			Entity chunk = Find("chunk_bnb_east");
+			ChunkItem chunkItem = (ChunkItem)chunk.Item;
+
+			// Level 1 < the chunk's 2*level requirement: the unlock button does nothing.
+			Tap(chunk);
+			EngineHost.RunFrames(10);
+			Click("click unlock_chunk_button");
+			EngineHost.RunFrames(10);
+			Assert.Equal(EntityState.Ready, chunk.StateMachine.CurrentState);
+			Assert.Equal(300, Player.GetScalar("soft"));
+			Click("click close_button");
+			EngineHost.RunFrames(10);
+
+			// The cheat menu's level-up button (CheatsRewardApplyCommand) gives the level's xp span; twice reaches level 2.
+			new Princess.Game.UX.Screens.CheatMenuScreen().Load();
+			EngineHost.RunFrames(10);
+			Click("click level_up_button");
+			EngineHost.RunFrames(10);
+			Click("click level_up_button");
+			EngineHost.RunFrames(10);
+			Assert.Equal(2, Player.GetScalar("level"));
+			Click("click collect_button");
+			EngineHost.RunFrames(30);
+			Do("click close_button");
+			EngineHost.RunFrames(30);
+			int soft = Player.GetScalar("soft");
+			int xp = Player.GetScalar("xp");
+
+			Tap(chunk);
+			Click("click unlock_chunk_button");
+			EngineHost.RunFrames(10);
+			Assert.Equal(EntityState.Action, chunk.StateMachine.CurrentState);
+			Assert.Equal(soft - 100, Player.GetScalar("soft"));
+			Assert.True(host.RunUntil(() => chunk.StateMachine.CurrentState == EntityState.Collect, 31 * 30));
+			Tap(chunk);
+			EngineHost.RunFrames(10);
+			Assert.Equal(0, Player.GetScalar(chunkItem.LockedStateScalar));
+			Assert.Equal(xp + 10, Player.GetScalar("xp"));
+			Assert.False(Service.Get<Location>().IsChunkLocked(chunk.UID));
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		void Dump(Transform t, string indent)
+		{
+			if (!t.gameObject.activeSelf) return;
+			output.WriteLine(indent + t.name);
+			for (int i = 0; i < t.childCount; i++) Dump(t.GetChild(i), indent + "  ");
+		}
+
+		void Buttons()
+		{
+			foreach (Button b in EngineHost.SceneObjectsSnapshot().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Button>()).Where(b => b != null)) output.WriteLine("button " + b.name + " under " + b.transform.parent.name + " interactable " + b.IsInteractable());
+		}
+
+		[Fact]
+		public void QuestIsViewedFromItsGiverAdvancedByItsObjectiveAndCollectedForItsRewards()
+		{
+			StartToHome();
+			QuestModule quests = Service.Get<GamePlayer>().GetModule<QuestModule>();
+			Assert.Equal(QuestItem.QuestState.Available, quests.CurrentState("quest_bnb_welcome"));
+
+			// Tapping the quest giver shows the quest: Viewed, then InProgress, each through PlayerQuestStateSetCommand.
+			Entity rose = Find("char_bnb_rose");
+			Tap(rose);
+			EngineHost.RunFrames(20);
+			Assert.NotNull(StartHost.FindActive<Transform>("ui_quest", t => true));
+			Assert.Equal((int)QuestItem.QuestState.InProgress, Player.GetScalar("quest_bnb_welcome"));
+			Do("click close_button");
+			EngineHost.RunFrames(20);
+
+			// The objective (earn 20 soft) is met by collecting the cottage twice.
+			Entity cottage = Find("ent_bnb_cottage");
+			for (int n = 0; n < 2; n++)
 			{
-				output.WriteLine("LOG " + m);
+				Tap(cottage);
+				EngineHost.RunFrames(5);
+				Click("click task_entity_buy_button");
+				EngineHost.RunFrames(5);
+				Do("click close_button");
+				host.RunUntil(() => StartHost.FindActive<Transform>("ui_entity_status", t => true) == null && cottage.StateMachine.CurrentState == EntityState.Ready, 100);
 			}
+			EngineHost.RunFrames(30);
+			Assert.Equal(QuestItem.QuestState.Completed, quests.CurrentState("quest_bnb_welcome"));
+			Assert.Equal((int)QuestItem.QuestState.Completed, Player.GetScalar("quest_bnb_welcome"));
+			int soft = Player.GetScalar("soft");
+			int xp = Player.GetScalar("xp");
+
+			// The giver's end dialog, then the quest-complete screen: closing it collects the rewards (50 soft, 20 xp), and
+			// the xp reaches level 2, whose graduation rewards come too.
+			Tap(rose);
+			EngineHost.RunFrames(30);
+			Click("click next_button");
+			EngineHost.RunFrames(30);
+			Click("click close_button");
+			EngineHost.RunFrames(30);
+			Assert.NotNull(StartHost.FindActive<Transform>("ui_quest_complete", t => true));
+			Click("click close_button");
+			EngineHost.RunFrames(30);
+			Assert.Equal((int)QuestItem.QuestState.Collected, Player.GetScalar("quest_bnb_welcome"));
+			Assert.Equal(xp + 20, Player.GetScalar("xp"));
+			Assert.Equal(2, Player.GetScalar("level"));
+			Assert.Equal(soft + 50 + 50, Player.GetScalar("soft"));
+			Assert.Empty(EngineHost.Exceptions);
 		}
 
 		[Fact]
 		public void Explore()
 		{
 			StartToHome();
-			Entity chunk = Find("chunk_bnb_east");
-			Tap(chunk);
-			EngineHost.RunFrames(10);
-			output.WriteLine(Screens());
-			output.WriteLine("unlock: " + host.Execute("click unlock_chunk_button"));
-			EngineHost.RunFrames(10);
-			output.WriteLine(Screens() + " state " + chunk.StateMachine.CurrentState + " soft " + Player.GetScalar("soft"));
-			output.WriteLine("close: " + Do("click close_button"));
-			EngineHost.RunFrames(10);
 			new Princess.Game.UX.Screens.CheatMenuScreen().Load();
 			EngineHost.RunFrames(10);
-			output.WriteLine(Screens());
-			output.WriteLine("lvl: " + Do("click level_up_button"));
+			Click("click reward_scalar_button");
+			Click("type tb_input_field 10*res_wood 5*res_berry");
+			Click("click tb_ok_button");
+			EngineHost.RunFrames(10);
+			Do("click close_button");
+			EngineHost.RunFrames(10);
+			Entity rose = Find("char_bnb_rose");
+			Tap(rose);
+			EngineHost.RunFrames(20);
+			Do("click close_button");
+			EngineHost.RunFrames(20);
+			Tap(rose);
+			EngineHost.RunFrames(20);
+			output.WriteLine(Screens() + " wood " + Player.GetScalar("res_wood") + " berry " + Player.GetScalar("res_berry") + " rose " + Player.GetScalar("char_bnb_rose"));
+			Click("click unlock_request_unlock_button");
 			EngineHost.RunFrames(60);
-			output.WriteLine(Screens() + " level " + Player.GetScalar("level") + " xp " + Player.GetScalar("xp"));
-			foreach (Button b in EngineHost.SceneObjectsSnapshot().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Button>()).Where(b => b != null)) output.WriteLine("button " + b.name + " under " + b.transform.parent.name);
+			output.WriteLine(Screens() + " wood " + Player.GetScalar("res_wood") + " berry " + Player.GetScalar("res_berry") + " rose " + Player.GetScalar("char_bnb_rose") + " locked " + rose.IsCharacterLocked + " xp " + Player.GetScalar("xp"));
+			host.RunUntil(() => false, 60);
+			Tap(rose);
+			EngineHost.RunFrames(30);
+			output.WriteLine(Screens() + " outfit " + Player.GetScalar("outfit_bnb_rose_default"));
+			foreach (string t in new[] { "task_bnb_rose_bake", "task_bnb_rose_sew" })
+			{
+				TaskItem ti = Service.Get<GameData>().GetItem<TaskItem>(t);
+				output.WriteLine(t + " unlocked " + ti.IsUnlocked + " dest " + ti.IsDestinationUnlocked() + " disabled " + ti.IsDisabled + " outfits " + ti.HaveOutfits() + " visible " + ti.IsVisible);
+			}
+			Dump(StartHost.FindActive<Transform>("ui_character_task_2", t => true), "");
 			foreach (string m in log.Messages(LogLevel.Error).Concat(log.Messages(LogLevel.Warning)).Where(m => !m.StartsWith("UnloadSprite"))) output.WriteLine("LOG " + m);
 		}
 	}

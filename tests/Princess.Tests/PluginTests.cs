@@ -16,6 +16,8 @@ using Princess.Game.Server.Commands.Player;
 using Princess.Game.Server.Veltanor;
 using Princess.Game.Server.Veltanor.TransferObjects.Request;
 using Princess.Game.Server.Veltanor.TransferObjects.Response;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
 using Princess.Plugin;
 using Princess.Plugin.ComScore;
 using Princess.Plugin.ElvofenAnalytics;
@@ -29,6 +31,7 @@ using Princess.Plugin.MoPub;
 using Princess.Plugin.ReferralStore;
 using Princess.Plugin.Social;
 using Princess.Plugin.Swrve;
+using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
 using Princess.Utils.Startup;
@@ -36,6 +39,7 @@ using Princess.Utils.Startup.Tasks;
 using UnityEngine;
 using Xunit;
 using GameServicesWrapper = com.cytera.princess.plugin.GameServicesWrapper;
+using DeviceNotifications = com.cytera.princess.plugin.LocalNotificationPlugin;
 
 namespace Princess.Tests
 {
@@ -464,6 +468,148 @@ namespace Princess.Tests
 			Assert.False(googlePlay.IsLoggedIn);
 			Assert.False(GameServicesWrapper.SignedIn);
 			Assert.Equal(0, PlayerPrefs.GetInt("google_play_is_logged_in"));
+		}
+	}
+	/// <summary>
+	/// The plugins in the running game: the start with the shipped config (every plugin named), to HomeState,
+	/// then each plugin's job from its screen or event, with the player's clicks typed through StartHost.
+	/// </summary>
+	public class PluginsInTheRunningGameTests : IDisposable
+	{
+		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button", "wait HomeState" };
+
+		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-plugin-tests-" + Guid.NewGuid().ToString("N"));
+		readonly LogCapture log;
+		readonly StartHost host;
+
+		public PluginsInTheRunningGameTests()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			Debug.Quiet = true;
+			EngineHost.PersistentDataPath = dataDir;
+			log = LogCapture.Start();
+			host = new StartHost(null);
+			host.EnsureCdn();
+			host.Start(typeof(Core));
+			Assert.True(Do(3000, Answers), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+		}
+
+		public void Dispose()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			Log.Reset();
+			Debug.Quiet = false;
+			host.Dispose();
+			try
+			{
+				Directory.Delete(dataDir, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+
+		/// <summary>Runs frames, carrying out each typed line once it can be, until all are done or maxFrames.</summary>
+		bool Do(int maxFrames, params string[] lines)
+		{
+			int next = 0;
+			for (int frame = 0; frame < maxFrames && next < lines.Length; frame++)
+			{
+				while (next < lines.Length && host.Execute(lines[next]) == StartHost.CommandResult.Done)
+				{
+					next++;
+				}
+				host.Frame();
+				host.PollStartedTasks();
+			}
+			return next == lines.Length;
+		}
+
+		static int Scalar(string uid)
+		{
+			return Service.Get<PlayerData>().GetScalar(uid);
+		}
+
+		[Fact]
+		public void ThePlugInsTheConfigNamesAreStartedAndAPurchaseFromTheStoreEndsUnpaidOnTheErrorScreen()
+		{
+			PluginManager plugins = Service.Get<PluginManager>();
+			Assert.NotNull(plugins.GetPlugin<HockeyAppPlugin>());
+			Assert.NotNull(plugins.GetPlugin<IAPPlugin>());
+			Assert.NotNull(plugins.GetPlugin<MoPubPlugin>());
+			Assert.NotNull(plugins.GetPlugin<GameServicesPlugin>());
+			Assert.NotNull(plugins.GetPlugin<LocalNotificationPlugin>());
+			Assert.DoesNotContain(log.Messages(LogLevel.Error), m => m.StartsWith("Missing ad manager") || m.StartsWith("Unable to find class creator"));
+			int hard = Scalar("hard");
+
+			// The HUD's hard-currency button opens the store; its first offer is bought.
+			Assert.True(Do(300, "click hard_currency_plus_button", "wait currency_select_button", "click currency_select_button", "wait 1"));
+
+			ScreenManager screens = Service.Get<ScreenManager>();
+			Assert.Null(screens.GetScreen<IAPScreen>());
+			Assert.NotNull(screens.GetScreen<ErrorScreen>());
+			Assert.Contains(log.Messages(LogLevel.Error), m => m.StartsWith("In app purchase returned with failure") && m.Contains(GoogleIAB.UnpaidMessage));
+			Assert.Equal(hard, Scalar("hard"));
+			Assert.Equal(0, Scalar("is_payer"));
+			Assert.Empty(GoogleIAB.GetOwnedProductIds());
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void AVideoWatchedOnTheVideoAdScreenGivesTheDataRewardWhenCollected()
+		{
+			AdManager ads = Service.Get<AdManager>();
+			// What GamePlayer sends at load for a returning player aged 30 at level 3: a player of the
+			// game's simulated server is loaded with no age and at level 1, below the data's minimums.
+			ads.SetVideoAdEligibility(30, 3, false, "en");
+			int hard = Scalar("hard");
+			int views = Scalar("video_ad_limit");
+			// What the store's free-currency button does.
+			ads.ShowVideoAdScreen("IapStore");
+
+			Assert.True(Do(300, "click play_button", "wait collect_button"));
+			Assert.Equal(hard, Scalar("hard"));
+			Assert.True(Do(100, "click collect_button", "wait 1"));
+
+			Assert.Null(Service.Get<ScreenManager>().GetScreen<VideoAdScreen>());
+			Assert.Equal(hard + 1, Scalar("hard"));
+			Assert.Equal(views - 1, Scalar("video_ad_limit"));
+			Assert.Contains(log.Messages(LogLevel.Info), m => m.StartsWith("BI: ") && m.Contains("reward_received"));
+		}
+
+		[Fact]
+		public void APlayerWhoAllowedNotificationsGetsTheExitGameRowScheduledByTheRefresh()
+		{
+			Assert.Empty(DeviceNotifications.Scheduled);
+			// What the notification permission screen's yes button stores.
+			Service.Get<PlayerData>().SetScalar("player_notification_state", 3);
+
+			Assert.True(Do(1000, "wait 16"));
+
+			DeviceNotifications.Notification exit = Assert.Single(DeviceNotifications.Scheduled);
+			Assert.Equal("We miss you", exit.Title);
+			Assert.Equal("The village is waiting for you.", exit.Message);
+			Assert.True(exit.Seconds >= 86400);
+		}
+
+		[Fact]
+		public void SignInFromTheSettingsScreenAssociatesTheLocalPlayer()
+		{
+			GooglePlayController googlePlay = Service.Get<GooglePlayController>();
+			Assert.False(googlePlay.IsLoggedIn);
+			// The game's simulated server logs each command it answers through the engine's log.
+			var engineLog = new List<string>();
+			Application.logMessageReceived += (text, stack, type) => engineLog.Add(text);
+
+			Assert.True(Do(300, "click settings_button", "click googleplay_button", "wait 1"));
+
+			Assert.True(googlePlay.IsLoggedIn);
+			Assert.True(GameServicesWrapper.SignedIn);
+			string associate = Assert.Single(engineLog, m => m.StartsWith("PlayerSocialNetworkAssociateCommand Simulating"));
+			Assert.Contains("googlePlay", associate);
+			Assert.Contains(GameServicesWrapper.LocalPlayerId, associate);
 		}
 	}
 }

@@ -3,10 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Princess.Game.Cameras;
+using Princess.Game.Data;
+using Princess.Game.Data.Items;
 using Princess.Game.Player;
+using Princess.Game.Player.Module;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Veltanor;
 using Princess.Game.UX;
+using Princess.Game.UX.Elements;
 using Princess.Game.UX.Screens;
 using Princess.Game.World;
+using Princess.Game.World.EntityStates;
+using Princess.Game.World.Module;
 using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
@@ -101,6 +109,58 @@ namespace Princess.Tests
 			get { return Service.Get<PlayerData>().GetScalar("soft"); }
 		}
 
+		static int Scalar(string uid)
+		{
+			return Service.Get<PlayerData>().GetScalar(uid);
+		}
+
+		/// <summary>Gives the player "amount*uid" the way the cheat menu does (the server applies it too), then waits for it.</summary>
+		void Give(string reward)
+		{
+			int amount;
+			string uid;
+			GameData.ScalarOperation operation;
+			GameData.ParseReward(reward, out amount, out uid, out operation);
+			int before = Scalar(uid);
+			Service.Get<IServerAPI>().Sync(new CheatsRewardApplyCommand(reward, Service.Get<GamePlayer>().PlayerId, response => { }));
+			Assert.True(host.RunUntil(() => Scalar(uid) == before + amount, 120), "not given: " + reward);
+		}
+
+		static Entity Find(string uid)
+		{
+			return Service.Get<Location>().GetFirstEntity(uid);
+		}
+
+		/// <summary>The player taps the entity, then frames run until the screen it opens is loaded.</summary>
+		void Tap<T>(string uid) where T : ScreenBase
+		{
+			Find(uid).UserClicked(Vector3.zero);
+			Assert.True(host.RunUntil(() => Shown<T>(), 120), typeof(T).Name + " not shown after tapping " + uid);
+		}
+
+		/// <summary>The player drags the active drag item named item (a screen element name) and lets go over the object named target.</summary>
+		void Drop(string item, string target)
+		{
+			UXDragDropItem drag = null;
+			Assert.True(host.RunUntil(() => (drag = StartHost.FindActive<UXDragDropItem>(item, d => true)) != null
+				|| (Service.Get<ScreenManager>().GetTopmostVisibleScreen().TryGetElement(item, out drag) && drag.gameObject.activeInHierarchy), 60), item + " not shown");
+			var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+			drag.OnBeginDrag(pointer);
+			EngineHost.RunFrames(2);
+			pointer.pointerEnter = StartHost.FindActive<Transform>(target, t => true).gameObject;
+			drag.OnEndDrag(pointer);
+			EngineHost.RunFrames(10);
+		}
+
+		/// <summary>Presses a button of the topmost screen by its element name (grid cells carry their item's appended name).</summary>
+		void ClickElement(string element)
+		{
+			Button button = null;
+			Assert.True(host.RunUntil(() => Service.Get<ScreenManager>().GetTopmostVisibleScreen().TryGetElement(element, out button) && button.gameObject.activeInHierarchy, 60), element + " not shown");
+			Assert.True(button.Click());
+			EngineHost.RunFrames(10);
+		}
+
 		[Fact]
 		public void SettingsFromTheHudKeepsTheSoundSettingAndOpensLinksThroughTheLeavingTheAppScreen()
 		{
@@ -131,9 +191,6 @@ namespace Princess.Tests
 		[Fact]
 		public void MarketplaceBuyPlacesTheEntityThroughTheEditBarAndChargesTheShownPrice()
 		{
-			// The player pans to free ground first: the camera's start target lies on the cottage.
-			Service.Get<LocationCamera>().MoveTo(new Vector3(125f, 0f, 125f));
-			EngineHost.RunFrames(90);
 			int soft = Soft;
 			int before = Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile");
 
@@ -230,6 +287,197 @@ namespace Princess.Tests
 			Type("click back_button");
 			Type("click close_button");
 			AssertBackHome<QuestObjectiveScreen>();
+		}
+
+		[Fact]
+		public void ALockedCharacterIsUnlockedWithResourcesThenCraftsAnOutfitWhoseTaskIsPaidToFinish()
+		{
+			PlayerData player = Service.Get<PlayerData>();
+			// Her first tap starts her quest (quest log); after that the locked character opens the unlock screen.
+			Tap<QuestObjectiveScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<QuestObjectiveScreen>();
+
+			// Without the resources the unlock button stays disabled and nothing is spent.
+			Tap<CharacterUnlockScreen>("char_bnb_rose");
+			Assert.False(Screen<CharacterUnlockScreen>().GetElement<Button>("unlock_request_unlock_button").interactable);
+			Type("click close_button");
+			AssertBackHome<CharacterUnlockScreen>();
+			Assert.True(Find("char_bnb_rose").IsCharacterLocked);
+
+			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
+			{
+				Give("30*" + resource);
+			}
+			int xp = Scalar("xp");
+			Tap<CharacterUnlockScreen>("char_bnb_rose");
+			Type("click unlock_request_unlock_button");
+			Assert.False(Shown<CharacterUnlockScreen>());
+			Assert.False(Find("char_bnb_rose").IsCharacterLocked);
+			Assert.Equal(1, Scalar("char_bnb_rose"));
+			Assert.True(Scalar("res_wood") < 30 && Scalar("res_berry") < 30, "the unlock cost was not spent");
+			Assert.Equal(xp + 10, Scalar("xp"));
+			Assert.NotNull(Screen<DooberScreen>());
+
+			// Unlocked, she opens her task screen; crafting the apron outfit starts its sewing task (its speed-up menu shows).
+			Tap<CharacterTaskScreen>("char_bnb_rose");
+			ClickElement("outfit_item_button_outfit_item_outfit_bnb_rose_apron");
+			Type("click outfit_request_unlock_button");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
+			Assert.False(Shown<CharacterTaskScreen>());
+			Assert.Equal("task_bnb_rose_sew", Service.Get<GamePlayer>().GetModule<TaskModule>().ActiveTasks.Values.Single().Item.Uid);
+
+			Type("click close_button");
+			AssertBackHome<SpeedUpScreen>();
+
+			// Tapping her again opens the task's speed-up; paying finishes the task and gives her the outfit.
+			int hard = Scalar("hard");
+			Tap<SpeedUpScreen>("char_bnb_rose");
+			Type("click task_entity_buy_button");
+			Assert.True(host.RunUntil(() => Scalar("outfit_bnb_rose_apron") >= 2, 120), "the crafted outfit is not owned");
+			Assert.True(Scalar("hard") < hard);
+			Assert.Empty(Service.Get<GamePlayer>().GetModule<TaskModule>().ActiveTasks);
+
+			// In her default outfit again, a task dragged onto her, paid to finish, gives its rewards and her xp bar shows over her head.
+			EngineHost.RunFrames(60);
+			int soft = Soft;
+			Tap<CharacterTaskScreen>("char_bnb_rose");
+			ClickElement("outfit_item_button_outfit_item_outfit_bnb_rose_default");
+			Drop("visual_circle_task_item_task_bnb_rose_bake", "drop_target");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
+			Type("click task_entity_buy_button");
+			Assert.True(host.RunUntil(() => Screen<CharacterXPBarScreen>() != null, 120), "CharacterXPBar not shown");
+			Assert.True(host.RunUntil(() => Soft == soft + 20, 120), "task rewards not collected");
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void ACompletedQuestPlaysItsEndDialogThenItsRewardsWhichRaiseTheLevel()
+		{
+			Tap<QuestObjectiveScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<QuestObjectiveScreen>();
+			PlayerData player = Service.Get<PlayerData>();
+			EngineHost.RunFrames(20);
+			Give("25*soft");
+			Give("15*xp");
+			EngineHost.RunFrames(20);
+			int soft = Soft;
+			int hard = Scalar("hard");
+
+			// The quest giver's tap plays the end conversation: next and back move through its lines.
+			Tap<CharacterDialogScreen>("char_bnb_rose");
+			Text line = Screen<CharacterDialogScreen>().GetElement<Text>("maintext");
+			Assert.Equal("Hello! Welcome to our little village.", line.text);
+			Type("click next_button");
+			Assert.Equal("Thank you for all your help!", line.text);
+			Type("click back_button");
+			Assert.Equal("Hello! Welcome to our little village.", line.text);
+			Type("click next_button");
+			Assert.Null(StartHost.FindActive<Button>("next_button", b => true));
+
+			// Closing it shows the quest rewards; closing those gives them, and the xp reaches level 2.
+			Type("click close_button");
+			Assert.True(host.RunUntil(() => Shown<QuestCompleteScreen>(), 60), "QuestComplete not shown");
+			Assert.Equal(soft, Soft);
+			Type("click close_button");
+			Assert.True(host.RunUntil(() => Shown<LevelUpScreen>(), 60), "LevelUp not shown");
+			Assert.Equal(2, Scalar("level"));
+			Type("click collect_button");
+			AssertBackHome<LevelUpScreen>();
+			// The quest's 50 soft and level 1's graduation 50 soft, plus hard from the chain and the graduation.
+			Assert.True(host.RunUntil(() => Soft == soft + 100 && Scalar("hard") > hard, 120), "rewards: soft " + Soft + " hard " + Scalar("hard"));
+		}
+
+		[Fact]
+		public void APaidStepTakesItsResourceByDragAndTheMysteryBoxPaysToFinishOrOpensNotEnough()
+		{
+			PlayerData player = Service.Get<PlayerData>();
+			Entity well = Find("ent_bnb_well");
+
+			// The step's cost is dragged onto the building; without the resource the menu stays and nothing starts.
+			Tap<PayResourceContextMenu>("ent_bnb_well");
+			Drop("drag_item", "target");
+			Assert.True(Shown<PayResourceContextMenu>());
+			Assert.Equal(EntityState.Ready, well.StateMachine.CurrentState);
+			Give("5*res_wood");
+			Drop("drag_item", "target");
+			Assert.True(host.RunUntil(() => well.StateMachine.CurrentState == EntityState.Action, 60), "the step did not start");
+			AssertBackHome<PayResourceContextMenu>();
+			Assert.Equal(3, Scalar("res_wood"));
+
+			// Its timer opens the mystery box; with no hard currency its buy opens NotEnough instead.
+			int hard = Scalar("hard");
+			player.SetScalar("hard", 0);
+			Tap<MysteryBoxSpeedupScreen>("ent_bnb_well");
+			Type("click mystery_box_buy_button");
+			Assert.True(host.RunUntil(() => Shown<NotEnoughScreen>(), 60), "NotEnough not shown");
+			Type("click no_button");
+			AssertBackHome<NotEnoughScreen>();
+			Assert.Equal(EntityState.Action, well.StateMachine.CurrentState);
+
+			// With it, the buy pays to finish and the box shows again to collect one of its weighted rewards.
+			player.SetScalar("hard", hard);
+			Tap<MysteryBoxSpeedupScreen>("ent_bnb_well");
+			Type("click mystery_box_buy_button");
+			Assert.True(Scalar("hard") < hard);
+			Assert.True(host.RunUntil(() => Shown<MysteryBoxSpeedupScreen>(), 60));
+			Type("click mystery_box_buy_button");
+			Assert.True(host.RunUntil(() => Scalar("res_berry") + Scalar("res_flour") == 1, 120), "no weighted reward collected");
+			AssertBackHome<MysteryBoxSpeedupScreen>();
+		}
+
+		[Fact]
+		public void TheSpeedUpMenuOpensTheFacadeChoiceWhereAFacadeIsCraftedAndChanged()
+		{
+			PlayerData player = Service.Get<PlayerData>();
+			EntityItem.Instance cottage = Find("ent_bnb_cottage").GetModule<EntityStateMachineModule>().ItemInstance;
+			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
+			{
+				Give("30*" + resource);
+			}
+
+			Tap<SpeedUpScreen>("ent_bnb_cottage");
+			Type("click barnRaisingButton");
+			Assert.True(host.RunUntil(() => Shown<FacadeSelectionScreen>(), 60), "FacadeSelection not shown");
+			Assert.False(Shown<SpeedUpScreen>());
+
+			// A facade not owned yet shows its cost; with the parts held, unlock crafts it (parts spent) and puts it on.
+			ClickElement("barn_raising_item_button_facade_item_fac_bnb_cottage_rose");
+			ClickElement("barn_raising_item_button_facade_item_fac_bnb_cottage_thatch");
+			ClickElement("barn_raising_item_button_facade_item_fac_bnb_cottage_rose");
+			Type("click barn_request_unlock_button");
+			AssertBackHome<FacadeSelectionScreen>();
+			Assert.Equal(2, Scalar("fac_bnb_cottage_rose"));
+			Assert.True(Scalar("res_wood") < 30);
+			Assert.Equal("fac_bnb_cottage_rose", cottage.ActiveFacade);
+
+			// An owned facade is changed back with the change button.
+			Tap<SpeedUpScreen>("ent_bnb_cottage");
+			Type("click barnRaisingButton");
+			ClickElement("barn_raising_item_button_facade_item_fac_bnb_cottage_thatch");
+			Type("click barn_request_change_button");
+			AssertBackHome<FacadeSelectionScreen>();
+			Assert.Equal("fac_bnb_cottage_thatch", cottage.ActiveFacade);
+		}
+
+		[Fact]
+		public void TheChallengeBoardShowsTheDailyObjectiveWhoseShowMeOpensTheMarketAndPaysOnClose()
+		{
+			Tap<DailyChallengesScreen>("ent_bnb_board");
+			Type("click show_button");
+			Assert.True(host.RunUntil(() => Shown<MarketplaceScreen>(), 60), "show-me did not open the market");
+			Assert.False(Shown<DailyChallengesScreen>());
+			Type("click close_button");
+			AssertBackHome<MarketplaceScreen>();
+
+			// The objective done (3 wood earned), closing the board gives its reward.
+			int hard = Scalar("hard");
+			Tap<DailyChallengesScreen>("ent_bnb_board");
+			Give("3*res_wood");
+			Type("click close_button");
+			AssertBackHome<DailyChallengesScreen>();
+			Assert.Equal(hard + 3, Scalar("hard"));
 		}
 	}
 }

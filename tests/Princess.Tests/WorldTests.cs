@@ -12,6 +12,8 @@ using Princess.Game.UX;
 using Princess.Game.UX.Screens;
 using Princess.Game.World;
 using Princess.Game.World.Module;
+using Princess.Plugin;
+using Princess.Plugin.Kochava;
 using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
@@ -227,6 +229,44 @@ namespace Princess.Tests
 			Assert.NotSame(first, second);
 			// The reloaded scene starts the game again from the first startup task.
 			Home();
+		}
+
+		[Fact]
+		public void TheHudSitsOnTheScreenEdgesSoTheMiddleAndTheEntitiesReachTheWorldAndATapOnItsButtonOpensItsScreen()
+		{
+			Home();
+			Vector2 fountain = ScreenPointOf(Service.Get<Location>().GetFirstEntity("ent_bnb_fountain"));
+			foreach (Vector2 p in new[] { new Vector2(Screen.width / 2f, Screen.height / 2f), fountain })
+			{
+				List<UnityEngine.EventSystems.RaycastResult> hits = new List<UnityEngine.EventSystems.RaycastResult>();
+				UnityEngine.EventSystems.EventSystem.current.RaycastAll(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = p }, hits);
+				Assert.Empty(hits);
+			}
+
+			// The quest button is in the bottom right corner (once the HUD has finished showing).
+			Frames(30);
+			Type("tap " + (Screen.width - 60) + " 60");
+			Assert.True(host.RunUntil(() => Service.Get<ScreenManager>().GetScreen<QuestObjectiveScreen>() != null, 60), "the quest screen did not open");
+		}
+
+		[Fact]
+		public void NativeMuteMusicSwitchesTheMusicAndQuitStopsThePluginsAndSaves()
+		{
+			Home();
+			AudioManager audio = Service.Get<AudioManager>();
+			Type("native muteMusic:true");
+			Assert.False(audio.MusicEnabled);
+			Type("native muteMusic:false");
+			Assert.True(audio.MusicEnabled);
+
+			PluginManager plugins = Service.Get<PluginManager>();
+			Assert.NotNull(plugins.GetPlugin<KochavaPlugin>());
+			string save = Path.Combine(dataDir, "LocalSave.json");
+			File.Delete(save);
+
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+			Assert.Null(plugins.GetPlugin<KochavaPlugin>());
+			Assert.True(File.Exists(save), "no save on quit");
 		}
 	}
 }

@@ -53,8 +53,9 @@ namespace Princess.Utils.Web {
                 pendingAccept = null;
                 // Stopping the listener completes the pending accept; the callback then sees
                 // listener null and returns.
-                listener.Stop();
+                var stopping = listener;
                 listener = null;
+                stopping.Stop();
             }
 
             public void AcceptConnections() {
@@ -65,8 +66,6 @@ namespace Princess.Utils.Web {
 
             void AcceptTcpClient(IAsyncResult result) {
                 if (listener == null) { return; }
-                // A callback racing with Stop can still reach here and throw from
-                // EndAcceptTcpClient on a stopped listener.
                 var client = listener.EndAcceptTcpClient(result);
                 if (client != null) {
                     Log.Info("Accept Client Connection: {0}", client.Client.RemoteEndPoint.ToString());

@@ -27,12 +27,11 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 	/// </summary>
 	public class ResourceDragGrid<TParentScreen> where TParentScreen : ScreenBase
 	{
-		public const string REQUEST_GRID = "request_grid";
-		public const string REQUEST_GRID_ITEM_TEMPLATE = "request_grid_item_template";
-		public const string UNLOCK_BUTTON = "request_unlock_button";
-		public const string DRAG_ITEM = "request_drag_item";
-		public const string DROP_TARGET = "request_drop_target";
-
+		private const string REQUEST_GRID = "request_grid";
+		private const string REQUEST_GRID_ITEM_TEMPLATE = "request_grid_item_template";
+		private const string UNLOCK_BUTTON = "request_unlock_button";
+		private const string DRAG_ITEM = "request_drag_item";
+		private const string DROP_TARGET = "request_drop_target";
 		private const string ICON_FOLDER = "UI/Textures/Icons/";
 
 		private readonly string elementPrefix;
@@ -59,30 +58,12 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		public bool IncludeCharacterInShowMeGrid { get; set; }
 
 		/// <summary>
-		/// Uid of the item whose cost is shown, as given to LoadRequiredItems.
-		/// </summary>
-		public string RequiredItemUid { get; private set; }
-
-		/// <summary>
-		/// The resource whose sources the show-me grid shows, or null.
-		/// </summary>
-		public string ShowMeResourceUid { get; private set; }
-
-		/// <summary>
 		/// One entry of the cost: the resource uid and how much of it is needed.
 		/// </summary>
-		public struct RequiredResource
+		private struct RequiredResource
 		{
 			public string Uid;
 			public int Amount;
-		}
-
-		/// <summary>
-		/// The cost as loaded by LoadRequiredItems.
-		/// </summary>
-		public List<RequiredResource> RequiredResources
-		{
-			get { return new List<RequiredResource>(requiredResources); }
 		}
 
 		/// <param name="elementPrefix">Prefix of every element name of this panel.</param>
@@ -121,7 +102,7 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 
 			if (screen.TryGetElement<Button>(this.elementPrefix + UNLOCK_BUTTON, out unlockButton))
 			{
-				unlockButton.onClick.AddListener(() => Complete());
+				unlockButton.onClick.AddListener(Complete);
 			}
 
 			UXDragDropItem dragItem;
@@ -143,12 +124,10 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		/// <summary>
 		/// Shows the cost of itemUid: one row per cost entry ("amount:uid" strings as
 		/// GameData.ParseReward reads them), replacing the previous rows, then refreshes the
-		/// completion state. The show-me grid is cleared.
+		/// completion state.
 		/// </summary>
 		public void LoadRequiredItems(string itemUid, IEnumerable<string> cost)
 		{
-			RequiredItemUid = itemUid;
-			ShowMeResourceUid = null;
 			requiredResources.Clear();
 
 			if (cost != null)
@@ -181,11 +160,11 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		/// Updates the held amounts, the checkmarks and the unlock button from the player's
 		/// current resources.
 		/// </summary>
-		public void Refresh()
+		private void Refresh()
 		{
 			foreach (UXRequiredResourceItem row in rows)
 			{
-				row.UpdateAmount(GetHeldAmount(row.ResourceUid));
+				row.UpdateAmount();
 			}
 
 			if (unlockButton != null)
@@ -197,7 +176,7 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		/// <summary>
 		/// How much of the resource the player holds; 0 without player data.
 		/// </summary>
-		public static int GetHeldAmount(string resourceUid)
+		private static int GetHeldAmount(string resourceUid)
 		{
 			PlayerData playerData = Service.Get<PlayerData>();
 			return (playerData != null) ? playerData.GetScalar(resourceUid) : 0;
@@ -206,7 +185,7 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		/// <summary>
 		/// The first resource of the cost the player holds too little of, or null.
 		/// </summary>
-		public string FirstMissingResourceUid()
+		private string FirstMissingResourceUid()
 		{
 			foreach (RequiredResource resource in requiredResources)
 			{
@@ -219,10 +198,10 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		}
 
 		/// <summary>
-		/// Runs the completion callback when CanComplete allows it and returns true. Otherwise
-		/// shows the sources of the first missing resource and returns false.
+		/// Runs the completion callback when CanComplete allows it; otherwise shows the sources of
+		/// the first missing resource.
 		/// </summary>
-		public bool Complete()
+		private void Complete()
 		{
 			if (IsCompletable())
 			{
@@ -230,7 +209,7 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 				{
 					completeCallback();
 				}
-				return true;
+				return;
 			}
 
 			string missing = FirstMissingResourceUid();
@@ -238,21 +217,19 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 			{
 				ShowResourceSources(missing);
 			}
-			return false;
 		}
 
 		/// <summary>
 		/// Fills the show-me grid with the places that produce the resource; does nothing when the
 		/// screen has no show-me grid.
 		/// </summary>
-		public void ShowResourceSources(string resourceUid)
+		private void ShowResourceSources(string resourceUid)
 		{
 			if (resourceGeneratorGrid == null || string.IsNullOrEmpty(resourceUid))
 			{
 				return;
 			}
 
-			ShowMeResourceUid = resourceUid;
 			resourceGeneratorGrid.Enable(resourceUid, characterUid, IncludeCharacterInShowMeGrid);
 		}
 
@@ -323,17 +300,16 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 			private const string ITEM_DRAG = "request_item_drag";
 
 			private readonly ResourceDragGrid<TParentScreen> owner;
+			private readonly string resourceUid;
 			private readonly int amountNeeded;
 			private Text amountText;
 			private GameObject checkmark;
-
-			public string ResourceUid { get; private set; }
 
 			public UXRequiredResourceItem(ResourceDragGrid<TParentScreen> owner, UXGrid grid, RequiredResource resource)
 				: base(owner.elementPrefix + "request_" + resource.Uid, resource.Uid, grid, owner.screen)
 			{
 				this.owner = owner;
-				ResourceUid = resource.Uid;
+				resourceUid = resource.Uid;
 				amountNeeded = resource.Amount;
 
 				BuildMainElements();
@@ -361,16 +337,12 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 
 				TryGetSubElement(ITEM_AMOUNT_TEXT, out amountText);
 
-				GameObject checkmarkObject;
-				if (screen.TryGetElement(SubElementName(ITEM_CHECKMARK), out checkmarkObject))
-				{
-					checkmark = checkmarkObject;
-				}
+				screen.TryGetElement(SubElementName(ITEM_CHECKMARK), out checkmark);
 
 				Button button;
 				if (TryGetSubElement(ITEM_BUTTON, out button))
 				{
-					button.onClick.AddListener(() => owner.ShowResourceSources(ResourceUid));
+					button.onClick.AddListener(() => owner.ShowResourceSources(resourceUid));
 				}
 
 				UXDragDropItem drag;
@@ -383,8 +355,9 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 			/// <summary>
 			/// Shows "held/needed" and the checkmark once enough is held.
 			/// </summary>
-			public void UpdateAmount(int held)
+			public void UpdateAmount()
 			{
+				int held = GetHeldAmount(resourceUid);
 				if (amountText != null)
 				{
 					amountText.text = string.Format("{0}/{1}", held, amountNeeded);

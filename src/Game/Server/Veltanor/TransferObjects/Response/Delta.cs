@@ -92,7 +92,7 @@ namespace Princess.Game.Server.Veltanor.TransferObjects.Response
             PlayerData playerData = Service.Get<PlayerData>();
             if (playerData != null)
             {
-                current = playerData.GetLastKnownServerScalar(key);
+                current = playerData.GetScalar(key);
             }
 
             ModifyScalar(key, (value - current));
