@@ -18,7 +18,7 @@ namespace Princess.Utils
 		/// <summary>
 		/// 1970-01-01 00:00:00 UTC.
 		/// </summary>
-		public static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 		/// <summary>
 		/// The server's current date and time (UTC), shifted by the cheat date offset unless

@@ -11,7 +11,7 @@ namespace Princess.Utils
 	/// </summary>
 	public class PrincessPrefs
 	{
-		public const string PREF_SELECTED_LANGUAGE = "prefSelectedLanguage";
+		private const string PREF_SELECTED_LANGUAGE = "prefSelectedLanguage";
 
 		public string PlayerId { get; set; }
 		public string PlayerSecret { get; set; }
@@ -26,7 +26,7 @@ namespace Princess.Utils
 			LoadPrefs();
 		}
 
-		public void LoadPrefs()
+		private void LoadPrefs()
 		{
 			PlayerId = PlayerPrefs.GetString(Constants.Server.PREF_PLAYER_ID, string.Empty);
 			PlayerSecret = PlayerPrefs.GetString(Constants.Server.PREF_PLAYER_SECRET, string.Empty);

@@ -14,22 +14,24 @@ using Princess.Utils.Diagnostics;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Princess.Tests
 {
+	/// <summary>
+	/// The player's actions on the running game (START's host, Core, the simulated server or the game-server stand-in):
+	/// each from its screen or world input through its module and command, the simulation's answer and back into the
+	/// player's data and the HUD; the rules' refusals; saving and loading.
+	/// </summary>
 	public class PlayerActionTests : IDisposable
 	{
 		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
 
 		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-action-tests-" + Guid.NewGuid().ToString("N"));
 		readonly LogCapture log;
-		readonly ITestOutputHelper output;
 		StartHost host;
 
-		public PlayerActionTests(ITestOutputHelper output)
+		public PlayerActionTests()
 		{
-			this.output = output;
 			EngineHost.Reset();
 			Service.ResetAll();
 			UnityEngine.Debug.Quiet = true;
@@ -56,10 +58,21 @@ namespace Princess.Tests
 			}
 		}
 
-		void StartToHome()
+		void StartToHome(Func<StartHost> make = null, string playersDir = null)
 		{
-			host = new StartHost();
+			if (host != null)
+			{
+				host.Dispose();
+				EngineHost.Reset();
+				Service.ResetAll();
+				EngineHost.PersistentDataPath = dataDir;
+			}
+			host = make != null ? make() : new StartHost();
 			host.EnsureCdn();
+			if (playersDir != null)
+			{
+				Assert.True(host.EnsureGameServer(playersDir));
+			}
 			host.Start(typeof(Core));
 			int next = 0;
 			for (int frame = 0; frame < 3000 && StartHost.CurrentStateName != "HomeState"; frame++)
@@ -83,13 +96,10 @@ namespace Princess.Tests
 		/// <summary>A tap on the entity as the input module hands it on after its raycast hit the entity's collider.</summary>
 		static void Tap(Entity entity)
 		{
-			GameObject root = entity.SceneObject.RootObject;
-			Collider collider = root.GetComponentInChildren<Collider>();
-			GameObject target = collider != null ? collider.gameObject : root;
+			GameObject target = InputTarget(entity);
 			Vector3 ground = entity.EntityCenterWorld;
-			Princess.Game.UserInput.UserInputManager input = Service.Get<Princess.Game.UserInput.UserInputManager>();
-			input.SendOnPress(0, target, Vector2.zero, ground);
-			input.SendOnRelease(0, target, ground, Vector2.zero, ground);
+			Input.SendOnPress(0, target, Vector2.zero, ground);
+			Input.SendOnRelease(0, target, ground, Vector2.zero, ground);
 		}
 
 		static Princess.Game.UserInput.UserInputManager Input
@@ -204,6 +214,15 @@ namespace Princess.Tests
 			EngineHost.RunFrames(90);
 			Assert.Equal("330", Hud("soft_currency_text"));
 			Assert.Equal("24", Hud("hard_currency_text"));
+
+			// Quitting saves LocalSave.json; with the simulated server the next start does not read it back (LoadPlayerData
+			// applies the defaults).
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+			Boomlagoon.JSON.JSONObject saved = Boomlagoon.JSON.JSONObject.Parse(File.ReadAllText(Path.Combine(dataDir, "LocalSave.json")));
+			Assert.Equal(330, (int)((Boomlagoon.JSON.JSONObject)saved["scalars"])["soft"]);
+			StartToHome();
+			Assert.Equal(300, Player.GetScalar("soft"));
+			Assert.Equal(EntityState.Ready, Find("ent_bnb_cottage").StateMachine.CurrentState);
 		}
 
 		[Fact]
@@ -284,7 +303,9 @@ namespace Princess.Tests
 			EngineHost.RunFrames(30);
 			Do("click close_button");
 			EngineHost.RunFrames(30);
-			int soft = Player.GetScalar("soft");
+			// The level-up's graduation rewards are the client's own (nothing sends PlayerLevelUpCommand), so the server's
+			// answers count from the last value it knows.
+			int soft = Player.GetLastKnownServerScalar("soft");
 			int xp = Player.GetScalar("xp");
 
 			Tap(chunk);
@@ -301,17 +322,23 @@ namespace Princess.Tests
 			Assert.Empty(EngineHost.Exceptions);
 		}
 
-		void Dump(Transform t, string indent)
+		/// <summary>The drag-and-drop item under the named cell dragged and released over the named drop target (the event system's calls).</summary>
+		static void DropOnto(string cell, string target)
 		{
-			if (!t.gameObject.activeSelf) return;
-			output.WriteLine(indent + t.name);
-			for (int i = 0; i < t.childCount; i++) Dump(t.GetChild(i), indent + "  ");
+			GameObject cellObject = EngineHost.SceneObjectsSnapshot().Last(g => g.activeInHierarchy && g.name == cell);
+			Princess.Game.UX.Elements.UXDragDropItem item = cellObject.GetComponentsInChildren<Princess.Game.UX.Elements.UXDragDropItem>().First();
+			GameObject surface = EngineHost.SceneObjectsSnapshot().Last(g => g.activeInHierarchy && g.name == target);
+			UnityEngine.EventSystems.PointerEventData data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+			data.delta = new Vector2(20, 20);
+			item.OnPointerDown(data);
+			item.OnBeginDrag(data);
+			item.OnDrag(data);
+			data.pointerEnter = surface;
+			item.OnEndDrag(data);
+			item.OnPointerUp(data);
 		}
 
-		void Buttons()
-		{
-			foreach (Button b in EngineHost.SceneObjectsSnapshot().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<Button>()).Where(b => b != null)) output.WriteLine("button " + b.name + " under " + b.transform.parent.name + " interactable " + b.IsInteractable());
-		}
+
 
 		[Fact]
 		public void QuestIsViewedFromItsGiverAdvancedByItsObjectiveAndCollectedForItsRewards()
@@ -365,39 +392,197 @@ namespace Princess.Tests
 		}
 
 		[Fact]
-		public void Explore()
+		public void CharacterIsUnlockedWithResourcesThenRunsATaskThatIsSpedUpAndCollected()
 		{
 			StartToHome();
+			// The cheat menu's reward-scalar box (CheatsRewardApplyCommand) gives the resources the unlock asks for.
 			new Princess.Game.UX.Screens.CheatMenuScreen().Load();
 			EngineHost.RunFrames(10);
 			Click("click reward_scalar_button");
 			Click("type tb_input_field 10*res_wood 5*res_berry");
 			Click("click tb_ok_button");
 			EngineHost.RunFrames(10);
+			Assert.Equal(10, Player.GetScalar("res_wood"));
+			Assert.Equal(5, Player.GetScalar("res_berry"));
 			Do("click close_button");
 			EngineHost.RunFrames(10);
+
+			// Rose is locked: her first tap shows her quest, the next one the unlock screen; its button pays the scaled cost.
 			Entity rose = Find("char_bnb_rose");
+			Assert.True(rose.IsCharacterLocked);
 			Tap(rose);
 			EngineHost.RunFrames(20);
 			Do("click close_button");
 			EngineHost.RunFrames(20);
 			Tap(rose);
 			EngineHost.RunFrames(20);
-			output.WriteLine(Screens() + " wood " + Player.GetScalar("res_wood") + " berry " + Player.GetScalar("res_berry") + " rose " + Player.GetScalar("char_bnb_rose"));
+			Assert.NotNull(StartHost.FindActive<Transform>("ui_character_unlock", t => true));
 			Click("click unlock_request_unlock_button");
 			EngineHost.RunFrames(60);
-			output.WriteLine(Screens() + " wood " + Player.GetScalar("res_wood") + " berry " + Player.GetScalar("res_berry") + " rose " + Player.GetScalar("char_bnb_rose") + " locked " + rose.IsCharacterLocked + " xp " + Player.GetScalar("xp"));
+			Assert.Equal(1, Player.GetScalar("char_bnb_rose"));
+			Assert.False(rose.IsCharacterLocked);
+			Assert.True(Player.GetScalar("res_wood") < 10);
+			Assert.True(Player.GetScalar("res_berry") < 5);
+			Assert.Equal(10, Player.GetScalar("xp"));
 			host.RunUntil(() => false, 60);
+
+			// Her task screen: the bake task dropped on her starts it (PlayerTaskStateSetCommand per state).
 			Tap(rose);
 			EngineHost.RunFrames(30);
-			output.WriteLine(Screens() + " outfit " + Player.GetScalar("outfit_bnb_rose_default"));
-			foreach (string t in new[] { "task_bnb_rose_bake", "task_bnb_rose_sew" })
+			Assert.NotNull(StartHost.FindActive<Transform>("ui_character_task_2", t => true));
+			DropOnto("grid_item_template_task_item_task_bnb_rose_bake", "drop_target");
+			EngineHost.RunFrames(30);
+			TaskModule tasks = Service.Get<GamePlayer>().GetModule<TaskModule>();
+			Assert.True(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
+			Assert.Equal((int)TaskItem.TaskState.Running, Player.GetScalar("task_bnb_rose_bake"));
+			// A running task is not started twice.
+			Assert.False(tasks.StartTask("task_bnb_rose_bake"));
+
+			// The speed-up screen pays 1 hard (PlayerTaskSpeedUpCommand) and the task is collected: 20 soft, 10 xp.
+			Click("click task_entity_buy_button");
+			host.RunUntil(() => false, 30);
+			Assert.Equal(24, Player.GetScalar("hard"));
+			Assert.Equal(320, Player.GetScalar("soft"));
+			Assert.Equal(20, Player.GetScalar("xp"));
+			Assert.Equal((int)TaskItem.TaskState.Close, Player.GetScalar("task_bnb_rose_bake"));
+			Assert.False(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
+			host.RunUntil(() => false, 120);
+			Assert.Equal("320", Hud("soft_currency_text"));
+
+			// Speeding up a task that is not running is refused (1001): a failed command is a desync, shown as the error screen.
+			uint status = 0;
+			Service.Get<Princess.Game.Server.Veltanor.IServerAPI>().Sync(new Princess.Game.Server.Commands.PlayerTaskSpeedUpCommand("task_bnb_rose_bake", Service.Get<GamePlayer>().PlayerId, r => status = r.Status));
+			host.RunUntil(() => status != 0, 10);
+			Assert.Equal(1001u, status);
+			Assert.Equal(24, Player.GetScalar("hard"));
+			Assert.True(host.RunUntil(() => StartHost.FindActive<Transform>("ui_error_window", t => true) != null || StartHost.FindActive<Transform>("ui_error_window(Clone)", t => true) != null, 60));
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		/// <summary>Sends the command the way the game does (Sync) and runs frames until the simulated server has answered.</summary>
+		uint Send<TRequest, TResponse>(Princess.Game.Server.Commands.GameCommand<TRequest, TResponse> command)
+			where TRequest : Princess.Game.Server.Veltanor.TransferObjects.Request.AbstractRequest
+			where TResponse : Princess.Game.Server.Veltanor.TransferObjects.Response.CommandResponse
+		{
+			bool answered = false;
+			uint status = 0;
+			command.AddCompleteCallback(r =>
 			{
-				TaskItem ti = Service.Get<GameData>().GetItem<TaskItem>(t);
-				output.WriteLine(t + " unlocked " + ti.IsUnlocked + " dest " + ti.IsDestinationUnlocked() + " disabled " + ti.IsDisabled + " outfits " + ti.HaveOutfits() + " visible " + ti.IsVisible);
-			}
-			Dump(StartHost.FindActive<Transform>("ui_character_task_2", t => true), "");
-			foreach (string m in log.Messages(LogLevel.Error).Concat(log.Messages(LogLevel.Warning)).Where(m => !m.StartsWith("UnloadSprite"))) output.WriteLine("LOG " + m);
+				answered = true;
+				status = r.Status;
+			});
+			Service.Get<Princess.Game.Server.Veltanor.IServerAPI>().Sync(command);
+			Assert.True(host.RunUntil(() => answered, 10), command.Action + " not answered");
+			return status;
+		}
+
+		[Fact]
+		public void CommandsNothingSendsAnswerFromTheirSimulationAndAPurchaseBeyondTheBalanceIsRefused()
+		{
+			StartToHome();
+			string id = Service.Get<GamePlayer>().PlayerId;
+			// The age typed on the COPPA screen went through PlayerAgeSetCommand.
+			Assert.Equal(30, Service.Get<GamePlayer>().Age);
+
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.CheatsPlayerModifyScalarCommand(5, "hard", id, null)));
+			Assert.Equal(30, Player.GetScalar("hard"));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.CheatsPlayerSetScalarCommand(7, "res_wood", id, null)));
+			Assert.Equal(7, Player.GetScalar("res_wood"));
+
+			// Item purchase: a cart priced in one currency (res_berry costs 2 hard each).
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.Player.PlayerItemPurchaseCommand(id, new List<string> { "res_berry" }, new List<int> { 2 }, null)));
+			Assert.Equal(2, Player.GetScalar("res_berry"));
+			Assert.Equal(26, Player.GetScalar("hard"));
+
+			// Level-up: the graduation rewards of the level left, and level + 1.
+			LevelGraduationItem graduation;
+			Assert.True(Service.Get<GameData>().TryGetLevelGraduationData(1, out graduation));
+			int soft = Player.GetScalar("soft");
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.Player.PlayerLevelUpCommand(id, null)));
+			Assert.Equal(2, Player.GetScalar("level"));
+			Assert.Equal(soft + graduation.Rewards.Where(r => r.EndsWith("*soft")).Sum(r => int.Parse(r.Split('*')[0])), Player.GetScalar("soft"));
+
+			// Character level-up writes the character's xp into its level scalar.
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerCharacterLevelUpCommand("char_bnb_rose", id, null)));
+
+			// OK-only answers: nothing in the player's data changes.
+			int hard = Player.GetScalar("hard");
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerRoadsUpdateCommand(new SortedDictionary<int, int>(), id, null)));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerTimeResyncCommand(id, null)));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerKeepAliveCommand(id, null)));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerClientLogCommand(id, new Boomlagoon.JSON.JSONObject(), null)));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerUpdateAsyncBlobCommand(id, new Boomlagoon.JSON.JSONObject(), false, null)));
+			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerTutorialCompleteCommand(id, null)));
+			Assert.Equal(0, Player.GetScalar("tutorial_complete"));
+			Assert.Equal(hard, Player.GetScalar("hard"));
+
+			// More than the balance: refused with 1008, nothing bought, and the failure is a desync (the error screen).
+			Assert.Equal(1008u, Send(new Princess.Game.Server.Commands.Player.PlayerItemPurchaseCommand(id, new List<string> { "res_wood" }, new List<int> { 100 }, null)));
+			Assert.Equal(7, Player.GetScalar("res_wood"));
+			Assert.Equal(hard, Player.GetScalar("hard"));
+			Assert.True(host.RunUntil(() => StartHost.FindActive<Transform>("ui_error_window", t => true) != null || StartHost.FindActive<Transform>("ui_error_window(Clone)", t => true) != null, 60));
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void SavedPlayerComesBackTheSameOnTheNextStartAgainstTheServer()
+		{
+			// The config names a game server (ServerAPIGame, commands simulated locally): SaveDataManager writes
+			// LocalSave.json and uploads the blob; the next login takes the local file back when its player id matches.
+			Directory.CreateDirectory(dataDir);
+			string config = Path.Combine(dataDir, "server.json");
+			File.WriteAllText(config, "{\"serverUrl\": \"http://127.0.0.1:" + Princess.Server.GameServer.FreePort() + "\", \"cdnRoot\": \"http://127.0.0.1:" + Princess.Server.GameServer.FreePort() + "/cdn\"}");
+			string players = Path.Combine(dataDir, "players");
+			StartToHome(() => StartHost.WithConfig(config), players);
+			Assert.IsType<Princess.Game.Server.Veltanor.ServerAPIGame>(Service.Get<Princess.Game.Server.Veltanor.IServerAPI>());
+			string playerId = Service.Get<GamePlayer>().PlayerId;
+
+			// The cottage's 30 s step is started and collected; the fountain is moved.
+			Entity cottage = Find("ent_bnb_cottage");
+			Tap(cottage);
+			EngineHost.RunFrames(5);
+			Assert.Equal(EntityState.Action, cottage.StateMachine.CurrentState);
+			Do("click close_button");
+			Assert.True(host.RunUntil(() => cottage.StateMachine.CurrentState == EntityState.Collect, 31 * 30));
+			host.RunUntil(() => StartHost.FindActive<Transform>("ui_entity_status", t => true) == null, 100);
+			int soft = Player.GetScalar("soft");
+			Tap(cottage);
+			EngineHost.RunFrames(10);
+			Assert.True(Player.GetScalar("soft") >= soft + 15);
+			EngineHost.RunFrames(30);
+			Do("click collect_button");
+			EngineHost.RunFrames(30);
+			Entity fountain = Find("ent_bnb_fountain");
+			Hold(fountain, 2f);
+			EngineHost.RunFrames(10);
+			Drag(fountain, new Vector2(3, 8));
+			Click("click confirm_button");
+			EngineHost.RunFrames(60);
+			// The save keeps the values the server has confirmed (PlayerData writes the last known server value of a scalar
+			// changed only locally, such as the level-up's graduation rewards).
+			soft = Player.GetLastKnownServerScalar("soft");
+			int hard = Player.GetLastKnownServerScalar("hard");
+			int xp = Player.GetLastKnownServerScalar("xp");
+			long fountainKey = fountain.ServerInstanceId;
+			Assert.Equal(new Vector2(3, 8), fountain.Tile);
+
+			// Quitting saves (SaveDataManager on AppQuit).
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+			Boomlagoon.JSON.JSONObject saved = Boomlagoon.JSON.JSONObject.Parse(File.ReadAllText(Path.Combine(dataDir, "LocalSave.json")));
+			Assert.Equal(playerId, (string)saved["playerId"]);
+
+			StartToHome(() => StartHost.WithConfig(config), players);
+			Assert.Equal(playerId, Service.Get<GamePlayer>().PlayerId);
+			Assert.Equal(soft, Player.GetScalar("soft"));
+			Assert.Equal(hard, Player.GetScalar("hard"));
+			Assert.Equal(xp, Player.GetScalar("xp"));
+			Assert.Equal(30, Service.Get<GamePlayer>().Age);
+			Entity loaded = Find("ent_bnb_fountain");
+			Assert.Equal(fountainKey, loaded.ServerInstanceId);
+			Assert.Equal(new Vector2(3, 8), loaded.Tile);
+			EngineHost.RunFrames(30);
+			Assert.Equal(soft.ToString(), Hud("soft_currency_text"));
+			Assert.Empty(EngineHost.Exceptions);
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace Princess.Utils.Diagnostics
 			/// <summary>
 			/// string.Format pattern for one value, e.g. "{0:0.0}".
 			/// </summary>
-			public string Format { get; private set; }
+			private readonly string format;
 
 			/// <summary>
 			/// Weight of a new sample in Average: 1 keeps only the last value, small values smooth
@@ -39,7 +39,7 @@ namespace Princess.Utils.Diagnostics
 			public Metric(string name, string format)
 			{
 				Name = name;
-				Format = string.IsNullOrEmpty(format) ? "{0}" : format;
+				this.format = string.IsNullOrEmpty(format) ? "{0}" : format;
 			}
 
 			public void UpdateValue(float value)
@@ -60,28 +60,28 @@ namespace Princess.Utils.Diagnostics
 				UpdateCount++;
 			}
 
-			public string ValueFormatted { get { return string.Format(Format, Value); } }
-			public string AverageFormatted { get { return string.Format(Format, Average); } }
-			public string MinFormatted { get { return string.Format(Format, Min); } }
-			public string MaxFormatted { get { return string.Format(Format, Max); } }
+			public string ValueFormatted { get { return string.Format(format, Value); } }
+			public string AverageFormatted { get { return string.Format(format, Average); } }
+			public string MinFormatted { get { return string.Format(format, Min); } }
+			public string MaxFormatted { get { return string.Format(format, Max); } }
 		}
 
-		public const string FrameTimeMetric = "FrameTime";
-		public const string FramesPerSecondMetric = "FramesPerSecond";
-		public const string TotalMemoryUsedMetric = "TotalMemoryUsed";
+		private const string FrameTimeMetric = "FrameTime";
+		private const string FramesPerSecondMetric = "FramesPerSecond";
+		private const string TotalMemoryUsedMetric = "TotalMemoryUsed";
 
 		/// <summary>
 		/// Frame rate the frame time is judged against (BootstrapStartupTask sets
 		/// Application.targetFrameRate to 30).
 		/// </summary>
-		public float TargetFrameRate = 30f;
+		private const float TargetFrameRate = 30f;
 
 		/// <summary>
 		/// Milliseconds one frame may take at TargetFrameRate.
 		/// </summary>
 		public float TargetFrameTime
 		{
-			get { return TargetFrameRate > 0f ? 1000f / TargetFrameRate : 0f; }
+			get { return 1000f / TargetFrameRate; }
 		}
 
 		private readonly Dictionary<string, Metric> metrics = new Dictionary<string, Metric>();
@@ -109,10 +109,6 @@ namespace Princess.Utils.Diagnostics
 		/// </summary>
 		public Metric GetMetric(string name)
 		{
-			if (name == null)
-			{
-				return null;
-			}
 			Metric metric;
 			metrics.TryGetValue(name, out metric);
 			return metric;

@@ -119,11 +119,6 @@ namespace Princess.Utils.GUI
 			/// </summary>
 			public int Indent { get; set; }
 
-			public int ColumnCount
-			{
-				get { return columns.Count; }
-			}
-
 			/// <summary>
 			/// Appends a column.
 			/// </summary>

@@ -160,7 +160,7 @@ namespace Princess.Game.Server.Veltanor
 					// The unboxing cast needs the value to be boxed as a long, and it is then
 					// narrowed to int, so values beyond the int range wrap.
 					long value = (long)kv.Value;
-					Service.Get<PlayerData>().ModifyScalar(name,(int)value);
+					Service.Get<PlayerData>().ModifyScalar(name,(int)value, null, true);
                     if (OnDeltaProcessedEvent != null)
                     {
                         OnDeltaProcessedEvent(name,(int)value);
