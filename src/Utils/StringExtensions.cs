@@ -8,35 +8,12 @@ namespace Princess.Utils
 	{
 		public static bool FastStartsWith(this string text, string value)
 		{
-			if (text == null || value == null || value.Length > text.Length)
-			{
-				return false;
-			}
-			for (int i = 0; i < value.Length; i++)
-			{
-				if (text[i] != value[i])
-				{
-					return false;
-				}
-			}
-			return true;
+			return text != null && value != null && text.StartsWith(value, System.StringComparison.Ordinal);
 		}
 
 		public static bool FastEndsWith(this string text, string value)
 		{
-			if (text == null || value == null || value.Length > text.Length)
-			{
-				return false;
-			}
-			int offset = text.Length - value.Length;
-			for (int i = 0; i < value.Length; i++)
-			{
-				if (text[offset + i] != value[i])
-				{
-					return false;
-				}
-			}
-			return true;
+			return text != null && value != null && text.EndsWith(value, System.StringComparison.Ordinal);
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,7 +25,8 @@ namespace Princess.Server
 	/// <item><c>auth.getAuthToken</c>: 801 for an unknown player, 800 for a token not signed with its secret, else a
 	/// new auth key;</item>
 	/// <item>every other action needs the batch's auth key (801 otherwise): <c>player.login</c> answers the stored save
-	/// blob with playerId, isNewPlayer, forceAsyncBlobUpdate, abTests and liveness.lastLoginTime;
+	/// blob with playerId, isNewPlayer, forceAsyncBlobUpdate, abTests and liveness.lastLoginTime (a new player, no blob
+	/// yet, also gets its starting scalars as the login's delta: the PlayerScalar defaultAmounts of the served patches);
 	/// <c>player.content.get</c> the content config (cdnRoots, manifest, patches) pointing at the CDN replacement;
 	/// <c>player.update.async.blob</c> stores the blob; <c>player.moneyReceipt.verify</c> is refused (1008: no billing
 	/// service stands behind it); the cheat/reward actions answer scalar deltas; <c>test.player.init</c> clears the
@@ -47,6 +49,8 @@ namespace Princess.Server
 		const uint NotAllowed = 1008;
 		const uint ClientVersionTooOld = 1009;
 		const long TokenMaxAgeSeconds = 24 * 60 * 60;
+
+		static readonly HttpClient Cdn = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
 		readonly HttpListener listener = new HttpListener();
 		readonly string url;
@@ -407,6 +411,16 @@ namespace Princess.Server
 					result["liveness"] = new JsonObject { ["lastLoginTime"] = now };
 					session.LastLoginTime = now;
 					answer["result"] = result;
+					if (session.Blob == null)
+					{
+						// A new player: the client loads no scalars for it (GamePlayer.LoadPlayerData reads them only for a
+						// returning player), so the server hands it the starting values as the login's delta and keeps them.
+						session.Scalars.Clear();
+						foreach (KeyValuePair<string, long> scalar in StartingScalars())
+						{
+							Delta(answer, session, scalar.Key, scalar.Value);
+						}
+					}
 					break;
 				}
 				case "player.content.get":
@@ -490,6 +504,85 @@ namespace Princess.Server
 			long current;
 			player.Scalars.TryGetValue(scalar, out current);
 			player.Scalars[scalar] = current + amount;
+		}
+
+		/// <summary>
+		/// A new player's starting scalars: the nonzero defaultAmount of each PlayerScalar row in the patches the content
+		/// config names (later patches win), read as the client reads them, from the bundles of the manifest at the CDN
+		/// root. Empty (and logged) when the CDN does not answer or holds no such patch.
+		/// </summary>
+		Dictionary<string, long> StartingScalars()
+		{
+			Dictionary<string, long> scalars = new Dictionary<string, long>();
+			try
+			{
+				string root = CdnRoot.TrimEnd('/');
+				string manifestUrl = Manifest.Contains("://") ? Manifest : root + "/" + Manifest;
+				JsonObject paths = (JsonObject)JsonNode.Parse(Cdn.GetStringAsync(manifestUrl).GetAwaiter().GetResult())["paths"];
+				Dictionary<string, string> patches = new Dictionary<string, string>();
+				foreach (KeyValuePair<string, JsonNode> path in paths)
+				{
+					if (path.Key == "android/android")
+					{
+						continue;
+					}
+					ReadPatches(Cdn.GetStringAsync(root + "/" + path.Value["v"] + "/" + path.Key).GetAwaiter().GetResult(), patches);
+					if (Patches.TrueForAll(patch => patches.ContainsKey(Path.GetFileNameWithoutExtension(patch).ToLowerInvariant())))
+					{
+						break;
+					}
+				}
+				foreach (string patch in Patches)
+				{
+					// "patches/base.json" is the asset Design/Data/Patches/base, as BaseDataStartupTask loads it.
+					string name = Path.GetFileNameWithoutExtension(patch).ToLowerInvariant();
+					string text;
+					if (!patches.TryGetValue(name, out text))
+					{
+						throw new InvalidOperationException("no patch " + patch + " in the CDN's bundles");
+					}
+					JsonArray rows = JsonNode.Parse(text)["content"]?["PlayerScalar"]?["objects"] as JsonArray ?? new JsonArray();
+					foreach (JsonNode row in rows)
+					{
+						long amount = row["defaultAmount"] == null ? 0 : Long(row["defaultAmount"]);
+						if (row["uid"] != null && amount != 0)
+						{
+							scalars[(string)row["uid"]] = amount;
+						}
+					}
+				}
+			}
+			catch (Exception e) when (!(e is OutOfMemoryException))
+			{
+				scalars.Clear();
+				Action<string> logged = Logged;
+				if (logged != null)
+				{
+					logged("no starting scalars for the new player: " + e.Message);
+				}
+			}
+			return scalars;
+		}
+
+		/// <summary>Adds the bundle's Design/Data/Patches assets (bundle text format) to patches, by lower-case name.</summary>
+		static void ReadPatches(string bundle, Dictionary<string, string> patches)
+		{
+			const string prefix = "#asset assets/data/design/data/patches/";
+			string[] lines = bundle.Replace("\r\n", "\n").Split('\n');
+			for (int i = 0; i < lines.Length; i++)
+			{
+				if (!lines[i].StartsWith(prefix, StringComparison.Ordinal))
+				{
+					continue;
+				}
+				string path = lines[i].Substring(prefix.Length).Split(' ')[0];
+				StringBuilder body = new StringBuilder();
+				for (int j = i + 1; j < lines.Length && !lines[j].StartsWith("#asset ", StringComparison.Ordinal); j++)
+				{
+					body.Append(lines[j]).Append('\n');
+				}
+				patches[Path.GetFileNameWithoutExtension(path)] = body.ToString();
+			}
 		}
 
 		static void Fail(JsonObject answer, uint status, string reason)

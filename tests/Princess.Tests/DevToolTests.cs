@@ -24,46 +24,18 @@ namespace Princess.Tests
 	/// menu from Settings, the performance overlay and its debug window, the asset viewer of IntegrationCore, and the
 	/// server override menu on the Core object with GameConfigStartupTask.AdjustConfig on the next start.
 	/// </summary>
-	public class DevToolTests : IDisposable
+	public class DevToolTests : GameRunTests
 	{
-		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
-
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-devtool-tests-" + Guid.NewGuid().ToString("N"));
-		readonly List<string> tempDirs = new List<string>();
-		StartHost host;
-
 		public DevToolTests()
+			: base("devtool")
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			UnityEngine.Debug.Quiet = true;
-			EngineHost.PersistentDataPath = dataDir;
-			LogCapture.Start();
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			Log.Reset();
 			Cheats.ShowInGameDebugText = false;
 			Cheats.BundleCompletionDelay = 0f;
-			UnityEngine.Debug.Quiet = false;
-			if (host != null)
-			{
-				host.Dispose();
-			}
-			tempDirs.Add(dataDir);
-			foreach (string dir in tempDirs)
-			{
-				try
-				{
-					Directory.Delete(dir, true);
-				}
-				catch (IOException)
-				{
-				}
-			}
+			base.Dispose();
 		}
 
 		/// <summary>Builds the scene with coreType and runs frames, typing the start's answers as their screens come up, until done().</summary>
@@ -78,26 +50,6 @@ namespace Princess.Tests
 			return RunAnswering(done, maxFrames);
 		}
 
-		/// <summary>Runs frames, typing the start's answers as their screens come up, until done() or maxFrames.</summary>
-		bool RunAnswering(Func<bool> done, int maxFrames = 3000)
-		{
-			int next = 0;
-			for (int frame = 0; frame < maxFrames; frame++)
-			{
-				if (done())
-				{
-					return true;
-				}
-				while (next < Answers.Length && host.Execute(Answers[next]) == StartHost.CommandResult.Done)
-				{
-					next++;
-				}
-				host.Frame();
-				host.PollStartedTasks();
-			}
-			return done();
-		}
-
 		/// <summary>The repo's Assets when its config is a developer one, else a copy whose shipped config says "dev" (and serves the CDN on a free port).</summary>
 		string DevAssets()
 		{
@@ -107,14 +59,7 @@ namespace Princess.Tests
 			{
 				return source;
 			}
-			string copy = Path.Combine(Path.GetTempPath(), "princess-devassets-" + Guid.NewGuid().ToString("N"));
-			tempDirs.Add(copy);
-			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(copy, Path.GetRelativePath(source, file));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				File.Copy(file, target);
-			}
+			string copy = CopyOfRepoAssets();
 			config["environment"] = "dev";
 			config["cdnRoot"] = "http://127.0.0.1:" + Princess.Server.GameServer.FreePort() + "/cdn";
 			File.WriteAllText(Path.Combine(copy, "Resources", "config.bytes"), Princess.Persistence.AesCipher.Encrypt(config.ToString(), GameConfig.Salt()));
@@ -129,11 +74,6 @@ namespace Princess.Tests
 				Assert.True(EngineHost.RunUntil(() => host.Execute(line) == StartHost.CommandResult.Done, 300, StartHost.FrameTime), "could not: " + line);
 				EngineHost.RunFrames(3, StartHost.FrameTime);
 			}
-		}
-
-		static bool InHome()
-		{
-			return StartHost.CurrentStateName == "HomeState";
 		}
 
 		static bool Loaded<T>() where T : ScreenBase

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using Boomlagoon.JSON;
 using Princess.Game.BILogging;
+using Princess.Game.Data;
+using Princess.Game.Data.Items;
 using Princess.Game.Events;
 using Princess.Game.Player;
 using Princess.Game.Server.Commands;
@@ -15,6 +17,7 @@ using Princess.Server;
 using Princess.Start;
 using Princess.Utils;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Princess.Tests
@@ -126,6 +129,14 @@ namespace Princess.Tests
 			Assert.IsType<ServerAPIGame>(Service.Get<IServerAPI>());
 			string playerId = ((ServerAPIGame)Service.Get<IServerAPI>()).PlayerId;
 			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login", "player.content.get" }, first.Actions.Take(3));
+
+			// The new player starts with the server's starting values, the data's defaults, as the HUD shows them.
+			EngineHost.RunFrames(5);
+			GameData data = Service.Get<GameData>();
+			Assert.True(data.GetItem<PlayerScalarItem>("soft").defaultAmount > 0);
+			Assert.Equal(data.GetItem<PlayerScalarItem>("soft").defaultAmount.ToString(), StartHost.FindActive<Text>("soft_currency_text", t => true).text);
+			Assert.Equal(data.GetItem<PlayerScalarItem>("hard").defaultAmount.ToString(), StartHost.FindActive<Text>("hard_currency_text", t => true).text);
+			Assert.Equal(data.GetItem<PlayerScalarItem>("soft").defaultAmount, first.Players.Find(playerId).Scalars["soft"]);
 
 			// The first save after login goes up as a batch: the age the player typed at the age gate reaches the server.
 			Assert.True(host.RunUntil(() => first.Actions.Contains("player.update.async.blob"), 300), "no save uploaded");

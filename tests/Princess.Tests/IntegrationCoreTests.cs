@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using Princess.Game.Controllers.GameStates;
 using Princess.Game.Data.Items;
 using Princess.Game.Events;
@@ -24,46 +21,11 @@ namespace Princess.Tests
 	/// replacement over Assets/, the player's answers typed as their screens come up) into its test state, which reports
 	/// through Princess.Utils.Test.Integration.Assert: a failed check is an error "Assert.&lt;check&gt; failed: …".
 	/// </summary>
-	public class IntegrationCoreTests : IDisposable
+	public class IntegrationCoreTests : GameRunTests
 	{
-		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
-
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-integration-tests-" + Guid.NewGuid().ToString("N"));
-		readonly List<string> tempDirs = new List<string>();
-		readonly LogCapture log;
-		StartHost host;
-		int answered;
-
 		public IntegrationCoreTests()
+			: base("integration")
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			UnityEngine.Debug.Quiet = true;
-			EngineHost.PersistentDataPath = dataDir;
-			log = LogCapture.Start();
-		}
-
-		public void Dispose()
-		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			Log.Reset();
-			UnityEngine.Debug.Quiet = false;
-			if (host != null)
-			{
-				host.Dispose();
-			}
-			tempDirs.Add(dataDir);
-			foreach (string dir in tempDirs)
-			{
-				try
-				{
-					Directory.Delete(dir, true);
-				}
-				catch (IOException)
-				{
-				}
-			}
 		}
 
 		/// <summary>Builds the scene with the core and runs frames, typing the answers as their screens come up, until done() or maxFrames.</summary>
@@ -72,22 +34,7 @@ namespace Princess.Tests
 			host = new StartHost(assetsPath);
 			host.EnsureCdn();
 			host.Start(core);
-			int next = 0;
-			for (int frame = 0; frame < maxFrames; frame++)
-			{
-				if (done())
-				{
-					return true;
-				}
-				while (next < Answers.Length && host.Execute(Answers[next]) == StartHost.CommandResult.Done)
-				{
-					next++;
-					answered = next;
-				}
-				host.Frame();
-				host.PollStartedTasks();
-			}
-			return done();
+			return RunAnswering(done, maxFrames);
 		}
 
 		static bool TestsDone()
@@ -99,30 +46,6 @@ namespace Princess.Tests
 		List<string> FailedChecks()
 		{
 			return log.Messages(LogLevel.Error).Where(m => m.StartsWith("Assert.")).ToList();
-		}
-
-		/// <summary>A copy of the repo's Assets whose config names a free loopback port, changed by edit.</summary>
-		string CopyOfAssets(Action<string> edit)
-		{
-			string source = StartHost.FindRepoAssets();
-			string copy = Path.Combine(Path.GetTempPath(), "princess-assets-" + Guid.NewGuid().ToString("N"));
-			tempDirs.Add(copy);
-			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(copy, Path.GetRelativePath(source, file));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				File.Copy(file, target);
-			}
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(copy, "Config", "config.json")));
-			config["cdnRoot"] = "http://127.0.0.1:" + port + "/cdn";
-			File.WriteAllText(Path.Combine(copy, "Config", "config.json"), config.ToJsonString());
-			Assert.Equal(0, Program.WriteConfig(Path.Combine(copy, "Config", "config.json"), Path.Combine(copy, "Resources", "config.bytes")));
-			edit(copy);
-			return copy;
 		}
 
 		[Theory]

@@ -22,40 +22,11 @@ namespace Princess.Tests
 	/// each from its screen or world input through its module and command, the simulation's answer and back into the
 	/// player's data and the HUD; the rules' refusals; saving and loading.
 	/// </summary>
-	public class PlayerActionTests : IDisposable
+	public class PlayerActionTests : GameRunTests
 	{
-		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
-
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-action-tests-" + Guid.NewGuid().ToString("N"));
-		readonly LogCapture log;
-		StartHost host;
-
 		public PlayerActionTests()
+			: base("action")
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			UnityEngine.Debug.Quiet = true;
-			EngineHost.PersistentDataPath = dataDir;
-			log = LogCapture.Start();
-		}
-
-		public void Dispose()
-		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			Log.Reset();
-			UnityEngine.Debug.Quiet = false;
-			if (host != null)
-			{
-				host.Dispose();
-			}
-			try
-			{
-				Directory.Delete(dataDir, true);
-			}
-			catch (IOException)
-			{
-			}
 		}
 
 		void StartToHome(Func<StartHost> make = null, string playersDir = null)
@@ -74,17 +45,7 @@ namespace Princess.Tests
 				Assert.True(host.EnsureGameServer(playersDir));
 			}
 			host.Start(typeof(Core));
-			int next = 0;
-			for (int frame = 0; frame < 3000 && StartHost.CurrentStateName != "HomeState"; frame++)
-			{
-				while (next < Answers.Length && host.Execute(Answers[next]) == StartHost.CommandResult.Done)
-				{
-					next++;
-				}
-				host.Frame();
-				host.PollStartedTasks();
-			}
-			Assert.True(StartHost.CurrentStateName == "HomeState", "HomeState not reached; last task " + host.StartedTasks.LastOrDefault() + "; " + string.Join(" | ", log.Messages(LogLevel.Error)));
+			Assert.True(RunAnswering(InHome, 3000), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault() + "; " + string.Join(" | ", log.Messages(LogLevel.Error)));
 			EngineHost.RunFrames(10);
 		}
 

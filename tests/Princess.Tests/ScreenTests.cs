@@ -479,5 +479,159 @@ namespace Princess.Tests
 			AssertBackHome<DailyChallengesScreen>();
 			Assert.Equal(hard + 3, Scalar("hard"));
 		}
+			[Fact]
+		public void ClosingTheSpeedUpOfALongTaskAsksForNotificationsAndYesKeepsTheAnswer()
+		{
+			Tap<QuestObjectiveScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<QuestObjectiveScreen>();
+			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
+			{
+				Give("30*" + resource);
+			}
+			Tap<CharacterUnlockScreen>("char_bnb_rose");
+			Type("click unlock_request_unlock_button");
+			Assert.True(host.RunUntil(() => !Find("char_bnb_rose").IsCharacterLocked, 120), "not unlocked");
+			EngineHost.RunFrames(60);
+
+			// A task at least PUSH_MIN_MOMENT_TIME_MINUTES long: closing its speed-up menu asks once.
+			Tap<CharacterTaskScreen>("char_bnb_rose");
+			Drop("visual_circle_task_item_task_bnb_rose_jam", "drop_target");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
+			Type("click close_button");
+			Assert.True(host.RunUntil(() => Shown<NotificationPermissionScreen>(), 120), "NotificationPermission not shown");
+			Assert.Equal("Make Berry Jam", Screen<NotificationPermissionScreen>().GetElement<Text>("push_title_text").text);
+			Type("click push_yes_button");
+			AssertBackHome<NotificationPermissionScreen>();
+			Assert.Equal((int)PlayerData.NotificationPermissionState.ACCEPTED, Scalar("player_notification_state"));
+
+			// Asked once: the menu closed again does not ask again.
+			Tap<SpeedUpScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<SpeedUpScreen>();
+			EngineHost.RunFrames(30);
+			Assert.Null(Screen<NotificationPermissionScreen>());
+		}
+
+		/// <summary>
+		/// Starts again to HomeState, logged in to the game-server stand-in (Assets/Config/server.json), which keeps the
+		/// player between starts (the offline simulation starts a new player each time, whose notification state stays 0).
+		/// </summary>
+		void StartOnServer()
+		{
+			host.Dispose();
+			EngineHost.Reset();
+			Service.ResetAll();
+			EngineHost.PersistentDataPath = dataDir;
+			host = StartHost.WithConfig(Path.Combine(Path.GetDirectoryName(StartHost.FindRepoAssets()), "Assets", "Config", "server.json"));
+			host.EnsureCdn();
+			Assert.True(host.EnsureGameServer(Path.Combine(dataDir, "players")));
+			host.Start(typeof(Core));
+			ToHome(null);
+		}
+
+		/// <summary>Runs frames, giving the start's answers it asks for, until HomeState (of a Core other than first) is reached.</summary>
+		void ToHome(Core first)
+		{
+			List<string> answers = StartAnswers.ToList();
+			Assert.True(host.RunUntil(() =>
+			{
+				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
+				return UnityEngine.Object.FindObjectOfType<Core>() != first && StartHost.CurrentStateName == "HomeState";
+			}, 3000), "HomeState not reached");
+			EngineHost.RunFrames(10);
+		}
+
+		/// <summary>The device sleeps longer than MAX_SLEEP_TIME: the game reloads and starts again to HomeState.</summary>
+		void Restart()
+		{
+			Core first = UnityEngine.Object.FindObjectOfType<Core>();
+			Type("pause " + (Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
+			ToHome(first);
+			// The old scene still updates once on the services the reload has reset, as the code orders it.
+			EngineHost.Exceptions.Clear();
+		}
+
+		[Fact]
+		public void AtLevelFiveTheNextStartOffersTheSaleWhoseGoOpensTheStoreTheDueRatePromptAndTheWelcomePackage()
+		{
+			StartOnServer();
+			// The cheat menu's reward raises the player's level (kept by the server) to 5 or more.
+			Give((5 - Scalar("level")) + "*level");
+			// The rate-the-app prompt the first start put RATE_THIS_APP_DAYS_AFTER_INSTALL days ahead is due (the same cheat moves it back).
+			Assert.True(Scalar("rateAppTimeStamp") > 0);
+			Give("-" + (Scalar("rateAppTimeStamp") - 1) + "*rateAppTimeStamp");
+			Restart();
+			Assert.Empty(EngineHost.Exceptions);
+
+			Assert.True(host.RunUntil(() => Shown<WelcomePackageScreen>() || Shown<SaleScreen>(), 300), "neither the welcome package nor the sale shown");
+			if (Shown<SaleScreen>())
+			{
+				Assert.Equal("Harvest Sale", Screen<SaleScreen>().GetElement<Text>("sale_title_text").text);
+				Type("click sale_container_go_button");
+				Assert.True(host.RunUntil(() => Shown<IAPScreen>(), 120), "the sale's go did not open the store");
+				Assert.False(Shown<SaleScreen>());
+				Type("click close_button");
+			}
+			// The due rate prompt: love shows the rate view, whose rate opens the store page and marks the version asked.
+			Assert.True(host.RunUntil(() => Shown<RateThisAppScreen>(), 120), "RateThisApp not shown");
+			Type("click like_us_yes_button");
+			Assert.True(StartHost.FindActive<Transform>("rate_us_container", t => true) != null);
+			Type("click rate_us_yes_button");
+			Assert.True(host.RunUntil(() => !Shown<RateThisAppScreen>(), 120), "RateThisApp still open");
+			Assert.Empty(EngineHost.Exceptions);
+			Assert.Single(Application.OpenedUrls);
+			Assert.Equal(0, Scalar("rateAppTimeStamp"));
+			Assert.Equal(1, Scalar("rateAppShownMajorVersion"));
+
+			// Then the welcome package: cancel shows the last chance; closing that marks the package seen.
+			Assert.True(host.RunUntil(() => Shown<WelcomePackageScreen>(), 300), "the welcome package not shown");
+			Type("click cancel_button");
+			Assert.True(StartHost.FindActive<Transform>("last_chance_container", t => true) != null);
+			Type("click close_button");
+			AssertBackHome<WelcomePackageScreen>();
+			Assert.Equal(1, Scalar("welcome_package_seen"));
+		}
+
+		[Fact]
+		public void StoringABuildingWithARunningTaskFromEditModeSaysItIsBusyAndContinueOpensTheTasksSpeedUp()
+		{
+			Tap<QuestObjectiveScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<QuestObjectiveScreen>();
+			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
+			{
+				Give("30*" + resource);
+			}
+			Tap<CharacterUnlockScreen>("char_bnb_rose");
+			Type("click unlock_request_unlock_button");
+			EngineHost.RunFrames(60);
+			Tap<CharacterTaskScreen>("char_bnb_rose");
+			Drop("visual_circle_task_item_task_bnb_rose_bake", "drop_target");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
+			Type("click close_button");
+			AssertBackHome<SpeedUpScreen>();
+
+			// A long press on the task's cottage puts it in edit mode; its store button finds it busy and keeps it.
+			Entity cottage = Find("ent_bnb_cottage");
+			GameObject root = cottage.SceneObject.RootObject;
+			GameObject target = root.GetComponentInChildren<Collider>() != null ? root.GetComponentInChildren<Collider>().gameObject : root;
+			var input = Service.Get<Princess.Game.UserInput.UserInputManager>();
+			input.SendOnPress(0, target, Vector2.zero, cottage.Position);
+			input.SendOnHold(0, 2f, Vector2.zero, cottage.Position);
+			input.SendOnRelease(0, target, cottage.Position, Vector2.zero, cottage.Position);
+			Assert.True(host.RunUntil(() => Shown<EntityEditScreen>(), 60), "edit mode not begun");
+			Type("click storage_button");
+			Assert.True(host.RunUntil(() => Shown<EntityBusyStorageScreen>(), 120), "EntityBusyStorage not shown");
+			Assert.False(Service.Get<GamePlayer>().IsEditMode);
+			Assert.Same(cottage, Find("ent_bnb_cottage"));
+			Assert.Equal(0, Scalar("storage_count"));
+
+			Type("click continue_button");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "continue did not open the task's speed-up");
+			Assert.False(Shown<EntityBusyStorageScreen>());
+			Type("click close_button");
+			AssertBackHome<SpeedUpScreen>();
+		}
 	}
 }

@@ -26,42 +26,18 @@ namespace Princess.Tests
 	/// Playing in the location on the running game (StartHost, typed lines): taps and drags through the EventSystem's input
 	/// module to the world, a character walking to its task, travel away and back, and the reload after a long sleep.
 	/// </summary>
-	public class WorldTests : IDisposable
+	public class WorldTests : GameRunTests
 	{
-		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
-
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-world-tests-" + Guid.NewGuid().ToString("N"));
-		readonly LogCapture log;
-		StartHost host;
-
 		public WorldTests()
+			: base("world")
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
 			WorldInput.Reset();
-			UnityEngine.Debug.Quiet = true;
-			EngineHost.PersistentDataPath = dataDir;
-			log = LogCapture.Start();
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
 			WorldInput.Reset();
-			Log.Reset();
-			UnityEngine.Debug.Quiet = false;
-			if (host != null)
-			{
-				host.Dispose();
-			}
-			try
-			{
-				Directory.Delete(dataDir, true);
-			}
-			catch (IOException)
-			{
-			}
+			base.Dispose();
 		}
 
 		/// <summary>Answers the start's screens until HomeState (the first time the host and scene are built).</summary>

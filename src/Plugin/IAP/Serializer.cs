@@ -96,51 +96,8 @@ namespace Princess.Plugin.IAP
 
 		private void AppendString(string value)
 		{
-			if (value == null)
-			{
-				builder.Append("null");
-				return;
-			}
-
-			builder.Append('"');
-			foreach (char c in value)
-			{
-				switch (c)
-				{
-					case '"':
-						builder.Append("\\\"");
-						break;
-					case '\\':
-						builder.Append("\\\\");
-						break;
-					case '\n':
-						builder.Append("\\n");
-						break;
-					case '\r':
-						builder.Append("\\r");
-						break;
-					case '\t':
-						builder.Append("\\t");
-						break;
-					case '\b':
-						builder.Append("\\b");
-						break;
-					case '\f':
-						builder.Append("\\f");
-						break;
-					default:
-						if (c < ' ')
-						{
-							builder.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-						}
-						else
-						{
-							builder.Append(c);
-						}
-						break;
-				}
-			}
-			builder.Append('"');
+			// The JSON library's own escaping (a null string is written as null).
+			Boomlagoon.JSON.JSONValue.WriteString(builder, value);
 		}
 	}
 }

@@ -362,7 +362,7 @@ namespace UnityEngine
 		/// <summary>Draw order of the current OnGUI.</summary>
 		public static int depth { get; set; }
 
-		/// <summary>Whether the GUI changed this pass (never).</summary>
+		/// <summary>Whether the GUI changed this pass (false unless set).</summary>
 		public static bool changed { get; set; }
 
 		/// <summary>The skin in use (one shared skin is made on first use).</summary>

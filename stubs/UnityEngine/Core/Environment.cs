@@ -116,7 +116,7 @@ namespace UnityEngine
 	/// </summary>
 	public static class Profiler
 	{
-		/// <summary>Always false.</summary>
+		/// <summary>Off unless set.</summary>
 		public static bool enabled { get; set; }
 
 		/// <summary>Memory used by an object; the stand-in has no native memory, so 0.</summary>

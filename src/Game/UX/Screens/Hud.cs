@@ -165,8 +165,7 @@ namespace Princess.Game.UX.Screens
 
 		/// <summary>
 		/// The path passed here is the same string as HUD_PREFAB_PATH, so a change to one must be
-		/// made in the other as well. Marking the screen as a singleton means only one HUD instance
-		/// is expected.
+		/// made in the other as well.
 		/// </summary>
 		public HUD()
 			: base("UI/Prefab/Hud/ui_hud")

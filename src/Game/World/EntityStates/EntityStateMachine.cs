@@ -250,7 +250,7 @@ namespace Princess.Game.World.EntityStates
 
                 if (fsm.Owner.Owner.ActiveTasks.Count == 1)
                 {
-    				// With one task, a state at or past NPE needs no waiting, so the speed-up
+    				// With one task, a state at or past Complete needs no waiting, so the speed-up
     				// screen is skipped and the tap falls through to PerformStep.
     				foreach(TaskItem.Instance item in fsm.Owner.Owner.ActiveTasks.Values)
     				{

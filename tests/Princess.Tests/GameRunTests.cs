@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using Princess.Start;
+using Princess.Utils;
+using Princess.Utils.Diagnostics;
+using UnityEngine;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// What the tests of the running game share: each test starts on a fresh engine stand-in and services, with its own
+	/// persistent data folder and a log capture, and Dispose undoes that, disposes the host and removes the temporary folders.
+	/// RunAnswering types the player's answers to the start's screens as they come up; CopyOfAssets gives content to change.
+	/// </summary>
+	public abstract class GameRunTests : IDisposable
+	{
+		/// <summary>The player's answers to the start's screens (sunset, COPPA age, story), in the order they come up.</summary>
+		protected static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
+
+		protected readonly string dataDir;
+		protected readonly List<string> tempDirs = new List<string>();
+		protected readonly LogCapture log;
+		protected StartHost host;
+
+		/// <summary>How many of the answers the last RunAnswering typed.</summary>
+		protected int answered;
+
+		protected GameRunTests(string name)
+		{
+			dataDir = Path.Combine(Path.GetTempPath(), "princess-" + name + "-tests-" + Guid.NewGuid().ToString("N"));
+			EngineHost.Reset();
+			Service.ResetAll();
+			UnityEngine.Debug.Quiet = true;
+			EngineHost.PersistentDataPath = dataDir;
+			log = LogCapture.Start();
+		}
+
+		public virtual void Dispose()
+		{
+			EngineHost.Reset();
+			Service.ResetAll();
+			Log.Reset();
+			UnityEngine.Debug.Quiet = false;
+			if (host != null)
+			{
+				host.Dispose();
+			}
+			tempDirs.Add(dataDir);
+			foreach (string dir in tempDirs)
+			{
+				try
+				{
+					Directory.Delete(dir, true);
+				}
+				catch (IOException)
+				{
+				}
+			}
+		}
+
+		/// <summary>Runs the host's frames, typing the answers as their screens come up, until done() or maxFrames.</summary>
+		protected bool RunAnswering(Func<bool> done, int maxFrames = 3000)
+		{
+			answered = 0;
+			for (int frame = 0; frame < maxFrames; frame++)
+			{
+				if (done())
+				{
+					return true;
+				}
+				while (answered < Answers.Length && host.Execute(Answers[answered]) == StartHost.CommandResult.Done)
+				{
+					answered++;
+				}
+				host.Frame();
+				host.PollStartedTasks();
+			}
+			return done();
+		}
+
+		protected static bool InHome()
+		{
+			return StartHost.CurrentStateName == "HomeState";
+		}
+
+		/// <summary>A copy of the repo's Assets in a temporary folder that Dispose removes.</summary>
+		protected string CopyOfRepoAssets()
+		{
+			string source = StartHost.FindRepoAssets();
+			string copy = Path.Combine(Path.GetTempPath(), "princess-assets-" + Guid.NewGuid().ToString("N"));
+			tempDirs.Add(copy);
+			foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(copy, Path.GetRelativePath(source, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+			return copy;
+		}
+
+		/// <summary>A copy of the repo's Assets whose config names a free loopback port, changed by edit.</summary>
+		protected string CopyOfAssets(Action<string> edit)
+		{
+			string copy = CopyOfRepoAssets();
+			JsonNode config = JsonNode.Parse(File.ReadAllText(Path.Combine(copy, "Config", "config.json")));
+			config["cdnRoot"] = "http://127.0.0.1:" + Princess.Server.GameServer.FreePort() + "/cdn";
+			File.WriteAllText(Path.Combine(copy, "Config", "config.json"), config.ToJsonString());
+			Assert.Equal(0, Program.WriteConfig(Path.Combine(copy, "Config", "config.json"), Path.Combine(copy, "Resources", "config.bytes")));
+			edit(copy);
+			return copy;
+		}
+	}
+}
