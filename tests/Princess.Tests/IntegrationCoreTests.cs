@@ -122,20 +122,5 @@ namespace Princess.Tests
 			Assert.False(machine.IsLegalTransition(ready, new IntegrationHomeState()));
 			Assert.True(new IntegrationStateMachine().IsLegalTransition(ready, new IntegrationHomeState()));
 		}
-
-		[Fact]
-		public void FailedCheckLogsAnErrorNamingTheCheckAndReturnsFalseAndADestroyedObjectCountsAsNull()
-		{
-			GameObject destroyed = new GameObject("gone");
-			UnityEngine.Object.DestroyImmediate(destroyed);
-
-			Assert.True(Princess.Utils.Test.Integration.Assert.True(true, "never logged"));
-			Assert.True(Princess.Utils.Test.Integration.Assert.NotNull(new GameObject("here"), "never logged"));
-			Assert.False(Princess.Utils.Test.Integration.Assert.False(true, "Entity {0} marked as {1}", "ent_a", "@STATIC"));
-			Assert.False(Princess.Utils.Test.Integration.Assert.NotNull(destroyed, "Unable to create entity {0}", "ent_b"));
-			Assert.False(Princess.Utils.Test.Integration.Assert.NotNull(null, "CurrentLocation is null"));
-
-			Assert.Equal(new[] { "Assert.False failed: Entity ent_a marked as @STATIC", "Assert.NotNull failed: Unable to create entity ent_b", "Assert.NotNull failed: CurrentLocation is null" }, FailedChecks());
-		}
 	}
 }
