@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Princess.Game.Data;
+using Princess.Game.Data.Items;
+using Princess.Game.Player;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Veltanor;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
+using Princess.Start;
+using Princess.Utils;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// Timed content on the running game: the world event evt_bnb_fair (level 15 and up) opened by the game's start and by
+	/// its currency's sources screen from the HUD, and its phase's completion.
+	/// </summary>
+	public class EventTests : GameRunTests
+	{
+		public EventTests()
+			: base("events")
+		{
+		}
+
+		static T Screen<T>() where T : ScreenBase
+		{
+			return Service.Get<ScreenManager>().GetScreen<T>();
+		}
+
+		static bool Shown<T>() where T : ScreenBase
+		{
+			T screen = Screen<T>();
+			return screen != null && screen.IsLoaded && screen.Visible;
+		}
+
+		static int Scalar(string uid)
+		{
+			return Service.Get<PlayerData>().GetScalar(uid);
+		}
+
+		void Type(string line)
+		{
+			bool done = false;
+			host.RunUntil(() => done = done || host.Execute(line) == StartHost.CommandResult.Done, 300);
+			Assert.True(done, "could not do: " + line);
+			EngineHost.RunFrames(3);
+		}
+
+		void Give(string reward)
+		{
+			int amount;
+			string uid;
+			GameData.ScalarOperation operation;
+			GameData.ParseReward(reward, out amount, out uid, out operation);
+			int before = Scalar(uid);
+			Service.Get<IServerAPI>().Sync(new CheatsRewardApplyCommand(reward, Service.Get<GamePlayer>().PlayerId, response => { }));
+			Assert.True(host.RunUntil(() => Scalar(uid) == before + amount, 120), "not given: " + reward);
+		}
+
+		/// <summary>Presses the screen's own close button once its intro has wired it, and waits until the screen is gone.</summary>
+		void CloseAndWait<T>() where T : ScreenBase
+		{
+			Button close = Screen<T>().GetElement<Button>("close_button");
+			Assert.True(host.RunUntil(() => close.gameObject.activeInHierarchy, 120), typeof(T).Name + "'s close button not shown");
+			close.Click();
+			Assert.True(host.RunUntil(() => !Shown<T>(), 120), typeof(T).Name + " still open");
+		}
+
+		void ToHome(Core first)
+		{
+			List<string> answers = Answers.ToList();
+			Assert.True(host.RunUntil(() =>
+			{
+				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
+				return Object.FindObjectOfType<Core>() != first && InHome();
+			}, 3000), "HomeState not reached");
+			EngineHost.RunFrames(10);
+		}
+
+		[Fact]
+		public void AtLevelFifteenTheStartShowsTheWorldEventItsCurrencyButtonListsItsSourcesAndItsPointsCompleteThePhase()
+		{
+			host = StartHost.WithConfig(Path.Combine(Path.GetDirectoryName(StartHost.FindRepoAssets()), "Assets", "Config", "server.json"));
+			host.EnsureCdn();
+			Assert.True(host.EnsureGameServer(Path.Combine(dataDir, "players")));
+			host.Start(typeof(Core));
+			ToHome(null);
+			Assert.Null(Princess.Game.Player.Module.WorldEventModule.GlobalActiveEvent);
+			Give((15 - Scalar("level")) + "*level");
+
+			// The next start (a sleep past MAX_SLEEP_TIME reloads the game) finds the event; GAME_START shows its info once a day.
+			Core first = Object.FindObjectOfType<Core>();
+			Type("pause " + (Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
+			ToHome(first);
+			EngineHost.Exceptions.Clear();
+			Assert.True(host.RunUntil(() =>
+			{
+				if (Shown<WelcomePackageScreen>() || Shown<LevelUpScreen>() || Shown<RateThisAppScreen>())
+				{
+					host.Execute("click close_button");
+				}
+				return Shown<WorldEventInfoScreen>();
+			}, 600), "WorldEventInfo not shown at the start");
+			Assert.Equal("evt_bnb_fair", Princess.Game.Player.Module.WorldEventModule.GlobalActiveEvent.Uid);
+			Assert.Equal("Berry Fair", Screen<WorldEventInfoScreen>().GetElement<Text>("event_banner_text").text);
+			Assert.Equal(1, Scalar("evp_bnb_fair_1"));
+			Type("click continue_button");
+			Assert.True(host.RunUntil(() => !Shown<WorldEventInfoScreen>(), 120), "continue did not close the event info");
+			Assert.True(Scalar("InfoScreenShowDate-evt_bnb_fair") > 0);
+
+			// The HUD shows the event currency; its button lists where to earn it.
+			Give("3*evt_bnb_fair_tickets");
+			Assert.Equal("3", Screen<HUD>().GetElement<Text>("tertiary_currency_text").text);
+			Type("click tertiary_currency_button");
+			Assert.True(host.RunUntil(() => Shown<EventCurrencySourcesScreen>(), 120), "EventCurrencySources not shown");
+			Assert.Equal("Fair Tickets", Screen<EventCurrencySourcesScreen>().GetElement<Text>("event_resource_title_text").text);
+			CloseAndWait<EventCurrencySourcesScreen>();
+
+			// The phase's points complete it.
+			Give("10*evt_bnb_fair_xp");
+			Assert.Equal(2, Scalar("evp_bnb_fair_1"));
+			Assert.Empty(EngineHost.Exceptions);
+		}
+	}
+}

@@ -1,0 +1,67 @@
+using System.IO;
+using System.Linq;
+using Princess.Game.Player;
+using Princess.Game.Player.Module.TutorialModule;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
+using Princess.Game.World;
+using Princess.Start;
+using Princess.Utils;
+using UnityEngine;
+using Xunit;
+
+namespace Princess.Tests
+{
+	/// <summary>
+	/// The tutorial on a player whose tutorial is not done (the server's tutorial_complete default 1 in a copy of the
+	/// content): the start loads cg_bnb's tutorial file and runs its group, the player plays its steps, and the
+	/// cheat menu's complete sends PlayerTutorialComplete whose simulated answer records it.
+	/// </summary>
+	public class TutorialTests : GameRunTests
+	{
+		public TutorialTests()
+			: base("tutorial")
+		{
+		}
+
+		static TutorialModule Tutorial
+		{
+			get { return Service.Get<GamePlayer>().GetModule<TutorialModule>(); }
+		}
+
+		[Fact]
+		public void AFreshPlayersTutorialShowsItsDialogThenTheTappedCottageAndTheCheatCompleteRecordsItDone()
+		{
+			string assets = CopyOfAssets(dir =>
+			{
+				string file = Path.Combine(dir, "Data", "Design", "Data", "Patches", "base.json");
+				File.WriteAllText(file, File.ReadAllText(file).Replace("{ \"uid\": \"tutorial_complete\", \"defaultAmount\": 0 }", "{ \"uid\": \"tutorial_complete\", \"defaultAmount\": 1 }"));
+			});
+			host = new StartHost(assets);
+			host.EnsureCdn();
+			host.Start(typeof(Core));
+			Assert.True(RunAnswering(() => InHome() && Tutorial.ActiveSegment != null, 3000), "tutorial not started; state " + StartHost.CurrentStateName);
+			Assert.Equal(1, Service.Get<PlayerData>().GetScalar("tutorial_complete"));
+
+			// The first step's dialog shows its text; the player closes it.
+			Assert.Equal("ts_bnb_hello", Tutorial.ActiveSegment.Uid);
+			Assert.True(EngineHost.RunUntil(() => StartHost.FindActive<UnityEngine.UI.Text>("main_text", t => t.text == "Welcome to Brambleberry Nook!") != null, 100, StartHost.FrameTime), "dialog not shown");
+			Assert.True(EngineHost.RunUntil(() => host.Execute("click close_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime), "no close button");
+			EngineHost.RunFrames(3);
+
+			// The next step asks for the cottage; tapping another entity is filtered, tapping the cottage moves on.
+			Assert.Equal("ts_bnb_tap_cottage", Tutorial.ActiveSegment.Uid);
+			Assert.True(Tutorial.FilterInput(Service.Get<Location>().GetFirstEntity("ent_bnb_fountain"), EntityTutorialSegment.InteractionType.Tap));
+			Service.Get<Location>().GetFirstEntity("ent_bnb_cottage").UserClicked(Vector3.zero);
+			EngineHost.RunFrames(3);
+			Assert.Null(Tutorial.ActiveSegment);
+			Assert.False(PlayerData.IsTutorialComplete);
+
+			// Its end condition (2 xp) is not met yet; the cheat menu's complete tells the server, whose answer records it.
+			new CheatMenuScreen().Load();
+			Assert.True(EngineHost.RunUntil(() => host.Execute("click skip_full_tutorial_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime));
+			Assert.True(EngineHost.RunUntil(() => PlayerData.IsTutorialComplete, 300, StartHost.FrameTime), "tutorial not recorded complete");
+			Assert.Empty(EngineHost.Exceptions);
+		}
+	}
+}
