@@ -18,7 +18,7 @@ namespace Princess.Tests
 {
 	/// <summary>
 	/// Timed content on the running game: the world event evt_bnb_fair (level 15 and up) opened by the game's start and by
-	/// its currency's sources screen from the HUD, and its phase's completion.
+	/// its currency's sources screen from the HUD, and its phase's completion, paid when the HUD's event button reopens it.
 	/// </summary>
 	public class EventTests : GameRunTests
 	{
@@ -112,6 +112,9 @@ namespace Princess.Tests
 			Type("click continue_button");
 			Assert.True(host.RunUntil(() => !Shown<WorldEventInfoScreen>(), 120), "continue did not close the event info");
 			Assert.True(Scalar("InfoScreenShowDate-evt_bnb_fair") > 0);
+			// Continue guides to the quests (no event quest: the quest log), a queued window the player closes first.
+			Assert.True(host.RunUntil(() => Shown<QuestObjectiveScreen>(), 120), "continue did not open the quests");
+			CloseAndWait<QuestObjectiveScreen>();
 
 			// The HUD shows the event currency; its button lists where to earn it.
 			Give("3*evt_bnb_fair_tickets");
@@ -124,6 +127,13 @@ namespace Princess.Tests
 			// The phase's points complete it.
 			Give("10*evt_bnb_fair_xp");
 			Assert.Equal(2, Scalar("evp_bnb_fair_1"));
+
+			// The HUD's event button opens the info again, which pays the completed phase's rewards.
+			int hard = Scalar("hard");
+			Type("click event_button");
+			Assert.True(host.RunUntil(() => Shown<WorldEventInfoScreen>(), 120), "event_button did not show the event info");
+			Assert.True(host.RunUntil(() => Scalar("evp_bnb_fair_1") == 3, 120), "the completed phase was not collected");
+			Assert.Equal(hard + 5, Scalar("hard"));
 			Assert.Empty(EngineHost.Exceptions);
 		}
 	}
