@@ -91,7 +91,16 @@ namespace Princess.Server
 
 		void Loop()
 		{
-			while (running)
+			Serve(listener, () => running, Handle, (context, message) => Reply(context, 500, Encoding.UTF8.GetBytes(message), "text/plain"));
+		}
+
+		/// <summary>
+		/// Answers requests one at a time while running holds; a handler that throws is answered with
+		/// fail and its message. The game-server stand-in serves the same way.
+		/// </summary>
+		internal static void Serve(HttpListener listener, Func<bool> running, Action<HttpListenerContext> handle, Action<HttpListenerContext, string> fail)
+		{
+			while (running())
 			{
 				HttpListenerContext context;
 				try
@@ -104,13 +113,13 @@ namespace Princess.Server
 				}
 				try
 				{
-					Handle(context);
+					handle(context);
 				}
 				catch (Exception e)
 				{
 					try
 					{
-						Reply(context, 500, Encoding.UTF8.GetBytes(e.Message), "text/plain");
+						fail(context, e.Message);
 					}
 					catch (Exception)
 					{

@@ -229,32 +229,7 @@ namespace Princess.Server
 		#region HTTP
 		void Loop()
 		{
-			while (running)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception)
-				{
-					break;
-				}
-				try
-				{
-					Handle(context);
-				}
-				catch (Exception e)
-				{
-					try
-					{
-						Reply(context, 500, e.Message, "text/plain");
-					}
-					catch (Exception)
-					{
-					}
-				}
-			}
+			CdnServer.Serve(listener, () => running, Handle, (context, message) => Reply(context, 500, message, "text/plain"));
 		}
 
 		void Handle(HttpListenerContext context)
