@@ -7,7 +7,9 @@ using Princess.Game.Data.Items;
 using Princess.Game.Player;
 using Princess.Game.Player.Module;
 using Princess.Game.World;
+using Princess.Game.UX.Screens;
 using Princess.Game.World.EntityStates;
+using Princess.Game.World.Module;
 using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
@@ -168,7 +170,10 @@ namespace Princess.Tests
 			Do("click close_button");
 			Assert.True(host.RunUntil(() => cottage.StateMachine.CurrentState == EntityState.Collect, 31 * 30));
 			host.RunUntil(() => StartHost.FindActive<Transform>("ui_entity_status", t => true) == null, 100);
-			Tap(cottage);
+			// Collected by a press on the indicator over it.
+			IndicatorScreen indicator = null;
+			Assert.True(host.RunUntil(() => (indicator = cottage.GetModule<EntityIndicatorModule>().IndicatorScreen) != null && indicator.IsLoaded, 100), "no indicator over the ready cottage");
+			Assert.True(indicator.GetElement<Button>("bg").Click());
 			EngineHost.RunFrames(5);
 			Assert.Equal(330, Player.GetScalar("soft"));
 			Assert.Equal(4, Player.GetScalar("xp"));

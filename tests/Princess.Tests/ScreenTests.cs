@@ -161,6 +161,25 @@ namespace Princess.Tests
 			EngineHost.RunFrames(10);
 		}
 
+		/// <summary>Rose's first tap starts her quest; then, with the resources given, each locked character is unlocked from its unlock screen.</summary>
+		void UnlockCharacters(params string[] characters)
+		{
+			Tap<QuestObjectiveScreen>("char_bnb_rose");
+			Type("click close_button");
+			AssertBackHome<QuestObjectiveScreen>();
+			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
+			{
+				Give("30*" + resource);
+			}
+			foreach (string character in characters)
+			{
+				Tap<CharacterUnlockScreen>(character);
+				Type("click unlock_request_unlock_button");
+				Assert.True(host.RunUntil(() => !Find(character).IsCharacterLocked, 120), character + " not unlocked");
+				EngineHost.RunFrames(60);
+			}
+		}
+
 		[Fact]
 		public void SettingsFromTheHudKeepsTheSoundSettingAndOpensLinksThroughTheLeavingTheAppScreen()
 		{
@@ -352,6 +371,31 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void ATandemTaskWhilePartnerIsBusyOpensTheTandemSpeedUpWhoseBuyFinishesThePartnersTaskForHardCurrency()
+		{
+			UnlockCharacters("char_bnb_rose", "char_bnb_lily");
+			Tap<CharacterTaskScreen>("char_bnb_lily");
+			Drop("visual_circle_task_item_task_bnb_lily_pick", "drop_target");
+			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the partner's task did not start");
+			Type("click close_button");
+			AssertBackHome<SpeedUpScreen>();
+
+			// Rose's tandem task needs Lily, who is busy: the tandem speed-up names her and prices her task;
+			// buying finishes and collects Lily's task, then the tandem task starts.
+			Tap<CharacterTaskScreen>("char_bnb_rose");
+			Drop("visual_circle_task_item_task_bnb_rose_lily_tea", "drop_target");
+			Assert.True(host.RunUntil(() => Shown<TandemMomentSpeedUpScreen>(), 60), "TandemMomentSpeedUp not shown");
+			Assert.Equal("Lily is busy", Screen<TandemMomentSpeedUpScreen>().GetElement<Text>("busy_title_text").text);
+			int hard = Scalar("hard");
+			Type("click busy_entity_buy_button");
+			Assert.True(host.RunUntil(() => !Shown<TandemMomentSpeedUpScreen>(), 120), "TandemMomentSpeedUp still open");
+			Assert.True(host.RunUntil(() => Scalar("task_bnb_rose_lily_tea") == (int)TaskItem.TaskState.Running, 300), "the tandem task did not start");
+			Assert.True(Scalar("task_bnb_lily_pick") >= (int)TaskItem.TaskState.Collect, "the partner's task not collected");
+			Assert.True(Scalar("hard") < hard);
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
 		public void ACompletedQuestPlaysItsEndDialogThenItsRewardsWhichRaiseTheLevel()
 		{
 			Tap<QuestObjectiveScreen>("char_bnb_rose");
@@ -479,20 +523,11 @@ namespace Princess.Tests
 			AssertBackHome<DailyChallengesScreen>();
 			Assert.Equal(hard + 3, Scalar("hard"));
 		}
-			[Fact]
+
+		[Fact]
 		public void ClosingTheSpeedUpOfALongTaskAsksForNotificationsAndYesKeepsTheAnswer()
 		{
-			Tap<QuestObjectiveScreen>("char_bnb_rose");
-			Type("click close_button");
-			AssertBackHome<QuestObjectiveScreen>();
-			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
-			{
-				Give("30*" + resource);
-			}
-			Tap<CharacterUnlockScreen>("char_bnb_rose");
-			Type("click unlock_request_unlock_button");
-			Assert.True(host.RunUntil(() => !Find("char_bnb_rose").IsCharacterLocked, 120), "not unlocked");
-			EngineHost.RunFrames(60);
+			UnlockCharacters("char_bnb_rose");
 
 			// A task at least PUSH_MIN_MOMENT_TIME_MINUTES long: closing its speed-up menu asks once.
 			Tap<CharacterTaskScreen>("char_bnb_rose");
@@ -596,16 +631,7 @@ namespace Princess.Tests
 		[Fact]
 		public void StoringABuildingWithARunningTaskFromEditModeSaysItIsBusyAndContinueOpensTheTasksSpeedUp()
 		{
-			Tap<QuestObjectiveScreen>("char_bnb_rose");
-			Type("click close_button");
-			AssertBackHome<QuestObjectiveScreen>();
-			foreach (string resource in new[] { "res_wood", "res_berry", "res_flour", "res_ribbon" })
-			{
-				Give("30*" + resource);
-			}
-			Tap<CharacterUnlockScreen>("char_bnb_rose");
-			Type("click unlock_request_unlock_button");
-			EngineHost.RunFrames(60);
+			UnlockCharacters("char_bnb_rose");
 			Tap<CharacterTaskScreen>("char_bnb_rose");
 			Drop("visual_circle_task_item_task_bnb_rose_bake", "drop_target");
 			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
