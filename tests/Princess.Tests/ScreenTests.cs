@@ -506,14 +506,22 @@ namespace Princess.Tests
 		}
 
 		[Fact]
-		public void TheChallengeBoardShowsTheDailyObjectiveWhoseShowMeOpensTheMarketAndPaysOnClose()
+		public void TheChallengeBoardShowsTheDailyObjectivesWhoseShowMeOpensTheMarketOrSaysNoneFoundAndPaysOnClose()
 		{
 			Tap<DailyChallengesScreen>("ent_bnb_board");
-			Type("click show_button");
+			ClickElement("show_button_daily_item_qo_bnb_daily_wood");
 			Assert.True(host.RunUntil(() => Shown<MarketplaceScreen>(), 60), "show-me did not open the market");
 			Assert.False(Shown<DailyChallengesScreen>());
 			Type("click close_button");
 			AssertBackHome<MarketplaceScreen>();
+
+			// Show-me on a spawnable that is not in the world says none is found.
+			Tap<DailyChallengesScreen>("ent_bnb_board");
+			ClickElement("show_button_daily_item_qo_bnb_daily_berries");
+			Assert.True(host.RunUntil(() => Shown<NotEnoughEntitiesFoundScreen>(), 60), "NotEnoughEntitiesFound not shown");
+			Assert.Equal("Not yet", Screen<NotEnoughEntitiesFoundScreen>().GetElement<Text>("title_text").text);
+			Type("click yes_button");
+			AssertBackHome<NotEnoughEntitiesFoundScreen>();
 
 			// The objective done (3 wood earned), closing the board gives its reward.
 			int hard = Scalar("hard");

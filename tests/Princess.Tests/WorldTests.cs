@@ -208,6 +208,42 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void WithLanguageSelectionOnAPickedLanguageLocalizesTheStringsIsKeptAndReloadsTheGame()
+		{
+			string assets = CopyOfAssets(copy =>
+			{
+				string plain = Path.Combine(copy, "Config", "config.json");
+				System.Text.Json.Nodes.JsonNode config = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(plain));
+				config["enableLanguageSelection"] = true;
+				File.WriteAllText(plain, config.ToJsonString());
+				Assert.Equal(0, Program.WriteConfig(plain, Path.Combine(copy, "Resources", "config.bytes")));
+			});
+			host = new StartHost(assets);
+			host.EnsureCdn();
+			host.Start(typeof(Core));
+			Home();
+			Core first = UnityEngine.Object.FindObjectOfType<Core>();
+
+			Type("click settings_button");
+			Type("click language_button");
+			LanguageSelectScreen languages = null;
+			UnityEngine.UI.Button french = null;
+			Assert.True(host.RunUntil(() => (languages = Service.Get<ScreenManager>().GetScreen<LanguageSelectScreen>()) != null && languages.IsLoaded
+				&& languages.TryGetElement(UXUtils.FormatAppendedName("language_button", "language_item_fr_fr"), out french), 60), "LanguageSelect has no French");
+			StringData strings = Service.Get<StringData>();
+			Assert.True(french.Click());
+			Frames(3);
+			Assert.Equal("fr_fr", strings.SelectedLanguage);
+			Assert.Equal("Pièces", strings.GetString("str_scalar_soft"));
+
+			// The settings command answered, the game reloads; its startup strings come in the kept language.
+			Assert.True(host.RunUntil(() => UnityEngine.Object.FindObjectOfType<Core>() != first, 300), "the game did not reload");
+			Home();
+			Assert.Equal("fr_fr", Service.Get<PrincessPrefs>().SelectedLanguage);
+			Assert.Equal("Choisis une histoire", Service.Get<StringData>().GetString("su_str_pick_story"));
+		}
+
+		[Fact]
 		public void TheHudSitsOnTheScreenEdgesSoTheMiddleAndTheEntitiesReachTheWorldAndATapOnItsButtonOpensItsScreen()
 		{
 			Home();
