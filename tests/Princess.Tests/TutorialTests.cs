@@ -49,10 +49,10 @@ namespace Princess.Tests
 			Assert.True(EngineHost.RunUntil(() => host.Execute("click close_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime), "no close button");
 			EngineHost.RunFrames(3);
 
-			// The next step asks for the cottage; tapping another entity is filtered, tapping the cottage moves on.
+			// The next step asks for the cottage, with a hand over it; tapping another entity is filtered, tapping the hand moves on.
 			Assert.Equal("ts_bnb_tap_cottage", Tutorial.ActiveSegment.Uid);
 			Assert.True(Tutorial.FilterInput(Service.Get<Location>().GetFirstEntity("ent_bnb_fountain"), EntityTutorialSegment.InteractionType.Tap));
-			Service.Get<Location>().GetFirstEntity("ent_bnb_cottage").UserClicked(Vector3.zero);
+			Assert.True(EngineHost.RunUntil(() => host.Execute("click hand_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime), "no guidance hand");
 			EngineHost.RunFrames(3);
 			Assert.Null(Tutorial.ActiveSegment);
 			Assert.False(PlayerData.IsTutorialComplete);
