@@ -14,8 +14,9 @@ namespace Princess.Tests
 {
 	/// <summary>
 	/// The tutorial on a player whose tutorial is not done (the server's tutorial_complete default 1 in a copy of the
-	/// content): the start loads cg_bnb's tutorial file and runs its group, the player plays its steps, and the
-	/// cheat menu's complete sends PlayerTutorialComplete whose simulated answer records it.
+	/// content): the start loads cg_bnb's tutorial file and runs its group, the player plays its steps; its end condition
+	/// met, its end reward shows its popup, or the cheat menu's complete sends PlayerTutorialComplete whose simulated answer
+	/// records it.
 	/// </summary>
 	public class TutorialTests : GameRunTests
 	{
@@ -29,8 +30,8 @@ namespace Princess.Tests
 			get { return Service.Get<GamePlayer>().GetModule<TutorialModule>(); }
 		}
 
-		[Fact]
-		public void AFreshPlayersTutorialShowsItsDialogThenTheTappedCottageAndTheCheatCompleteRecordsItDone()
+		/// <summary>Starts a player whose tutorial is not done and plays its steps: the dialog, then the cottage through the hand over it.</summary>
+		void PlayTheTutorialSteps()
 		{
 			string assets = CopyOfAssets(dir =>
 			{
@@ -56,7 +57,29 @@ namespace Princess.Tests
 			EngineHost.RunFrames(3);
 			Assert.Null(Tutorial.ActiveSegment);
 			Assert.False(PlayerData.IsTutorialComplete);
+		}
 
+		[Fact]
+		public void ATutorialWhoseEndConditionIsMetSetsItsEndRewardWhosePopupShowsAndIsDone()
+		{
+			PlayTheTutorialSteps();
+			// The tapped cottage bakes under its speed-up menu (not closable during the tutorial); once done, its button collects
+			// the 2 xp of the end condition, and the end reward's popup shows.
+			Entity cottage = Service.Get<Location>().GetFirstEntity("ent_bnb_cottage");
+			Assert.True(EngineHost.RunUntil(() => cottage.StateMachine.CurrentState == Princess.Game.World.EntityStates.EntityState.Collect, 40 * 30, StartHost.FrameTime), "the cottage did not finish");
+			Assert.True(EngineHost.RunUntil(() => host.Execute("click task_entity_buy_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime));
+			Assert.True(EngineHost.RunUntil(() => Service.Get<ScreenManager>().GetScreen<TutorialScreen>() != null, 300, StartHost.FrameTime), "the tutorial's popup not shown");
+			Assert.True(PlayerData.IsTutorialComplete);
+			Assert.Equal(1, Service.Get<PlayerData>().GetScalar("tut_bnb_done"));
+			Assert.True(EngineHost.RunUntil(() => host.Execute("click continue_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime));
+			Assert.True(EngineHost.RunUntil(() => Service.Get<ScreenManager>().GetScreen<TutorialScreen>() == null, 100, StartHost.FrameTime), "the popup did not close");
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
+		public void TheCheatMenusCompleteRecordsATutorialDoneBeforeItsEndCondition()
+		{
+			PlayTheTutorialSteps();
 			// Its end condition (2 xp) is not met yet; the cheat menu's complete tells the server, whose answer records it.
 			new CheatMenuScreen().Load();
 			Assert.True(EngineHost.RunUntil(() => host.Execute("click skip_full_tutorial_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime));
