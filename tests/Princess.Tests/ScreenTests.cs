@@ -637,6 +637,24 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void AtLevelThreeTheNextStartOffersAVideoOnTheSpeedUpOfAShortStepWhichFinishesItWithoutPaying()
+		{
+			// The video's level minimum reached, the next start (a returning player of the server) makes the player eligible.
+			StartOnServer();
+			Give((3 - Scalar("level")) + "*level");
+			Restart();
+			int hard = Scalar("hard");
+			int views = Scalar("video_ad_limit");
+			Entity cottage = Find("ent_bnb_cottage");
+			Tap<SpeedUpScreen>("ent_bnb_cottage");
+			Type("click task_entity_mopub_button");
+			Assert.True(host.RunUntil(() => cottage.StateMachine.CurrentState == EntityState.Collect, 300), "the step did not finish");
+			Assert.Equal(hard, Scalar("hard"));
+			Assert.Equal(views - 1, Scalar("video_ad_limit"));
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
 		public void StoringABuildingWithARunningTaskFromEditModeSaysItIsBusyAndContinueOpensTheTasksSpeedUp()
 		{
 			UnlockCharacters("char_bnb_rose");

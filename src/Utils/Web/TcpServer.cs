@@ -17,6 +17,9 @@ namespace Princess.Utils.Web {
             TcpListener listener;
             public int Port;
             IAsyncResult pendingAccept;
+            // Stop runs on the caller's thread and the accept callback on a pool thread; this keeps
+            // either from using the listener while the other stops or re-arms it.
+            readonly object sync = new object();
 
             public TcpServer Server;
 
@@ -47,30 +50,37 @@ namespace Princess.Utils.Web {
             }
 
             public void Stop() {
-                if (listener == null) { return; }
-                if (!Listening) { return; }
-                Listening = false;
-                pendingAccept = null;
-                // Stopping the listener completes the pending accept; the callback then sees
-                // listener null and returns.
-                var stopping = listener;
-                listener = null;
-                stopping.Stop();
+                lock (sync) {
+                    if (listener == null) { return; }
+                    if (!Listening) { return; }
+                    Listening = false;
+                    pendingAccept = null;
+                    // Stopping the listener completes the pending accept; the callback then sees
+                    // listener null and returns.
+                    var stopping = listener;
+                    listener = null;
+                    stopping.Stop();
+                }
             }
 
             public void AcceptConnections() {
-                if (listener == null) { return; }
-                if (IsProcessingRequest) { return; }
-                pendingAccept = listener.BeginAcceptTcpClient(AcceptTcpClient, listener);
+                lock (sync) {
+                    if (listener == null) { return; }
+                    if (IsProcessingRequest) { return; }
+                    pendingAccept = listener.BeginAcceptTcpClient(AcceptTcpClient, listener);
+                }
             }
 
             void AcceptTcpClient(IAsyncResult result) {
-                if (listener == null) { return; }
-                var client = listener.EndAcceptTcpClient(result);
+                TcpClient client;
+                lock (sync) {
+                    if (listener == null) { return; }
+                    client = listener.EndAcceptTcpClient(result);
+                    pendingAccept = null;
+                }
                 if (client != null) {
                     Log.Info("Accept Client Connection: {0}", client.Client.RemoteEndPoint.ToString());
                 }
-                pendingAccept = null;
                 Server.AcceptTcpClient(this, client);
                 // Re-arm immediately so only one accept is outstanding per endpoint at any time.
                 AcceptConnections();
