@@ -126,7 +126,7 @@ namespace Princess.Tests
 			Assert.Equal(25, player.GetScalar("hard"));
 			Assert.Equal(300, player.GetScalar("soft"));
 			Assert.Equal(1, player.GetScalar("level"));
-			Assert.Equal(3, Service.Get<MarketData>().Count());
+			Assert.Equal(4, Service.Get<MarketData>().Count());
 			Assert.Equal("char_bnb_rose", data.GetItem<OutfitItem>("outfit_bnb_rose_default").Character);
 			Assert.Equal("10*hard", Princess.Game.Data.Tables.SpeedUpCostTable.GetSpeedUpCost(1000));
 

@@ -241,6 +241,33 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void ASequenceEndingInSpawnReplacesTheCollectedEntityWithItsSpawnOnTheSameTile()
+		{
+			StartToHome();
+			Click("click market_button");
+			EngineHost.RunFrames(30);
+			Assert.True(ClickIn("grid_item_template_market_item_ent_bnb_sapling", "market_item_button"));
+			EngineHost.RunFrames(30);
+			Entity sapling = Service.Get<GamePlayer>().EditTarget;
+			Drag(sapling, new Vector2(12, 10));
+			Click("click confirm_button");
+			EngineHost.RunFrames(30);
+
+			// Started, grown for its 10 s and collected: the sapling's SPAWN=ent_bnb_tree puts a tree where it stood.
+			Tap(sapling);
+			EngineHost.RunFrames(5);
+			Assert.Equal(EntityState.Action, sapling.StateMachine.CurrentState);
+			Do("click close_button");
+			Assert.True(host.RunUntil(() => sapling.StateMachine.CurrentState == EntityState.Collect, 11 * 30));
+			Tap(sapling);
+			EngineHost.RunFrames(30);
+			Assert.Null(Service.Get<Location>().GetFirstEntity("ent_bnb_sapling"));
+			Entity tree = Find("ent_bnb_tree");
+			Assert.Equal(new Vector2(12, 10), tree.Tile);
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
 		public void LockedChunkRefusesUntilTheLevelIsReachedThenUnlocksThroughItsSequence()
 		{
 			StartToHome();
