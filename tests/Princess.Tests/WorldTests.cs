@@ -24,7 +24,8 @@ namespace Princess.Tests
 {
 	/// <summary>
 	/// Playing in the location on the running game (StartHost, typed lines): taps and drags through the EventSystem's input
-	/// module to the world, a character walking to its task, travel away and back, and the reload after a long sleep.
+	/// module to the world, a character walking to its task, travel away and back, and the reloads after a long sleep and
+	/// after a language picked in Settings.
 	/// </summary>
 	public class WorldTests : GameRunTests
 	{
