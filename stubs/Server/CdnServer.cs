@@ -197,6 +197,12 @@ namespace Princess.Server
 				return;
 			}
 			running = false;
+			Stop(listener, thread);
+		}
+
+		/// <summary>Closes the listener, which ends Serve's wait for a request, and lets the serving thread finish. The game-server stand-in stops the same way.</summary>
+		internal static void Stop(HttpListener listener, Thread thread)
+		{
 			try
 			{
 				listener.Stop();

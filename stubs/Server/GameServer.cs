@@ -210,18 +210,7 @@ namespace Princess.Server
 				return;
 			}
 			running = false;
-			try
-			{
-				listener.Stop();
-				listener.Close();
-			}
-			catch (Exception)
-			{
-			}
-			if (thread != null)
-			{
-				thread.Join(2000);
-			}
+			CdnServer.Stop(listener, thread);
 			players.Save();
 		}
 		#endregion

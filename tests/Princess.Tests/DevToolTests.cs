@@ -83,11 +83,6 @@ namespace Princess.Tests
 			return screen != null && screen.IsLoaded;
 		}
 
-		static int Scalar(string uid)
-		{
-			return Service.Get<PlayerData>().GetScalar(uid, null);
-		}
-
 		[Fact]
 		public void CheatMenuFromSettingsChangesThePlayersDataAndTheDebugSettings()
 		{

@@ -27,41 +27,6 @@ namespace Princess.Tests
 		{
 		}
 
-		static T Screen<T>() where T : ScreenBase
-		{
-			return Service.Get<ScreenManager>().GetScreen<T>();
-		}
-
-		static bool Shown<T>() where T : ScreenBase
-		{
-			T screen = Screen<T>();
-			return screen != null && screen.IsLoaded && screen.Visible;
-		}
-
-		static int Scalar(string uid)
-		{
-			return Service.Get<PlayerData>().GetScalar(uid);
-		}
-
-		void Type(string line)
-		{
-			bool done = false;
-			host.RunUntil(() => done = done || host.Execute(line) == StartHost.CommandResult.Done, 300);
-			Assert.True(done, "could not do: " + line);
-			EngineHost.RunFrames(3);
-		}
-
-		void Give(string reward)
-		{
-			int amount;
-			string uid;
-			GameData.ScalarOperation operation;
-			GameData.ParseReward(reward, out amount, out uid, out operation);
-			int before = Scalar(uid);
-			Service.Get<IServerAPI>().Sync(new CheatsRewardApplyCommand(reward, Service.Get<GamePlayer>().PlayerId, response => { }));
-			Assert.True(host.RunUntil(() => Scalar(uid) == before + amount, 120), "not given: " + reward);
-		}
-
 		/// <summary>Presses the screen's own close button once its intro has wired it, and waits until the screen is gone.</summary>
 		void CloseAndWait<T>() where T : ScreenBase
 		{
@@ -69,17 +34,6 @@ namespace Princess.Tests
 			Assert.True(host.RunUntil(() => close.gameObject.activeInHierarchy, 120), typeof(T).Name + "'s close button not shown");
 			close.Click();
 			Assert.True(host.RunUntil(() => !Shown<T>(), 120), typeof(T).Name + " still open");
-		}
-
-		void ToHome(Core first)
-		{
-			List<string> answers = Answers.ToList();
-			Assert.True(host.RunUntil(() =>
-			{
-				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
-				return Object.FindObjectOfType<Core>() != first && InHome();
-			}, 3000), "HomeState not reached");
-			EngineHost.RunFrames(10);
 		}
 
 		[Fact]

@@ -1,7 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
+using Princess.Game.Data;
+using Princess.Game.Player;
+using Princess.Game.Server.Commands;
+using Princess.Game.Server.Veltanor;
+using Princess.Game.UX;
+using Princess.Game.UX.Screens;
 using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
@@ -79,6 +86,60 @@ namespace Princess.Tests
 				host.PollStartedTasks();
 			}
 			return done();
+		}
+
+		protected static T Screen<T>() where T : ScreenBase
+		{
+			return Service.Get<ScreenManager>().GetScreen<T>();
+		}
+
+		/// <summary>Whether a screen of that type is up (a closed screen is destroyed, or only hidden when it is kept).</summary>
+		protected static bool Shown<T>() where T : ScreenBase
+		{
+			T screen = Screen<T>();
+			return screen != null && screen.IsLoaded && screen.Visible;
+		}
+
+		protected static int Scalar(string uid)
+		{
+			return Service.Get<PlayerData>().GetScalar(uid);
+		}
+
+		/// <summary>
+		/// Types a line, running frames until it can be carried out (a button shows up, a close button is wired) and its
+		/// gesture has ended, then a few more.
+		/// </summary>
+		protected void Type(string line)
+		{
+			bool done = false;
+			host.RunUntil(() => done = done || host.Execute(line) == StartHost.CommandResult.Done, 300);
+			Assert.True(done, "could not do: " + line);
+			host.RunUntil(() => !WorldInput.Busy, 600);
+			EngineHost.RunFrames(3);
+		}
+
+		/// <summary>Gives the player "amount*uid" the way the cheat menu does (the server applies it too), then waits for it.</summary>
+		protected void Give(string reward)
+		{
+			int amount;
+			string uid;
+			GameData.ScalarOperation operation;
+			GameData.ParseReward(reward, out amount, out uid, out operation);
+			int before = Scalar(uid);
+			Service.Get<IServerAPI>().Sync(new CheatsRewardApplyCommand(reward, Service.Get<GamePlayer>().PlayerId, response => { }));
+			Assert.True(host.RunUntil(() => Scalar(uid) == before + amount, 120), "not given: " + reward);
+		}
+
+		/// <summary>Runs frames, giving the start's answers it asks for, until HomeState (of a Core other than first) is reached.</summary>
+		protected void ToHome(Core first)
+		{
+			List<string> answers = Answers.ToList();
+			Assert.True(host.RunUntil(() =>
+			{
+				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
+				return UnityEngine.Object.FindObjectOfType<Core>() != first && InHome();
+			}, 3000), "HomeState not reached");
+			EngineHost.RunFrames(10);
 		}
 
 		protected static bool InHome()

@@ -28,72 +28,16 @@ namespace Princess.Tests
 	/// The screens the jobs rest on, opened from the running game (StartHost, to HomeState) by their real openers and
 	/// driven by the player's typed input; each checked by its effect, and by closing back to the HUD.
 	/// </summary>
-	public class ScreenTests : IDisposable
+	public class ScreenTests : GameRunTests
 	{
-		static readonly string[] StartAnswers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
-
-		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-screen-tests-" + Guid.NewGuid().ToString("N"));
-		readonly LogCapture log;
-		StartHost host;
-
 		public ScreenTests()
+			: base("screen")
 		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			UnityEngine.Debug.Quiet = true;
-			EngineHost.PersistentDataPath = dataDir;
 			Application.OpenedUrls.Clear();
-			log = LogCapture.Start();
 			host = new StartHost();
 			host.EnsureCdn();
 			host.Start(typeof(Core));
-			int next = 0;
-			Assert.True(host.RunUntil(() =>
-			{
-				while (next < StartAnswers.Length && host.Execute(StartAnswers[next]) == StartHost.CommandResult.Done)
-				{
-					next++;
-				}
-				return StartHost.CurrentStateName == "HomeState";
-			}, 3000), "HomeState not reached");
-			EngineHost.RunFrames(10);
-		}
-
-		public void Dispose()
-		{
-			EngineHost.Reset();
-			Service.ResetAll();
-			Log.Reset();
-			UnityEngine.Debug.Quiet = false;
-			host.Dispose();
-			try
-			{
-				Directory.Delete(dataDir, true);
-			}
-			catch (IOException)
-			{
-			}
-		}
-
-		/// <summary>Types a line, running frames until it can be carried out (a button shows up, a close button is wired).</summary>
-		void Type(string line)
-		{
-			bool done = false;
-			host.RunUntil(() => done = done || host.Execute(line) == StartHost.CommandResult.Done, 300);
-			Assert.True(done, "could not do: " + line);
-			EngineHost.RunFrames(3);
-		}
-
-		static T Screen<T>() where T : ScreenBase
-		{
-			return Service.Get<ScreenManager>().GetScreen<T>();
-		}
-
-		/// <summary>Whether a screen of that type is up (a closed screen is destroyed, or only hidden when it is kept).</summary>
-		static bool Shown<T>() where T : ScreenBase
-		{
-			T screen = Screen<T>();
-			return screen != null && screen.IsLoaded && screen.Visible;
+			ToHome(null);
 		}
 
 		void AssertBackHome<T>() where T : ScreenBase
@@ -107,23 +51,6 @@ namespace Princess.Tests
 		static int Soft
 		{
 			get { return Service.Get<PlayerData>().GetScalar("soft"); }
-		}
-
-		static int Scalar(string uid)
-		{
-			return Service.Get<PlayerData>().GetScalar(uid);
-		}
-
-		/// <summary>Gives the player "amount*uid" the way the cheat menu does (the server applies it too), then waits for it.</summary>
-		void Give(string reward)
-		{
-			int amount;
-			string uid;
-			GameData.ScalarOperation operation;
-			GameData.ParseReward(reward, out amount, out uid, out operation);
-			int before = Scalar(uid);
-			Service.Get<IServerAPI>().Sync(new CheatsRewardApplyCommand(reward, Service.Get<GamePlayer>().PlayerId, response => { }));
-			Assert.True(host.RunUntil(() => Scalar(uid) == before + amount, 120), "not given: " + reward);
 		}
 
 		static Entity Find(string uid)
@@ -571,18 +498,6 @@ namespace Princess.Tests
 			Assert.True(host.EnsureGameServer(Path.Combine(dataDir, "players")));
 			host.Start(typeof(Core));
 			ToHome(null);
-		}
-
-		/// <summary>Runs frames, giving the start's answers it asks for, until HomeState (of a Core other than first) is reached.</summary>
-		void ToHome(Core first)
-		{
-			List<string> answers = StartAnswers.ToList();
-			Assert.True(host.RunUntil(() =>
-			{
-				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
-				return UnityEngine.Object.FindObjectOfType<Core>() != first && StartHost.CurrentStateName == "HomeState";
-			}, 3000), "HomeState not reached");
-			EngineHost.RunFrames(10);
 		}
 
 		/// <summary>The device sleeps longer than MAX_SLEEP_TIME: the game reloads and starts again to HomeState.</summary>

@@ -31,14 +31,6 @@ namespace Princess.Tests
 			base.Dispose();
 		}
 
-		void Type(string line)
-		{
-			bool done = false;
-			host.RunUntil(() => done = done || host.Execute(line) == StartHost.CommandResult.Done, 300);
-			Assert.True(done, "could not do: " + line);
-			host.RunUntil(() => !WorldInput.Busy, 600);
-		}
-
 		[Fact]
 		public void InItsWindowTheSpawnerScattersABushThatATapCollectsForItsReward()
 		{

@@ -69,22 +69,6 @@ namespace Princess.Tests
 			}
 		}
 
-		/// <summary>Types a line and runs frames until it is carried out and its gesture has ended.</summary>
-		void Type(string line)
-		{
-			StartHost.CommandResult result = host.Execute(line);
-			for (int i = 0; i < 300 && result == StartHost.CommandResult.NotYet; i++)
-			{
-				host.Frame();
-				result = host.Execute(line);
-			}
-			Assert.Equal(StartHost.CommandResult.Done, result);
-			for (int i = 0; i < 600 && WorldInput.Busy; i++)
-			{
-				host.Frame();
-			}
-		}
-
 		static Vector2 ScreenPointOf(Entity entity)
 		{
 			return Service.Get<LocationCamera>().MainCamera.WorldToScreenPoint(entity.EntityCenterWorld);
@@ -249,7 +233,7 @@ namespace Princess.Tests
 		{
 			Home();
 			Vector2 fountain = ScreenPointOf(Service.Get<Location>().GetFirstEntity("ent_bnb_fountain"));
-			foreach (Vector2 p in new[] { new Vector2(Screen.width / 2f, Screen.height / 2f), fountain })
+			foreach (Vector2 p in new[] { new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f), fountain })
 			{
 				List<UnityEngine.EventSystems.RaycastResult> hits = new List<UnityEngine.EventSystems.RaycastResult>();
 				UnityEngine.EventSystems.EventSystem.current.RaycastAll(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = p }, hits);
@@ -258,7 +242,7 @@ namespace Princess.Tests
 
 			// The quest button is in the bottom right corner (once the HUD has finished showing).
 			Frames(30);
-			Type("tap " + (Screen.width - 60) + " 60");
+			Type("tap " + (UnityEngine.Screen.width - 60) + " 60");
 			Assert.True(host.RunUntil(() => Service.Get<ScreenManager>().GetScreen<QuestObjectiveScreen>() != null, 60), "the quest screen did not open");
 		}
 
