@@ -241,26 +241,11 @@ namespace Princess.Game.World
 		}
 
 		/// <summary>
-		/// Writes what FromJson reads, from the data currently held.
+		/// The base data is only read; nothing writes a location file.
 		/// </summary>
 		JSONObject IJsonSerializable.ToJson()
 		{
-			JSONObject json = new JSONObject();
-			json[PERSIST_KEY_KEY] = Name;
-			json[PERSIST_KEY_CHUNKS] = jsonChunkArray;
-			json[PERSIST_KEY_ENTITIES] = jsonEntityArray;
-			json[PERSIST_KEY_NEXTID] = (double)nextServerEntityId;
-			json["camera"] = cameraData;
-			json["dailyChallenge"] = dailyChallengeData;
-			json["skirt"] = GroundSkirtPrefab;
-
-			JSONArray slipstream = new JSONArray();
-			foreach (JSONObject entity in jsonSlipstreamList)
-			{
-				slipstream.Add(entity);
-			}
-			json["slipstream"] = slipstream;
-			return json;
+			return null;
 		}
 
 		#endregion
