@@ -1,4 +1,4 @@
-// Stand-in for the game server's player storage: registered players (id, secret, auth key, save blob, scalars), in memory or in a JSON file.
+// Stand-in for the game server's player storage: registered players (id, secret, auth key, save blob, scalars, social networks), in memory or in a JSON file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +29,9 @@ namespace Princess.Server
 
 		/// <summary>Unix seconds of the last login (0 before the first).</summary>
 		public long LastLoginTime;
+
+		/// <summary>The social networks associated with the player: the account (the token it was associated with) by network key.</summary>
+		public Dictionary<string, string> SocialNetworks = new Dictionary<string, string>();
 	}
 
 	/// <summary>
@@ -133,6 +136,11 @@ namespace Princess.Server
 					{
 						scalars[scalar.Key] = scalar.Value;
 					}
+					JsonObject networks = new JsonObject();
+					foreach (KeyValuePair<string, string> network in player.SocialNetworks)
+					{
+						networks[network.Key] = network.Value;
+					}
 					list.Add(new JsonObject
 					{
 						["id"] = player.Id,
@@ -140,6 +148,7 @@ namespace Princess.Server
 						["authKey"] = player.AuthKey,
 						["lastLoginTime"] = player.LastLoginTime,
 						["scalars"] = scalars,
+						["socialNetworks"] = networks,
 						["blob"] = player.Blob == null ? null : player.Blob.DeepClone(),
 					});
 				}
@@ -176,6 +185,14 @@ namespace Princess.Server
 					foreach (KeyValuePair<string, JsonNode> scalar in scalars)
 					{
 						player.Scalars[scalar.Key] = (long)scalar.Value;
+					}
+				}
+				JsonObject networks = entry["socialNetworks"] as JsonObject;
+				if (networks != null)
+				{
+					foreach (KeyValuePair<string, JsonNode> network in networks)
+					{
+						player.SocialNetworks[network.Key] = (string)network.Value;
 					}
 				}
 			}

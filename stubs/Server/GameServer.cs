@@ -29,7 +29,8 @@ namespace Princess.Server
 	/// yet, also gets its starting scalars as the login's delta: the PlayerScalar defaultAmounts of the served patches);
 	/// <c>player.content.get</c> the content config (cdnRoots, manifest, patches) pointing at the CDN replacement;
 	/// <c>player.update.async.blob</c> stores the blob; <c>player.moneyReceipt.verify</c> is refused (1008: no billing
-	/// service stands behind it); the cheat/reward actions answer scalar deltas; <c>test.player.init</c> clears the
+	/// service stands behind it); <c>player.social.network.associate</c> keeps the network key and the account on the
+	/// player (769 without a token); the cheat/reward actions answer scalar deltas; <c>test.player.init</c> clears the
 	/// player's data; keepAlive, client log, error and getSyncContent just succeed;</item>
 	/// <item>any other action: 900 (command not run).</item>
 	/// </list>
@@ -43,6 +44,7 @@ namespace Princess.Server
 
 		const uint Success = 0;
 		const uint BadInput = 701;
+		const uint AssociatedWithDifferentAccountForNetwork = 769;
 		const uint AuthenticationFailed = 800;
 		const uint AuthorizationFailed = 801;
 		const uint CommandNotRun = 900;
@@ -411,6 +413,21 @@ namespace Princess.Server
 				case "player.moneyReceipt.verify":
 					Fail(answer, NotAllowed, "receipt refused: no billing service stands behind this server");
 					break;
+				case "player.social.network.associate":
+				{
+					// No network stands behind this server to say whose account a token is, so the token stands for the
+					// account. A request without one is refused with a status the client handles (its error screen, all
+					// networks signed out) rather than with one that desyncs it.
+					JsonObject credentials = args["networkCredentials"] as JsonObject ?? new JsonObject();
+					string account = Text(credentials, "accessToken") ?? Text(credentials, "authToken");
+					if (string.IsNullOrEmpty(account))
+					{
+						Fail(answer, AssociatedWithDifferentAccountForNetwork, "no token: the request names no account");
+						break;
+					}
+					session.SocialNetworks[Text(args, "networkKey") ?? string.Empty] = account;
+					break;
+				}
 				case "cheats.player.modifyScalar":
 					Delta(answer, session, Text(args, "scalar"), Long(args["value"]));
 					break;

@@ -9,6 +9,7 @@ using Princess.Game.Data.Items;
 using Princess.Game.Events;
 using Princess.Game.Player;
 using Princess.Game.Server.Commands;
+using Princess.Game.Server.Commands.Player;
 using Princess.Game.Server.Utils;
 using Princess.Game.Server.Veltanor;
 using Princess.Game.UX;
@@ -16,6 +17,7 @@ using Princess.Game.UX.Screens;
 using Princess.Server;
 using Princess.Start;
 using Princess.Utils;
+using Princess.Utils.Diagnostics;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -232,6 +234,26 @@ namespace Princess.Tests
 			Assert.Equal(0u, LogIn(next));
 			Assert.Equal("9", (string)next.LoginResult.ResultJSON["age"]);
 			Assert.False((bool)next.LoginResult.ResultJSON["isNewPlayer"]);
+		}
+
+		[Fact]
+		public void ASocialNetworksTokenIsAssociatedWithThePlayerAndARequestWithoutOneIsRefusedWithoutADesync()
+		{
+			LogCapture log = LogCapture.Start();
+			ServerAPIGame api = NewClient();
+			Assert.Equal(0u, LogIn(api));
+			var statuses = new List<uint>();
+			api.Enqueue(new PlayerSocialNetworkAssociateCommand(api.PlayerId, "facebook", "access-1", null, null, r => statuses.Add(r.Status)));
+			api.Enqueue(new PlayerSocialNetworkAssociateCommand(api.PlayerId, "googlePlay", null, "auth-1", null, r => statuses.Add(r.Status)));
+			api.Enqueue(new PlayerSocialNetworkAssociateCommand(api.PlayerId, "googlePlay", null, null, null, r => statuses.Add(r.Status)));
+			api.Sync();
+			Assert.True(EngineHost.RunUntil(() => statuses.Count == 3, 300), "no reply to the batch");
+
+			Assert.Equal(new uint[] { 0, 0, ServerStatusCode.ASSOCIATED_WITH_DIFFERENT_ACCOUNT_FOR_NETWORK }, statuses);
+			Dictionary<string, string> networks = server.Players.Find(api.PlayerId).SocialNetworks;
+			Assert.Equal("access-1", networks["facebook"]);
+			Assert.Equal("auth-1", networks["googlePlay"]);
+			Assert.DoesNotContain(log.Messages(LogLevel.Warning), m => m.StartsWith("ServerAPI OnDesync"));
 		}
 
 		[Fact]

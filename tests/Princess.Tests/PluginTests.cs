@@ -263,10 +263,6 @@ namespace Princess.Tests
 			Assert.NotNull(GameObject.Find("Game Services Manager").GetComponent<GameServicesListenerGooglePlay>());
 			Assert.IsType<MemoryMonitorAndroidManager>(Service.Get<MemoryMonitorManager>());
 
-			// Facebook sign-in is not in this build: the button's controller stays logged out.
-			Service.Get<FacebookController>().Login();
-			Assert.False(Service.Get<FacebookController>().IsLoggedIn);
-
 			// Quitting stops every plugin.
 			EngineHost.Quit();
 			Assert.Null(plugins.GetPlugin<HockeyAppPlugin>());

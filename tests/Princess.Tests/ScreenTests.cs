@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Boomlagoon.JSON;
 using Princess.Game.Cameras;
 using Princess.Game.Data;
 using Princess.Game.Data.Items;
@@ -15,6 +16,7 @@ using Princess.Game.UX.Screens;
 using Princess.Game.World;
 using Princess.Game.World.EntityStates;
 using Princess.Game.World.Module;
+using Princess.Plugin.Social;
 using Princess.Start;
 using Princess.Utils;
 using Princess.Utils.Diagnostics;
@@ -132,6 +134,31 @@ namespace Princess.Tests
 			Assert.True(sound.GetCurrentAnimatorStateInfo(0).IsName("soundOff"));
 			Type("click close_button");
 			AssertBackHome<SettingsScreen>();
+		}
+
+		[Fact]
+		public void FacebookFromTheSettingsSignsInSendsItsAccessTokenToTheServerAndASecondPressSignsOut()
+		{
+			// The game's simulated server logs each command it answers through the engine's log.
+			var engineLog = new List<string>();
+			Application.logMessageReceived += (text, stack, type) => engineLog.Add(text);
+			FacebookController facebook = Service.Get<FacebookController>();
+			StringData strings = Service.Get<StringData>();
+			Type("click settings_button");
+			Text buttonText = StartHost.FindActive<Text>("facebook_button_text", t => true);
+			Assert.Equal(strings.GetString(facebook.loginStringName), buttonText.text);
+
+			Type("click facebook_button");
+			Assert.True(facebook.IsLoggedIn);
+			string associate = Assert.Single(engineLog, m => m.StartsWith("PlayerSocialNetworkAssociateCommand Simulating"));
+			JSONObject request = JSONObject.Parse(associate.Substring(associate.IndexOf('{')));
+			Assert.Equal("facebook", (string)request["networkKey"]);
+			Assert.NotEmpty((string)request.GetObject("networkCredentials")["accessToken"]);
+			Assert.Equal(strings.GetString(facebook.logoutStringName), buttonText.text);
+
+			Type("click facebook_button");
+			Assert.False(facebook.IsLoggedIn);
+			Assert.Equal(strings.GetString(facebook.loginStringName), buttonText.text);
 		}
 
 		[Fact]

@@ -3,12 +3,13 @@ using Boomlagoon.JSON;
 namespace Princess.Game.Config
 {
 	/// <summary>
-	/// Settings of the Facebook plugin under the "Facebook" config id. Facebook sign-in is not part
-	/// of this build, so the section carries no values: any keys it holds are ignored and it is
-	/// written back as an empty object.
+	/// Settings of the Facebook plugin under the "Facebook" config id: the app id that
+	/// FacebookController signs in with.
 	/// </summary>
 	public class FacebookPluginConfig : PluginConfig
 	{
+		public string AppId = string.Empty;
+
 		public static string ConfigId
 		{
 			get { return "Facebook"; }
@@ -16,11 +17,14 @@ namespace Princess.Game.Config
 
 		public override JSONObject ToJson()
 		{
-			return new JSONObject();
+			var json = new JSONObject();
+			json["appId"] = this.AppId;
+			return json;
 		}
 
 		public override void FromJson(JSONObject json)
 		{
+			this.AppId = (string)json["appId"];
 		}
 	}
 }

@@ -1,26 +1,27 @@
+using Facebook;
+using Princess.Game.Server.Commands.Player;
 using Princess.Utils.Diagnostics;
 
 namespace Princess.Plugin.Social
 {
 	/// <summary>
-	/// Facebook side of the social login. Facebook sign-in is a service this build does not have,
-	/// so this controller only keeps the button working: Login logs that sign-in is unavailable and
-	/// the player stays logged out (no account is ever signed in or associated).
+	/// Facebook side of the social login. It signs in through the Facebook SDK with the app id and
+	/// sends the access token to the game server; the sign-in lasts for the session.
 	/// </summary>
 	public class FacebookController : SocialController
 	{
 		private const string STRING_FACEBOOK_LOGIN_BUTTON_TEXT = "str_ui_settings_facebook_login_button";
 		private const string STRING_FACEBOOK_LOGOUT_BUTTON_TEXT = "str_ui_settings_facebook_logout_button";
 
+		private bool isLoggedIn = false;
+		private string appId;
+
 		#region PROPERTIES
-		/// <summary>
-		/// Always false: no Facebook account can be signed in.
-		/// </summary>
 		public override bool IsLoggedIn
 		{
 			get
 			{
-				return false;
+				return isLoggedIn;
 			}
 		}
 
@@ -41,14 +42,43 @@ namespace Princess.Plugin.Social
 		}
 		#endregion
 
-		/// <summary>
-		/// Sign-in is unavailable: logs a warning, raises no loginEvent and leaves the button on
-		/// its login text.
-		/// </summary>
+		public FacebookController(string appId)
+		{
+			this.appId = appId;
+		}
+
 		public override void Login()
 		{
-			Log.Warning("Facebook login is not available in this build; the player stays logged out.");
-			UpdateSocialButtonText();
+			Log.Info("Facebook login");
+			FacebookSignIn.SignIn(appId, LoginCallback);
+		}
+
+		public override void Logout()
+		{
+			Log.Info("Facebook logout");
+			FacebookSignIn.SignOut();
+			isLoggedIn = false;
+			CompleteLogout();
+		}
+
+		/// <summary>
+		/// A refused or cancelled sign-in comes without a token: the player stays logged out and
+		/// nothing is sent.
+		/// </summary>
+		private void LoginCallback(string accessToken, string error)
+		{
+			if (string.IsNullOrEmpty(accessToken))
+			{
+				Log.Warning("Facebook login failed: " + error);
+				return;
+			}
+
+			Log.Info("Facebook login was successful!");
+
+			isLoggedIn = true;
+			// Links the account on the game server before the login completes.
+			PlayerSocialNetworkAssociateCommand.SendFacebookAssociateCommand(accessToken);
+			CompleteLogin();
 		}
 	}
 }

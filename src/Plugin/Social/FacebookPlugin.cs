@@ -6,7 +6,7 @@ namespace Princess.Plugin.Social
 {
 	/// <summary>
 	/// Registers a FacebookController as a service on Start (so the settings screen shows the
-	/// Facebook button) and removes it on Stop. Facebook's own SDK is not part of this build.
+	/// Facebook button) and removes it on Stop.
 	/// </summary>
 	public class FacebookPlugin : IDisposable, IPlugin
 	{
@@ -18,7 +18,7 @@ namespace Princess.Plugin.Social
 		}
 
 		/// <summary>
-		/// config is the FacebookPluginConfig; it carries nothing the plugin needs.
+		/// config must be a FacebookPluginConfig: the controller signs in with its AppId.
 		/// </summary>
 		public void Start(PluginConfig config)
 		{
@@ -26,7 +26,7 @@ namespace Princess.Plugin.Social
 			{
 				return;
 			}
-			controller = new FacebookController();
+			controller = new FacebookController(((FacebookPluginConfig)config).AppId);
 			Service.Set(controller);
 		}
 
