@@ -7,6 +7,7 @@ using System.IO;
 using System.Threading;
 using Boomlagoon.JSON;
 using Princess.Game.Config;
+using Princess.Game.Controllers.GameStates;
 using Princess.Plugin;
 using Princess.Utils;
 using Princess.Utils.Startup.Tasks;
@@ -18,14 +19,15 @@ namespace Princess.Start
 {
 	/// <summary>
 	/// <c>dotnet run --project examples/Start -- [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR] [--config JSON]
-	/// [--no-game-server] [--min-client-version V]</c>, then typed lines:
-	/// <c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>. A line that cannot be carried out yet
+	/// [--no-game-server] [--min-client-version V] [--no-request-wait]</c>, then typed lines:
+	/// <c>click NAME [N]</c>, <c>type NAME TEXT</c>, <c>press TEXT</c>, <c>enter TEXT</c>, <c>read</c>, <c>wait NAME</c>, <c>quit</c>. A line that cannot be carried out yet
 	/// (its button is not shown yet) waits until it can, so answers may be typed or piped ahead.
 	/// <c>--write-config JSON [OUT]</c> encrypts a plain config file into Assets/Resources/config.bytes (or OUT) with the
 	/// game's own JsonUtils.SaveToFileSystemEncrypted and key GameConfig.Salt().
 	/// <c>--config JSON</c> runs with the shipped config plus the keys of that plain file (e.g. Assets/Config/server.json names a
 	/// serverUrl); when the config names a serverUrl the game-server stand-in is started there (players in DIR/GameServer), unless
 	/// <c>--no-game-server</c>; <c>--min-client-version V</c> makes it answer 1009 to the game (client 1.9.3) when V is newer.
+	/// <c>--no-request-wait</c>: frames do not wait for running web requests (EngineHost.RequestWaitMilliseconds 0).
 	/// </summary>
 	public static class Program
 	{
@@ -72,6 +74,9 @@ namespace Princess.Start
 						break;
 					case "--no-game-server":
 						gameServer = false;
+						break;
+					case "--no-request-wait":
+						EngineHost.RequestWaitMilliseconds = 0;
 						break;
 					case "--min-client-version":
 						if (++i >= args.Length)
@@ -154,6 +159,8 @@ namespace Princess.Start
 			host.Start(coreType);
 			string state = null;
 			string choices = null;
+			string panel = string.Empty;
+			TestState reportedTest = null;
 			string waitingLine = null;
 			Stopwatch clock = Stopwatch.StartNew();
 			long frame = 0;
@@ -176,7 +183,7 @@ namespace Princess.Start
 					waitingLine = null;
 					if (result == StartHost.CommandResult.Invalid)
 					{
-						Say("not a command: " + line.Trim() + " (click NAME | type NAME TEXT | wait NAME | tap X Y | drag X1 Y1 X2 Y2 | hold X Y S | zoom F | back | pause S | native MSG | look | quit)");
+						Say("not a command: " + line.Trim() + " (click NAME [N] | type NAME TEXT | press TEXT | enter TEXT | read | wait NAME | tap X Y | drag X1 Y1 X2 Y2 | hold X Y S | zoom F | back | pause S | native MSG | look | quit)");
 					}
 					else if (result == StartHost.CommandResult.Quit)
 					{
@@ -189,6 +196,8 @@ namespace Princess.Start
 					}
 				}
 
+				// GUI.Drawn keeps the texts of the last frame that drew any: emptied first, it tells what this frame draws.
+				GUI.Drawn.Clear();
 				host.Frame();
 				frame++;
 				SayTasks(host);
@@ -202,6 +211,19 @@ namespace Princess.Start
 				{
 					state = now;
 					Say("state " + state);
+				}
+				string nowPanel = string.Join(" | ", GUI.Drawn);
+				if (nowPanel != panel)
+				{
+					panel = nowPanel;
+					Say(panel.Length > 0 ? "panel: " + panel : "panel closed");
+				}
+				GameStateMachine machine = Service.Get<GameStateMachine>();
+				TestState test = machine == null ? null : machine.CurrentState as TestState;
+				if (test != null && test.TestsDone && test != reportedTest)
+				{
+					reportedTest = test;
+					Say("tests done in " + test.GetType().Name + ": " + failedChecks + " failed checks");
 				}
 				string nowChoices = Choices();
 				if (nowChoices != choices)
@@ -224,7 +246,7 @@ namespace Princess.Start
 			}
 		}
 
-		/// <summary>The active buttons and input fields, as the commands that use them.</summary>
+		/// <summary>The active buttons, toggles and input fields, as the commands that use them (<c>click NAME 1-K</c> for K of a name).</summary>
 		static string Choices()
 		{
 			List<string> list = new List<string>();
@@ -234,10 +256,13 @@ namespace Princess.Start
 				{
 					continue;
 				}
-				Button button = go.GetComponent<Button>();
-				if (button != null && button.enabled && button.IsInteractable() && !list.Contains("click " + go.name))
+				if (!list.Exists(choice => choice == "click " + go.name || choice.StartsWith("click " + go.name + " 1-", StringComparison.Ordinal)))
 				{
-					list.Add("click " + go.name);
+					int count = StartHost.AllActive<Selectable>(go.name, StartHost.Clickable).Count;
+					if (count > 0)
+					{
+						list.Add("click " + go.name + (count > 1 ? " 1-" + count : string.Empty));
+					}
 				}
 				InputField field = go.GetComponent<InputField>();
 				if (field != null && field.enabled && field.IsInteractable() && !list.Contains("type " + go.name + " TEXT"))
@@ -273,9 +298,12 @@ namespace Princess.Start
 			return 0;
 		}
 
+		/// <summary>The integration-test checks that failed so far (their "Assert.… failed" errors in the log).</summary>
+		static int failedChecks;
+
 		static int Usage()
 		{
-			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR] [--config JSON] [--no-game-server] [--min-client-version V]");
+			Console.Error.WriteLine("usage: Princess.Start [CoreClass] [--fast] [--data DIR] [--fresh] [--assets DIR] [--config JSON] [--no-game-server] [--min-client-version V] [--no-request-wait]");
 			Console.Error.WriteLine("       Princess.Start --write-config CONFIG.json [OUT]");
 			return 2;
 		}
@@ -318,6 +346,10 @@ namespace Princess.Start
 			public override void WriteLine(string value)
 			{
 				SayTasks(host);
+				if (value != null && value.Contains("ERROR: Assert.") && value.Contains(" failed: "))
+				{
+					failedChecks++;
+				}
 				inner.WriteLine(value);
 			}
 		}

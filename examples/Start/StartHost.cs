@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using Boomlagoon.JSON;
 using Princess.Game.Config;
 using Princess.Game.Controllers.GameStates;
@@ -60,6 +61,9 @@ namespace Princess.Start
 
 		/// <summary>The game time a <c>wait SECONDS</c> line waits for (-1 when none runs).</summary>
 		float waitUntil = -1f;
+
+		/// <summary>The frame of the last IMGUI press or entry (the next one waits for a later frame).</summary>
+		int imguiFrame = -1;
 
 		/// <summary>The object holding Core.</summary>
 		public GameObject CoreObject { get; private set; }
@@ -235,10 +239,13 @@ namespace Princess.Start
 		}
 
 		/// <summary>
-		/// Carries out one typed line: <c>click NAME</c> presses the active, interactable button of that name (the newest
-		/// one when several); <c>type NAME TEXT</c> enters TEXT into the active input field of that name; <c>wait NAME</c>
-		/// is done once the game state is NAME or an active object is named NAME (<c>wait SECONDS</c>: once that much game time
-		/// has passed); <c>quit</c> sends the quit messages.
+		/// Carries out one typed line: <c>click NAME</c> presses the active, interactable button of that name, or switches
+		/// the toggle of that name (the newest one when several; <c>click NAME N</c>: the Nth, counted in the order they were
+		/// made); <c>type NAME TEXT</c> enters TEXT into the active input field of that name; <c>press TEXT</c> presses the
+		/// IMGUI button, toggle or tab drawn with that text, <c>enter TEXT</c> types into the IMGUI text field; <c>read</c> logs
+		/// the texts on screen; <c>wait NAME</c> is done once the game state is NAME or an active object is named NAME
+		/// (<c>wait SECONDS</c>: once that much game time has passed); <c>quit</c> sends the quit messages. An exception thrown
+		/// by a control's handler is logged through the engine's exception path and the run goes on, as in Unity.
 		/// </summary>
 		public CommandResult Execute(string line)
 		{
@@ -254,6 +261,11 @@ namespace Princess.Start
 				EngineHost.Quit();
 				return CommandResult.Quit;
 			}
+			if (verb == "read")
+			{
+				UnityEngine.Debug.Log(Read());
+				return CommandResult.Done;
+			}
 			CommandResult world = WorldInput.Execute(verb, text);
 			if (world != CommandResult.Invalid)
 			{
@@ -267,13 +279,40 @@ namespace Princess.Start
 			{
 				case "click":
 				{
-					Button button = FindActive<Button>(parts[1], b => b.IsInteractable());
-					return button != null && button.Click() ? CommandResult.Done : CommandResult.NotYet;
+					int number = 0;
+					if (parts.Length > 2 && (!int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out number) || number < 1))
+					{
+						return CommandResult.Invalid;
+					}
+					List<Selectable> controls = AllActive<Selectable>(parts[1], Clickable);
+					Selectable control = controls.Count == 0 || number > controls.Count ? null : controls[number == 0 ? controls.Count - 1 : number - 1];
+					Button button = control as Button;
+					return control == null ? CommandResult.NotYet : Use(() => button != null ? button.Click() : ((Toggle)control).Click());
 				}
 				case "type":
 				{
 					InputField field = FindActive<InputField>(parts[1], f => f.IsInteractable() && !f.readOnly);
-					return field != null && field.EnterText(parts.Length > 2 ? parts[2] : string.Empty) ? CommandResult.Done : CommandResult.NotYet;
+					return field == null ? CommandResult.NotYet : Use(() => field.EnterText(parts.Length > 2 ? parts[2] : string.Empty));
+				}
+				case "press":
+				case "enter":
+				{
+					// One IMGUI press or entry a frame: the stand-in's GUI keeps one of each until a control takes it.
+					string label = text.Substring(parts[0].Length).Trim();
+					if (Time.frameCount <= imguiFrame || (verb == "press" ? !GUI.Drawn.Contains(label) : GUI.Drawn.Count == 0))
+					{
+						return CommandResult.NotYet;
+					}
+					imguiFrame = Time.frameCount;
+					if (verb == "press")
+					{
+						GUI.Press(label);
+					}
+					else
+					{
+						GUI.Type(label);
+					}
+					return CommandResult.Done;
 				}
 				case "wait":
 				{
@@ -299,11 +338,17 @@ namespace Princess.Start
 		/// <summary>The newest active, enabled component T on an object named name that passes the check, or null.</summary>
 		public static T FindActive<T>(string name, Func<T, bool> check) where T : Component
 		{
-			GameObject[] objects = EngineHost.SceneObjectsSnapshot();
-			for (int i = objects.Length - 1; i >= 0; i--)
+			List<T> all = AllActive<T>(name, check);
+			return all.Count == 0 ? null : all[all.Count - 1];
+		}
+
+		/// <summary>The active, enabled components T on objects named name (every name when null) that pass the check, oldest first.</summary>
+		public static List<T> AllActive<T>(string name, Func<T, bool> check) where T : Component
+		{
+			List<T> found = new List<T>();
+			foreach (GameObject go in EngineHost.SceneObjectsSnapshot())
 			{
-				GameObject go = objects[i];
-				if (go.name != name || !go.activeInHierarchy)
+				if ((name != null && go.name != name) || !go.activeInHierarchy)
 				{
 					continue;
 				}
@@ -311,10 +356,68 @@ namespace Princess.Start
 				Behaviour behaviour = component as Behaviour;
 				if (component != null && (behaviour == null || behaviour.enabled) && check(component))
 				{
-					return component;
+					found.Add(component);
 				}
 			}
-			return null;
+			return found;
+		}
+
+		/// <summary>Whether <c>click</c> takes the control: an interactable button or toggle.</summary>
+		public static bool Clickable(Selectable control)
+		{
+			return (control is Button || control is Toggle) && control.IsInteractable();
+		}
+
+		/// <summary>
+		/// Runs a control's handlers as Unity's event system does: an exception they throw is logged through the engine's
+		/// exception path (EngineHost.ReportException) and the run goes on.
+		/// </summary>
+		static CommandResult Use(Func<bool> handle)
+		{
+			try
+			{
+				return handle() ? CommandResult.Done : CommandResult.NotYet;
+			}
+			catch (Exception e)
+			{
+				EngineHost.ReportException(e);
+				return CommandResult.Done;
+			}
+		}
+
+		/// <summary>
+		/// The texts of the active Text elements in the order their objects were made (so a tile's texts follow its
+		/// button), each as "name: text", with each button or toggle that shares its name with others as
+		/// "(click NAME N)" where it stands.
+		/// </summary>
+		public static string Read()
+		{
+			StringBuilder lines = new StringBuilder("[screen] texts on screen:");
+			Dictionary<string, int> counts = new Dictionary<string, int>();
+			foreach (Selectable control in AllActive<Selectable>(null, Clickable))
+			{
+				counts[control.name] = counts.ContainsKey(control.name) ? counts[control.name] + 1 : 1;
+			}
+			Dictionary<string, int> numbers = new Dictionary<string, int>();
+			foreach (GameObject go in EngineHost.SceneObjectsSnapshot())
+			{
+				if (!go.activeInHierarchy)
+				{
+					continue;
+				}
+				Text label = go.GetComponent<Text>();
+				if (label != null && label.enabled && !string.IsNullOrEmpty(label.text))
+				{
+					lines.Append("\n[screen]   ").Append(go.name).Append(": ").Append(label.text.Replace("\n", "\\n"));
+				}
+				Selectable control = go.GetComponent<Selectable>();
+				if (control != null && control.enabled && Clickable(control) && counts[go.name] > 1)
+				{
+					numbers[go.name] = numbers.ContainsKey(go.name) ? numbers[go.name] + 1 : 1;
+					lines.Append("\n[screen]   (click ").Append(go.name).Append(' ').Append(numbers[go.name]).Append(')');
+				}
+			}
+			return lines.ToString();
 		}
 
 		#region Startup task watch

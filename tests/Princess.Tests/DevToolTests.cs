@@ -96,10 +96,14 @@ namespace Princess.Tests
 			Do("click reward_scalar_button", "type tb_input_field 50*soft 1*char_bnb_rose", "click tb_ok_button");
 			Assert.True(EngineHost.RunUntil(() => Scalar("soft") == soft + 50, 100, StartHost.FrameTime));
 			Assert.Equal(1, Scalar("char_bnb_rose"));
+			// A reward that does not parse throws in the button's handler: logged as Unity logs it, and the run goes on.
+			Do("click reward_scalar_button", "type tb_input_field x*soft", "click tb_ok_button");
+			Assert.IsType<FormatException>(Assert.Single(EngineHost.Exceptions));
+			EngineHost.Exceptions.Clear();
 			// The unlocked character's state label appears above it (dev environment + in-game debug text on).
 			Assert.True(EngineHost.RunUntil(() => EngineHost.SceneObjectsSnapshot().Any(g => g.name.EndsWith("WorldDebugText")), 600, StartHost.FrameTime));
 
-			StartHost.FindActive<Toggle>("toggle_show_collision", t => true).Click();
+			Do("click toggle_show_collision");
 			Assert.True(Service.Get<Location>().DebugShowCollision);
 			Do("type date_offset_input_field 3");
 			Assert.Equal(3, PlayerPrefs.GetInt("date_offset"));
@@ -138,8 +142,7 @@ namespace Princess.Tests
 
 			Do("click details_button");
 			Assert.NotNull(UnityEngine.Object.FindObjectOfType<InGameDebugGUIWindow>());
-			UnityEngine.GUI.Press("Config");
-			EngineHost.RunFrames(2, StartHost.FrameTime);
+			Do("press Config");
 			List<string> drawn = UnityEngine.GUI.Drawn.ToList();
 			Assert.Contains("Debug", drawn);
 			Assert.Contains("Player", drawn);
@@ -187,17 +190,15 @@ namespace Princess.Tests
 		public void ServerSelectFromTheCheatMenuSwitchesTheServerOnTheNextStart()
 		{
 			Assert.True(Start(typeof(Core), InHome), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
-			Do("click settings_button", "click cheat_button", "click server_select_button");
-			UnityEngine.GUI.Press("QA");
-			EngineHost.RunFrames(2, StartHost.FrameTime);
-			Assert.Contains("New Setting: qa", UnityEngine.GUI.Drawn);
+			Do("click settings_button", "click cheat_button", "click server_select_button", "press User Defined Server:", "enter http://127.0.0.1:9");
+			Assert.Contains("New Setting: userip (http://127.0.0.1:9)", UnityEngine.GUI.Drawn);
 			GameObject core = host.CoreObject;
-			UnityEngine.GUI.Press("Reset to New Server");
+			Do("press Reset to New Server");
 
-			// The menu stores the choice and reloads the scene; the next start reads the qa config file's server.
+			// The menu stores the choice and reloads the scene; the next start reads the typed server.
 			Assert.True(RunAnswering(() => host.CoreObject != core && ConfigLoaded(), 300), "no new start after the server select");
-			Assert.Equal("qa", PlayerPrefs.GetString("ServerOverride"));
-			Assert.Equal(ShippedServerUrl("qa"), Service.Get<GameConfig>().ServerUrl);
+			Assert.Equal("userip", PlayerPrefs.GetString("ServerOverride"));
+			Assert.Equal("http://127.0.0.1:9", Service.Get<GameConfig>().ServerUrl);
 		}
 
 		[Theory]
@@ -221,9 +222,11 @@ namespace Princess.Tests
 		public void LoadingScreenDebugButtonToggleTheBundleCompletionDelay()
 		{
 			Assert.True(Start(typeof(Core), () => Loaded<LoadingScreen>()), "loading screen not shown");
-			Do("click debug_toggle_bundle_completion_delay");
+			List<string> logged = new List<string>();
+			Application.logMessageReceived += (message, stack, type) => logged.Add(message);
+			Do("click debug_toggle_bundle_completion_delay", "read");
 			Assert.Equal(5f, Cheats.BundleCompletionDelay);
-			Assert.Equal("Delay = 5", StartHost.FindActive<Text>("completion_delay_text", t => true).text);
+			Assert.Contains("\n[screen]   completion_delay_text: Delay = 5", logged.Last());
 			Do("click debug_toggle_bundle_completion_delay");
 			Assert.Equal(0f, Cheats.BundleCompletionDelay);
 		}

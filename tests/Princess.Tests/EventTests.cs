@@ -51,7 +51,7 @@ namespace Princess.Tests
 			Core first = Object.FindObjectOfType<Core>();
 			Type("pause " + (Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
 			ToHome(first);
-			EngineHost.Exceptions.Clear();
+			Assert.Empty(EngineHost.Exceptions);
 			Assert.True(host.RunUntil(() =>
 			{
 				if (Shown<WelcomePackageScreen>() || Shown<LevelUpScreen>() || Shown<RateThisAppScreen>())

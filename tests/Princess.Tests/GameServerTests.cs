@@ -148,7 +148,7 @@ namespace Princess.Tests
 			// The next start (the server restarted from its players file) proves the stored secret and gets the stored save.
 			GameServer second = null;
 			Assert.True(Start(config, () => StartHost.CurrentStateName == "HomeState", 3000, s => second = s,
-				"click acknowledge_button", "click story_unlock_button"), "second start: HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+				"click acknowledge_button"), "second start: HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
 			Assert.Equal(new[] { "auth.getAuthToken", "player.login", "player.content.get" }, second.Actions.Take(3));
 			ServerAPIGame api = (ServerAPIGame)Service.Get<IServerAPI>();
 			Assert.Equal(playerId, api.PlayerId);

@@ -471,7 +471,8 @@ namespace Princess.Tests
 
 			// Show-me on a spawnable that is not in the world says none is found.
 			Tap<DailyChallengesScreen>("ent_bnb_board");
-			ClickElement("show_button_daily_item_qo_bnb_daily_berries");
+			// The rows share their button's name: the berries row is the first (the bare name takes the newest).
+			Type("click show_button 1");
 			Assert.True(host.RunUntil(() => Shown<NotEnoughEntitiesFoundScreen>(), 60), "NotEnoughEntitiesFound not shown");
 			Assert.Equal("Not yet", Screen<NotEnoughEntitiesFoundScreen>().GetElement<Text>("title_text").text);
 			Type("click yes_button");
@@ -533,8 +534,8 @@ namespace Princess.Tests
 			Core first = UnityEngine.Object.FindObjectOfType<Core>();
 			Type("pause " + (Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
 			ToHome(first);
-			// The old scene still updates once on the services the reload has reset, as the code orders it.
-			EngineHost.Exceptions.Clear();
+			// The new scene replaces the old one before the next frame's updates, as in Unity: nothing throws.
+			Assert.Empty(EngineHost.Exceptions);
 		}
 
 		[Fact]

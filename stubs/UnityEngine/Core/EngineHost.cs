@@ -123,7 +123,7 @@ namespace UnityEngine
 
 		#region Frame loop
 
-		/// <summary>Runs one frame: advances Time, delivers Start, FixedUpdate, Update, coroutines, Invokes, LateUpdate, OnGUI, end-of-frame coroutines, then deferred destroys and scene loads.</summary>
+		/// <summary>Runs one frame: loads a scene asked for between frames, advances Time, delivers Start, FixedUpdate, Update, coroutines, Invokes, LateUpdate, OnGUI, end-of-frame coroutines, then deferred destroys and scene loads.</summary>
 		public static void Frame(float deltaTime = 1f / 30f)
 		{
 			if (inFrame)
@@ -137,6 +137,8 @@ namespace UnityEngine
 			inFrame = true;
 			try
 			{
+				// A scene load asked for between frames (e.g. from OnApplicationPause) replaces the scene before this frame's updates, as in Unity.
+				LoadPendingScene();
 				Time.Advance(deltaTime);
 				Input.BeginFrame();
 				RunStarts();
@@ -173,12 +175,7 @@ namespace UnityEngine
 				}
 				StepCoroutines(true);
 				ProcessDestroys();
-				if (pendingScene != null)
-				{
-					string scene = pendingScene;
-					pendingScene = null;
-					DoLoadScene(scene);
-				}
+				LoadPendingScene();
 				Input.EndFrame();
 				Action ended = FrameEnded;
 				if (ended != null)
@@ -647,10 +644,20 @@ namespace UnityEngine
 
 		#region Scenes
 
-		/// <summary>Asks for a scene load; it happens at the end of the current frame (or of the next one when called outside a frame).</summary>
+		/// <summary>Asks for a scene load; it happens at the end of the current frame (or at the start of the next one when called outside a frame).</summary>
 		internal static void RequestSceneLoad(string name)
 		{
 			pendingScene = name;
+		}
+
+		static void LoadPendingScene()
+		{
+			if (pendingScene != null)
+			{
+				string scene = pendingScene;
+				pendingScene = null;
+				DoLoadScene(scene);
+			}
 		}
 
 		/// <summary>Destroys every object not kept by DontDestroyOnLoad and calls SceneLoader with the name.</summary>
