@@ -26,6 +26,8 @@ namespace Princess.Tests
 	/// </summary>
 	public class DevToolTests : GameRunTests
 	{
+		readonly int requestWait = EngineHost.RequestWaitMilliseconds;
+
 		public DevToolTests()
 			: base("devtool")
 		{
@@ -35,6 +37,7 @@ namespace Princess.Tests
 		{
 			Cheats.ShowInGameDebugText = false;
 			Cheats.BundleCompletionDelay = 0f;
+			EngineHost.RequestWaitMilliseconds = requestWait;
 			base.Dispose();
 		}
 
@@ -229,6 +232,18 @@ namespace Princess.Tests
 			Assert.Contains("\n[screen]   completion_delay_text: Delay = 5", logged.Last());
 			Do("click debug_toggle_bundle_completion_delay");
 			Assert.Equal(0f, Cheats.BundleCompletionDelay);
+		}
+
+		[Fact]
+		public void LoadingScreenInjectsAnErrorIntoTheDownloadStillRunningWhenFramesDoNotWaitForRequests()
+		{
+			// As the start runs with --no-request-wait, after an earlier start's loading screen set the completion delay
+			// (a reset then empties the bundle cache): the patch download still runs when the loading screen shows.
+			EngineHost.RequestWaitMilliseconds = 0;
+			Cheats.BundleCompletionDelay = 5f;
+			Assert.True(Start(typeof(Core), () => Loaded<LoadingScreen>()), "loading screen not shown");
+			Do("click debug_inject_error_button");
+			Assert.Contains(log.Messages(LogLevel.Warning), m => m.Contains("reason: Loading Screen Injected Error"));
 		}
 			[Fact]
 		public void StressTestCheatTravelsToTheCrowdedLocationAndBackToHome()
