@@ -82,7 +82,7 @@ namespace Princess.Game.Server.Veltanor.TransferObjects.Response
         }
 
         /// <summary>
-        /// Turns a target total into a difference: with 100 held in PlayerData and a target
+        /// Turns a target total into a difference: with 100 last known on the server and a target
         /// of 150, 50 is added. Without PlayerData the current value counts as 0.
         /// </summary>
         public void SetScalar(string key, long value)
@@ -92,7 +92,7 @@ namespace Princess.Game.Server.Veltanor.TransferObjects.Response
             PlayerData playerData = Service.Get<PlayerData>();
             if (playerData != null)
             {
-                current = playerData.GetScalar(key);
+                current = playerData.GetLastKnownServerScalar(key);
             }
 
             ModifyScalar(key, (value - current));
