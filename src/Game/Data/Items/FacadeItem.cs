@@ -336,7 +336,7 @@ namespace Princess.Game.Data.Items
                 BI bi = Service.Get<BI>();
                 if (bi != null)
                 {
-                    bi.SendInAppCurrencyActionMultiple(ScaledCost, Item.Uid, 1, Item.ContentGroup, "facade_crafting", "consumable", true);
+                    bi.SendInAppCurrencyActionMultiple(ScaledCost, Item.Uid, 1, Item.ContentGroup, "facade_crafting");
                 }
 
                 return true;

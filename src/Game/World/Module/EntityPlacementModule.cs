@@ -802,7 +802,7 @@ namespace Princess.Game.World.Module
                             // full cost list goes to the currency event below.
                             Princess.Game.Data.GameData.ParseReward(item.Cost[0], out amount, out resourceId, out operation);
                             Service.Get<Princess.Game.BILogging.BI>().SendSelectPurchaseAction(Owner.UID, Owner.UID, resourceId, amount);
-                            Service.Get<Princess.Game.BILogging.BI>().SendInAppCurrencyActionMultiple(item.Cost, Owner.UID, 1, Owner.Item.GetEventOrContentGroup, "entity_purchase", "consumable", true);
+                            Service.Get<Princess.Game.BILogging.BI>().SendInAppCurrencyActionMultiple(item.Cost, Owner.UID, 1, Owner.Item.GetEventOrContentGroup, "entity_purchase", "consumable");
                         }
                         else
                         {
