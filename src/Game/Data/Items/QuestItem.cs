@@ -30,7 +30,7 @@ namespace Princess.Game.Data.Items
     {
         /// <summary>
         /// Order matters: the stored quest scalar is compared with &gt;= against these values, so
-        /// Collected and Expired must stay last and in this order.
+        /// Collected and Expired must keep their values and order; only Archived follows them.
         /// </summary>
         public enum QuestState
         {
