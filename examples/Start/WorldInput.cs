@@ -205,7 +205,9 @@ namespace Princess.Start
 
 		/// <summary>
 		/// The device sleeps: OnApplicationPause(true), the wall clock moves on by seconds (Core keeps the pause time it read
-		/// from DateTime.Now, so that reading is moved back by seconds), then OnApplicationPause(false).
+		/// from DateTime.Now, so that reading is moved back by seconds), then OnApplicationPause(false). The field is written
+		/// through reflection because Core reads the system clock, not the engine's Time: the engine stand-in cannot move it,
+		/// and a real sleep would take the whole pause.
 		/// </summary>
 		static void Sleep(float seconds)
 		{
