@@ -6,6 +6,7 @@ namespace Princess.Utils.Web {
 	using System.Collections.Generic;
 	using System.Net;
 	using System.Net.Sockets;
+	using System.Runtime.CompilerServices;
 
     public class TcpServer : IDebugGUI {
 
@@ -17,9 +18,6 @@ namespace Princess.Utils.Web {
             TcpListener listener;
             public int Port;
             IAsyncResult pendingAccept;
-            // Stop runs on the caller's thread and the accept callback on a pool thread; this keeps
-            // either from using the listener while the other stops or re-arms it.
-            readonly object sync = new object();
 
             public TcpServer Server;
 
@@ -49,38 +47,34 @@ namespace Princess.Utils.Web {
                 AcceptConnections();
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void Stop() {
-                lock (sync) {
-                    if (listener == null) { return; }
-                    if (!Listening) { return; }
-                    Listening = false;
-                    pendingAccept = null;
-                    // Stopping the listener completes the pending accept; the callback then sees
-                    // listener null and returns.
-                    var stopping = listener;
-                    listener = null;
-                    stopping.Stop();
-                }
+                if (listener == null) { return; }
+                if (!Listening) { return; }
+                Listening = false;
+                pendingAccept = null;
+                // Stopping the listener completes the pending accept; the callback then sees
+                // listener null and returns.
+                listener.Stop();
+                listener = null;
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             public void AcceptConnections() {
-                lock (sync) {
-                    if (listener == null) { return; }
-                    if (IsProcessingRequest) { return; }
-                    pendingAccept = listener.BeginAcceptTcpClient(AcceptTcpClient, listener);
-                }
+                if (listener == null) { return; }
+                if (IsProcessingRequest) { return; }
+                pendingAccept = listener.BeginAcceptTcpClient(AcceptTcpClient, listener);
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             void AcceptTcpClient(IAsyncResult result) {
-                TcpClient client;
-                lock (sync) {
-                    if (listener == null) { return; }
-                    client = listener.EndAcceptTcpClient(result);
-                    pendingAccept = null;
-                }
+                // Stop holds the same lock, so a callback it completes runs after it, with listener null.
+                if (listener == null) { return; }
+                var client = listener.EndAcceptTcpClient(result);
                 if (client != null) {
                     Log.Info("Accept Client Connection: {0}", client.Client.RemoteEndPoint.ToString());
                 }
+                pendingAccept = null;
                 Server.AcceptTcpClient(this, client);
                 // Re-arm immediately so only one accept is outstanding per endpoint at any time.
                 AcceptConnections();
