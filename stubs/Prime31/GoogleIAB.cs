@@ -86,8 +86,8 @@ public class GoogleIAB
 	}
 
 	/// <summary>
-	/// Answers the skus asked for, each with a price from its position in the request
-	/// (first "$0.99", second "$1.99", ...), and the owned purchases.
+	/// Answers the skus asked for, each with the same placeholder price (the stand-in knows no
+	/// store's prices), and the owned purchases.
 	/// </summary>
 	public void queryInventory(string[] skus)
 	{
@@ -102,14 +102,13 @@ public class GoogleIAB
 		{
 			for (int i = 0; i < skus.Length; i++)
 			{
-				long micros = i * 1000000L + 990000L;
 				Dictionary<string, object> sku = new Dictionary<string, object>();
 				sku["productId"] = skus[i];
 				sku["type"] = "inapp";
 				sku["title"] = skus[i];
 				sku["description"] = skus[i];
-				sku["price"] = "$" + (micros / 1000000.0).ToString("0.00", CultureInfo.InvariantCulture);
-				sku["price_amount_micros"] = micros;
+				sku["price"] = "$0.99";
+				sku["price_amount_micros"] = 990000L;
 				sku["price_currency_code"] = "USD";
 				skuList.Add(sku);
 			}

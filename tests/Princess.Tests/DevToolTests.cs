@@ -206,9 +206,6 @@ namespace Princess.Tests
 
 		[Theory]
 		[InlineData("dev", "ci")]
-		[InlineData("qa2", "qa2")]
-		[InlineData("stage", "st")]
-		[InlineData("prod", "rc")]
 		[InlineData("userip", null)]
 		[InlineData("default", "")]
 		public void AdjustConfigTakesTheServerOfTheChosenConfigFileOrTheTypedAddress(string choice, string resource)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -128,9 +129,14 @@ namespace Princess.Tests
 			GameServer first = null;
 			Assert.True(Start(config, () => StartHost.CurrentStateName == "HomeState", 3000, s => first = s,
 				"click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button"), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
-			Assert.IsType<ServerAPIGame>(Service.Get<IServerAPI>());
-			string playerId = ((ServerAPIGame)Service.Get<IServerAPI>()).PlayerId;
+			ServerAPIGame firstApi = Assert.IsType<ServerAPIGame>(Service.Get<IServerAPI>());
+			string playerId = firstApi.PlayerId;
 			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login", "player.content.get" }, first.Actions.Take(3));
+			Assert.Equal(ServerAPIState.ONLINE, firstApi.State);
+			Assert.NotNull(first.Players.Find(playerId));
+			Assert.Equal(playerId, firstApi.LoginResult.PlayerID);
+			Assert.True((bool)firstApi.LoginResult.ResultJSON["isNewPlayer"]);
+			Assert.NotEqual(0ul, firstApi.LastLoginTime);
 
 			// The new player starts with the server's starting values, the data's defaults, as the HUD shows them.
 			EngineHost.RunFrames(5);
@@ -152,88 +158,42 @@ namespace Princess.Tests
 			Assert.Equal(new[] { "auth.getAuthToken", "player.login", "player.content.get" }, second.Actions.Take(3));
 			ServerAPIGame api = (ServerAPIGame)Service.Get<IServerAPI>();
 			Assert.Equal(playerId, api.PlayerId);
+			Assert.Equal(second.Players.Find(playerId).AuthKey, api.AuthToken);
 			Assert.False((bool)api.LoginResult.ResultJSON["isNewPlayer"]);
 			Assert.Equal("30", (string)api.LoginResult.ResultJSON["age"]);
 			Assert.Equal(1, second.Players.Count);
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+
+			// A stored secret that does not match is refused (800); the client then registers that id again, which the
+			// server refuses too (the id is taken with another secret).
+			ANDIHelper.ANDIAppData appData = new ANDIHelper.ANDIAppData();
+			ANDIHelper.GetAppData(appData);
+			appData.Secret = "not the secret";
+			ANDIHelper.SetAppData(appData);
+			PlayerPrefs.Save();
+			var answered = new ConcurrentQueue<string>();
+			Assert.True(Start(config, () => answered.Count >= 2, 600, s => s.Logged = answered.Enqueue), "third start: no login answered");
+			Assert.Equal(new[] { "auth.getAuthToken 800", "auth.preauth.registerPlayerAndGetAuthToken 800" }, answered.Take(2));
 		}
 
 		[Fact]
 		public void StartAgainstAServerThatRefusesTheClientVersionEndsOnTheForceUpdateScreen()
 		{
 			GameServer refusing = null;
+			var answered = new ConcurrentQueue<string>();
 			Func<bool> updateShown = () => Service.Get<ScreenManager>() != null && Service.Get<ScreenManager>().GetScreen<ForceUpdateScreen>() != null
 				&& Service.Get<ScreenManager>().GetScreen<ForceUpdateScreen>().IsLoaded;
-			Assert.True(Start(ServerConfig(), updateShown, 600, s => { refusing = s; s.MinClientVersion = "1.9.4"; }), "no ForceUpdateScreen; last task " + host.StartedTasks.LastOrDefault());
+			Assert.True(Start(ServerConfig(), updateShown, 600, s => { refusing = s; s.MinClientVersion = "1.9.4"; s.Logged = answered.Enqueue; }), "no ForceUpdateScreen; last task " + host.StartedTasks.LastOrDefault());
 			EngineHost.RunFrames(30);
 
 			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login" }, refusing.Actions);
+			Assert.Equal("player.login " + ServerStatusCode.CLIENT_VERSION_TOO_OLD, answered.Last());
+			ServerAPIGame api = (ServerAPIGame)Service.Get<IServerAPI>();
+			Assert.Equal(ServerAPIState.AUTHENTICATING, api.State);
+			Assert.Null(api.LoginResult);
 			Assert.NotNull(StartHost.FindActive<UnityEngine.UI.Button>("update_button", b => b.IsInteractable()));
 			Assert.Equal("ApplicationLoadState: ServerLoginTask", host.StartedTasks.Last());
 			Assert.Equal("ApplicationLoadState", StartHost.CurrentStateName);
-		}
-
-		[Fact]
-		public void FirstRunRegistersThenLaterRunsLogInWithTheStoredIdAndSecret()
-		{
-			ServerAPIGame first = NewClient();
-			Assert.Equal(0u, LogIn(first));
-			Assert.Equal(ServerAPIState.ONLINE, first.State);
-			Assert.Equal(new[] { "auth.preauth.registerPlayerAndGetAuthToken", "player.login" }, server.Actions);
-			string playerId = first.PlayerId;
-			Assert.NotNull(server.Players.Find(playerId));
-			Assert.Equal(playerId, first.LoginResult.PlayerID);
-			Assert.True((bool)first.LoginResult.ResultJSON["isNewPlayer"]);
-			Assert.NotEqual(0ul, first.LastLoginTime);
-
-			// The next run reads the id and secret from PlayerPrefs and proves it holds the secret; the server was
-			// restarted meanwhile and read its players back from its data folder.
-			server.Dispose();
-			server = GameServer.Start(server.Url, server.CdnRoot, Path.Combine(folder, "server"));
-			ServerAPIGame second = NewClient();
-			Assert.Equal(0u, LogIn(second));
-			Assert.Equal(new[] { "auth.getAuthToken", "player.login" }, server.Actions);
-			Assert.Equal(playerId, second.PlayerId);
-			Assert.Equal(server.Players.Find(playerId).AuthKey, second.AuthToken);
-
-			// A stored secret that does not match is refused (800); the client then registers that id again, which the
-			// server refuses too (the id is taken with another secret).
-			ANDIHelper.ANDIAppData data = new ANDIHelper.ANDIAppData();
-			ANDIHelper.GetAppData(data);
-			data.Secret = "not the secret";
-			ANDIHelper.SetAppData(data);
-			server.Dispose();
-			server = GameServer.Start(server.Url, server.CdnRoot, Path.Combine(folder, "server"));
-			ServerAPIGame third = NewClient();
-			uint status = LogIn(third);
-			Assert.Equal(new[] { "auth.getAuthToken", "auth.preauth.registerPlayerAndGetAuthToken" }, server.Actions.GetRange(0, 2));
-			Assert.Equal(800u, status);
-		}
-
-		[Fact]
-		public void BatchOfCommandsComesBackWithDeltasAndTheUploadedBlobReturnsAtTheNextLogin()
-		{
-			ServerAPIGame api = NewClient();
-			Assert.Equal(0u, LogIn(api));
-			int batches = server.BatchCount;
-
-			long soft = 0;
-			api.Enqueue(new CheatsPlayerModifyScalarCommand(25, "soft", api.PlayerId, r => soft = r.Messages.Delta.GetScalar("soft")));
-			JSONObject blob = new JSONObject();
-			blob["age"] = "9";
-			uint? blobStatus = null;
-			api.Enqueue(new PlayerUpdateAsyncBlobCommand(api.PlayerId, blob, false, r => blobStatus = r.Status));
-			api.Sync();
-			Assert.True(EngineHost.RunUntil(() => blobStatus.HasValue, 300), "no reply to the batch");
-
-			Assert.Equal(25, soft);
-			Assert.Equal(batches + 1, server.BatchCount);
-			Assert.Equal(0u, blobStatus.Value);
-			Assert.Equal(25, server.Players.Find(api.PlayerId).Scalars["soft"]);
-
-			ServerAPIGame next = NewClient();
-			Assert.Equal(0u, LogIn(next));
-			Assert.Equal("9", (string)next.LoginResult.ResultJSON["age"]);
-			Assert.False((bool)next.LoginResult.ResultJSON["isNewPlayer"]);
 		}
 
 		[Fact]
@@ -254,16 +214,6 @@ namespace Princess.Tests
 			Assert.Equal("access-1", networks["facebook"]);
 			Assert.Equal("auth-1", networks["googlePlay"]);
 			Assert.DoesNotContain(log.Messages(LogLevel.Warning), m => m.StartsWith("ServerAPI OnDesync"));
-		}
-
-		[Fact]
-		public void AClientOlderThanTheServerAllowsGetsStatus1009AndStaysLoggedOut()
-		{
-			server.MinClientVersion = "1.9.4";
-			ServerAPIGame api = NewClient();
-			Assert.Equal(ServerStatusCode.CLIENT_VERSION_TOO_OLD, LogIn(api));
-			Assert.Equal(ServerAPIState.AUTHENTICATING, api.State);
-			Assert.Null(api.LoginResult);
 		}
 	}
 }

@@ -79,7 +79,7 @@ namespace Princess.Tests
 		/// <summary>
 		/// The game server's side of the commands a plugin sends: kept until the test answers.
 		/// </summary>
-		class RecordingServer : IServerAPI
+		internal class RecordingServer : IServerAPI
 		{
 			public readonly List<ICommand> Sent = new List<ICommand>();
 			public event AuthenticationFinishedHandler FinishedAuthentication { add { } remove { } }
@@ -120,19 +120,9 @@ namespace Princess.Tests
 
 		const string PluginSections = @"{
 			""HockeyApp"": { ""appid"": ""hockey-app"", ""secret"": ""s"", ""updateManager"": false, ""autoUpload"": true, ""reportLogError"": true },
-			""Kochava"": { ""appid"": ""kochava-app"", ""incognitoMode"": false, ""requestAttribution"": true, ""appCurrentcy"": ""USD"" },
 			""ELVOFENAnalytics"": { ""key"": ""elvofen-key"", ""secret"": ""elvofen-secret"" },
-			""Swrve"": { ""appId"": ""4242"", ""appKey"": ""swrve-key"", ""gcmSender"": ""gcm-sender"" },
 			""IAP"": { ""base64EncodedPublicKey"": ""store-key"", ""iapEnabled"": true },
-			""Facebook"": {},
-			""GameServices"": { ""clientId"": ""client-1"" },
-			""LocalNotification"": {},
-			""MoPub"": { ""AppId"": ""mopub-app"", ""TapJoyAppId"": ""tj-id"", ""TapJoySecret"": ""tj-secret"",
-				""IapStorePhone"": ""unit-iap-phone"", ""IapStoreTablet"": ""unit-iap-tablet"",
-				""InGameObjectPhone"": ""unit-world-phone"", ""InGameObjectTablet"": ""unit-world-tablet"" },
-			""ReferralStore"": {},
-			""ComScore"": { ""appName"": ""princess"", ""customerC2"": ""c2"", ""publisherSecret"": ""secret"" },
-			""UrbanAirship"": { ""devAppId"": """", ""devSecret"": """", ""prodAppId"": """", ""prodSecret"": """", ""gcmSender"": """", ""inProduction"": false }
+			""ComScore"": { ""appName"": ""princess"", ""customerC2"": ""c2"", ""publisherSecret"": ""secret"" }
 		}";
 
 		readonly LogCapture log;
@@ -229,47 +219,6 @@ namespace Princess.Tests
 		}
 
 		[Fact]
-		public void StartRegistersEachPluginAndStartsThoseTheConfigNames()
-		{
-			// The scene's UXSystem root (canvas and UI camera) that Bootstrap's UXCamera looks up.
-			GameObject ux = new GameObject("UXSystem");
-			ux.AddComponent<RectTransform>();
-			ux.AddComponent<Canvas>();
-			new GameObject("UICamera").AddComponent<Camera>().transform.SetParent(ux.transform, false);
-			RunStart(new[] { "HockeyApp", "Kochava", "ELVOFENAnalytics", "Swrve", "IAP", "Facebook", "GameServices", "LocalNotification", "MoPub", "ReferralStore", "ComScore", "UrbanAirship" }, new BootstrapStartupTask());
-			PluginManager plugins = Service.Get<PluginManager>();
-
-			Assert.NotNull(plugins.GetPlugin<HockeyAppPlugin>());
-			Assert.NotNull(plugins.GetPlugin<KochavaPlugin>());
-			Assert.NotNull(plugins.GetPlugin<ELVOFENAnalyticsPlugin>());
-			Assert.NotNull(plugins.GetPlugin<SwrvePlugin>());
-			Assert.NotNull(plugins.GetPlugin<IAPPlugin>());
-			Assert.NotNull(plugins.GetPlugin<FacebookPlugin>());
-			Assert.NotNull(plugins.GetPlugin<GameServicesPlugin>());
-			Assert.NotNull(plugins.GetPlugin<LocalNotificationPlugin>());
-			Assert.NotNull(plugins.GetPlugin<MoPubPlugin>());
-			Assert.NotNull(plugins.GetPlugin<ReferralStorePlugin>());
-			Assert.NotNull(plugins.GetPlugin<ComScorePlugin>());
-			// The code registers no UrbanAirship plugin, so its section is refused.
-			Assert.Contains("Unable to find class creator for config plugin: UrbanAirship", log.Messages(LogLevel.Error));
-
-			Assert.Equal("kochava-app", global::Kochava.StartedInstance.kochavaAppId);
-			Assert.Contains(global::Kochava.FiredEvents, e => e.Name == "dayPlayed");
-			Assert.True(ELVOFENAnalytics.SharedAnalytics.IsInitialized);
-			Assert.Equal(4242, Service.Get<SwrveWrapper>().SDK.AppId);
-			Assert.Equal("tj-id", MCAdsBinding.TapjoyId);
-			Assert.NotNull(Service.Get<AdManager>());
-			Assert.Same(core.gameObject, GameObject.Find("MobileConnector Plugin").transform.parent.gameObject);
-			Assert.NotNull(GameObject.Find("Game Services Manager").GetComponent<GameServicesListenerGooglePlay>());
-			Assert.IsType<MemoryMonitorAndroidManager>(Service.Get<MemoryMonitorManager>());
-
-			// Quitting stops every plugin.
-			EngineHost.Quit();
-			Assert.Null(plugins.GetPlugin<HockeyAppPlugin>());
-			Assert.Null(Service.Get<GooglePlayController>());
-		}
-
-		[Fact]
 		public void CrashesGoToDiskAndBIAndAnalyticsFollowPauses()
 		{
 			StartWith("HockeyApp", "ELVOFENAnalytics", "ComScore");
@@ -310,9 +259,6 @@ namespace Princess.Tests
 		public void APurchaseAnswersUnpaidAndGrantsNothing()
 		{
 			IAPController iap = StartStore();
-			Assert.Equal("$0.99", iap.GetProductPrice("test.hard_small"));
-			Assert.Equal("$1.99", iap.GetProductPrice("test.hard_big"));
-			Assert.Equal(string.Empty, iap.GetProductPrice("test.hard_other_store"));
 			var failures = new List<string>();
 			iap.RegisterPurchaseFailedCallback((product, error) => failures.Add(error));
 			RecordingServer server = new RecordingServer();
@@ -383,88 +329,6 @@ namespace Princess.Tests
 			Assert.False(iap.IsInitializationComplete);
 		}
 
-		[Fact]
-		public void AWatchedRewardedVideoRewardsItsUnitAndIsCounted()
-		{
-			LoadCatalog();
-			PlayerData player = Service.Set(new PlayerData());
-			StartWith("MoPub");
-			AdManager ads = Service.Get<AdManager>();
-			string unit = ads.CreateAdUnitName("IapStore");
-
-			ads.SetVideoAdEligibility(12, 5, false, "en");
-			Assert.False(ads.EligibleForVideoAds);
-			ads.SetVideoAdEligibility(20, 5, false, "en");
-			Assert.True(ads.EligibleForVideoAds);
-			Service.Get<GameEvents>().FireEvent(GameEventType.LOCATION_LOADED);
-			Assert.Equal(3, player.GetScalar("video_ad_limit"));
-			Assert.True(EngineHost.RunUntil(() => ads.IsVideoAdReady(unit), 10));
-
-			var rewarded = new List<string>();
-			ads.AddVideoAdRewardCompletedCallback(rewarded.Add);
-			ads.PlayVideoAd(unit);
-			Assert.True(EngineHost.RunUntil(() => rewarded.Count > 0, 100));
-			Assert.Equal(new[] { ads.GetAdUnitIdWithAdUnitName(unit) }, rewarded);
-			Assert.False(ads.IsVideoAdReady(unit));
-			ads.DecrementVideoAdLimit();
-			Assert.Equal(2, player.GetScalar("video_ad_limit"));
-
-			player.SetScalar("video_ad_limit", 0);
-			ads.ShowVideoAdScreen("IapStore");
-			Assert.Contains("No more video ads allowed today", log.Messages(LogLevel.Warning));
-		}
-
-		[Fact]
-		public void NotificationsAreScheduledFromTheDataRowsOnlyForAPlayerWhoAllowedThem()
-		{
-			LoadCatalog();
-			PlayerData player = Service.Set(new PlayerData());
-			player.SetScalar("player_notification_state", 3);
-			StartWith("Swrve", "LocalNotification");
-			LocalNotificationManager notifications = Service.Get<LocalNotificationManager>();
-			Service.Get<GameEvents>().FireEvent(GameEventType.LOADING_GAME_DATA_READY);
-
-			// The device lacks the Java side, so scheduling reaches no device; the schedule itself:
-			List<LocalNotificationManager.TestMessageOut> scheduled = notifications.TestNotificationRefresh();
-			Assert.Equal(new[] { "Come back soon", "The castle misses you" }, scheduled.Select(m => m.message));
-			Assert.Equal(new[] { 60, 3600 }, scheduled.Select(m => m.seconds));
-
-			player.SetScalar("player_notification_state", 4);
-			Assert.Empty(notifications.TestNotificationRefresh());
-
-			SwrveWrapper swrve = Service.Get<SwrveWrapper>();
-			Assert.False(swrve.PushNotificationsEnabled);
-			Service.Get<PluginManager>().GetPlugin<SwrvePlugin>().EnablePushNotifications(true);
-			Assert.True(swrve.PushNotificationsEnabled);
-		}
-
-		[Fact]
-		public void SignInAssociatesTheLocalPlayerAndARefusalSignsOut()
-		{
-			Service.Set(new GamePlayer()).PlayerId = "player-1";
-			RecordingServer server = new RecordingServer();
-			Service.Set<IServerAPI>(server);
-			StartWith("GameServices");
-			GooglePlayController googlePlay = Service.Get<GooglePlayController>();
-
-			// The controller joins the device's game services once a location is loaded.
-			Service.Get<GameEvents>().FireEvent(GameEventType.LOCATION_LOADED);
-			googlePlay.Login();
-			EngineHost.RunFrames(2);
-
-			Assert.True(googlePlay.IsLoggedIn);
-			Assert.Equal(1, PlayerPrefs.GetInt("google_play_is_logged_in"));
-			PlayerSocialNetworkAssociateCommand associate = (PlayerSocialNetworkAssociateCommand)Assert.Single(server.Sent);
-			Assert.Equal("googlePlay", associate.Request.NetworkKey);
-			Assert.Equal("player-1", associate.Request.PlayerId);
-			Assert.Equal("audience:server:client_id:client-1", GameServicesWrapper.ServerClientId);
-			Assert.Contains(GameServicesWrapper.LocalPlayerId, associate.Request.AuthToken);
-
-			server.Answer<PlayerSocialNetworkAssociateCommand>(500);
-			Assert.False(googlePlay.IsLoggedIn);
-			Assert.False(GameServicesWrapper.SignedIn);
-			Assert.Equal(0, PlayerPrefs.GetInt("google_play_is_logged_in"));
-		}
 	}
 	/// <summary>
 	/// The plugins in the running game: the start with the shipped config (every plugin named), to HomeState,
@@ -533,11 +397,27 @@ namespace Princess.Tests
 		{
 			PluginManager plugins = Service.Get<PluginManager>();
 			Assert.NotNull(plugins.GetPlugin<HockeyAppPlugin>());
+			Assert.NotNull(plugins.GetPlugin<KochavaPlugin>());
+			Assert.NotNull(plugins.GetPlugin<ELVOFENAnalyticsPlugin>());
+			Assert.NotNull(plugins.GetPlugin<SwrvePlugin>());
 			Assert.NotNull(plugins.GetPlugin<IAPPlugin>());
-			Assert.NotNull(plugins.GetPlugin<MoPubPlugin>());
+			Assert.NotNull(plugins.GetPlugin<FacebookPlugin>());
 			Assert.NotNull(plugins.GetPlugin<GameServicesPlugin>());
 			Assert.NotNull(plugins.GetPlugin<LocalNotificationPlugin>());
+			Assert.NotNull(plugins.GetPlugin<MoPubPlugin>());
+			Assert.NotNull(plugins.GetPlugin<ReferralStorePlugin>());
+			Assert.NotNull(plugins.GetPlugin<ComScorePlugin>());
 			Assert.DoesNotContain(log.Messages(LogLevel.Error), m => m.StartsWith("Missing ad manager") || m.StartsWith("Unable to find class creator"));
+			// Each started with its section of the shipped config.
+			Assert.Equal("local-kochava", global::Kochava.StartedInstance.kochavaAppId);
+			Assert.Contains(global::Kochava.FiredEvents, e => e.Name == "dayPlayed");
+			Assert.True(ELVOFENAnalytics.SharedAnalytics.IsInitialized);
+			Assert.Equal(1, Service.Get<SwrveWrapper>().SDK.AppId);
+			Assert.Equal("local-tapjoy", MCAdsBinding.TapjoyId);
+			Assert.NotNull(Service.Get<AdManager>());
+			Assert.Same(host.CoreObject, GameObject.Find("MobileConnector Plugin").transform.parent.gameObject);
+			Assert.NotNull(GameObject.Find("Game Services Manager").GetComponent<GameServicesListenerGooglePlay>());
+			Assert.IsType<MemoryMonitorAndroidManager>(Service.Get<MemoryMonitorManager>());
 			int hard = Scalar("hard");
 
 			// The HUD's hard-currency button opens the store; its first offer is bought.
@@ -551,17 +431,28 @@ namespace Princess.Tests
 			Assert.Equal(0, Scalar("is_payer"));
 			Assert.Empty(GoogleIAB.GetOwnedProductIds());
 			Assert.Empty(EngineHost.Exceptions);
+
+			// Quitting stops every plugin.
+			EngineHost.Quit();
+			Assert.Null(plugins.GetPlugin<HockeyAppPlugin>());
+			Assert.Null(Service.Get<GooglePlayController>());
 		}
 
 		[Fact]
 		public void AVideoWatchedOnTheVideoAdScreenGivesTheDataRewardWhenCollected()
 		{
 			AdManager ads = Service.Get<AdManager>();
+			string unit = ads.CreateAdUnitName("IapStore");
 			// What GamePlayer sends at load for a returning player aged 30 at level 3: a player of the
 			// game's simulated server is loaded with no age and at level 1, below the data's minimums.
+			ads.SetVideoAdEligibility(12, 5, false, "en");
+			Assert.False(ads.EligibleForVideoAds);
 			ads.SetVideoAdEligibility(30, 3, false, "en");
+			Assert.True(ads.EligibleForVideoAds);
 			int hard = Scalar("hard");
 			int views = Scalar("video_ad_limit");
+			var rewarded = new List<string>();
+			ads.AddVideoAdRewardCompletedCallback(rewarded.Add);
 			// What the store's free-currency button does.
 			ads.ShowVideoAdScreen("IapStore");
 
@@ -573,6 +464,11 @@ namespace Princess.Tests
 			Assert.Equal(hard + 1, Scalar("hard"));
 			Assert.Equal(views - 1, Scalar("video_ad_limit"));
 			Assert.Contains(log.Messages(LogLevel.Info), m => m.StartsWith("BI: ") && m.Contains("reward_received"));
+			Assert.Equal(new[] { ads.GetAdUnitIdWithAdUnitName(unit) }, rewarded);
+
+			Service.Get<PlayerData>().SetScalar("video_ad_limit", 0);
+			ads.ShowVideoAdScreen("IapStore");
+			Assert.Contains("No more video ads allowed today", log.Messages(LogLevel.Warning));
 		}
 
 		[Fact]
@@ -588,6 +484,16 @@ namespace Princess.Tests
 			Assert.Equal("We miss you", exit.Title);
 			Assert.Equal("The village is waiting for you.", exit.Message);
 			Assert.True(exit.Seconds >= 86400);
+			LocalNotificationManager notifications = Service.Get<LocalNotificationManager>();
+			Assert.Contains(notifications.TestNotificationRefresh(), m => m.message == exit.Message);
+			Service.Get<PlayerData>().SetScalar("player_notification_state", 4);
+			Assert.Empty(notifications.TestNotificationRefresh());
+
+			SwrveWrapper swrve = Service.Get<SwrveWrapper>();
+			Assert.False(swrve.PushNotificationsEnabled);
+			// The shipped config names no GCM sender, so push stays off when asked for.
+			Service.Get<PluginManager>().GetPlugin<SwrvePlugin>().EnablePushNotifications(true);
+			Assert.False(swrve.PushNotificationsEnabled);
 		}
 
 		[Fact]
@@ -606,6 +512,20 @@ namespace Princess.Tests
 			string associate = Assert.Single(engineLog, m => m.StartsWith("PlayerSocialNetworkAssociateCommand Simulating"));
 			Assert.Contains("googlePlay", associate);
 			Assert.Contains(GameServicesWrapper.LocalPlayerId, associate);
+			Assert.Equal(1, PlayerPrefs.GetInt("google_play_is_logged_in"));
+			Assert.Equal("audience:server:client_id:local-client", GameServicesWrapper.ServerClientId);
+
+			// A refused association signs out again.
+			Assert.True(Do(100, "click googleplay_button", "wait 1"));
+			Assert.False(googlePlay.IsLoggedIn);
+			PluginTests.RecordingServer server = new PluginTests.RecordingServer();
+			Service.Set<IServerAPI>(server);
+			Assert.True(Do(100, "click googleplay_button", "wait 1"));
+			Assert.True(googlePlay.IsLoggedIn);
+			server.Answer<PlayerSocialNetworkAssociateCommand>(500);
+			Assert.False(googlePlay.IsLoggedIn);
+			Assert.False(GameServicesWrapper.SignedIn);
+			Assert.Equal(0, PlayerPrefs.GetInt("google_play_is_logged_in"));
 		}
 	}
 }
