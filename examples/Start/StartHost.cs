@@ -21,7 +21,8 @@ namespace Princess.Start
 	/// <summary>
 	/// Runs the game on the engine stand-in: sets EngineHost.AssetsPath, starts the CDN replacement at the config's
 	/// cdnRoot unless something already serves it, builds the scene (StartScene) and runs frames; Execute takes the
-	/// player's typed lines (<c>click NAME</c>, <c>type NAME TEXT</c>, <c>wait NAME</c>, <c>quit</c>).
+	/// player's typed lines (<c>click NAME [N]</c>, <c>type NAME TEXT</c>, <c>press TEXT</c>, <c>enter TEXT</c>, <c>read</c>,
+	/// <c>wait NAME</c>, <c>quit</c>).
 	/// </summary>
 	public sealed class StartHost : IDisposable
 	{
