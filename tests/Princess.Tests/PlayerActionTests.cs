@@ -6,6 +6,7 @@ using Princess.Game.Data;
 using Princess.Game.Data.Items;
 using Princess.Game.Player;
 using Princess.Game.Player.Module;
+using Princess.Game.UX;
 using Princess.Game.World;
 using Princess.Game.UX.Screens;
 using Princess.Game.World.EntityStates;
@@ -153,6 +154,23 @@ namespace Princess.Tests
 			EngineHost.RunFrames(5);
 			Assert.Equal(EntityState.Action, cottage.StateMachine.CurrentState);
 
+			// Closing its speed-up menu returns home (after the menu's exit animation).
+			Do("click close_button");
+			Assert.True(host.RunUntil(() => !Shown<SpeedUpScreen>() && Screen<HUD>().Visible, 300), "SpeedUp still open");
+			// Without hard currency the buy opens NotEnough instead of paying; its no goes back home.
+			int hard = Player.GetScalar("hard");
+			Player.SetScalar("hard", 0);
+			Tap(cottage);
+			Click("click task_entity_buy_button");
+			Assert.True(host.RunUntil(() => Shown<NotEnoughScreen>(), 120), "NotEnough not shown");
+			Assert.Equal(0, Player.GetScalar("hard"));
+			Click("click no_button");
+			Assert.True(host.RunUntil(() => !Shown<NotEnoughScreen>() && !Shown<SpeedUpScreen>() && Screen<HUD>().Visible, 300), "NotEnough still open");
+
+			// With it, the buy pays.
+			Player.SetScalar("hard", hard);
+			Tap(cottage);
+			EngineHost.RunFrames(5);
 			Click("click task_entity_buy_button");
 			EngineHost.RunFrames(5);
 			// Paying to finish collects at once (payToAdvance): the step's rewards come with the speed-up.
@@ -202,8 +220,15 @@ namespace Princess.Tests
 			// Buy: the marketplace cell's button starts placement; the new entity is dragged off the cottage and confirmed.
 			Click("click market_button");
 			EngineHost.RunFrames(30);
+			MarketplaceScreen market = Screen<MarketplaceScreen>();
+			Assert.NotNull(market);
+			// The cell shows the price that the buy charges.
+			Assert.Equal(cost.ToString(), market.GetElement<Text>(UXUtils.FormatAppendedName("market_item_cost", "market_item_ent_bnb_woodpile")).text);
+			int before = Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile");
 			Assert.True(ClickIn("grid_item_template_market_item_ent_bnb_woodpile", "market_item_button"));
 			EngineHost.RunFrames(30);
+			Assert.False(Shown<MarketplaceScreen>());
+			Assert.True(Shown<EntityEditScreen>());
 			Entity woodpile = Service.Get<GamePlayer>().EditTarget;
 			Assert.Equal("ent_bnb_woodpile", woodpile.UID);
 			Assert.Equal(0, woodpile.ServerInstanceId);
@@ -211,12 +236,16 @@ namespace Princess.Tests
 			Click("click confirm_button");
 			EngineHost.RunFrames(30);
 			Assert.Equal(300 - cost, Player.GetScalar("soft"));
+			Assert.Equal(before + 1, Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile"));
 			Assert.Equal(10, Player.GetScalar("xp"));
 			Assert.True(woodpile.ServerInstanceId > 1000);
 			Assert.Equal(new Vector2(12, 10), woodpile.Tile);
 			Assert.Equal(GamePlayer.PlayerMode.Playing, Service.Get<GamePlayer>().Mode);
 			EngineHost.RunFrames(60);
 			Assert.Equal((300 - cost).ToString(), Hud("soft_currency_text"));
+			Assert.False(Shown<EntityEditScreen>());
+			Assert.Equal("HomeState", StartHost.CurrentStateName);
+			Assert.True(Screen<HUD>().Visible);
 
 			// Move: a long press puts the fountain in edit mode, a drag and confirm place it on its new tile.
 			Entity fountain = Find("ent_bnb_fountain");
@@ -315,24 +344,6 @@ namespace Princess.Tests
 			Assert.Empty(EngineHost.Exceptions);
 		}
 
-		/// <summary>The drag-and-drop item under the named cell dragged and released over the named drop target (the event system's calls).</summary>
-		static void DropOnto(string cell, string target)
-		{
-			GameObject cellObject = EngineHost.SceneObjectsSnapshot().Last(g => g.activeInHierarchy && g.name == cell);
-			Princess.Game.UX.Elements.UXDragDropItem item = cellObject.GetComponentsInChildren<Princess.Game.UX.Elements.UXDragDropItem>().First();
-			GameObject surface = EngineHost.SceneObjectsSnapshot().Last(g => g.activeInHierarchy && g.name == target);
-			UnityEngine.EventSystems.PointerEventData data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
-			data.delta = new Vector2(20, 20);
-			item.OnPointerDown(data);
-			item.OnBeginDrag(data);
-			item.OnDrag(data);
-			data.pointerEnter = surface;
-			item.OnEndDrag(data);
-			item.OnPointerUp(data);
-		}
-
-
-
 		[Fact]
 		public void QuestIsViewedFromItsGiverAdvancedByItsObjectiveAndCollectedForItsRewards()
 		{
@@ -348,6 +359,18 @@ namespace Princess.Tests
 			Assert.Equal((int)QuestItem.QuestState.InProgress, Player.GetScalar("quest_bnb_welcome"));
 			Do("click close_button");
 			EngineHost.RunFrames(20);
+
+			// The HUD's quest button opens the log, where the quest's objectives are shown; back and close return home.
+			Click("click quest_button");
+			QuestObjectiveScreen questLog = Screen<QuestObjectiveScreen>();
+			Assert.NotNull(questLog);
+			Click("click select_button");
+			EngineHost.RunFrames(20);
+			Assert.Equal("quest_bnb_welcome", questLog.SelectedQuest.Item.Uid);
+			Assert.NotNull(StartHost.FindActive<Text>("quest_text", t => true));
+			Click("click back_button");
+			Click("click close_button");
+			Assert.True(host.RunUntil(() => !Shown<QuestObjectiveScreen>() && Screen<HUD>().Visible, 300), "the quest log still open");
 
 			// The objective (earn 20 soft) is met by collecting the cottage twice.
 			Entity cottage = Find("ent_bnb_cottage");
@@ -381,74 +404,6 @@ namespace Princess.Tests
 			Assert.Equal(xp + 20, Player.GetScalar("xp"));
 			Assert.Equal(2, Player.GetScalar("level"));
 			Assert.Equal(soft + 50 + 50, Player.GetScalar("soft"));
-			Assert.Empty(EngineHost.Exceptions);
-		}
-
-		[Fact]
-		public void CharacterIsUnlockedWithResourcesThenRunsATaskThatIsSpedUpAndCollected()
-		{
-			StartToHome();
-			// The cheat menu's reward-scalar box (CheatsRewardApplyCommand) gives the resources the unlock asks for.
-			new Princess.Game.UX.Screens.CheatMenuScreen().Load();
-			EngineHost.RunFrames(10);
-			Click("click reward_scalar_button");
-			Click("type tb_input_field 10*res_wood 5*res_berry");
-			Click("click tb_ok_button");
-			EngineHost.RunFrames(10);
-			Assert.Equal(10, Player.GetScalar("res_wood"));
-			Assert.Equal(5, Player.GetScalar("res_berry"));
-			Do("click close_button");
-			EngineHost.RunFrames(10);
-
-			// Rose is locked: her first tap shows her quest, the next one the unlock screen; its button pays the scaled cost.
-			Entity rose = Find("char_bnb_rose");
-			Assert.True(rose.IsCharacterLocked);
-			Tap(rose);
-			EngineHost.RunFrames(20);
-			Do("click close_button");
-			EngineHost.RunFrames(20);
-			Tap(rose);
-			EngineHost.RunFrames(20);
-			Assert.NotNull(StartHost.FindActive<Transform>("ui_character_unlock", t => true));
-			Click("click unlock_request_unlock_button");
-			EngineHost.RunFrames(60);
-			Assert.Equal(1, Player.GetScalar("char_bnb_rose"));
-			Assert.False(rose.IsCharacterLocked);
-			Assert.True(Player.GetScalar("res_wood") < 10);
-			Assert.True(Player.GetScalar("res_berry") < 5);
-			Assert.Equal(10, Player.GetScalar("xp"));
-			host.RunUntil(() => false, 60);
-
-			// Her task screen: the bake task dropped on her starts it (PlayerTaskStateSetCommand per state).
-			Tap(rose);
-			EngineHost.RunFrames(30);
-			Assert.NotNull(StartHost.FindActive<Transform>("ui_character_task_2", t => true));
-			DropOnto("grid_item_template_task_item_task_bnb_rose_bake", "drop_target");
-			EngineHost.RunFrames(30);
-			TaskModule tasks = Service.Get<GamePlayer>().GetModule<TaskModule>();
-			Assert.True(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
-			Assert.Equal((int)TaskItem.TaskState.Running, Player.GetScalar("task_bnb_rose_bake"));
-			// A running task is not started twice.
-			Assert.False(tasks.StartTask("task_bnb_rose_bake"));
-
-			// The speed-up screen pays 1 hard (PlayerTaskSpeedUpCommand) and the task is collected: 20 soft, 10 xp.
-			Click("click task_entity_buy_button");
-			host.RunUntil(() => false, 30);
-			Assert.Equal(24, Player.GetScalar("hard"));
-			Assert.Equal(320, Player.GetScalar("soft"));
-			Assert.Equal(20, Player.GetScalar("xp"));
-			Assert.Equal((int)TaskItem.TaskState.Close, Player.GetScalar("task_bnb_rose_bake"));
-			Assert.False(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
-			host.RunUntil(() => false, 120);
-			Assert.Equal("320", Hud("soft_currency_text"));
-
-			// Speeding up a task that is not running is refused (1001): a failed command is a desync, shown as the error screen.
-			uint status = 0;
-			Service.Get<Princess.Game.Server.Veltanor.IServerAPI>().Sync(new Princess.Game.Server.Commands.PlayerTaskSpeedUpCommand("task_bnb_rose_bake", Service.Get<GamePlayer>().PlayerId, r => status = r.Status));
-			host.RunUntil(() => status != 0, 10);
-			Assert.Equal(1001u, status);
-			Assert.Equal(24, Player.GetScalar("hard"));
-			Assert.True(host.RunUntil(() => StartHost.FindActive<Transform>("ui_error_window", t => true) != null || StartHost.FindActive<Transform>("ui_error_window(Clone)", t => true) != null, 60));
 			Assert.Empty(EngineHost.Exceptions);
 		}
 

@@ -162,31 +162,6 @@ namespace Princess.Tests
 		}
 
 		[Fact]
-		public void MarketplaceBuyPlacesTheEntityThroughTheEditBarAndChargesTheShownPrice()
-		{
-			int soft = Soft;
-			int before = Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile");
-
-			Type("click market_button");
-			MarketplaceScreen market = Screen<MarketplaceScreen>();
-			Assert.NotNull(market);
-			Button woodpile = market.GetElement<Button>(UXUtils.FormatAppendedName("market_item_button", "market_item_ent_bnb_woodpile"));
-			Assert.True(host.RunUntil(() => woodpile.gameObject.activeInHierarchy, 60));
-			int price = int.Parse(market.GetElement<Text>(UXUtils.FormatAppendedName("market_item_cost", "market_item_ent_bnb_woodpile")).text, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture);
-			Assert.True(price > 0);
-			woodpile.Click();
-			EngineHost.RunFrames(5);
-
-			Assert.False(Shown<MarketplaceScreen>());
-			Assert.True(Shown<EntityEditScreen>());
-			Type("click confirm_button");
-
-			Assert.Equal(before + 1, Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile"));
-			Assert.Equal(soft - price, Soft);
-			AssertBackHome<EntityEditScreen>();
-		}
-
-		[Fact]
 		public void BuyingWithoutEnoughCurrencyOpensNotEnoughWhoseYesOpensTheStore()
 		{
 			Service.Get<PlayerData>().SetScalar("soft", 10);
@@ -207,59 +182,6 @@ namespace Princess.Tests
 			Assert.True(host.RunUntil(() => close.gameObject.activeInHierarchy, 60));
 			close.Click();
 			AssertBackHome<IAPScreen>();
-		}
-
-		[Fact]
-		public void SpeedUpFromATappedBuildingPaysHardCurrencyToFinishAndCollectsOrOpensNotEnough()
-		{
-			Entity cottage = Service.Get<Location>().GetFirstEntity("ent_bnb_cottage");
-			PlayerData player = Service.Get<PlayerData>();
-			int hard = player.GetScalar("hard");
-			int soft = Soft;
-
-			// Tapping the producing cottage opens its speed-up menu; closing it returns (after its exit animation).
-			cottage.UserClicked(Vector3.zero);
-			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "SpeedUp not shown");
-			Type("click close_button");
-			AssertBackHome<SpeedUpScreen>();
-
-			// Without hard currency the buy opens NotEnough instead of paying.
-			player.SetScalar("hard", 0);
-			cottage.UserClicked(Vector3.zero);
-			Type("click task_entity_buy_button");
-			Assert.True(host.RunUntil(() => Shown<NotEnoughScreen>(), 120), "NotEnough not shown");
-			Assert.Equal(0, player.GetScalar("hard"));
-			Type("click no_button");
-			AssertBackHome<NotEnoughScreen>();
-			Assert.False(Shown<SpeedUpScreen>());
-
-			// With it, the buy pays and the building's step finishes and is collected.
-			player.SetScalar("hard", hard);
-			cottage.UserClicked(Vector3.zero);
-			Type("click task_entity_buy_button");
-			AssertBackHome<SpeedUpScreen>();
-			Assert.True(player.GetScalar("hard") < hard);
-			Assert.True(host.RunUntil(() => Soft > soft, 120), "nothing collected");
-		}
-
-		[Fact]
-		public void QuestLogFromTheHudOpensAQuestsObjectivesAndGoesBack()
-		{
-			// The quest giver's tap starts the quest (it becomes In progress and shows in the log).
-			Service.Get<Location>().GetFirstEntity("char_bnb_rose").UserClicked(Vector3.zero);
-			Assert.True(host.RunUntil(() => Screen<QuestObjectiveScreen>() != null, 120));
-			Type("click close_button");
-			AssertBackHome<QuestObjectiveScreen>();
-
-			Type("click quest_button");
-			QuestObjectiveScreen quests = Screen<QuestObjectiveScreen>();
-			Assert.NotNull(quests);
-			Type("click select_button");
-			Assert.Equal("quest_bnb_welcome", quests.SelectedQuest.Item.Uid);
-			Assert.True(StartHost.FindActive<Text>("quest_text", t => true) != null);
-			Type("click back_button");
-			Type("click close_button");
-			AssertBackHome<QuestObjectiveScreen>();
 		}
 
 		[Fact]
@@ -318,10 +240,30 @@ namespace Princess.Tests
 			ClickElement("outfit_item_button_outfit_item_outfit_bnb_rose_default");
 			Drop("visual_circle_task_item_task_bnb_rose_bake", "drop_target");
 			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the started task's speed-up menu not shown");
+			TaskModule tasks = Service.Get<GamePlayer>().GetModule<TaskModule>();
+			Assert.True(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
+			Assert.True(host.RunUntil(() => Scalar("task_bnb_rose_bake") == (int)TaskItem.TaskState.Running, 60), "the task is not running");
+			// A running task is not started twice.
+			Assert.False(tasks.StartTask("task_bnb_rose_bake"));
+			hard = Scalar("hard");
+			xp = Scalar("xp");
 			Type("click task_entity_buy_button");
 			Assert.True(host.RunUntil(() => Screen<CharacterXPBarScreen>() != null, 120), "CharacterXPBar not shown");
 			Assert.True(host.RunUntil(() => Soft == soft + 20, 120), "task rewards not collected");
+			Assert.Equal(hard - 1, Scalar("hard"));
+			Assert.Equal(xp + 10, Scalar("xp"));
+			Assert.Equal((int)TaskItem.TaskState.Close, Scalar("task_bnb_rose_bake"));
+			Assert.False(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
+			Assert.True(host.RunUntil(() => StartHost.FindActive<Text>("soft_currency_text", t => true).text == Soft.ToString(), 120), "the HUD does not show the rewards");
 			Assert.Empty(EngineHost.Exceptions);
+
+			// Speeding up a task that is not running is refused (1001): a failed command is a desync, shown as the error screen.
+			uint status = 0;
+			Service.Get<Princess.Game.Server.Veltanor.IServerAPI>().Sync(new Princess.Game.Server.Commands.PlayerTaskSpeedUpCommand("task_bnb_rose_bake", Service.Get<GamePlayer>().PlayerId, r => status = r.Status));
+			host.RunUntil(() => status != 0, 10);
+			Assert.Equal(1001u, status);
+			Assert.Equal(hard - 1, Scalar("hard"));
+			Assert.True(host.RunUntil(() => StartHost.FindActive<Transform>("ui_error_window", t => true) != null || StartHost.FindActive<Transform>("ui_error_window(Clone)", t => true) != null, 60));
 		}
 
 		[Fact]
