@@ -46,19 +46,27 @@ namespace Princess.Tests
 			ToHome(null);
 			Assert.Null(Princess.Game.Player.Module.WorldEventModule.GlobalActiveEvent);
 			Give((15 - Scalar("level")) + "*level");
+			// A minute on, the periodic save uploads the player, tutorial done.
+			host.RunUntil(() => false, 61 * 30);
 
 			// The next start (a sleep past MAX_SLEEP_TIME reloads the game) finds the event; GAME_START shows its info once a day.
 			Core first = Object.FindObjectOfType<Core>();
 			Type("pause " + (Service.Get<GameData>().GetItem<ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
 			ToHome(first);
 			Assert.Empty(EngineHost.Exceptions);
+			// Windows queued at the start (welcome package, level-up, rate prompt, the quest log of the quest the tutorial's
+			// coins completed) are closed as they come, until the event's info shows.
 			Assert.True(host.RunUntil(() =>
 			{
-				if (Shown<WelcomePackageScreen>() || Shown<LevelUpScreen>() || Shown<RateThisAppScreen>())
+				if (Shown<WorldEventInfoScreen>())
+				{
+					return true;
+				}
+				if (Shown<WelcomePackageScreen>() || Shown<LevelUpScreen>() || Shown<RateThisAppScreen>() || Shown<QuestObjectiveScreen>())
 				{
 					host.Execute("click close_button");
 				}
-				return Shown<WorldEventInfoScreen>();
+				return false;
 			}, 600), "WorldEventInfo not shown at the start");
 			Assert.Equal("evt_bnb_fair", Princess.Game.Player.Module.WorldEventModule.GlobalActiveEvent.Uid);
 			Assert.Equal("Berry Fair", Screen<WorldEventInfoScreen>().GetElement<Text>("event_banner_text").text);

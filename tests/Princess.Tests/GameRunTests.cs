@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Princess.Game.Data;
+using Princess.Game.Data.Items;
 using Princess.Game.Player;
 using Princess.Game.Server.Commands;
 using Princess.Game.Server.Veltanor;
@@ -24,8 +25,15 @@ namespace Princess.Tests
 	/// </summary>
 	public abstract class GameRunTests : IDisposable
 	{
-		/// <summary>The player's answers to the start's screens (sunset, COPPA age, story), in the order they come up.</summary>
-		protected static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button" };
+		/// <summary>
+		/// The player's answers to the start's screens (sunset, COPPA age, story), in the order they come up, then to a new
+		/// player's tutorial: the hand over the cottage, the speed-up's buy that finishes its baking for a gem (the 2 xp that
+		/// end the tutorial), the tutorial's end popup.
+		/// </summary>
+		protected static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button", "click hand_button", "click task_entity_buy_button", "click continue_button" };
+
+		/// <summary>The answers to the start's screens alone.</summary>
+		protected static readonly string[] StartAnswers = Answers.Take(4).ToArray();
 
 		protected readonly string dataDir;
 		protected readonly List<string> tempDirs = new List<string>();
@@ -68,9 +76,10 @@ namespace Princess.Tests
 			}
 		}
 
-		/// <summary>Runs the host's frames, typing the answers as their screens come up, until done() or maxFrames.</summary>
-		protected bool RunAnswering(Func<bool> done, int maxFrames = 3000)
+		/// <summary>Runs the host's frames, typing the answers (all by default) as their screens come up, until done() or maxFrames.</summary>
+		protected bool RunAnswering(Func<bool> done, int maxFrames = 3000, string[] answers = null)
 		{
+			answers = answers ?? Answers;
 			answered = 0;
 			for (int frame = 0; frame < maxFrames; frame++)
 			{
@@ -78,7 +87,7 @@ namespace Princess.Tests
 				{
 					return true;
 				}
-				while (answered < Answers.Length && host.Execute(Answers[answered]) == StartHost.CommandResult.Done)
+				while (answered < answers.Length && host.Execute(answers[answered]) == StartHost.CommandResult.Done)
 				{
 					answered++;
 				}
@@ -118,6 +127,19 @@ namespace Princess.Tests
 			EngineHost.RunFrames(3);
 		}
 
+		/// <summary>The amount of uid that the graduation rewards of the levels from fromLevel up to toLevel give.</summary>
+		protected static int LevelRewards(int fromLevel, int toLevel, string uid)
+		{
+			int amount = 0;
+			for (int level = fromLevel; level < toLevel; level++)
+			{
+				LevelGraduationItem graduation;
+				Assert.True(Service.Get<GameData>().TryGetLevelGraduationData(level, out graduation));
+				amount += graduation.Rewards.Where(r => r.EndsWith("*" + uid)).Sum(r => int.Parse(r.Split('*')[0]));
+			}
+			return amount;
+		}
+
 		/// <summary>Gives the player "amount*uid" the way the cheat menu does (the server applies it too), then waits for it.</summary>
 		protected void Give(string reward)
 		{
@@ -134,17 +156,23 @@ namespace Princess.Tests
 		protected void ToHome(Core first)
 		{
 			List<string> answers = Answers.ToList();
+			// Home is checked first: a player who did the tutorial is home before the windows of the game's start come up.
 			Assert.True(host.RunUntil(() =>
 			{
+				if (UnityEngine.Object.FindObjectOfType<Core>() != first && InHome())
+				{
+					return true;
+				}
 				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
-				return UnityEngine.Object.FindObjectOfType<Core>() != first && InHome();
+				return false;
 			}, 3000), "HomeState not reached");
 			EngineHost.RunFrames(10);
 		}
 
+		/// <summary>Whether the game is home with its tutorial done and the tutorial's end popup closed.</summary>
 		protected static bool InHome()
 		{
-			return StartHost.CurrentStateName == "HomeState";
+			return StartHost.CurrentStateName == "HomeState" && PlayerData.IsTutorialComplete && Screen<TutorialScreen>() == null;
 		}
 
 		/// <summary>A copy of the repo's Assets in a temporary folder that Dispose removes.</summary>

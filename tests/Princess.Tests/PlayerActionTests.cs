@@ -149,6 +149,8 @@ namespace Princess.Tests
 		public void BuildingStartsIsSpedUpWithHardCurrencyAndIsCollectedForItsStepRewards()
 		{
 			StartToHome();
+			// What the player has after the tutorial.
+			int startHard = Player.GetScalar("hard"), startSoft = Player.GetScalar("soft"), startXp = Player.GetScalar("xp");
 			Entity cottage = Find("ent_bnb_cottage");
 			Tap(cottage);
 			EngineHost.RunFrames(5);
@@ -174,9 +176,9 @@ namespace Princess.Tests
 			Click("click task_entity_buy_button");
 			EngineHost.RunFrames(5);
 			// Paying to finish collects at once (payToAdvance): the step's rewards come with the speed-up.
-			Assert.Equal(24, Player.GetScalar("hard"));
-			Assert.Equal(315, Player.GetScalar("soft"));
-			Assert.Equal(2, Player.GetScalar("xp"));
+			Assert.Equal(startHard - 1, Player.GetScalar("hard"));
+			Assert.Equal(startSoft + 15, Player.GetScalar("soft"));
+			Assert.Equal(startXp + 2, Player.GetScalar("xp"));
 			Do("click close_button");
 			host.RunUntil(() => StartHost.FindActive<Transform>("ui_entity_status", t => true) == null, 100);
 			host.RunUntil(() => cottage.StateMachine.CurrentState == EntityState.Ready, 100);
@@ -193,19 +195,19 @@ namespace Princess.Tests
 			Assert.True(host.RunUntil(() => (indicator = cottage.GetModule<EntityIndicatorModule>().IndicatorScreen) != null && indicator.IsLoaded, 100), "no indicator over the ready cottage");
 			Assert.True(indicator.GetElement<Button>("bg").Click());
 			EngineHost.RunFrames(5);
-			Assert.Equal(330, Player.GetScalar("soft"));
-			Assert.Equal(4, Player.GetScalar("xp"));
+			Assert.Equal(startSoft + 30, Player.GetScalar("soft"));
+			Assert.Equal(startXp + 4, Player.GetScalar("xp"));
 			EngineHost.RunFrames(90);
-			Assert.Equal("330", Hud("soft_currency_text"));
-			Assert.Equal("24", Hud("hard_currency_text"));
+			Assert.Equal((startSoft + 30).ToString(), Hud("soft_currency_text"));
+			Assert.Equal((startHard - 1).ToString(), Hud("hard_currency_text"));
 
 			// Quitting saves LocalSave.json; with the simulated server the next start does not read it back (LoadPlayerData
 			// applies the defaults).
 			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
 			Boomlagoon.JSON.JSONObject saved = Boomlagoon.JSON.JSONObject.Parse(File.ReadAllText(Path.Combine(dataDir, "LocalSave.json")));
-			Assert.Equal(330, (int)((Boomlagoon.JSON.JSONObject)saved["scalars"])["soft"]);
+			Assert.Equal(startSoft + 30, (int)((Boomlagoon.JSON.JSONObject)saved["scalars"])["soft"]);
 			StartToHome();
-			Assert.Equal(300, Player.GetScalar("soft"));
+			Assert.Equal(startSoft, Player.GetScalar("soft"));
 			Assert.Equal(EntityState.Ready, Find("ent_bnb_cottage").StateMachine.CurrentState);
 		}
 
@@ -213,6 +215,8 @@ namespace Princess.Tests
 		public void MarketEntityIsBoughtAndPlacedThenMovedAndStored()
 		{
 			StartToHome();
+			// What the player has after the tutorial.
+			int startSoft = Player.GetScalar("soft"), startXp = Player.GetScalar("xp");
 			EntityItem woodpileItem = Service.Get<GameData>().GetItem<EntityItem>("ent_bnb_woodpile");
 			GameData.ParseReward(((IMarketItem)woodpileItem).Cost[0], out int cost, out string currency, out GameData.ScalarOperation op);
 			Assert.Equal("soft", currency);
@@ -235,14 +239,14 @@ namespace Princess.Tests
 			Drag(woodpile, new Vector2(12, 10));
 			Click("click confirm_button");
 			EngineHost.RunFrames(30);
-			Assert.Equal(300 - cost, Player.GetScalar("soft"));
+			Assert.Equal(startSoft - cost, Player.GetScalar("soft"));
 			Assert.Equal(before + 1, Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile"));
-			Assert.Equal(10, Player.GetScalar("xp"));
+			Assert.Equal(startXp + 10, Player.GetScalar("xp"));
 			Assert.True(woodpile.ServerInstanceId > 1000);
 			Assert.Equal(new Vector2(12, 10), woodpile.Tile);
 			Assert.Equal(GamePlayer.PlayerMode.Playing, Service.Get<GamePlayer>().Mode);
 			EngineHost.RunFrames(60);
-			Assert.Equal((300 - cost).ToString(), Hud("soft_currency_text"));
+			Assert.Equal((startSoft - cost).ToString(), Hud("soft_currency_text"));
 			Assert.False(Shown<EntityEditScreen>());
 			Assert.Equal("HomeState", StartHost.CurrentStateName);
 			Assert.True(Screen<HUD>().Visible);
@@ -256,7 +260,7 @@ namespace Princess.Tests
 			Click("click confirm_button");
 			EngineHost.RunFrames(30);
 			Assert.Equal(new Vector2(3, 8), fountain.Tile);
-			Assert.Equal(300 - cost, Player.GetScalar("soft"));
+			Assert.Equal(startSoft - cost, Player.GetScalar("soft"));
 
 			// Store: edit mode again, then the bar's storage button takes it out of the world into storage.
 			Hold(fountain, 2f);
@@ -300,6 +304,7 @@ namespace Princess.Tests
 		public void LockedChunkRefusesUntilTheLevelIsReachedThenUnlocksThroughItsSequence()
 		{
 			StartToHome();
+			int startSoft = Player.GetScalar("soft");
 			Entity chunk = Find("chunk_bnb_east");
 			ChunkItem chunkItem = (ChunkItem)chunk.Item;
 
@@ -309,14 +314,13 @@ namespace Princess.Tests
 			Click("click unlock_chunk_button");
 			EngineHost.RunFrames(10);
 			Assert.Equal(EntityState.Ready, chunk.StateMachine.CurrentState);
-			Assert.Equal(300, Player.GetScalar("soft"));
+			Assert.Equal(startSoft, Player.GetScalar("soft"));
 			Click("click close_button");
 			EngineHost.RunFrames(10);
 
-			// The cheat menu's level-up button (CheatsRewardApplyCommand) gives the level's xp span; twice reaches level 2.
+			// The cheat menu's level-up button (CheatsRewardApplyCommand) gives the level's xp span, which with the tutorial's
+			// 2 xp reaches level 2.
 			new Princess.Game.UX.Screens.CheatMenuScreen().Load();
-			EngineHost.RunFrames(10);
-			Click("click level_up_button");
 			EngineHost.RunFrames(10);
 			Click("click level_up_button");
 			EngineHost.RunFrames(10);
@@ -428,19 +432,20 @@ namespace Princess.Tests
 		public void CommandsNothingSendsAnswerFromTheirSimulationAndAPurchaseBeyondTheBalanceIsRefused()
 		{
 			StartToHome();
+			int startHard = Player.GetScalar("hard");
 			string id = Service.Get<GamePlayer>().PlayerId;
 			// The age typed on the COPPA screen went through PlayerAgeSetCommand.
 			Assert.Equal(30, Service.Get<GamePlayer>().Age);
 
 			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.CheatsPlayerModifyScalarCommand(5, "hard", id, null)));
-			Assert.Equal(30, Player.GetScalar("hard"));
+			Assert.Equal(startHard + 5, Player.GetScalar("hard"));
 			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.CheatsPlayerSetScalarCommand(7, "res_wood", id, null)));
 			Assert.Equal(7, Player.GetScalar("res_wood"));
 
 			// Item purchase: a cart priced in one currency (res_berry costs 2 hard each).
 			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.Player.PlayerItemPurchaseCommand(id, new List<string> { "res_berry" }, new List<int> { 2 }, null)));
 			Assert.Equal(2, Player.GetScalar("res_berry"));
-			Assert.Equal(26, Player.GetScalar("hard"));
+			Assert.Equal(startHard + 1, Player.GetScalar("hard"));
 
 			// Level-up: the graduation rewards of the level left, and level + 1.
 			LevelGraduationItem graduation;

@@ -336,7 +336,7 @@ namespace Princess.Tests
 	/// </summary>
 	public class PluginsInTheRunningGameTests : IDisposable
 	{
-		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button", "wait HomeState" };
+		static readonly string[] Answers = { "click acknowledge_button", "type age_text_field 30", "click confirm_button", "click story_unlock_button", "click hand_button", "click task_entity_buy_button", "click continue_button", "wait HomeState" };
 
 		readonly string dataDir = Path.Combine(Path.GetTempPath(), "princess-plugin-tests-" + Guid.NewGuid().ToString("N"));
 		readonly LogCapture log;

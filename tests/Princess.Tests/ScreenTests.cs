@@ -63,8 +63,14 @@ namespace Princess.Tests
 		/// <summary>The player taps the entity, then frames run until the screen it opens is loaded.</summary>
 		void Tap<T>(string uid) where T : ScreenBase
 		{
+			// A level finished by the xp given so far (the tutorial's too) shows its level-up screen: the player closes it first.
+			if (Shown<LevelUpScreen>())
+			{
+				Type("click close_button");
+				AssertBackHome<LevelUpScreen>();
+			}
 			Find(uid).UserClicked(Vector3.zero);
-			Assert.True(host.RunUntil(() => Shown<T>(), 120), typeof(T).Name + " not shown after tapping " + uid);
+			Assert.True(host.RunUntil(() => Shown<T>(), 120), typeof(T).Name + " not shown after tapping " + uid + ": " + string.Join(",", EngineHost.SceneObjectsSnapshot().Where(g => g.activeInHierarchy && g.name.StartsWith("ui_")).Select(g => g.name)) + " xp " + Scalar("xp") + " level " + Scalar("level"));
 		}
 
 		/// <summary>The player drags the active drag item named item (a screen element name) and lets go over the object named target.</summary>
@@ -100,12 +106,20 @@ namespace Princess.Tests
 			{
 				Give("30*" + resource);
 			}
+			int level = Scalar("level");
 			foreach (string character in characters)
 			{
 				Tap<CharacterUnlockScreen>(character);
 				Type("click unlock_request_unlock_button");
 				Assert.True(host.RunUntil(() => !Find(character).IsCharacterLocked, 120), character + " not unlocked");
 				EngineHost.RunFrames(60);
+			}
+			// Their xp may finish the level (the tutorial gave some): its level-up screen comes up, and the player closes it.
+			if (Scalar("level") > level)
+			{
+				Assert.True(host.RunUntil(() => Shown<LevelUpScreen>(), 300), "no level-up screen");
+				Type("click close_button");
+				AssertBackHome<LevelUpScreen>();
 			}
 		}
 
@@ -236,6 +250,7 @@ namespace Princess.Tests
 			// In her default outfit again, a task dragged onto her, paid to finish, gives its rewards and her xp bar shows over her head.
 			EngineHost.RunFrames(60);
 			int soft = Soft;
+			int level = Scalar("level");
 			Tap<CharacterTaskScreen>("char_bnb_rose");
 			ClickElement("outfit_item_button_outfit_item_outfit_bnb_rose_default");
 			Drop("visual_circle_task_item_task_bnb_rose_bake", "drop_target");
@@ -249,8 +264,8 @@ namespace Princess.Tests
 			xp = Scalar("xp");
 			Type("click task_entity_buy_button");
 			Assert.True(host.RunUntil(() => Screen<CharacterXPBarScreen>() != null, 120), "CharacterXPBar not shown");
-			Assert.True(host.RunUntil(() => Soft == soft + 20, 120), "task rewards not collected");
-			Assert.Equal(hard - 1, Scalar("hard"));
+			Assert.True(host.RunUntil(() => Soft == soft + 20 + LevelRewards(level, Scalar("level"), "soft"), 120), "task rewards not collected");
+			Assert.Equal(hard - 1 + LevelRewards(level, Scalar("level"), "hard"), Scalar("hard"));
 			Assert.Equal(xp + 10, Scalar("xp"));
 			Assert.Equal((int)TaskItem.TaskState.Close, Scalar("task_bnb_rose_bake"));
 			Assert.False(tasks.ActiveTasks.ContainsKey("task_bnb_rose_bake"));
@@ -262,7 +277,7 @@ namespace Princess.Tests
 			Service.Get<Princess.Game.Server.Veltanor.IServerAPI>().Sync(new Princess.Game.Server.Commands.PlayerTaskSpeedUpCommand("task_bnb_rose_bake", Service.Get<GamePlayer>().PlayerId, r => status = r.Status));
 			host.RunUntil(() => status != 0, 10);
 			Assert.Equal(1001u, status);
-			Assert.Equal(hard - 1, Scalar("hard"));
+			Assert.Equal(hard - 1 + LevelRewards(level, Scalar("level"), "hard"), Scalar("hard"));
 			Assert.True(host.RunUntil(() => StartHost.FindActive<Transform>("ui_error_window", t => true) != null || StartHost.FindActive<Transform>("ui_error_window(Clone)", t => true) != null, 60));
 		}
 
@@ -275,6 +290,13 @@ namespace Princess.Tests
 			Assert.True(host.RunUntil(() => Shown<SpeedUpScreen>(), 60), "the partner's task did not start");
 			Type("click close_button");
 			AssertBackHome<SpeedUpScreen>();
+
+			// The soft earned so far (the tutorial's and the level's) completed Rose's quest: her tap plays its end first.
+			Tap<CharacterDialogScreen>("char_bnb_rose");
+			Type("click close_button");
+			Assert.True(host.RunUntil(() => Shown<QuestCompleteScreen>(), 60), "QuestComplete not shown");
+			Type("click close_button");
+			AssertBackHome<QuestCompleteScreen>();
 
 			// Rose's tandem task needs Lily, who is busy: the tandem speed-up names her and prices her task;
 			// buying finishes and collects Lily's task, then the tandem task starts.
@@ -455,7 +477,7 @@ namespace Princess.Tests
 
 		/// <summary>
 		/// Starts again to HomeState, logged in to the game-server stand-in (Assets/Config/server.json), which keeps the
-		/// player between starts (the offline simulation starts a new player each time, whose notification state stays 0).
+		/// player between starts (the offline simulation starts a new player each time, not yet asked about notifications).
 		/// </summary>
 		void StartOnServer()
 		{

@@ -15,7 +15,7 @@ namespace Princess.Tests
 {
 	/// <summary>
 	/// The spawner spn_bnb_berries on the running game: inside its time window (reached through the game's date-offset cheat)
-	/// the start scatters its wild berry bush on the home plot, and the player's tap collects it for its reward.
+	/// the start of a player past the tutorial scatters its wild berry bush on the home plot, and the player's tap collects it for its reward.
 	/// </summary>
 	public class SpawnerTests : GameRunTests
 	{
@@ -36,15 +36,18 @@ namespace Princess.Tests
 		{
 			// The spawner's window opens on 2037-03-01 (OA date 50100): the cheat's day offset moves the game's date into it.
 			PlayerPrefs.SetInt(Constants.Data.CHEAT_DATE_OFFSET, 50100 + 1 - (int)DateTime.UtcNow.ToOADate());
-			host = new StartHost();
+			// Spawners are set up at a start whose player has done the tutorial: a player kept by the game-server stand-in,
+			// who does it, is saved and comes back (a sleep past MAX_SLEEP_TIME reloads the game).
+			host = StartHost.WithConfig(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(StartHost.FindRepoAssets()), "Assets", "Config", "server.json"));
 			host.EnsureCdn();
+			Assert.True(host.EnsureGameServer(System.IO.Path.Combine(dataDir, "players")));
 			host.Start(typeof(Core));
-			List<string> answers = Answers.ToList();
-			Assert.True(host.RunUntil(() =>
-			{
-				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
-				return InHome();
-			}, 3000), "HomeState not reached");
+			ToHome(null);
+			// A minute on, the periodic save uploads the player, tutorial done.
+			host.RunUntil(() => false, 61 * 30);
+			Core first = UnityEngine.Object.FindObjectOfType<Core>();
+			Type("pause " + (Service.Get<Princess.Game.Data.GameData>().GetItem<Princess.Game.Data.Items.ConstantItem>("MAX_SLEEP_TIME").IntValue + 1));
+			ToHome(first);
 
 			Location location = Service.Get<Location>();
 			Entity bush = null;

@@ -52,13 +52,15 @@ namespace Princess.Tests
 			Assert.True(loadTasks.IndexOf("ApplicationLoadState: ShowCoppaScreenTask") < loadTasks.IndexOf("ApplicationLoadState: ShowStoryMenuScreenTask"));
 			Assert.Equal("GameReadyState: EndTimingTask", host.StartedTasks.Last());
 
+			// The new player's intro movie played to its end, which acknowledged it.
+			Assert.Equal(0, Scalar("storyboard_intro_viewed"));
 			GameData data = Service.Get<GameData>();
 			Text soft = StartHost.FindActive<Text>("soft_currency_text", t => true);
 			Text hard = StartHost.FindActive<Text>("hard_currency_text", t => true);
 			Assert.NotNull(soft);
 			Assert.NotNull(hard);
-			Assert.Equal(data.GetItem<PlayerScalarItem>("soft").defaultAmount.ToString(), soft.text);
-			Assert.Equal(data.GetItem<PlayerScalarItem>("hard").defaultAmount.ToString(), hard.text);
+			Assert.Equal(Scalar("soft").ToString(), soft.text);
+			Assert.Equal(Scalar("hard").ToString(), hard.text);
 			Assert.True(data.GetItem<PlayerScalarItem>("soft").defaultAmount > 0);
 			Assert.Empty(EngineHost.Exceptions);
 		}

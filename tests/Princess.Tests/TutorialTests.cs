@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using Princess.Game.Player;
 using Princess.Game.Player.Module.TutorialModule;
 using Princess.Game.UX;
@@ -13,10 +11,9 @@ using Xunit;
 namespace Princess.Tests
 {
 	/// <summary>
-	/// The tutorial on a player whose tutorial is not done (the server's tutorial_complete default 1 in a copy of the
-	/// content): the start loads cg_bnb's tutorial file and runs its group, the player plays its steps; its end condition
-	/// met, its end reward shows its popup, or the cheat menu's complete sends PlayerTutorialComplete whose simulated answer
-	/// records it.
+	/// The tutorial of a new player (the data's tutorial_complete default 1): the start loads cg_bnb's tutorial file and runs
+	/// its group, the player plays its step; its end condition met, its end reward shows its popup, or the cheat menu's
+	/// complete sends PlayerTutorialComplete whose simulated answer records it.
 	/// </summary>
 	public class TutorialTests : GameRunTests
 	{
@@ -30,28 +27,21 @@ namespace Princess.Tests
 			get { return Service.Get<GamePlayer>().GetModule<TutorialModule>(); }
 		}
 
-		/// <summary>Starts a player whose tutorial is not done and plays its steps: the dialog, then the cottage through the hand over it.</summary>
+		/// <summary>Starts a new player and plays the tutorial's step: the cottage, through the hand over it, under the shroud.</summary>
 		void PlayTheTutorialSteps()
 		{
-			string assets = CopyOfAssets(dir =>
-			{
-				string file = Path.Combine(dir, "Data", "Design", "Data", "Patches", "base.json");
-				File.WriteAllText(file, File.ReadAllText(file).Replace("{ \"uid\": \"tutorial_complete\", \"defaultAmount\": 0 }", "{ \"uid\": \"tutorial_complete\", \"defaultAmount\": 1 }"));
-			});
-			host = new StartHost(assets);
+			host = new StartHost();
 			host.EnsureCdn();
 			host.Start(typeof(Core));
-			Assert.True(RunAnswering(() => InHome() && Tutorial.ActiveSegment != null, 3000), "tutorial not started; state " + StartHost.CurrentStateName);
+			Assert.True(RunAnswering(() => StartHost.CurrentStateName == "HomeState" && Tutorial.ActiveSegment != null, 3000, StartAnswers), "tutorial not started; state " + StartHost.CurrentStateName);
 			Assert.Equal(1, Service.Get<PlayerData>().GetScalar("tutorial_complete"));
 
-			// The first step's dialog shows its text; the player closes it.
-			Assert.Equal("ts_bnb_hello", Tutorial.ActiveSegment.Uid);
-			Assert.True(EngineHost.RunUntil(() => StartHost.FindActive<UnityEngine.UI.Text>("main_text", t => t.text == "Welcome to Brambleberry Nook!") != null, 100, StartHost.FrameTime), "dialog not shown");
-			Assert.True(EngineHost.RunUntil(() => host.Execute("click close_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime), "no close button");
-			EngineHost.RunFrames(3);
-
-			// The next step asks for the cottage, with a hand over it; tapping another entity is filtered, tapping the hand moves on.
+			// The step's dialog shows its text, with no close button: the step asks for the cottage, with a hand over it and
+			// the shroud around it; tapping another entity is filtered, tapping the hand moves on.
 			Assert.Equal("ts_bnb_tap_cottage", Tutorial.ActiveSegment.Uid);
+			Assert.True(EngineHost.RunUntil(() => StartHost.FindActive<UnityEngine.UI.Text>("main_text", t => t.text == "Tap the cottage.") != null, 100, StartHost.FrameTime), "dialog not shown");
+			Assert.Null(StartHost.FindActive<UnityEngine.UI.Button>("close_button", b => true));
+			Assert.True(Shown<InputShroudScreen>(), "no shroud");
 			Assert.True(Tutorial.FilterInput(Service.Get<Location>().GetFirstEntity("ent_bnb_fountain"), EntityTutorialSegment.InteractionType.Tap));
 			Assert.True(EngineHost.RunUntil(() => host.Execute("click hand_button") == StartHost.CommandResult.Done, 100, StartHost.FrameTime), "no guidance hand");
 			EngineHost.RunFrames(3);

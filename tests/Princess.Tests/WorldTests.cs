@@ -52,12 +52,12 @@ namespace Princess.Tests
 			}
 			// A reloaded game may skip screens it already asked, so each frame tries every answer not given yet.
 			List<string> answers = Answers.ToList();
-			for (int frame = 0; frame < 3000 && StartHost.CurrentStateName != "HomeState"; frame++)
+			for (int frame = 0; frame < 3000 && !InHome(); frame++)
 			{
 				answers.RemoveAll(answer => host.Execute(answer) == StartHost.CommandResult.Done);
 				host.Frame();
 			}
-			Assert.Equal("HomeState", StartHost.CurrentStateName);
+			Assert.True(InHome(), "HomeState not reached");
 			Frames(10);
 		}
 

@@ -603,8 +603,6 @@ namespace Princess.Game.Player
 			if (api is ServerAPISimulation)
 			{
 				playerData.ApplyDefaultScalarValues();
-				// The simulated player is always new: not yet asked about notifications, as the login path sets.
-				playerData.SetScalar("player_notification_state", (int)PlayerData.NotificationPermissionState.NOT_SHOWN, null, true, false);
 				SendAdManagerEligibilityValues();
 				AdManager ad = Service.Get<AdManager>();
 				if (ad == null)

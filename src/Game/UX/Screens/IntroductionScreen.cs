@@ -53,8 +53,6 @@ namespace Princess.Game.UX.Screens
         protected override DepthLayer Layer => DepthLayer.TUTORIAL;
         public override string ScreenTypeName { get { return "IntroductionScreen";} }
         public override bool FilterEntityInputWhenOpen => false;
-        // The tutorial's own dialog: its close button (shown only when the segment allows closing) ends a ClickAnywhere step.
-        protected override bool BlockCloseDuringTutorial => false;
 
         protected override void OnScreenLoaded()
         {

@@ -257,11 +257,7 @@ namespace Princess.Game.UX.Screens
             // The flag is set only once both animation elements are found, so a missing element
             // lets a later completed phase try again.
             hasRewardedAPhase = true;
-            // A phase without a featured reward (its row's featuredReward "") has no icon path to load.
-            if (!string.IsNullOrEmpty(phaseItem.FeaturedRewardIconPath))
-            {
-                LoadIcon(rewardAnimationIcon, phaseItem.FeaturedRewardIconPath);
-            }
+            LoadIcon(rewardAnimationIcon, phaseItem.FeaturedRewardIconPath);
             phaseRewardContainer.SetActive(true);
             phaseItem.RewardPhase();
             // Stored so Close can fly the reward out of the animation container; an empty or null
