@@ -226,6 +226,12 @@ namespace Princess.Tests
 			EngineHost.RunFrames(30);
 			MarketplaceScreen market = Screen<MarketplaceScreen>();
 			Assert.NotNull(market);
+			// The filters switch the grid through the tab panel's hide clip, then back to the buildings.
+			Click("click deco_button");
+			EngineHost.RunFrames(30);
+			Click("click building_button");
+			EngineHost.RunFrames(30);
+			Assert.Empty(EngineHost.Exceptions);
 			// The cell shows the price that the buy charges.
 			Assert.Equal(cost.ToString(), market.GetElement<Text>(UXUtils.FormatAppendedName("market_item_cost", "market_item_ent_bnb_woodpile")).text);
 			int before = Service.Get<Location>().GetNumberOfEntities("ent_bnb_woodpile");

@@ -541,6 +541,10 @@ namespace Princess.Tests
 			Type("click close_button");
 			AssertBackHome<WelcomePackageScreen>();
 			Assert.Equal(1, Scalar("welcome_package_seen"));
+
+			// The HUD's sale banner opens the store too.
+			Type("click sale_banner_button");
+			Assert.True(host.RunUntil(() => Shown<IAPScreen>(), 120), "the sale banner did not open the store");
 		}
 
 		[Fact]

@@ -12,6 +12,8 @@
 //     `\}` escapes), numbers, true/false, enum names, vectors/colours/rects as numbers separated by spaces
 //     (`1 2 3`), arrays/lists as comma-separated values, and art references (a Sprite etc.) as a blank
 //     placeholder with that name.
+//   * `member.inner=value` sets inner on the object the member holds (set the member first), e.g.
+//     `Animator{runtimeAnimatorController=tabs; runtimeAnimatorController.animationClips=show,idle,hide}`.
 //   * `@path` as the value of a GameObject or component member refers to an object of the same prefab: the path
 //     is relative to the root (`@.` is the root itself, `@grid/item_template` a descendant), and a component
 //     member gets that object's component of the member's type. Instantiate points such references at the copies.
@@ -353,6 +355,10 @@ namespace UnityEngine
 		static void SetMember(object target, string memberName, string value, int lineNumber)
 		{
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			// "member.inner" sets inner on the object that member holds (e.g. an Animator's controller's clips).
+			int dot = memberName.IndexOf('.');
+			string innerName = dot > 0 ? memberName.Substring(dot + 1) : null;
+			memberName = dot > 0 ? memberName.Substring(0, dot) : memberName;
 			for (int pass = 0; pass < 2; pass++)
 			{
 				for (Type t = target.GetType(); t != null && t != typeof(object); t = t.BaseType)
@@ -365,13 +371,19 @@ namespace UnityEngine
 							continue;
 						}
 						PropertyInfo p = m as PropertyInfo;
-						if (p != null && p.CanWrite && p.GetIndexParameters().Length == 0)
+						FieldInfo f = m as FieldInfo;
+						object inner = innerName == null ? null : p != null && p.CanRead && p.GetIndexParameters().Length == 0 ? p.GetValue(target) : f != null ? f.GetValue(target) : null;
+						if (inner != null)
+						{
+							SetMember(inner, innerName, value, lineNumber);
+							return;
+						}
+						if (innerName == null && p != null && p.CanWrite && p.GetIndexParameters().Length == 0)
 						{
 							p.SetValue(target, Convert(value, p.PropertyType, lineNumber));
 							return;
 						}
-						FieldInfo f = m as FieldInfo;
-						if (f != null && !f.IsInitOnly)
+						if (innerName == null && f != null && !f.IsInitOnly)
 						{
 							f.SetValue(target, Convert(value, f.FieldType, lineNumber));
 							return;
