@@ -79,12 +79,18 @@ namespace Princess.Tests
 			UXDragDropItem drag = null;
 			Assert.True(host.RunUntil(() => (drag = StartHost.FindActive<UXDragDropItem>(item, d => true)) != null
 				|| (Service.Get<ScreenManager>().GetTopmostVisibleScreen().TryGetElement(item, out drag) && drag.gameObject.activeInHierarchy), 60), item + " not shown");
-			var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
-			drag.OnBeginDrag(pointer);
-			EngineHost.RunFrames(2);
-			pointer.pointerEnter = StartHost.FindActive<Transform>(target, t => true).gameObject;
-			drag.OnEndDrag(pointer);
 			EngineHost.RunFrames(10);
+			Vector2 from = ScreenPoint(drag.transform), to = ScreenPoint(StartHost.FindActive<Transform>(target, t => true));
+			Type(string.Format(System.Globalization.CultureInfo.InvariantCulture, "drag {0:0} {1:0} {2:0} {3:0}", from.x, from.y, to.x, to.y));
+			EngineHost.RunFrames(10);
+		}
+
+		/// <summary>The screen point at the middle of a UI element (where a finger touches it).</summary>
+		static Vector2 ScreenPoint(Transform element)
+		{
+			RectTransform rect = (RectTransform)element;
+			Canvas canvas = element.GetComponentInParent<Canvas>().rootCanvas;
+			return RectTransformUtility.WorldToScreenPoint(canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera, rect.TransformPoint(rect.rect.center));
 		}
 
 		/// <summary>Presses a button of the topmost screen by its element name (grid cells carry their item's appended name).</summary>
