@@ -96,6 +96,12 @@ namespace Princess.Tests
 			Assert.True(host.RunUntil(() => Shown<WorldEventInfoScreen>(), 120), "event_button did not show the event info");
 			Assert.True(host.RunUntil(() => Scalar("evp_bnb_fair_1") == 3, 120), "the completed phase was not collected");
 			Assert.Equal(hard + 5, Scalar("hard"));
+
+			// The currency's source, Lily's task, is listed with a show-me that leaves the list for her.
+			CloseAndWait<WorldEventInfoScreen>();
+			Type("click tertiary_currency_button");
+			Type("click event_resource_request_taptip_show_button");
+			Assert.True(host.RunUntil(() => !Shown<EventCurrencySourcesScreen>(), 120), "the source's show-me did not leave the list");
 			Assert.Empty(EngineHost.Exceptions);
 		}
 	}
