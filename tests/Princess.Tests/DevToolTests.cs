@@ -116,16 +116,19 @@ namespace Princess.Tests
 			Do("click daily_quest_button");
 			Assert.NotEmpty(Service.Get<GamePlayer>().GetModule<DailyQuestModule>().ActiveDailyObjectives);
 
-			// The rate prompt first: the level-up below (past level 1 with the tutorial's xp) queues its screen behind the menu.
-			Do("click rate_app_button");
-			Assert.True(EngineHost.RunUntil(() => Loaded<RateThisAppScreen>(), 100, StartHost.FrameTime));
 			Assert.True(Service.Get<LevelUpData>().CurrentLevelXp(out int level, out int levelXp, out int xpNeeded));
 			int xpBefore = Scalar("xp");
 			Do("click level_up_button");
 			Assert.True(EngineHost.RunUntil(() => Scalar("xp") == xpBefore + xpNeeded, 100, StartHost.FrameTime));
+			// With the tutorial's xp that finishes the level: its level-up screen comes up over the menu and is collected.
+			Assert.True(EngineHost.RunUntil(() => Shown<LevelUpScreen>(), 200, StartHost.FrameTime), "level-up not shown");
+			Do("click collect_button");
+			Assert.True(EngineHost.RunUntil(() => !Shown<LevelUpScreen>(), 200, StartHost.FrameTime), "level-up still shown");
 			Do("click iap_mode_button");
 			Assert.Equal(Princess.Plugin.IAP.SimulatedInitializationError.NONE + 1, Service.Get<Princess.Plugin.IAP.IAPController>().simulatedInitializationError);
 			Assert.NotNull(StartHost.FindActive<Text>("text", t => t.text.StartsWith("IAP Mode:\n")));
+			Do("click rate_app_button");
+			Assert.True(EngineHost.RunUntil(() => Loaded<RateThisAppScreen>(), 100, StartHost.FrameTime));
 
 			// The reset clears the player's local data and reloads the scene: the next start makes a new player.
 			GameObject core = host.CoreObject;
