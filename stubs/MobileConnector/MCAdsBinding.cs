@@ -31,7 +31,6 @@ namespace Cytera.MobileConnector.Ads
 
 		public static string TapjoyId { get; private set; }
 		public static string TapjoySecret { get; private set; }
-		public static bool RewardedVideoInitialized { get { return rewardedVideoInitialized; } }
 		public static int GuestAge { get; private set; }
 		public static bool GuestIsPayer { get; private set; }
 		public static string GuestPreferredLanguage { get; private set; }

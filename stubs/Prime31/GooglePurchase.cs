@@ -132,6 +132,4 @@ public class GooglePurchase
 public static class PurchaseState
 {
 	public const GooglePurchase.GooglePurchaseState Purchased = GooglePurchase.GooglePurchaseState.Purchased;
-	public const GooglePurchase.GooglePurchaseState Canceled = GooglePurchase.GooglePurchaseState.Canceled;
-	public const GooglePurchase.GooglePurchaseState Refunded = GooglePurchase.GooglePurchaseState.Refunded;
 }

@@ -38,12 +38,6 @@ namespace Princess.Server
 			this.assetsPath = Path.GetFullPath(assetsPath);
 		}
 
-		/// <summary>The Assets folder served.</summary>
-		public string AssetsPath
-		{
-			get { return assetsPath; }
-		}
-
 		/// <summary>The Cdn folder (Assets/Cdn).</summary>
 		public string CdnPath
 		{

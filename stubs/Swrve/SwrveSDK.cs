@@ -31,20 +31,6 @@ public class SwrveSDK
 	public string ApiKey { get; private set; }
 
 	/// <summary>
-	/// Calls recorded so far, oldest first (a copy).
-	/// </summary>
-	public List<Event> Events
-	{
-		get
-		{
-			lock (events)
-			{
-				return new List<Event>(events);
-			}
-		}
-	}
-
-	/// <summary>
 	/// Starts the SDK for an app; the host object is not needed since nothing is sent.
 	/// </summary>
 	public void Init(MonoBehaviour container, int appId, string apiKey)

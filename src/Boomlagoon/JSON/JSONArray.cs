@@ -38,16 +38,6 @@ namespace Boomlagoon.JSON {
             values.Add(value);
         }
 
-        /// <summary>Removes the value at index.</summary>
-        public void Remove(int index) {
-            values.RemoveAt(index);
-        }
-
-        /// <summary>Removes every value.</summary>
-        public void Clear() {
-            values.Clear();
-        }
-
         public IEnumerator<JSONValue> GetEnumerator() {
             return values.GetEnumerator();
         }
@@ -60,13 +50,6 @@ namespace Boomlagoon.JSON {
         public override string ToString() {
             StringBuilder builder = new StringBuilder();
             Write(builder, -1);
-            return builder.ToString();
-        }
-
-        /// <summary>The JSON text; -1 is compact, 0 or more writes one value per line (see JSONObject.ToStringFormatted).</summary>
-        public string ToStringFormatted(int indent) {
-            StringBuilder builder = new StringBuilder();
-            Write(builder, indent);
             return builder.ToString();
         }
 

@@ -60,12 +60,6 @@ namespace UnityEngine
 			return Parse(Encoding.UTF8.GetString(binary, skip, binary.Length - skip));
 		}
 
-		/// <summary>Reads a bundle from a file; null when missing or not a bundle.</summary>
-		public static AssetBundle LoadFromFile(string path)
-		{
-			return File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null;
-		}
-
 		/// <summary>True when data starts with the bundle header (stand-in helper).</summary>
 		internal static bool IsBundleData(byte[] data)
 		{
@@ -156,18 +150,6 @@ namespace UnityEngine
 			return bundle;
 		}
 
-		/// <summary>The first asset (stand-in: the first asset of the file), or null.</summary>
-		public Object mainAsset
-		{
-			get { return entries.Count > 0 ? LoadAsset(entries[0].Path) : null; }
-		}
-
-		/// <summary>Whether the stand-in reads this bundle as a streamed scene bundle (never).</summary>
-		public bool isStreamedSceneAssetBundle
-		{
-			get { return false; }
-		}
-
 		/// <summary>The lower-case paths of all assets in the bundle.</summary>
 		public string[] GetAllAssetNames()
 		{
@@ -177,12 +159,6 @@ namespace UnityEngine
 				names[i] = entries[i].Path;
 			}
 			return names;
-		}
-
-		/// <summary>True when the bundle holds an asset of that name (full path, path without extension, or file name).</summary>
-		public bool Contains(string name)
-		{
-			return Find(name) != null;
 		}
 
 		Entry Find(string name)
@@ -235,12 +211,6 @@ namespace UnityEngine
 		public Object LoadAsset(string name)
 		{
 			return LoadAsset(name, typeof(Object));
-		}
-
-		/// <summary>Loads an asset by name as a type, or null.</summary>
-		public T LoadAsset<T>(string name) where T : Object
-		{
-			return LoadAsset(name, typeof(T)) as T;
 		}
 
 		/// <summary>Loads an asset by name as a type, or null (a prefab's component for a component type; a placeholder for an art type).</summary>
@@ -301,39 +271,12 @@ namespace UnityEngine
 			return result;
 		}
 
-		/// <summary>Loads an asset; the request is already done when returned.</summary>
-		public AssetBundleRequest LoadAssetAsync(string name)
-		{
-			return LoadAssetAsync(name, typeof(Object));
-		}
-
-		/// <summary>Loads an asset as a type; the request is already done when returned.</summary>
-		public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
-		{
-			return LoadAssetAsync(name, typeof(T));
-		}
-
 		/// <summary>Loads an asset as a type; the request is already done when returned.</summary>
 		public AssetBundleRequest LoadAssetAsync(string name, Type type)
 		{
 			AssetBundleRequest request = new AssetBundleRequest(LoadAsset(name, type));
 			request.SetDone();
 			return request;
-		}
-
-		/// <summary>Loads every asset of the bundle.</summary>
-		public Object[] LoadAllAssets()
-		{
-			List<Object> all = new List<Object>();
-			foreach (Entry e in entries)
-			{
-				Object o = LoadAsset(e.Path);
-				if (o != null)
-				{
-					all.Add(o);
-				}
-			}
-			return all.ToArray();
 		}
 
 		/// <summary>Frees the bundle; with true the assets loaded from it are destroyed as well.</summary>
@@ -370,12 +313,6 @@ namespace UnityEngine
 		public Object asset
 		{
 			get { return loadedAsset; }
-		}
-
-		/// <summary>The loaded asset as a one-element array (empty when null).</summary>
-		public Object[] allAssets
-		{
-			get { return loadedAsset == null ? new Object[0] : new Object[] { loadedAsset }; }
 		}
 	}
 }

@@ -62,13 +62,6 @@ namespace UnityEngine
 			return bundles.ToArray();
 		}
 
-		/// <summary>The direct dependencies of a bundle.</summary>
-		public string[] GetDirectDependencies(string assetBundleName)
-		{
-			string[] deps;
-			return dependencies.TryGetValue(assetBundleName ?? string.Empty, out deps) ? (string[])deps.Clone() : new string[0];
-		}
-
 		/// <summary>All dependencies of a bundle, direct and indirect (each once, nearest first).</summary>
 		public string[] GetAllDependencies(string assetBundleName)
 		{
@@ -119,12 +112,6 @@ namespace UnityEngine
 			u1 = u32_1;
 			u2 = u32_2;
 			u3 = u32_3;
-		}
-
-		/// <summary>True when any bit is set.</summary>
-		public bool isValid
-		{
-			get { return (u0 | u1 | u2 | u3) != 0; }
 		}
 
 		/// <summary>Reads up to 32 hex digits (missing digits are zero; invalid text gives the zero hash).</summary>
@@ -178,30 +165,6 @@ namespace UnityEngine
 				: u1 != other.u1 ? u1.CompareTo(other.u1)
 				: u2 != other.u2 ? u2.CompareTo(other.u2)
 				: u3.CompareTo(other.u3);
-		}
-
-		/// <summary>Equal hashes.</summary>
-		public static bool operator ==(Hash128 a, Hash128 b)
-		{
-			return a.Equals(b);
-		}
-
-		/// <summary>Different hashes.</summary>
-		public static bool operator !=(Hash128 a, Hash128 b)
-		{
-			return !a.Equals(b);
-		}
-
-		/// <summary>Ordering by value.</summary>
-		public static bool operator <(Hash128 a, Hash128 b)
-		{
-			return a.CompareTo(b) < 0;
-		}
-
-		/// <summary>Ordering by value.</summary>
-		public static bool operator >(Hash128 a, Hash128 b)
-		{
-			return a.CompareTo(b) > 0;
 		}
 	}
 }

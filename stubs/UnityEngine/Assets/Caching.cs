@@ -22,42 +22,10 @@ namespace UnityEngine
 		/// <summary>Whether caching is enabled.</summary>
 		public static bool enabled { get; set; } = true;
 
-		/// <summary>The cache is always ready.</summary>
-		public static bool ready
-		{
-			get { return true; }
-		}
-
 		/// <summary>The cache folder.</summary>
 		internal static string CacheFolder
 		{
 			get { return Path.Combine(EngineHost.PersistentDataPath ?? ".", "Caching"); }
-		}
-
-		/// <summary>Bytes used by cached bundles.</summary>
-		public static long spaceOccupied
-		{
-			get
-			{
-				long total = 0;
-				lock (fileLock)
-				{
-					if (Directory.Exists(CacheFolder))
-					{
-						foreach (string f in Directory.GetFiles(CacheFolder, "*", SearchOption.AllDirectories))
-						{
-							total += new FileInfo(f).Length;
-						}
-					}
-				}
-				return total;
-			}
-		}
-
-		/// <summary>Bytes still free under maximumAvailableDiskSpace.</summary>
-		public static long spaceFree
-		{
-			get { return Math.Max(0, maximumAvailableDiskSpace - spaceOccupied); }
 		}
 
 		/// <summary>True when that version of the URL is in the cache.</summary>
@@ -66,15 +34,6 @@ namespace UnityEngine
 			lock (fileLock)
 			{
 				return enabled && File.Exists(FileFor(url, version.ToString()));
-			}
-		}
-
-		/// <summary>True when that hash of the URL is in the cache.</summary>
-		public static bool IsVersionCached(string url, Hash128 hash)
-		{
-			lock (fileLock)
-			{
-				return enabled && File.Exists(FileFor(url, hash.ToString()));
 			}
 		}
 

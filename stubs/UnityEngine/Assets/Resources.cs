@@ -166,12 +166,6 @@ namespace UnityEngine
 		}
 
 		/// <summary>Loads an asset as a type; the request is already done when returned.</summary>
-		public static ResourceRequest LoadAsync<T>(string path) where T : Object
-		{
-			return LoadAsync(path, typeof(T));
-		}
-
-		/// <summary>Loads an asset as a type; the request is already done when returned.</summary>
 		public static ResourceRequest LoadAsync(string path, Type type)
 		{
 			ResourceRequest request = new ResourceRequest(Load(path, type));

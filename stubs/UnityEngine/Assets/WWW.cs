@@ -72,24 +72,6 @@ namespace UnityEngine
 			return new WWW(url, version.ToString());
 		}
 
-		/// <summary>Loads a bundle from the cache when that version is there, else downloads and caches it (crc is not checked).</summary>
-		public static WWW LoadFromCacheOrDownload(string url, int version, uint crc)
-		{
-			return new WWW(url, version.ToString());
-		}
-
-		/// <summary>Loads a bundle from the cache when that hash is there, else downloads and caches it.</summary>
-		public static WWW LoadFromCacheOrDownload(string url, Hash128 hash)
-		{
-			return new WWW(url, hash.ToString());
-		}
-
-		/// <summary>Loads a bundle from the cache when that hash is there, else downloads and caches it (crc is not checked).</summary>
-		public static WWW LoadFromCacheOrDownload(string url, Hash128 hash, uint crc)
-		{
-			return new WWW(url, hash.ToString());
-		}
-
 		void Begin(byte[] postData, Dictionary<string, string> headers)
 		{
 			string url = requestUrl ?? string.Empty;
@@ -273,12 +255,6 @@ namespace UnityEngine
 			get { return !done; }
 		}
 
-		/// <summary>The URL of the request.</summary>
-		public string url
-		{
-			get { return requestUrl; }
-		}
-
 		/// <summary>True once the request has finished (with or without an error).</summary>
 		public bool isDone
 		{
@@ -289,18 +265,6 @@ namespace UnityEngine
 		public float progress
 		{
 			get { return done ? 1f : progressValue; }
-		}
-
-		/// <summary>Upload progress (1 once the request is done).</summary>
-		public float uploadProgress
-		{
-			get { return done ? 1f : 0f; }
-		}
-
-		/// <summary>Bytes received so far.</summary>
-		public int bytesDownloaded
-		{
-			get { return received; }
 		}
 
 		/// <summary>Null when the request succeeded; otherwise the error (for HTTP errors "&lt;code&gt; &lt;reason&gt;").</summary>
@@ -331,12 +295,6 @@ namespace UnityEngine
 				}
 				return textCache;
 			}
-		}
-
-		/// <summary>Response headers with upper-case names, plus "STATUS" (the status line).</summary>
-		public Dictionary<string, string> responseHeaders
-		{
-			get { return done ? headersReceived : new Dictionary<string, string>(); }
 		}
 
 		/// <summary>The body read as an asset bundle (the same object on every read); null until done, on error, or when not a bundle.</summary>

@@ -52,24 +52,6 @@ namespace UnityEngine
 			types.Add("text/plain; charset=\"" + e.WebName + "\"");
 		}
 
-		/// <summary>Adds an integer field.</summary>
-		public void AddField(string fieldName, int i)
-		{
-			AddField(fieldName, i.ToString(CultureInfo.InvariantCulture));
-		}
-
-		/// <summary>Adds binary data as a file part; the form becomes multipart.</summary>
-		public void AddBinaryData(string fieldName, byte[] contents)
-		{
-			AddBinaryData(fieldName, contents, null, null);
-		}
-
-		/// <summary>Adds binary data as a file part; the form becomes multipart.</summary>
-		public void AddBinaryData(string fieldName, byte[] contents, string fileName)
-		{
-			AddBinaryData(fieldName, contents, fileName, null);
-		}
-
 		/// <summary>Adds binary data as a file part (default file name "file.dat", type application/octet-stream); the form becomes multipart.</summary>
 		public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
 		{

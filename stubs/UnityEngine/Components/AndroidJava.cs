@@ -16,23 +16,6 @@ namespace UnityEngine
 			this.className = className ?? string.Empty;
 		}
 
-		/// <summary>The Java class name given.</summary>
-		public string ClassName
-		{
-			get { return className; }
-		}
-
-		/// <summary>Calls a method (nothing happens).</summary>
-		public void Call(string methodName, params object[] args)
-		{
-		}
-
-		/// <summary>Calls a method returning a value: default(T) here.</summary>
-		public T Call<T>(string methodName, params object[] args)
-		{
-			return default(T);
-		}
-
 		/// <summary>Calls a static method: nothing happens, unless the class has a device stand-in (see StandInType).</summary>
 		public void CallStatic(string methodName, params object[] args)
 		{
@@ -64,38 +47,10 @@ namespace UnityEngine
 			return method == null ? null : method.Invoke(null, args);
 		}
 
-		/// <summary>Reads a field: default(T) here.</summary>
-		public T Get<T>(string fieldName)
-		{
-			return default(T);
-		}
-
-		/// <summary>Writes a field (nothing happens).</summary>
-		public void Set<T>(string fieldName, T val)
-		{
-		}
-
 		/// <summary>Reads a static field: default(T) here.</summary>
 		public T GetStatic<T>(string fieldName)
 		{
 			return default(T);
-		}
-
-		/// <summary>Writes a static field (nothing happens).</summary>
-		public void SetStatic<T>(string fieldName, T val)
-		{
-		}
-
-		/// <summary>The raw object pointer: zero here.</summary>
-		public IntPtr GetRawObject()
-		{
-			return IntPtr.Zero;
-		}
-
-		/// <summary>The raw class pointer: zero here.</summary>
-		public IntPtr GetRawClass()
-		{
-			return IntPtr.Zero;
 		}
 
 		/// <summary>Releases the object (nothing to release).</summary>

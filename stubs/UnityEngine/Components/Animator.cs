@@ -23,8 +23,6 @@ namespace UnityEngine
 		}
 
 		static readonly Dictionary<int, string> hashNames = new Dictionary<int, string>();
-
-		readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 		readonly Dictionary<string, int> ints = new Dictionary<string, int>();
 		readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
 		readonly Dictionary<string, bool> triggers = new Dictionary<string, bool>();
@@ -51,12 +49,6 @@ namespace UnityEngine
 
 		/// <summary>Whether warnings are logged (plain state).</summary>
 		public bool logWarnings = true;
-
-		/// <summary>Whether root motion is applied (plain state).</summary>
-		public bool applyRootMotion;
-
-		/// <summary>Keeps parameters and states when disabled (plain state).</summary>
-		public bool keepAnimatorControllerStateOnDisable;
 
 		/// <summary>Always true: the stand-in needs no graph to be built.</summary>
 		public bool isInitialized
@@ -210,12 +202,6 @@ namespace UnityEngine
 			Play(stateName, -1, float.NegativeInfinity);
 		}
 
-		/// <summary>Plays a state on a layer (-1: the first) from its start.</summary>
-		public void Play(string stateName, int layer)
-		{
-			Play(stateName, layer, float.NegativeInfinity);
-		}
-
 		/// <summary>Plays a state on a layer (-1: the first) from a normalised time (negative infinity: from the start).</summary>
 		public void Play(string stateName, int layer, float normalizedTime)
 		{
@@ -257,18 +243,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Plays a state given by its hash on the first layer.</summary>
-		public void Play(int stateNameHash)
-		{
-			Play(stateNameHash, -1, float.NegativeInfinity);
-		}
-
-		/// <summary>Plays a state given by its hash on a layer.</summary>
-		public void Play(int stateNameHash, int layer)
-		{
-			Play(stateNameHash, layer, float.NegativeInfinity);
-		}
-
 		/// <summary>Plays a state given by its (short or full path) hash on a layer from a normalised time; an unknown hash is ignored.</summary>
 		public void Play(int stateNameHash, int layer, float normalizedTime)
 		{
@@ -283,35 +257,10 @@ namespace UnityEngine
 			Play(stateName, layer, normalizedTime);
 		}
 
-		/// <summary>Same as Play (no blending here).</summary>
-		public void CrossFade(string stateName, float transitionDuration)
-		{
-			Play(stateName);
-		}
-
-		/// <summary>Same as Play from a normalised time (no blending here).</summary>
-		public void CrossFade(string stateName, float transitionDuration, int layer, float normalizedTime)
-		{
-			Play(stateName, layer, normalizedTime);
-		}
-
 		/// <summary>Advances the animator by a time step in seconds (on top of game time).</summary>
 		public void Update(float deltaTime)
 		{
 			extraClock += deltaTime;
-		}
-
-		/// <summary>Stand-in set-up: when a state reaches its end the layer moves on to the next state.</summary>
-		public void SetNextState(string stateName, string nextStateName)
-		{
-			if (string.IsNullOrEmpty(nextStateName))
-			{
-				nextStates.Remove(stateName);
-			}
-			else
-			{
-				nextStates[stateName] = nextStateName;
-			}
 		}
 
 		/// <summary>Information about the current state of a layer.</summary>
@@ -340,18 +289,6 @@ namespace UnityEngine
 			return new AnimatorClipInfo[] { new AnimatorClipInfo(clip, 1f) };
 		}
 
-		/// <summary>Number of clips of the current state of a layer.</summary>
-		public int GetCurrentAnimatorClipInfoCount(int layerIndex)
-		{
-			return GetCurrentAnimatorClipInfo(layerIndex).Length;
-		}
-
-		/// <summary>Always false: there are no transitions to be in.</summary>
-		public bool IsInTransition(int layerIndex)
-		{
-			return false;
-		}
-
 		#endregion
 
 		#region Parameters
@@ -363,29 +300,10 @@ namespace UnityEngine
 			RaiseEvents(name);
 		}
 
-		/// <summary>Sets a trigger parameter given by hash.</summary>
-		public void SetTrigger(int id)
-		{
-			SetTrigger(NameOf(id));
-		}
-
 		/// <summary>Clears a trigger parameter.</summary>
 		public void ResetTrigger(string name)
 		{
 			triggers[name] = false;
-		}
-
-		/// <summary>Clears a trigger parameter given by hash.</summary>
-		public void ResetTrigger(int id)
-		{
-			ResetTrigger(NameOf(id));
-		}
-
-		/// <summary>Stand-in query: whether a trigger is set.</summary>
-		public bool IsTriggerSet(string name)
-		{
-			bool v;
-			return triggers.TryGetValue(name, out v) && v;
 		}
 
 		/// <summary>Sets a bool parameter.</summary>
@@ -395,25 +313,6 @@ namespace UnityEngine
 			RaiseEvents(name + "=" + (value ? "true" : "false"));
 		}
 
-		/// <summary>Sets a bool parameter given by hash.</summary>
-		public void SetBool(int id, bool value)
-		{
-			SetBool(NameOf(id), value);
-		}
-
-		/// <summary>A bool parameter (false when unset).</summary>
-		public bool GetBool(string name)
-		{
-			bool v;
-			return bools.TryGetValue(name, out v) && v;
-		}
-
-		/// <summary>A bool parameter given by hash.</summary>
-		public bool GetBool(int id)
-		{
-			return GetBool(NameOf(id));
-		}
-
 		/// <summary>Sets an int parameter.</summary>
 		public void SetInteger(string name, int value)
 		{
@@ -421,57 +320,11 @@ namespace UnityEngine
 			RaiseEvents(name + "=" + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 		}
 
-		/// <summary>Sets an int parameter given by hash.</summary>
-		public void SetInteger(int id, int value)
-		{
-			SetInteger(NameOf(id), value);
-		}
-
 		/// <summary>An int parameter (0 when unset).</summary>
 		public int GetInteger(string name)
 		{
 			int v;
 			return ints.TryGetValue(name, out v) ? v : 0;
-		}
-
-		/// <summary>An int parameter given by hash.</summary>
-		public int GetInteger(int id)
-		{
-			return GetInteger(NameOf(id));
-		}
-
-		/// <summary>Sets a float parameter.</summary>
-		public void SetFloat(string name, float value)
-		{
-			floats[name] = value;
-		}
-
-		/// <summary>Sets a float parameter given by hash.</summary>
-		public void SetFloat(int id, float value)
-		{
-			SetFloat(NameOf(id), value);
-		}
-
-		/// <summary>A float parameter (0 when unset).</summary>
-		public float GetFloat(string name)
-		{
-			float v;
-			return floats.TryGetValue(name, out v) ? v : 0f;
-		}
-
-		/// <summary>A float parameter given by hash.</summary>
-		public float GetFloat(int id)
-		{
-			return GetFloat(NameOf(id));
-		}
-
-		static string NameOf(int id)
-		{
-			string n;
-			lock (hashNames)
-			{
-				return hashNames.TryGetValue(id, out n) ? n : "#" + id;
-			}
 		}
 
 		#endregion
@@ -519,34 +372,10 @@ namespace UnityEngine
 			get { return fullPath; }
 		}
 
-		/// <summary>Hash of the state name.</summary>
-		public int shortNameHash
-		{
-			get { return shortName; }
-		}
-
-		/// <summary>Old name of fullPathHash.</summary>
-		public int nameHash
-		{
-			get { return fullPath; }
-		}
-
 		/// <summary>Time in the state: the integer part counts the loops, the fraction the progress.</summary>
 		public float normalizedTime
 		{
 			get { return time; }
-		}
-
-		/// <summary>Length of the state in seconds.</summary>
-		public float length
-		{
-			get { return stateLength; }
-		}
-
-		/// <summary>Playback speed.</summary>
-		public float speed
-		{
-			get { return stateSpeed; }
 		}
 
 		/// <summary>True when the state has no follow-up state.</summary>
@@ -582,12 +411,6 @@ namespace UnityEngine
 		{
 			get { return clipValue; }
 		}
-
-		/// <summary>Blend weight.</summary>
-		public float weight
-		{
-			get { return weightValue; }
-		}
 	}
 
 	/// <summary>
@@ -597,12 +420,6 @@ namespace UnityEngine
 	{
 		/// <summary>Length in seconds (stand-in: settable).</summary>
 		public float length;
-
-		/// <summary>Frames per second.</summary>
-		public float frameRate = 60f;
-
-		/// <summary>True when the clip loops (plain state).</summary>
-		public bool isLooping;
 
 		/// <summary>Creates an empty clip.</summary>
 		public AnimationClip()
@@ -710,19 +527,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>The override of a clip (or the clip itself when not overridden).</summary>
-		public AnimationClip this[AnimationClip clip]
-		{
-			get { return clip == null ? null : this[clip.name]; }
-			set
-			{
-				if (clip != null)
-				{
-					this[clip.name] = value;
-				}
-			}
-		}
-
 		/// <summary>Each original clip with its override; names overridden that the base lacks get a blank original of that name.</summary>
 		public AnimationClipPair[] clips
 		{
@@ -764,31 +568,6 @@ namespace UnityEngine
 						this[p.originalClip.name] = p.overrideClip;
 					}
 				}
-			}
-		}
-
-		/// <summary>Number of overridable clips.</summary>
-		public int overridesCount
-		{
-			get { return clips.Length; }
-		}
-
-		/// <summary>Fills a list with (original, override) pairs.</summary>
-		public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overridesList)
-		{
-			overridesList.Clear();
-			foreach (AnimationClipPair p in clips)
-			{
-				overridesList.Add(new KeyValuePair<AnimationClip, AnimationClip>(p.originalClip, p.overrideClip));
-			}
-		}
-
-		/// <summary>Applies (original, override) pairs.</summary>
-		public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overridesList)
-		{
-			foreach (KeyValuePair<AnimationClip, AnimationClip> p in overridesList)
-			{
-				this[p.Key] = p.Value;
 			}
 		}
 

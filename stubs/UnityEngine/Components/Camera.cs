@@ -27,15 +27,6 @@ namespace UnityEngine
 		/// <summary>Half the vertical size of the view volume (orthographic cameras).</summary>
 		public float orthographicSize = 5f;
 
-		/// <summary>Draw order among cameras (plain state).</summary>
-		public float depth;
-
-		/// <summary>Layers drawn (plain state).</summary>
-		public int cullingMask = -1;
-
-		/// <summary>Clear colour (plain state).</summary>
-		public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-
 		/// <summary>The first enabled camera tagged "MainCamera", else the first enabled camera; null when there is none.</summary>
 		public static Camera main
 		{
@@ -74,12 +65,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Number of enabled cameras.</summary>
-		public static int allCamerasCount
-		{
-			get { return allCameras.Length; }
-		}
-
 		/// <summary>Width of the view in pixels (the screen width).</summary>
 		public int pixelWidth
 		{
@@ -97,12 +82,6 @@ namespace UnityEngine
 		{
 			get { return aspectValue > 0f ? aspectValue : (float)pixelWidth / pixelHeight; }
 			set { aspectValue = value; }
-		}
-
-		/// <summary>Makes aspect follow the screen again.</summary>
-		public void ResetAspect()
-		{
-			aspectValue = -1f;
 		}
 
 		Vector3 CameraPosition
@@ -148,12 +127,6 @@ namespace UnityEngine
 			return ViewportToScreenPoint(WorldToViewportPoint(position));
 		}
 
-		/// <summary>Screen point in pixels (z the depth in front of the camera) to world point.</summary>
-		public Vector3 ScreenToWorldPoint(Vector3 position)
-		{
-			return ViewportToWorldPoint(ScreenToViewportPoint(position));
-		}
-
 		/// <summary>Screen point in pixels to viewport point.</summary>
 		public Vector3 ScreenToViewportPoint(Vector3 position)
 		{
@@ -194,10 +167,5 @@ namespace UnityEngine
 	/// </summary>
 	public class AudioListener : Behaviour
 	{
-		/// <summary>Master volume (plain state).</summary>
-		public static float volume { get; set; } = 1f;
-
-		/// <summary>Pauses all audio (plain state).</summary>
-		public static bool pause { get; set; }
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's ParticleSystem, AudioSource and AudioClip: play state and timing kept as plain state, nothing is seen or heard.
+// Stand-in for the Unity engine's ParticleSystem: play state and timing kept as plain state, nothing is seen.
 using System;
 
 namespace UnityEngine
@@ -28,26 +28,8 @@ namespace UnityEngine
 		/// <summary>Lifetime of each particle in seconds.</summary>
 		public float startLifetime = 5f;
 
-		/// <summary>Playback speed (plain state).</summary>
-		public float playbackSpeed = 1f;
-
 		/// <summary>Whether particles are emitted (plain state).</summary>
 		public bool enableEmission = true;
-
-		/// <summary>Particles per second (plain state).</summary>
-		public float emissionRate = 10f;
-
-		/// <summary>Colour of new particles (plain state).</summary>
-		public Color startColor = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>Size of new particles (plain state).</summary>
-		public float startSize = 1f;
-
-		/// <summary>Speed of new particles (plain state).</summary>
-		public float startSpeed = 5f;
-
-		/// <summary>Maximum number of particles (plain state).</summary>
-		public int maxParticles = 1000;
 
 		void Begin()
 		{
@@ -62,12 +44,6 @@ namespace UnityEngine
 		float Elapsed
 		{
 			get { return (paused ? pausedAt : Time.time) - playStart; }
-		}
-
-		/// <summary>Particles alive now (an estimate: none unless playing and emitting).</summary>
-		public int particleCount
-		{
-			get { return IsAlive(false) && enableEmission ? 1 : 0; }
 		}
 
 		/// <summary>Seconds since Play.</summary>
@@ -88,28 +64,6 @@ namespace UnityEngine
 				Begin();
 				return playing && !paused && (loop || Elapsed < duration);
 			}
-		}
-
-		/// <summary>True while paused.</summary>
-		public bool isPaused
-		{
-			get
-			{
-				Begin();
-				return paused;
-			}
-		}
-
-		/// <summary>True when neither playing nor paused.</summary>
-		public bool isStopped
-		{
-			get { return !isPlaying && !isPaused; }
-		}
-
-		/// <summary>Whether emission is on (with the old enableEmission flag).</summary>
-		public bool isEmitting
-		{
-			get { return isPlaying && enableEmission; }
 		}
 
 		/// <summary>Starts (or resumes) this system and its children.</summary>
@@ -162,27 +116,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Pauses this system and its children.</summary>
-		public void Pause()
-		{
-			Pause(true);
-		}
-
-		/// <summary>Pauses this system, and its children when asked.</summary>
-		public void Pause(bool withChildren)
-		{
-			Begin();
-			if (playing && !paused)
-			{
-				paused = true;
-				pausedAt = Time.time;
-			}
-			if (withChildren)
-			{
-				ForChildren(p => p.Pause(false));
-			}
-		}
-
 		/// <summary>Removes the particles of this system and its children.</summary>
 		public void Clear()
 		{
@@ -198,18 +131,6 @@ namespace UnityEngine
 			{
 				ForChildren(p => p.Clear(false));
 			}
-		}
-
-		/// <summary>Emits a number of particles (nothing to see here).</summary>
-		public void Emit(int count)
-		{
-		}
-
-		/// <summary>Moves the system on by a time (plain: same as having played that long).</summary>
-		public void Simulate(float t)
-		{
-			Begin();
-			playStart -= t;
 		}
 
 		/// <summary>True while this system or one of its children is playing or still has particles.</summary>
@@ -261,148 +182,6 @@ namespace UnityEngine
 					action(p);
 				}
 			}
-		}
-	}
-
-	/// <summary>
-	/// A sound asset: name and length (no samples).
-	/// </summary>
-	public class AudioClip : Object
-	{
-		/// <summary>Length in seconds (stand-in: settable).</summary>
-		public float length;
-
-		/// <summary>Sample rate.</summary>
-		public int frequency = 44100;
-
-		/// <summary>Number of channels.</summary>
-		public int channels = 2;
-
-		/// <summary>Creates an empty clip.</summary>
-		public AudioClip()
-		{
-		}
-
-		/// <summary>Number of samples per channel.</summary>
-		public int samples
-		{
-			get { return (int)(length * frequency); }
-		}
-	}
-
-	/// <summary>
-	/// Plays clips (nothing is heard): isPlaying stays true for the clip's length of game time, or until Stop; a looping clip plays until Stop.
-	/// </summary>
-	public class AudioSource : Behaviour
-	{
-		bool playing;
-		float playStart;
-
-		/// <summary>The clip played by Play.</summary>
-		public AudioClip clip;
-
-		/// <summary>Volume 0..1.</summary>
-		public float volume = 1f;
-
-		/// <summary>Pitch (plain state).</summary>
-		public float pitch = 1f;
-
-		/// <summary>Whether Play loops.</summary>
-		public bool loop;
-
-		/// <summary>Whether the source is silenced (plain state).</summary>
-		public bool mute;
-
-		/// <summary>Whether the clip plays on start (plain state).</summary>
-		public bool playOnAwake = true;
-
-		/// <summary>2D/3D blend (plain state).</summary>
-		public float spatialBlend;
-
-		/// <summary>Priority (plain state).</summary>
-		public int priority = 128;
-
-		/// <summary>Plays clip from its start.</summary>
-		public void Play()
-		{
-			playing = true;
-			playStart = Time.time;
-		}
-
-		/// <summary>Plays clip after a delay in seconds.</summary>
-		public void PlayDelayed(float delay)
-		{
-			playing = true;
-			playStart = Time.time + delay;
-		}
-
-		/// <summary>Stops playing.</summary>
-		public void Stop()
-		{
-			playing = false;
-		}
-
-		/// <summary>Pauses playing.</summary>
-		public void Pause()
-		{
-			playing = false;
-		}
-
-		/// <summary>Resumes playing.</summary>
-		public void UnPause()
-		{
-			playing = true;
-		}
-
-		/// <summary>Plays a clip once over whatever plays (nothing is heard; isPlaying is not changed).</summary>
-		public void PlayOneShot(AudioClip clip)
-		{
-		}
-
-		/// <summary>Plays a clip once at a volume scale (nothing is heard).</summary>
-		public void PlayOneShot(AudioClip clip, float volumeScale)
-		{
-		}
-
-		/// <summary>True while the clip plays.</summary>
-		public bool isPlaying
-		{
-			get
-			{
-				if (!playing || clip == null)
-				{
-					return false;
-				}
-				return loop || Time.time - playStart < clip.length / (pitch == 0f ? 1f : Math.Abs(pitch));
-			}
-		}
-
-		/// <summary>Position in the clip in seconds.</summary>
-		public float time
-		{
-			get
-			{
-				if (!playing || clip == null || clip.length <= 0f)
-				{
-					return 0f;
-				}
-				float t = Math.Max(0f, Time.time - playStart);
-				return loop ? t % clip.length : Math.Min(t, clip.length);
-			}
-			set
-			{
-				playStart = Time.time - value;
-			}
-		}
-
-		/// <summary>Plays a clip at a point in the world (nothing is heard).</summary>
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
-		{
-		}
-
-		/// <summary>Plays a clip at a point in the world at a volume (nothing is heard).</summary>
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-		{
 		}
 	}
 }

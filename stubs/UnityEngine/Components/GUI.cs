@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent) and Gizmos: nothing is drawn; window bodies run; a control is pressed or typed into only by the host (GUI.Press/GUI.Type), otherwise each call returns the value passed in; GUI.Drawn records the texts drawn.
+// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin): nothing is drawn; window bodies run; a control is pressed or typed into only by the host (GUI.Press/GUI.Type), otherwise each call returns the value passed in; GUI.Drawn records the texts drawn.
 using System;
 using System.Collections.Generic;
 
@@ -165,12 +165,6 @@ namespace UnityEngine
 			s.name = str ?? string.Empty;
 			return s;
 		}
-
-		/// <summary>The empty style.</summary>
-		public static GUIStyle none
-		{
-			get { return new GUIStyle(); }
-		}
 	}
 
 	/// <summary>
@@ -178,71 +172,14 @@ namespace UnityEngine
 	/// </summary>
 	public class GUISkin : Object
 	{
-		/// <summary>Default font.</summary>
-		public Font font;
-
-		/// <summary>Box style.</summary>
-		public GUIStyle box = new GUIStyle { name = "box" };
-
 		/// <summary>Label style.</summary>
 		public GUIStyle label = new GUIStyle { name = "label" };
 
 		/// <summary>Text field style.</summary>
 		public GUIStyle textField = new GUIStyle { name = "textfield" };
 
-		/// <summary>Text area style.</summary>
-		public GUIStyle textArea = new GUIStyle { name = "textarea" };
-
 		/// <summary>Button style.</summary>
 		public GUIStyle button = new GUIStyle { name = "button" };
-
-		/// <summary>Toggle style.</summary>
-		public GUIStyle toggle = new GUIStyle { name = "toggle" };
-
-		/// <summary>Window style.</summary>
-		public GUIStyle window = new GUIStyle { name = "window" };
-
-		/// <summary>Scroll view style.</summary>
-		public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
-	}
-
-	/// <summary>
-	/// Text, image and tooltip of a control.
-	/// </summary>
-	public class GUIContent
-	{
-		/// <summary>Text.</summary>
-		public string text = string.Empty;
-
-		/// <summary>Image.</summary>
-		public Texture image;
-
-		/// <summary>Tooltip.</summary>
-		public string tooltip = string.Empty;
-
-		/// <summary>Empty content.</summary>
-		public GUIContent()
-		{
-		}
-
-		/// <summary>Text content.</summary>
-		public GUIContent(string text)
-		{
-			this.text = text;
-		}
-
-		/// <summary>Text and tooltip.</summary>
-		public GUIContent(string text, string tooltip)
-		{
-			this.text = text;
-			this.tooltip = tooltip;
-		}
-
-		/// <summary>Empty content.</summary>
-		public static GUIContent none
-		{
-			get { return new GUIContent(); }
-		}
 	}
 
 	/// <summary>
@@ -347,24 +284,6 @@ namespace UnityEngine
 		/// <summary>Transform applied to the GUI.</summary>
 		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-		/// <summary>Tint of the GUI.</summary>
-		public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>Background tint of the GUI.</summary>
-		public static Color backgroundColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>Text tint of the GUI.</summary>
-		public static Color contentColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>Whether controls react.</summary>
-		public static bool enabled { get; set; } = true;
-
-		/// <summary>Draw order of the current OnGUI.</summary>
-		public static int depth { get; set; }
-
-		/// <summary>Whether the GUI changed this pass (false unless set).</summary>
-		public static bool changed { get; set; }
-
 		/// <summary>The skin in use (one shared skin is made on first use).</summary>
 		public static GUISkin skin
 		{
@@ -378,59 +297,6 @@ namespace UnityEngine
 				return skinValue;
 			}
 			set { skinValue = value; }
-		}
-
-		/// <summary>Draws a label (nothing here).</summary>
-		public static void Label(Rect position, string text)
-		{
-			Record(text);
-		}
-
-		/// <summary>Draws a label with a style (nothing here).</summary>
-		public static void Label(Rect position, string text, GUIStyle style)
-		{
-			Record(text);
-		}
-
-		/// <summary>Draws a box (nothing here).</summary>
-		public static void Box(Rect position, string text)
-		{
-			Record(text);
-		}
-
-		/// <summary>Draws a box with a style (nothing here).</summary>
-		public static void Box(Rect position, string text, GUIStyle style)
-		{
-			Record(text);
-		}
-
-		/// <summary>A button; pressed only by the host (Press).</summary>
-		public static bool Button(Rect position, string text)
-		{
-			return TakePress(text);
-		}
-
-		/// <summary>A button with a style; pressed only by the host (Press).</summary>
-		public static bool Button(Rect position, string text, GUIStyle style)
-		{
-			return TakePress(text);
-		}
-
-		/// <summary>A toggle; returns the value passed in, flipped when the host pressed it (GUI.Press).</summary>
-		public static bool Toggle(Rect position, bool value, string text)
-		{
-			return TakePress(text) ? !value : value;
-		}
-
-		/// <summary>A text field; returns the text passed in, or what the host typed (GUI.Type).</summary>
-		public static string TextField(Rect position, string text)
-		{
-			return TakeTyped(text);
-		}
-
-		/// <summary>Draws a texture (nothing here).</summary>
-		public static void DrawTexture(Rect position, Texture image)
-		{
 		}
 
 		/// <summary>A window: runs its body and returns the rectangle unchanged.</summary>
@@ -448,31 +314,6 @@ namespace UnityEngine
 		public static void DragWindow(Rect position)
 		{
 		}
-
-		/// <summary>Makes a whole window draggable (nothing here).</summary>
-		public static void DragWindow()
-		{
-		}
-
-		/// <summary>Starts a group (nothing here).</summary>
-		public static void BeginGroup(Rect position)
-		{
-		}
-
-		/// <summary>Ends a group (nothing here).</summary>
-		public static void EndGroup()
-		{
-		}
-
-		/// <summary>Moves keyboard focus (nothing here).</summary>
-		public static void FocusControl(string name)
-		{
-		}
-
-		/// <summary>Names the next control (nothing here).</summary>
-		public static void SetNextControlName(string name)
-		{
-		}
 	}
 
 	/// <summary>
@@ -486,37 +327,8 @@ namespace UnityEngine
 			GUI.Record(text);
 		}
 
-		/// <summary>Draws a label with a style (recorded in GUI.Drawn).</summary>
-		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
-		{
-			GUI.Record(text);
-		}
-
-		/// <summary>Draws a label with an image (nothing here).</summary>
-		public static void Label(Texture image, params GUILayoutOption[] options)
-		{
-		}
-
-		/// <summary>Draws a box (recorded in GUI.Drawn).</summary>
-		public static void Box(string text, params GUILayoutOption[] options)
-		{
-			GUI.Record(text);
-		}
-
 		/// <summary>A button; pressed only by the host (GUI.Press).</summary>
 		public static bool Button(string text, params GUILayoutOption[] options)
-		{
-			return GUI.TakePress(text);
-		}
-
-		/// <summary>A button with a style; pressed only by the host (GUI.Press).</summary>
-		public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
-		{
-			return GUI.TakePress(text);
-		}
-
-		/// <summary>A repeating button; pressed only by the host (GUI.Press).</summary>
-		public static bool RepeatButton(string text, params GUILayoutOption[] options)
 		{
 			return GUI.TakePress(text);
 		}
@@ -533,30 +345,6 @@ namespace UnityEngine
 			return GUI.TakeTyped(text);
 		}
 
-		/// <summary>A text field with a length limit; returns the text passed in, or what the host typed (GUI.Type).</summary>
-		public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
-		{
-			return GUI.TakeTyped(text);
-		}
-
-		/// <summary>A text area; returns the text passed in.</summary>
-		public static string TextArea(string text, params GUILayoutOption[] options)
-		{
-			return text;
-		}
-
-		/// <summary>A slider; returns the value passed in.</summary>
-		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
-		{
-			return value;
-		}
-
-		/// <summary>A row of buttons; returns the selection passed in, or the entry the host pressed (GUI.Press).</summary>
-		public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
-		{
-			return GUI.TakeSelection(selected, texts);
-		}
-
 		/// <summary>A grid of buttons; returns the selection passed in, or the entry the host pressed (GUI.Press).</summary>
 		public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options)
 		{
@@ -568,18 +356,8 @@ namespace UnityEngine
 		{
 		}
 
-		/// <summary>Flexible space (nothing here).</summary>
-		public static void FlexibleSpace()
-		{
-		}
-
 		/// <summary>Starts a row (nothing here).</summary>
 		public static void BeginHorizontal(params GUILayoutOption[] options)
-		{
-		}
-
-		/// <summary>Starts a row with a style (nothing here).</summary>
-		public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options)
 		{
 		}
 
@@ -603,11 +381,6 @@ namespace UnityEngine
 		{
 		}
 
-		/// <summary>Starts a fixed area (nothing here).</summary>
-		public static void BeginArea(Rect screenRect)
-		{
-		}
-
 		/// <summary>Starts a fixed area with a style (nothing here).</summary>
 		public static void BeginArea(Rect screenRect, GUIStyle style)
 		{
@@ -620,12 +393,6 @@ namespace UnityEngine
 
 		/// <summary>Starts a scroll view; returns the scroll position passed in.</summary>
 		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
-		{
-			return scrollPosition;
-		}
-
-		/// <summary>Starts a scroll view with a style; returns the scroll position passed in.</summary>
-		public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options)
 		{
 			return scrollPosition;
 		}
@@ -647,24 +414,6 @@ namespace UnityEngine
 			return new GUILayoutOption("Width", width);
 		}
 
-		/// <summary>Fixed height.</summary>
-		public static GUILayoutOption Height(float height)
-		{
-			return new GUILayoutOption("Height", height);
-		}
-
-		/// <summary>Minimum width.</summary>
-		public static GUILayoutOption MinWidth(float minWidth)
-		{
-			return new GUILayoutOption("MinWidth", minWidth);
-		}
-
-		/// <summary>Minimum height.</summary>
-		public static GUILayoutOption MinHeight(float minHeight)
-		{
-			return new GUILayoutOption("MinHeight", minHeight);
-		}
-
 		/// <summary>Maximum width.</summary>
 		public static GUILayoutOption MaxWidth(float maxWidth)
 		{
@@ -675,70 +424,6 @@ namespace UnityEngine
 		public static GUILayoutOption MaxHeight(float maxHeight)
 		{
 			return new GUILayoutOption("MaxHeight", maxHeight);
-		}
-
-		/// <summary>Whether the control widens.</summary>
-		public static GUILayoutOption ExpandWidth(bool expand)
-		{
-			return new GUILayoutOption("ExpandWidth", expand);
-		}
-
-		/// <summary>Whether the control grows taller.</summary>
-		public static GUILayoutOption ExpandHeight(bool expand)
-		{
-			return new GUILayoutOption("ExpandHeight", expand);
-		}
-	}
-
-	/// <summary>
-	/// Editor gizmo drawing (nothing is drawn).
-	/// </summary>
-	public static class Gizmos
-	{
-		/// <summary>Colour of the next gizmos.</summary>
-		public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>Transform of the next gizmos.</summary>
-		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-
-		/// <summary>Draws a line (nothing here).</summary>
-		public static void DrawLine(Vector3 from, Vector3 to)
-		{
-		}
-
-		/// <summary>Draws a ray (nothing here).</summary>
-		public static void DrawRay(Vector3 from, Vector3 direction)
-		{
-		}
-
-		/// <summary>Draws a ray (nothing here).</summary>
-		public static void DrawRay(Ray r)
-		{
-		}
-
-		/// <summary>Draws a solid box (nothing here).</summary>
-		public static void DrawCube(Vector3 center, Vector3 size)
-		{
-		}
-
-		/// <summary>Draws a wire box (nothing here).</summary>
-		public static void DrawWireCube(Vector3 center, Vector3 size)
-		{
-		}
-
-		/// <summary>Draws a solid sphere (nothing here).</summary>
-		public static void DrawSphere(Vector3 center, float radius)
-		{
-		}
-
-		/// <summary>Draws a wire sphere (nothing here).</summary>
-		public static void DrawWireSphere(Vector3 center, float radius)
-		{
-		}
-
-		/// <summary>Draws an icon (nothing here).</summary>
-		public static void DrawIcon(Vector3 center, string name)
-		{
 		}
 	}
 }

@@ -34,12 +34,6 @@ namespace UnityEngine
 				return s;
 			}
 		}
-
-		/// <summary>Id of a property name.</summary>
-		public static int PropertyToID(string name)
-		{
-			return Animator.StringToHash(name);
-		}
 	}
 
 	/// <summary>
@@ -156,62 +150,6 @@ namespace UnityEngine
 		{
 			textureProps[name] = value;
 		}
-
-		/// <summary>A float property (0 when unset).</summary>
-		public float GetFloat(string name)
-		{
-			float f;
-			return name != null && floatProps.TryGetValue(name, out f) ? f : 0f;
-		}
-
-		/// <summary>Sets a float property.</summary>
-		public void SetFloat(string name, float value)
-		{
-			floatProps[name] = value;
-		}
-
-		/// <summary>An int property (a float property rounded).</summary>
-		public int GetInt(string name)
-		{
-			return (int)Math.Round(GetFloat(name));
-		}
-
-		/// <summary>Sets an int property (kept as a float).</summary>
-		public void SetInt(string name, int value)
-		{
-			SetFloat(name, value);
-		}
-
-		/// <summary>A vector property (zero when unset).</summary>
-		public Vector4 GetVector(string name)
-		{
-			Vector4 v;
-			return name != null && vectorProps.TryGetValue(name, out v) ? v : new Vector4(0f, 0f, 0f, 0f);
-		}
-
-		/// <summary>Sets a vector property.</summary>
-		public void SetVector(string name, Vector4 value)
-		{
-			vectorProps[name] = value;
-		}
-
-		/// <summary>Turns a shader keyword on.</summary>
-		public void EnableKeyword(string keyword)
-		{
-			keywords.Add(keyword);
-		}
-
-		/// <summary>Turns a shader keyword off.</summary>
-		public void DisableKeyword(string keyword)
-		{
-			keywords.Remove(keyword);
-		}
-
-		/// <summary>True when a shader keyword is on.</summary>
-		public bool IsKeywordEnabled(string keyword)
-		{
-			return keywords.Contains(keyword);
-		}
 	}
 
 	/// <summary>
@@ -231,25 +169,6 @@ namespace UnityEngine
 		BGRA32 = 14,
 		ETC_RGB4 = 34,
 		ETC2_RGBA8 = 47
-	}
-
-	/// <summary>
-	/// Wrap mode of textures (plain state).
-	/// </summary>
-	public enum TextureWrapMode
-	{
-		Repeat = 0,
-		Clamp = 1
-	}
-
-	/// <summary>
-	/// Filter mode of textures (plain state).
-	/// </summary>
-	public enum FilterMode
-	{
-		Point = 0,
-		Bilinear = 1,
-		Trilinear = 2
 	}
 
 	/// <summary>
@@ -278,12 +197,6 @@ namespace UnityEngine
 			get { return heightValue; }
 			set { heightValue = value; }
 		}
-
-		/// <summary>Wrap mode (plain state).</summary>
-		public TextureWrapMode wrapMode { get; set; }
-
-		/// <summary>Filter mode (plain state).</summary>
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 	}
 
 	/// <summary>
@@ -332,104 +245,9 @@ namespace UnityEngine
 			pixels[Index(x, y)] = color;
 		}
 
-		/// <summary>One pixel (coordinates are clamped to the texture).</summary>
-		public Color GetPixel(int x, int y)
-		{
-			EnsurePixels();
-			return pixels[Index(x, y)];
-		}
-
-		/// <summary>All pixels, row by row from the bottom.</summary>
-		public Color[] GetPixels()
-		{
-			EnsurePixels();
-			return (Color[])pixels.Clone();
-		}
-
-		/// <summary>Sets all pixels, row by row from the bottom.</summary>
-		public void SetPixels(Color[] colors)
-		{
-			EnsurePixels();
-			if (colors == null || colors.Length != pixels.Length)
-			{
-				throw new ArgumentException("Array size must be at least width*height");
-			}
-			pixels = (Color[])colors.Clone();
-		}
-
 		/// <summary>Uploads the pixels (nothing to do here).</summary>
 		public void Apply()
 		{
-		}
-
-		/// <summary>Uploads the pixels (nothing to do here).</summary>
-		public void Apply(bool updateMipmaps)
-		{
-		}
-
-		/// <summary>Uploads the pixels (nothing to do here).</summary>
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-		{
-		}
-
-		/// <summary>Changes the size; the pixels are cleared.</summary>
-		public bool Resize(int width, int height)
-		{
-			widthValue = Math.Max(1, width);
-			heightValue = Math.Max(1, height);
-			pixels = new Color[widthValue * heightValue];
-			return true;
-		}
-
-		/// <summary>Reads the size of PNG or JPEG data (pixels are not decoded; they are left blank); false for other data.</summary>
-		public bool LoadImage(byte[] data)
-		{
-			int w;
-			int h;
-			if (!ImageSize(data, out w, out h))
-			{
-				return false;
-			}
-			Resize(w, h);
-			return true;
-		}
-
-		static bool ImageSize(byte[] d, out int w, out int h)
-		{
-			w = 0;
-			h = 0;
-			if (d == null)
-			{
-				return false;
-			}
-			if (d.Length >= 24 && d[0] == 0x89 && d[1] == 0x50 && d[2] == 0x4E && d[3] == 0x47)
-			{
-				w = (d[16] << 24) | (d[17] << 16) | (d[18] << 8) | d[19];
-				h = (d[20] << 24) | (d[21] << 16) | (d[22] << 8) | d[23];
-				return w > 0 && h > 0;
-			}
-			if (d.Length >= 4 && d[0] == 0xFF && d[1] == 0xD8)
-			{
-				int i = 2;
-				while (i + 9 < d.Length)
-				{
-					if (d[i] != 0xFF)
-					{
-						i++;
-						continue;
-					}
-					byte marker = d[i + 1];
-					int len = (d[i + 2] << 8) | d[i + 3];
-					if (marker >= 0xC0 && marker <= 0xC3)
-					{
-						h = (d[i + 5] << 8) | d[i + 6];
-						w = (d[i + 7] << 8) | d[i + 8];
-						return w > 0 && h > 0;
-					}
-					i += 2 + len;
-				}
-			}
-			return false;
 		}
 
 		void EnsurePixels()
@@ -437,20 +255,6 @@ namespace UnityEngine
 			if (pixels == null || pixels.Length != widthValue * heightValue)
 			{
 				pixels = new Color[widthValue * heightValue];
-			}
-		}
-
-		/// <summary>A plain white 4×4 texture.</summary>
-		public static Texture2D whiteTexture
-		{
-			get
-			{
-				Texture2D t = new Texture2D(4, 4);
-				for (int i = 0; i < t.pixels.Length; i++)
-				{
-					t.pixels[i] = new Color(1f, 1f, 1f, 1f);
-				}
-				return t;
 			}
 		}
 	}
@@ -473,15 +277,6 @@ namespace UnityEngine
 	}
 
 	/// <summary>
-	/// Mesh type of generated sprites.
-	/// </summary>
-	public enum SpriteMeshType
-	{
-		FullRect = 0,
-		Tight = 1
-	}
-
-	/// <summary>
 	/// A rectangle of a texture drawn as a 2D image: rect in pixels, pivot in pixels from the rect's bottom left,
 	/// and a quad mesh (vertices in world units, uv, triangles).
 	/// </summary>
@@ -491,47 +286,15 @@ namespace UnityEngine
 		Rect rectValue = new Rect(0f, 0f, 1f, 1f);
 		Vector2 pivotValue = new Vector2(0.5f, 0.5f);
 		float pixelsPerUnitValue = 100f;
-		Vector4 borderValue;
 
 		Sprite()
 		{
-		}
-
-		/// <summary>A sprite over part of a texture; pivot is normalised (0..1) within the rect.</summary>
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-		{
-			return Create(texture, rect, pivot, 100f);
-		}
-
-		/// <summary>A sprite over part of a texture, with a pixels-per-unit scale.</summary>
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-		{
-			return Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, new Vector4(0f, 0f, 0f, 0f));
-		}
-
-		/// <summary>A sprite over part of a texture, with all settings.</summary>
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-		{
-			Sprite s = new Sprite();
-			s.textureValue = texture;
-			s.rectValue = rect;
-			s.pivotValue = new Vector2(pivot.x * rect.width, pivot.y * rect.height);
-			s.pixelsPerUnitValue = pixelsPerUnit > 0f ? pixelsPerUnit : 100f;
-			s.borderValue = border;
-			s.name = texture != null ? texture.name : string.Empty;
-			return s;
 		}
 
 		/// <summary>The texture (null for a blank placeholder).</summary>
 		public Texture2D texture
 		{
 			get { return textureValue; }
-		}
-
-		/// <summary>The texture drawn with the sprite's alpha (none here).</summary>
-		public Texture2D associatedAlphaSplitTexture
-		{
-			get { return null; }
 		}
 
 		/// <summary>The rectangle in the texture, in pixels.</summary>
@@ -552,28 +315,10 @@ namespace UnityEngine
 			get { return Vector2.zero; }
 		}
 
-		/// <summary>Pivot in pixels from the rect's bottom left.</summary>
-		public Vector2 pivot
-		{
-			get { return pivotValue; }
-		}
-
 		/// <summary>Pixels per world unit.</summary>
 		public float pixelsPerUnit
 		{
 			get { return pixelsPerUnitValue; }
-		}
-
-		/// <summary>Nine-slice borders (left, bottom, right, top) in pixels.</summary>
-		public Vector4 border
-		{
-			get { return borderValue; }
-		}
-
-		/// <summary>Whether the sprite is packed in an atlas (never here).</summary>
-		public bool packed
-		{
-			get { return false; }
 		}
 
 		/// <summary>Bounds of the quad in world units, relative to the pivot.</summary>
@@ -642,15 +387,6 @@ namespace UnityEngine
 		public Font(string name)
 		{
 			this.name = name;
-		}
-
-		/// <summary>Default size (plain state).</summary>
-		public int fontSize { get; set; } = 16;
-
-		/// <summary>Whether the font is generated at run time (always true here).</summary>
-		public bool dynamic
-		{
-			get { return true; }
 		}
 
 		/// <summary>The font's material (plain state).</summary>

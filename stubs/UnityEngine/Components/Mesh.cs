@@ -36,12 +36,6 @@ namespace UnityEngine
 			set { vertexArray = Copy(value); }
 		}
 
-		/// <summary>Number of vertices.</summary>
-		public int vertexCount
-		{
-			get { return vertexArray.Length; }
-		}
-
 		/// <summary>Vertex normals.</summary>
 		public Vector3[] normals
 		{
@@ -61,13 +55,6 @@ namespace UnityEngine
 		{
 			get { return Copy(uvArray); }
 			set { uvArray = Copy(value); }
-		}
-
-		/// <summary>Second texture coordinates.</summary>
-		public Vector2[] uv2
-		{
-			get { return Copy(uv2Array); }
-			set { uv2Array = Copy(value); }
 		}
 
 		/// <summary>Vertex colours.</summary>
@@ -151,12 +138,6 @@ namespace UnityEngine
 			return Copy(subMeshes[submesh]);
 		}
 
-		/// <summary>Triangles of one sub-mesh.</summary>
-		public int[] GetIndices(int submesh)
-		{
-			return GetTriangles(submesh);
-		}
-
 		/// <summary>Sets the triangles of one sub-mesh.</summary>
 		public void SetTriangles(int[] triangles, int submesh)
 		{
@@ -176,38 +157,6 @@ namespace UnityEngine
 			{
 				RecalculateBounds();
 			}
-		}
-
-		/// <summary>Sets the triangles of one sub-mesh from a list.</summary>
-		public void SetTriangles(List<int> triangles, int submesh)
-		{
-			SetTriangles(triangles == null ? null : triangles.ToArray(), submesh, true);
-		}
-
-		/// <summary>Sets the vertex positions from a list.</summary>
-		public void SetVertices(List<Vector3> inVertices)
-		{
-			vertexArray = inVertices == null ? new Vector3[0] : inVertices.ToArray();
-		}
-
-		/// <summary>Sets the first texture coordinates from a list.</summary>
-		public void SetUVs(int channel, List<Vector2> uvs)
-		{
-			Vector2[] a = uvs == null ? new Vector2[0] : uvs.ToArray();
-			if (channel == 0)
-			{
-				uvArray = a;
-			}
-			else if (channel == 1)
-			{
-				uv2Array = a;
-			}
-		}
-
-		/// <summary>Sets the vertex colours from a list.</summary>
-		public void SetColors(List<Color> inColors)
-		{
-			colorArray = inColors == null ? new Color[0] : inColors.ToArray();
 		}
 
 		/// <summary>Bounding box of the vertices in local space.</summary>
@@ -288,16 +237,6 @@ namespace UnityEngine
 			normalArray = result;
 		}
 
-		/// <summary>Recomputes tangents (plain: set to +X with w = 1).</summary>
-		public void RecalculateTangents()
-		{
-			tangentArray = new Vector4[vertexArray.Length];
-			for (int i = 0; i < tangentArray.Length; i++)
-			{
-				tangentArray[i] = new Vector4(1f, 0f, 0f, 1f);
-			}
-		}
-
 		/// <summary>Sends the data to the graphics card (nothing here); with markNoLongerReadable the mesh stops being readable.</summary>
 		public void UploadMeshData(bool markNoLongerReadable)
 		{
@@ -305,16 +244,6 @@ namespace UnityEngine
 			{
 				readable = false;
 			}
-		}
-
-		/// <summary>Optimises the layout (nothing here).</summary>
-		public void Optimize()
-		{
-		}
-
-		/// <summary>Marks the mesh as changing often (nothing here).</summary>
-		public void MarkDynamic()
-		{
 		}
 
 		internal Mesh CloneMesh()
@@ -334,32 +263,6 @@ namespace UnityEngine
 			}
 			m.boundsValue = boundsValue;
 			m.readable = readable;
-			return m;
-		}
-
-		/// <summary>Stand-in helper: a unit cube centred on the origin (24 vertices, 12 triangles).</summary>
-		internal static Mesh CreateCube()
-		{
-			Mesh m = new Mesh();
-			m.name = "Cube";
-			List<Vector3> verts = new List<Vector3>();
-			List<int> tris = new List<int>();
-			Vector3[] normalsOfFaces = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
-			foreach (Vector3 n in normalsOfFaces)
-			{
-				Vector3 u = Math.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up;
-				Vector3 v = Vector3.Cross(n, u);
-				int start = verts.Count;
-				verts.Add((n - u - v) * 0.5f);
-				verts.Add((n - u + v) * 0.5f);
-				verts.Add((n + u + v) * 0.5f);
-				verts.Add((n + u - v) * 0.5f);
-				tris.AddRange(new int[] { start, start + 1, start + 2, start, start + 2, start + 3 });
-			}
-			m.vertexArray = verts.ToArray();
-			m.subMeshes = new List<int[]> { tris.ToArray() };
-			m.RecalculateNormals();
-			m.RecalculateBounds();
 			return m;
 		}
 	}

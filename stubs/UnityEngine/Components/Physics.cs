@@ -35,25 +35,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Casts a ray against this collider only.</summary>
-		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-		{
-			hitInfo = new RaycastHit();
-			if (!enabled || gameObject == null || !gameObject.activeInHierarchy)
-			{
-				return false;
-			}
-			Vector3 dir = ray.direction.normalized;
-			float distance;
-			Vector3 normal;
-			if (!Intersect(ray.origin, dir, out distance, out normal) || distance > maxDistance)
-			{
-				return false;
-			}
-			hitInfo = new RaycastHit(this, ray.origin + dir * distance, normal, distance);
-			return true;
-		}
-
 		/// <summary>Ray test in world space (direction normalised): the distance to the entry point and the surface normal there.
 		/// A ray starting inside the shape does not hit it.</summary>
 		internal virtual bool Intersect(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
@@ -61,12 +42,6 @@ namespace UnityEngine
 			distance = 0f;
 			normal = Vector3.zero;
 			return false;
-		}
-
-		/// <summary>Closest point of the world bounds to a position.</summary>
-		public Vector3 ClosestPointOnBounds(Vector3 position)
-		{
-			return bounds.ClosestPoint(position);
 		}
 	}
 
@@ -272,13 +247,6 @@ namespace UnityEngine
 			set { hitPoint = value; }
 		}
 
-		/// <summary>Surface normal at the hit.</summary>
-		public Vector3 normal
-		{
-			get { return hitNormal; }
-			set { hitNormal = value; }
-		}
-
 		/// <summary>Distance from the ray origin.</summary>
 		public float distance
 		{
@@ -292,53 +260,8 @@ namespace UnityEngine
 	/// </summary>
 	public static class Physics
 	{
-		/// <summary>Every layer but "Ignore Raycast" (2).</summary>
-		public const int DefaultRaycastLayers = ~(1 << 2);
-
-		/// <summary>Every layer.</summary>
-		public const int AllLayers = -1;
-
-		/// <summary>The layer "Ignore Raycast".</summary>
-		public const int IgnoreRaycastLayer = 1 << 2;
-
 		/// <summary>Whether ray casts hit triggers by default.</summary>
 		public static bool queriesHitTriggers { get; set; } = true;
-
-		/// <summary>Gravity (plain state).</summary>
-		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-		/// <summary>True when the ray hits a collider.</summary>
-		public static bool Raycast(Ray ray)
-		{
-			RaycastHit hit;
-			return Raycast(ray, out hit, float.PositiveInfinity, DefaultRaycastLayers);
-		}
-
-		/// <summary>True when the ray hits a collider within a distance.</summary>
-		public static bool Raycast(Ray ray, float maxDistance)
-		{
-			RaycastHit hit;
-			return Raycast(ray, out hit, maxDistance, DefaultRaycastLayers);
-		}
-
-		/// <summary>True when the ray hits a collider within a distance on the mask's layers.</summary>
-		public static bool Raycast(Ray ray, float maxDistance, int layerMask)
-		{
-			RaycastHit hit;
-			return Raycast(ray, out hit, maxDistance, layerMask);
-		}
-
-		/// <summary>The nearest hit of the ray.</summary>
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-		{
-			return Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers);
-		}
-
-		/// <summary>The nearest hit of the ray within a distance.</summary>
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-		{
-			return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
-		}
 
 		/// <summary>The nearest hit of the ray within a distance on the mask's layers.</summary>
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
@@ -357,25 +280,6 @@ namespace UnityEngine
 			}
 			hitInfo = hits[0];
 			return true;
-		}
-
-		/// <summary>True when the segment from origin along direction hits a collider.</summary>
-		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-		{
-			RaycastHit hit;
-			return Raycast(new Ray(origin, direction), out hit, maxDistance, layerMask);
-		}
-
-		/// <summary>Every hit of the ray, nearest first.</summary>
-		public static RaycastHit[] RaycastAll(Ray ray)
-		{
-			return RaycastAll(ray, float.PositiveInfinity, DefaultRaycastLayers);
-		}
-
-		/// <summary>Every hit of the ray within a distance, nearest first.</summary>
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance)
-		{
-			return RaycastAll(ray, maxDistance, DefaultRaycastLayers);
 		}
 
 		/// <summary>Every hit of the ray within a distance on the mask's layers, nearest first.</summary>
@@ -420,21 +324,6 @@ namespace UnityEngine
 			}
 			hits.Sort((a, b) => a.distance.CompareTo(b.distance));
 			return hits.ToArray();
-		}
-
-		/// <summary>Every hit of the segment from origin along direction, nearest first.</summary>
-		public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-		{
-			return RaycastAll(new Ray(origin, direction), maxDistance, layerMask);
-		}
-
-		/// <summary>Fills an array with hits, nearest first; returns how many were stored.</summary>
-		public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-		{
-			RaycastHit[] hits = RaycastAll(ray, maxDistance, layerMask);
-			int n = Math.Min(hits.Length, results.Length);
-			Array.Copy(hits, results, n);
-			return n;
 		}
 	}
 }

@@ -32,24 +32,6 @@ namespace UnityEngine
 		/// <summary>Shadow casting (plain state).</summary>
 		public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
 
-		/// <summary>Whether shadows fall on it (plain state).</summary>
-		public bool receiveShadows = true;
-
-		/// <summary>Order within the sorting layer (plain state).</summary>
-		public int sortingOrder;
-
-		/// <summary>Sorting layer name (plain state).</summary>
-		public string sortingLayerName = "Default";
-
-		/// <summary>Sorting layer id (plain state).</summary>
-		public int sortingLayerID;
-
-		/// <summary>True when the renderer is enabled and on an active object (no camera culling here).</summary>
-		public bool isVisible
-		{
-			get { return enabled && gameObject != null && gameObject.activeInHierarchy; }
-		}
-
 		/// <summary>The first shared material.</summary>
 		public Material sharedMaterial
 		{
@@ -177,9 +159,6 @@ namespace UnityEngine
 		/// <summary>The mesh.</summary>
 		public Mesh sharedMesh;
 
-		/// <summary>The bones (plain state).</summary>
-		public Transform[] bones = new Transform[0];
-
 		/// <summary>The mesh bounds through the transform.</summary>
 		public override Bounds bounds
 		{
@@ -224,22 +203,10 @@ namespace UnityEngine
 		/// <summary>Font size (0: the font's default).</summary>
 		public int fontSize;
 
-		/// <summary>Size of one character in world units.</summary>
-		public float characterSize = 1f;
-
 		/// <summary>Placement relative to the position.</summary>
 		public TextAnchor anchor = TextAnchor.UpperLeft;
 
 		/// <summary>Alignment of lines.</summary>
 		public TextAlignment alignment = TextAlignment.Left;
-
-		/// <summary>Text colour.</summary>
-		public Color color = new Color(1f, 1f, 1f, 1f);
-
-		/// <summary>The font.</summary>
-		public Font font;
-
-		/// <summary>Whether rich text tags are read (plain state).</summary>
-		public bool richText = true;
 	}
 }

@@ -28,29 +28,6 @@ namespace UnityEngine
 			get { return EngineHost.PersistentDataPath; }
 		}
 
-		/// <summary>The Assets folder (EngineHost.AssetsPath).</summary>
-		public static string dataPath
-		{
-			get { return EngineHost.AssetsPath; }
-		}
-
-		/// <summary>Assets/StreamingAssets.</summary>
-		public static string streamingAssetsPath
-		{
-			get { return Path.Combine(EngineHost.AssetsPath, "StreamingAssets"); }
-		}
-
-		/// <summary>A cache folder under the persistent data path.</summary>
-		public static string temporaryCachePath
-		{
-			get
-			{
-				string p = Path.Combine(EngineHost.PersistentDataPath, "cache");
-				Directory.CreateDirectory(p);
-				return p;
-			}
-		}
-
 		/// <summary>Always Android.</summary>
 		public static RuntimePlatform platform { get; set; } = RuntimePlatform.Android;
 
@@ -78,28 +55,6 @@ namespace UnityEngine
 		/// <summary>Loading thread priority (plain state).</summary>
 		public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
 
-		/// <summary>Whether the game runs in background (plain state).</summary>
-		public static bool runInBackground { get; set; }
-
-		/// <summary>Application version string.</summary>
-		public static string version { get; set; } = "1.0.0";
-
-		/// <summary>Application identifier.</summary>
-		public static string identifier { get; set; } = "com.example.princess";
-
-		/// <summary>Old name of identifier.</summary>
-		public static string bundleIdentifier
-		{
-			get { return identifier; }
-			set { identifier = value; }
-		}
-
-		/// <summary>Unity version string.</summary>
-		public static string unityVersion
-		{
-			get { return "5.6.0f3-standin"; }
-		}
-
 		/// <summary>Logs the URL and records it in OpenedUrls.</summary>
 		public static void OpenURL(string url)
 		{
@@ -114,18 +69,6 @@ namespace UnityEngine
 		public static void Quit()
 		{
 			EngineHost.Quit();
-		}
-
-		/// <summary>Old scene loading API: same as SceneManager.LoadScene.</summary>
-		public static void LoadLevel(string name)
-		{
-			SceneManagement.SceneManager.LoadScene(name);
-		}
-
-		/// <summary>Old scene loading API: same as SceneManager.LoadScene.</summary>
-		public static void LoadLevel(int index)
-		{
-			SceneManagement.SceneManager.LoadScene(index);
 		}
 
 		internal static void RaiseLog(string condition, string stackTrace, LogType type)

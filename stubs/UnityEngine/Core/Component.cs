@@ -59,34 +59,10 @@ namespace UnityEngine
 			return owner.GetComponent<T>();
 		}
 
-		/// <summary>Component of a type on the same GameObject.</summary>
-		public Component GetComponent(Type type)
-		{
-			return owner.GetComponent(type);
-		}
-
-		/// <summary>Component by type name on the same GameObject.</summary>
-		public Component GetComponent(string type)
-		{
-			return owner.GetComponent(type);
-		}
-
 		/// <summary>All components of a type on the same GameObject.</summary>
 		public T[] GetComponents<T>()
 		{
 			return owner.GetComponents<T>();
-		}
-
-		/// <summary>All components of a type on the same GameObject.</summary>
-		public Component[] GetComponents(Type type)
-		{
-			return owner.GetComponents(type);
-		}
-
-		/// <summary>Fills a list with the components of a type on the same GameObject.</summary>
-		public void GetComponents<T>(List<T> results)
-		{
-			owner.GetComponents(results);
 		}
 
 		/// <summary>First component of a type on this object or its active children.</summary>
@@ -95,88 +71,16 @@ namespace UnityEngine
 			return owner.GetComponentInChildren<T>();
 		}
 
-		/// <summary>First component of a type on this object or its children.</summary>
-		public T GetComponentInChildren<T>(bool includeInactive)
-		{
-			return owner.GetComponentInChildren<T>(includeInactive);
-		}
-
-		/// <summary>First component of a type on this object or its active children.</summary>
-		public Component GetComponentInChildren(Type type)
-		{
-			return owner.GetComponentInChildren(type);
-		}
-
 		/// <summary>Components of a type on this object and its active children.</summary>
 		public T[] GetComponentsInChildren<T>()
 		{
 			return owner.GetComponentsInChildren<T>();
 		}
 
-		/// <summary>Components of a type on this object and its children.</summary>
-		public T[] GetComponentsInChildren<T>(bool includeInactive)
-		{
-			return owner.GetComponentsInChildren<T>(includeInactive);
-		}
-
-		/// <summary>Fills a list with the components of a type on this object and its children.</summary>
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-		{
-			owner.GetComponentsInChildren(includeInactive, results);
-		}
-
-		/// <summary>Components of a type on this object and its children.</summary>
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-		{
-			return owner.GetComponentsInChildren(type, includeInactive);
-		}
-
 		/// <summary>First component of a type on this object or its parents.</summary>
 		public T GetComponentInParent<T>()
 		{
 			return owner.GetComponentInParent<T>();
-		}
-
-		/// <summary>First component of a type on this object or its parents.</summary>
-		public Component GetComponentInParent(Type type)
-		{
-			return owner.GetComponentInParent(type);
-		}
-
-		/// <summary>Components of a type on this object and its parents.</summary>
-		public T[] GetComponentsInParent<T>(bool includeInactive = false)
-		{
-			return owner.GetComponentsInParent<T>(includeInactive);
-		}
-
-		/// <summary>Calls a method by name on every MonoBehaviour of the GameObject.</summary>
-		public void SendMessage(string methodName)
-		{
-			owner.SendMessage(methodName);
-		}
-
-		/// <summary>Calls a method by name on every MonoBehaviour of the GameObject.</summary>
-		public void SendMessage(string methodName, object value)
-		{
-			owner.SendMessage(methodName, value);
-		}
-
-		/// <summary>Calls a method by name on every MonoBehaviour of the GameObject.</summary>
-		public void SendMessage(string methodName, SendMessageOptions options)
-		{
-			owner.SendMessage(methodName, options);
-		}
-
-		/// <summary>Calls a method by name on every MonoBehaviour of the GameObject.</summary>
-		public void SendMessage(string methodName, object value, SendMessageOptions options)
-		{
-			owner.SendMessage(methodName, value, options);
-		}
-
-		/// <summary>Calls a method by name on this object and all its children.</summary>
-		public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			owner.BroadcastMessage(methodName, parameter, options);
 		}
 	}
 

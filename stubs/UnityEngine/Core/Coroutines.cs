@@ -23,7 +23,6 @@ namespace UnityEngine
 		internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		internal object waitingOn;
 		internal float waitUntil;
-		internal bool waitRealtime;
 		internal bool finished;
 		internal bool atEndOfFrame;
 		internal int lastStepFrame;
@@ -31,12 +30,6 @@ namespace UnityEngine
 
 		internal Coroutine()
 		{
-		}
-
-		/// <summary>True once the coroutine has ended or was stopped (stand-in helper).</summary>
-		public bool IsFinished
-		{
-			get { return finished; }
 		}
 	}
 
@@ -190,42 +183,10 @@ namespace UnityEngine
 			get { return isDone ? 1f : progressValue; }
 		}
 
-		/// <summary>Priority (plain state).</summary>
-		public int priority { get; set; }
-
-		/// <summary>Whether a loaded scene may activate (plain state).</summary>
-		public bool allowSceneActivation { get; set; } = true;
-
-		/// <summary>Raised when the operation finishes (at once if it already has).</summary>
-		public event Action<AsyncOperation> completed
-		{
-			add
-			{
-				if (done)
-				{
-					value(this);
-				}
-				else
-				{
-					completedHandlers += value;
-				}
-			}
-			remove
-			{
-				completedHandlers -= value;
-			}
-		}
-
 		/// <summary>Subclasses may compute completion lazily; the scheduler polls isDone.</summary>
 		protected virtual bool IsDoneNow()
 		{
 			return false;
-		}
-
-		/// <summary>Sets progress (stand-in host API).</summary>
-		public void SetProgress(float value)
-		{
-			progressValue = value;
 		}
 
 		/// <summary>Marks the operation finished and raises completed (stand-in host API).</summary>

@@ -28,20 +28,8 @@ namespace UnityEngine
 			Write(LogType.Log, message);
 		}
 
-		/// <summary>Logs a message.</summary>
-		public static void Log(object message, Object context)
-		{
-			Write(LogType.Log, message);
-		}
-
 		/// <summary>Logs a formatted message.</summary>
 		public static void LogFormat(string format, params object[] args)
-		{
-			Write(LogType.Log, string.Format(format, args));
-		}
-
-		/// <summary>Logs a formatted message.</summary>
-		public static void LogFormat(Object context, string format, params object[] args)
 		{
 			Write(LogType.Log, string.Format(format, args));
 		}
@@ -52,34 +40,10 @@ namespace UnityEngine
 			Write(LogType.Warning, message);
 		}
 
-		/// <summary>Logs a warning.</summary>
-		public static void LogWarning(object message, Object context)
-		{
-			Write(LogType.Warning, message);
-		}
-
-		/// <summary>Logs a formatted warning.</summary>
-		public static void LogWarningFormat(string format, params object[] args)
-		{
-			Write(LogType.Warning, string.Format(format, args));
-		}
-
 		/// <summary>Logs an error.</summary>
 		public static void LogError(object message)
 		{
 			Write(LogType.Error, message);
-		}
-
-		/// <summary>Logs an error.</summary>
-		public static void LogError(object message, Object context)
-		{
-			Write(LogType.Error, message);
-		}
-
-		/// <summary>Logs a formatted error.</summary>
-		public static void LogErrorFormat(string format, params object[] args)
-		{
-			Write(LogType.Error, string.Format(format, args));
 		}
 
 		/// <summary>Logs an exception.</summary>
@@ -88,67 +52,8 @@ namespace UnityEngine
 			Emit(LogType.Exception, exception == null ? "null" : exception.GetType().Name + ": " + exception.Message, exception == null ? "" : exception.StackTrace ?? "");
 		}
 
-		/// <summary>Logs an exception.</summary>
-		public static void LogException(Exception exception, Object context)
-		{
-			LogException(exception);
-		}
-
-		/// <summary>Logs an assertion message.</summary>
-		public static void LogAssertion(object message)
-		{
-			Write(LogType.Assert, message);
-		}
-
-		/// <summary>Logs an assertion failure when the condition is false.</summary>
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-			{
-				Write(LogType.Assert, "Assertion failed");
-			}
-		}
-
-		/// <summary>Logs an assertion failure when the condition is false.</summary>
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-			{
-				Write(LogType.Assert, message);
-			}
-		}
-
-		/// <summary>Logs an assertion failure when the condition is false.</summary>
-		public static void Assert(bool condition, string message)
-		{
-			if (!condition)
-			{
-				Write(LogType.Assert, message);
-			}
-		}
-
-		/// <summary>Does nothing (no rendering).</summary>
-		public static void DrawLine(Vector3 start, Vector3 end)
-		{
-		}
-
 		/// <summary>Does nothing (no rendering).</summary>
 		public static void DrawLine(Vector3 start, Vector3 end, Color color)
-		{
-		}
-
-		/// <summary>Does nothing (no rendering).</summary>
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
-		{
-		}
-
-		/// <summary>Does nothing (no rendering).</summary>
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest)
-		{
-		}
-
-		/// <summary>Does nothing (no rendering).</summary>
-		public static void DrawRay(Vector3 start, Vector3 dir)
 		{
 		}
 
@@ -159,16 +64,6 @@ namespace UnityEngine
 
 		/// <summary>Does nothing (no rendering).</summary>
 		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
-		{
-		}
-
-		/// <summary>Does nothing (no rendering).</summary>
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest)
-		{
-		}
-
-		/// <summary>Does nothing.</summary>
-		public static void Break()
 		{
 		}
 

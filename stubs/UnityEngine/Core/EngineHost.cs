@@ -52,12 +52,6 @@ namespace UnityEngine
 		/// </summary>
 		public static int RequestWaitMilliseconds { get; set; } = 5000;
 
-		/// <summary>Network requests (WWW over http) started and not finished yet.</summary>
-		public static int PendingRequests
-		{
-			get { return WWW.PendingCount; }
-		}
-
 		/// <summary>Raised at the end of each frame, after deferred destroys (stand-in parts that finish work per frame may hook it).</summary>
 		public static event Action FrameEnded;
 
@@ -236,12 +230,6 @@ namespace UnityEngine
 			Broadcast("OnApplicationPause", paused);
 		}
 
-		/// <summary>Sends OnApplicationFocus(focused) to every active behaviour.</summary>
-		public static void Focus(bool focused)
-		{
-			Broadcast("OnApplicationFocus", focused);
-		}
-
 		/// <summary>Sends OnApplicationQuit to every active behaviour, saves PlayerPrefs and sets QuitRequested.</summary>
 		public static void Quit()
 		{
@@ -316,13 +304,6 @@ namespace UnityEngine
 			set { assetScopeDepth = value ? Math.Max(assetScopeDepth, 1) : 0; }
 		}
 
-		/// <summary>Within the returned scope, new GameObjects are prefab assets: not in the scene, not found by Find, no messages. Dispose to end it.</summary>
-		public static IDisposable AssetScope()
-		{
-			assetScopeDepth++;
-			return new ScopeEnd();
-		}
-
 		sealed class ScopeEnd : IDisposable
 		{
 			bool disposed;
@@ -344,25 +325,6 @@ namespace UnityEngine
 		{
 			sceneObjects.RemoveAll(g => g.destroyed);
 			return sceneObjects.ToArray();
-		}
-
-		/// <summary>Live scene GameObjects without a parent, in creation order.</summary>
-		public static GameObject[] RootObjects()
-		{
-			List<GameObject> list = new List<GameObject>();
-			foreach (GameObject go in SceneObjectsSnapshot())
-			{
-				if (go.transform.parent == null)
-				{
-					list.Add(go);
-				}
-			}
-			return list.ToArray();
-		}
-
-		internal static int RootIndex(Transform t)
-		{
-			return Array.IndexOf(RootObjects(), t.gameObject);
 		}
 
 		internal static void RegisterGameObject(GameObject go)
@@ -660,13 +622,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Destroys every object not kept by DontDestroyOnLoad and calls SceneLoader with the name.</summary>
-		public static void LoadSceneNow(string name)
-		{
-			pendingScene = null;
-			DoLoadScene(name);
-		}
-
 		static void DoLoadScene(string name)
 		{
 			foreach (GameObject go in SceneObjectsSnapshot())
@@ -721,25 +676,6 @@ namespace UnityEngine
 				ReportException(e.InnerException ?? e);
 			}
 			return true;
-		}
-
-		internal static IEnumerator CallForEnumerator(MonoBehaviour mb, string methodName, object arg)
-		{
-			MethodInfo m = FindMethod(mb.GetType(), methodName, arg);
-			if (m == null)
-			{
-				return null;
-			}
-			object[] args = m.GetParameters().Length == 0 ? null : new object[] { arg == NoArgument ? null : arg };
-			try
-			{
-				return m.Invoke(mb, args) as IEnumerator;
-			}
-			catch (TargetInvocationException e)
-			{
-				ReportException(e.InnerException ?? e);
-				return null;
-			}
 		}
 
 		static MethodInfo FindMethod(Type type, string name, object arg)
@@ -994,11 +930,6 @@ namespace UnityEngine
 			public string methodName;
 			public float due;
 			public float repeat;
-		}
-
-		internal static void AddInvoke(MonoBehaviour mb, string methodName, float delay, float repeat)
-		{
-			mb.invokes.Add(new PendingInvoke { methodName = methodName, due = Time.time + Math.Max(0f, delay), repeat = repeat });
 		}
 
 		static void RunInvokes()

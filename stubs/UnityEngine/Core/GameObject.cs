@@ -111,13 +111,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Old name of activeSelf.</summary>
-		public bool active
-		{
-			get { return activeSelf; }
-			set { SetActive(value); }
-		}
-
 		/// <summary>Sets the active flag; sends Awake/OnEnable or OnDisable to the behaviours whose state changes.</summary>
 		public void SetActive(bool value)
 		{
@@ -233,26 +226,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		/// <summary>First component whose type has the given name, or null.</summary>
-		public Component GetComponent(string type)
-		{
-			foreach (Component c in components)
-			{
-				if (c.destroyed)
-				{
-					continue;
-				}
-				for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-				{
-					if (t.Name == type || t.FullName == type)
-					{
-						return c;
-					}
-				}
-			}
-			return null;
-		}
-
 		/// <summary>All components of a type.</summary>
 		public T[] GetComponents<T>()
 		{
@@ -274,20 +247,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>All components of a type.</summary>
-		public Component[] GetComponents(Type type)
-		{
-			List<Component> list = new List<Component>();
-			foreach (Component c in components)
-			{
-				if (type.IsInstanceOfType(c) && !c.destroyed)
-				{
-					list.Add(c);
-				}
-			}
-			return list.ToArray();
-		}
-
 		/// <summary>First component of a type on this object or its active descendants (depth first).</summary>
 		public T GetComponentInChildren<T>()
 		{
@@ -299,12 +258,6 @@ namespace UnityEngine
 		{
 			Component c = GetComponentInChildren(typeof(T), includeInactive);
 			return c == null ? default(T) : (T)(object)c;
-		}
-
-		/// <summary>First component of a type on this object or its active descendants.</summary>
-		public Component GetComponentInChildren(Type type)
-		{
-			return GetComponentInChildren(type, false);
 		}
 
 		/// <summary>First component of a type on this object or its descendants.</summary>
@@ -339,20 +292,6 @@ namespace UnityEngine
 			{
 				results.Add((T)(object)c);
 			}
-		}
-
-		/// <summary>Fills a list with the components of a type on this object and its active descendants.</summary>
-		public void GetComponentsInChildren<T>(List<T> results)
-		{
-			GetComponentsInChildren(false, results);
-		}
-
-		/// <summary>All components of a type on this object and its descendants.</summary>
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-		{
-			List<Component> list = new List<Component>();
-			CollectInChildren(type, includeInactive, list, false);
-			return list.ToArray();
 		}
 
 		void CollectInChildren(Type type, bool includeInactive, List<Component> list, bool firstOnly)
@@ -412,30 +351,8 @@ namespace UnityEngine
 			return null;
 		}
 
-		/// <summary>All components of a type on this object and its parents.</summary>
-		public T[] GetComponentsInParent<T>(bool includeInactive = false)
-		{
-			List<T> list = new List<T>();
-			for (Transform t = transformComponent; t != null; t = t.parentTransform)
-			{
-				if (!includeInactive && !t.owner.activeInHierarchy)
-				{
-					continue;
-				}
-				list.AddRange(t.owner.GetComponents<T>());
-			}
-			return list.ToArray();
-		}
-
 		#endregion
-
 		#region Messages
-
-		/// <summary>Calls a method by name on every MonoBehaviour of this object.</summary>
-		public void SendMessage(string methodName)
-		{
-			SendMessage(methodName, EngineHost.NoArgument, SendMessageOptions.RequireReceiver);
-		}
 
 		/// <summary>Calls a method by name on every MonoBehaviour of this object.</summary>
 		public void SendMessage(string methodName, object value)
@@ -471,15 +388,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Calls a method by name on this object and all its active descendants.</summary>
-		public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			foreach (MonoBehaviour mb in GetComponentsInChildren<MonoBehaviour>())
-			{
-				EngineHost.InvokeWithArgument(mb, methodName, parameter);
-			}
-		}
-
 		#endregion
 
 		/// <summary>Finds an active scene object by name, or by a path such as "Root/Child".</summary>
@@ -511,39 +419,6 @@ namespace UnityEngine
 				}
 			}
 			return null;
-		}
-
-		/// <summary>First active object with the tag, or null.</summary>
-		public static GameObject FindWithTag(string tag)
-		{
-			foreach (GameObject go in EngineHost.SceneObjectsSnapshot())
-			{
-				if (!go.destroyed && go.activeInHierarchy && go.tagValue == tag)
-				{
-					return go;
-				}
-			}
-			return null;
-		}
-
-		/// <summary>First active object with the tag, or null.</summary>
-		public static GameObject FindGameObjectWithTag(string tag)
-		{
-			return FindWithTag(tag);
-		}
-
-		/// <summary>All active objects with the tag.</summary>
-		public static GameObject[] FindGameObjectsWithTag(string tag)
-		{
-			List<GameObject> list = new List<GameObject>();
-			foreach (GameObject go in EngineHost.SceneObjectsSnapshot())
-			{
-				if (!go.destroyed && go.activeInHierarchy && go.tagValue == tag)
-				{
-					list.Add(go);
-				}
-			}
-			return list.ToArray();
 		}
 
 		/// <summary>Creates a named object for a primitive shape (mesh components are added when the stand-in has them).</summary>

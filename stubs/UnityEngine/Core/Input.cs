@@ -24,24 +24,6 @@ namespace UnityEngine
 		/// <summary>Scroll wheel delta for the frame.</summary>
 		public static Vector2 mouseScrollDelta { get; set; }
 
-		/// <summary>True: the stand-in plays a touch device.</summary>
-		public static bool touchSupported
-		{
-			get { return true; }
-		}
-
-		/// <summary>Whether several touches are reported (plain state).</summary>
-		public static bool multiTouchEnabled { get; set; } = true;
-
-		/// <summary>Whether touches also drive the mouse (plain state).</summary>
-		public static bool simulateMouseWithTouches { get; set; } = true;
-
-		/// <summary>True when a mouse is present.</summary>
-		public static bool mousePresent
-		{
-			get { return true; }
-		}
-
 		/// <summary>Number of current touches.</summary>
 		public static int touchCount
 		{
@@ -78,74 +60,13 @@ namespace UnityEngine
 			return button >= 0 && button < 3 && mouseUp[button];
 		}
 
-		/// <summary>True while the key is held.</summary>
-		public static bool GetKey(KeyCode key)
-		{
-			return keysHeld.Contains(key);
-		}
-
 		/// <summary>True in the frame the key went down.</summary>
 		public static bool GetKeyDown(KeyCode key)
 		{
 			return keysDown.Contains(key);
 		}
 
-		/// <summary>True in the frame the key went up.</summary>
-		public static bool GetKeyUp(KeyCode key)
-		{
-			return keysUp.Contains(key);
-		}
-
-		/// <summary>True when any key or mouse button is held.</summary>
-		public static bool anyKey
-		{
-			get { return keysHeld.Count > 0 || mouseHeld[0] || mouseHeld[1] || mouseHeld[2]; }
-		}
-
-		/// <summary>True when any key or mouse button went down this frame.</summary>
-		public static bool anyKeyDown
-		{
-			get { return keysDown.Count > 0 || mouseDown[0] || mouseDown[1] || mouseDown[2]; }
-		}
-
-		/// <summary>Axis values are 0 (no joystick or keyboard axes).</summary>
-		public static float GetAxis(string axisName)
-		{
-			return 0f;
-		}
-
-		/// <summary>Axis values are 0.</summary>
-		public static float GetAxisRaw(string axisName)
-		{
-			return 0f;
-		}
-
 		#region Host API
-
-		/// <summary>Sets the mouse position and the left button state; a change gives GetMouseButtonDown/Up for the next frame.</summary>
-		public static void SetMouse(Vector3 position, bool down)
-		{
-			SetMouse(position, down, 0);
-		}
-
-		/// <summary>Sets the mouse position and a button's state.</summary>
-		public static void SetMouse(Vector3 position, bool down, int button)
-		{
-			mousePosition = position;
-			if (mouseHeld[button] != down)
-			{
-				mouseHeld[button] = down;
-				if (down)
-				{
-					mouseDown[button] = true;
-				}
-				else
-				{
-					mouseUp[button] = true;
-				}
-			}
-			inputSetForFrame = true;
-		}
 
 		/// <summary>Sets the touches reported during the next frame.</summary>
 		public static void SetTouches(params Touch[] touches)
@@ -160,20 +81,6 @@ namespace UnityEngine
 			keysHeld.Add(key);
 			keysDown.Add(key);
 			keysOneFrame.Add(key);
-			inputSetForFrame = true;
-		}
-
-		/// <summary>Holds or releases a key.</summary>
-		public static void SetKey(KeyCode key, bool down)
-		{
-			if (down && keysHeld.Add(key))
-			{
-				keysDown.Add(key);
-			}
-			else if (!down && keysHeld.Remove(key))
-			{
-				keysUp.Add(key);
-			}
 			inputSetForFrame = true;
 		}
 

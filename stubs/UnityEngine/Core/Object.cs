@@ -40,9 +40,6 @@ namespace UnityEngine
 			return instanceId;
 		}
 
-		/// <summary>Hide flags are kept only as plain state.</summary>
-		public HideFlags hideFlags { get; set; }
-
 		/// <inheritdoc/>
 		public override string ToString()
 		{
@@ -109,24 +106,6 @@ namespace UnityEngine
 			return ObjectCloner.Clone(original, null, true, position, rotation, false);
 		}
 
-		/// <summary>Deep copy placed at a world position and rotation under a parent.</summary>
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-		{
-			return ObjectCloner.Clone(original, parent, true, position, rotation, false);
-		}
-
-		/// <summary>Deep copy under a parent, keeping its local placement.</summary>
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return ObjectCloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity, false);
-		}
-
-		/// <summary>Deep copy under a parent; with worldPositionStays the world placement of the original is kept.</summary>
-		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-		{
-			return ObjectCloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity, instantiateInWorldSpace);
-		}
-
 		/// <summary>Typed deep copy.</summary>
 		public static T Instantiate<T>(T original) where T : Object
 		{
@@ -137,24 +116,6 @@ namespace UnityEngine
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
 			return (T)Instantiate((Object)original, position, rotation);
-		}
-
-		/// <summary>Typed deep copy placed at a world position and rotation under a parent.</summary>
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-		{
-			return (T)Instantiate((Object)original, position, rotation, parent);
-		}
-
-		/// <summary>Typed deep copy under a parent.</summary>
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)Instantiate((Object)original, parent);
-		}
-
-		/// <summary>Typed deep copy under a parent.</summary>
-		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-		{
-			return (T)Instantiate((Object)original, parent, worldPositionStays);
 		}
 
 		#endregion
@@ -183,12 +144,6 @@ namespace UnityEngine
 			Destroy(obj, 0f);
 		}
 
-		/// <summary>Old name of Destroy.</summary>
-		public static void DestroyObject(Object obj, float t)
-		{
-			Destroy(obj, t);
-		}
-
 		/// <summary>Destroys the object now.</summary>
 		public static void DestroyImmediate(Object obj)
 		{
@@ -197,12 +152,6 @@ namespace UnityEngine
 				return;
 			}
 			EngineHost.DestroyNow(obj);
-		}
-
-		/// <summary>Destroys the object now.</summary>
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-		{
-			DestroyImmediate(obj);
 		}
 
 		/// <summary>Keeps the object's root alive across SceneManager.LoadScene.</summary>
@@ -280,22 +229,5 @@ namespace UnityEngine
 		}
 
 		#endregion
-	}
-
-	/// <summary>
-	/// Hide flags (plain state).
-	/// </summary>
-	[Flags]
-	public enum HideFlags
-	{
-		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
-		HideAndDontSave = 61
 	}
 }

@@ -45,12 +45,6 @@ namespace UnityEngine
 			Set(key, value);
 		}
 
-		/// <summary>Stores a float.</summary>
-		public static void SetFloat(string key, float value)
-		{
-			Set(key, value);
-		}
-
 		/// <summary>The string stored under the key, or defaultValue.</summary>
 		public static string GetString(string key, string defaultValue)
 		{
@@ -77,19 +71,6 @@ namespace UnityEngine
 			return GetInt(key, 0);
 		}
 
-		/// <summary>The float stored under the key, or defaultValue.</summary>
-		public static float GetFloat(string key, float defaultValue)
-		{
-			object v = Get(key);
-			return v is float ? (float)v : defaultValue;
-		}
-
-		/// <summary>The float stored under the key, or 0.</summary>
-		public static float GetFloat(string key)
-		{
-			return GetFloat(key, 0f);
-		}
-
 		/// <summary>True when the key exists.</summary>
 		public static bool HasKey(string key)
 		{
@@ -105,16 +86,6 @@ namespace UnityEngine
 				{
 					Write();
 				}
-			}
-		}
-
-		/// <summary>Removes every key.</summary>
-		public static void DeleteAll()
-		{
-			lock (sync)
-			{
-				Values.Clear();
-				Write();
 			}
 		}
 

@@ -61,13 +61,6 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>Anchored position in 3D (z is the local z).</summary>
-		public Vector3 anchoredPosition3D
-		{
-			get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-			set { anchoredPosition = new Vector2(value.x, value.y); Vector3 lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); }
-		}
-
 		/// <summary>Offset of the lower-left corner from the lower-left anchor.</summary>
 		public Vector2 offsetMin
 		{
@@ -111,20 +104,6 @@ namespace UnityEngine
 			{
 				Vector2 size = Size();
 				return new Rect(-pivotValue.x * size.x, -pivotValue.y * size.y, size.x, size.y);
-			}
-		}
-
-		/// <summary>Sets the size along one axis, keeping the anchors.</summary>
-		public void SetSizeWithCurrentAnchors(Axis axis, float size)
-		{
-			Vector2 parentSize = ParentSize();
-			if (axis == Axis.Horizontal)
-			{
-				sizeDeltaValue = new Vector2(size - parentSize.x * (anchorMaxValue.x - anchorMinValue.x), sizeDeltaValue.y);
-			}
-			else
-			{
-				sizeDeltaValue = new Vector2(sizeDeltaValue.x, size - parentSize.y * (anchorMaxValue.y - anchorMinValue.y));
 			}
 		}
 
@@ -189,26 +168,6 @@ namespace UnityEngine
 				pivotValue = o.pivotValue;
 				sizeDeltaValue = o.sizeDeltaValue;
 			}
-		}
-
-		/// <summary>
-		/// Axis for SetSizeWithCurrentAnchors.
-		/// </summary>
-		public enum Axis
-		{
-			Horizontal = 0,
-			Vertical = 1
-		}
-
-		/// <summary>
-		/// Edge for inset placement.
-		/// </summary>
-		public enum Edge
-		{
-			Left = 0,
-			Right = 1,
-			Top = 2,
-			Bottom = 3
 		}
 	}
 }

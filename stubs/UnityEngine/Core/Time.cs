@@ -26,27 +26,8 @@ namespace UnityEngine
 		/// <summary>Simulated real time since the start (sum of the unscaled frame deltas).</summary>
 		public static float realtimeSinceStartup { get; private set; }
 
-		/// <summary>Scaled time since the scene loaded (same as time in the stand-in).</summary>
-		public static float timeSinceLevelLoad
-		{
-			get { return time; }
-		}
-
 		/// <summary>Number of frames run.</summary>
 		public static int frameCount { get; private set; }
-
-		/// <summary>Fixed step length (plain state).</summary>
-		public static float fixedDeltaTime { get; set; } = 0.02f;
-
-		/// <summary>Largest delta a frame may have (plain state).</summary>
-		public static float maximumDeltaTime { get; set; } = 1f / 3f;
-
-		/// <summary>Factor applied to deltaTime and time.</summary>
-		public static float timeScale
-		{
-			get { return timeScaleValue; }
-			set { timeScaleValue = value < 0f ? 0f : value; }
-		}
 
 		internal static void Advance(float delta)
 		{
@@ -62,13 +43,6 @@ namespace UnityEngine
 			realAcc += delta;
 			time = (float)timeAcc;
 			unscaledTime = (float)unscaledAcc;
-			realtimeSinceStartup = (float)realAcc;
-		}
-
-		/// <summary>Adds real time without running a frame (stand-in host API, e.g. to simulate a slow operation).</summary>
-		public static void AddRealtime(float seconds)
-		{
-			realAcc += seconds;
 			realtimeSinceStartup = (float)realAcc;
 		}
 

@@ -94,24 +94,11 @@ namespace UnityEngine
 			set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		}
 
-		/// <summary>World up (green) axis.</summary>
-		public Vector3 up
-		{
-			get { return rotation * Vector3.up; }
-			set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
-		}
-
 		/// <summary>Local point to world space.</summary>
 		public Vector3 TransformPoint(Vector3 point)
 		{
 			Vector3 p = localPos + localRot * Vector3.Scale(localScl, point);
 			return parentTransform != null ? parentTransform.TransformPoint(p) : p;
-		}
-
-		/// <summary>Local point to world space.</summary>
-		public Vector3 TransformPoint(float x, float y, float z)
-		{
-			return TransformPoint(new Vector3(x, y, z));
 		}
 
 		/// <summary>World point to local space.</summary>
@@ -122,22 +109,10 @@ namespace UnityEngine
 			return new Vector3(Divide(p.x, localScl.x), Divide(p.y, localScl.y), Divide(p.z, localScl.z));
 		}
 
-		/// <summary>World point to local space.</summary>
-		public Vector3 InverseTransformPoint(float x, float y, float z)
-		{
-			return InverseTransformPoint(new Vector3(x, y, z));
-		}
-
 		/// <summary>Local direction to world space (rotation only).</summary>
 		public Vector3 TransformDirection(Vector3 direction)
 		{
 			return rotation * direction;
-		}
-
-		/// <summary>Local direction to world space (rotation only).</summary>
-		public Vector3 TransformDirection(float x, float y, float z)
-		{
-			return TransformDirection(new Vector3(x, y, z));
 		}
 
 		/// <summary>World direction to local space (rotation only).</summary>
@@ -146,52 +121,15 @@ namespace UnityEngine
 			return Quaternion.Inverse(rotation) * direction;
 		}
 
-		/// <summary>World direction to local space (rotation only).</summary>
-		public Vector3 InverseTransformDirection(float x, float y, float z)
-		{
-			return InverseTransformDirection(new Vector3(x, y, z));
-		}
-
-		/// <summary>Local vector to world space (rotation and scale).</summary>
-		public Vector3 TransformVector(Vector3 vector)
-		{
-			return TransformPoint(vector) - TransformPoint(Vector3.zero);
-		}
-
-		/// <summary>World vector to local space (rotation and scale).</summary>
-		public Vector3 InverseTransformVector(Vector3 vector)
-		{
-			return InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
-		}
-
 		static float Divide(float a, float b)
 		{
 			return b == 0f ? 0f : a / b;
-		}
-
-		/// <summary>Sets world position and rotation.</summary>
-		public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-		{
-			this.position = position;
-			this.rotation = rotation;
 		}
 
 		/// <summary>Rotates so that forward points at the target.</summary>
 		public void LookAt(Transform target)
 		{
 			LookAt(target.position, Vector3.up);
-		}
-
-		/// <summary>Rotates so that forward points at the target.</summary>
-		public void LookAt(Transform target, Vector3 worldUp)
-		{
-			LookAt(target.position, worldUp);
-		}
-
-		/// <summary>Rotates so that forward points at a world position.</summary>
-		public void LookAt(Vector3 worldPosition)
-		{
-			LookAt(worldPosition, Vector3.up);
 		}
 
 		/// <summary>Rotates so that forward points at a world position.</summary>
@@ -216,30 +154,6 @@ namespace UnityEngine
 			position = relativeTo == Space.World ? position + translation : position + TransformDirection(translation);
 		}
 
-		/// <summary>Moves by a translation in local axes.</summary>
-		public void Translate(float x, float y, float z)
-		{
-			Translate(new Vector3(x, y, z), Space.Self);
-		}
-
-		/// <summary>Moves by a translation in local or world axes.</summary>
-		public void Translate(float x, float y, float z, Space relativeTo)
-		{
-			Translate(new Vector3(x, y, z), relativeTo);
-		}
-
-		/// <summary>Moves by a translation in the axes of another transform.</summary>
-		public void Translate(Vector3 translation, Transform relativeTo)
-		{
-			position = relativeTo != null ? position + relativeTo.TransformDirection(translation) : position + translation;
-		}
-
-		/// <summary>Rotates by Euler angles in local axes.</summary>
-		public void Rotate(Vector3 eulers)
-		{
-			Rotate(eulers, Space.Self);
-		}
-
 		/// <summary>Rotates by Euler angles in local or world axes.</summary>
 		public void Rotate(Vector3 eulers, Space relativeTo)
 		{
@@ -258,40 +172,6 @@ namespace UnityEngine
 		public void Rotate(float xAngle, float yAngle, float zAngle)
 		{
 			Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-		}
-
-		/// <summary>Rotates by Euler angles in local or world axes.</summary>
-		public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
-		{
-			Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-		}
-
-		/// <summary>Rotates around an axis by an angle in degrees.</summary>
-		public void Rotate(Vector3 axis, float angle)
-		{
-			Rotate(axis, angle, Space.Self);
-		}
-
-		/// <summary>Rotates around an axis by an angle in degrees.</summary>
-		public void Rotate(Vector3 axis, float angle, Space relativeTo)
-		{
-			Quaternion q = Quaternion.AngleAxis(angle, axis);
-			if (relativeTo == Space.Self)
-			{
-				localRotation = localRot * q;
-			}
-			else
-			{
-				rotation = q * rotation;
-			}
-		}
-
-		/// <summary>Rotates around a world point and axis.</summary>
-		public void RotateAround(Vector3 point, Vector3 axis, float angle)
-		{
-			Quaternion q = Quaternion.AngleAxis(angle, axis);
-			position = point + q * (position - point);
-			rotation = q * rotation;
 		}
 
 		#endregion
@@ -457,12 +337,6 @@ namespace UnityEngine
 			return false;
 		}
 
-		/// <summary>Index among the parent's children.</summary>
-		public int GetSiblingIndex()
-		{
-			return parentTransform != null ? parentTransform.children.IndexOf(this) : EngineHost.RootIndex(this);
-		}
-
 		/// <summary>Moves to an index among the parent's children.</summary>
 		public void SetSiblingIndex(int index)
 		{
@@ -493,15 +367,6 @@ namespace UnityEngine
 		public void SetAsLastSibling()
 		{
 			SetSiblingIndex(int.MaxValue);
-		}
-
-		/// <summary>Unparents every child (keeping world placement).</summary>
-		public void DetachChildren()
-		{
-			foreach (Transform child in children.ToArray())
-			{
-				child.SetParent(null, true);
-			}
 		}
 
 		/// <summary>Enumerates the direct children.</summary>

@@ -66,11 +66,6 @@ namespace UnityEngine
 			}
 		}
 
-		public Keyframe this[int index]
-		{
-			get { return m_Keys[index]; }
-		}
-
 		public int length { get { return m_Keys.Count; } }
 
 		private void SortKeys()
@@ -92,49 +87,6 @@ namespace UnityEngine
 			{
 				m_Keys.Add(arr[i]);
 			}
-		}
-
-		/// <summary>Adds a key; returns its index, or -1 if a key already exists at that time.</summary>
-		public int AddKey(Keyframe key)
-		{
-			for (int i = 0; i < m_Keys.Count; i++)
-			{
-				if (m_Keys[i].time == key.time)
-				{
-					return -1;
-				}
-				if (m_Keys[i].time > key.time)
-				{
-					m_Keys.Insert(i, key);
-					return i;
-				}
-			}
-			m_Keys.Add(key);
-			return m_Keys.Count - 1;
-		}
-
-		public int AddKey(float time, float value)
-		{
-			return AddKey(new Keyframe(time, value));
-		}
-
-		/// <summary>Replaces the key at index; returns its new index after re-sorting.</summary>
-		public int MoveKey(int index, Keyframe key)
-		{
-			Keyframe previous = m_Keys[index];
-			m_Keys.RemoveAt(index);
-			int result = AddKey(key);
-			if (result == -1)
-			{
-				m_Keys.Insert(index, previous);
-				return index;
-			}
-			return result;
-		}
-
-		public void RemoveKey(int index)
-		{
-			m_Keys.RemoveAt(index);
 		}
 
 		/// <summary>The curve's value at time.</summary>
@@ -179,32 +131,6 @@ namespace UnityEngine
 			float h01 = -2f * t3 + 3f * t2;
 			float h11 = t3 - t2;
 			return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
-		}
-
-		/// <summary>A straight line from (timeStart, valueStart) to (timeEnd, valueEnd).</summary>
-		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-		{
-			if (timeStart == timeEnd)
-			{
-				return new AnimationCurve(new Keyframe(timeStart, valueStart));
-			}
-			float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
-			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-		}
-
-		/// <summary>An S-curve with flat ends from (timeStart, valueStart) to (timeEnd, valueEnd).</summary>
-		public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-		{
-			if (timeStart == timeEnd)
-			{
-				return new AnimationCurve(new Keyframe(timeStart, valueStart));
-			}
-			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-		}
-
-		public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-		{
-			return Linear(timeStart, value, timeEnd, value);
 		}
 
 		public bool Equals(AnimationCurve other)

@@ -55,113 +55,9 @@ namespace UnityEngine
 			m_Center = min + m_Extents;
 		}
 
-		/// <summary>True when the point is inside or on the box.</summary>
-		public bool Contains(Vector3 point)
-		{
-			Vector3 lo = min;
-			Vector3 hi = max;
-			return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-		}
-
 		public void Encapsulate(Vector3 point)
 		{
 			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-		}
-
-		public void Encapsulate(Bounds bounds)
-		{
-			Encapsulate(bounds.center - bounds.extents);
-			Encapsulate(bounds.center + bounds.extents);
-		}
-
-		public void Expand(float amount)
-		{
-			amount *= 0.5f;
-			m_Extents += new Vector3(amount, amount, amount);
-		}
-
-		public void Expand(Vector3 amount)
-		{
-			m_Extents += amount * 0.5f;
-		}
-
-		/// <summary>True when the two boxes touch or overlap.</summary>
-		public bool Intersects(Bounds bounds)
-		{
-			Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
-			return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
-		}
-
-		public bool IntersectRay(Ray ray)
-		{
-			float distance;
-			return IntersectRay(ray, out distance);
-		}
-
-		/// <summary>Slab test; distance is where the ray enters the box (0 if it starts inside, negative never reported).</summary>
-		public bool IntersectRay(Ray ray, out float distance)
-		{
-			float tMin = float.NegativeInfinity;
-			float tMax = float.PositiveInfinity;
-			Vector3 lo = min;
-			Vector3 hi = max;
-			Vector3 o = ray.origin;
-			Vector3 d = ray.direction;
-			for (int i = 0; i < 3; i++)
-			{
-				if (Math.Abs(d[i]) < 1E-12f)
-				{
-					if (o[i] < lo[i] || o[i] > hi[i])
-					{
-						distance = 0f;
-						return false;
-					}
-					continue;
-				}
-				float inv = 1f / d[i];
-				float t1 = (lo[i] - o[i]) * inv;
-				float t2 = (hi[i] - o[i]) * inv;
-				if (t1 > t2)
-				{
-					float tmp = t1;
-					t1 = t2;
-					t2 = tmp;
-				}
-				tMin = Math.Max(tMin, t1);
-				tMax = Math.Min(tMax, t2);
-				if (tMin > tMax)
-				{
-					distance = 0f;
-					return false;
-				}
-			}
-			if (tMax < 0f)
-			{
-				distance = 0f;
-				return false;
-			}
-			distance = Math.Max(tMin, 0f);
-			return true;
-		}
-
-		public Vector3 ClosestPoint(Vector3 point)
-		{
-			return Vector3.Min(Vector3.Max(point, min), max);
-		}
-
-		public float SqrDistance(Vector3 point)
-		{
-			return (ClosestPoint(point) - point).sqrMagnitude;
-		}
-
-		public static bool operator ==(Bounds lhs, Bounds rhs)
-		{
-			return lhs.center == rhs.center && lhs.extents == rhs.extents;
-		}
-
-		public static bool operator !=(Bounds lhs, Bounds rhs)
-		{
-			return !(lhs == rhs);
 		}
 
 		public bool Equals(Bounds other)
@@ -182,11 +78,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F2", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

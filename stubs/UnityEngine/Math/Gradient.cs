@@ -57,36 +57,6 @@ namespace UnityEngine
 
 		public GradientMode mode { get; set; }
 
-		/// <summary>The colour keys, sorted by time (a copy).</summary>
-		public GradientColorKey[] colorKeys
-		{
-			get { return (GradientColorKey[])m_ColorKeys.Clone(); }
-			set { SetKeys(value, m_AlphaKeys); }
-		}
-
-		/// <summary>The alpha keys, sorted by time (a copy).</summary>
-		public GradientAlphaKey[] alphaKeys
-		{
-			get { return (GradientAlphaKey[])m_AlphaKeys.Clone(); }
-			set { SetKeys(m_ColorKeys, value); }
-		}
-
-		public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-		{
-			if (colorKeys != null)
-			{
-				GradientColorKey[] c = (GradientColorKey[])colorKeys.Clone();
-				Array.Sort(c, (a, b) => a.time.CompareTo(b.time));
-				m_ColorKeys = c;
-			}
-			if (alphaKeys != null)
-			{
-				GradientAlphaKey[] a = (GradientAlphaKey[])alphaKeys.Clone();
-				Array.Sort(a, (p, q) => p.time.CompareTo(q.time));
-				m_AlphaKeys = a;
-			}
-		}
-
 		/// <summary>The colour at time (clamped to the first/last key outside their range).</summary>
 		public Color Evaluate(float time)
 		{

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Matrix4x4: a column-vector 4x4 float matrix (TRS, products, point/vector transforms, inverse).
+// Stand-in for the Unity engine's Matrix4x4: a column-vector 4x4 float matrix (identity, columns, TRS).
 using System;
 using System.Globalization;
 
@@ -23,8 +23,6 @@ namespace UnityEngine
 			m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
 			m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
 		}
-
-		public static Matrix4x4 zero { get { return new Matrix4x4(); } }
 
 		public static Matrix4x4 identity
 		{
@@ -97,109 +95,6 @@ namespace UnityEngine
 			return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 		}
 
-		public Vector4 GetRow(int index)
-		{
-			return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-		}
-
-		public void SetColumn(int index, Vector4 column)
-		{
-			this[0, index] = column.x;
-			this[1, index] = column.y;
-			this[2, index] = column.z;
-			this[3, index] = column.w;
-		}
-
-		public void SetRow(int index, Vector4 row)
-		{
-			this[index, 0] = row.x;
-			this[index, 1] = row.y;
-			this[index, 2] = row.z;
-			this[index, 3] = row.w;
-		}
-
-		public bool isIdentity { get { return this == identity; } }
-
-		public Matrix4x4 transpose { get { return Transpose(this); } }
-
-		public Matrix4x4 inverse { get { return Inverse(this); } }
-
-		public static Matrix4x4 Transpose(Matrix4x4 m)
-		{
-			Matrix4x4 r = new Matrix4x4();
-			for (int row = 0; row < 4; row++)
-			{
-				for (int col = 0; col < 4; col++)
-				{
-					r[row, col] = m[col, row];
-				}
-			}
-			return r;
-		}
-
-		/// <summary>General inverse (cofactor expansion); returns zero for a singular matrix.</summary>
-		public static Matrix4x4 Inverse(Matrix4x4 m)
-		{
-			double[] a = new double[16];
-			for (int i = 0; i < 16; i++)
-			{
-				a[i] = m[i];
-			}
-			// a is column-major: a[r + c*4]. Work on the transpose-free cofactor formulas with index = c*4 + r.
-			double[] inv = new double[16];
-			inv[0] = a[5] * a[10] * a[15] - a[5] * a[11] * a[14] - a[9] * a[6] * a[15] + a[9] * a[7] * a[14] + a[13] * a[6] * a[11] - a[13] * a[7] * a[10];
-			inv[4] = -a[4] * a[10] * a[15] + a[4] * a[11] * a[14] + a[8] * a[6] * a[15] - a[8] * a[7] * a[14] - a[12] * a[6] * a[11] + a[12] * a[7] * a[10];
-			inv[8] = a[4] * a[9] * a[15] - a[4] * a[11] * a[13] - a[8] * a[5] * a[15] + a[8] * a[7] * a[13] + a[12] * a[5] * a[11] - a[12] * a[7] * a[9];
-			inv[12] = -a[4] * a[9] * a[14] + a[4] * a[10] * a[13] + a[8] * a[5] * a[14] - a[8] * a[6] * a[13] - a[12] * a[5] * a[10] + a[12] * a[6] * a[9];
-			inv[1] = -a[1] * a[10] * a[15] + a[1] * a[11] * a[14] + a[9] * a[2] * a[15] - a[9] * a[3] * a[14] - a[13] * a[2] * a[11] + a[13] * a[3] * a[10];
-			inv[5] = a[0] * a[10] * a[15] - a[0] * a[11] * a[14] - a[8] * a[2] * a[15] + a[8] * a[3] * a[14] + a[12] * a[2] * a[11] - a[12] * a[3] * a[10];
-			inv[9] = -a[0] * a[9] * a[15] + a[0] * a[11] * a[13] + a[8] * a[1] * a[15] - a[8] * a[3] * a[13] - a[12] * a[1] * a[11] + a[12] * a[3] * a[9];
-			inv[13] = a[0] * a[9] * a[14] - a[0] * a[10] * a[13] - a[8] * a[1] * a[14] + a[8] * a[2] * a[13] + a[12] * a[1] * a[10] - a[12] * a[2] * a[9];
-			inv[2] = a[1] * a[6] * a[15] - a[1] * a[7] * a[14] - a[5] * a[2] * a[15] + a[5] * a[3] * a[14] + a[13] * a[2] * a[7] - a[13] * a[3] * a[6];
-			inv[6] = -a[0] * a[6] * a[15] + a[0] * a[7] * a[14] + a[4] * a[2] * a[15] - a[4] * a[3] * a[14] - a[12] * a[2] * a[7] + a[12] * a[3] * a[6];
-			inv[10] = a[0] * a[5] * a[15] - a[0] * a[7] * a[13] - a[4] * a[1] * a[15] + a[4] * a[3] * a[13] + a[12] * a[1] * a[7] - a[12] * a[3] * a[5];
-			inv[14] = -a[0] * a[5] * a[14] + a[0] * a[6] * a[13] + a[4] * a[1] * a[14] - a[4] * a[2] * a[13] - a[12] * a[1] * a[6] + a[12] * a[2] * a[5];
-			inv[3] = -a[1] * a[6] * a[11] + a[1] * a[7] * a[10] + a[5] * a[2] * a[11] - a[5] * a[3] * a[10] - a[9] * a[2] * a[7] + a[9] * a[3] * a[6];
-			inv[7] = a[0] * a[6] * a[11] - a[0] * a[7] * a[10] - a[4] * a[2] * a[11] + a[4] * a[3] * a[10] + a[8] * a[2] * a[7] - a[8] * a[3] * a[6];
-			inv[11] = -a[0] * a[5] * a[11] + a[0] * a[7] * a[9] + a[4] * a[1] * a[11] - a[4] * a[3] * a[9] - a[8] * a[1] * a[7] + a[8] * a[3] * a[5];
-			inv[15] = a[0] * a[5] * a[10] - a[0] * a[6] * a[9] - a[4] * a[1] * a[10] + a[4] * a[2] * a[9] + a[8] * a[1] * a[6] - a[8] * a[2] * a[5];
-			double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
-			if (Math.Abs(det) < 1e-30)
-			{
-				return zero;
-			}
-			double invDet = 1.0 / det;
-			Matrix4x4 r = new Matrix4x4();
-			for (int i = 0; i < 16; i++)
-			{
-				r[i] = (float)(inv[i] * invDet);
-			}
-			return r;
-		}
-
-		public static Matrix4x4 Translate(Vector3 vector)
-		{
-			Matrix4x4 m = identity;
-			m.m03 = vector.x;
-			m.m13 = vector.y;
-			m.m23 = vector.z;
-			return m;
-		}
-
-		public static Matrix4x4 Scale(Vector3 vector)
-		{
-			Matrix4x4 m = identity;
-			m.m00 = vector.x;
-			m.m11 = vector.y;
-			m.m22 = vector.z;
-			return m;
-		}
-
-		public static Matrix4x4 Rotate(Quaternion q)
-		{
-			return TRS(Vector3.zero, q, Vector3.one);
-		}
-
 		/// <summary>Translation * Rotation * Scale.</summary>
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
 		{
@@ -211,96 +106,6 @@ namespace UnityEngine
 				new Vector4(up.x, up.y, up.z, 0f),
 				new Vector4(forward.x, forward.y, forward.z, 0f),
 				new Vector4(pos.x, pos.y, pos.z, 1f));
-		}
-
-		public void SetTRS(Vector3 pos, Quaternion q, Vector3 s)
-		{
-			this = TRS(pos, q, s);
-		}
-
-		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-		{
-			Matrix4x4 m = identity;
-			m.m00 = 2f / (right - left);
-			m.m11 = 2f / (top - bottom);
-			m.m22 = -2f / (zFar - zNear);
-			m.m03 = -(right + left) / (right - left);
-			m.m13 = -(top + bottom) / (top - bottom);
-			m.m23 = -(zFar + zNear) / (zFar - zNear);
-			return m;
-		}
-
-		public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-		{
-			float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-			Matrix4x4 m = zero;
-			m.m00 = f / aspect;
-			m.m11 = f;
-			m.m22 = (zFar + zNear) / (zNear - zFar);
-			m.m23 = 2f * zFar * zNear / (zNear - zFar);
-			m.m32 = -1f;
-			return m;
-		}
-
-		/// <summary>Full projective transform of a point (divides by w).</summary>
-		public Vector3 MultiplyPoint(Vector3 point)
-		{
-			float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-			float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-			float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-			float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-			w = 1f / w;
-			return new Vector3(x * w, y * w, z * w);
-		}
-
-		/// <summary>Affine transform of a point (ignores the bottom row).</summary>
-		public Vector3 MultiplyPoint3x4(Vector3 point)
-		{
-			return new Vector3(
-				m00 * point.x + m01 * point.y + m02 * point.z + m03,
-				m10 * point.x + m11 * point.y + m12 * point.z + m13,
-				m20 * point.x + m21 * point.y + m22 * point.z + m23);
-		}
-
-		/// <summary>Transforms a direction (no translation).</summary>
-		public Vector3 MultiplyVector(Vector3 vector)
-		{
-			return new Vector3(
-				m00 * vector.x + m01 * vector.y + m02 * vector.z,
-				m10 * vector.x + m11 * vector.y + m12 * vector.z,
-				m20 * vector.x + m21 * vector.y + m22 * vector.z);
-		}
-
-		public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
-		{
-			Matrix4x4 r = new Matrix4x4();
-			for (int row = 0; row < 4; row++)
-			{
-				for (int col = 0; col < 4; col++)
-				{
-					r[row, col] = lhs[row, 0] * rhs[0, col] + lhs[row, 1] * rhs[1, col] + lhs[row, 2] * rhs[2, col] + lhs[row, 3] * rhs[3, col];
-				}
-			}
-			return r;
-		}
-
-		public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector)
-		{
-			return new Vector4(
-				lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w,
-				lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
-				lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
-				lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
-		}
-
-		public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
-		{
-			return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-		}
-
-		public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs)
-		{
-			return !(lhs == rhs);
 		}
 
 		public bool Equals(Matrix4x4 other)
@@ -328,11 +133,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F5", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

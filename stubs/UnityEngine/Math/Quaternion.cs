@@ -27,54 +27,13 @@ namespace UnityEngine
 			this.w = w;
 		}
 
-		public float this[int index]
-		{
-			get
-			{
-				switch (index)
-				{
-					case 0: return x;
-					case 1: return y;
-					case 2: return z;
-					case 3: return w;
-					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-				}
-			}
-			set
-			{
-				switch (index)
-				{
-					case 0: x = value; break;
-					case 1: y = value; break;
-					case 2: z = value; break;
-					case 3: w = value; break;
-					default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-				}
-			}
-		}
-
 		public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
-
-		public void Set(float newX, float newY, float newZ, float newW)
-		{
-			x = newX;
-			y = newY;
-			z = newZ;
-			w = newW;
-		}
 
 		/// <summary>The rotation as Euler angles in degrees, each in [0, 360).</summary>
 		public Vector3 eulerAngles
 		{
 			get { return ToEulerDegrees(this); }
 			set { this = Euler(value); }
-		}
-
-		public Quaternion normalized { get { return Normalize(this); } }
-
-		public void Normalize()
-		{
-			this = Normalize(this);
 		}
 
 		public static Quaternion Normalize(Quaternion q)
@@ -102,11 +61,6 @@ namespace UnityEngine
 			return Euler(euler.x, euler.y, euler.z);
 		}
 
-		public void SetEulerAngles(float x, float y, float z)
-		{
-			this = Euler(x, y, z);
-		}
-
 		/// <summary>Rotation of angle degrees around axis.</summary>
 		public static Quaternion AngleAxis(float angle, Vector3 axis)
 		{
@@ -118,26 +72,6 @@ namespace UnityEngine
 			double half = angle * Mathf.Deg2Rad * 0.5;
 			float s = (float)Math.Sin(half);
 			return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-		}
-
-		public void ToAngleAxis(out float angle, out Vector3 axis)
-		{
-			Quaternion q = Normalize(this);
-			if (q.w < 0f)
-			{
-				q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-			}
-			float w = Math.Min(1f, q.w);
-			angle = 2f * (float)Math.Acos(w) * Mathf.Rad2Deg;
-			float s = (float)Math.Sqrt(Math.Max(0f, 1f - w * w));
-			if (s < 1E-4f)
-			{
-				axis = Vector3.right;
-			}
-			else
-			{
-				axis = new Vector3(q.x / s, q.y / s, q.z / s);
-			}
 		}
 
 		public static Quaternion LookRotation(Vector3 forward)
@@ -168,16 +102,6 @@ namespace UnityEngine
 			return FromBasis(r, u, f);
 		}
 
-		public void SetLookRotation(Vector3 view)
-		{
-			this = LookRotation(view);
-		}
-
-		public void SetLookRotation(Vector3 view, Vector3 up)
-		{
-			this = LookRotation(view, up);
-		}
-
 		/// <summary>Rotation that turns fromDirection onto toDirection.</summary>
 		public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
 		{
@@ -205,11 +129,6 @@ namespace UnityEngine
 			return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
 		}
 
-		public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection)
-		{
-			this = FromToRotation(fromDirection, toDirection);
-		}
-
 		public static Quaternion Inverse(Quaternion rotation)
 		{
 			float n = Dot(rotation, rotation);
@@ -218,13 +137,6 @@ namespace UnityEngine
 				return rotation;
 			}
 			return new Quaternion(-rotation.x / n, -rotation.y / n, -rotation.z / n, rotation.w / n);
-		}
-
-		/// <summary>Angle in degrees between two rotations.</summary>
-		public static float Angle(Quaternion a, Quaternion b)
-		{
-			float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-			return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
 		}
 
 		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -257,31 +169,6 @@ namespace UnityEngine
 			return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
 		}
 
-		public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-		{
-			return LerpUnclamped(a, b, Mathf.Clamp01(t));
-		}
-
-		public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-		{
-			if (Dot(a, b) < 0f)
-			{
-				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-			}
-			float s = 1f - t;
-			return Normalize(new Quaternion(a.x * s + b.x * t, a.y * s + b.y * t, a.z * s + b.z * t, a.w * s + b.w * t));
-		}
-
-		public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-		{
-			float angle = Angle(from, to);
-			if (angle == 0f)
-			{
-				return to;
-			}
-			return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
-		}
-
 		public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
 		{
 			return new Quaternion(
@@ -310,22 +197,6 @@ namespace UnityEngine
 				(1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
 				(xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
 				(xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
-		}
-
-		private static bool IsEqualUsingDot(float dot)
-		{
-			return dot > 1f - kEpsilon;
-		}
-
-		/// <summary>Approximate equality as in Unity: the two rotations are (almost) the same.</summary>
-		public static bool operator ==(Quaternion lhs, Quaternion rhs)
-		{
-			return IsEqualUsingDot(Dot(lhs, rhs));
-		}
-
-		public static bool operator !=(Quaternion lhs, Quaternion rhs)
-		{
-			return !(lhs == rhs);
 		}
 
 		private static Quaternion FromEulerRadians(float ex, float ey, float ez)
@@ -450,11 +321,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F1", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

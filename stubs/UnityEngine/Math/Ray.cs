@@ -41,11 +41,6 @@ namespace UnityEngine
 			return ToString("F1", CultureInfo.InvariantCulture);
 		}
 
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
-		}
-
 		public string ToString(string format, IFormatProvider formatProvider)
 		{
 			return "Origin: " + m_Origin.ToString(format, formatProvider) + ", Dir: " + m_Direction.ToString(format, formatProvider);

@@ -39,35 +39,10 @@ namespace UnityEngine
 			m_Height = source.m_Height;
 		}
 
-		public static Rect zero { get { return new Rect(0f, 0f, 0f, 0f); } }
-
-		public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
-		{
-			return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-		}
-
-		public void Set(float x, float y, float width, float height)
-		{
-			m_XMin = x;
-			m_YMin = y;
-			m_Width = width;
-			m_Height = height;
-		}
-
 		public float x { get { return m_XMin; } set { m_XMin = value; } }
 		public float y { get { return m_YMin; } set { m_YMin = value; } }
 		public float width { get { return m_Width; } set { m_Width = value; } }
 		public float height { get { return m_Height; } set { m_Height = value; } }
-
-		public Vector2 position
-		{
-			get { return new Vector2(m_XMin, m_YMin); }
-			set
-			{
-				m_XMin = value.x;
-				m_YMin = value.y;
-			}
-		}
 
 		public Vector2 center
 		{
@@ -86,16 +61,6 @@ namespace UnityEngine
 			{
 				xMin = value.x;
 				yMin = value.y;
-			}
-		}
-
-		public Vector2 max
-		{
-			get { return new Vector2(xMax, yMax); }
-			set
-			{
-				xMax = value.x;
-				yMax = value.y;
 			}
 		}
 
@@ -145,55 +110,6 @@ namespace UnityEngine
 			set { m_Height = value - m_YMin; }
 		}
 
-		public bool Contains(Vector2 point)
-		{
-			return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-		}
-
-		public bool Contains(Vector3 point)
-		{
-			return Contains(new Vector2(point.x, point.y));
-		}
-
-		public bool Contains(Vector3 point, bool allowInverse)
-		{
-			return Contains(point);
-		}
-
-		public bool Overlaps(Rect other)
-		{
-			return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-		}
-
-		public bool Overlaps(Rect other, bool allowInverse)
-		{
-			return Overlaps(other);
-		}
-
-		public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates)
-		{
-			return new Vector2(
-				Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x),
-				Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
-		}
-
-		public static Vector2 PointToNormalized(Rect rectangle, Vector2 point)
-		{
-			return new Vector2(
-				Mathf.InverseLerp(rectangle.x, rectangle.xMax, point.x),
-				Mathf.InverseLerp(rectangle.y, rectangle.yMax, point.y));
-		}
-
-		public static bool operator ==(Rect lhs, Rect rhs)
-		{
-			return lhs.m_XMin == rhs.m_XMin && lhs.m_YMin == rhs.m_YMin && lhs.m_Width == rhs.m_Width && lhs.m_Height == rhs.m_Height;
-		}
-
-		public static bool operator !=(Rect lhs, Rect rhs)
-		{
-			return !(lhs == rhs);
-		}
-
 		public bool Equals(Rect other)
 		{
 			return m_XMin.Equals(other.m_XMin) && m_YMin.Equals(other.m_YMin) && m_Width.Equals(other.m_Width) && m_Height.Equals(other.m_Height);
@@ -212,11 +128,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F2", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

@@ -10,12 +10,6 @@ namespace UnityEngine
 	[Serializable]
 	public struct Vector2 : IEquatable<Vector2>, IFormattable
 	{
-		/// <summary>Smallest length treated as non-zero by Normalize.</summary>
-		public const float kEpsilon = 1E-05f;
-
-		/// <summary>Squared-length threshold below which a vector counts as zero for angles.</summary>
-		public const float kEpsilonNormalSqrt = 1E-15f;
-
 		public float x;
 		public float y;
 
@@ -49,25 +43,9 @@ namespace UnityEngine
 
 		public static Vector2 zero { get { return new Vector2(0f, 0f); } }
 		public static Vector2 one { get { return new Vector2(1f, 1f); } }
-		public static Vector2 up { get { return new Vector2(0f, 1f); } }
-		public static Vector2 down { get { return new Vector2(0f, -1f); } }
-		public static Vector2 left { get { return new Vector2(-1f, 0f); } }
-		public static Vector2 right { get { return new Vector2(1f, 0f); } }
-		public static Vector2 positiveInfinity { get { return new Vector2(float.PositiveInfinity, float.PositiveInfinity); } }
-		public static Vector2 negativeInfinity { get { return new Vector2(float.NegativeInfinity, float.NegativeInfinity); } }
 
 		public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
 		public float sqrMagnitude { get { return x * x + y * y; } }
-
-		public Vector2 normalized
-		{
-			get
-			{
-				Vector2 v = this;
-				v.Normalize();
-				return v;
-			}
-		}
 
 		public void Set(float newX, float newY)
 		{
@@ -75,43 +53,9 @@ namespace UnityEngine
 			y = newY;
 		}
 
-		public void Normalize()
-		{
-			float mag = magnitude;
-			if (mag > kEpsilon)
-			{
-				this = this / mag;
-			}
-			else
-			{
-				this = zero;
-			}
-		}
-
-		public void Scale(Vector2 scale)
-		{
-			x *= scale.x;
-			y *= scale.y;
-		}
-
 		public static Vector2 Scale(Vector2 a, Vector2 b)
 		{
 			return new Vector2(a.x * b.x, a.y * b.y);
-		}
-
-		public static float Dot(Vector2 lhs, Vector2 rhs)
-		{
-			return lhs.x * rhs.x + lhs.y * rhs.y;
-		}
-
-		public static float SqrMagnitude(Vector2 a)
-		{
-			return a.x * a.x + a.y * a.y;
-		}
-
-		public static float Distance(Vector2 a, Vector2 b)
-		{
-			return (a - b).magnitude;
 		}
 
 		public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
@@ -125,89 +69,6 @@ namespace UnityEngine
 			return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 		}
 
-		public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-		{
-			Vector2 delta = target - current;
-			float sqrDist = delta.sqrMagnitude;
-			if (sqrDist == 0f || (maxDistanceDelta >= 0f && sqrDist <= maxDistanceDelta * maxDistanceDelta))
-			{
-				return target;
-			}
-			float dist = (float)Math.Sqrt(sqrDist);
-			return current + delta / dist * maxDistanceDelta;
-		}
-
-		public static Vector2 ClampMagnitude(Vector2 vector, float maxLength)
-		{
-			float sqr = vector.sqrMagnitude;
-			if (sqr > maxLength * maxLength)
-			{
-				float mag = (float)Math.Sqrt(sqr);
-				return vector / mag * maxLength;
-			}
-			return vector;
-		}
-
-		/// <summary>Unsigned angle in degrees between two vectors.</summary>
-		public static float Angle(Vector2 from, Vector2 to)
-		{
-			float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-			if (denominator < kEpsilonNormalSqrt)
-			{
-				return 0f;
-			}
-			float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-			return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-		}
-
-		/// <summary>Signed angle in degrees from one vector to the other (counter-clockwise positive).</summary>
-		public static float SignedAngle(Vector2 from, Vector2 to)
-		{
-			float unsigned = Angle(from, to);
-			float sign = (from.x * to.y - from.y * to.x) < 0f ? -1f : 1f;
-			return unsigned * sign;
-		}
-
-		public static Vector2 Perpendicular(Vector2 inDirection)
-		{
-			return new Vector2(-inDirection.y, inDirection.x);
-		}
-
-		public static Vector2 Reflect(Vector2 inDirection, Vector2 inNormal)
-		{
-			float factor = -2f * Dot(inNormal, inDirection);
-			return new Vector2(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y);
-		}
-
-		public static Vector2 Min(Vector2 lhs, Vector2 rhs)
-		{
-			return new Vector2(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y));
-		}
-
-		public static Vector2 Max(Vector2 lhs, Vector2 rhs)
-		{
-			return new Vector2(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y));
-		}
-
-		public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-		}
-
-		public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-		}
-
-		/// <summary>Critically damped spring towards target, with the speed limit on the vector length.</summary>
-		public static Vector2 SmoothDamp(Vector2 current, Vector2 target, ref Vector2 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-		{
-			Vector3 velocity = currentVelocity;
-			Vector3 result = Vector3.SmoothDamp(current, target, ref velocity, smoothTime, maxSpeed, deltaTime);
-			currentVelocity = velocity;
-			return result;
-		}
-
 		public static Vector2 operator +(Vector2 a, Vector2 b)
 		{
 			return new Vector2(a.x + b.x, a.y + b.y);
@@ -218,27 +79,12 @@ namespace UnityEngine
 			return new Vector2(a.x - b.x, a.y - b.y);
 		}
 
-		public static Vector2 operator *(Vector2 a, Vector2 b)
-		{
-			return new Vector2(a.x * b.x, a.y * b.y);
-		}
-
-		public static Vector2 operator /(Vector2 a, Vector2 b)
-		{
-			return new Vector2(a.x / b.x, a.y / b.y);
-		}
-
 		public static Vector2 operator -(Vector2 a)
 		{
 			return new Vector2(-a.x, -a.y);
 		}
 
 		public static Vector2 operator *(Vector2 a, float d)
-		{
-			return new Vector2(a.x * d, a.y * d);
-		}
-
-		public static Vector2 operator *(float d, Vector2 a)
 		{
 			return new Vector2(a.x * d, a.y * d);
 		}
@@ -289,11 +135,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F1", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

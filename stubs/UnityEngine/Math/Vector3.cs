@@ -13,9 +13,6 @@ namespace UnityEngine
 		/// <summary>Smallest length treated as non-zero by Normalize and friends.</summary>
 		public const float kEpsilon = 1E-05f;
 
-		/// <summary>Squared-distance threshold used by == and !=.</summary>
-		public const float kEpsilonNormalSqrt = 1E-15f;
-
 		public float x;
 		public float y;
 		public float z;
@@ -61,36 +58,12 @@ namespace UnityEngine
 		public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
 		public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
 		public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
-		public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
-		public static Vector3 left { get { return new Vector3(-1f, 0f, 0f); } }
 		public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
 		public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
-		public static Vector3 back { get { return new Vector3(0f, 0f, -1f); } }
-		public static Vector3 positiveInfinity { get { return new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity); } }
-		public static Vector3 negativeInfinity { get { return new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity); } }
 
 		public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
 		public float sqrMagnitude { get { return x * x + y * y + z * z; } }
 		public Vector3 normalized { get { return Normalize(this); } }
-
-		public void Set(float newX, float newY, float newZ)
-		{
-			x = newX;
-			y = newY;
-			z = newZ;
-		}
-
-		public void Normalize()
-		{
-			this = Normalize(this);
-		}
-
-		public void Scale(Vector3 scale)
-		{
-			x *= scale.x;
-			y *= scale.y;
-			z *= scale.z;
-		}
 
 		public static Vector3 Normalize(Vector3 value)
 		{
@@ -105,11 +78,6 @@ namespace UnityEngine
 		public static float Magnitude(Vector3 vector)
 		{
 			return (float)Math.Sqrt(vector.x * vector.x + vector.y * vector.y + vector.z * vector.z);
-		}
-
-		public static float SqrMagnitude(Vector3 vector)
-		{
-			return vector.x * vector.x + vector.y * vector.y + vector.z * vector.z;
 		}
 
 		public static Vector3 Scale(Vector3 a, Vector3 b)
@@ -146,18 +114,6 @@ namespace UnityEngine
 			return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
 		}
 
-		public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-		{
-			Vector3 delta = target - current;
-			float sqrDist = delta.sqrMagnitude;
-			if (sqrDist == 0f || (maxDistanceDelta >= 0f && sqrDist <= maxDistanceDelta * maxDistanceDelta))
-			{
-				return target;
-			}
-			float dist = (float)Math.Sqrt(sqrDist);
-			return current + delta / dist * maxDistanceDelta;
-		}
-
 		public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
 		{
 			float sqr = vector.sqrMagnitude;
@@ -169,52 +125,6 @@ namespace UnityEngine
 			return vector;
 		}
 
-		/// <summary>Unsigned angle in degrees between two vectors.</summary>
-		public static float Angle(Vector3 from, Vector3 to)
-		{
-			float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-			if (denominator < kEpsilonNormalSqrt)
-			{
-				return 0f;
-			}
-			float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-			return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-		}
-
-		/// <summary>Signed angle in degrees from one vector to another around an axis.</summary>
-		public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-		{
-			float unsigned = Angle(from, to);
-			float sign = Dot(axis, Cross(from, to)) < 0f ? -1f : 1f;
-			return unsigned * sign;
-		}
-
-		public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-		{
-			float sqr = Dot(onNormal, onNormal);
-			if (sqr < Mathf.Epsilon)
-			{
-				return zero;
-			}
-			return onNormal * (Dot(vector, onNormal) / sqr);
-		}
-
-		public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-		{
-			float sqr = Dot(planeNormal, planeNormal);
-			if (sqr < Mathf.Epsilon)
-			{
-				return vector;
-			}
-			return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
-		}
-
-		public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal)
-		{
-			float factor = -2f * Dot(inNormal, inDirection);
-			return new Vector3(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y, factor * inNormal.z + inDirection.z);
-		}
-
 		public static Vector3 Min(Vector3 lhs, Vector3 rhs)
 		{
 			return new Vector3(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y), Math.Min(lhs.z, rhs.z));
@@ -223,78 +133,6 @@ namespace UnityEngine
 		public static Vector3 Max(Vector3 lhs, Vector3 rhs)
 		{
 			return new Vector3(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y), Math.Max(lhs.z, rhs.z));
-		}
-
-		/// <summary>Spherical interpolation of direction and linear interpolation of length, t clamped to [0,1].</summary>
-		public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-		{
-			return SlerpUnclamped(a, b, Mathf.Clamp01(t));
-		}
-
-		public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
-		{
-			float magA = a.magnitude;
-			float magB = b.magnitude;
-			if (magA < kEpsilon || magB < kEpsilon)
-			{
-				return LerpUnclamped(a, b, t);
-			}
-			Vector3 dirA = a / magA;
-			Vector3 dirB = b / magB;
-			float dot = Mathf.Clamp(Dot(dirA, dirB), -1f, 1f);
-			float theta = (float)Math.Acos(dot);
-			float length = magA + (magB - magA) * t;
-			if (theta < 1E-4f)
-			{
-				return LerpUnclamped(dirA, dirB, t).normalized * length;
-			}
-			if (Math.PI - theta < 1E-4f)
-			{
-				// Opposite directions: rotate around any axis perpendicular to a.
-				Vector3 axis = Cross(dirA, right);
-				if (axis.sqrMagnitude < kEpsilon)
-				{
-					axis = Cross(dirA, up);
-				}
-				return Quaternion.AngleAxis(theta * t * Mathf.Rad2Deg, axis.normalized) * dirA * length;
-			}
-			float sinTheta = (float)Math.Sin(theta);
-			float wa = (float)Math.Sin((1f - t) * theta) / sinTheta;
-			float wb = (float)Math.Sin(t * theta) / sinTheta;
-			return (dirA * wa + dirB * wb) * length;
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-		}
-
-		/// <summary>Critically damped spring towards target; per-axis like Mathf.SmoothDamp but with the speed limit on the vector length.</summary>
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-		{
-			smoothTime = Math.Max(0.0001f, smoothTime);
-			float omega = 2f / smoothTime;
-			float xd = omega * deltaTime;
-			float exp = 1f / (1f + xd + 0.48f * xd * xd + 0.235f * xd * xd * xd);
-			Vector3 change = current - target;
-			Vector3 originalTo = target;
-			float maxChange = maxSpeed * smoothTime;
-			change = ClampMagnitude(change, maxChange);
-			target = current - change;
-			Vector3 temp = (currentVelocity + change * omega) * deltaTime;
-			currentVelocity = (currentVelocity - temp * omega) * exp;
-			Vector3 output = target + (change + temp) * exp;
-			if (Dot(originalTo - current, output - originalTo) > 0f)
-			{
-				output = originalTo;
-				currentVelocity = deltaTime > 0f ? (output - originalTo) / deltaTime : zero;
-			}
-			return output;
 		}
 
 		public static Vector3 operator +(Vector3 a, Vector3 b)
@@ -379,11 +217,6 @@ namespace UnityEngine
 		public override string ToString()
 		{
 			return ToString("F1", CultureInfo.InvariantCulture);
-		}
-
-		public string ToString(string format)
-		{
-			return ToString(format, CultureInfo.InvariantCulture);
 		}
 
 		public string ToString(string format, IFormatProvider formatProvider)

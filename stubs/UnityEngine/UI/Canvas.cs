@@ -32,29 +32,11 @@ namespace UnityEngine
 		/// <summary>Sorting layer id.</summary>
 		public int sortingLayerID { get; set; }
 
-		/// <summary>Sorting layer name.</summary>
-		public string sortingLayerName { get; set; } = "Default";
-
 		/// <summary>Whether a nested canvas sorts on its own.</summary>
 		public bool overrideSorting { get; set; }
 
-		/// <summary>Whether the canvas snaps to pixels.</summary>
-		public bool pixelPerfect { get; set; }
-
-		/// <summary>Distance of a camera-space canvas from its camera.</summary>
-		public float planeDistance { get; set; } = 100f;
-
-		/// <summary>Scale applied to the canvas.</summary>
-		public float scaleFactor { get; set; } = 1f;
-
 		/// <summary>Pixels per unit of sprites at scale 1.</summary>
 		public float referencePixelsPerUnit { get; set; } = 100f;
-
-		/// <summary>True when no parent canvas exists.</summary>
-		public bool isRootCanvas
-		{
-			get { return ParentCanvas() == null; }
-		}
 
 		/// <summary>The outermost canvas this one is under (itself when it is the root).</summary>
 		public Canvas rootCanvas
@@ -105,11 +87,6 @@ namespace UnityEngine
 			}
 			return null;
 		}
-
-		/// <summary>Forces layout and geometry updates; nothing to do here.</summary>
-		public static void ForceUpdateCanvases()
-		{
-		}
 	}
 
 	/// <summary>
@@ -117,9 +94,6 @@ namespace UnityEngine
 	/// </summary>
 	public sealed class CanvasGroup : Behaviour, ICanvasRaycastFilter
 	{
-		/// <summary>Opacity of the group.</summary>
-		public float alpha { get; set; } = 1f;
-
 		/// <summary>Whether Selectables under the group can be used.</summary>
 		public bool interactable { get; set; } = true;
 
@@ -216,12 +190,6 @@ namespace UnityEngine
 		}
 
 		/// <summary>True when the screen point lies inside the rectangle (edges included).</summary>
-		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
-		{
-			return RectangleContainsScreenPoint(rect, screenPoint, null);
-		}
-
-		/// <summary>True when the screen point lies inside the rectangle (edges included).</summary>
 		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
 		{
 			Vector2 local;
@@ -231,22 +199,6 @@ namespace UnityEngine
 			}
 			Rect r = rect.rect;
 			return local.x >= r.x && local.y >= r.y && local.x <= r.x + r.width && local.y <= r.y + r.height;
-		}
-
-		/// <summary>Pixel snapping of a point; the stand-in returns it rounded to whole pixels.</summary>
-		public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas)
-		{
-			if (canvas == null || !canvas.pixelPerfect)
-			{
-				return point;
-			}
-			return new Vector2(Mathf.Round(point.x), Mathf.Round(point.y));
-		}
-
-		/// <summary>The rect of a RectTransform; no pixel snapping in the stand-in.</summary>
-		public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas)
-		{
-			return rectTransform.rect;
 		}
 	}
 }
@@ -290,17 +242,6 @@ namespace UnityEngine.Sprites
 			float w = sprite.texture.width;
 			float h = sprite.texture.height;
 			return new Vector4(r.x / w, r.y / h, (r.x + r.width) / w, (r.y + r.height) / h);
-		}
-
-		/// <summary>Minimum size of a sliced sprite (its borders).</summary>
-		public static Vector2 GetMinSize(Sprite sprite)
-		{
-			if (sprite == null)
-			{
-				return Vector2.zero;
-			}
-			Vector4 border = sprite.border;
-			return new Vector2(border.x + border.z, border.y + border.w);
 		}
 	}
 }

@@ -29,12 +29,6 @@ namespace UnityEngine.EventSystems
 			get { return int.MinValue; }
 		}
 
-		/// <summary>Render order priority between raycasters.</summary>
-		public virtual int renderOrderPriority
-		{
-			get { return int.MinValue; }
-		}
-
 		/// <inheritdoc/>
 		protected override void OnEnable()
 		{

@@ -17,12 +17,6 @@ namespace UnityEngine.EventSystems
 			m_Used = false;
 		}
 
-		/// <summary>Marks the event as used.</summary>
-		public virtual void Use()
-		{
-			m_Used = true;
-		}
-
 		/// <summary>True once a handler used the event.</summary>
 		public virtual bool used
 		{
@@ -41,12 +35,6 @@ namespace UnityEngine.EventSystems
 		public BaseEventData(EventSystem eventSystem)
 		{
 			m_EventSystem = eventSystem;
-		}
-
-		/// <summary>The input module of the event system.</summary>
-		public BaseInputModule currentInputModule
-		{
-			get { return m_EventSystem != null ? m_EventSystem.currentInputModule : null; }
 		}
 
 		/// <summary>The event system's selected object.</summary>
@@ -140,9 +128,6 @@ namespace UnityEngine.EventSystems
 		/// <summary>Screen position of the last press.</summary>
 		public Vector2 pressPosition { get; set; }
 
-		/// <summary>World position of the press raycast.</summary>
-		public Vector3 pointerPressWorldPosition { get; set; }
-
 		/// <summary>Time of the last click.</summary>
 		public float clickTime { get; set; }
 
@@ -174,12 +159,6 @@ namespace UnityEngine.EventSystems
 				lastPress = m_PointerPress;
 				m_PointerPress = value;
 			}
-		}
-
-		/// <summary>Camera of the raycaster under the pointer.</summary>
-		public Camera enterEventCamera
-		{
-			get { return pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera; }
 		}
 
 		/// <summary>Camera of the raycaster hit at press time.</summary>
@@ -252,21 +231,6 @@ namespace UnityEngine.EventSystems
 		public bool isValid
 		{
 			get { return module != null && gameObject != null; }
-		}
-
-		/// <summary>Clears the hit.</summary>
-		public void Clear()
-		{
-			m_GameObject = null;
-			module = null;
-			distance = 0f;
-			index = 0f;
-			depth = 0;
-			sortingLayer = 0;
-			sortingOrder = 0;
-			worldPosition = Vector3.zero;
-			worldNormal = Vector3.up;
-			screenPosition = Vector2.zero;
 		}
 
 		/// <inheritdoc/>

@@ -34,9 +34,6 @@ namespace UnityEngine.EventSystems
 			}
 		}
 
-		/// <summary>Whether move/submit/cancel events are sent.</summary>
-		public bool sendNavigationEvents = true;
-
 		/// <summary>Pixels a pointer must move before a drag starts.</summary>
 		public int pixelDragThreshold = 5;
 
@@ -49,22 +46,10 @@ namespace UnityEngine.EventSystems
 			get { return m_CurrentSelected; }
 		}
 
-		/// <summary>The input module that ran last.</summary>
-		public BaseInputModule currentInputModule
-		{
-			get { return m_CurrentInputModule; }
-		}
-
 		/// <summary>True while a selection change is being sent.</summary>
 		public bool alreadySelecting
 		{
 			get { return m_SelectionGuard; }
-		}
-
-		/// <summary>Whether the application has focus; always true here.</summary>
-		public bool isFocused
-		{
-			get { return true; }
 		}
 
 		/// <inheritdoc/>
@@ -183,18 +168,6 @@ namespace UnityEngine.EventSystems
 				return b.depth.CompareTo(a.depth);
 			}
 			return a.distance.CompareTo(b.distance);
-		}
-
-		/// <summary>True when the mouse pointer is over an event-system object.</summary>
-		public bool IsPointerOverGameObject()
-		{
-			return IsPointerOverGameObject(PointerInputModule.kMouseLeftId);
-		}
-
-		/// <summary>True when the given pointer is over an event-system object.</summary>
-		public bool IsPointerOverGameObject(int pointerId)
-		{
-			return m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
 		}
 
 		/// <summary>Runs one frame of the first enabled, supported input module on this object.</summary>

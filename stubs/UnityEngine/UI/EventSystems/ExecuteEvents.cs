@@ -109,18 +109,6 @@ namespace UnityEngine.EventSystems
 			get { return (h, d) => h.OnDeselect(d); }
 		}
 
-		/// <summary>Submitted.</summary>
-		public static EventFunction<ISubmitHandler> submitHandler
-		{
-			get { return (h, d) => h.OnSubmit(d); }
-		}
-
-		/// <summary>Cancelled.</summary>
-		public static EventFunction<ICancelHandler> cancelHandler
-		{
-			get { return (h, d) => h.OnCancel(d); }
-		}
-
 		static bool ShouldSendToComponent(Component component)
 		{
 			Behaviour behaviour = component as Behaviour;

@@ -112,11 +112,4 @@ namespace UnityEngine.EventSystems
 		/// <summary>Called on submit.</summary>
 		void OnSubmit(BaseEventData eventData);
 	}
-
-	/// <summary>Receives the cancel action.</summary>
-	public interface ICancelHandler : IEventSystemHandler
-	{
-		/// <summary>Called on cancel.</summary>
-		void OnCancel(BaseEventData eventData);
-	}
 }

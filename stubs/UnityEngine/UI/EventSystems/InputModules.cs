@@ -36,12 +36,6 @@ namespace UnityEngine.EventSystems
 			return true;
 		}
 
-		/// <summary>Whether the module wants to become active.</summary>
-		public virtual bool ShouldActivateModule()
-		{
-			return enabled && gameObject.activeInHierarchy;
-		}
-
 		/// <summary>Called when the module becomes the active one.</summary>
 		public virtual void ActivateModule()
 		{
@@ -161,9 +155,6 @@ namespace UnityEngine.EventSystems
 		/// <summary>Pointer id of the middle mouse button.</summary>
 		public const int kMouseMiddleId = -3;
 
-		/// <summary>Pointer id of a touch faked from the mouse.</summary>
-		public const int kFakeTouchesId = -4;
-
 		/// <summary>Pointer data by pointer id.</summary>
 		protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
 
@@ -274,12 +265,6 @@ namespace UnityEngine.EventSystems
 				return PointerEventData.FramePressState.Released;
 			}
 			return PointerEventData.FramePressState.NotChanged;
-		}
-
-		/// <summary>The mouse state this frame: one pointer per button, all at Input.mousePosition.</summary>
-		protected virtual MouseState GetMousePointerEventData()
-		{
-			return GetMousePointerEventData(0);
 		}
 
 		/// <summary>The mouse state this frame: one pointer per button, all at Input.mousePosition.</summary>
@@ -584,32 +569,6 @@ namespace UnityEngine.EventSystems
 		{
 			readonly List<ButtonState> m_TrackedButtons = new List<ButtonState>();
 
-			/// <summary>True when any button went down this frame.</summary>
-			public bool AnyPressesThisFrame()
-			{
-				foreach (ButtonState state in m_TrackedButtons)
-				{
-					if (state.eventData.PressedThisFrame())
-					{
-						return true;
-					}
-				}
-				return false;
-			}
-
-			/// <summary>True when any button went up this frame.</summary>
-			public bool AnyReleasesThisFrame()
-			{
-				foreach (ButtonState state in m_TrackedButtons)
-				{
-					if (state.eventData.ReleasedThisFrame())
-					{
-						return true;
-					}
-				}
-				return false;
-			}
-
 			/// <summary>The state of a button (created on first use).</summary>
 			public ButtonState GetButtonState(PointerEventData.InputButton button)
 			{
@@ -645,21 +604,6 @@ namespace UnityEngine.EventSystems
 	/// </summary>
 	public class StandaloneInputModule : PointerInputModule
 	{
-		/// <summary>Name of the horizontal axis (kept as data).</summary>
-		public string horizontalAxis = "Horizontal";
-
-		/// <summary>Name of the vertical axis (kept as data).</summary>
-		public string verticalAxis = "Vertical";
-
-		/// <summary>Name of the submit button (kept as data).</summary>
-		public string submitButton = "Submit";
-
-		/// <summary>Name of the cancel button (kept as data).</summary>
-		public string cancelButton = "Cancel";
-
-		/// <summary>Whether the module runs even when touch or mouse is absent.</summary>
-		public bool forceModuleActive;
-
 		/// <summary>Sends the per-frame update to the selected object.</summary>
 		protected bool SendUpdateEventToSelectedObject()
 		{
@@ -688,9 +632,6 @@ namespace UnityEngine.EventSystems
 	/// </summary>
 	public class TouchInputModule : PointerInputModule
 	{
-		/// <summary>Whether the module runs on platforms without touch.</summary>
-		public bool forceModuleActive;
-
 		/// <inheritdoc/>
 		public override void Process()
 		{

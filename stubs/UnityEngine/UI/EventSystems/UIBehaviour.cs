@@ -36,41 +36,5 @@ namespace UnityEngine.EventSystems
 		{
 			return isActiveAndEnabled;
 		}
-
-		/// <summary>True once the component has been destroyed.</summary>
-		public bool IsDestroyed()
-		{
-			return this == null;
-		}
-
-		/// <summary>Called when the RectTransform's size changes.</summary>
-		protected virtual void OnRectTransformDimensionsChange()
-		{
-		}
-
-		/// <summary>Called before the parent changes.</summary>
-		protected virtual void OnBeforeTransformParentChanged()
-		{
-		}
-
-		/// <summary>Called after the parent changed.</summary>
-		protected virtual void OnTransformParentChanged()
-		{
-		}
-
-		/// <summary>Called after animation changed properties.</summary>
-		protected virtual void OnDidApplyAnimationProperties()
-		{
-		}
-
-		/// <summary>Called when a parent CanvasGroup changed.</summary>
-		protected virtual void OnCanvasGroupChanged()
-		{
-		}
-
-		/// <summary>Called when the parent Canvas changed.</summary>
-		protected virtual void OnCanvasHierarchyChanged()
-		{
-		}
 	}
 }

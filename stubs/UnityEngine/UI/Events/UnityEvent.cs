@@ -15,21 +15,6 @@ namespace UnityEngine.Events
 	public delegate void UnityAction<T0>(T0 arg0);
 
 	/// <summary>
-	/// A callback with two arguments.
-	/// </summary>
-	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
-	/// <summary>
-	/// A callback with three arguments.
-	/// </summary>
-	public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-
-	/// <summary>
-	/// A callback with four arguments.
-	/// </summary>
-	public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
-
-	/// <summary>
 	/// Base of every UnityEvent: holds the runtime listeners in the order they were added.
 	/// There are no persistent (editor-set) listeners in the stand-in.
 	/// </summary>
@@ -42,18 +27,6 @@ namespace UnityEngine.Events
 		public void RemoveAllListeners()
 		{
 			calls.Clear();
-		}
-
-		/// <summary>Number of editor-set listeners; always 0 here.</summary>
-		public int GetPersistentEventCount()
-		{
-			return 0;
-		}
-
-		/// <summary>Number of runtime listeners (stand-in helper for hosts and tests).</summary>
-		public int GetListenerCount()
-		{
-			return calls.Count;
 		}
 
 		/// <summary>Adds a listener; null is ignored.</summary>
@@ -122,46 +95,12 @@ namespace UnityEngine.Events
 			AddCall(call);
 		}
 
-		/// <summary>Removes a runtime listener.</summary>
-		public void RemoveListener(UnityAction<T0> call)
-		{
-			RemoveCall(call);
-		}
-
 		/// <summary>Calls every listener in order.</summary>
 		public void Invoke(T0 arg0)
 		{
 			foreach (Delegate d in GetCalls())
 			{
 				((UnityAction<T0>)d)(arg0);
-			}
-		}
-	}
-
-	/// <summary>
-	/// An event with two arguments.
-	/// </summary>
-	[Serializable]
-	public class UnityEvent<T0, T1> : UnityEventBase
-	{
-		/// <summary>Adds a runtime listener.</summary>
-		public void AddListener(UnityAction<T0, T1> call)
-		{
-			AddCall(call);
-		}
-
-		/// <summary>Removes a runtime listener.</summary>
-		public void RemoveListener(UnityAction<T0, T1> call)
-		{
-			RemoveCall(call);
-		}
-
-		/// <summary>Calls every listener in order.</summary>
-		public void Invoke(T0 arg0, T1 arg1)
-		{
-			foreach (Delegate d in GetCalls())
-			{
-				((UnityAction<T0, T1>)d)(arg0, arg1);
 			}
 		}
 	}

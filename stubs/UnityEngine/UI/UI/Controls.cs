@@ -35,12 +35,6 @@ namespace UnityEngine.UI
 		float m_Value;
 		SliderEvent m_OnValueChanged = new SliderEvent();
 
-		/// <summary>The fill graphic's rect (kept as state).</summary>
-		public RectTransform fillRect { get; set; }
-
-		/// <summary>The handle's rect (kept as state).</summary>
-		public RectTransform handleRect { get; set; }
-
 		/// <summary>Direction the value grows in.</summary>
 		public Direction direction { get; set; } = Direction.LeftToRight;
 
@@ -74,21 +68,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Whether the value is rounded to whole numbers.</summary>
-		public bool wholeNumbers
-		{
-			get { return m_WholeNumbers; }
-			set
-			{
-				if (m_WholeNumbers == value)
-				{
-					return;
-				}
-				m_WholeNumbers = value;
-				Set(m_Value, true);
-			}
-		}
-
 		/// <summary>The value, clamped to minValue..maxValue (and rounded when wholeNumbers).</summary>
 		public virtual float value
 		{
@@ -108,19 +87,6 @@ namespace UnityEngine.UI
 				return Mathf.InverseLerp(minValue, maxValue, value);
 			}
 			set { this.value = Mathf.Lerp(minValue, maxValue, value); }
-		}
-
-		/// <summary>Invoked with the new value when it changes.</summary>
-		public SliderEvent onValueChanged
-		{
-			get { return m_OnValueChanged; }
-			set { m_OnValueChanged = value; }
-		}
-
-		/// <summary>Sets the value without invoking onValueChanged.</summary>
-		public void SetValueWithoutNotify(float input)
-		{
-			Set(input, false);
 		}
 
 		float ClampValue(float input)
@@ -289,17 +255,6 @@ namespace UnityEngine.UI
 		/// <summary>Caret position (kept as state).</summary>
 		public int caretPosition { get; set; }
 
-		/// <summary>The Text that shows the field's content.</summary>
-		public Text textComponent
-		{
-			get { return m_TextComponent; }
-			set
-			{
-				m_TextComponent = value;
-				UpdateLabel();
-			}
-		}
-
 		/// <summary>Most characters allowed; 0 means no limit.</summary>
 		public int characterLimit
 		{
@@ -314,13 +269,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Invoked with the text when editing ends.</summary>
-		public SubmitEvent onEndEdit
-		{
-			get { return m_OnEndEdit; }
-			set { m_OnEndEdit = value; }
-		}
-
 		/// <summary>Invoked with the new text when it changes.</summary>
 		public OnChangeEvent onValueChanged
 		{
@@ -328,23 +276,11 @@ namespace UnityEngine.UI
 			set { m_OnValueChanged = value; }
 		}
 
-		/// <summary>True while the field is being edited.</summary>
-		public bool isFocused
-		{
-			get { return m_Focused; }
-		}
-
 		/// <summary>The text; a new value (cut to characterLimit) invokes onValueChanged.</summary>
 		public string text
 		{
 			get { return m_Text; }
 			set { SetText(value, true); }
-		}
-
-		/// <summary>Sets the text without invoking onValueChanged.</summary>
-		public void SetTextWithoutNotify(string input)
-		{
-			SetText(input, false);
 		}
 
 		void SetText(string value, bool sendCallback)

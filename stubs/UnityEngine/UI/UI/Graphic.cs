@@ -97,30 +97,6 @@ namespace UnityEngine.UI
 			m_Indices.Clear();
 		}
 
-		/// <summary>Number of vertices.</summary>
-		public int currentVertCount
-		{
-			get { return m_Vertices.Count; }
-		}
-
-		/// <summary>Number of triangle indices.</summary>
-		public int currentIndexCount
-		{
-			get { return m_Indices.Count; }
-		}
-
-		/// <summary>Copies out a vertex.</summary>
-		public void PopulateUIVertex(ref UIVertex vertex, int i)
-		{
-			vertex = m_Vertices[i];
-		}
-
-		/// <summary>Replaces a vertex.</summary>
-		public void SetUIVertex(UIVertex vertex, int i)
-		{
-			m_Vertices[i] = vertex;
-		}
-
 		/// <summary>Adds a vertex.</summary>
 		public void AddVert(Vector3 position, Color32 color, Vector2 uv0, Vector2 uv1, Vector3 normal, Vector4 tangent)
 		{
@@ -140,40 +116,12 @@ namespace UnityEngine.UI
 			AddVert(position, color, uv0, Vector2.zero, new Vector3(0f, 0f, -1f), new Vector4(1f, 0f, 0f, -1f));
 		}
 
-		/// <summary>Adds a vertex.</summary>
-		public void AddVert(UIVertex v)
-		{
-			m_Vertices.Add(v);
-		}
-
 		/// <summary>Adds a triangle by vertex indices.</summary>
 		public void AddTriangle(int idx0, int idx1, int idx2)
 		{
 			m_Indices.Add(idx0);
 			m_Indices.Add(idx1);
 			m_Indices.Add(idx2);
-		}
-
-		/// <summary>Adds four vertices and the two triangles of their quad.</summary>
-		public void AddUIVertexQuad(UIVertex[] verts)
-		{
-			int start = currentVertCount;
-			for (int i = 0; i < 4; i++)
-			{
-				AddVert(verts[i]);
-			}
-			AddTriangle(start, start + 1, start + 2);
-			AddTriangle(start + 2, start + 3, start);
-		}
-
-		/// <summary>Copies the vertices (one entry per index) into a list.</summary>
-		public void GetUIVertexStream(List<UIVertex> stream)
-		{
-			stream.Clear();
-			foreach (int index in m_Indices)
-			{
-				stream.Add(m_Vertices[index]);
-			}
 		}
 
 		/// <summary>Writes the vertices and triangles into a mesh.</summary>
@@ -211,7 +159,6 @@ namespace UnityEngine.UI
 	{
 		Color m_Color = Color.white;
 		Material m_Material;
-		VertexHelper m_LastVertices;
 
 		/// <summary>Whether the vertices need rebuilding.</summary>
 		protected bool m_VertsDirty = true;
@@ -256,21 +203,6 @@ namespace UnityEngine.UI
 			get { return GetComponentInParent<Canvas>(); }
 		}
 
-		/// <summary>Draw depth; -1 when not drawn.</summary>
-		public int depth
-		{
-			get
-			{
-				Canvas c = canvas;
-				if (c == null)
-				{
-					return -1;
-				}
-				Graphic[] all = c.rootCanvas.GetComponentsInChildren<Graphic>();
-				return System.Array.IndexOf(all, this);
-			}
-		}
-
 		/// <summary>Material used when none is set.</summary>
 		public virtual Material defaultMaterial
 		{
@@ -292,22 +224,10 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Material after modifiers (masks); the plain material here.</summary>
-		public virtual Material materialForRendering
-		{
-			get { return material; }
-		}
-
 		/// <summary>Texture the graphic draws.</summary>
 		public virtual Texture mainTexture
 		{
 			get { return null; }
-		}
-
-		/// <summary>Geometry from the last Rebuild, or null.</summary>
-		public VertexHelper lastVertices
-		{
-			get { return m_LastVertices; }
 		}
 
 		/// <summary>Marks everything for rebuilding.</summary>
@@ -334,38 +254,6 @@ namespace UnityEngine.UI
 		public virtual void SetMaterialDirty()
 		{
 			m_MaterialDirty = true;
-		}
-
-		/// <summary>Rebuilds what is dirty (geometry through OnPopulateMesh).</summary>
-		public virtual void Rebuild()
-		{
-			if (m_VertsDirty)
-			{
-				UpdateGeometry();
-				m_VertsDirty = false;
-			}
-			if (m_MaterialDirty)
-			{
-				UpdateMaterial();
-				m_MaterialDirty = false;
-			}
-			m_LayoutDirty = false;
-		}
-
-		/// <summary>Builds the geometry through OnPopulateMesh.</summary>
-		protected virtual void UpdateGeometry()
-		{
-			VertexHelper vh = new VertexHelper();
-			if (rectTransform != null && rectTransform.rect.width >= 0f && rectTransform.rect.height >= 0f)
-			{
-				OnPopulateMesh(vh);
-			}
-			m_LastVertices = vh;
-		}
-
-		/// <summary>Applies the material; nothing to do here.</summary>
-		protected virtual void UpdateMaterial()
-		{
 		}
 
 		/// <summary>Fills the helper with the geometry: by default one quad over the rect in the graphic's colour.</summary>
@@ -400,25 +288,6 @@ namespace UnityEngine.UI
 		/// <summary>Sizes the RectTransform to the natural size of the content; nothing for a plain graphic.</summary>
 		public virtual void SetNativeSize()
 		{
-		}
-
-		/// <summary>Sets the colour at once (no animation in the stand-in).</summary>
-		public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
-		{
-			Color c = targetColor;
-			if (!useAlpha)
-			{
-				c.a = color.a;
-			}
-			color = c;
-		}
-
-		/// <summary>Sets the alpha at once (no animation in the stand-in).</summary>
-		public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-		{
-			Color c = color;
-			c.a = alpha;
-			color = c;
 		}
 
 		/// <summary>
@@ -497,10 +366,5 @@ namespace UnityEngine.UI
 	/// </summary>
 	public abstract class MaskableGraphic : Graphic
 	{
-		/// <summary>Whether masks affect this graphic.</summary>
-		public bool maskable { get; set; } = true;
-
-		/// <summary>Whether the graphic is culled (kept as state).</summary>
-		public bool isMaskingGraphic { get; set; }
 	}
 }

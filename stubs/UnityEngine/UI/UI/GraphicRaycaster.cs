@@ -12,21 +12,6 @@ namespace UnityEngine.UI
 	[RequireComponent(typeof(Canvas))]
 	public class GraphicRaycaster : BaseRaycaster
 	{
-		/// <summary>Which non-UI objects block the raycast (kept as state).</summary>
-		public enum BlockingObjects
-		{
-			None = 0,
-			TwoD = 1,
-			ThreeD = 2,
-			All = 3
-		}
-
-		/// <summary>Whether graphics facing away are skipped (kept as state).</summary>
-		public bool ignoreReversedGraphics = true;
-
-		/// <summary>Which non-UI objects block the raycast (kept as state).</summary>
-		public BlockingObjects blockingObjects = BlockingObjects.None;
-
 		Canvas canvas
 		{
 			get { return GetComponent<Canvas>(); }

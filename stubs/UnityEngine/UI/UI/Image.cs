@@ -17,30 +17,6 @@ namespace UnityEngine.UI
 			Filled
 		}
 
-		/// <summary>How a filled image fills.</summary>
-		public enum FillMethod
-		{
-			Horizontal,
-			Vertical,
-			Radial90,
-			Radial180,
-			Radial360
-		}
-
-		/// <summary>Start side of a horizontal fill.</summary>
-		public enum OriginHorizontal
-		{
-			Left,
-			Right
-		}
-
-		/// <summary>Start side of a vertical fill.</summary>
-		public enum OriginVertical
-		{
-			Bottom,
-			Top
-		}
-
 		Sprite m_Sprite;
 		Sprite m_OverrideSprite;
 		Type m_Type = Type.Simple;
@@ -107,12 +83,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Whether the centre of a sliced image is drawn.</summary>
-		public bool fillCenter { get; set; } = true;
-
-		/// <summary>How a filled image fills.</summary>
-		public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-
 		/// <summary>Filled part, clamped to 0..1.</summary>
 		public float fillAmount
 		{
@@ -126,25 +96,6 @@ namespace UnityEngine.UI
 				}
 				m_FillAmount = clamped;
 				SetVerticesDirty();
-			}
-		}
-
-		/// <summary>Whether radial fills go clockwise.</summary>
-		public bool fillClockwise { get; set; } = true;
-
-		/// <summary>Where the fill starts.</summary>
-		public int fillOrigin { get; set; }
-
-		/// <summary>Alpha below which raycasts pass through (kept as state).</summary>
-		public float alphaHitTestMinimumThreshold { get; set; }
-
-		/// <summary>True when the sprite has 9-slice borders.</summary>
-		public bool hasBorder
-		{
-			get
-			{
-				Sprite s = overrideSprite;
-				return s != null && s.border.sqrMagnitude > 0f;
 			}
 		}
 
@@ -269,21 +220,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Part of the texture shown, in UV space.</summary>
-		public Rect uvRect
-		{
-			get { return m_UVRect; }
-			set
-			{
-				if (m_UVRect == value)
-				{
-					return;
-				}
-				m_UVRect = value;
-				SetVerticesDirty();
-			}
-		}
-
 		/// <inheritdoc/>
 		public override Texture mainTexture
 		{
@@ -347,53 +283,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		/// <summary>Font style.</summary>
-		public FontStyle fontStyle { get; set; } = FontStyle.Normal;
-
-		/// <summary>Placement of the text in its rect.</summary>
-		public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-
-		/// <summary>Whether rich-text tags are read.</summary>
-		public bool supportRichText { get; set; } = true;
-
-		/// <summary>Whether the size is fitted to the rect.</summary>
-		public bool resizeTextForBestFit { get; set; }
-
-		/// <summary>Smallest size when fitting.</summary>
-		public int resizeTextMinSize { get; set; } = 10;
-
-		/// <summary>Largest size when fitting.</summary>
-		public int resizeTextMaxSize { get; set; } = 40;
-
-		/// <summary>Line spacing factor.</summary>
-		public float lineSpacing { get; set; } = 1f;
-
-		/// <summary>Whether the text wraps or overflows horizontally.</summary>
-		public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
-
-		/// <summary>Whether the text is cut or overflows vertically.</summary>
-		public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
-
-		/// <summary>Approximate width of the text on one line (half the font size per character).</summary>
-		public virtual float preferredWidth
-		{
-			get
-			{
-				float widest = 0f;
-				foreach (string line in m_Text.Split('\n'))
-				{
-					widest = Mathf.Max(widest, line.Length * m_FontSize * 0.5f);
-				}
-				return widest;
-			}
-		}
-
-		/// <summary>Approximate height of the text (one font size per line).</summary>
-		public virtual float preferredHeight
-		{
-			get { return m_Text.Split('\n').Length * m_FontSize * lineSpacing; }
-		}
-
 		/// <inheritdoc/>
 		public override Texture mainTexture
 		{
@@ -408,32 +297,4 @@ namespace UnityEngine.UI
 
 namespace UnityEngine
 {
-	/// <summary>
-	/// Font styles.
-	/// </summary>
-	public enum FontStyle
-	{
-		Normal,
-		Bold,
-		Italic,
-		BoldAndItalic
-	}
-
-	/// <summary>
-	/// Horizontal overflow of text.
-	/// </summary>
-	public enum HorizontalWrapMode
-	{
-		Wrap,
-		Overflow
-	}
-
-	/// <summary>
-	/// Vertical overflow of text.
-	/// </summary>
-	public enum VerticalWrapMode
-	{
-		Truncate,
-		Overflow
-	}
 }

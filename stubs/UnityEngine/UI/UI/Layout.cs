@@ -14,9 +14,6 @@ namespace UnityEngine.UI
 		/// <summary>Space kept inside the edges.</summary>
 		public RectOffset padding = new RectOffset();
 
-		/// <summary>Where children sit when they do not fill the rect.</summary>
-		public TextAnchor childAlignment = TextAnchor.UpperLeft;
-
 		/// <summary>The group's RectTransform.</summary>
 		protected RectTransform rectTransform
 		{
@@ -305,18 +302,5 @@ namespace UnityEngine.UI
 	[RequireComponent(typeof(RectTransform))]
 	public class ContentSizeFitter : UIBehaviour
 	{
-		/// <summary>How a direction is sized.</summary>
-		public enum FitMode
-		{
-			Unconstrained,
-			MinSize,
-			PreferredSize
-		}
-
-		/// <summary>Horizontal sizing.</summary>
-		public FitMode horizontalFit = FitMode.Unconstrained;
-
-		/// <summary>Vertical sizing.</summary>
-		public FitMode verticalFit = FitMode.Unconstrained;
 	}
 }

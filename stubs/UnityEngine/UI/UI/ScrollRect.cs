@@ -65,30 +65,10 @@ namespace UnityEngine.UI
 		Vector2 m_ContentMin;
 		Vector2 m_ContentMax;
 
-		/// <summary>Invoked with the normalized position when the content moves.</summary>
-		public ScrollRectEvent onValueChanged
-		{
-			get { return m_OnValueChanged; }
-			set { m_OnValueChanged = value; }
-		}
-
-		/// <summary>Current inertia velocity in units per second.</summary>
-		public Vector2 velocity
-		{
-			get { return m_Velocity; }
-			set { m_Velocity = value; }
-		}
-
 		/// <summary>The visible area.</summary>
 		protected RectTransform viewRect
 		{
 			get { return viewport != null ? viewport : transform as RectTransform; }
-		}
-
-		/// <summary>Stops inertia.</summary>
-		public void StopMovement()
-		{
-			m_Velocity = Vector2.zero;
 		}
 
 		/// <summary>Both normalized positions.</summary>

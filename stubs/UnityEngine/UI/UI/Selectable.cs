@@ -12,29 +12,7 @@ namespace UnityEngine.UI
 	/// </summary>
 	public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
 	{
-		/// <summary>How the control shows its state.</summary>
-		public enum Transition
-		{
-			None,
-			ColorTint,
-			SpriteSwap,
-			Animation
-		}
-
 		bool m_Interactable = true;
-
-		/// <summary>How the control shows its state (kept as state).</summary>
-		public Transition transition { get; set; } = Transition.ColorTint;
-
-		/// <summary>The graphic that shows the state.</summary>
-		public Graphic targetGraphic { get; set; }
-
-		/// <summary>The target graphic as an Image.</summary>
-		public Image image
-		{
-			get { return targetGraphic as Image; }
-			set { targetGraphic = value; }
-		}
 
 		/// <summary>Whether the control accepts input.</summary>
 		public bool interactable
@@ -222,13 +200,6 @@ namespace UnityEngine.UI
 	/// </summary>
 	public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
 	{
-		/// <summary>How the check mark appears.</summary>
-		public enum ToggleTransition
-		{
-			None,
-			Fade
-		}
-
 		/// <summary>
 		/// The value-changed event.
 		/// </summary>
@@ -240,52 +211,14 @@ namespace UnityEngine.UI
 		bool m_IsOn;
 		ToggleGroup m_Group;
 
-		/// <summary>How the check mark appears.</summary>
-		public ToggleTransition toggleTransition = ToggleTransition.Fade;
-
-		/// <summary>The check mark graphic.</summary>
-		public Graphic graphic;
-
 		/// <summary>Invoked with the new value when isOn changes.</summary>
 		public ToggleEvent onValueChanged = new ToggleEvent();
-
-		/// <summary>The group this toggle belongs to.</summary>
-		public ToggleGroup group
-		{
-			get { return m_Group; }
-			set
-			{
-				if (m_Group == value)
-				{
-					return;
-				}
-				if (m_Group != null)
-				{
-					m_Group.UnregisterToggle(this);
-				}
-				m_Group = value;
-				if (m_Group != null && IsActive())
-				{
-					m_Group.RegisterToggle(this);
-					if (m_IsOn)
-					{
-						m_Group.NotifyToggleOn(this);
-					}
-				}
-			}
-		}
 
 		/// <summary>Whether the toggle is on; setting a new value invokes onValueChanged.</summary>
 		public bool isOn
 		{
 			get { return m_IsOn; }
 			set { Set(value, true); }
-		}
-
-		/// <summary>Sets the value without invoking onValueChanged.</summary>
-		public void SetIsOnWithoutNotify(bool value)
-		{
-			Set(value, false);
 		}
 
 		void Set(bool value, bool sendCallback)
@@ -410,32 +343,6 @@ namespace UnityEngine.UI
 				}
 			}
 			return false;
-		}
-
-		/// <summary>The toggles that are on.</summary>
-		public IEnumerable<Toggle> ActiveToggles()
-		{
-			List<Toggle> on = new List<Toggle>();
-			foreach (Toggle t in m_Toggles)
-			{
-				if (t.isOn)
-				{
-					on.Add(t);
-				}
-			}
-			return on;
-		}
-
-		/// <summary>Turns every toggle off.</summary>
-		public void SetAllTogglesOff()
-		{
-			bool oldAllowSwitchOff = allowSwitchOff;
-			allowSwitchOff = true;
-			foreach (Toggle t in m_Toggles.ToArray())
-			{
-				t.isOn = false;
-			}
-			allowSwitchOff = oldAllowSwitchOff;
 		}
 	}
 }
