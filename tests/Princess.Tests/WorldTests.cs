@@ -112,6 +112,25 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void AHeldEntityIsDraggedToAnotherTileAndConfirmedThere()
+		{
+			Home();
+			Entity cottage = Service.Get<Location>().GetFirstEntity("ent_bnb_cottage");
+			Vector2 tile = cottage.Tile;
+			Vector2 point = ScreenPointOf(cottage);
+			int x = (int)point.x, y = (int)point.y;
+
+			Type("hold " + x + " " + y + " 2");
+			Assert.Same(cottage, Service.Get<GamePlayer>().EditTarget);
+			Type("drag " + x + " " + y + " " + (x + 120) + " " + (y - 60));
+			Type("click confirm_button");
+
+			Assert.NotEqual(tile, cottage.Tile);
+			Assert.Equal(GamePlayer.PlayerMode.Playing, Service.Get<GamePlayer>().Mode);
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
 		public void CharacterStartingATaskWalksAPathToItsDestination()
 		{
 			Home();
