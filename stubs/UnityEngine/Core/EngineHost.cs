@@ -1,4 +1,4 @@
-// The engine stand-in's own frame loop and object registry (not a Unity API): messages, coroutines, invokes, deferred destroys, scene loads, reset between tests.
+// The engine stand-in's own frame loop and object registry (not a Unity API): messages, coroutines, deferred destroys, scene loads, reset between tests.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -117,7 +117,7 @@ namespace UnityEngine
 
 		#region Frame loop
 
-		/// <summary>Runs one frame: loads a scene asked for between frames, advances Time, delivers Start, FixedUpdate, Update, coroutines, Invokes, LateUpdate, OnGUI, end-of-frame coroutines, then deferred destroys and scene loads.</summary>
+		/// <summary>Runs one frame: loads a scene asked for between frames, advances Time, delivers Start, FixedUpdate, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then deferred destroys and scene loads.</summary>
 		public static void Frame(float deltaTime = 1f / 30f)
 		{
 			if (inFrame)
@@ -151,7 +151,6 @@ namespace UnityEngine
 					}
 				}
 				StepCoroutines(false);
-				RunInvokes();
 				RunStarts();
 				foreach (MonoBehaviour mb in behaviours.ToArray())
 				{
@@ -586,7 +585,7 @@ namespace UnityEngine
 			c.MarkDestroyed();
 		}
 
-		/// <summary>Disables a behaviour, stops its coroutines and invokes and sends OnDestroy, once.</summary>
+		/// <summary>Disables a behaviour, stops its coroutines and sends OnDestroy, once.</summary>
 		static void ReleaseBehaviour(MonoBehaviour mb)
 		{
 			if (mb.destroyed)
@@ -595,7 +594,6 @@ namespace UnityEngine
 			}
 			Deactivate(mb);
 			StopCoroutinesOf(mb);
-			mb.invokes.Clear();
 			if (behaviours.Remove(mb) && mb.awoken)
 			{
 				Send(mb, "OnDestroy");
@@ -916,46 +914,6 @@ namespace UnityEngine
 				else if (!c.atEndOfFrame && IsReady(c))
 				{
 					Step(c);
-				}
-			}
-		}
-
-		#endregion
-
-		#region Invoke
-
-		/// <summary>A pending MonoBehaviour.Invoke.</summary>
-		internal sealed class PendingInvoke
-		{
-			public string methodName;
-			public float due;
-			public float repeat;
-		}
-
-		static void RunInvokes()
-		{
-			float now = Time.time;
-			foreach (MonoBehaviour mb in behaviours.ToArray())
-			{
-				if (mb.invokes.Count == 0 || mb.destroyed)
-				{
-					continue;
-				}
-				foreach (PendingInvoke inv in mb.invokes.ToArray())
-				{
-					if (inv.due > now || !mb.invokes.Contains(inv))
-					{
-						continue;
-					}
-					if (inv.repeat > 0f)
-					{
-						inv.due += inv.repeat;
-					}
-					else
-					{
-						mb.invokes.Remove(inv);
-					}
-					InvokeWithArgument(mb, inv.methodName, NoArgument);
 				}
 			}
 		}

@@ -14,7 +14,6 @@ namespace UnityEngine
 		internal bool started;
 		internal bool enabledMessageSent;
 		internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-		internal readonly List<EngineHost.PendingInvoke> invokes = new List<EngineHost.PendingInvoke>();
 
 		#region Coroutines
 
