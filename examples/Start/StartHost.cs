@@ -196,9 +196,12 @@ namespace Princess.Start
 			return true;
 		}
 
-		/// <summary>Builds the scene with Core or the named Core subclass (Core.Awake runs here and starts loading).</summary>
+		/// <summary>Sets the package name and builds the scene with Core or the named Core subclass (Core.Awake runs here and starts loading).</summary>
 		public void Start(Type coreType)
 		{
+			// The device's package name is the build's bundle id (the config's bundleId).
+			JSONObject config = ReadConfig(AssetsPath);
+			Application.identifier = config == null ? null : config.GetString("bundleId");
 			// The build's scenes: Utilities.ReloadGame loads scene 0 (this scene again), QuitGame loads "QuitGame" (ApplicationQuit).
 			EngineHost.SceneNames.Clear();
 			EngineHost.SceneNames.Add("Main");

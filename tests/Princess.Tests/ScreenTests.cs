@@ -132,6 +132,8 @@ namespace Princess.Tests
 		[Fact]
 		public void SettingsFromTheHudKeepsTheSoundSettingAndOpensLinksThroughTheLeavingTheAppScreen()
 		{
+			var engineLog = new List<string>();
+			Application.logMessageReceived += (text, stack, type) => engineLog.Add(text);
 			Type("click settings_button");
 			Assert.True(Shown<SettingsScreen>());
 
@@ -144,6 +146,8 @@ namespace Princess.Tests
 
 			Type("click help_button");
 			Assert.True(StartHost.FindActive<Transform>("help_container", t => true) != null);
+			Type("click more_cytera_button");
+			Assert.Contains("Activity.startActivity: com.mobilenetwork.referralstore.DMNReferralStoreActivity, extras {null=local.princess}", engineLog);
 			Type("click settings_button");
 			Type("click close_button");
 			AssertBackHome<SettingsScreen>();

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Application: paths, platform facts of an Android phone, OpenURL (logged), Quit and the log event.
+// Stand-in for the Unity engine's Application: paths, platform facts of an Android phone (its package name set by the host), OpenURL (logged), Quit and the log event.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +27,9 @@ namespace UnityEngine
 		{
 			get { return EngineHost.PersistentDataPath; }
 		}
+
+		/// <summary>The package name: the host sets it from the config's bundleId.</summary>
+		public static string identifier { get; set; }
 
 		/// <summary>Always Android.</summary>
 		public static RuntimePlatform platform { get; set; } = RuntimePlatform.Android;
