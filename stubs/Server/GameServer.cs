@@ -30,7 +30,8 @@ namespace Princess.Server
 	/// <c>player.content.get</c> the content config (cdnRoots, manifest, patches) pointing at the CDN replacement;
 	/// <c>player.update.async.blob</c> stores the blob; <c>player.moneyReceipt.verify</c> is refused (1008: no billing
 	/// service stands behind it); <c>player.social.network.associate</c> keeps the network key and the account on the
-	/// player (769 without a token); the cheat/reward actions answer scalar deltas; <c>test.player.init</c> clears the
+	/// player (769 without a token); <c>player.levelUp</c> answers the rewards of the LevelGraduation row of the player's
+	/// level and the level + 1; the cheat/reward actions answer scalar deltas; <c>test.player.init</c> clears the
 	/// player's data; keepAlive, client log, error and getSyncContent just succeed;</item>
 	/// <item>any other action: 900 (command not run).</item>
 	/// </list>
@@ -381,10 +382,13 @@ namespace Princess.Server
 					{
 						// A new player: the client loads no scalars for it (GamePlayer.LoadPlayerData reads them only for a
 						// returning player), so the server hands it the starting values as the login's delta and keeps them.
+						// The delta waits for the client's player data, and by then GamePlayer.LoadPlayerData has set a new
+						// player's player_notification_state to 2 with server authority, so the delta counts from there.
 						session.Scalars.Clear();
+						session.Scalars["player_notification_state"] = 2;
 						foreach (KeyValuePair<string, long> scalar in StartingScalars())
 						{
-							Delta(answer, session, scalar.Key, scalar.Value);
+							Delta(answer, session, scalar.Key, scalar.Value - session.Scalars.GetValueOrDefault(scalar.Key));
 						}
 					}
 					break;
@@ -450,6 +454,24 @@ namespace Princess.Server
 						Delta(answer, session, parts[parts.Length - 1], parts.Length == 2 ? long.Parse(parts[0], CultureInfo.InvariantCulture) : 1);
 					}
 					break;
+				case "player.levelUp":
+				{
+					// As PlayerLevelUpCommand's simulation: the rewards of the LevelGraduation row of the level the server
+					// knows (each one added), and the level + 1.
+					long level;
+					JsonObject graduation;
+					session.Scalars.TryGetValue("level", out level);
+					if (Rows("LevelGraduation", "no level graduation rows: ").TryGetValue("_" + level, out graduation))
+					{
+						foreach (JsonNode reward in graduation["rewards"] as JsonArray ?? new JsonArray())
+						{
+							string[] parts = ((string)reward).Split('*', '=');
+							Delta(answer, session, parts[parts.Length - 1], parts.Length == 2 ? long.Parse(parts[0], CultureInfo.InvariantCulture) : 1);
+						}
+					}
+					Delta(answer, session, "level", 1);
+					break;
+				}
 				case "test.player.init":
 					session.Blob = null;
 					session.Scalars.Clear();
@@ -488,13 +510,30 @@ namespace Princess.Server
 		}
 
 		/// <summary>
-		/// A new player's starting scalars: the nonzero defaultAmount of each PlayerScalar row in the patches the content
-		/// config names (later patches win), read as the client reads them, from the bundles of the manifest at the CDN
-		/// root. Empty (and logged) when the CDN does not answer or holds no such patch.
+		/// A new player's starting scalars: the nonzero defaultAmount of each PlayerScalar row.
 		/// </summary>
 		Dictionary<string, long> StartingScalars()
 		{
 			Dictionary<string, long> scalars = new Dictionary<string, long>();
+			foreach (JsonObject row in Rows("PlayerScalar", "no starting scalars for the new player: ").Values)
+			{
+				long amount = row["defaultAmount"] == null ? 0 : Long(row["defaultAmount"]);
+				if (amount != 0)
+				{
+					scalars[(string)row["uid"]] = amount;
+				}
+			}
+			return scalars;
+		}
+
+		/// <summary>
+		/// The rows of a data sheet by uid in the patches the content config names (later patches win), read as the client
+		/// reads them, from the bundles of the manifest at the CDN root. Empty (and logged after failure) when the CDN does
+		/// not answer or holds no such patch.
+		/// </summary>
+		Dictionary<string, JsonObject> Rows(string sheet, string failure)
+		{
+			Dictionary<string, JsonObject> rows = new Dictionary<string, JsonObject>();
 			try
 			{
 				string root = CdnRoot.TrimEnd('/');
@@ -522,27 +561,25 @@ namespace Princess.Server
 					{
 						throw new InvalidOperationException("no patch " + patch + " in the CDN's bundles");
 					}
-					JsonArray rows = JsonNode.Parse(text)["content"]?["PlayerScalar"]?["objects"] as JsonArray ?? new JsonArray();
-					foreach (JsonNode row in rows)
+					foreach (JsonNode row in JsonNode.Parse(text)["content"]?[sheet]?["objects"] as JsonArray ?? new JsonArray())
 					{
-						long amount = row["defaultAmount"] == null ? 0 : Long(row["defaultAmount"]);
-						if (row["uid"] != null && amount != 0)
+						if (row["uid"] != null)
 						{
-							scalars[(string)row["uid"]] = amount;
+							rows[(string)row["uid"]] = (JsonObject)row;
 						}
 					}
 				}
 			}
 			catch (Exception e) when (!(e is OutOfMemoryException))
 			{
-				scalars.Clear();
+				rows.Clear();
 				Action<string> logged = Logged;
 				if (logged != null)
 				{
-					logged("no starting scalars for the new player: " + e.Message);
+					logged(failure + e.Message);
 				}
 			}
-			return scalars;
+			return rows;
 		}
 
 		/// <summary>Adds the bundle's Design/Data/Patches assets (bundle text format) to patches, by lower-case name.</summary>

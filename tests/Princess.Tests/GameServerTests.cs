@@ -145,6 +145,7 @@ namespace Princess.Tests
 			Assert.Equal(data.GetItem<PlayerScalarItem>("soft").defaultAmount.ToString(), StartHost.FindActive<Text>("soft_currency_text", t => true).text);
 			Assert.Equal(data.GetItem<PlayerScalarItem>("hard").defaultAmount.ToString(), StartHost.FindActive<Text>("hard_currency_text", t => true).text);
 			Assert.Equal(data.GetItem<PlayerScalarItem>("soft").defaultAmount, first.Players.Find(playerId).Scalars["soft"]);
+			Assert.Equal(data.GetItem<PlayerScalarItem>("player_notification_state").defaultAmount, Service.Get<PlayerData>().GetScalar("player_notification_state"));
 
 			// The first save after login goes up as a batch: the age the player typed at the age gate reaches the server.
 			Assert.True(host.RunUntil(() => first.Actions.Contains("player.update.async.blob"), 300), "no save uploaded");

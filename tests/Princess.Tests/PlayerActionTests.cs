@@ -335,9 +335,8 @@ namespace Princess.Tests
 			EngineHost.RunFrames(30);
 			Do("click close_button");
 			EngineHost.RunFrames(30);
-			// The level-up's graduation rewards are the client's own (nothing sends PlayerLevelUpCommand), so the server's
-			// answers count from the last value it knows.
-			int soft = Player.GetLastKnownServerScalar("soft");
+			// The level-up's graduation rewards reach the server (PlayerLevelUpCommand), so its next answer keeps them.
+			int soft = Player.GetScalar("soft");
 			int xp = Player.GetScalar("xp");
 
 			Tap(chunk);
@@ -453,14 +452,6 @@ namespace Princess.Tests
 			Assert.Equal(2, Player.GetScalar("res_berry"));
 			Assert.Equal(startHard + 1, Player.GetScalar("hard"));
 
-			// Level-up: the graduation rewards of the level left, and level + 1.
-			LevelGraduationItem graduation;
-			Assert.True(Service.Get<GameData>().TryGetLevelGraduationData(1, out graduation));
-			int soft = Player.GetScalar("soft");
-			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.Player.PlayerLevelUpCommand(id, null)));
-			Assert.Equal(2, Player.GetScalar("level"));
-			Assert.Equal(soft + graduation.Rewards.Where(r => r.EndsWith("*soft")).Sum(r => int.Parse(r.Split('*')[0])), Player.GetScalar("soft"));
-
 			// Character level-up writes the character's xp into its level scalar.
 			Assert.Equal(0u, Send(new Princess.Game.Server.Commands.PlayerCharacterLevelUpCommand("char_bnb_rose", id, null)));
 
@@ -518,7 +509,7 @@ namespace Princess.Tests
 			Click("click confirm_button");
 			EngineHost.RunFrames(60);
 			// The save keeps the values the server has confirmed (PlayerData writes the last known server value of a scalar
-			// changed only locally, such as the level-up's graduation rewards).
+			// changed only locally).
 			soft = Player.GetLastKnownServerScalar("soft");
 			int hard = Player.GetLastKnownServerScalar("hard");
 			int xp = Player.GetLastKnownServerScalar("xp");

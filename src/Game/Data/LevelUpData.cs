@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Princess.Game.Data.Items;
 using Princess.Game.Player;
+using Princess.Game.Server.Commands.Player;
+using Princess.Game.Server.Veltanor;
 using Princess.Game.UX.Screens;
 using Princess.Game.BILogging;
 using Princess.Utils;
@@ -109,6 +111,7 @@ namespace Princess.Game.Data
                 }
 
                 playerDataService.SetScalar("level", newLevel);
+                Service.Get<IServerAPI>().Sync(new PlayerLevelUpCommand(Service.Get<GamePlayer>().PlayerId, null));
                 playerDataService.UpdateRatioScalars(newLevel);
                 var levelScreen = new LevelUpScreen(newLevel);
                 levelScreen.Load();
