@@ -126,7 +126,12 @@ namespace Princess.Tests
 			Assert.Equal(25, player.GetScalar("hard"));
 			Assert.Equal(300, player.GetScalar("soft"));
 			Assert.Equal(1, player.GetScalar("level"));
-			Assert.Equal(4, Service.Get<MarketData>().Count());
+			// The market lists the starting cottage too, so a stored one has its tile to be placed back.
+			Assert.Equal(5, Service.Get<MarketData>().Count());
+			// A task that is neither mobile nor exterior sends its characters into its destination; the east plot says the level it needs.
+			Assert.All(data.GetItemsByType<TaskItem>(), t => Assert.True(t.HasDestination || t.Mobile || t.IsExterior, t.Uid));
+			ChunkItem east = data.GetItem<ChunkItem>("chunk_bnb_east");
+			Assert.Contains(east.UnlockLevel + "*level", east.Requirement);
 			Assert.Equal("char_bnb_rose", data.GetItem<OutfitItem>("outfit_bnb_rose_default").Character);
 			Assert.Equal("10*hard", Princess.Game.Data.Tables.SpeedUpCostTable.GetSpeedUpCost(1000));
 

@@ -198,6 +198,7 @@ namespace Princess.Tests
 			Assert.False(Shown<MarketplaceScreen>());
 			Assert.Null(Screen<EntityEditScreen>());
 			Assert.Equal(10, Soft);
+			Assert.Equal("You need 110 more coins.", Screen<NotEnoughScreen>().GetElement<Text>("body_text_1").text);
 
 			Type("click yes_button");
 			Assert.True(host.RunUntil(() => Shown<IAPScreen>(), 120), "the store not shown");
@@ -449,6 +450,7 @@ namespace Princess.Tests
 			Type("click show_button 1");
 			Assert.True(host.RunUntil(() => Shown<NotEnoughEntitiesFoundScreen>(), 60), "NotEnoughEntitiesFound not shown");
 			Assert.Equal("Not yet", Screen<NotEnoughEntitiesFoundScreen>().GetElement<Text>("title_text").text);
+			Assert.Equal("\"Wild berries, ripe for picking.\" Clear more of the area first.", Screen<NotEnoughEntitiesFoundScreen>().GetElement<Text>("body_text_1").text);
 			Type("click yes_button");
 			AssertBackHome<NotEnoughEntitiesFoundScreen>();
 
