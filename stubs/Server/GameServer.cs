@@ -446,12 +446,11 @@ namespace Princess.Server
 				case "test.reward.apply":
 					foreach (string reward in (Text(args, "reward") ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries))
 					{
-						string[] parts = reward.Split('*');
-						if (parts.Length > 2 || reward.Contains("="))
+						if (reward.Split('*').Length > 2 || reward.Contains("="))
 						{
 							throw new InvalidOperationException("Bad format for reward: " + reward);
 						}
-						Delta(answer, session, parts[parts.Length - 1], parts.Length == 2 ? long.Parse(parts[0], CultureInfo.InvariantCulture) : 1);
+						Reward(answer, session, reward);
 					}
 					break;
 				case "player.levelUp":
@@ -465,8 +464,7 @@ namespace Princess.Server
 					{
 						foreach (JsonNode reward in graduation["rewards"] as JsonArray ?? new JsonArray())
 						{
-							string[] parts = ((string)reward).Split('*', '=');
-							Delta(answer, session, parts[parts.Length - 1], parts.Length == 2 ? long.Parse(parts[0], CultureInfo.InvariantCulture) : 1);
+							Reward(answer, session, (string)reward);
 						}
 					}
 					Delta(answer, session, "level", 1);
@@ -507,6 +505,13 @@ namespace Princess.Server
 			long current;
 			player.Scalars.TryGetValue(scalar, out current);
 			player.Scalars[scalar] = current + amount;
+		}
+
+		/// <summary>Adds a reward, "N*uid" (or "N=uid", added too) or "uid" (1), to the answer's delta and the player's scalars.</summary>
+		static void Reward(JsonObject answer, GameServerPlayer player, string reward)
+		{
+			string[] parts = reward.Split('*', '=');
+			Delta(answer, player, parts[parts.Length - 1], parts.Length == 2 ? long.Parse(parts[0], CultureInfo.InvariantCulture) : 1);
 		}
 
 		/// <summary>
