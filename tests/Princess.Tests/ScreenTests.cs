@@ -485,6 +485,11 @@ namespace Princess.Tests
 			AssertBackHome<SpeedUpScreen>();
 			EngineHost.RunFrames(30);
 			Assert.Null(Screen<NotificationPermissionScreen>());
+
+			// The answer is in the save that quitting writes, the blob the game server keeps for the next start.
+			Assert.Equal(StartHost.CommandResult.Quit, host.Execute("quit"));
+			Boomlagoon.JSON.JSONObject saved = Boomlagoon.JSON.JSONObject.Parse(File.ReadAllText(Path.Combine(dataDir, "LocalSave.json")));
+			Assert.Equal((int)PlayerData.NotificationPermissionState.ACCEPTED, (int)((Boomlagoon.JSON.JSONObject)saved["scalars"])["player_notification_state"]);
 		}
 
 		/// <summary>

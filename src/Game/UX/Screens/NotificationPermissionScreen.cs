@@ -150,7 +150,7 @@ namespace Princess.Game.UX.Screens
             {
                 Service.Get<AudioManager>().PlaySound("UI/Button");
                 var playerData = Service.Get<PlayerData>();
-                playerData.SetScalar("player_notification_state", 3);
+                playerData.SetScalar("player_notification_state", 3, null, true);
 
 				var notificationManager = Service.Get<LocalNotificationManager>();
 				if (notificationManager != null)
@@ -175,7 +175,7 @@ namespace Princess.Game.UX.Screens
             {
                 Service.Get<AudioManager>().PlaySound("UI/Button");
                 var playerData = Service.Get<PlayerData>();
-                playerData.SetScalar("player_notification_state", 4);
+                playerData.SetScalar("player_notification_state", 4, null, true);
                 Close(null);
             });
         }
