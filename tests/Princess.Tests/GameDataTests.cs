@@ -126,8 +126,8 @@ namespace Princess.Tests
 			Assert.Equal(25, player.GetScalar("hard"));
 			Assert.Equal(300, player.GetScalar("soft"));
 			Assert.Equal(1, player.GetScalar("level"));
-			// The market lists the starting cottage too, so a stored one has its tile to be placed back.
-			Assert.Equal(5, Service.Get<MarketData>().Count());
+			// The market lists the starting cottage and well too, so a stored one has its tile to be placed back.
+			Assert.Equal(6, Service.Get<MarketData>().Count());
 			// A task that is neither mobile nor exterior sends its characters into its destination; the east plot says the level it needs.
 			Assert.All(data.GetItemsByType<TaskItem>(), t => Assert.True(t.HasDestination || t.Mobile || t.IsExterior, t.Uid));
 			ChunkItem east = data.GetItem<ChunkItem>("chunk_bnb_east");
