@@ -65,7 +65,7 @@ namespace Princess.Game.Asset
 				// level are written as strings; FromJson reads them back the same way.
 				entryObj["v"] = (double)entry.Version;
 				entryObj["s"] = (double)entry.Size;
-				paths[kvp.Key] = entryObj;
+				paths[FilenameFromAssetName(kvp.Key)] = entryObj;
 			}
 
 			return ret;
