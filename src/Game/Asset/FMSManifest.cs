@@ -78,7 +78,7 @@ namespace Princess.Game.Asset
 			JSONObject hashesJson = new JSONObject();
 			foreach(KeyValuePair<string, ManifestEntry> kv in FileHashes)
 			{
-				hashesJson[kv.Key] = kv.Value.Hash;
+				hashesJson[Platform + "/" + kv.Key] = kv.Value.Hash;
 			}
 			
 			ret["hashes"] = hashesJson;
@@ -186,9 +186,12 @@ namespace Princess.Game.Asset
 			url = url.Replace("{root}", SecureCdnRoots[0]);
 			url = url.Replace("{environment}", environment);
 			url = url.Replace("{relativePath}", relativePath);
-			// The hash is looked up by asset name, so name must be a platform-prefixed filename
-			// that is in the manifest.
-			url = url.Replace("{hash}", Hash(AssetNameFromFilename(name)));
+			// When the format has {hash}, the hash is looked up by asset name, so name must be a
+			// platform-prefixed filename that is in the manifest.
+			if (url.Contains("{hash}"))
+			{
+				url = url.Replace("{hash}", Hash(AssetNameFromFilename(name)));
+			}
 			url = url.Replace("{filename}", filename);
 			// Placeholders missing from uri_format are left untouched; unknown placeholders stay
 			// in the URL.
