@@ -1090,7 +1090,7 @@ namespace Princess.Game.Asset.Loader
 				}
 
 				// Any state other than NotLoaded counts as already requested. This includes
-				// Loading and the Fetching state set by ClearLoadingBundleEntries.
+				// Loading, while bundles reset by ClearLoadingBundleEntries are requested again.
 				if (Bundles.ContainsKey(bundleName) && Bundles[bundleName].State != AssetEntry.LoadState.NotLoaded)
 				{
 					// Bundle request has already been issued
@@ -1159,8 +1159,8 @@ namespace Princess.Game.Asset.Loader
 					if (!isBundleLoading)
 					{
 						// A bundle marked Loading with no active request behind it (for example,
-						// after the clear above) becomes Fetching.
-						bundle.Value.State = AssetEntry.LoadState.Fetching;
+						// after the clear above) becomes NotLoaded.
+						bundle.Value.State = AssetEntry.LoadState.NotLoaded;
 					}
 				}
 			}
@@ -1700,6 +1700,9 @@ namespace Princess.Game.Asset.Loader
 			{
 				// Shouldn't end up here
 				Log.Error("All bundles have been loaded, but asset {0} was never found in a bundle.", name);
+				T missingAsset = null;
+				assetEntry.State = AssetEntry.LoadState.Failed;
+				assetEntry.CallAllWaitingCallbacks(missingAsset);
 				return;
 			}
 
