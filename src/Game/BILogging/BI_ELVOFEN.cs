@@ -76,7 +76,7 @@ namespace Princess.Game.BILogging
             var di = new Dictionary<string, object>
             {
                {"player_id",  PlayerId()},
-               {"context", string.Empty},
+               {"context", timingContext},
                {"location", location},
                {"elapsed_time", string.Format("{0:0.0000}",  elapsedTimeS) },
                {"path_name", pathName },
