@@ -87,7 +87,7 @@ namespace Princess.Game.Cameras
 
             if(Service.IsSet<GameEvents>())
             {
-                Service.Get<GameEvents>().RemoveEventHandler(GameEventType.PATCHING_END, this.patchEventListenerId);
+                Service.Get<GameEvents>().RemoveEventHandler(GameEventType.LOCATION_LOADED, this.patchEventListenerId);
             }
 
             Service.Clear<ClickAndHoldScreen>();
