@@ -185,6 +185,12 @@ namespace Princess.Game.Data
 				currentLevel++;
 			}
 
+			//Cap at the max level, as CurrentLevelXp does
+			if (currentLevel > MaxLevel && xpLevels.Count > 0)
+			{
+				currentLevel = MaxLevel;
+			}
+
 			return currentLevel;
 		}
 	}
