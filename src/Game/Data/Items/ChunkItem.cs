@@ -214,7 +214,7 @@ namespace Princess.Game.Data.Items
         {
             get
             {
-                return Convert.ToSingle(this.Value);
+                return Convert.ToSingle(this.Value, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
