@@ -87,6 +87,10 @@ namespace Princess.Game.Data.Items
             {
                 State = AvailabilityState.BEFORE_OR_NEVER_SEEN;
             }
+            else
+            {
+                State = AvailabilityState.AFTER;
+            }
 
             playerData.SetScalar(ScalarName, (int)State);
 
