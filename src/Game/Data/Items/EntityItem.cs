@@ -311,7 +311,7 @@ namespace Princess.Game.Data.Items
         {
             get
             {
-                return IsHidden || HiddenUnlessStored;
+                return IsHidden || (HiddenUnlessStored && !InStorage);
             }
         }
 
@@ -938,7 +938,7 @@ namespace Princess.Game.Data.Items
             {
                 get
                 {
-                    return ConstructionStateUid;
+                    return sequenceInstance;
                 }
             }
 
