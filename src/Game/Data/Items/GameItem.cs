@@ -192,7 +192,7 @@ namespace Princess.Game.Data.Items
 
 		public bool IsInactiveEventItem { get { return IsEventItem && !IsAssociatedEventActive; } }
 
-		public bool IsDisabled { get { return !this.disabled && HasTag("@UNUSED"); } }
+		public bool IsDisabled { get { return this.disabled || HasTag("@UNUSED"); } }
 
 		public bool IsHidden
 		{
