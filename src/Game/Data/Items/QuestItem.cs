@@ -83,8 +83,9 @@ namespace Princess.Game.Data.Items
         {
             get
             {
-                OutfitItem outfit = Service.Get<GameData>().GetItem<OutfitItem>(this.QuestGiverOutfit);
-                return outfit.ContentGroup;
+                OutfitItem outfit;
+                Service.Get<GameData>().TryGetItem<OutfitItem>(this.QuestGiverOutfit, out outfit);
+                return outfit != null ? outfit.ContentGroup : string.Empty;
             }
         }
 
@@ -347,9 +348,9 @@ namespace Princess.Game.Data.Items
         /// </summary>
         public void ScalarTriggeredStart()
         {
-            // Unlike the listener path, this checks hasExpired, so a collected or expired quest is
+            // Unlike the listener path, this checks hasCollected, so a collected or expired quest is
             // never restarted by a scalar.
-            if (!IsDisabled && !HasStarted && !hasExpired)
+            if (!IsDisabled && !HasStarted && !hasCollected)
             {
                 Start();
             }
