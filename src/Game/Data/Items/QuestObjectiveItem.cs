@@ -662,8 +662,9 @@ namespace Princess.Game.Data.Items
 
 			public void Dispose()
 			{
-				// Only unregisters from PlayerData; event handlers need UnRegisterUpdateCallback.
-				Service.Get<PlayerData>().UnregisterScalarUpdate(scalarUpdateId);
+				// Removes whichever handler is registered for this tracking type.
+				UnRegisterUpdateCallback();
+				scalarUpdateId = -1;
 			}
 		}
 
