@@ -69,8 +69,8 @@ namespace Princess.Game.Data.Items {
             }
 
             /// <summary>
-            /// Advances only once the step's repeats are used up; endAction is then applied after
-            /// every step, not only the last.
+            /// Advances only once the step's repeats are used up; endAction is then applied once
+            /// the last step has been passed.
             /// </summary>
             public void EndStep(Entity owner) 
             {
@@ -83,8 +83,12 @@ namespace Princess.Game.Data.Items {
                         // Advance to the next step in the sequence
                         currentStepIndex++;
 
-                        // Every action except GOTO sets the index to -1 here, so a sequence with
-                        // several steps stops after its first completed step.
+                        if (currentStepIndex < stepInstances.Count) 
+                        {
+                            return;
+                        }
+
+                        // Past the last step, every action except GOTO sets the index to -1 here.
                         if (string.IsNullOrEmpty(item.endAction) || item.endAction == "STOP") 
                         {
                             currentStepIndex = -1;
