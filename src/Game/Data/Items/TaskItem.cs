@@ -1222,7 +1222,7 @@ namespace Princess.Game.Data.Items
 					// ex: we don't know who the character is, or location doesn't exist
 					if (TaskAssets.CharEntityList.Count <= 0)
 					{
-						Log.Error("Character {0} not found for task {1}", Item.characters[0], Item.Uid);
+						Log.Error("Character {0} not found for task {1}", Item.characters.Count > 0 ? Item.characters[0] : String.Empty, Item.Uid);
 						SetState(TaskState.Close);
 						return;
 					}
