@@ -404,7 +404,7 @@ namespace Princess.Game.Events
 				
 				eventKvp = queue.Dequeue();
 				TimedEvent evt = eventKvp.Value;
-				if(evt == null)
+				if(evt == null || evt.Remove)
 				{
 					continue;
 				}
