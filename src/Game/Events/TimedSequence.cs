@@ -78,10 +78,13 @@ namespace Princess.Game.Events
                 Service.Get<GameEvents>().StopTimedEvent(currentTimedEvent);
             }
 
+            actionList.Clear();
+
             if(doCallback)
             {
                 Done();
             }
+            completeCallback = null;
         }
 
         public void AddAction(float time, Action action)
@@ -136,9 +139,11 @@ namespace Princess.Game.Events
 
         private void Done()
         {
-            if(completeCallback != null)
+            Action callback = completeCallback;
+            completeCallback = null;
+            if(callback != null)
             {
-                completeCallback();
+                callback();
             }
         }
         #endregion
