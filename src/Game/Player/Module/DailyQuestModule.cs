@@ -422,10 +422,11 @@ namespace Princess.Game.Player.Module
 					continue;
 				}
 
-				activeDailyObjectives.Add(new DailyObjectiveItem.Instance(item));
-				// Indexing by i assumes no slot was skipped. After a skipped (null) slot, i is
-				// past the last added element.
-				activeDailyObjectives[i].activeObjective.RegisterUpdateCallback(ObjectiveCompleteCallback);
+				DailyObjectiveItem.Instance instance = new DailyObjectiveItem.Instance(item);
+				activeDailyObjectives.Add(instance);
+				// The callback is registered on the instance just added, so a skipped (null) slot
+				// does not affect which element it goes to.
+				instance.activeObjective.RegisterUpdateCallback(ObjectiveCompleteCallback);
 			}
 
 			// Server time is stored so ShouldRerollObjectives compares times on the same clock.
