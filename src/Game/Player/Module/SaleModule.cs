@@ -79,11 +79,13 @@ namespace Princess.Game.Player.Module
 							int discountPercent = 0;
 							// Both prices come as localized currency strings from the store plugin
 							// and are parsed with NumberStyles.Currency under the current culture.
-							decimal onSalePrice = decimal.Parse(iapPlugin.GetProductPrice(iapItem.ProductID), 
-				                                                NumberStyles.Currency);
-							decimal originalPrice = decimal.Parse(iapPlugin.GetProductPrice(originalIAPItem.ProductID), 
-				                                                NumberStyles.Currency);
-							if (originalPrice > 0)
+							decimal onSalePrice;
+							decimal originalPrice;
+							if (decimal.TryParse(iapPlugin.GetProductPrice(iapItem.ProductID), 
+				                                                NumberStyles.Currency, CultureInfo.CurrentCulture, out onSalePrice)
+								&& decimal.TryParse(iapPlugin.GetProductPrice(originalIAPItem.ProductID), 
+				                                                NumberStyles.Currency, CultureInfo.CurrentCulture, out originalPrice)
+								&& originalPrice > 0)
 							{
 								decimal percentPaid = onSalePrice / originalPrice;
 								// The discount is floored, so a 4.99 sale on a 9.99 original gives
