@@ -296,10 +296,11 @@ namespace Princess.Game.Player.Module.TutorialModule
             else // ready to collect? immediately start the interaction
             {
                 ShowArrowAndStartInteractionListener();
+                return;
             }
 
-            // Runs after the show call in both branches, so the guidance just opened when the
-            // entity was already ready to collect is closed straight away.
+            // Runs only while waiting, so guidance stays hidden until the entity is ready to
+            // collect.
             if (entity != null)
             {
                 entity.CloseTutorialGuidance();
@@ -355,6 +356,7 @@ namespace Princess.Game.Player.Module.TutorialModule
                             }
                             if (WaitForEntityReadyToComplete)
                             {
+                                Service.Get<GameEvents>().RemoveEventHandler(GameEventType.ENTITY_READY_TO_COLLECT, readyToCompleteListenerId);
                                 SetupWaitForEntityReadyToComplete();
                             }
                             else
