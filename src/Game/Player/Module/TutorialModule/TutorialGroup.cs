@@ -205,7 +205,10 @@ namespace Princess.Game.Player.Module.TutorialModule
                 if(tutorialScreenSegment != null && tutorialScreenSegment.Screen == "CharacterTaskScreen")
                 {
                     // close all screens and send all messages again
-                    ActiveSegment.End();
+                    if(ActiveSegment != null)
+                    {
+                        ActiveSegment.End();
+                    }
 					activeSegmentIndex = 0;
                     ActiveSegment.StartWithDelay(false);
                 }
