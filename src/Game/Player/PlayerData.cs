@@ -195,7 +195,8 @@ namespace Princess.Game.Player
             int scalarCap;
             if (TryGetScalarCap(uid, out scalarCap))
             {
-                scalars[uid] = Mathf.Min(newValue, scalarCap);
+                newValue = Mathf.Min(newValue, scalarCap);
+                scalars[uid] = newValue;
             }
             else
             {
@@ -211,8 +212,7 @@ namespace Princess.Game.Player
             }
             else if (!lastKnownServerScalarValues.ContainsKey(uid))
             {
-                // Compares the requested value, not the capped one, so a change the cap absorbs
-                // can still record an entry.
+                // Compares the capped value, so a change the cap absorbs records no entry.
                 if (oldValue != newValue) //don't overwrite, this can lead to "local" reads of this number to return incorrect results
                 {
                     lastKnownServerScalarValues.Add(uid, oldValue);
