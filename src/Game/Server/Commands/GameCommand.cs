@@ -63,9 +63,8 @@ namespace Princess.Game.Server.Commands
 
 		private void SendBIEvent(int status)
 		{
-			// Returns only when both services are missing; when only one is present, the lines
-			// below still use both.
-			if (Service.Get<BI>() == null && Service.Get<GameEvents>() == null)
+			// Returns when either service is missing, since the lines below use both.
+			if (Service.Get<BI>() == null || Service.Get<GameEvents>() == null)
 			{
 				return;
 			}
