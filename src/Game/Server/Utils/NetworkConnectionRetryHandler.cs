@@ -55,7 +55,7 @@ namespace Princess.Game.Server.Utils
 			++retries;
 			// Once retries reaches maxRetries, the screen is told the attempt was final. With
 			// maxRetries 0, the first repeated failure is already final.
-			screen.RetryFailed(retries >= maxRetries);
+			screen.RetryFailed(retries >= this.maxRetries);
 
 			Princess.Utils.Service.Get<BI>().SendRetryConnectionAction(biType, "failure");
 		}
