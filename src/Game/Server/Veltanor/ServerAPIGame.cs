@@ -459,6 +459,10 @@ namespace Princess.Game.Server.Veltanor
                 Log.Warning("Locally stored authentication is invalid");
                 RegisterPlayer(pendingAppData);
 			}
+			else
+			{
+				CallFinishedAuthentication(response.Status);
+			}
 		}
 		
 		#endregion
