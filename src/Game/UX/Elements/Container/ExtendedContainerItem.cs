@@ -91,7 +91,7 @@ namespace Princess.Game.UX.Elements.Container
         public override int CompareTo(IContainerItem other)
         {
             // item is null when other is a different container item type, and the market and task
-            // branches would then dereference it.
+            // branches are then skipped in favour of the title comparison.
             ExtendedContainerItem<TParentScreen> item = other as ExtendedContainerItem<TParentScreen>;
             if(other == null)
             {
@@ -99,11 +99,11 @@ namespace Princess.Game.UX.Elements.Container
             }
 
             // Market and task items sort by their own order; everything else falls back to title.
-            if(Item is IMarketItem)
+            if(Item is IMarketItem && item != null)
             {
                 return (Item as IMarketItem).CompareTo(item.Item as IMarketItem);
             }
-            if (Item is TaskItem)
+            if (Item is TaskItem && item != null)
             {
                 return (Item as TaskItem).CompareTo(item.Item as TaskItem);
             }
