@@ -22,8 +22,8 @@ namespace Princess.Game.UX.Elements.Container.Layout
         {
             get
             {
-                // One less than the active count, never below 0; container sizes use this.
-                return Math.Max(0, this.ActiveItems.Count - 1);
+                // The active count, never below 0; container sizes use this.
+                return Math.Max(0, this.ActiveItems.Count);
             }
         }
 
