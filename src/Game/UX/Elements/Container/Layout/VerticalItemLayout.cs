@@ -73,8 +73,8 @@ namespace Princess.Game.UX.Elements.Container.Layout
         protected override void ScrollToActiveItem(int index)
         {
             Vector3 position = this.Container.Rect.localPosition;
-            // Aims one row above the target, capped at 0.
-            position.y = Math.Min(0, -(index-1) * this.LinearItemSize);
+            // Aims one row above the target, no lower than 0.
+            position.y = Math.Max(0, (index-1) * this.LinearItemSize);
             this.Container.Rect.localPosition = position;
         }
 
