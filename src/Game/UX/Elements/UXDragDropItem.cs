@@ -243,7 +243,7 @@ namespace Princess.Game.UX.Elements
             if (dragStarted)
             {
                 // raise the release event.
-                InternalOnDragDropRelease(eventData.pointerEnter);
+                InternalOnDragDropRelease(eventData != null ? eventData.pointerEnter : null);
             }
 
             if (dragObject != null)
