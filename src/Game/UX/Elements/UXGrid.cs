@@ -211,10 +211,10 @@ namespace Princess.Game.UX.Elements
                 if (scrollAmount > totalScrollableDistance)
                     scrollAmount = totalScrollableDistance;
                 
-                // A zero or negative scroll leaves the position unchanged, so this never scrolls
-                // back toward the start.
-                if (scrollAmount > 0)
-                    this.transform.localPosition = new Vector3(this.transform.localPosition.x, scrollAmount , this.transform.localPosition.z);
+                // A negative scroll is clamped to zero, the start of the grid.
+                if (scrollAmount < 0)
+                    scrollAmount = 0;
+                this.transform.localPosition = new Vector3(this.transform.localPosition.x, scrollAmount , this.transform.localPosition.z);
             }
 
             if (this.UnityGrid.startAxis == GridLayoutGroup.Axis.Horizontal)
@@ -224,11 +224,12 @@ namespace Princess.Game.UX.Elements
                 float distancePerCell = CellWidth + spaceBetweenCells;
 
 
-                // The horizontal scroll has no upper clamp and moves content toward negative x.
+                // The horizontal scroll has no clamp at the end and moves content toward negative x.
                 scrollAmount = -(itemNumber - 1) * distancePerCell;
                 
-                if (scrollAmount < 0)
-                    this.transform.localPosition = new Vector3(scrollAmount, this.transform.localPosition.y , this.transform.localPosition.z);
+                if (scrollAmount > 0)
+                    scrollAmount = 0;
+                this.transform.localPosition = new Vector3(scrollAmount, this.transform.localPosition.y , this.transform.localPosition.z);
             }
         }
 
