@@ -159,10 +159,11 @@ namespace Princess.Game.UX.Elements
                         updateTutorial = true;
                         showingTutorialArrow = true;
                         // The arrow is enabled after 0.2 seconds. The flags are set at once, so a
-                        // Hide call inside that window clears them while the delayed enable still
-                        // runs.
+                        // Hide call inside that window clears them and the delayed enable is skipped.
                         Service.Get<GameEvents>().StartTimedEvent(0.2f, () =>
                         {
+                            if (!showingTutorialArrow)
+                                return;
                             // Without a shroud target, the item's own clone is the shroud target.
                             module.EnableTutorialArrow(screen, tutorialAttach,
                                     shroudTarget == null ? uxItem : shroudTarget
