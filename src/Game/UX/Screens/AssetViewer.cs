@@ -75,6 +75,11 @@ namespace Princess.Game.UX.Screens
         //Task Animations
         private void ShowTaskAnimation(string taskClipName)
         {
+            if (taskAssets == null)
+            {
+                return;
+            }
+
             taskAssets.UpdatePropPosition(true);
 
             if (taskDestinationEntity != null)
