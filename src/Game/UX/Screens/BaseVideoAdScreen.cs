@@ -118,7 +118,7 @@ namespace Princess.Game.UX.Screens
 
                 if (adManager.IsVideoAdReady(adUnitName))
                 {
-                    PlayVideoAd(adUnitName);
+                    PlayVideoAd(adManager.GetAdUnitIdWithAdUnitName(adUnitName));
                 }
                 else
                 {
@@ -151,6 +151,10 @@ namespace Princess.Game.UX.Screens
             AdManager adManager = Service.Get<AdManager>();
             if (adManager != null)
             {   
+                if (adUnitId != adManager.GetAdUnitIdWithAdUnitName(adUnitName))
+                {
+                    return;
+                }
                 if (videoBlock != null)
                 {
                     videoBlock.SetActive(false);
