@@ -520,15 +520,15 @@ namespace Princess.Game.UX.Screens
                     case ConversationItem.Slot.Left:
                         Tuple<Sprite, string> leftActor;
                         // If the character has no stored sprite, TryGetValue leaves the tuple null
-                        // and the next line reads Item1 from it.
+                        // and a null sprite is passed on instead.
                         this.actors.TryGetValue(this.conversationItem.GetCharacter(this.scriptIndex), out leftActor);
-                        this.SetActiveSpeaker(this.activeLeftSpeaker, leftActor.Item1, this.characterOneName, this.conversationItem.GetName(this.scriptIndex), this.leftTransitionAnimator);
+                        this.SetActiveSpeaker(this.activeLeftSpeaker, leftActor != null ? leftActor.Item1 : null, this.characterOneName, this.conversationItem.GetName(this.scriptIndex), this.leftTransitionAnimator);
                         this.SetInactiveSpeaker(this.characterTwoName, this.rightTransitionAnimator);
                         break;
                     case ConversationItem.Slot.Right:
                         Tuple<Sprite, string> rightActor;
                         this.actors.TryGetValue(this.conversationItem.GetCharacter(this.scriptIndex), out rightActor);
-                        this.SetActiveSpeaker(this.activeRightSpeaker, rightActor.Item1, this.characterTwoName, this.conversationItem.GetName(this.scriptIndex), this.rightTransitionAnimator);
+                        this.SetActiveSpeaker(this.activeRightSpeaker, rightActor != null ? rightActor.Item1 : null, this.characterTwoName, this.conversationItem.GetName(this.scriptIndex), this.rightTransitionAnimator);
                         this.SetInactiveSpeaker(this.characterOneName, this.leftTransitionAnimator);
                         break;
                 }                
