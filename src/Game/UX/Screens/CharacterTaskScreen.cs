@@ -584,7 +584,7 @@ namespace Princess.Game.UX.Screens
 
                 // The cookie is rebuilt as [outfit, task uid]. AddOutfitToCookie clears any
                 // earlier contents first.
-                AddOutfitToCookie(activeOutfit);
+                AddOutfitToCookie(ActiveOutfitUid);
                 (ModalResultCookie as List<string>).Add(task.Uid);
 
                 // Close(true) is used only once the tutorial is complete. Before that, the screen
