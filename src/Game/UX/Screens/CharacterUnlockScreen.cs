@@ -116,8 +116,8 @@ namespace Princess.Game.UX.Screens
             // Set the camera to point at the character
             if (owner != null)
             {
-                // The camera is moved only when an owner entity exists, but UnlockCharacter later
-                // reads owner without this check.
+                // The camera is moved only when an owner entity exists, and UnlockCharacter later
+                // applies the same check.
                 MoveCameraToInWorldCharacter(owner.EntityCenterWorld, CAMERA_TARGET, 350f);
             }
 
@@ -198,7 +198,10 @@ namespace Princess.Game.UX.Screens
             // one, the unlock is committed straight away.
             if(unlockCompleteAnimator != null)
             {
-                MoveCameraToInWorldCharacter(owner.EntityCenterWorld, UNLOCK_CAMERA_TARGET, 350f);
+                if (owner != null)
+                {
+                    MoveCameraToInWorldCharacter(owner.EntityCenterWorld, UNLOCK_CAMERA_TARGET, 350f);
+                }
 
                 StringData stringData = Service.Get<StringData>();
 
