@@ -83,7 +83,7 @@ namespace Princess.Game.UX.Screens
 			TryGetElement(EDIT_BAR_STATE_CONTROLLER, out editBarStateController);
 			
 			// Hooked to every frame so the animator state is applied once the animator reports it
-			// is initialized; this handler is not removed in Close.
+			// is initialized; this handler is removed in Close.
 			Service.Get<GameEvents>().FrameUpdate += SetAnimatorState;
 			
 			confirmButton = GetElement<Button>(CONFIRM_BUTTON);
@@ -262,6 +262,7 @@ namespace Princess.Game.UX.Screens
 			// Removes the collision listener so it stops touching this screen's buttons after
 			// close.
 			Service.Get<GameEvents>().RemoveEventHandler(GameEventType.EDIT_ENTITY_COLLISION_CHANGE, collisionValidEvent);
+			Service.Get<GameEvents>().FrameUpdate -= SetAnimatorState;
 			base.Close(modalResult);
 		}
 		
