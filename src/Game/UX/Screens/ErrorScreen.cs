@@ -46,6 +46,7 @@ namespace Princess.Game.UX.Screens
 		private string debug;
 		private uint errorCode;
 		private bool reloadOnClose;
+		private bool reloadOnCloseBeforeHelp;
 		private float holdStartTime;
 		private Action retryAction;
 		private bool hideOnRetry;
@@ -151,7 +152,7 @@ namespace Princess.Game.UX.Screens
 			if (TryGetElement(HELP_BUTTON, out buttonHelp))
 			{
 			// Hides this dialog and clears reloadOnClose while the exit confirmation is open;
-			// cancelling makes it visible again.
+			// cancelling makes it visible again and restores reloadOnClose.
 			buttonHelp.onClick.AddListener(() => {
 				var audio = Service.Get<AudioManager>();
 				if (audio != null)
@@ -162,6 +163,7 @@ namespace Princess.Game.UX.Screens
 				var screenManager = Service.Get<ScreenManager>();
 				screenManager.ShowConfirmation<ExitAppScreen>(OpenCustomerSupportCallback, ExitAppScreenWasCancelledCallback);
 				
+				reloadOnCloseBeforeHelp = reloadOnClose;
 				reloadOnClose = false;
 				Visible = false;
 			});
@@ -236,6 +238,7 @@ namespace Princess.Game.UX.Screens
 		
 		private void ExitAppScreenWasCancelledCallback()
 		{
+			reloadOnClose = reloadOnCloseBeforeHelp;
 			this.Visible = true;
 		}
 
