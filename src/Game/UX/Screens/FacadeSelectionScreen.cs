@@ -480,6 +480,10 @@ namespace Princess.Game.UX.Screens
 
                 PopulateUnlockedView();
                 SetProductionElements();
+                if (!newlySelectedFacade.FacadeItemInstance.Item.IsOwned)
+                {
+                    resourceDragGrid.CanComplete = newlySelectedFacade.FacadeItemInstance.CanCraft;
+                }
                 ChangeView(newlySelectedFacade.FacadeItemInstance.Item.IsOwned, animate);
                 ToggleButtonVisibility();
             }
