@@ -405,7 +405,7 @@ namespace Princess.Game.UX.Screens
                 {
                     this.DisableIndicatorTimer();
                     // Set after DisableIndicatorTimer so InitializeIndicatorTimer refuses to
-                    // restart this timer. Nothing shown clears the flag again.
+                    // restart this timer. SetIndicatorTimer clears the flag again.
                     this.timerProgressComplete = true;
                     // Switching state here re-enters SetIndicatorState. useIndicatorTimer is still
                     // true, so it calls DisableIndicatorTimer again, which does nothing once the
@@ -682,6 +682,7 @@ namespace Princess.Game.UX.Screens
             // ActionTime instead.
             this.progressTimerEndTime = this.progressTimerEndTime.AddSeconds(duration);
             this.totalTimerProgressTime = duration;
+            this.timerProgressComplete = false;
         }
 
         public void SetIndicatorState(EntityIndicatorModule.IndicatorState state)
@@ -813,6 +814,7 @@ namespace Princess.Game.UX.Screens
             gameEvents.RemoveEventHandler(GameEventType.SCREEN_REMOVED, this.screenRemovedEventId);
             gameEvents.RemoveEventHandler(GameEventType.SCREEN_VISIBILITY_CHANGED, this.screenVisibilityChangedEventId);
             gameEvents.RemoveEventHandler(GameEventType.EDIT_MODE, this.playerEditModeEventId);
+            this.RemoveUpdateEvent();
 
             // The button exists only after loading, so a screen closed before it loaded has no
             // listener to remove.
