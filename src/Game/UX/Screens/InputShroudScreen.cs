@@ -105,9 +105,14 @@ namespace Princess.Game.UX.Screens
             // call, that is a zero-size rectangle at the origin.
             ApplyMask();
 
-            // Starts hidden. Visibility then follows the target screen, or becomes true when an
-            // entity target is set.
-            Visible = false;
+            // Starts hidden unless a target was set before loading. Visibility then follows the
+            // target screen, or becomes true when an entity target is set.
+            Visible = TargetScreen != null ? TargetScreen.Visible : TargetEntity != null;
+
+            if ( Visible )
+            {
+                StartFrameUpdate();
+            }
         }
 
         public void SetTargets( ScreenBase targetScreen, RectTransform target )
@@ -208,18 +213,20 @@ namespace Princess.Game.UX.Screens
         private void SetTargetEntity(Entity entity)
         {
             // Repeating the same entity, as Update does every frame, changes nothing here, so the
-            // forced Visible = true runs only when the target actually changes.
+            // visibility is set only when the target actually changes.
             if ( ReferenceEquals(TargetEntity, entity) )
             {
                 return;
             }
 
+            // A different entity measures its own bounds again.
+            originalEntityMaskSize = Vector2.zero;
+
+            // Detaches from any target screen's VisibleEvent before taking the entity target.
+            SetTargetScreen( null );
             TargetEntity = entity;
-            // Clears the screen field without removing its VisibleEvent handler.
-            // SetTargets(ScreenBase) clears that handler before it takes an entity target.
-            TargetScreen = null;
             
-            Visible = true;
+            Visible = TargetEntity != null;
         }
 
         private void TargetScreen_VisibleEvent( bool visible )
