@@ -134,6 +134,7 @@ namespace Princess.Game.UX.Screens
             // non-null result that is not a bool throws on the cast.
             if (modalResult != null && (bool)modalResult == true || !string.IsNullOrEmpty(mainTextUid))
             {
+                RemoveScreenEventListeners();
                 base.Close(null);
             }
             else
