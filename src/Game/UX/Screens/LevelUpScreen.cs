@@ -88,14 +88,19 @@ namespace Princess.Game.UX.Screens
                 int amount;
                 string baseName;
                 GameData.ScalarOperation op;
-                // A reward whose base item is missing, or is not a GameItem, passes null to
-                // UXLevelUpRewardItem. Its constructor then throws when it reads Uid.
+                // A reward whose base item is missing, or is not a GameItem, is not shown in the
+                // grid, since the UXLevelUpRewardItem constructor reads its Uid.
                 GameData.ParseReward(reward, out amount, out baseName, out op);
 
                 BaseItem baseItem;
                 data.TryGetItem(baseName, out baseItem);
+                GameItem gameItem = baseItem as GameItem;
+                if (gameItem == null)
+                {
+                    continue;
+                }
 
-                UXLevelUpRewardItem item = new UXLevelUpRewardItem(rewardsContainer, this, baseItem as GameItem, amount);
+                UXLevelUpRewardItem item = new UXLevelUpRewardItem(rewardsContainer, this, gameItem, amount);
                 rewardsContainer.AddItem(item);
             }
 
