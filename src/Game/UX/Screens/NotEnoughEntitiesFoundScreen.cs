@@ -82,6 +82,12 @@ namespace Princess.Game.UX.Screens
                 yesButton.onClick.AddListener(() => { Close(false); });
             }
 
+            Button noButton;
+            if (TryGetElement(NO_BUTTON, out noButton))
+            {
+                noButton.onClick.AddListener(() => { Close(false); });
+            }
+
             StringData stringData = Service.Get<StringData>();
             // With no string data the title and body keep their prefab text. The icon is still
             // set.
