@@ -112,7 +112,7 @@ namespace Princess.Game.UX.Screens
             // also closes as soon as the remaining time drops below one.
             if (num < 1f)
             {
-                base.Close(false);
+                this.Close(false);
             }
         }
 
