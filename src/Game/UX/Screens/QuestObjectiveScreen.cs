@@ -1134,7 +1134,7 @@ namespace Princess.Game.UX.Screens
                 {
                     // Anything that is not a quest log item sorts ahead. Quest items order by the
                     // quest instance's own comparison.
-                    return -1;
+                    return 1;
                 }
 
                 return item.CompareTo(otherItem.item);
