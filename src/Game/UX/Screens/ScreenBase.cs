@@ -654,16 +654,11 @@ namespace Princess.Game.UX.Screens
             {
                 loadedIcons = new ReferenceCounter<string>();
             }
-            // Every call adds one reference, even when the sprite is already on the image, so each
-            // LoadIcon must be matched by one UnloadIcon or by UnloadAllIcons. Example: loading
-            // the same path three times leaves a count of 3.
-            loadedIcons.Add(assetPath);
-
             // Sprite names are compared by file name only, so paths in different folders with the
             // same file name count as the same sprite here.
             var name = Path.GetFileName(assetPath);
             // An image that already shows a sprite of the same file name is reused without a new
-            // sprite load, though the reference above is still counted.
+            // sprite load, and no reference is counted for it.
             if (image.sprite != null)
             {
                 if (image.sprite.name == name)
@@ -678,6 +673,10 @@ namespace Princess.Game.UX.Screens
                 // Hiding an empty image avoids drawing a blank white box until the sprite arrives.
                 image.enabled = false;
             }
+
+            // Each sprite request adds one reference, matched by one UnloadIcon or by
+            // UnloadAllIcons. Example: loading the same path three times leaves a count of 3.
+            loadedIcons.Add(assetPath);
             
             var spriteManager = Service.Get<SpriteManager>();
             if (spriteManager == null)
