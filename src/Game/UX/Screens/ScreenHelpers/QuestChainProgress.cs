@@ -289,6 +289,11 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		public void BeginQuestCompleteFlow(Action completeCallback)
 		{
 			chainCompleteFlowCallback = completeCallback;
+			if (chain == null)
+			{
+				completeCallback();
+				return;
+			}
 			float nodeStep = 1.0f / chain.NumberOfQuestsInChain;
 			int currentQuestIndex = chain.GetIndexOfQuest(quest.Uid);
 			// Animates the completed bar up to the progress bar's value, (index + 1) * step, and
@@ -395,11 +400,14 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 					GameObject rewardTarget;
 					if (screen.TryGetElement(CHAIN_COMPLETE_REWARD_TARGET, out rewardTarget))
 					{
-						// Only this slide invokes chainCompleteFlowCallback on the final-chain
+						// This slide invokes chainCompleteFlowCallback on the final-chain
 						// path, so the callback runs after the icon reaches the reward target.
 						chainRewardImageTweener = AwesomeTweenVector3.Create(chainRewardImage.gameObject, rewardTarget.transform.position, 0.6f, AwesomeTweenVector3.Method.EaseOut, () => chainRewardImage.transform.position,
 							(Vector3 val) => chainRewardImage.transform.position = val,
 							chainCompleteFlowCallback);
+					} else
+					{
+						chainCompleteFlowCallback();
 					}
 				});
 			}
