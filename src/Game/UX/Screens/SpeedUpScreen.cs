@@ -922,10 +922,10 @@ namespace Princess.Game.UX.Screens
 				activeTaskItems [i].Destroy ();
 			}
 
-            // With animations skipped, the timer subscription and the buy-button listener are not
-            // removed here.
+            // With animations skipped, the buy-button listener is not removed here.
             if (skipIntroAndOutroAnimations)
             {
+                Service.Get<GameEvents>().GameTimeUpdate -= UpdateTimer;
                 base.Close(modalResult);
             }
             else
