@@ -85,6 +85,7 @@ namespace Princess.Game.UX.Screens
 		{
 			target = null;
 			SceneObjectTarget = null;
+			SetTarget((Transform)null);
 		}
 
 		/// <summary>
