@@ -123,11 +123,15 @@ namespace Princess.Game.UX
         public bool IsLoaded { get { return root != null; } }
         protected void LoadSuccess(GameObject asset, object cookie)
         {
-            // If the factory was closed while the asset was loading, the instance is not adopted
-            // and OnDestroyElement runs instead.
+            // If the factory was closed while the asset was loading, the instance is not adopted,
+            // OnDestroyElement runs instead and the instance is destroyed.
             if (IsClosed)
             {
                 OnDestroyElement();
+                if (asset != null)
+                {
+                    UnityEngine.Object.Destroy(asset);
+                }
                 return;
             }
 
