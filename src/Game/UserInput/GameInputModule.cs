@@ -126,19 +126,19 @@ namespace Princess.Game.UserInput
                 return false;
             }
 
-            // Latched when a press starts on UI and tested on release. It is never cleared in this
-            // class, so once set it stays set.
+            // Latched when a press starts on UI and tested on release. Each press sets it afresh,
+            // and an eaten release clears it.
             var hittingUI = CurrentRaycastHitUi(eventData);
-            if(pressed && hittingUI)
+            if(pressed)
             {
-                pressedHitUI = true;
+                pressedHitUI = hittingUI;
             }
 
             // If we press down on UI, but release on a different game object,
             // we eat the event if we haven't dragged. 
             if(released && !startedDrag && hittingUI && pressedHitUI)
             {
-                pressedHitUI = true;
+                pressedHitUI = false;
                 return true;
             }
 
