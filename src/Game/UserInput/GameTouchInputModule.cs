@@ -155,7 +155,7 @@ namespace Princess.Game.UserInput
                     touches[fingerId].groundPosition = groundPosition;
                 }
 
-                if(touch.phase == TouchPhase.Ended)
+                if(touch.phase == TouchPhase.Ended || touch.phase == TouchPhase.Canceled)
                 {
                     touches[fingerId].pressed = false;
                     touches[fingerId].startedDrag = false;
