@@ -364,7 +364,7 @@ namespace Princess.Game.World
 				return EatResponse.NotEaten;
 			}
 
-			if (!Pick(pickTarget, groundPosition))
+			if (!Pick(pickTarget, hitPoint))
 			{
 				return EatResponse.NotEaten;
 			}
