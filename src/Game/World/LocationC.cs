@@ -87,6 +87,7 @@ namespace Princess.Game.World
 
 		public bool IsCurrentLocation;
 		private int loadingStage = 0;
+		private int chunkUnlockedHandlerKey = 0;
 		private int loadingStages = 3;
 		public string GroundSkirtPrefab = string.Empty;
 
@@ -341,7 +342,7 @@ namespace Princess.Game.World
 			if (events != null)
 			{
 				// The subscription is a lambda.
-				events.AddEventHandler(GameEventType.CHUNK_UNLOCKED, (object[] args) => { this.ChunkUnlockedCallback(args); });
+				chunkUnlockedHandlerKey = events.AddEventHandler(GameEventType.CHUNK_UNLOCKED, (object[] args) => { this.ChunkUnlockedCallback(args); });
 				events.FrameUpdate += gameEvents_FrameUpdate;
 			}
 
@@ -444,6 +445,12 @@ namespace Princess.Game.World
 		// System.IDisposable Methods
 		public void Dispose()
 		{	
+			GameEvents events = Service.Get<GameEvents>();
+			if (events != null)
+			{
+				events.RemoveEventHandler(GameEventType.CHUNK_UNLOCKED, chunkUnlockedHandlerKey);
+				events.FrameUpdate -= gameEvents_FrameUpdate;
+			}
 			GameObject.DestroyImmediate(worldGob);
 		}
 
@@ -905,6 +912,10 @@ namespace Princess.Game.World
 			if (jsonData == null)
 			{
 				Log.Error("CreateEntityFromJson was called and jsonData is null");
+				if (completeCallback != null)
+				{
+					completeCallback(null);
+				}
 				return;
 			}
 
