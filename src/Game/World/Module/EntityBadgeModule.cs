@@ -29,6 +29,7 @@ namespace Princess.Game.World.Module
             // Reset before the early returns so a model without badges never keeps a count from
             // the previous model.
             activeBadgeCount = 0; // reset the active badge count when models change
+            Badges.Clear();
 
             if (modelRoot == null)
             {
@@ -74,8 +75,7 @@ namespace Princess.Game.World.Module
             //now use this sorted list to set up the badges
             if (sortedList.Count > 0)
             {
-                // When no child qualifies the previous list is kept, so MaxBadgeCount can still
-                // report badges from an earlier model.
+                // When no child qualifies the list stays empty, so MaxBadgeCount reports zero.
                 Badges = new List<GameObject>(sortedList.Values);
             }
         }
