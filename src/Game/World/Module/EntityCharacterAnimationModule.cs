@@ -86,6 +86,10 @@ namespace Princess.Game.World.Module
         {
             Owner.OnSceneObjectLoaded -= OnOwnerOutfitChanged;
             Owner.OnVisibilityChanged -= OnVisibilityChanged;
+            foreach (string state in new List<string>(animationPaths.Keys))
+            {
+                UnloadAnimation(state);
+            }
             // Puts the base controller back on the animator so no override outlives the module.
             ResetBaseController();
 
@@ -103,6 +107,7 @@ namespace Princess.Game.World.Module
             // With no active outfit found the previous override set is kept and reloaded.
             if (characterModule.TryGetOutfit(characterModule.ActiveOutfit, out outfitInstance))
             {
+                UnloadAnimations();
                 Service.Get<GameData>().TryGetItem(outfitInstance.OutfitItem.Animation, out animationItem);
             }
 
@@ -270,8 +275,8 @@ namespace Princess.Game.World.Module
 
                 // The current state of each layer is recorded so playback resumes at the same time
                 // after the clip swap.
-                AnimatorStateInfo[] animationStates = new AnimatorStateInfo[animator.layerCount];
-                for (int i = 0; i < animator.layerCount; ++i)
+                AnimatorStateInfo[] animationStates = new AnimatorStateInfo[animator != null ? animator.layerCount : 0];
+                for (int i = 0; i < animationStates.Length; ++i)
                 {
                     animationStates[i] = animator.GetCurrentAnimatorStateInfo(i);
                 }
