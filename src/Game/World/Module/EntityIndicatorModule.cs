@@ -189,7 +189,7 @@ namespace Princess.Game.World.Module
 					// timer untouched.
 					if (indicatorData.IndicatorTotalTime > 0)
 					{
-						indicatorScreen.SetIndicatorTimer(indicatorData.IndicatorStartTime, indicatorData.IndicatorEndTime.Second);
+						indicatorScreen.SetIndicatorTimer(indicatorData.IndicatorStartTime, (int)(indicatorData.IndicatorEndTime - indicatorData.IndicatorStartTime).TotalSeconds);
 					}
 				}
 
