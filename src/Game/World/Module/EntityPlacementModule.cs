@@ -468,7 +468,7 @@ namespace Princess.Game.World.Module
                     attachedPositionOffsets.Add(new PositionOffsetData()
                     {
                         instanceId = attached.InstanceId,
-                        offset = Owner.Position - attached.Position
+                        offset = attached.Position - Owner.Position
                     });
 
                     attached.SetModelVisible(false);
