@@ -83,7 +83,7 @@ namespace Princess.Game.World.Module
                     // Stores an absolute server end time rather than a remaining duration, so time
                     // that passes while the game is closed still counts. For example, a server
                     // time of 1000 and 300 remaining gives 1300.
-                    sequences["currentStateEndTime"] = (double)(Service.Get<IServerAPI>().ServerTime + (ulong)fsm.Owner.TimeToCompleteCurrentAction);
+                    sequences["currentStateEndTime"] = (double)(Service.Get<IServerAPI>().ServerTime + (ulong)Math.Max(0f, fsm.Owner.TimeToCompleteCurrentAction));
                 }
                 else
                 {
@@ -643,7 +643,7 @@ namespace Princess.Game.World.Module
                         {
                             // On failure the state is not changed, so the entity stays in Collect
                             // and can be tapped again.
-                            Service.Get<IServerAPI>().ServerError(string.Format("Failed to collect from entity {0}.", Owner.UID), response.Status);
+                            Service.Get<IServerAPI>().ServerError(string.Format("Failed to collect from entity {0}.", Owner != null ? Owner.UID : constructName), response.Status);
                         }
                     
                     });
