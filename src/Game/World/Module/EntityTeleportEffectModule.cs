@@ -34,6 +34,11 @@ namespace Princess.Game.World.Module
 			LoadGlobalPrefabs();
 		}
 
+		public override void Detach()
+		{
+			StopUpdateListening();
+		}
+
 		private void LoadGlobalPrefabs()
 		{
 			if( encounteredError )
