@@ -58,6 +58,8 @@ namespace Princess.Game.World
 
         private bool shadowVisible = true;
 
+        private bool prefabMissing;
+
         #endregion
 
         #region Interface IDebugGUI 
@@ -404,6 +406,10 @@ namespace Princess.Game.World
             // If this is not visible, don't bother going through this load operation, just unload and continue
             if (!this.visible)
             {
+                if (!IsLoading || (entry != null && Prefab != null && entry.Name != Prefab.ToLower()))
+                {
+                    return;
+                }
                 this.IsLoading = false;
                 this.IsLoaded = false;
 
@@ -441,15 +447,15 @@ namespace Princess.Game.World
                     Owner.UID, 
                     Prefab
                 });
-                // Uses a local placeholder asset, and clears Prefab so Unload does not release an
-                // asset that was never loaded.
+                // Uses a local placeholder asset, and marks Prefab as missing so Unload does not
+                // release an asset that was never loaded.
                 prefab = Service.Get<AssetManager>().LoadLocalAsset<GameObject>("Art/Prefabs/Entities/missing_asset");
-                Prefab = null;
+                prefabMissing = true;
             }
             // Taken before the swap so Location can re-map the entity from the old game object id.
             int lastInstanceId = ActiveObject.Id;
             InstanceObject = new UnityObject(UnityEngine.Object.Instantiate(prefab) as GameObject, 
-                                             Prefab, string.Format("{0}.prefab", Name));
+                                             prefabMissing ? null : Prefab, string.Format("{0}.prefab", Name));
             if (InstanceObject == null)
             {
                 Log.Error("UNABLE IN INSTANTIATE INSTANCE OBJECT {0} --------> AssetLoaded: ", new object[]
@@ -778,10 +784,11 @@ namespace Princess.Game.World
                 ActiveObject.SetActive(true);
             }
 
-            if (Prefab != null)
+            if (Prefab != null && !prefabMissing)
             {
                 Service.Get<AssetManager>().UnloadAsset(Prefab, true);
             }
+            prefabMissing = false;
 
             if (SoundPrefab != null)
             {
