@@ -746,7 +746,7 @@ namespace Princess.Game.World
                     ignoredCharacters++;
 
                     // Make sure it does not look like we are still in our task animation
-                    if(taskItem.Mobile)
+                    if(taskItem.Mobile && animationModule != null)
                     {
                         // For mobile, we didn't apply an animation, we just overwrote your animation, restore it.
                         animationModule.RestoreMobileAnimations();
@@ -867,9 +867,9 @@ namespace Princess.Game.World
                     UpdateExteriorVisuals(taskInstance);
 
                     // If our visiblity hasn't updated yet...
-                    if (taskItem.HasDestination && DestinationEntity.Visible)
+                    if (taskItem.HasDestination && !DestinationEntity.Visible)
                     {
-                        // Only cancel our loop if we're already visible...
+                        // Cancel any pending attempt before starting another...
                         if (updateVisualsEvent != null)
                         {
                             Service.Get<GameEvents>().StopTimedEvent(updateVisualsEvent);
