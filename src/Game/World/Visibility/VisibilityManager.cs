@@ -453,13 +453,18 @@ namespace Princess.Game.World.Visibility
         {
             // Unloads in the order objects were hidden, only while total impact is at or above
             // MaxResourceImpact. Objects that became visible again are dropped and lose their
-            // ShouldUnload flag only later.
+            // ShouldUnload flag.
             while (unloadSet.Count > 0 && TotalResourceImpact >= MaxResourceImpact)
             {
                 var dataIndex = unloadSet.Dequeue();
                 var data = visibilityData[dataIndex];
                 if (data.Visible || !data.Active || !data.Cull)
                 {
+                    if (data.Active)
+                    {
+                        data.Flags.ClearInt(VisibilityBitFlags.ShouldUnload);
+                        visibilityData[dataIndex] = data;
+                    }
                     continue;
                 }
      
