@@ -381,9 +381,9 @@ namespace Princess.Game.World
                 //Allow showing/hiding AKA disabling/enabling the objects
                 if (maxTotalChanges > 0 && visibility.Cull)
                 {
-                    var wasVisible = visibility.Visible;
+                    var wasVisible = entity.Visible;
 
-                    if (wasVisible && entity.Visible != wasVisible)
+                    if (wasVisible && !visibility.Visible)
                     {
                         maxTotalChanges--;
                     }
