@@ -20,6 +20,7 @@ namespace Princess
         private Vector2 windowSize = new Vector2(Screen.width, Screen.height);
         private int selectedGUI;
         private Vector2 scroll;
+        private static int[] baseFontSizes;
         void Start()
         {
             debugGUI = new List<IDebugGUI>();
@@ -45,11 +46,14 @@ namespace Princess
 
         void OnGUI()
         {
-            // Integer division: below 1280 pixels tall this gives zero, and it multiplies the
-            // shared skin on every OnGUI call.
-            GUI.skin.textField.fontSize *= Screen.height / 1280;
-            GUI.skin.button.fontSize *= Screen.height / 1280;
-            GUI.skin.label.fontSize *= Screen.height / 1280;
+            // Scales the shared skin's font sizes from the values seen on the first OnGUI call of any
+            // window, so a reopened window does not scale them again.
+            if (baseFontSizes == null)
+                baseFontSizes = new int[] { GUI.skin.textField.fontSize, GUI.skin.button.fontSize, GUI.skin.label.fontSize };
+            float fontScale = Screen.height / 1280f;
+            GUI.skin.textField.fontSize = Mathf.RoundToInt(baseFontSizes[0] * fontScale);
+            GUI.skin.button.fontSize = Mathf.RoundToInt(baseFontSizes[1] * fontScale);
+            GUI.skin.label.fontSize = Mathf.RoundToInt(baseFontSizes[2] * fontScale);
 
             windowRect = GUILayout.Window(102343, windowRect, OnWindowGUI, "Debug", new GUILayoutOption[] { GUILayout.MaxWidth(Screen.width - 5), GUILayout.MaxHeight(Screen.height - 5) });
         }
