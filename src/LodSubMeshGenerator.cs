@@ -246,9 +246,9 @@ public class LodSubMeshGenerator : MonoBehaviour
         
         try
         {
-            // The ENABLE_LOD_MESHES game constant overrides the result of the capability check; if
-            // it can't be read, the earlier result stays.
-            canWeLOD = Service.Get<Princess.Game.Data.GameData>().GetItem<Princess.Game.Data.Items.ConstantItem>("ENABLE_LOD_MESHES").BoolValue;
+            // The ENABLE_LOD_MESHES game constant can only turn off LOD that the capability check
+            // allowed; if it can't be read, the earlier result stays.
+            canWeLOD = canWeLOD && Service.Get<Princess.Game.Data.GameData>().GetItem<Princess.Game.Data.Items.ConstantItem>("ENABLE_LOD_MESHES").BoolValue;
         }
         catch (Exception e)
         {
