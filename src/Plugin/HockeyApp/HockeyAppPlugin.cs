@@ -184,8 +184,8 @@ namespace Princess.Plugin.HockeyApp
         // Any other files will be deleted
         protected virtual List<string> GetLogFiles()
         {
-            // The directory is created here and nowhere else in this class, and WriteLogToDisk
-            // writes into it. Errors are swallowed, so the list holds whatever was collected
+            // The directory is created here and in WriteLogToDisk, which writes into it.
+            // Errors are swallowed, so the list holds whatever was collected
             // before the failure.
             List<string> pathsToLogFiles = new List<string>();
 
@@ -326,6 +326,7 @@ namespace Princess.Plugin.HockeyApp
             logHeader.Add(string.Format("LogStackHash: {0}", stackHash));
 
             string logFile = Application.persistentDataPath + LOG_FILE_DIR + "LogFile_" + date + ".log";
+            Directory.CreateDirectory(Application.persistentDataPath + LOG_FILE_DIR);
 
             // The headers come first in each file, so every file is self-contained when uploaded.
             using (StreamWriter writer = new StreamWriter(logFile, true))
@@ -423,7 +424,7 @@ namespace Princess.Plugin.HockeyApp
 			}
 
 			Exception e = (Exception)args.ExceptionObject;
-			HandleException(e.Source, e.StackTrace, LogType.Exception);
+			HandleException(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
         }
 
         public void Start(PluginConfig config)
