@@ -789,8 +789,9 @@ namespace Princess.Plugin.IAP
         }
 
         /// <summary>
-        /// Keeps only digits and '.'. For example, "1,299.00 kr" becomes "1299.00". With a comma as
-        /// the decimal mark, "4,99 €" becomes "499".
+        /// Keeps only digits and '.'. For example, "1,299.00 kr" becomes "1299.00". A comma that is
+        /// the last separator and is followed by one or two digits is the decimal mark, so "4,99 €"
+        /// becomes "4.99".
         /// </summary>
         public static string RemoveCurrencySymbolsFromPrice(string price)
         {
@@ -799,10 +800,19 @@ namespace Princess.Plugin.IAP
 
             System.Text.StringBuilder strippedPrice = new System.Text.StringBuilder();
 
-            foreach (char c in price)
+            int lastComma = price.LastIndexOf(',');
+            int fractionDigits = 0;
+            while (lastComma >= 0 && lastComma + 1 + fractionDigits < price.Length && char.IsDigit(price[lastComma + 1 + fractionDigits]))
+                fractionDigits++;
+            bool decimalComma = lastComma > price.LastIndexOf('.') && fractionDigits > 0 && fractionDigits < 3;
+
+            for (int i = 0; i < price.Length; i++)
             {
-                if (char.IsDigit(c) || c == '.')
+                char c = price[i];
+                if (char.IsDigit(c) || (c == '.' && !decimalComma))
                     strippedPrice.Append(c);
+                else if (decimalComma && i == lastComma)
+                    strippedPrice.Append('.');
             }
 
             return strippedPrice.ToString();
