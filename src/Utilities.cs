@@ -90,7 +90,7 @@ public class Utilities
                 // Randomly generated values. This may or may not result in us overwriting real values
                 // already filled so we count how many valid values are saved.
 
-                int j = UnityEngine.Random.Range(0, numProcessed);
+                int j = UnityEngine.Random.Range(0, numProcessed + 1);
                 if (j < n)
                 {
                     picks[j] = l;
@@ -253,14 +253,14 @@ public class Utilities
     /** Makes a compact time string. */
     static public string FormatTimeCompact(int timeInSeconds)
     {
-        // TimeSpan.Hours wraps at 24, so whole days are dropped. With zero minutes only seconds
-        // are shown, even when hours are nonzero; e.g. 3605 gives "05".
+        // TimeSpan.Hours wraps at 24, so whole days are dropped. Seconds alone are shown only
+        // when hours and minutes are both zero; e.g. 3605 gives "1:00:05".
         TimeSpan t = TimeSpan.FromSeconds(timeInSeconds);
         int hours = t.Hours;
         int minutes = t.Minutes;
         int seconds = t.Seconds;
 
-        if (minutes == 0) return string.Format("{0:00}", seconds);
+        if (hours == 0 && minutes == 0) return string.Format("{0:00}", seconds);
         if (hours == 0) return string.Format("{0:00}:{1:00}", minutes, seconds);
         return string.Format("{0:0}:{1:00}:{2:00}", hours, minutes, seconds);
     }
@@ -308,10 +308,9 @@ public class Utilities
 
     static public string FormatTimeLargestMeasurementOnly(int timeInSeconds)
     {
-        // Days are not counted here and Hours wraps at 24, so 86400 s falls through to the seconds
-        // branch.
+        // Days are folded into hours through TotalHours, so 86400 s gives 24 hours.
         TimeSpan t = TimeSpan.FromSeconds(timeInSeconds);
-        int hours = t.Hours;
+        int hours = (int)t.TotalHours;
         int minutes = t.Minutes;
         int seconds = t.Seconds;
 
@@ -343,9 +342,9 @@ public class Utilities
         int hours = t.Hours;
         int minutes = t.Minutes;
         int seconds = t.Seconds;
-        // millis is the whole duration in milliseconds, not the remainder after the seconds; e.g.
-        // 1.5 s prints 1500 ms.
-        int millis = (int)(timeInSeconds * 1000.0f);
+        // millis is the remainder after the seconds; e.g.
+        // 1.5 s prints 500 ms.
+        int millis = t.Milliseconds;
 
         return string.Format("{0:0}h:{1:00}m:{2:00}s:{3:000}ms", hours, minutes, seconds, millis);
     }
