@@ -17,8 +17,8 @@ namespace Princess.Utils.Dispatcher
 		public override void Start()
 		{
 			Log.Info ("Starting post request: {0}", this.Url);
-			// ASCII encoding replaces non-ASCII characters in the JSON.
-			this.Data = System.Text.Encoding.ASCII.GetBytes(this.JsonData.ToJson().ToString());
+			// UTF-8 encoding preserves non-ASCII characters in the JSON.
+			this.Data = System.Text.Encoding.UTF8.GetBytes(this.JsonData.ToJson().ToString());
 			this.Headers = new Dictionary<string, string>();
 			this.Headers.Add("Content-Type", "application/json");
 			base.Start();
