@@ -62,7 +62,7 @@ namespace Princess.Utils
 		public int MaxFreeCount
 		{
 			get { return this.pool.MaxFreeCount; }
-			set { this.pool.MaxFreeCount = value; }
+			set { if (this.pool != null) this.pool.MaxFreeCount = value; }
 		}
 		/// <summary>
 		/// The maximum number of game objects that this manager will allow to exist.
