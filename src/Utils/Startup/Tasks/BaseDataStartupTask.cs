@@ -86,17 +86,18 @@ namespace Princess.Utils.Startup.Tasks
         private void PatchFileLoadComplete(AssetEntry assentEntry, UnityEngine.TextAsset json)
         {
             string data = json == null ? null : json.text;
-            // Null or empty text calls Failed. Execution still falls through to the progress
-            // update and the next patch below.
+            // Null or empty text calls Failed and stops loading the remaining patches.
             if (data == null)
             {
                 Failed("Error: unable to load '{0}' asset", assentEntry == null ? string.Empty : assentEntry.Name);
+                return;
             }
             else
             {
                 if (string.IsNullOrEmpty(data))
                 {
                     Failed("Error: unable to load '{0}' asset", assentEntry == null ? string.Empty : assentEntry.Name);
+                    return;
                 }
                 else
                 {
@@ -117,7 +118,10 @@ namespace Princess.Utils.Startup.Tasks
         private void Done()
         {
             BuildData();
-            Complete();
+            if (!buildFailed)
+            {
+                Complete();
+            }
         }
 
 
@@ -159,6 +163,7 @@ namespace Princess.Utils.Startup.Tasks
             // registered, and LOADING_GAME_DATA_READY never fires.
             if (!String.IsNullOrEmpty(errorMessage))
             {
+                buildFailed = true;
                 Failed(errorMessage);
                 return;
             }
@@ -188,6 +193,7 @@ namespace Princess.Utils.Startup.Tasks
         }
 
         private int processedCount;
+        private bool buildFailed;
 		private int totalPatches;
         private List<string> Patches;
         private int NextPatch;
