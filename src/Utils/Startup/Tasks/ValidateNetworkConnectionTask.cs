@@ -113,6 +113,8 @@ namespace Princess.Utils.Startup.Tasks
 				if (server == null)
 				{
 					Log.Error("ServerAPI was not found.");
+					this.isVerificationComplete = true;
+					this.isSecondaryVerificationComplete = true;
 					this.NoValidNetworkConnection("ServerAPI was not found.");
 					return;
 				}
