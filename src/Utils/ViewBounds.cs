@@ -177,7 +177,8 @@ namespace Princess.Utils
             // between any point along L and L. So we begin by computing the cross product
             // between L and P, which should just give us how far away all of D is. However,
             // we need it in euclidean distance (meters), so we divide it by the magnitude of L.
-            return cross / extents[l].length;
+            float dist = cross / extents[l].length;
+            return dist * dist * direction;
         }
     }
 }
