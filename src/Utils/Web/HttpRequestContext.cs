@@ -155,14 +155,33 @@ namespace Princess.Utils.Web {
             // the request.
             if (bytesRead > 0) {
                 builder.Append(Encoding.ASCII.GetString(readBuffer, 0, bytesRead));
-                // Reading stops as soon as no more bytes are buffered, so a request split across
-                // slow packets may be processed incomplete.
-                if (stream.DataAvailable) {
+                // Reading continues while bytes are buffered or until the headers and the
+                // Content-Length body have arrived.
+                if (stream.DataAvailable || !IsRequestComplete()) {
                     BeginRead();
                     return;
                 }
             }
             SetState(State.Process);
+        }
+
+        bool IsRequestComplete() {
+            var text = builder.ToString();
+            var headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (headerEnd < 0) {
+                return false;
+            }
+            var bodyStart = headerEnd + 4;
+            foreach (var line in text.Substring(0, headerEnd).Split(new[] { "\r\n" }, StringSplitOptions.None)) {
+                var colon = line.IndexOf(':');
+                if (colon > 0 && string.Equals(line.Substring(0, colon).Trim(), "Content-Length", StringComparison.OrdinalIgnoreCase)) {
+                    int length;
+                    if (int.TryParse(line.Substring(colon + 1).Trim(), out length)) {
+                        return text.Length - bodyStart >= length;
+                    }
+                }
+            }
+            return true;
         }
 
         void ProcessRequest() {
