@@ -279,7 +279,7 @@ namespace Princess.Utils.Web {
 			}
 
 			public void Send(string data) {
-				Send(Encoding.ASCII.GetBytes(data));
+				Send(Encoding.UTF8.GetBytes(data));
 			}
 
 			public void Send(byte[] data) { 
@@ -300,12 +300,17 @@ namespace Princess.Utils.Web {
 				var header = BuildHeader(data != null ? data.Length : 0);
 				var headerBytes = Encoding.ASCII.GetBytes(header);
 
-				stream.Write(headerBytes, 0, headerBytes.Length);
-                if (data != null) {
-					stream.Write(data, 0, data.Length);
-                }
+				try {
+					stream.Write(headerBytes, 0, headerBytes.Length);
+	                if (data != null) {
+						stream.Write(data, 0, data.Length);
+	                }
 
-				stream.Flush();
+					stream.Flush();
+				}
+				catch (IOException e) {
+					Log.Error("Error sending response: {0}", e.Message);
+				}
 				Client.Close();
 				UnityEngine.Debug.LogFormat("Sent:\n{0}", header);
 				FireSent();
@@ -393,9 +398,9 @@ namespace Princess.Utils.Web {
             public string Data;
 
             public void Parse(string request) {
-                // Headers and body are split at the first blank line; a body containing a blank
-                // line is truncated to its first part.
-                var parts = request.Split(new string[] { NEWLINE + NEWLINE },
+                // Headers and body are split at the first blank line; the body keeps any blank
+                // lines it contains.
+                var parts = request.Split(new string[] { NEWLINE + NEWLINE }, 2,
                     StringSplitOptions.None);
                 if (parts.Length <= 0) {
                     Log.Error("Unable to parse http header in request: {0}", request);
@@ -449,9 +454,8 @@ namespace Princess.Utils.Web {
                         continue;
                     }
 
-                    // Add throws on a repeated header name, so a request with duplicate headers
-                    // fails during parsing.
-                    Headers.Add(parts[0], parts[1]);
+                    // A repeated header name keeps the last value seen.
+                    Headers[parts[0]] = parts[1];
                 }
             }
 
