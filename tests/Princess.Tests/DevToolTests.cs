@@ -246,6 +246,16 @@ namespace Princess.Tests
 			Do("click debug_inject_error_button");
 			Assert.Contains(log.Messages(LogLevel.Warning), m => m.Contains("reason: Loading Screen Injected Error"));
 		}
+
+		[Fact]
+		public void BundlesStillQueuedWhenPatchingStartsAreLoadedAndTheStartReachesHomeState()
+		{
+			// As in the test above, the completion delay keeps the bundles that the story pick started downloading (one
+			// active, the rest queued) when the loading state patches again.
+			EngineHost.RequestWaitMilliseconds = 0;
+			Cheats.BundleCompletionDelay = 5f;
+			Assert.True(Start(typeof(Core), InHome), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+		}
 			[Fact]
 		public void StressTestCheatTravelsToTheCrowdedLocationAndBackToHome()
 		{
