@@ -239,6 +239,30 @@ namespace Princess.Tests
 			Assert.Contains("ComScore: onEnterForeground", log.Messages(LogLevel.Info));
 		}
 
+		[Fact]
+		public void ACrashInARunStartedOfflineStillGoesToDisk()
+		{
+			// Offline, the start uploads no earlier logs, so nothing has made the log folder yet.
+			string dataPath = EngineHost.PersistentDataPath;
+			EngineHost.PersistentDataPath = Path.Combine(Path.GetTempPath(), "princess-hockeyapp-tests-" + Guid.NewGuid().ToString("N"));
+			Application.internetReachability = NetworkReachability.NotReachable;
+			try
+			{
+				StartWith("HockeyApp");
+
+				Debug.LogException(new InvalidOperationException("castle fell"));
+
+				string[] files = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "hockeyapplogs"), "*.log");
+				Assert.Contains("InvalidOperationException: castle fell", File.ReadAllText(Assert.Single(files)));
+			}
+			finally
+			{
+				Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+				Directory.Delete(EngineHost.PersistentDataPath, true);
+				EngineHost.PersistentDataPath = dataPath;
+			}
+		}
+
 		/// <summary>
 		/// GAME_START makes the IAP controller, whose Google platform lists the google_play rows
 		/// with the billing stand-in.
