@@ -732,7 +732,7 @@ namespace Princess.Utils.MetaData
 			}
 			if (value.Type == JSONValueType.String)
 			{
-				return double.Parse(value.Str);
+				return double.Parse(value.Str, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			if (value.Type == JSONValueType.Number)
 			{
@@ -755,7 +755,7 @@ namespace Princess.Utils.MetaData
 			}
 			if (value.Type == JSONValueType.String)
 			{
-				return float.Parse(value.Str);
+				return float.Parse(value.Str, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			if (value.Type == JSONValueType.Number)
 			{
@@ -834,7 +834,7 @@ namespace Princess.Utils.MetaData
 			{
 				return null;
 			}
-			return jSONArray.Select((JSONValue x) => float.Parse((string)x)).ToList();
+			return jSONArray.Select((JSONValue x) => float.Parse((string)x, System.Globalization.CultureInfo.InvariantCulture)).ToList();
 		}
 
 		/// <summary>
