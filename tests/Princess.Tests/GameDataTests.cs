@@ -238,6 +238,21 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void QuestWithoutAGiverOutfitIsViewedAndGoesInProgress()
+		{
+			GameData data = LoadAsTheStartDoes(TestData("patch_first.json"));
+			QuestModule quests = Service.Get<GamePlayer>().GetModule<QuestModule>();
+			data.GiveReward("3*gems");
+			RunServerReplies();
+
+			// quest_first names no quest giver: its content group is empty, and InProgress, which logs it, is reached.
+			Assert.Equal(string.Empty, data.GetItem<QuestItem>("quest_first").ContentGroup);
+			quests.ActiveQuests["quest_first"].Viewed(null);
+			RunServerReplies();
+			Assert.Equal(QuestItem.QuestState.InProgress, quests.CurrentState("quest_first"));
+		}
+
+		[Fact]
 		public void TaskWhoseCharacterIsNotInTheWorldIsForcedCompleteAndItsStateKeptAsAScalar()
 		{
 			GameData data = LoadAsTheStartDoes(TestData("patch_first.json"));
