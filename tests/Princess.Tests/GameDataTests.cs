@@ -253,6 +253,23 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void ASequenceOfSeveralStepsRunsEachStepBeforeItsEndAction()
+		{
+			GameData data = new GameData();
+			Service.Set(data);
+			data.Load(TestData("patch_first.json"));
+			data.Load("{\"content\": {\"Entity\": {\"objects\": [{\"uid\": \"ent_mill\", \"sequence\": \"seq_mill\"}]}, \"Sequence\": {\"objects\": [{\"uid\": \"seq_mill\", \"steps\": [\"step_mill_grind\", \"step_mill_bake\"], \"endAction\": \"STOP\"}]}, \"SequenceStep\": {\"objects\": [{\"uid\": \"step_mill_grind\"}, {\"uid\": \"step_mill_bake\"}]}}}");
+			data.ProcessCatalog();
+
+			// The first step's end moves on to the second; STOP ends the sequence only after the last.
+			SequenceItem.Instance sequence = new SequenceItem.Instance(data.GetItem<EntityItem>("ent_mill").Sequence, false, 0f);
+			sequence.EndStep(null);
+			Assert.Equal("step_mill_bake", sequence.CurrentStep.item.Uid);
+			sequence.EndStep(null);
+			Assert.Null(sequence.CurrentStep);
+		}
+
+		[Fact]
 		public void TaskWhoseCharacterIsNotInTheWorldIsForcedCompleteAndItsStateKeptAsAScalar()
 		{
 			GameData data = LoadAsTheStartDoes(TestData("patch_first.json"));
