@@ -151,6 +151,21 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void DailiesAreGeneratedWhenNoDailyOfTheEasiestDifficultyIsThere()
+		{
+			// The shipped wood daily moved to difficulty 1 leaves the difficulty 0 pool empty, so the
+			// first of the two slots is skipped and the second still gets one.
+			EngineHost.AssetsPath = ShippedAssets();
+			TextAsset startup = Resources.Load<TextAsset>("Design/Data/startup");
+			LoadAsTheStartDoes(startup.text, ShippedData("Design/Data/Patches/base.json"),
+				"{\"content\": {\"DailyQuestObjective\": {\"objects\": [{\"uid\": \"dq_bnb_wood\", \"difficulty\": 1}]}}}");
+			DailyQuestModule dailies = Service.Get<GamePlayer>().GetModule<DailyQuestModule>();
+
+			dailies.GenerateDailyObjectives();
+			Assert.Equal(1, Assert.Single(dailies.ActiveDailyObjectives).Item.Difficulty);
+		}
+
+		[Fact]
 		public void TwoPatchesGiveItemsByUidAndTypeAndTheLaterOverridesFieldsButNotLoadedStrings()
 		{
 			GameData data = new GameData();
