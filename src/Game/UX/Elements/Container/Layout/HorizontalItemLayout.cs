@@ -54,7 +54,7 @@ namespace Princess.Game.UX.Elements.Container.Layout
         {
             get
             {
-                // Width covers one fewer than the active count, per VisibleItemCount.
+                // Width covers the active count, per VisibleItemCount.
                 return new Vector2(
                     (this.TotalItemSize * this.VisibleItemCount).x,
                     this.TotalItemSize.y);
