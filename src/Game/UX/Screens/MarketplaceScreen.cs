@@ -1851,7 +1851,7 @@ namespace Princess.Game.UX.Screens
             public override int CompareTo(IContainerItem other)
             {
                 UXMarketItem uxItem = other as UXMarketItem;
-                if (other == null)
+                if (uxItem == null)
                     return -1;
 
                 return item.CompareTo(uxItem.item);
