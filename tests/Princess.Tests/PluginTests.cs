@@ -496,6 +496,25 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void AVideoLoadedForAnotherAdUnitIsNotPlayedByTheVideoAdScreenWhichWaitsForItsOwn()
+		{
+			AdManager ads = Service.Get<AdManager>();
+			ads.SetVideoAdEligibility(30, 3, false, "en");
+			int hard = Scalar("hard");
+			ads.ShowVideoAdScreen("IapStore");
+			Assert.True(Do(300, "wait play_button"));
+
+			// The speed-up unit's video loads just before the screen's own, while the screen waits for a load.
+			ads.RequestVideoAd(ads.CreateAdUnitName("SpeedUp"));
+			Assert.True(Do(300, "click play_button", "wait collect_button"));
+			Assert.True(Do(100, "click collect_button", "wait 1"));
+
+			Assert.Null(Service.Get<ScreenManager>().GetScreen<VideoAdScreen>());
+			Assert.Equal(hard + 1, Scalar("hard"));
+			Assert.DoesNotContain(log.Messages(LogLevel.Error), m => m.StartsWith("Video Ad"));
+		}
+
+		[Fact]
 		public void APlayerWhoAllowedNotificationsGetsTheExitGameRowScheduledByTheRefresh()
 		{
 			Assert.Empty(DeviceNotifications.Scheduled);
