@@ -464,6 +464,16 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void TheNoneFoundScreenOfTheChallengeBoardClosesFromItsNoButtonToo()
+		{
+			Tap<DailyChallengesScreen>("ent_bnb_board");
+			Type("click show_button 1");
+			Assert.True(host.RunUntil(() => Shown<NotEnoughEntitiesFoundScreen>(), 60), "NotEnoughEntitiesFound not shown");
+			Type("click no_button");
+			AssertBackHome<NotEnoughEntitiesFoundScreen>();
+		}
+
+		[Fact]
 		public void ClosingTheSpeedUpOfALongTaskAsksForNotificationsAndYesKeepsTheAnswer()
 		{
 			UnlockCharacters("char_bnb_rose");
