@@ -84,9 +84,9 @@ namespace Princess.Game.UserInput
             }
 
             var hittingUI = CurrentRaycastHitUi(eventData);
-            if(pressed && hittingUI)
+            if(pressed)
             {
-                pressedHitUI = true;
+                pressedHitUI = hittingUI;
             }
 
             // no way to differentiate a drag from a click on touch devices, so use the input here, instead of dragging state
@@ -94,7 +94,7 @@ namespace Princess.Game.UserInput
             // we eat the event if we haven't dragged.
             if(released && !touches[0].DidPointerChangePosition(0.01f) && hittingUI && pressedHitUI)
             {
-                pressedHitUI = true;
+                pressedHitUI = false;
                 return true;
             }
 
