@@ -209,7 +209,7 @@ namespace Princess.Game.UserInput
                     touches[fingerId].screenPosition = touch.position;
                 }
 
-                if (touch.phase == TouchPhase.Ended)
+                if (touch.phase == TouchPhase.Ended || touch.phase == TouchPhase.Canceled)
                 {
                     touches[fingerId].pressed = false;
                     touches[fingerId].startedDrag = false;
