@@ -131,6 +131,30 @@ namespace Princess.Tests
 		}
 
 		[Fact]
+		public void ALockedRewardCharacterKeepsItsSideOfTheBuildingWhenTheBuildingIsMoved()
+		{
+			Home();
+			Location location = Service.Get<Location>();
+			Entity cottage = location.GetFirstEntity("ent_bnb_cottage");
+			Entity rose = location.GetFirstEntity("char_bnb_rose");
+			Assert.True(rose.IsCharacterLocked);
+			// The link a building bought with a character reward gets from the server.
+			cottage.RewardCharacterServerId = rose.ServerInstanceId;
+			Vector3 offset = rose.Position - cottage.Position;
+			Vector2 point = ScreenPointOf(cottage);
+			int x = (int)point.x, y = (int)point.y;
+
+			// Holding enters edit mode (the building is picked up and dropped in place), then it is dragged and confirmed.
+			Type("hold " + x + " " + y + " 2");
+			Assert.True(((rose.Position - cottage.Position) - offset).magnitude < 0.01f, "offset " + (rose.Position - cottage.Position) + " was " + offset);
+			Type("drag " + x + " " + y + " " + (x + 120) + " " + (y - 60));
+			Type("click confirm_button");
+
+			Assert.True(((rose.Position - cottage.Position) - offset).magnitude < 0.01f, "offset " + (rose.Position - cottage.Position) + " was " + offset);
+			Assert.Empty(EngineHost.Exceptions);
+		}
+
+		[Fact]
 		public void CharacterStartingATaskWalksAPathToItsDestination()
 		{
 			Home();
