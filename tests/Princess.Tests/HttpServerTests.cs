@@ -80,5 +80,22 @@ namespace Princess.Tests
 				server.Stop();
 			}
 		}
+
+		[Fact]
+		public void ARequestRepeatingAHeaderIsStillAnswered()
+		{
+			int port;
+			HttpServer server = StartServer(out port);
+			try
+			{
+				string reply = Exchange(port, "GET /hello/ann HTTP/1.1\r\nAccept: text/plain\r\nAccept: */*\r\n\r\n");
+
+				Assert.Equal("HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nHello, ann", reply);
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }
