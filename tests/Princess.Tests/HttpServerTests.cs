@@ -97,5 +97,37 @@ namespace Princess.Tests
 				server.Stop();
 			}
 		}
+
+		[Fact]
+		public void APostBodyArrivingAfterTheHeadersReachesTheRouteWholeWithItsBlankLines()
+		{
+			int port;
+			HttpServer server = StartServer(out port);
+			server.AddRoute("POST", "/echo", (request, response) => response.Send(request.Data));
+			try
+			{
+				const string body = "a=1\r\n\r\nb=2";
+				using (var client = new TcpClient())
+				{
+					client.ReceiveTimeout = 5000;
+					client.SendTimeout = 5000;
+					client.Connect(IPAddress.Loopback, port);
+					NetworkStream stream = client.GetStream();
+					byte[] header = Encoding.ASCII.GetBytes("POST /echo HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n");
+					stream.Write(header, 0, header.Length);
+					// The body comes in a later packet, after the server has read the headers.
+					System.Threading.Thread.Sleep(300);
+					byte[] bytes = Encoding.ASCII.GetBytes(body);
+					stream.Write(bytes, 0, bytes.Length);
+
+					string reply = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+					Assert.Equal("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n" + body, reply);
+				}
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }
