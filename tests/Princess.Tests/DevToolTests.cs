@@ -251,10 +251,11 @@ namespace Princess.Tests
 		public void BundlesStillQueuedWhenPatchingStartsAreLoadedAndTheStartReachesHomeState()
 		{
 			// As in the test above, the completion delay keeps the bundles that the story pick started downloading (one
-			// active, the rest queued) when the loading state patches again.
+			// active, the rest queued) when the loading state patches again. Each bundle's 5 s delay takes 150 frames, and the
+			// downloads run in real time beside frames that no longer wait for them, so the start gets room past 3000 frames.
 			EngineHost.RequestWaitMilliseconds = 0;
 			Cheats.BundleCompletionDelay = 5f;
-			Assert.True(Start(typeof(Core), InHome), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
+			Assert.True(Start(typeof(Core), InHome, 10000), "HomeState not reached; last task " + host.StartedTasks.LastOrDefault());
 		}
 			[Fact]
 		public void StressTestCheatTravelsToTheCrowdedLocationAndBackToHome()
