@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Princess.Game;
 using Princess.Game.Events;
 using Princess.Game.Player;
 using Princess.Game.UserInput;
@@ -72,19 +73,19 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         {
             return EatResponse.Eaten;
         }
-        LayerMask[] array = new LayerMask[2]
+        LayerMask[] masks = new LayerMask[2]
         {
             editModeMask,
             normalMask
         };
-        int num = 1;
-        bool flag = false;
+        int firstMaskIndex = 1;
+        bool placing = false;
         // While placing, the nearest hit on the first mask that hits anything is sent, starting
         // with the edit mask.
         if (gamePlayer != null && gamePlayer.Mode == GamePlayer.PlayerMode.Placing)
         {
-            flag = true;
-            num = 0;
+            placing = true;
+            firstMaskIndex = 0;
         }
         // A new press resets gesture state; pointer up treats it as a tap only if no drag or zoom
         // happened since.
@@ -96,14 +97,14 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         float maxDistance = Camera.main.farClipPlane - Camera.main.nearClipPlane;
         hitListData.Clear();
         RaycastHit hit;
-        if (flag)
+        if (placing)
         {
-            for (int i = num; i < array.Length; i++)
+            for (int i = firstMaskIndex; i < masks.Length; i++)
             {
-                if (Physics.Raycast(ray, out hit, maxDistance, array[i]))
+                if (Physics.Raycast(ray, out hit, maxDistance, masks[i]))
                 {
                     GameObject selectedObject = ((hit.transform != null) ? hit.transform.gameObject : null);
-                    EatResponse eatResponse = userInputManager.SendOnPress(0, selectedObject, eventData.position, eventData.groundPosition);
+                    userInputManager.SendOnPress(0, selectedObject, eventData.position, eventData.groundPosition);
                     break;
                 }
             }
@@ -111,7 +112,7 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         else if (ProcessNormalModeTap(ray, maxDistance, normalMask, out hit))
         {
             GameObject selectedObject2 = ((hit.transform != null) ? hit.transform.gameObject : null);
-            EatResponse eatResponse2 = userInputManager.SendOnPress(0, selectedObject2, eventData.position, eventData.groundPosition);
+            userInputManager.SendOnPress(0, selectedObject2, eventData.position, eventData.groundPosition);
         }
         return EatResponse.NotEaten;
     }
@@ -119,45 +120,45 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
     private bool ProcessNormalModeTap(Ray ray, float dist, int mask, out RaycastHit hit)
     {
         hit = new RaycastHit();
-        RaycastHit[] array = Physics.RaycastAll(ray, dist, mask);
+        RaycastHit[] hits = Physics.RaycastAll(ray, dist, mask);
         int index = 0;
-        int num = array.Length;
-        if (num < 1)
+        int hitCount = hits.Length;
+        if (hitCount < 1)
         {
             return false;
         }
-        // When every hit is on layer 8, only the nearest one is a candidate. Otherwise the
-        // candidates are all layer-17 hits, then the nearest layer-0 hit.
-        bool flag = true;
-        Array.Sort(array, SortByDist);
-        for (int i = 0; i < num; i++)
+        // When every hit is on the ground layer, only the nearest one is a candidate. Otherwise the
+        // candidates are all character-layer hits, then the nearest default-layer hit.
+        bool allOnGround = true;
+        Array.Sort(hits, SortByDist);
+        for (int i = 0; i < hitCount; i++)
         {
-            if (array[i].transform.gameObject.layer != 8)
+            if (hits[i].transform.gameObject.layer != Constants.Layer.GROUND_LAYER)
             {
-                flag = false;
+                allOnGround = false;
                 break;
             }
         }
-        if (flag)
+        if (allOnGround)
         {
-            tempHitData.setData(array[0].transform.gameObject.GetInstanceID(), array[0].transform.gameObject.layer, 0);
+            tempHitData.setData(hits[0].transform.gameObject.GetInstanceID(), hits[0].transform.gameObject.layer, 0);
             hitListData.Add(tempHitData);
         }
         else
         {
-            for (int j = 0; j < num; j++)
+            for (int j = 0; j < hitCount; j++)
             {
-                if (array[j].transform.gameObject.layer == 17)
+                if (hits[j].transform.gameObject.layer == Constants.Layer.CHARACTER_LAYER)
                 {
-                    tempHitData.setData(array[j].transform.gameObject.GetInstanceID(), array[j].transform.gameObject.layer, j);
+                    tempHitData.setData(hits[j].transform.gameObject.GetInstanceID(), hits[j].transform.gameObject.layer, j);
                     hitListData.Add(tempHitData);
                 }
             }
-            for (int k = 0; k < num; k++)
+            for (int k = 0; k < hitCount; k++)
             {
-                if (array[k].transform.gameObject.layer == 0)
+                if (hits[k].transform.gameObject.layer == Constants.Layer.DEFAULT_LAYER)
                 {
-                    tempHitData.setData(array[k].transform.gameObject.GetInstanceID(), array[k].transform.gameObject.layer, k);
+                    tempHitData.setData(hits[k].transform.gameObject.GetInstanceID(), hits[k].transform.gameObject.layer, k);
                     hitListData.Add(tempHitData);
                     break;
                 }
@@ -172,7 +173,7 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
             return false;
         }
         index = hitListData[listIndex].index;
-        hit = array[index];
+        hit = hits[index];
         // Moves to the next candidate for the next tap; GetNextIndex wraps it back to zero once
         // past the end.
         listIndex++;
@@ -200,8 +201,8 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         {
             return -1;
         }
-        int num = count - 1;
-        if (currentListIndex > num || currentListIndex < 0)
+        int lastIndex = count - 1;
+        if (currentListIndex > lastIndex || currentListIndex < 0)
         {
             currentListIndex = 0;
         }
@@ -235,15 +236,15 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         {
             return EatResponse.Eaten;
         }
-        bool flag = false;
+        bool isTap = false;
         // In edit mode a drag still counts as a tap; a zoom, or a press on a UI object, never
         // does.
         if (tapStarted && ((!dragStarted || gamePlayer.IsEditMode) && !zoomStarted && eventData.selectedObject == null))
         {
-            flag = true;
+            isTap = true;
         }
         tapStarted = false;
-        if (flag)
+        if (isTap)
         {
             gameEvents.FireEvent(GameEventType.INPUT_TAP_GAME, null);
             Ray ray = Camera.main.ScreenPointToRay(eventData.position);
