@@ -148,19 +148,19 @@ public class AwesomeTweenVector3 : MonoBehaviour
 	/// </summary>
 	private void Sample(float factor)
 	{
-		float num = Mathf.Clamp01(factor);
+		float t = Mathf.Clamp01(factor);
 		if (method == Method.EaseIn)
 		{
-			num = 1f - Mathf.Sin((float)Math.PI / 2f * (1f - num));
+			t = 1f - Mathf.Sin((float)Math.PI / 2f * (1f - t));
 		}
 		else if (method == Method.EaseOut)
 		{
-			num = Mathf.Sin((float)Math.PI / 2f * num);
+			t = Mathf.Sin((float)Math.PI / 2f * t);
 		}
 		else if (method == Method.EaseInOut)
 		{
-			num -= Mathf.Sin(num * ((float)Math.PI * 2f)) / ((float)Math.PI * 2f);
+			t -= Mathf.Sin(t * ((float)Math.PI * 2f)) / ((float)Math.PI * 2f);
 		}
-		setter(from * (1f - num) + to * num);
+		setter(from * (1f - t) + to * t);
 	}
 }

@@ -224,29 +224,29 @@ public class Core : MonoBehaviour, ICore
 	/// </summary>
 	private void NativeEvent(string nativeEvent)
 	{
-		string[] array = nativeEvent.Split(':');
-		if (array.Length < 2)
+		string[] parts = nativeEvent.Split(':');
+		if (parts.Length < 2)
 		{
 			Log.Error("Core.NativeEvent: Invalid Format: \"{0}\"", nativeEvent);
 			return;
 		}
-		string text = array[0];
-		switch (text)
+		string eventName = parts[0];
+		switch (eventName)
 		{
 		case "muteMusic":
 		{
-			string text2 = array[1];
+			string muteValue = parts[1];
 			// The value says whether to mute, so music plays only for "false" and only when client
 			// settings allow music or none are set.
-			bool flag = text2 == "false";
+			bool playMusic = muteValue == "false";
 			if (!Service.IsSet<AudioManager>())
 			{
-				Log.Error("Recieved muteMusic:{0} message but AudioManager is null", flag);
+				Log.Error("Recieved muteMusic:{0} message but AudioManager is null", playMusic);
 			}
 			else
 			{
 				ClientSettings clientSettings = Service.Get<ClientSettings>();
-				Service.Get<AudioManager>().EnableMusic((clientSettings == null || clientSettings.musicEnabled) && flag, 0.35f);
+				Service.Get<AudioManager>().EnableMusic((clientSettings == null || clientSettings.musicEnabled) && playMusic, 0.35f);
 			}
 			break;
 		}
@@ -332,11 +332,11 @@ public class Core : MonoBehaviour, ICore
 	{
 		// Editor only: sleeps out the rest of each frame to hold Cheats.DesiredFrameRate; zero or
 		// less means no limit.
-		float num = ((Cheats.DesiredFrameRate <= 0f) ? 0f : (1f / Cheats.DesiredFrameRate));
-		float num2 = num - Time.deltaTime;
-		if (num2 > 0f)
+		float frameTime = ((Cheats.DesiredFrameRate <= 0f) ? 0f : (1f / Cheats.DesiredFrameRate));
+		float timeLeft = frameTime - Time.deltaTime;
+		if (timeLeft > 0f)
 		{
-			Thread.Sleep((int)(num2 * 1000f));
+			Thread.Sleep((int)(timeLeft * 1000f));
 		}
 	}
 

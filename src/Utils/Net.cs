@@ -142,14 +142,14 @@ namespace Princess.Utils.Json
 		{
 			Service.Get<AssetManager>().LoadAsset<TextAsset>(name, delegate(AssetEntry assetEntry, TextAsset asset)
 			{
-				JSONObject jSONObject = null;
+				JSONObject json = null;
 				if (asset != null)
 				{
-					jSONObject = JSONObject.Parse(asset.text);
+					json = JSONObject.Parse(asset.text);
 				}
 				if (callback != null)
 				{
-					callback(jSONObject);
+					callback(json);
 				}
 			});
 		}
@@ -286,12 +286,12 @@ namespace Princess.Utils.Json
 			{
 				return false;
 			}
-			string text2 = AesCipher.Decrypt(text, key);
-			if (string.IsNullOrEmpty(text2))
+			string plaintext = AesCipher.Decrypt(text, key);
+			if (string.IsNullOrEmpty(plaintext))
 			{
 				return false;
 			}
-			JSONObject jsonObj = JSONObject.Parse(text2);
+			JSONObject jsonObj = JSONObject.Parse(plaintext);
 			data.FromJson(jsonObj);
 			return true;
 		}
@@ -318,8 +318,8 @@ namespace Princess.Utils.Json
 		public static void SaveToFileSystem(string file, IJsonSerializable data, bool readable = true)
 		{
 			Utilities.EnsureFilePathExists(file);
-			JSONObject jSONObject = data.ToJson();
-			File.WriteAllText(file, jSONObject.ToStringFormatted((!readable) ? (-1) : 0));
+			JSONObject json = data.ToJson();
+			File.WriteAllText(file, json.ToStringFormatted((!readable) ? (-1) : 0));
 		}
 
 		/// <summary>
@@ -328,8 +328,8 @@ namespace Princess.Utils.Json
 		public static string SaveToFileSystemEncrypted(string file, IJsonSerializable data, string key, bool readable = true)
 		{
 			Utilities.EnsureFilePathExists(file);
-			JSONObject jSONObject = data.ToJson();
-			string text = jSONObject.ToStringFormatted((!readable) ? (-1) : 0);
+			JSONObject json = data.ToJson();
+			string text = json.ToStringFormatted((!readable) ? (-1) : 0);
 			File.WriteAllText(file, AesCipher.Encrypt(text, key));
 			return text;
 		}
@@ -438,14 +438,14 @@ namespace Princess.Utils
 			{
 				return string.Empty;
 			}
-			MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-			byte[] array = mD5CryptoServiceProvider.ComputeHash(bytes);
+			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+			byte[] digest = md5.ComputeHash(bytes);
 			string text = string.Empty;
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < digest.Length; i++)
 			{
 				// PadLeft(2) keeps the leading zero of each byte, so 0x0a is written "0a" and
 				// every byte takes two characters.
-				text += Convert.ToString(array[i], 16).PadLeft(2, '0');
+				text += Convert.ToString(digest[i], 16).PadLeft(2, '0');
 			}
 			return text.PadLeft(32, '0');
 		}
@@ -471,9 +471,9 @@ namespace Princess.Utils
 		/// </summary>
 		public static bool areFilesTheSame(string source, string destination)
 		{
-			string text = hashFile(source);
-			string text2 = hashFile(destination);
-			return text2 == text;
+			string sourceHash = hashFile(source);
+			string destinationHash = hashFile(destination);
+			return destinationHash == sourceHash;
 		}
 	}
 }
@@ -1127,13 +1127,13 @@ namespace Princess.Utils
 		/// </summary>
 		public void Add(TKey key, TValue value)
 		{
-			HashSet<TValue> value2 = null;
-			if (!TryGetValue(key, out value2) || value2 == null)
+			HashSet<TValue> values = null;
+			if (!TryGetValue(key, out values) || values == null)
 			{
-				value2 = new HashSet<TValue>();
-				Add(key, value2);
+				values = new HashSet<TValue>();
+				Add(key, values);
 			}
-			value2.Add(value);
+			values.Add(value);
 		}
 
 		/// <summary>
@@ -1141,11 +1141,11 @@ namespace Princess.Utils
 		/// </summary>
 		public void Remove(TKey key, TValue value)
 		{
-			HashSet<TValue> value2 = null;
-			if (TryGetValue(key, out value2))
+			HashSet<TValue> values = null;
+			if (TryGetValue(key, out values))
 			{
-				value2.Remove(value);
-				if (value2.Count == 0)
+				values.Remove(value);
+				if (values.Count == 0)
 				{
 					Remove(key);
 				}

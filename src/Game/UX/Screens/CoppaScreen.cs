@@ -90,9 +90,9 @@ namespace Princess.Game.UX.Screens
 
         private void AgeEntered()
         {
-            int num;
-            int.TryParse(this.ageInputField.text, out num);
-            if (num > 0)
+            int age;
+            int.TryParse(this.ageInputField.text, out age);
+            if (age > 0)
             {
                 this.SendSetStateAgeCommand(this.ageInputField.text);
             }
@@ -104,9 +104,9 @@ namespace Princess.Game.UX.Screens
         /// </summary>
         private void ValidateInput(string ageInput)
         {
-            int num;
-            bool flag = int.TryParse(this.ageInputField.text, out num);
-            if (!flag || num <= 0)
+            int age;
+            bool parsed = int.TryParse(this.ageInputField.text, out age);
+            if (!parsed || age <= 0)
             {
                 this.ageInputField.text = string.Empty;
                 this.ageText.gameObject.SetActive(true);

@@ -427,8 +427,8 @@ namespace Princess.Game.UX.Screens
 		/// </summary>
 		private void OnQuestStateChange(object[] args)
 		{
-			bool flag = (bool)args[0];
-			if (flag)
+			bool badgeWorthy = (bool)args[0];
+			if (badgeWorthy)
 			{
 				questBadgeCount++;
 				badgeAnimator.Play("badgeNew");
