@@ -118,19 +118,18 @@ namespace Princess.Game.Data.Items
 					}
 					case TrackingType.CharacterUnlocked:
 					{
-						CharacterUnlockItem item2 = Service.Get<GameData>().GetItem<CharacterUnlockItem>(Item.objectiveKey);
-						string characterUid = item2.CharacterUid;
-						return characterUid;
+						CharacterUnlockItem characterUnlockItem = Service.Get<GameData>().GetItem<CharacterUnlockItem>(Item.objectiveKey);
+						return characterUnlockItem.CharacterUid;
 					}
 					case TrackingType.OutfitCrafted:
 					{
-						OutfitItem item3 = Service.Get<GameData>().GetItem<OutfitItem>(Item.objectiveKey);
-						return item3.Character;
+						OutfitItem outfitItem = Service.Get<GameData>().GetItem<OutfitItem>(Item.objectiveKey);
+						return outfitItem.Character;
 					}
 					case TrackingType.FacadeCrafted:
 					{
-						FacadeItem item4 = Service.Get<GameData>().GetItem<FacadeItem>(Item.objectiveKey);
-						return item4.Uid;
+						FacadeItem facadeItem = Service.Get<GameData>().GetItem<FacadeItem>(Item.objectiveKey);
+						return facadeItem.Uid;
 					}
 					case TrackingType.ChunkAddedUnlocked:
 					{
@@ -421,10 +420,10 @@ namespace Princess.Game.Data.Items
 					{
 						// Counts only increases. A spend that lowers the scalar never reduces
 						// progress. For example, 10 to 15 adds 5, and 15 to 12 adds nothing.
-						int num = Convert.ToInt32(newValue) - Convert.ToInt32(oldValue);
-						if (num > 0)
+						int gain = Convert.ToInt32(newValue) - Convert.ToInt32(oldValue);
+						if (gain > 0)
 						{
-							objectiveCounter += num;
+							objectiveCounter += gain;
 						}
 						UpdateScalarAdded(playerData, updateUid, newValue, objectiveCompleteCallback, scalarUpdateId);
 					});
@@ -689,8 +688,8 @@ namespace Princess.Game.Data.Items
 			trackingType = json.TryGetEnum("trackingType", TrackingType.NotFound);
 			if (trackingType == TrackingType.NotFound)
 			{
-				string text = json.TryGetString("trackingType");
-				Log.Warning("QuestObjective trackingType {0}, was not found in base data.", text);
+				string trackingTypeName = json.TryGetString("trackingType");
+				Log.Warning("QuestObjective trackingType {0}, was not found in base data.", trackingTypeName);
 			}
 		}
 	}
