@@ -69,10 +69,10 @@ namespace Princess.Game.Startup.Tasks
                 return;
             }
 
-            bool introMovieViewed = Service.Get<PlayerData>().GetScalar("storyboard_intro_viewed") > 0;
+            bool introMovieToPlay = Service.Get<PlayerData>().GetScalar("storyboard_intro_viewed") > 0;
             // The movie is skipped when the scalar is zero and played when it is greater than
             // zero.
-            if (!introMovieViewed)
+            if (!introMovieToPlay)
             {
                 Complete();
                 return;
