@@ -92,25 +92,25 @@ namespace Princess.Game.UX.Screens
         /// </summary>
         public void UpdateTimer(float gameTime)
         {
-            float num = this.endTime - gameTime;
-            if (this.showTimer && num > 0f)
+            float remainingTime = this.endTime - gameTime;
+            if (this.showTimer && remainingTime > 0f)
             {
                 if (this.timerText != null)
                 {
-                    this.timerText.text = Utilities.FormatTimeShort((int)num);
+                    this.timerText.text = Utilities.FormatTimeShort((int)remainingTime);
                 }
                 if (this.timerProgress != null)
                 {
                     // If totalTime is zero, this divides by zero and yields an infinite or NaN
                     // value.
-                    this.timerProgress.value = 1f - num / this.totalTime;
+                    this.timerProgress.value = 1f - remainingTime / this.totalTime;
                 }
-                this.UpdateCost(num);
+                this.UpdateCost(remainingTime);
                 return;
             }
             // Closes once the timer is shown and under a second remains. With the timer hidden, it
             // also closes as soon as the remaining time drops below one.
-            if (num < 1f)
+            if (remainingTime < 1f)
             {
                 this.Close(false);
             }
@@ -123,13 +123,13 @@ namespace Princess.Game.UX.Screens
         private void UpdateCost(float remainingTime)
         {
             string speedUpCost = SpeedUpCostTable.GetSpeedUpCost((int)remainingTime);
-            string text;
+            string costUid;
             GameData.ScalarOperation scalarOperation;
-            int num;
-            GameData.ParseReward(speedUpCost, out num, out text, out scalarOperation);
-            if (num != this.costAmount)
+            int newCostAmount;
+            GameData.ParseReward(speedUpCost, out newCostAmount, out costUid, out scalarOperation);
+            if (newCostAmount != this.costAmount)
             {
-                this.costAmount = num;
+                this.costAmount = newCostAmount;
                 base.UpdateAmountText();
             }
         }
