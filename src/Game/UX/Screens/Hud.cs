@@ -180,8 +180,8 @@ namespace Princess.Game.UX.Screens
 			SetupXPBar();
 			PlayerData playerData = Service.Get<PlayerData>();
 			GameData gameData = Service.Get<GameData>();
-			GameObject gameObject = UnityUtils.FindGameObject(root, "hard_container");
-			hardCurrencyContainerAnimator = gameObject.GetComponent<Animator>();
+			GameObject hardContainer = UnityUtils.FindGameObject(root, "hard_container");
+			hardCurrencyContainerAnimator = hardContainer.GetComponent<Animator>();
 			// The plus button is gated on "tutorial_complete", while its background, label and
 			// icon are gated separately on "hud_btn_hard_disabled". Because of this the button and
 			// the balance display can unlock at different times.
@@ -195,15 +195,15 @@ namespace Princess.Game.UX.Screens
 				labelHardCurrency.text = newValue;
 			});
 			iconHardCurrency = GetElement<Image>("hard_currency_icon");
-			PlayerScalarItem playerScalarItem = (PlayerScalarItem)gameData.GetItem("hard");
+			PlayerScalarItem hardCurrencyItem = (PlayerScalarItem)gameData.GetItem("hard");
 			// A scalar value of 0 means "not disabled". Any other value, including values other
 			// than 1, loads the icon in its inactive state.
-			int scalar = Service.Get<PlayerData>().GetScalar("hud_btn_hard_disabled");
-			bool active = scalar == 0;
-			LoadIcon(iconHardCurrency, "UI/Textures/Icons/" + playerScalarItem.Icon, active);
+			int hardDisabledScalar = Service.Get<PlayerData>().GetScalar("hud_btn_hard_disabled");
+			bool hardIconActive = hardDisabledScalar == 0;
+			LoadIcon(iconHardCurrency, "UI/Textures/Icons/" + hardCurrencyItem.Icon, hardIconActive);
 			hardCurrencyAnimator = iconHardCurrency.GetComponent<Animator>();
-			GameObject gameObject2 = UnityUtils.FindGameObject(root, "soft_container");
-			softCurrencyContainerAnimator = gameObject2.GetComponent<Animator>();
+			GameObject softContainer = UnityUtils.FindGameObject(root, "soft_container");
+			softCurrencyContainerAnimator = softContainer.GetComponent<Animator>();
 			SetupCurrencyButton("soft_currency_plus_button", OnSoftCurrencyButton, "soft_bg", "soft_currency_text", "soft_currency_icon", softCurrencyContainerAnimator, "hud_btn_soft_disabled");
 			labelSoftCurrency = GetElement<Text>("soft_currency_text");
 			labelSoftCurrency.text = playerData.GetScalar("soft").ToString();
@@ -212,15 +212,15 @@ namespace Princess.Game.UX.Screens
 				labelSoftCurrency.text = newValue;
 			});
 			iconSoftCurrency = GetElement<Image>("soft_currency_icon");
-			PlayerScalarItem playerScalarItem2 = (PlayerScalarItem)gameData.GetItem("soft");
-			int scalar2 = Service.Get<PlayerData>().GetScalar("hud_btn_soft_disabled");
-			bool active2 = scalar2 == 0;
-			LoadIcon(iconSoftCurrency, "UI/Textures/Icons/" + playerScalarItem2.Icon, active2);
+			PlayerScalarItem softCurrencyItem = (PlayerScalarItem)gameData.GetItem("soft");
+			int softDisabledScalar = Service.Get<PlayerData>().GetScalar("hud_btn_soft_disabled");
+			bool softIconActive = softDisabledScalar == 0;
+			LoadIcon(iconSoftCurrency, "UI/Textures/Icons/" + softCurrencyItem.Icon, softIconActive);
 			softCurrencyAnimator = iconSoftCurrency.GetComponent<Animator>();
-			GameObject gameObject3 = UnityUtils.FindGameObject(root, "bottom_left_container");
-			marketContainerAnimator = gameObject3.GetComponent<Animator>();
-			GameObject gameObject4 = UnityUtils.FindGameObject(root, "bottom_right_container");
-			questContainerAnimator = gameObject4.GetComponent<Animator>();
+			GameObject marketContainer = UnityUtils.FindGameObject(root, "bottom_left_container");
+			marketContainerAnimator = marketContainer.GetComponent<Animator>();
+			GameObject questContainer = UnityUtils.FindGameObject(root, "bottom_right_container");
+			questContainerAnimator = questContainer.GetComponent<Animator>();
 			SetupButton("settings_button", OnSettingsButton, "hud_btn_settings_disabled");
 			SetupButton("market_button", OnMarketButton, "hud_btn_market_disabled", marketContainerAnimator);
 			SetupButton("quest_button", OnQuestButton, "hud_btn_quest_disabled", questContainerAnimator);
@@ -234,19 +234,19 @@ namespace Princess.Game.UX.Screens
 			// keeps whatever active state the prefab gives it.
 			if (GameConfig.IsDevEnvironment || GameConfig.IsQaEnvironment || GameConfig.IsQa2Environment)
 			{
-				Text element;
-				if (TryGetElement("date_offset_debug_text", out element))
+				Text dateOffsetText;
+				if (TryGetElement("date_offset_debug_text", out dateOffsetText))
 				{
 					// An offset of 0, or no stored key at all (GetInt returns 0 by default),
 					// counts as "no cheat date" and hides the label.
 					if (PlayerPrefs.GetInt("date_offset") == 0)
 					{
-						element.gameObject.SetActive(value: false);
+						dateOffsetText.gameObject.SetActive(value: false);
 					}
 					else
 					{
-						element.gameObject.SetActive(value: true);
-						element.text = $"USING CHEAT DATE: {DateUtils.GetServerDateTime(true).ToShortDateString()}";
+						dateOffsetText.gameObject.SetActive(value: true);
+						dateOffsetText.text = $"USING CHEAT DATE: {DateUtils.GetServerDateTime(true).ToShortDateString()}";
 					}
 				}
 			}
@@ -277,38 +277,38 @@ namespace Princess.Game.UX.Screens
             // the promotion that was active at load time.
             promotionIapType = module.ActivePromotion.PromotionIapType;
 
-            GameObject gameObject;
-			if (TryGetElement("sale_banner", out gameObject) && gameObject != null)
+            GameObject saleBanner;
+			if (TryGetElement("sale_banner", out saleBanner) && saleBanner != null)
 			{
-				gameObject.SetActive(value: true);
+				saleBanner.SetActive(value: true);
 			}
-			Text element;
-			if (TryGetElement("sale_banner_timer_text", out element) && element != null)
+			Text saleTimerText;
+			if (TryGetElement("sale_banner_timer_text", out saleTimerText) && saleTimerText != null)
 			{
 				string saleTimeRemainingFormattedText = module.ActiveSale.SaleTimeRemainingFormattedText;
 				// An empty timer string hides only the timer label. The banner itself stays
 				// visible.
 				if (string.IsNullOrEmpty(saleTimeRemainingFormattedText))
 				{
-					element.gameObject.SetActive(value: false);
+					saleTimerText.gameObject.SetActive(value: false);
 				}
 				else
 				{
-					element.text = saleTimeRemainingFormattedText;
+					saleTimerText.text = saleTimeRemainingFormattedText;
 				}
 			}
-			Image element2;
-			if (TryGetElement("sale_banner_charcater_icon", out element2) && element2 != null)
+			Image saleCharacterIcon;
+			if (TryGetElement("sale_banner_charcater_icon", out saleCharacterIcon) && saleCharacterIcon != null)
 			{
-				LoadIcon(element2, "UI/Textures/character_icons/" + module.ActiveSale.SaleItem.CharacterIcon, true);
+				LoadIcon(saleCharacterIcon, "UI/Textures/character_icons/" + module.ActiveSale.SaleItem.CharacterIcon, true);
 			}
 			AddOnClickActionToButton("sale_banner_button", OnSaleButtonClicked, true);
 		}
 
 		private void OnSaleButtonClicked()
 		{
-			IAPScreen iAPScreen = new IAPScreen(promotionIapType, "sales_hud");
-			iAPScreen.Load();
+			IAPScreen iapScreen = new IAPScreen(promotionIapType, "sales_hud");
+			iapScreen.Load();
 		}
 
 		private void SetupEvents()
@@ -336,10 +336,10 @@ namespace Princess.Game.UX.Screens
 				return;
 			}
 			AddOnClickActionToButton("event_button", OnEventButtonClick, true);
-			GameObject gameObject;
-			if (TryGetElement("tertiary", out gameObject) && gameObject != null)
+			GameObject tertiaryContainer;
+			if (TryGetElement("tertiary", out tertiaryContainer) && tertiaryContainer != null)
 			{
-				gameObject.SetActive(value: true);
+				tertiaryContainer.SetActive(value: true);
 			}
 			AddOnClickActionToButton("tertiary_currency_button", OnTertiaryCurrencyButtonClick, true);
 			if (TryGetElement("tertiary_currency_text", out tertiaryCurrencyText) && tertiaryCurrencyText != null)
@@ -391,8 +391,8 @@ namespace Princess.Game.UX.Screens
 		{
 			questBadgeText = GetElement<Text>("quest_badge_text");
 			questBadgeBG = GetElement<Image>("quest_badge_bg");
-			GameObject element = GetElement("quest_badge_container");
-			badgeAnimator = element.GetComponent<Animator>();
+			GameObject badgeContainer = GetElement("quest_badge_container");
+			badgeAnimator = badgeContainer.GetComponent<Animator>();
 			GamePlayer gamePlayer = Service.Get<GamePlayer>();
 			if (gamePlayer != null)
 			{
@@ -402,9 +402,9 @@ namespace Princess.Game.UX.Screens
 					// The badge counts quests that are enabled and either Completed or Available.
 					// From then on it is tracked incrementally through QUEST_BADGE_UPDATE events
 					// and is not recounted.
-					foreach (QuestItem.Instance value in module.ActiveQuests.Values)
+					foreach (QuestItem.Instance questInstance in module.ActiveQuests.Values)
 					{
-						if (!value.Item.IsDisabled && (value.State == QuestItem.QuestState.Completed || value.State == QuestItem.QuestState.Available))
+						if (!questInstance.Item.IsDisabled && (questInstance.State == QuestItem.QuestState.Completed || questInstance.State == QuestItem.QuestState.Available))
 						{
 							questBadgeCount++;
 						}
@@ -457,11 +457,11 @@ namespace Princess.Game.UX.Screens
 			{
 				// Tapping the level button shows a temporary XP label with the current XP and the
 				// cost of the next level.
-				if (!TryGetElement("level_xp_text", out Text element) || element == null)
+				if (!TryGetElement("level_xp_text", out Text xpLevelText) || xpLevelText == null)
 				{
 					return;
 				}
-				element.gameObject.SetActive(value: true);
+				xpLevelText.gameObject.SetActive(value: true);
 				LevelUpData levelUpData = Service.Get<LevelUpData>();
 				if (levelUpData == null)
 				{
@@ -477,11 +477,11 @@ namespace Princess.Game.UX.Screens
 					{
 						return;
 					}
-					element.text = stringData.GetString("str_ui_max_level");
+					xpLevelText.text = stringData.GetString("str_ui_max_level");
 				}
 				else
 				{
-					element.text = currentLevelXpAmount + "/" + nextLevelXpCost;
+					xpLevelText.text = currentLevelXpAmount + "/" + nextLevelXpCost;
 				}
 				GameEvents gameEvents = Service.Get<GameEvents>();
 				if (gameEvents != null)
@@ -490,7 +490,7 @@ namespace Princess.Game.UX.Screens
 					// timer, so an earlier timer can hide a label shown by a later tap.
 					gameEvents.StartTimedEvent(2f, delegate
 					{
-						element.gameObject.SetActive(value: false);
+						xpLevelText.gameObject.SetActive(value: false);
 					});
 				}
 			}
@@ -512,15 +512,15 @@ namespace Princess.Game.UX.Screens
 			});
 			xpIcon = GetElement<Image>("xp_icon");
 			xpAnimator = xpIcon.GetComponent<Animator>();
-			GameObject gameObject = UnityUtils.FindGameObject(root, "top_middle_container");
-			if (gameObject != null)
+			GameObject xpContainer = UnityUtils.FindGameObject(root, "top_middle_container");
+			if (xpContainer != null)
 			{
-				xpContainerAnimator = gameObject.GetComponent<Animator>();
+				xpContainerAnimator = xpContainer.GetComponent<Animator>();
 			}
 			// A value of 0 for this flag shows the XP widgets. While the flag is nonzero, the
 			// widgets stay hidden until the flag first changes.
-			string sERV_DELTA_HUD_XP_DISABLED_UID = "hud_btn_exp_disabled";
-			int scalar = Service.Get<PlayerData>().GetScalar(sERV_DELTA_HUD_XP_DISABLED_UID);
+			string xpDisabledUid = "hud_btn_exp_disabled";
+			int scalar = Service.Get<PlayerData>().GetScalar(xpDisabledUid);
 			bool active = scalar == 0;
 			xpIcon.gameObject.SetActive(active);
 			xpIcon.enabled = active;
@@ -534,7 +534,7 @@ namespace Princess.Game.UX.Screens
 			}
 			else
 			{
-				Service.Get<PlayerData>().RegisterScalarUpdate(sERV_DELTA_HUD_XP_DISABLED_UID, delegate(string newValue, string oldValue, string updateUid, int bindId)
+				Service.Get<PlayerData>().RegisterScalarUpdate(xpDisabledUid, delegate(string newValue, string oldValue, string updateUid, int bindId)
 				{
 					// This is a one-shot subscription. It unregisters itself on the first change
 					// and then shows the widgets, whatever the new value is.
@@ -599,19 +599,19 @@ namespace Princess.Game.UX.Screens
 		private Button SetupButton(string uipath, UnityEngine.Events.UnityAction call, string disabledUid = null, Animator animController = null)
 		{
 			PlayerData playerData = Service.Get<PlayerData>();
-			Button element = GetElement<Button>(uipath);
+			Button button = GetElement<Button>(uipath);
 			Animator animationController = animController;
 			if (string.IsNullOrEmpty(disabledUid))
 			{
-				element.onClick.AddListener(call);
-				return element;
+				button.onClick.AddListener(call);
+				return button;
 			}
 			int scalar = playerData.GetScalar(disabledUid);
 			bool active = scalar == 0;
-			element.gameObject.SetActive(active);
+			button.gameObject.SetActive(active);
 			if (active)
 			{
-				element.onClick.AddListener(call);
+				button.onClick.AddListener(call);
 			}
 			else
 			{
@@ -626,11 +626,11 @@ namespace Princess.Game.UX.Screens
 					// nonzero value, the button stays hidden but still receives a listener, and it
 					// is never rechecked.
 					playerData.UnregisterScalarUpdate(bindId);
-					element.gameObject.SetActive(newValue == "0");
-					element.onClick.AddListener(call);
+					button.gameObject.SetActive(newValue == "0");
+					button.onClick.AddListener(call);
 				});
 			}
-			return element;
+			return button;
 		}
 
 		public void OnHardCurrencyButton()
@@ -801,7 +801,7 @@ namespace Princess.Game.UX.Screens
 				return xpIcon.transform.position;
 			}
 			GamePlayer gamePlayer = Service.Get<GamePlayer>();
-			PlayerScalarItem playerScalarItem = null;
+			PlayerScalarItem eventCurrencyItem = null;
 			WorldEventModule worldEventModule = null;
 			if (gamePlayer != null)
 			{
@@ -809,9 +809,9 @@ namespace Princess.Game.UX.Screens
 			}
 			if (worldEventModule != null && worldEventModule.ActiveEvent != null)
 			{
-				playerScalarItem = worldEventModule.ActiveEvent.EventItem.EventCurrencyItem;
+				eventCurrencyItem = worldEventModule.ActiveEvent.EventItem.EventCurrencyItem;
 			}
-			if (playerScalarItem != null && tertiaryCurrencyIcon != null && uid == playerScalarItem.Uid)
+			if (eventCurrencyItem != null && tertiaryCurrencyIcon != null && uid == eventCurrencyItem.Uid)
 			{
 				return tertiaryCurrencyIcon.transform.position;
 			}
