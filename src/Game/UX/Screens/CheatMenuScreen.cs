@@ -476,25 +476,25 @@ namespace Princess.Game.UX.Screens
 
 		private void OnWelcomePackageButtonClick()
 		{
-			WelcomePackageScreen current = new WelcomePackageScreen();
-			current.Load();
+			WelcomePackageScreen welcomePackageScreen = new WelcomePackageScreen();
+			welcomePackageScreen.Load();
 		}
 
 		private void OnRateAppButtonClick()
 		{
-			RateThisAppScreen current = new RateThisAppScreen();
-			current.Load();
+			RateThisAppScreen rateThisAppScreen = new RateThisAppScreen();
+			rateThisAppScreen.Load();
 		}
 
 		private void OnServerSelectButtonClick()
 		{
-			GameObject gameObject = GameObject.Find("Core");
-			if (gameObject != null)
+			GameObject core = GameObject.Find("Core");
+			if (core != null)
 			{
-				ServerOverrideMenu component = gameObject.GetComponent<ServerOverrideMenu>();
-				if (component != null)
+				ServerOverrideMenu serverOverrideMenu = core.GetComponent<ServerOverrideMenu>();
+				if (serverOverrideMenu != null)
 				{
-					component.MakeVisible();
+					serverOverrideMenu.MakeVisible();
 				}
 			}
 		}
@@ -526,16 +526,16 @@ namespace Princess.Game.UX.Screens
 			Button button;
 			if (base.TryGetElement<Button>("iap_mode_button", out button))
 			{
-				Transform transform = button.gameObject.transform.FindChild("text");
-				if (transform == null)
+				Transform textChild = button.gameObject.transform.FindChild("text");
+				if (textChild == null)
 				{
 					Log.Error("Text child not found on IAP_MODE_BUTTON", new object[0]);
 					return;
 				}
-				Text component = transform.GetComponent<Text>();
-				string text = string.Format("IAP Mode:\n{0}", iAPController.simulatedInitializationError);
-				Debug.LogWarning(text);
-				component.text = text;
+				Text label = textChild.GetComponent<Text>();
+				string labelText = string.Format("IAP Mode:\n{0}", iAPController.simulatedInitializationError);
+				Debug.LogWarning(labelText);
+				label.text = labelText;
 			}
 		}
 
@@ -552,20 +552,20 @@ namespace Princess.Game.UX.Screens
 			Button button;
 			if (base.TryGetElement<Button>("load_unlocked_bundles_toggle_button", out button))
 			{
-				Transform transform = button.gameObject.transform.FindChild("text");
-				if (transform == null)
+				Transform textChild = button.gameObject.transform.FindChild("text");
+				if (textChild == null)
 				{
 					Log.Error("Text child not found on LOAD_UNLOCKED_BUNDLES_TOGGLE_BUTTON", new object[0]);
 					return;
 				}
-				Text component = transform.GetComponent<Text>();
-				string text = "Load All Bundles";
+				Text label = textChild.GetComponent<Text>();
+				string labelText = "Load All Bundles";
 				if (PlayerPrefs.GetInt("Princess_DebugOnlyLoadUnlockedBundles") == 1)
 				{
-					text = "Load Only Unlocked Bundles";
+					labelText = "Load Only Unlocked Bundles";
 				}
-				Debug.LogWarning(text);
-				component.text = text;
+				Debug.LogWarning(labelText);
+				label.text = labelText;
 			}
 		}
 
