@@ -223,10 +223,10 @@ namespace Princess.Game.UX.Screens
 
         private static void EndEntityScreens()
         {
-            var screenManager = Service.Get<Game.World.Location>();
-            if (screenManager != null)
+            var location = Service.Get<Game.World.Location>();
+            if (location != null)
             {
-                screenManager.CloseAllContextMenus();
+                location.CloseAllContextMenus();
             }
         }
 
@@ -739,11 +739,11 @@ namespace Princess.Game.UX.Screens
             foreach(KeyValuePair<string, int> pair in loadedIcons)
             {
                 var name = pair.Key;
-                var num = pair.Value;
+                var loadCount = pair.Value;
 
                 // Releases the sprite once per counted reference, so a path loaded 3 times is
                 // unloaded 3 times.
-                for (var i = 0; i < num; i++)
+                for (var i = 0; i < loadCount; i++)
                 {
                     Service.Get<SpriteManager>().UnloadSprite(name);
                 }
