@@ -233,7 +233,7 @@ namespace Princess.Game.UX.Screens
                 closed = true;
 
                 //And the rest is just grading animations to make you feel all warm inside.
-                var num = 0;
+                var dooberCount = 0;
 
                 // Stays null when no graduation data was found, so in that case no doobers are
                 // spawned.
@@ -242,7 +242,7 @@ namespace Princess.Game.UX.Screens
                     foreach (var rewardPath in this.levelUpRewards )
                     {
                         Service.Get<ScreenManager>().CreateUiDoober( rewardsContainer.gameObject.transform, rewardPath );
-                        num += 1;
+                        dooberCount += 1;
                     }
                 }
             }
