@@ -206,10 +206,10 @@ namespace Princess.Game.UX.Screens
 
         private bool FindUpdatedVersionComponents()
         {
-            GameObject obj = null;
-            if (TryGetElement(UI_MENU_STORY_CONTAINER, out obj))
+            GameObject storyContainer = null;
+            if (TryGetElement(UI_MENU_STORY_CONTAINER, out storyContainer))
             {
-                screenAnimator = obj.GetComponent<Animator>();
+                screenAnimator = storyContainer.GetComponent<Animator>();
                 if (this.screenAnimator == null)
                 {
                     Log.Error("StoryMenuScreen::FindUpdatedVersionComponents - Unable to find animator component for GameObject {0}", UI_MENU_STORY_CONTAINER);
@@ -643,10 +643,10 @@ namespace Princess.Game.UX.Screens
                 storySelectedObj.SetActive(true);
                 storySelectedObj.transform.position = pos;
 
-                var obj = screen.GetElement(STORY_SELECTED_CONTAINER);
-                if (obj != null && clip != null)
+                var selectedContainer = screen.GetElement(STORY_SELECTED_CONTAINER);
+                if (selectedContainer != null && clip != null)
                 {
-                    this.animator = obj.GetComponent<Animator>();
+                    this.animator = selectedContainer.GetComponent<Animator>();
                     if(this.animator != null)
                     {
                         // The current controller is wrapped in the override controller so the loop
