@@ -125,9 +125,9 @@ namespace Princess.Game.UX.Screens
 				Text busyTitleText = GetElement<Text>(BUSY_TITLE_TEXT);
 				if (busyTitleText != null)
 				{
-					string owerName = characterModule.Item.Name;
-					string str = Service.Get<StringData>().GetString(STRING_TITLE);
-					busyTitleText.text = owerName + " " + str;
+					string ownerName = characterModule.Item.Name;
+					string titleString = Service.Get<StringData>().GetString(STRING_TITLE);
+					busyTitleText.text = ownerName + " " + titleString;
 				}
 			}
 			
@@ -140,8 +140,8 @@ namespace Princess.Game.UX.Screens
 					// Reads the title through the task module's owner, so the character must have
 					// an active task when the screen loads.
 					string taskName = taskModule.Owner.CharacterActiveTask.Item.Title;
-					string str = Service.Get<StringData>().GetString(STRING_DESCRIPTION);
-					busyDescText.text = str + " " + taskName + "?";
+					string descriptionString = Service.Get<StringData>().GetString(STRING_DESCRIPTION);
+					busyDescText.text = descriptionString + " " + taskName + "?";
 				}
 			}
 		}
