@@ -107,8 +107,8 @@ namespace Princess.Game.UX.Screens
                 Log.Error("Unable to get localization item for selected language. Unable to setup the URL buttons in CreditsScreen", new object[0]);
                 return;
             }
-            Button element = base.GetElement<Button>("cytera_website_button");
-            element.onClick.AddListener(delegate
+            Button websiteButton = base.GetElement<Button>("cytera_website_button");
+            websiteButton.onClick.AddListener(delegate
             {
                 // The browser opens only after the player confirms leaving the app.
                 Service.Get<ScreenManager>().ShowConfirmation<ExitAppScreen>(delegate
@@ -116,8 +116,8 @@ namespace Princess.Game.UX.Screens
                     Application.OpenURL(selectedLanguageItem.VisitCyteraUrl);
                 }, null);
             });
-            Button element2 = base.GetElement<Button>("player_button");
-            element2.onClick.AddListener(delegate
+            Button supportButton = base.GetElement<Button>("player_button");
+            supportButton.onClick.AddListener(delegate
             {
                 Service.Get<ScreenManager>().ShowConfirmation<ExitAppScreen>(delegate
                 {
