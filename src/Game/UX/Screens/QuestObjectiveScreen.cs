@@ -721,14 +721,14 @@ namespace Princess.Game.UX.Screens
 
             private void BuildBadgeElements()
             {
-                Image element;
-                if (!Container.TryGetSubElement(elementId, LOG_QUEST_BADGE_BG, out element))
+                Image badgeBackground;
+                if (!Container.TryGetSubElement(elementId, LOG_QUEST_BADGE_BG, out badgeBackground))
                 {
                     Log.Warning("QuestObjectiveScreen {0} is missing! for {1} ", LOG_QUEST_BADGE_BG, elementId);
                     return;
                 }
 
-                element.gameObject.SetActive(true);
+                badgeBackground.gameObject.SetActive(true);
             }
 
             public override int CompareTo(IContainerItem other)
@@ -1080,8 +1080,8 @@ namespace Princess.Game.UX.Screens
                         SetGameObjectState(amountTextString, true);
                         // Example: 3 of 5 shows "3/5". This branch only runs while CurrentCount is
                         // below Count, so the clamp never changes the value here.
-                        int value = Mathf.Min(objective.CurrentCount, objective.Count);
-                        amountText.text = string.Format("{0}/{1}", value, objective.Count);
+                        int clampedCount = Mathf.Min(objective.CurrentCount, objective.Count);
+                        amountText.text = string.Format("{0}/{1}", clampedCount, objective.Count);
                     }
                 }
             }
@@ -1117,14 +1117,14 @@ namespace Princess.Game.UX.Screens
 
             private void BuildBadgeElements()
             {
-                Image element;
-                if (!Container.TryGetSubElement(elementId, LOG_QUEST_BADGE_BG, out element))
+                Image badgeBackground;
+                if (!Container.TryGetSubElement(elementId, LOG_QUEST_BADGE_BG, out badgeBackground))
                 {
                     Log.Warning("QuestObjectiveScreen {0} is missing! for {1} ", LOG_QUEST_BADGE_BG, elementId);
                     return;
                 }
 
-                element.gameObject.SetActive(item.Badged);
+                badgeBackground.gameObject.SetActive(item.Badged);
             }
 
             public override int CompareTo(IContainerItem other)
@@ -1232,10 +1232,10 @@ namespace Princess.Game.UX.Screens
 
                 // Example: 7 collected of 5 clamps to 5, which is not below Count, so the text
                 // stays empty and the check mark shows below.
-                int value = Mathf.Min(itemInstance.CurrentCount, itemInstance.Count);
-                if (value < itemInstance.Count)
+                int clampedCount = Mathf.Min(itemInstance.CurrentCount, itemInstance.Count);
+                if (clampedCount < itemInstance.Count)
                 {
-                    amountText.text = string.Format("{0}/{1}", value, itemInstance.Count);
+                    amountText.text = string.Format("{0}/{1}", clampedCount, itemInstance.Count);
                 }
                 else
                 {
@@ -1252,7 +1252,7 @@ namespace Princess.Game.UX.Screens
 
                 // The same clamped value decides completion. A finished objective never offers a
                 // show-me button.
-                if (value >= itemInstance.Count)
+                if (clampedCount >= itemInstance.Count)
                 {
                     iconCheckMark.gameObject.SetActive(true);
                     showMeButton.gameObject.SetActive(false);
