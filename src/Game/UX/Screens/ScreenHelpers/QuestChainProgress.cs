@@ -80,18 +80,18 @@ namespace Princess.Game.UX.Screens.ScreenHelpers
 		
 		void Init()
 		{
-			GameObject element;
+			GameObject chainContainer;
 			bool found;
 			if (screen != null)
 			{
-				found = screen.TryGetElement(prefix + QUEST_CHAIN_CONTAINER, out element);
+				found = screen.TryGetElement(prefix + QUEST_CHAIN_CONTAINER, out chainContainer);
 			} else
 			{
-				found = itemContainer.TryGetSubElement(elementId, prefix + QUEST_CHAIN_CONTAINER, out element);
+				found = itemContainer.TryGetSubElement(elementId, prefix + QUEST_CHAIN_CONTAINER, out chainContainer);
 			}
 			if (found)
 			{
-				element.SetActive(true);
+				chainContainer.SetActive(true);
 			} else
 			{
 				Log.Warning("QuestChainProgress quest_chain_container is missing! Screen prefix: {0}", prefix);
