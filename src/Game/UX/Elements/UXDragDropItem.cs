@@ -249,10 +249,10 @@ namespace Princess.Game.UX.Elements
             if (dragObject != null)
             {
                 // remove the ignore raycast from the actual dragObject
-                var component = dragObject.GetComponent<IgnoreRaycast>();
-                if (component != null)
+                var ignoreRaycast = dragObject.GetComponent<IgnoreRaycast>();
+                if (ignoreRaycast != null)
                 {
-                    Destroy(component);
+                    Destroy(ignoreRaycast);
                 }
             }
 
