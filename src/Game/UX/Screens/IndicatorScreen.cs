@@ -620,14 +620,14 @@ namespace Princess.Game.UX.Screens
 
         private void SetStateIcon(EntityIndicatorModule.IndicatorState state, string icon)
         {
-            Image result;
-            if (this.TryGetElement<Image>(icon, out result))
+            Image iconImage;
+            if (this.TryGetElement<Image>(icon, out iconImage))
             {
-                result.gameObject.SetActive(false);
+                iconImage.gameObject.SetActive(false);
                 // Indexing assumes the state was added in Initialize. A state without an
                 // AddStateIcon call would throw KeyNotFoundException here.
                 var iconState = this.icons[state];
-                iconState.Icon = result;
+                iconState.Icon = iconImage;
                 // Reapplies any Active value set before the icon existed, so a state chosen
                 // earlier appears once its Image is bound.
                 iconState.SetActive(iconState.Active);
