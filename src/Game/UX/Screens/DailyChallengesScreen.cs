@@ -263,13 +263,13 @@ namespace Princess.Game.UX.Screens {
             if (data == null) return;
 
             int amount;
-            string item;
+            string itemUid;
             GameData.ScalarOperation op;
             // The reward string is split into an amount and an item uid. The op output is not used
             // here.
-            GameData.ParseReward(reward, out amount, out item, out op);
+            GameData.ParseReward(reward, out amount, out itemUid, out op);
             BaseItem baseItem;
-            if (!data.TryGetItem(item, out baseItem)) {
+            if (!data.TryGetItem(itemUid, out baseItem)) {
                 Log.Warning("Could not find reward in base data for Daily Challenges");
                 return;
             }
