@@ -106,11 +106,11 @@ namespace Princess.Game.UX
 			// these arrays on load.
 			foreach (var entry in pages)
 			{
-				JSONArray array = new JSONArray();
-				output[entry.Key] = array;
-				foreach (var value in entry.Value)
+				JSONArray spritePaths = new JSONArray();
+				output[entry.Key] = spritePaths;
+				foreach (var spritePath in entry.Value)
 				{
-					array.Add(value);
+					spritePaths.Add(spritePath);
 				}
 			}
 
@@ -127,8 +127,8 @@ namespace Princess.Game.UX
 			// under two atlases keeps the first and logs an error for the second.
 			foreach (KeyValuePair<string, JSONValue> entry in json)
 			{
-				JSONArray array = (JSONArray)entry.Value;
-				foreach (JSONValue item in array)
+				JSONArray spritePaths = (JSONArray)entry.Value;
+				foreach (JSONValue item in spritePaths)
 				{
 					string sprite = (string)item;
 					try
