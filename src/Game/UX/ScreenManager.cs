@@ -243,13 +243,13 @@ namespace Princess.Game.UX
 		/// Create a new layer and add it to the layer map
 		/// </summary>
 		/// <param name="layer">Depth Layer to place this at</param>
-		/// <param name="gameObject">Gameobject to base this Layer on</param>
-		private void addLayer(DepthLayer layer, string gameObject)
+		/// <param name="gameObjectPath">Gameobject to base this Layer on</param>
+		private void addLayer(DepthLayer layer, string gameObjectPath)
 		{
-			GameObject newLayer = GameObject.Find(gameObject);
+			GameObject newLayer = GameObject.Find(gameObjectPath);
 			if (newLayer == null)
 			{
-				newLayer = new GameObject(gameObject);
+				newLayer = new GameObject(gameObjectPath);
 				newLayer.AddComponent<UXLayer>();
 			}
 
