@@ -1263,10 +1263,10 @@ namespace Princess.Game.UX.Screens
                 if (task.Characters != null && task.Characters.Count > 0)
                 {
                     string iconString = string.Empty;
-                    var chararacterModule = task.Characters[0].GetModule<EntityCharacterModule>();
-                    if(chararacterModule != null)
+                    var characterModule = task.Characters[0].GetModule<EntityCharacterModule>();
+                    if(characterModule != null)
                     {
-                        iconString = chararacterModule.GetCurrentOutfitIcon();
+                        iconString = characterModule.GetCurrentOutfitIcon();
                     }
                     if(!string.IsNullOrEmpty(iconString))
 					    screen.LoadIcon (icon, "UI/Textures/character_icons/" + iconString, true);
