@@ -287,15 +287,15 @@ namespace Princess.Game.UX
 				element.Visible = true;
 			}
 
-			GameObject ss = null;
-			if (!layerMap.TryGetValue(layer, out ss) || ss == null)
+			GameObject layerObject = null;
+			if (!layerMap.TryGetValue(layer, out layerObject) || layerObject == null)
 			{
 				throw new System.InvalidOperationException(string.Format("Layer {0} not found in layer map", layer.ToString()));
 			}
 
 			// Parenting keeps world position; scale and rotation are reset so the screen matches
 			// its layer.
-			elementGob.transform.SetParent(ss.transform, true);
+			elementGob.transform.SetParent(layerObject.transform, true);
 			elementGob.transform.SetAsLastSibling();
 			elementGob.transform.localScale = Vector3.one;
 			elementGob.transform.localRotation = Quaternion.identity;
@@ -305,7 +305,7 @@ namespace Princess.Game.UX
 				UXUtils.StretchFull(rt);
 			}
 
-			UXLayer layerComponent = ss.GetComponent<UXLayer>();
+			UXLayer layerComponent = layerObject.GetComponent<UXLayer>();
 			if (layerComponent == null)
 			{
 				throw new System.InvalidOperationException(string.Format("Layer {0} is missing a UXLayer script", layer.ToString()));
@@ -340,8 +340,8 @@ namespace Princess.Game.UX
 		public void RemoveScreen<T>(DepthLayer layer, T element) where T : ScreenBase
 		{
 			// Throws KeyNotFoundException for a layer never added.
-			GameObject ss = layerMap[layer];
-			UXLayer layerComponent = ss.GetComponent<UXLayer>();
+			GameObject layerObject = layerMap[layer];
+			UXLayer layerComponent = layerObject.GetComponent<UXLayer>();
 			if (layerComponent == null)
 			{
 				throw new System.InvalidOperationException(string.Format("Layer {0} is missing a UXLayer script", layer.ToString()));
@@ -508,19 +508,19 @@ namespace Princess.Game.UX
 
 		private void HideInputShroud()
 		{
-			InputShroudScreen iss = GetScreen<InputShroudScreen>();
-			if (iss != null)
+			InputShroudScreen inputShroud = GetScreen<InputShroudScreen>();
+			if (inputShroud != null)
 			{
-				iss.ToggleVisibility(false);
+				inputShroud.ToggleVisibility(false);
 			}
 		}
 
 		private void ShowInputShroud()
 		{
-			InputShroudScreen iss = GetScreen<InputShroudScreen>();
-			if (iss != null)
+			InputShroudScreen inputShroud = GetScreen<InputShroudScreen>();
+			if (inputShroud != null)
 			{
-				iss.ToggleVisibility(true);
+				inputShroud.ToggleVisibility(true);
 			}
 		}
 
