@@ -89,11 +89,11 @@ namespace Princess.Game.UX.Elements.Container
             this.screen = screen;
             Container = owner;
 
-            BaseItem bitem = null;
+            BaseItem baseItem = null;
             // The lookup result is cast to GameItem; a uid that is missing or of another type both
             // leave Item null, and only a warning is logged.
-            Service.Get<GameData>().TryGetItem(itemUid, out bitem);
-            Item = bitem as GameItem;
+            Service.Get<GameData>().TryGetItem(itemUid, out baseItem);
+            Item = baseItem as GameItem;
 
             if (Item == null)
             {
