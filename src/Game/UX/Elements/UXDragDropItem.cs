@@ -191,8 +191,8 @@ namespace Princess.Game.UX.Elements
                         clonedObject.transform.SetAsLastSibling();
                     }
 
-                    var lcomp = clonedObject.GetComponent<IgnoreRaycast>();
-                    if (lcomp == null)
+                    var ignoreRaycast = clonedObject.GetComponent<IgnoreRaycast>();
+                    if (ignoreRaycast == null)
                     {
                         clonedObject.AddComponent<IgnoreRaycast>();
                     }
