@@ -172,10 +172,10 @@ namespace Princess.Game.UX.Screens
 			Text buttonDebug;
 			if (TryGetElement(LABEL_DEBUG, out buttonDebug))
 			{
-				var ces = Service.Get<GameConfig>();
+				var gameConfig = Service.Get<GameConfig>();
 				// Outside the dev environment the debug text stays empty until it is revealed by
 				// holding the pointer.
-				if (ces == null || !GameConfig.IsDevEnvironment)
+				if (gameConfig == null || !GameConfig.IsDevEnvironment)
 				{
 					SetText(buttonDebug, string.Empty);
 				}
