@@ -40,18 +40,18 @@ namespace Princess.Game.UX.Screens {
         protected override bool LoadAsResource { get { return true; } }
 
         protected override void OnScreenLoaded() {
-            ClientSettings clients = Service.Get<ClientSettings>();
-            if (clients != null) {
-                string language = clients.GetLanguage() == null ? "en_us" : clients.GetLanguage();
+            ClientSettings clientSettings = Service.Get<ClientSettings>();
+            if (clientSettings != null) {
+                string language = clientSettings.GetLanguage() == null ? "en_us" : clientSettings.GetLanguage();
 
-                Image en_branding;
-                Image ja_branding;
+                Image englishBranding;
+                Image languageBranding;
                 // The English branding is swapped for the language's image only when both elements
                 // exist; otherwise the English branding stays visible.
-                if (language != "en_us" && TryGetElement<Image>("en_us", out en_branding)
-                    && TryGetElement<Image>(language, out ja_branding)) {
-                    en_branding.gameObject.SetActive(false);
-                    ja_branding.gameObject.SetActive(true);
+                if (language != "en_us" && TryGetElement<Image>("en_us", out englishBranding)
+                    && TryGetElement<Image>(language, out languageBranding)) {
+                    englishBranding.gameObject.SetActive(false);
+                    languageBranding.gameObject.SetActive(true);
                 }
             }
 
