@@ -83,8 +83,8 @@ namespace Princess.Game.UX.Screens
 
             // Retrieve default kingdom value from Constant table
             Princess.Game.Data.Items.ConstantItem item;
-            var game_data = Princess.Utils.Service.Get<GameData>();
-            var success = game_data.TryGetItem<Princess.Game.Data.Items.ConstantItem>(DEFAULT_KINGDOM_SELECTION, out item);
+            var gameData = Princess.Utils.Service.Get<GameData>();
+            gameData.TryGetItem<Princess.Game.Data.Items.ConstantItem>(DEFAULT_KINGDOM_SELECTION, out item);
 
             // Need data to run
             if (item != null)
