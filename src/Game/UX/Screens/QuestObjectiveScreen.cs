@@ -580,11 +580,11 @@ namespace Princess.Game.UX.Screens
 
             // if the log is showing, this is where we play the log animation. 
             int viewState = viewControlAnimator.GetInteger(QUEST_OBJECTIVE_ANIMATOR_STATE);
-            string exitAniation = viewState == LOG_VIEW_STATE ? "exitQuestLogHide" : "exitQuestObjectiveHide";
+            string exitAnimation = viewState == LOG_VIEW_STATE ? "exitQuestLogHide" : "exitQuestObjectiveHide";
 
             // base.Close is delayed by the length of the exit clip so the hide animation finishes
             // first. The HUD is only shown again when no character dialog is open at that point.
-            Service.Get<GameEvents>().StartTimedEvent(Utilities.GetAnimationClipLength(viewControlAnimator, exitAniation), () =>
+            Service.Get<GameEvents>().StartTimedEvent(Utilities.GetAnimationClipLength(viewControlAnimator, exitAnimation), () =>
             {
                 // show cancel dialogue after screens have faded.
                 CharacterDialogScreen characterDialog = Service.Get<ScreenManager>().GetScreen<CharacterDialogScreen>();
@@ -1436,15 +1436,15 @@ namespace Princess.Game.UX.Screens
 
             private void SendShowMeButtonAction(string targetId)
             {
-                string eventUId = string.Empty;
-                string group_unlock_level = string.Empty;
+                string eventUid = string.Empty;
+                string groupUnlockLevel = string.Empty;
 
                 if(screen.SelectedQuest != null)
                 {
-                    eventUId = screen.SelectedQuest.Item.GetEventOrContentGroup;
-                    group_unlock_level = screen.SelectedQuest.Item.ContentGroupUnlockLevel.ToString();
+                    eventUid = screen.SelectedQuest.Item.GetEventOrContentGroup;
+                    groupUnlockLevel = screen.SelectedQuest.Item.ContentGroupUnlockLevel.ToString();
                 }
-                Service.Get<BI>().SendShowMeButtonAction(questInstanceUid, itemInstance.Uid, targetId, eventUId, group_unlock_level);
+                Service.Get<BI>().SendShowMeButtonAction(questInstanceUid, itemInstance.Uid, targetId, eventUid, groupUnlockLevel);
             }
 
             private void OnShowMeButton()
