@@ -116,7 +116,7 @@ namespace Princess.Game.UX.Screens
             // Unlocks are taken from the new level, not the previous one.
             IEnumerable<EntityItem> unlockItems = EntityTable.GetUnlockableBuildings(unlockLevel);
             List<EntityItem> characterList = new List<EntityItem>();
-            List<EntityItem> buildningsList = new List<EntityItem>();
+            List<EntityItem> buildingsList = new List<EntityItem>();
             List<EntityItem> landmarkList = new List<EntityItem>();
             List<EntityItem> decorList = new List<EntityItem>();
             int count = 0;
@@ -132,7 +132,7 @@ namespace Princess.Game.UX.Screens
                 }
                 else if ("et_buildable".Equals(item.EntityType))
                 {
-                    buildningsList.Add(item);
+                    buildingsList.Add(item);
                 }
                 else if ("et_landmark".Equals(item.EntityType))
                 {
@@ -151,7 +151,7 @@ namespace Princess.Game.UX.Screens
             // example, two characters and two buildings with a cap of 3 give both characters and
             // the first building.
             LoadUnlockGrid(characterList, ref count);
-            LoadUnlockGrid(buildningsList, ref count);
+            LoadUnlockGrid(buildingsList, ref count);
             LoadUnlockGrid(landmarkList, ref count);
             LoadUnlockGrid(decorList, ref count);
             
