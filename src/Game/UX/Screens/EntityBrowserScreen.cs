@@ -139,10 +139,10 @@ namespace Princess.Game.UX.Screens {
             IEnumerable<ContentGroupItem> cgItems = ContentGroupTable.GetAllViewableItems();
             if( cgItems != null ) {
                 foreach( ContentGroupItem cgItem in cgItems ) {
-                    UXContentGroupItem ui_item = new UXContentGroupItem( this.contentGroupItemGrid, this, cgItem.Uid );
-                    this.contentGroupItemGrid.AddItem( ui_item, true );
-                    ui_item.Load( index++ );
-                    ui_item.Visible = true;
+                    UXContentGroupItem contentGroupItem = new UXContentGroupItem( this.contentGroupItemGrid, this, cgItem.Uid );
+                    this.contentGroupItemGrid.AddItem( contentGroupItem, true );
+                    contentGroupItem.Load( index++ );
+                    contentGroupItem.Visible = true;
                 }
             }
         }
