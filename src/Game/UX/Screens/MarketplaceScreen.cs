@@ -1344,8 +1344,8 @@ namespace Princess.Game.UX.Screens
 
             void ToggleShowMeIndication(bool show)
             {
-                GameObject indicate = Container.GetSubElement(elementId, MARKET_ITEM_SHOW_ACTIVE);
-                indicate.SetActive(show);
+                GameObject showActiveIndicator = Container.GetSubElement(elementId, MARKET_ITEM_SHOW_ACTIVE);
+                showActiveIndicator.SetActive(show);
             }
 
             /// <summary>
