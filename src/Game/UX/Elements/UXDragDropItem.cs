@@ -112,14 +112,14 @@ namespace Princess.Game.UX.Elements
                     // An axis-restricted drag starts only when this frame's movement is mainly
                     // along that axis and at least 10 units long. Otherwise OnDrag keeps checking
                     // on later frames.
-                    if (absX < absY || absX < 10f)
+                    if (absX < absY || absX < Constants.UI.RESTRICTED_DRAG_THRESHOLD)
                     {
                         return false;
                     }
                 }
                 else if (restriction == Restriction.Vertical)
                 {
-                    if (absY < absX || absY < 10f)
+                    if (absY < absX || absY < Constants.UI.RESTRICTED_DRAG_THRESHOLD)
                     {
                         return false;
                     }

@@ -118,7 +118,7 @@ namespace Princess.Game.UX.Screens
             {
                 // The camera is moved only when an owner entity exists, and UnlockCharacter later
                 // applies the same check.
-                MoveCameraToInWorldCharacter(owner.EntityCenterWorld, CAMERA_TARGET, 350f);
+                MoveCameraToInWorldCharacter(owner.EntityCenterWorld, CAMERA_TARGET, Constants.Camera.UI_CHARACTER_ZOOM_VALUE);
             }
 
             Visible = true;
@@ -200,7 +200,7 @@ namespace Princess.Game.UX.Screens
             {
                 if (owner != null)
                 {
-                    MoveCameraToInWorldCharacter(owner.EntityCenterWorld, UNLOCK_CAMERA_TARGET, 350f);
+                    MoveCameraToInWorldCharacter(owner.EntityCenterWorld, UNLOCK_CAMERA_TARGET, Constants.Camera.UI_CHARACTER_ZOOM_VALUE);
                 }
 
                 StringData stringData = Service.Get<StringData>();

@@ -165,7 +165,7 @@ namespace Princess.Game.UX.Screens {
 
         private void InitializeCyteraQuoteTimedEvent() {
             // Repeats every 8 seconds until Close stops it.
-            cyteraQuoteUpdateEvent = Service.Get<GameEvents>().StartTimedEvent(8.0f, true, UpdateCyteraQuote);
+            cyteraQuoteUpdateEvent = Service.Get<GameEvents>().StartTimedEvent(Constants.UI.CYTERA_QUOTE_TIME, true, UpdateCyteraQuote);
         }
 
         private void UpdateCyteraQuote() {

@@ -463,7 +463,7 @@ namespace Princess.Game.UX.Screens
             }
         }
 
-        protected void MoveCameraToInWorldCharacter(Vector3 characterPosition, string targetObjectName = CAMERA_TARGET, float distance = 350f)
+        protected void MoveCameraToInWorldCharacter(Vector3 characterPosition, string targetObjectName = CAMERA_TARGET, float distance = Constants.Camera.UI_CHARACTER_ZOOM_VALUE)
         {
             cameraTarget = GetElement(targetObjectName);
 
