@@ -193,14 +193,14 @@ namespace Princess.Game.UX.Elements
         {
             float scrollAmount;
 
-            var RectTransform = transform as RectTransform;
+            var rectTransform = transform as RectTransform;
             
             // Vertical scroll stops where the last item reaches the view's bottom. For example, 10
             // items of 110 in a 440-high view allow at most 660.
             if (this.UnityGrid.startAxis == GridLayoutGroup.Axis.Vertical)
             {
                 float spaceBetweenCells = UnityGrid.spacing.y;
-                float scrollViewHeight = RectTransform.rect.height;
+                float scrollViewHeight = rectTransform.rect.height;
 
                 float distancePerCell = CellHeight + spaceBetweenCells;
                 float totalScrollableDistance = (this.addedItems.Count * distancePerCell) - scrollViewHeight;
