@@ -66,7 +66,7 @@ namespace Princess.Game.UX
                 }
                 else
                 {
-                    GameObject assetGob = GameObject.Instantiate(prefabGob) as GameObject;
+                    GameObject assetGob = GameObject.Instantiate(prefabGob);
                     // Unity appends "(Clone)" to instantiated objects. Restoring the prefab name
                     // keeps the root registered under the prefab's own name.
                     assetGob.name = prefabGob.name;
