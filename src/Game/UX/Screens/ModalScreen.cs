@@ -37,8 +37,8 @@ namespace Princess.Game.UX.Screens
         /// </summary>
         private void CreateModalSink()
         {
-            Object UXModalSink = Resources.Load("UI/System/UXModalSink");
-            GameObject instance = (GameObject)GameObject.Instantiate(UXModalSink);
+            Object modalSinkPrefab = Resources.Load("UI/System/UXModalSink");
+            GameObject instance = (GameObject)GameObject.Instantiate(modalSinkPrefab);
             instance.transform.SetParent(Root.transform);
             instance.name = "MODAL_SINK";
             RectTransform modalSinkTransform = instance.GetComponent<RectTransform>();
