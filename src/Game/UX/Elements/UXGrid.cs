@@ -290,8 +290,7 @@ namespace Princess.Game.UX.Elements
             }
 
             var name = string.Format(NAME_FORMAT, templateItem.name);
-            var newItem = CloneItem (itemUid, templateItem, name);
-            return newItem;
+            return CloneItem (itemUid, templateItem, name);
         }
 
         public GameObject CloneItem (string itemUid, GameObject itemToClone, string newName)
@@ -323,8 +322,7 @@ namespace Princess.Game.UX.Elements
         public GameObject GetSubElement(string itemUid, string name)
         {
             var subName = UXUtils.FormatAppendedName(name, itemUid);
-            var element = uxFactory.GetElement(subName);
-            return element;
+            return uxFactory.GetElement(subName);
         }
 
         /// <summary>
@@ -337,8 +335,7 @@ namespace Princess.Game.UX.Elements
         public T GetSubElement<T>(string itemUid, string name) where T : MonoBehaviour
         {
             var subName = UXUtils.FormatAppendedName(name, itemUid);
-            var element = uxFactory.GetElement<T>(subName);
-            return element;
+            return uxFactory.GetElement<T>(subName);
         }
         /// <summary>
         /// Removes the item from the gird display.

@@ -66,8 +66,7 @@ namespace Princess.Game.UX.Screens {
             get {
                 GamePlayer player = Princess.Utils.Service.Get<GamePlayer>();
                 if (player == null) return null;
-                DailyQuestModule module = player.GetModule<DailyQuestModule>();
-                return module;
+                return player.GetModule<DailyQuestModule>();
             }
         }
 
