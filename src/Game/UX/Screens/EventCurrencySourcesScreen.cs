@@ -123,11 +123,11 @@ namespace Princess.Game.UX.Screens
 				Log.Warning("No active event currency was found");
 				return;
 			}
-			var ic = Service.Get<ScreenManager>().GetScreen<EventCurrencySourcesScreen>();
-			if(ic == null)
+			var screen = Service.Get<ScreenManager>().GetScreen<EventCurrencySourcesScreen>();
+			if(screen == null)
 			{
-				ic = new EventCurrencySourcesScreen(global::Princess.Game.Player.Module.WorldEventModule.GlobalActiveEventCurrency.Uid);
-				ic.Load();
+				screen = new EventCurrencySourcesScreen(global::Princess.Game.Player.Module.WorldEventModule.GlobalActiveEventCurrency.Uid);
+				screen.Load();
 			}
 		}
 	}
