@@ -271,7 +271,7 @@ namespace Princess.Game.World.Module
 					// The collider is searched for only on first visibility and cached afterwards;
 					// the radius from CHARACTER_COLLISION_RADIUS is reapplied on every show.
 					collider = FindSphereCollider(Owner.UnityObject.Root);
-					if(collider != null) { collider.gameObject.layer = 17; }
+					if(collider != null) { collider.gameObject.layer = Constants.Layer.CHARACTER_LAYER; }
 				}
 
 				ConstantItem constantItem;

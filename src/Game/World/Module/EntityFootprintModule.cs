@@ -45,7 +45,7 @@ namespace Princess.Game.World.Module
                 FootprintCollider = new GameObject();
                 FootprintCollider.name = "FootprintCollider";
                 // Placed on physics layer 11.
-                FootprintCollider.layer = 11;
+                FootprintCollider.layer = Constants.Layer.FOOTPRINT_COLLISION_LAYER;
                 FootprintCollider.transform.SetParent(this.Owner.Transform, false); //sets this game object to be a child of the parent and set its transformation be same ad parents transformation
                 FootprintCollider.transform.localPosition = this.Owner.FootprintCenter; // puts it in right spot for asymmetrical plants
 

@@ -101,12 +101,12 @@ namespace Princess.Game.World.Module
         {
             // Attach refuses any entity that is not on layer 0. ExitPlacementMode puts the input
             // collider back on layer 0, and it assumes that was the collider's original layer.
-            if( Owner.UnityObject.Layer != 0 )
+            if( Owner.UnityObject.Layer != Constants.Layer.DEFAULT_LAYER )
             {
                 throw new InvalidOperationException("We assume only entities can be have this module and they should always be in the default layer!");
             }
             // set all the sceneobject children to the collision layer so that we can handle dragging and hit tests.
-            UnityUtils.SetLayerRecursively(Owner.UnityObject.RootObject, 0);
+            UnityUtils.SetLayerRecursively(Owner.UnityObject.RootObject, Constants.Layer.DEFAULT_LAYER);
 
             // This is the height in world units that Pickup adds to the entity. Drop removes it
             // again by forcing y back to 0.
@@ -167,7 +167,7 @@ namespace Princess.Game.World.Module
                 // While placing, the input collider sits on layer 16. ExitPlacementMode sets it
                 // back to 0, and EnterPlacementMode applies the same change, so both paths must
                 // stay in step.
-                Owner.InputCollider.gameObject.layer = 16;
+                Owner.InputCollider.gameObject.layer = Constants.Layer.ENTITY_EDIT_MODE_LAYER;
             }
             // The scale factors (1, 15) hold only during placement. ExitPlacementMode resets them
             // to (1, 0).
@@ -535,7 +535,7 @@ namespace Princess.Game.World.Module
 
             //Update entity's Activeness
             if (Owner.InputCollider != null && Owner.InputCollider.gameObject != null)
-                Owner.InputCollider.gameObject.layer = 16;
+                Owner.InputCollider.gameObject.layer = Constants.Layer.ENTITY_EDIT_MODE_LAYER;
             Owner.SetAllCollidersScaleFactors(1f, 15f);
 
             // Set Footprint Drag position
@@ -638,7 +638,7 @@ namespace Princess.Game.World.Module
 
             if (Owner.InputCollider != null)
             {
-                Owner.InputCollider.gameObject.layer = 0;
+                Owner.InputCollider.gameObject.layer = Constants.Layer.DEFAULT_LAYER;
             }
 
             if (purchaseOnPlace)
