@@ -882,14 +882,12 @@ namespace Princess.Game.Player
         /// </summary>
         public Dictionary<string, List<int>> GetUidToBindIDs()
         {
-            var uidInts = new Dictionary<string, List<int>>(uidToBindIDs);
-            return uidInts;
+            return new Dictionary<string, List<int>>(uidToBindIDs);
         }
 
         public Dictionary<int, Action<string, string,string,int>> GetBindIDsToScalarUpdates()
         {
-            var bindIDMap = new Dictionary<int, Action<string, string, string, int>>(bindIDsToScalarUpdates);
-            return bindIDMap;
+            return new Dictionary<int, Action<string, string, string, int>>(bindIDsToScalarUpdates);
         }
 
         // IEnumerable

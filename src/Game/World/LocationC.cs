@@ -1801,9 +1801,7 @@ namespace Princess.Game.World
 
 		public float GetPathWeight(Vector2 tile)
 		{
-			byte pathWeight = GetPathMeshValue((int)tile.x, (int)tile.y);
-
-			return pathWeight;
+			return GetPathMeshValue((int)tile.x, (int)tile.y);
 		}
 		
 		public bool GetPath(Vector2 start, Vector2 goal, float threshold, ref List<Vector2> result, System.Func<Vector2, float> getTilePathPenalty)

@@ -1027,8 +1027,7 @@ namespace Princess.Game.World.Module
             Vector2 pos = GameWorld.GetTilePosition(Owner.Position);
             // The cast truncates toward zero. For example, a tile position of (3.7, 5.2) is sent
             // as [3, 5].
-            int[] tile = new []{ (int)pos.x, (int)pos.y };
-            return tile;
+            return new []{ (int)pos.x, (int)pos.y };
         }
 
         private void HidePlacementModelWithParticles()
