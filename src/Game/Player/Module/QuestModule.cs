@@ -221,7 +221,7 @@ namespace Princess.Game.Player.Module
 			}
 			// Quests not in the dictionary fall back to the stored scalar, so archived or removed
 			// quests still report a state.
-			int state = (int)Service.Get<PlayerData>().GetScalar(uid);
+			int state = Service.Get<PlayerData>().GetScalar(uid);
 			return (QuestItem.QuestState)state;
 		}
 
@@ -345,8 +345,8 @@ namespace Princess.Game.Player.Module
 
 			// Reached when no required active event quest is Available or InProgress. It opens the
 			// general quest screen.
-			QuestObjectiveScreen screen2 = new QuestObjectiveScreen(null);
-			screen2.Load();
+			QuestObjectiveScreen generalQuestScreen = new QuestObjectiveScreen(null);
+			generalQuestScreen.Load();
 		}
 	}
 }
