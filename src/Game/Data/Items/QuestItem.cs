@@ -607,23 +607,23 @@ namespace Princess.Game.Data.Items
                 Item.HasStarted = true;
 
                 this.stepInstances = new List<QuestObjectiveItem.Instance>(this.Item.steps.Count);
-                JSONArray obj_arr = (JSONArray)json["steps"];
+                JSONArray savedSteps = (JSONArray)json["steps"];
                 // Steps are matched to saved data by uid, not by position. A step with no saved
                 // entry keeps its fresh defaults, and saved entries for steps that are gone are
                 // ignored.
                 for (int i = 0; i < this.Item.steps.Count; ++i)
                 {
-                    QuestObjectiveItem.Instance q_instance = new QuestObjectiveItem.Instance(this.Item.steps[i]);
-                    this.stepInstances.Add(q_instance);
+                    QuestObjectiveItem.Instance stepInstance = new QuestObjectiveItem.Instance(this.Item.steps[i]);
+                    this.stepInstances.Add(stepInstance);
 
                     // Now, find the persisted data for this step
-                    for (int j = 0; j < obj_arr.Length; ++j)
+                    for (int j = 0; j < savedSteps.Length; ++j)
                     {
-                        JSONObject obj = (JSONObject)obj_arr[j];
-                        string key = (string)obj["key"];
-                        if (q_instance.Uid == key)
+                        JSONObject savedStep = (JSONObject)savedSteps[j];
+                        string key = (string)savedStep["key"];
+                        if (stepInstance.Uid == key)
                         {
-                            ((IPersistable)q_instance).Load(obj);
+                            ((IPersistable)stepInstance).Load(savedStep);
                             break;
                         }
                     }
@@ -1084,7 +1084,7 @@ namespace Princess.Game.Data.Items
             void EndConversationDone(Action callback)
             {
                 QuestCompleteScreen questCompleteScreen = new QuestCompleteScreen(Item.Uid);
-                questCompleteScreen.OnModalResult += (object result2, object cookie2) =>
+                questCompleteScreen.OnModalResult += (object result, object cookie) =>
                 {
                     callback();
                 };
