@@ -650,9 +650,9 @@ namespace Princess.Game.Data.Items
 							// If the partner is still busy, wait for its TASK_COMPLETED event. The
 							// handler removes itself through the stored listener id before
 							// starting this task.
-							taskCompleteListenerId = Service.Get<GameEvents>().AddEventHandler(GameEventType.TASK_COMPLETED,delegate(object[] args2)
+							taskCompleteListenerId = Service.Get<GameEvents>().AddEventHandler(GameEventType.TASK_COMPLETED,delegate(object[] eventArgs)
 							{
-								if(args2 != null && args2[0].ToString() == activeTaskUid)
+								if(eventArgs != null && eventArgs[0].ToString() == activeTaskUid)
 								{
 									// Remove the listener
 									Service.Get<GameEvents>().RemoveEventHandler(GameEventType.TASK_COMPLETED, taskCompleteListenerId);
@@ -1132,7 +1132,7 @@ namespace Princess.Game.Data.Items
 								}
 							}
 
-							PlayerTaskStateSetCommand setStateComand = new PlayerTaskStateSetCommand(Item.Uid, (int)newState, playerId,
+							PlayerTaskStateSetCommand setStateCommand = new PlayerTaskStateSetCommand(Item.Uid, (int)newState, playerId,
 							    delegate(PlayerTaskStateSetResponse response)
 							    {
 							        if (response.Status == (uint) StatusCode.OK)
@@ -1151,7 +1151,7 @@ namespace Princess.Game.Data.Items
 							            Service.Get<IServerAPI>().ServerError(string.Format("Failed to set task {0}, new state {1}.", Item.Uid, newState.ToString()), response.Status);
 							        }
 							    });
-							Service.Get<IServerAPI>().Sync(setStateComand);
+							Service.Get<IServerAPI>().Sync(setStateCommand);
 
 							// Don't set a state if sending to the server
 							return false;
