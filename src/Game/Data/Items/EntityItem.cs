@@ -1038,27 +1038,27 @@ namespace Princess.Game.Data.Items
             {
                 get
                 {
-                    int i = 0;
+                    int visibleCount = 0;
                     if (facades != null)
                     {
-                        FacadeItem.Instance temp = null;
+                        FacadeItem.Instance facade = null;
 
                         for (int j = 0; j < facades.Count; j++)
                         {
-                            temp = facades[j];
+                            facade = facades[j];
                             // A facade counts when it is visible and either owned, or unlockable
                             // and not tied to an inactive event.
-                            if (temp != null && temp.Item.IsHidden == false)
+                            if (facade != null && facade.Item.IsHidden == false)
                             {
                                 //Store is hidden until level reqs are satisfied currently but as part of graduations this might not be true
-                                if (temp.Item.IsOwned || (!temp.Item.IsInactiveEventItem && temp.Item.HasUnlockRequirements))
+                                if (facade.Item.IsOwned || (!facade.Item.IsInactiveEventItem && facade.Item.HasUnlockRequirements))
                                 {
-                                    i++;
+                                    visibleCount++;
                                 }
                             }
                         }
                     }
-                    return i;
+                    return visibleCount;
                 }
             }
 
