@@ -92,10 +92,10 @@ namespace Princess.Game.Data.Items
                 InitWeightedReward();
             }
 
-            public Instance(SequenceStepItem item, bool hasContructionState, float constructionTime) 
+            public Instance(SequenceStepItem item, bool hasConstructionState, float constructionTime) 
             {
                 this.item = item;
-                this.hasConstructionState = hasContructionState;
+                this.hasConstructionState = hasConstructionState;
                 this.constructionTime = constructionTime;
                 currentRepeatCount = 0;
                 RemainingTime = -1;
