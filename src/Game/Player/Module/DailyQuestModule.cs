@@ -502,16 +502,16 @@ namespace Princess.Game.Player.Module
 
 			// Range with int arguments excludes the maximum, so the index is always valid for the
 			// chosen pool. The check below compares it with the full objective list instead.
-			int randominitem = UnityEngine.Random.Range(0, availableObjectives[difficulty].Count);
-			if (randominitem >= objectives.Count)
+			int randomIndex = UnityEngine.Random.Range(0, availableObjectives[difficulty].Count);
+			if (randomIndex >= objectives.Count)
 			{
-				Log.Error("Random index is outside the range of available objectives! Index: {0}, Objectives Count: {1}", randominitem, objectives.Count);
+				Log.Error("Random index is outside the range of available objectives! Index: {0}, Objectives Count: {1}", randomIndex, objectives.Count);
 				return null;
 			}
 
-			DailyObjectiveItem item = availableObjectives[difficulty][randominitem];
+			DailyObjectiveItem item = availableObjectives[difficulty][randomIndex];
 			// Removing the pick stops the same objective appearing twice in one generation.
-			availableObjectives[difficulty].RemoveAt(randominitem);
+			availableObjectives[difficulty].RemoveAt(randomIndex);
 			return item;
 		}
 
