@@ -257,10 +257,10 @@ namespace Princess.Game.World
             ShouldEndEdit = false;
 			// clear pending pick events, because a drag has happened
 			pickTarget = null;
-			ClickAndHoldScreen cach = Service.Get<ClickAndHoldScreen>();
-			if (cach != null)
+			ClickAndHoldScreen clickAndHoldScreen = Service.Get<ClickAndHoldScreen>();
+			if (clickAndHoldScreen != null)
 			{
-				cach.Abort(true);
+				clickAndHoldScreen.Abort(true);
 			}
 
 			if (CanDragEditTarget)
@@ -346,10 +346,10 @@ namespace Princess.Game.World
 			}
 			CanDragEditTarget = false;
 
-			ClickAndHoldScreen cach = Service.Get<ClickAndHoldScreen>();
-			if (cach != null)
+			ClickAndHoldScreen clickAndHoldScreen = Service.Get<ClickAndHoldScreen>();
+			if (clickAndHoldScreen != null)
 			{
-				cach.Abort(true);
+				clickAndHoldScreen.Abort(true);
 			}
 
             // Releases that did not start with a press on an entity are ignored, even if
