@@ -203,63 +203,63 @@ namespace Princess.Game.World
                 if (!visibilityData[id].Active)
                     continue;
 
-                VisiblityData visiblity = visibilityData[id];
-                bool wasVisible = visiblity.InfoAttachVisible;
-                Vector3 prevInfoLocation = visiblity.InfoAttachScreenPosition;
+                VisiblityData visibility = visibilityData[id];
+                bool wasVisible = visibility.InfoAttachVisible;
+                Vector3 prevInfoLocation = visibility.InfoAttachScreenPosition;
 
                 // Reset each pass; objects beyond the unload distance report their indicator as
                 // hidden, which counts as a change if it was shown.
-                visiblity.InfoAttachVisible = false;
-                visiblity.InfoAttachChanged = wasVisible != visiblity.InfoAttachVisible;
+                visibility.InfoAttachVisible = false;
+                visibility.InfoAttachChanged = wasVisible != visibility.InfoAttachVisible;
 
-                var offset = aimPoint - visiblity.Center;
+                var offset = aimPoint - visibility.Center;
                 var distance = offset.magnitude;                
-                var objectRadiusFromCenter = visiblity.Radius;                
+                var objectRadiusFromCenter = visibility.Radius;                
 
                 // Check if the entity is outside the euclidean distance/cull frustum
                 if (objectRadiusFromCenter + CullUnloadDistance < distance)
                 {
-                    if (visiblity.Visible)
+                    if (visibility.Visible)
                     {
-                        visiblity.Visible = false;                        
+                        visibility.Visible = false;                        
                     }
 
-                    visibilityData[id] = visiblity;
+                    visibilityData[id] = visibility;
                     continue;
                 }
 
                 //Check if the floating indicator is visible
-                if (visiblity.UpdateInfoAttach)
+                if (visibility.UpdateInfoAttach)
                 {
-                    visiblity.InfoAttachScreenPosition = unityCamera.WorldToScreenPoint(visiblity.InfoAttach);
+                    visibility.InfoAttachScreenPosition = unityCamera.WorldToScreenPoint(visibility.InfoAttach);
 
                     // Compared as whole pixels so sub-pixel jitter does not count as movement.
-                    var widthChanged = ((int)visiblity.InfoAttachScreenPosition.x != (int)prevInfoLocation.x) || ((int)visiblity.InfoAttachScreenPosition.y != (int)prevInfoLocation.y);
+                    var screenPositionChanged = ((int)visibility.InfoAttachScreenPosition.x != (int)prevInfoLocation.x) || ((int)visibility.InfoAttachScreenPosition.y != (int)prevInfoLocation.y);
 
-                    visiblity.InfoAttachVisible = LocationCamera.IsPointOnScreen(visiblity.InfoAttachScreenPosition, new Vector2(25.0f,50.0f), unityCamera);
+                    visibility.InfoAttachVisible = LocationCamera.IsPointOnScreen(visibility.InfoAttachScreenPosition, new Vector2(25.0f,50.0f), unityCamera);
 
                     // A move only matters while the indicator is on screen; a show/hide change
                     // always matters.
-                    visiblity.InfoAttachChanged = ((wasVisible != visiblity.InfoAttachVisible) || (visiblity.InfoAttachVisible && widthChanged));
+                    visibility.InfoAttachChanged = ((wasVisible != visibility.InfoAttachVisible) || (visibility.InfoAttachVisible && screenPositionChanged));
                 }
                 
                 // Load padding enlarges the radius so objects appear slightly before entering the
                 // view.
-                var objectInsideTheFrustum = IsInsideGroundViewExtents(visiblity.Center, visiblity.Radius + Cheats.CullLoadPadDistance, groundViewExtents);
+                var objectInsideTheFrustum = IsInsideGroundViewExtents(visibility.Center, visibility.Radius + Cheats.CullLoadPadDistance, groundViewExtents);
 
                 //Check if the object is inside the perimter euclidean distance/inside the camera frustum
                 if (!objectInsideTheFrustum)
                 {
-                    visibilityData[id] = visiblity;
+                    visibilityData[id] = visibility;
                     continue;
                 }
 
-                if (!visiblity.Visible)
+                if (!visibility.Visible)
                 {
-                    visiblity.Visible = true;
+                    visibility.Visible = true;
                 }
 
-                visibilityData[id] = visiblity;
+                visibilityData[id] = visibility;
             }
         }
         

@@ -316,9 +316,9 @@ namespace Princess.Game.World.Visibility
 
                     // Screen positions are compared after truncation to whole pixels, so sub-pixel
                     // jitter is not reported as a change.
-                    var ipPositionchanged = (int)data.InfoAttachScreenPosition.x != (int)previousInfoAttachScreenPos.x || (int)data.InfoAttachScreenPosition.y != (int)previousInfoAttachScreenPos.y;
+                    var screenPositionChanged = (int)data.InfoAttachScreenPosition.x != (int)previousInfoAttachScreenPos.x || (int)data.InfoAttachScreenPosition.y != (int)previousInfoAttachScreenPos.y;
                     data.InfoAttachVisible = LocationCamera.IsPointOnScreen(data.InfoAttachScreenPosition, new Vector2(25.0f, 50.0f), camera.MainCamera);
-                    data.InfoAttachChanged = previousInfoAttachVisible != data.InfoAttachVisible || (data.InfoAttachVisible && ipPositionchanged);
+                    data.InfoAttachChanged = previousInfoAttachVisible != data.InfoAttachVisible || (data.InfoAttachVisible && screenPositionChanged);
                 }
 
                 if (visibilityChanged)
