@@ -58,8 +58,8 @@ namespace Princess.Utils
 			{
 				return false;
 			}
-			IntVector2 other2 = (IntVector2)other;
-			return other2.x == this.x && other2.y == this.y;
+			IntVector2 otherVector = (IntVector2)other;
+			return otherVector.x == this.x && otherVector.y == this.y;
 		}
 
 		public override int GetHashCode()
@@ -209,8 +209,8 @@ namespace Princess.Utils.Json
 			}
 			else
 			{
-				TextAsset text = res.asset as TextAsset;
-				if (text == null)
+				TextAsset textAsset = res.asset as TextAsset;
+				if (textAsset == null)
 				{
 					if (complete != null)
 					{
@@ -219,7 +219,7 @@ namespace Princess.Utils.Json
 				}
 				else
 				{
-					string clean = AesCipher.Decrypt(text.text, key);
+					string clean = AesCipher.Decrypt(textAsset.text, key);
 					// An empty decrypt result counts as failure, so an empty plaintext can never
 					// be loaded.
 					if (string.IsNullOrEmpty(clean))
@@ -336,12 +336,12 @@ namespace Princess.Utils.Json
 
 		public static JSONArray ToJsonArray<T>(IEnumerable<T> items) where T : IJsonSerializable
 		{
-			JSONArray jSONArray = new JSONArray();
+			JSONArray jsonArray = new JSONArray();
 			foreach (T item in items)
 			{
-				jSONArray.Add(item.ToJson());
+				jsonArray.Add(item.ToJson());
 			}
-			return jSONArray;
+			return jsonArray;
 		}
 
 		public static JSONArray Vector2ToJson(Vector2 vec)
@@ -379,34 +379,34 @@ namespace Princess.Utils.Json
 
 		public static JSONArray ColorToJson(Color c)
 		{
-			JSONArray jSONArray = new JSONArray();
+			JSONArray jsonArray = new JSONArray();
 			// The conversion to Color32 maps each 0..1 channel to a byte, so 1.0 is stored as 255.
 			Color32 color = c;
-			jSONArray.Add((double)color.r);
-			jSONArray.Add((double)color.g);
-			jSONArray.Add((double)color.b);
-			jSONArray.Add((double)color.a);
-			return jSONArray;
+			jsonArray.Add((double)color.r);
+			jsonArray.Add((double)color.g);
+			jsonArray.Add((double)color.b);
+			jsonArray.Add((double)color.a);
+			return jsonArray;
 		}
 
 		public static void JsonToColor(JSONArray json, out Color color)
 		{
-			Color32 color2 = default(Color32);
-			color2.r = (byte)json[0];
-			color2.g = (byte)json[1];
-			color2.b = (byte)json[2];
-			color2.a = (byte)json[3];
-			color = color2;
+			Color32 color32 = default(Color32);
+			color32.r = (byte)json[0];
+			color32.g = (byte)json[1];
+			color32.b = (byte)json[2];
+			color32.a = (byte)json[3];
+			color = color32;
 		}
 
 		public static JSONArray StringListToJson(IList<string> list)
 		{
-			JSONArray jSONArray = new JSONArray();
+			JSONArray jsonArray = new JSONArray();
 			foreach (string item in list)
 			{
-				jSONArray.Add(item);
+				jsonArray.Add(item);
 			}
-			return jSONArray;
+			return jsonArray;
 		}
 
 		public static void JsonToStringList(JSONArray json, IList<string> list)
@@ -795,22 +795,22 @@ namespace Princess.Utils.MetaData
 		/// </summary>
 		public JSONArray TryGetArray(string key)
 		{
-			JSONArray jSONArray = new JSONArray();
+			JSONArray jsonArray = new JSONArray();
 			if (json.ContainsKey(key))
 			{
-				jSONArray = json.GetArray(key);
+				jsonArray = json.GetArray(key);
 			}
-			return jSONArray;
+			return jsonArray;
 		}
 
 		public List<string> TryGetArrayOfStrings(string key)
 		{
-			JSONArray jSONArray = TryGetArray(key);
-			if (jSONArray == null)
+			JSONArray jsonArray = TryGetArray(key);
+			if (jsonArray == null)
 			{
 				return null;
 			}
-			return jSONArray.Select((JSONValue x) => x.Str).ToList();
+			return jsonArray.Select((JSONValue x) => x.Str).ToList();
 		}
 
 		/// <summary>
@@ -819,22 +819,22 @@ namespace Princess.Utils.MetaData
 		/// </summary>
 		public List<int> TryGetArrayOfInts(string key)
 		{
-			JSONArray jSONArray = TryGetArray(key);
-			if (jSONArray == null)
+			JSONArray jsonArray = TryGetArray(key);
+			if (jsonArray == null)
 			{
 				return null;
 			}
-			return jSONArray.Select((JSONValue x) => int.Parse((string)x)).ToList();
+			return jsonArray.Select((JSONValue x) => int.Parse((string)x)).ToList();
 		}
 
 		public List<float> TryGetArrayOfFloats(string key)
 		{
-			JSONArray jSONArray = TryGetArray(key);
-			if (jSONArray == null)
+			JSONArray jsonArray = TryGetArray(key);
+			if (jsonArray == null)
 			{
 				return null;
 			}
-			return jSONArray.Select((JSONValue x) => float.Parse((string)x, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+			return jsonArray.Select((JSONValue x) => float.Parse((string)x, System.Globalization.CultureInfo.InvariantCulture)).ToList();
 		}
 
 		/// <summary>
@@ -852,7 +852,7 @@ namespace Princess.Utils.MetaData
 	{
 		private const string UID_KEY = "uid";
 
-		private Dictionary<string, Row> dictionary = new Dictionary<string, Row>();
+		private Dictionary<string, Row> rows = new Dictionary<string, Row>();
 
 		public Dictionary<string, HashSet<string>> ColumnTags
 		{
@@ -874,13 +874,13 @@ namespace Princess.Utils.MetaData
 
 		public void AddColumnTag(string column, string tag)
 		{
-			HashSet<string> value = null;
-			if (!ColumnTags.TryGetValue(column, out value))
+			HashSet<string> tags = null;
+			if (!ColumnTags.TryGetValue(column, out tags))
 			{
-				value = new HashSet<string>();
-				ColumnTags.Add(column, value);
+				tags = new HashSet<string>();
+				ColumnTags.Add(column, tags);
 			}
-			value.Add(tag);
+			tags.Add(tag);
 		}
 
 		/// <summary>
@@ -890,31 +890,31 @@ namespace Princess.Utils.MetaData
 		/// </summary>
 		public void AddRow(JSONObject json)
 		{
-			Row value = null;
+			Row row = null;
 			string key = (string)json["uid"];
-			if (!dictionary.TryGetValue(key, out value) || value == null)
+			if (!rows.TryGetValue(key, out row) || row == null)
 			{
-				value = new Row(json);
-				dictionary.Add(key, value);
+				row = new Row(json);
+				rows.Add(key, row);
 			}
 			else
 			{
-				value.Patch(json);
+				row.Patch(json);
 			}
 		}
 
 		public Row GetRow(string key)
 		{
-			if (!dictionary.ContainsKey(key))
+			if (!rows.ContainsKey(key))
 			{
 				throw new KeyNotFoundException(string.Format("Missing row: {0} in sheet: {1}", key, Name));
 			}
-			return dictionary[key];
+			return rows[key];
 		}
 
 		public Dictionary<string, Row> GetAllRows()
 		{
-			return dictionary;
+			return rows;
 		}
 
 		/// <summary>
@@ -922,7 +922,7 @@ namespace Princess.Utils.MetaData
 		/// </summary>
 		public IEnumerable<Row> GetRowsWhere(Func<Row, bool> predicate)
 		{
-			return from element in dictionary.Where((KeyValuePair<string, Row> pair) => predicate(pair.Value))
+			return from element in rows.Where((KeyValuePair<string, Row> pair) => predicate(pair.Value))
 				select element.Value;
 		}
 	}
@@ -999,23 +999,23 @@ namespace Princess.Utils
 		/// </summary>
 		public MT AddModule<MT>() where MT : Module<T>, new()
 		{
-			Module<T> value = null;
-			if (modules.TryGetValue(typeof(MT), out value))
+			Module<T> module = null;
+			if (modules.TryGetValue(typeof(MT), out module))
 			{
 				throw new ArgumentException(string.Format("A module of type {0} already exists in this module container", typeof(MT).Name));
 			}
-			value = new MT();
-			modules.Add(typeof(MT), value);
-			value.Owner = this as T;
-			value.Attach();
-			return value as MT;
+			module = new MT();
+			modules.Add(typeof(MT), module);
+			module.Owner = this as T;
+			module.Attach();
+			return module as MT;
 		}
 
 		public MT GetModule<MT>() where MT : Module<T>
 		{
-			Module<T> value = null;
-			modules.TryGetValue(typeof(MT), out value);
-			return value as MT;
+			Module<T> module = null;
+			modules.TryGetValue(typeof(MT), out module);
+			return module as MT;
 		}
 
 		/// <summary>
@@ -1024,23 +1024,23 @@ namespace Princess.Utils
 		/// </summary>
 		public void DetachAllModules()
 		{
-			foreach (KeyValuePair<Type, Module<T>> module in modules)
+			foreach (KeyValuePair<Type, Module<T>> entry in modules)
 			{
-				Module<T> value = module.Value;
-				value.Detach();
-				value.Owner = (T)null;
+				Module<T> module = entry.Value;
+				module.Detach();
+				module.Owner = (T)null;
 			}
 			modules.Clear();
 		}
 
 		public void RemoveModule<MT>() where MT : Module<T>
 		{
-			Module<T> value = null;
-			modules.TryGetValue(typeof(MT), out value);
-			if (value != null)
+			Module<T> module = null;
+			modules.TryGetValue(typeof(MT), out module);
+			if (module != null)
 			{
-				value.Detach();
-				value.Owner = (T)null;
+				module.Detach();
+				module.Owner = (T)null;
 				modules.Remove(typeof(MT));
 			}
 		}
@@ -1057,13 +1057,13 @@ namespace Princess.Utils
 		/// </summary>
 		protected void LoadModulesFromPersistence(JSONObject json)
 		{
-			foreach (KeyValuePair<Type, Module<T>> module in modules)
+			foreach (KeyValuePair<Type, Module<T>> entry in modules)
 			{
-				Module<T> value = module.Value;
-				IPersistable persistable = value as IPersistable;
+				Module<T> module = entry.Value;
+				IPersistable persistable = module as IPersistable;
 				if (persistable != null)
 				{
-					string persistenceName = value.PersistenceName;
+					string persistenceName = module.PersistenceName;
 					if (json.ContainsKey(persistenceName))
 					{
 						persistable.Load(json);
@@ -1078,13 +1078,12 @@ namespace Princess.Utils
 		/// </summary>
 		protected void SaveModulesToPersistence(JSONObject json)
 		{
-			foreach (KeyValuePair<Type, Module<T>> module in modules)
+			foreach (KeyValuePair<Type, Module<T>> entry in modules)
 			{
-				Module<T> value = module.Value;
-				IPersistable persistable = value as IPersistable;
+				Module<T> module = entry.Value;
+				IPersistable persistable = module as IPersistable;
 				if (persistable != null)
 				{
-					string persistenceName = value.PersistenceName;
 					persistable.Save(json);
 				}
 			}
@@ -1092,10 +1091,10 @@ namespace Princess.Utils
 
 		protected void InitModulesFromPersistence()
 		{
-			foreach (KeyValuePair<Type, Module<T>> module in modules)
+			foreach (KeyValuePair<Type, Module<T>> entry in modules)
 			{
-				Module<T> value = module.Value;
-				IPersistable persistable = value as IPersistable;
+				Module<T> module = entry.Value;
+				IPersistable persistable = module as IPersistable;
 				if (persistable != null)
 				{
 					persistable.Init();
