@@ -111,8 +111,8 @@ public class InputEventHandler : MonoBehaviour, IEventSystemHandler, IGameDragHa
         }
         else if (ProcessNormalModeTap(ray, maxDistance, normalMask, out hit))
         {
-            GameObject selectedObject2 = ((hit.transform != null) ? hit.transform.gameObject : null);
-            userInputManager.SendOnPress(0, selectedObject2, eventData.position, eventData.groundPosition);
+            GameObject selectedObject = ((hit.transform != null) ? hit.transform.gameObject : null);
+            userInputManager.SendOnPress(0, selectedObject, eventData.position, eventData.groundPosition);
         }
         return EatResponse.NotEaten;
     }
