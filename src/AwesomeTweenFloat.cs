@@ -93,23 +93,23 @@ public class AwesomeTweenFloat : MonoBehaviour
 
     private void Sample(float factor)
     {
-        float val = Mathf.Clamp01(factor);
+        float t = Mathf.Clamp01(factor);
 
         if (method == Method.EaseIn)
         {
-            val = 1f - Mathf.Sin(0.5f * Mathf.PI * (1f - val));
+            t = 1f - Mathf.Sin(0.5f * Mathf.PI * (1f - t));
         }
         else if (method == Method.EaseOut)
         {
-            val = Mathf.Sin(0.5f * Mathf.PI * val);
+            t = Mathf.Sin(0.5f * Mathf.PI * t);
         }
         else if (method == Method.EaseInOut)
         {
             // Smooth ease with zero slope at both ends: 0.25 becomes 0.25 - 1/(2π) ≈ 0.09, and 0.5
             // stays 0.5.
-            val -= Mathf.Sin(val * 2f * Mathf.PI) / (2f * Mathf.PI);
+            t -= Mathf.Sin(t * 2f * Mathf.PI) / (2f * Mathf.PI);
         }
                 
-        setter(from * (1f - val) + to * val);
+        setter(from * (1f - t) + to * t);
     }
 }

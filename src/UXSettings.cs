@@ -37,12 +37,12 @@ public class UXSettings : MonoBehaviour
 
 	public Color GetColor(string name)
 	{
-		UXColorValue val = null;
+		UXColorValue colorValue = null;
 		
 		// Unknown or null entries fall back to black rather than failing.
-		if(!Colors.TryGetValue(name, out val) || val == null)
+		if(!Colors.TryGetValue(name, out colorValue) || colorValue == null)
 			return Color.black;
-		return val.Color;
+		return colorValue.Color;
 	}
 
 	/// <summary>

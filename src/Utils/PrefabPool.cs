@@ -55,17 +55,17 @@ namespace Princess.Utils
         /// </summary>
         public GameObject Grab()
         {
-            GameObject obj = null;
+            GameObject instance = null;
             if(this.Count <= 0)
             {
-                obj = GameObject.Instantiate(prefab);
+                instance = GameObject.Instantiate(prefab);
             }
             else
             {
-                obj = free.Pop();
+                instance = free.Pop();
             }
 
-            return obj;
+            return instance;
         }
 
         public void Release(GameObject obj)

@@ -18,12 +18,12 @@ namespace Princess.Game.Config
 
 		public override JSONObject ToJson()
 		{
-			JSONObject obj = new JSONObject();
+			JSONObject json = new JSONObject();
 			// Keys must match the ones read in FromJson, and the field enabled is stored as
 			// "iapEnabled".
-			obj["base64EncodedPublicKey"] = base64EncodedPublicKey;
-			obj["iapEnabled"] = enabled;
-			return obj;
+			json["base64EncodedPublicKey"] = base64EncodedPublicKey;
+			json["iapEnabled"] = enabled;
+			return json;
 		}
 
 		public override void FromJson(JSONObject json)

@@ -25,12 +25,12 @@ namespace Princess.Game.Config
         /// </summary>
         public override JSONObject ToJson()
         {
-            JSONObject obj = new JSONObject();
-            obj["appid"] = AppId;
-			obj["incognitoMode"] = IncognitoMode;
-			obj["requestAttribution"] = RequestAttribution;
-			obj["appCurrentcy"] = AppCurrency;
-            return obj;
+            JSONObject json = new JSONObject();
+            json["appid"] = AppId;
+			json["incognitoMode"] = IncognitoMode;
+			json["requestAttribution"] = RequestAttribution;
+			json["appCurrentcy"] = AppCurrency;
+            return json;
         }
 
         public override void FromJson(JSONObject json)

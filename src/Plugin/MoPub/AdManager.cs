@@ -81,7 +81,7 @@ namespace Princess.Plugin.MoPub
                 }
                 // Any change to the remaining count, whether decrement or reset, re-evaluates
                 // whether the world object should show.
-                playerData.RegisterScalarUpdate("video_ad_limit", (string arg1, string arg2, string arg3, int arg4) =>
+                playerData.RegisterScalarUpdate("video_ad_limit", (string newValue, string oldValue, string updateUid, int bindId) =>
                 {
                     UpdateInGameObjectVisibility();
                 });
