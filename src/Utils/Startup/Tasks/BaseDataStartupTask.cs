@@ -83,27 +83,27 @@ namespace Princess.Utils.Startup.Tasks
             Service.Get<AssetManager>().LoadAsset<UnityEngine.TextAsset>(assetName, PatchFileLoadComplete);
         }
 
-        private void PatchFileLoadComplete(AssetEntry assentEntry, UnityEngine.TextAsset json)
+        private void PatchFileLoadComplete(AssetEntry assetEntry, UnityEngine.TextAsset json)
         {
             string data = json == null ? null : json.text;
             // Null or empty text calls Failed and stops loading the remaining patches.
             if (data == null)
             {
-                Failed("Error: unable to load '{0}' asset", assentEntry == null ? string.Empty : assentEntry.Name);
+                Failed("Error: unable to load '{0}' asset", assetEntry == null ? string.Empty : assetEntry.Name);
                 return;
             }
             else
             {
                 if (string.IsNullOrEmpty(data))
                 {
-                    Failed("Error: unable to load '{0}' asset", assentEntry == null ? string.Empty : assentEntry.Name);
+                    Failed("Error: unable to load '{0}' asset", assetEntry == null ? string.Empty : assetEntry.Name);
                     return;
                 }
                 else
                 {
-                    LoadPatch(assentEntry.Name, data);
+                    LoadPatch(assetEntry.Name, data);
                     // The asset is unloaded only after its JSON has been loaded into GameData.
-                    Service.Get<AssetManager>().UnloadAsset(assentEntry.Name, true);
+                    Service.Get<AssetManager>().UnloadAsset(assetEntry.Name, true);
                 }
             }
             
