@@ -51,8 +51,7 @@ public class LodSubMeshGenerator : MonoBehaviour
         float b = (pb - pc).magnitude;
         float c = (pa - pc).magnitude;
         float s = (a + b + c) / 2.0f;
-        float ret = Mathf.Sqrt(s * (s - a) * (s - b) * (s - c));
-        return ret;
+        return Mathf.Sqrt(s * (s - a) * (s - b) * (s - c));
     }
 
     private Camera GetMainCamera()
@@ -140,7 +139,7 @@ public class LodSubMeshGenerator : MonoBehaviour
                 return;
             }
             // Fetch model specific information
-            Vector3[] oldMeshVerticies = mesh.vertices;
+            Vector3[] oldMeshVertices = mesh.vertices;
             
             // initialize new mesh triangle set
             int[] meshTriangles = new int[oldMeshTriangles.Length];
@@ -158,9 +157,9 @@ public class LodSubMeshGenerator : MonoBehaviour
                 int c = oldMeshTriangles[i + 2];
 
                 // Transform the first, second, and third model-space vertexes into WorldSpace.
-                Vector3 aWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVerticies[a]));
-                Vector3 bWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVerticies[b]));
-                Vector3 cWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVerticies[c]));
+                Vector3 aWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVertices[a]));
+                Vector3 bWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVertices[b]));
+                Vector3 cWorld = cam.WorldToScreenPoint(modelTran.TransformPoint(oldMeshVertices[c]));
 
                 float area = use3Dcull ? CalculateArea3d(aWorld, bWorld, cWorld) : CalculateArea2d(aWorld, bWorld, cWorld);
                 if (area > threshold)
@@ -196,7 +195,7 @@ public class LodSubMeshGenerator : MonoBehaviour
             int theNewP = (newCount * (100) / initialMeshTrianglesLength);
             Reduced = "" + (100 - theNewP) + "%";
 
-            LocationCamera locCam = Service.Get<LocationCamera>();
+            Service.Get<LocationCamera>();
             
             // Trims both arrays to their filled length before writing them to the submeshes.
             Array.Resize(ref meshTriangles, newCount);
