@@ -74,7 +74,7 @@ namespace Princess.Utils
 				return null;
 			}
 
-			GameObject clone = Object.Instantiate(template) as GameObject;
+			GameObject clone = Object.Instantiate(template);
 			if (clone == null)
 			{
 				Log.Error("UXUtils.CloneGameObject: unable to clone {0}", template.name);

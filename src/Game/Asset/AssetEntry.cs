@@ -174,7 +174,7 @@ namespace Princess.Game.Asset
 					{
 						return null;
 					}
-					GameObject instance = UnityEngine.Object.Instantiate(prefab) as GameObject;
+					GameObject instance = UnityEngine.Object.Instantiate(prefab);
 					if (instance != null)
 					{
 						instance.name = prefab.name;

@@ -360,7 +360,7 @@ namespace Princess.Game.Cameras
             if (this.harness == null)
             {
                 var cameraHarness = Service.Get<AssetManager>().LoadLocalAsset<GameObject>("Cameras/LocationCamera");
-                this.harness = (GameObject)GameObject.Instantiate(cameraHarness, aimTarget, Quaternion.Euler(ROTATION));
+                this.harness = GameObject.Instantiate(cameraHarness, aimTarget, Quaternion.Euler(ROTATION));
                 this.harness.name = "LocationCamera";
             }
             else

@@ -146,7 +146,7 @@ namespace Princess.Plugin.HockeyApp
                     try
                     {
                         // The resulting bytes depend on the platform's default encoding.
-                        logBytes = Encoding.Default.GetBytes((string)logContent);
+                        logBytes = Encoding.Default.GetBytes(logContent);
                     }
                     catch (ArgumentException e)
                     {

@@ -100,7 +100,7 @@ namespace Princess.Game.Server.Google
                     {
                         requestQueued = false;
                         currentToken = response;
-                        currentTokenExpirationTime = currentToken != null ? GetUnixEpochTimeSecs() + (long)currentToken.expires_in : 0;
+                        currentTokenExpirationTime = currentToken != null ? GetUnixEpochTimeSecs() + currentToken.expires_in : 0;
 
                         for (int i = 0; i < pendingCallbacks.Count; i++)
                         {
