@@ -16,8 +16,7 @@ namespace Princess.Game.Config
 		/// </summary>
 		public override JSONObject ToJson()
 		{
-			JSONObject obj = new JSONObject();
-			return obj;
+			return new JSONObject();
 		}
 
 		public override void FromJson(JSONObject json)

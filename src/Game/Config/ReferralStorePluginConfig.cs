@@ -16,8 +16,7 @@ namespace Princess.Game.Config
 		
 		public override JSONObject ToJson()
 		{
-			JSONObject json = new JSONObject();
-			return json;
+			return new JSONObject();
 		}
 		
 		public override void FromJson(JSONObject json)

@@ -323,8 +323,7 @@ namespace Princess.Plugin.IAP
             resultsDict.Add("skus", skuList);
             resultsDict.Add("purchases", new List<GooglePurchase>());
 
-            string json = resultsDict.toJson();
-            return json;
+            return resultsDict.toJson();
         }
 
         /**
@@ -506,8 +505,7 @@ namespace Princess.Plugin.IAP
             s.AddString("signedData", purchase.originalJson);
             s.AddString("signature", purchase.signature);
             s.End();
-            string json = s.ToString();    
-            return json;
+            return s.ToString();
         }
 
         /**
