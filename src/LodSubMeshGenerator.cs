@@ -195,7 +195,7 @@ public class LodSubMeshGenerator : MonoBehaviour
             int theNewP = (newCount * (100) / initialMeshTrianglesLength);
             Reduced = "" + (100 - theNewP) + "%";
 
-            Service.Get<LocationCamera>();
+            LocationCamera locCam = Service.Get<LocationCamera>();
             
             // Trims both arrays to their filled length before writing them to the submeshes.
             Array.Resize(ref meshTriangles, newCount);

@@ -18,12 +18,12 @@ namespace Princess.Game.Config
 
 		public override JSONObject ToJson()
 		{
-			JSONObject json = new JSONObject();
+			JSONObject obj = new JSONObject();
 			// Keys must match the ones read in FromJson, and the field enabled is stored as
 			// "iapEnabled".
-			json["base64EncodedPublicKey"] = base64EncodedPublicKey;
-			json["iapEnabled"] = enabled;
-			return json;
+			obj["base64EncodedPublicKey"] = base64EncodedPublicKey;
+			obj["iapEnabled"] = enabled;
+			return obj;
 		}
 
 		public override void FromJson(JSONObject json)

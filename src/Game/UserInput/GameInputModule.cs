@@ -205,7 +205,7 @@ namespace Princess.Game.UserInput
                 {
                     // position change computed below in multitouch handling, since we can have
                     // multiple Moved events per frame, including after lifting off a finger.
-                    CalculateGroundPosition(touch.position);
+                    var groundPosition = CalculateGroundPosition(touch.position);
                     touches[fingerId].screenPosition = touch.position;
                 }
 

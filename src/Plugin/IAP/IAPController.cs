@@ -98,7 +98,7 @@ namespace Princess.Plugin.IAP
 
 		#region Init
 
-		public InitializationState initState { get { return iapPlatform != null ? iapPlatform.initializationState : InitializationState.NOT_INITIALIZED; } }
+		public InitializationState initState { get { return iapPlatform != null ? (InitializationState)iapPlatform.initializationState : InitializationState.NOT_INITIALIZED; } }
 
 		public bool IsInitializationComplete { get { return initState == InitializationState.INITIALIZED_WITH_PRODUCTS; } }
 		public bool IsServerVerifyInProgress { get; private set; }
@@ -123,9 +123,9 @@ namespace Princess.Plugin.IAP
 			if(iapPlatform == null) {
 				iapPlatform = new IAPPlatformGoogle();
 				IEnumerable<Princess.Game.Data.Items.InAppPurchaseItem> list = Princess.Game.Data.Items.InAppPurchaseItem.IapItems;
-				foreach(Princess.Game.Data.Items.InAppPurchaseItem iapItem in list) {
-					if(iapItem.StoreName == iapPlatform.GetStoreName()) {
-						iapPlatform.AddProduct(iapItem.ProductID);
+				foreach(Princess.Game.Data.Items.InAppPurchaseItem item1 in list) {
+					if(item1.StoreName == iapPlatform.GetStoreName()) {
+						iapPlatform.AddProduct(item1.ProductID);
 					}
 				}
 			}

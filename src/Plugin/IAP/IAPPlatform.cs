@@ -323,7 +323,8 @@ namespace Princess.Plugin.IAP
             resultsDict.Add("skus", skuList);
             resultsDict.Add("purchases", new List<GooglePurchase>());
 
-            return resultsDict.toJson();
+            string json = resultsDict.toJson();
+            return json;
         }
 
         /**
@@ -505,7 +506,8 @@ namespace Princess.Plugin.IAP
             s.AddString("signedData", purchase.originalJson);
             s.AddString("signature", purchase.signature);
             s.End();
-            return s.ToString();
+            string json = s.ToString();    
+            return json;
         }
 
         /**

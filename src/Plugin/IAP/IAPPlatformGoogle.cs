@@ -342,10 +342,10 @@ namespace Princess.Plugin.IAP
                         if(managerObject.transform.childCount == 0)
                             Prime31.AbstractManager.initialize(typeof(GoogleIABManager));
 
-                        GameObject managerChild = managerObject.transform.GetChild(0).gameObject;
-                        if(managerChild)
+                        GameObject obj = managerObject.transform.GetChild(0).gameObject;
+                        if(obj)
                         {
-                            return managerChild.GetComponent<GoogleIABManager>();
+                            return obj.GetComponent<GoogleIABManager>();
                         }
 
                     }
