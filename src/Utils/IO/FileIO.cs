@@ -54,10 +54,10 @@ namespace Princess.Utils.IO
 		private bool active = true;
 
 		/// <summary>
-		/// The semaphore's maximum count is 1, so Release throws SemaphoreFullException if it is
-		/// already signalled. The Monitor TryEnter checks only make that less likely.
+		/// Released once for each queued request and by Stop, so no signal is lost. A wait that a
+		/// signal for an already handled request ends just goes round the loop again.
 		/// </summary>
-		Semaphore requestsAvailable = new Semaphore(0, 1);
+		Semaphore requestsAvailable = new Semaphore(0, int.MaxValue);
 
 		public FileIO()
 		{
@@ -74,14 +74,7 @@ namespace Princess.Utils.IO
 			active = false;
 
 			// make sure the files isn't in a wait state
-			if(System.Threading.Monitor.TryEnter(requestsAvailable) == false)
-			{
-				requestsAvailable.Release();
-			}
-            else
-            {
-                Monitor.Exit(requestsAvailable);
-            }
+			requestsAvailable.Release();
 		}
 		
 		public void Update()
@@ -131,14 +124,7 @@ namespace Princess.Utils.IO
 				Requests.Enqueue(request);
 			}
 
-			if(System.Threading.Monitor.TryEnter(requestsAvailable) == false)
-			{
-				requestsAvailable.Release();
-			}
-            else
-            {
-                Monitor.Exit(requestsAvailable);
-            }
+			requestsAvailable.Release();
 		}
 		
 		public void WriteFile(string file, byte[] bytes, Action<FileResult> callback)
@@ -158,14 +144,7 @@ namespace Princess.Utils.IO
 				Requests.Enqueue(request);
 			}
 
-            if (System.Threading.Monitor.TryEnter(requestsAvailable) == false)
-            {
-                requestsAvailable.Release();
-            }
-            else
-            {
-                Monitor.Exit(requestsAvailable);
-            }
+            requestsAvailable.Release();
 		}
 
 		public static void StartThread(object fileIo)
@@ -194,19 +173,30 @@ namespace Princess.Utils.IO
 				if(request != null)
 				{
 					// Do Request
-					FileResult result = ResultPool.Acquire();
+					FileResult result = null;
+					lock(ResultPool)
+					{
+						result = ResultPool.Acquire();
+					}
 					result.request = request;
 
 					// A request with non-null writeBytes is a write; otherwise it is a read. A
 					// pooled request is reset to null bytes, so a read never reuses old data.
-					if(request.writeBytes != null)
+					try
 					{
-						// An IO exception here is not caught, so it ends the worker thread.
-						File.WriteAllBytes(request.File, request.writeBytes);
+						if(request.writeBytes != null)
+						{
+							File.WriteAllBytes(request.File, request.writeBytes);
+						}
+						else
+						{
+							result.readBytes = File.ReadAllBytes(request.File);
+						}
 					}
-					else
+					catch(Exception e)
 					{
-						result.readBytes = File.ReadAllBytes(request.File);
+						// A read that fails leaves readBytes null, and the callback still runs.
+						Log.Error("FileIO: Error on " + request.File + ": " + e.Message);
 					}
 					
 					// add result to completed portion
