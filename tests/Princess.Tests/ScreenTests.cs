@@ -623,5 +623,22 @@ namespace Princess.Tests
 			Type("click close_button");
 			AssertBackHome<SpeedUpScreen>();
 		}
+
+		[Fact]
+		public void AShowMeOnAnIdleCharacterWithNoObjectiveOrWithAnotherCharactersTaskOpensItsTaskScreen()
+		{
+			UnlockCharacters("char_bnb_rose");
+
+			// The objective cleared, and no task given.
+			GuidanceUtil.SetQuestObjective(null);
+			GuidanceUtil.ShowMe("char_bnb_rose");
+			Assert.True(host.RunUntil(() => Shown<CharacterTaskScreen>(), 60), "no task screen with no objective and no task");
+			Type("click close_button");
+			AssertBackHome<CharacterTaskScreen>();
+
+			// A task that is Lily's alone.
+			GuidanceUtil.ResourceShowMe("char_bnb_rose", "task_bnb_lily_pick");
+			Assert.True(host.RunUntil(() => Shown<CharacterTaskScreen>(), 60), "no task screen for another character's task");
+		}
 	}
 }

@@ -260,13 +260,13 @@ namespace Princess.Game.World
 			int minUnlockLevel = int.MaxValue;
 			string buildingUID = string.Empty;
 
-			if (string.IsNullOrEmpty(taskUid))
+			if (string.IsNullOrEmpty(taskUid) && questObjective != null)
 			{
 				// When no task uid is set, the quest objective's key is used and stored in
 				// taskUid, so later calls see it too.
 				taskUid = questObjective.Key;	
 			}
-			TaskItem taskItem = Service.Get<GameData>().GetItem(taskUid) as TaskItem;
+			TaskItem taskItem = string.IsNullOrEmpty(taskUid) ? null : Service.Get<GameData>().GetItem(taskUid) as TaskItem;
 			if (taskItem != null)
 			{
 				foreach (string characterUID in taskItem.Characters)
@@ -344,7 +344,7 @@ namespace Princess.Game.World
 							// We need to display the character tasks panel so we can find the task for which I know the character will be shown.
 							
 							// Fall back to the quest objective's task when no explicit taskUid is set.
-							if (string.IsNullOrEmpty(taskUid))
+							if (string.IsNullOrEmpty(taskUid) && questObjective != null)
 							{
 								taskUid = questObjective.Key;
 							}
@@ -429,6 +429,10 @@ namespace Princess.Game.World
 					break;
 				}
 				outfitIndex++;
+			}
+			if(outfitIndex == targetTask.Characters.Count)
+			{
+				return string.Empty;
 			}
 			
 			return targetTask.Outfits[outfitIndex];
