@@ -18,10 +18,7 @@ public class RotateScaleTranslate : MonoBehaviour
 		transform.localEulerAngles += rotationAmount * dt; 
 		transform.localPosition += translationAmount * dt;
 
-		// Scale is added once here and again in the branch below, so it grows twice per frame;
-		// once x drops to the bound, all axes snap to MIN_SCALE.
-		transform.localScale += scaleAmount * dt;
-
+		// Once x drops to the bound, all axes snap to MIN_SCALE.
 		if( transform.localScale.x > (MIN_SCALE + (scaleAmount.x * dt)) )
 		{
 			transform.localScale += scaleAmount * dt;
