@@ -262,8 +262,8 @@ namespace Princess.Game.World
 
 			if (string.IsNullOrEmpty(taskUid) && questObjective != null)
 			{
-				// When no task uid is set, the quest objective's key is used and stored in
-				// taskUid, so later calls see it too.
+				// When no task uid is set, the quest objective's key, if there is one, is used and
+				// stored in taskUid, so later calls see it too.
 				taskUid = questObjective.Key;	
 			}
 			TaskItem taskItem = string.IsNullOrEmpty(taskUid) ? null : Service.Get<GameData>().GetItem(taskUid) as TaskItem;
@@ -343,7 +343,7 @@ namespace Princess.Game.World
 						{
 							// We need to display the character tasks panel so we can find the task for which I know the character will be shown.
 							
-							// Fall back to the quest objective's task when no explicit taskUid is set.
+							// Fall back to the quest objective's task, if any, when no explicit taskUid is set.
 							if (string.IsNullOrEmpty(taskUid) && questObjective != null)
 							{
 								taskUid = questObjective.Key;

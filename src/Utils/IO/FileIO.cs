@@ -210,9 +210,7 @@ namespace Princess.Utils.IO
 				// the wait ends and the loop sees that active is false.
 				if(Requests.Count <= 0)
 				{
-					System.Threading.Monitor.Enter(requestsAvailable);
 					requestsAvailable.WaitOne();
-					System.Threading.Monitor.Exit(requestsAvailable);
 				}
 			}
 		}
